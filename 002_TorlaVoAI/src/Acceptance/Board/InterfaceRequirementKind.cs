@@ -1,0 +1,9 @@
+namespace TorlaVo.AI.Acceptance.Board;
+
+public enum InterfaceRequirementKind
+{
+    Connector,
+    Esd,
+    Led,
+    Unknown
+}

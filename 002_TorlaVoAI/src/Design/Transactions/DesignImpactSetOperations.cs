@@ -1,0 +1,32 @@
+using System.Text.Json;
+using TorlaVo.Core.Design.Changes;
+using TorlaVo.Core.Design.Contracts;
+
+namespace TorlaVo.AI.Design.Transactions;
+
+internal static class DesignImpactSetOperations
+{
+    /// <summary>
+    /// Materialises the input once because it is enumerated four times. Kinds are compared
+    /// ordinally; the other members use their default equality.
+    /// </summary>
+    internal static DesignImpactSet Union(IEnumerable<DesignImpactSet> values)
+    {
+        ArgumentNullException.ThrowIfNull(values);
+        var concrete = values.ToArray();
+        return new DesignImpactSet(
+            concrete.SelectMany(value => value.DesignObjectIds).Distinct().ToArray(),
+            concrete.SelectMany(value => value.ArtifactKinds).Distinct(StringComparer.Ordinal).ToArray(),
+            concrete.SelectMany(value => value.DomainArtifactIds).Distinct().ToArray(),
+            concrete.SelectMany(value => value.PolicySelectors).Distinct().ToArray());
+    }
+
+    /// <summary>
+    /// A new instance with empty arrays on each call, so callers never share one.
+    /// </summary>
+    internal static DesignImpactSet Empty() => new(
+        Array.Empty<StableDesignId>(),
+        Array.Empty<string>(),
+        Array.Empty<DomainArtifactRefId>(),
+        Array.Empty<DesignPolicySelector>());
+}

@@ -1,0 +1,3 @@
+using TorlaVo.AI.ChatRuns;
+
+namespace TorlaVo.AI.Persistence;

@@ -1,0 +1,20 @@
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Collections.Immutable;
+using System.IO.Hashing;
+using System.Runtime.CompilerServices;
+using System.Runtime.Intrinsics;
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using TorlaVo.AI.Ir.Production;
+using TorlaVo.AI.Ir.Repairs;
+using TorlaVo.AI.Ir.Routing;
+using TorlaVo.AI.Ir.Synthesis;
+using TorlaVo.AI.Quality.Orchestration;
+using TorlaVo.AI.Services.Workflow;
+using TorlaVo.Schematic;
+
+namespace TorlaVo.AI.Specification;

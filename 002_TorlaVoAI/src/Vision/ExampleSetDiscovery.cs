@@ -1,0 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using TorlaVo.AI.Orchestration;
+
+namespace TorlaVo.AI.Vision;

@@ -1,0 +1,4 @@
+using TorlaVo.KiCad.Core;
+using TorlaVo.KiCad.Core.Companion;
+using TorlaVo.KiCad.Engineering;
+namespace TorlaVo.KiCad.AI { public sealed record CompanionRevisionUpdatePreview(Guid Id, Guid TaskId, string ProjectPath, string WorkspacePath, LibraryRevisionComparison Comparison, IReadOnlyList<DesignProposal> Documents, IReadOnlyList<DesignComponent> AffectedOccurrences, IReadOnlyList<string> AdditionalSharedReferences, IReadOnlyList<LibraryProjectInstallChange> InstallationChanges, LibraryPolicyVersions PolicyVersions, IReadOnlyList<int> NewUnplacedUnits, string? TargetBindingSha256 = null, IReadOnlyList<DesignComponent>? PendingPcbFootprints = null, string? PcbSourceSha256 = null); public sealed record CompanionRevisionRecoveryPreview(Guid Id, Guid TaskId, RevisionUpdateRecoveryPreview Transaction, WorkspaceSnapshot CurrentWorkspace, WorkspaceSnapshot LastExpectedWorkspace, string TargetBindingSha256); }

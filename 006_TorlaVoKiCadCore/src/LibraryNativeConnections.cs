@@ -1,0 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace TorlaVo.KiCad.Core;

@@ -1,0 +1,4 @@
+using System.IO.Pipes;
+using System.Runtime.Versioning;
+
+namespace TorlaVo.KiCad.Core;
