@@ -115,7 +115,7 @@ public sealed class CompanionCloudProjectBindingStore
 		CancellationToken cancellationToken = default)
 	{
 		if (task.ProjectFile is null || context.ProjectId is not { } projectId) throw new PluginException("Select the saved task and its registered cloud project. Publish a local-only design before associating it.");
-		endpoint = ServerUrl.Normalize(endpoint, trustedIfLoopback: true);
+		endpoint = ServerUrl.Normalize(endpoint, allowInsecureLoopback: true);
 		// The task must already point at this project's registered Git remote, and the check runs
 		// before the server is asked about the source.
 		await RequireRegisteredRemoteAsync(task, endpoint, projectId, cancellationToken);
@@ -233,7 +233,7 @@ public sealed class CompanionCloudProjectBindingStore
 			throw new PluginException("The private task/cloud provenance is invalid.");
 		// The endpoint is normalized the same way as in ProposeAsync, so a stored endpoint
 		// compares equal to the caller's equivalent spelling.
-		RequireTarget(task, context, ServerUrl.Normalize(endpoint, trustedIfLoopback: true), binding);
+		RequireTarget(task, context, ServerUrl.Normalize(endpoint, allowInsecureLoopback: true), binding);
 		await this.RequireRegisteredRemoteAsync(task, binding.Endpoint, binding.Source.ProjectId, cancellationToken);
 		LibraryProjectSourceIdentity current = await client.VerifyAsync(context, Request(binding.Source), cancellationToken);
 		RequireProof(binding.Source, current);
