@@ -37,7 +37,7 @@ public sealed record Settings
         }
     }
 
-    public static Settings Load(string? directory = null, bool? debugEnvironmentsEnabled = null)
+    public static Settings Load(string? directory = null, bool? debugConnectionEnvironmentsEnabled = null)
     {
         var path = Path.Combine(directory ?? DirectoryPath, "settings.json");
         try
@@ -62,7 +62,7 @@ public sealed record Settings
 
             // This runs even when no file exists, so defaults also pass through the active
             // profile.
-            ConnectionProfiles.ApplyActive(settings, debugEnvironmentsEnabled);
+            ConnectionProfiles.ApplyActive(settings, debugConnectionEnvironmentsEnabled);
             return settings;
         }
         catch (Exception exception) when (exception is JsonException or IOException or ArgumentException or NullReferenceException)
