@@ -2,22 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace TorlaVo.KiCad.Core.Companion;
 
-/// V1.4 的持久任务状态。
-public enum CompanionTaskStatus
-{
-    Pending,
-    Succeeded,
-    Failed,
-    Cancelled,
-}
-
-/// 客户端为某次请求冻结的 Companion 访问档位。
-public enum CompanionAccessMode
-{
-    AskForApproval,
-    FullAccess
-}
-
 /// 一个任务的持久化身份、关系和生命周期状态。
 public sealed record CompanionTaskRecord
 {

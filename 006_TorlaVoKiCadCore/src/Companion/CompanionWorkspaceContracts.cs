@@ -12,6 +12,10 @@ public enum CompanionAccessMode
     AskForApproval,
     Automatic,
     FullAccess,
+    // The client's frozen access level per request (joined from CompanionTaskModels.cs); Review
+    // and Full are the names the task tools and the chat view use for the same levels.
+    Review = AskForApproval,
+    Full = FullAccess,
 }
 
 /// <summary>
@@ -36,4 +40,17 @@ public enum CompanionTaskStatus
     Cancelled,
     Failed,
     RecoveryRequired,
+    // The persisted V1.4 task states (joined from CompanionTaskModels.cs).
+    Pending,
+    Succeeded,
+    // The states the task views, tools and mention service test for.
+    Draft,
+    Idle,
+    Paused,
+    Interrupted,
+    WaitingForUser,
+    WaitingForApproval,
+    Applied,
+    Canceled = Cancelled,
+    NeedsRecovery = RecoveryRequired,
 }
