@@ -1,7 +1,7 @@
 namespace TorlaVo.KiCad.Core;
 
 /// <summary>Selectable native part container (`ASSET_SET.PART`); not a variant.</summary>
-public sealed record LibraryNativeAssetSetSummary
+public sealed partial record LibraryNativeAssetSetSummary
 {
     public int SchemaVersion { get; init; }
 

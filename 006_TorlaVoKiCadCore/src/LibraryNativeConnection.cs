@@ -37,7 +37,7 @@ public sealed record LibraryNativeAssetSet(
     bool IsPublished,
     IReadOnlyList<LibraryNativeSelection> Selection);
 
-public sealed record LibraryNativeAssetSetSummary(
+public sealed partial record LibraryNativeAssetSetSummary(
     Guid AssetSetId,
     long Version,
     string ManifestSha256,

@@ -69,14 +69,14 @@ public sealed partial class LibraryOfflineAuthorizationVerifier
         var offline = decision.Rules.Single(rule => rule.Rule == LibraryPolicyRule.OfflineNewPlacement);
         bool NeedsEvidence(LibraryPolicyRule name, Func<IReadOnlyList<string>, bool> needs) =>
             decision.Rules.Single(item => item.Rule == name) is var current && current.Mode is
-                LibraryPolicyMode.User or LibraryPolicyMode.Organization && needs(current.Values);
+                LibraryPolicyMode.Always or LibraryPolicyMode.OverrideInProject && needs(current.Values);
         // The offline rule must carry exactly one value, and only the two listed values are
         // accepted.
         if (offline.Values is not [var offlineValue] || offlineValue is not ("allowCachedPolicy" or "requireOnlineValidation"))
             return false;
         // When the user or organization set the offline rule, only an explicit cached-policy
         // allowance permits offline use, and the checks below are skipped.
-        if (offline.Mode is LibraryPolicyMode.User or LibraryPolicyMode.Organization)
+        if (offline.Mode is LibraryPolicyMode.Always or LibraryPolicyMode.OverrideInProject)
             return offline.Values is [var disabled] && disabled == "allowCachedPolicy";
         // Any user- or organization-set review or lifecycle requirement needs evidence that an
         // offline check cannot supply, so the decision is refused.
@@ -108,7 +108,7 @@ public sealed partial class LibraryOfflineAuthorizationVerifier
 
     internal static PluginException Invalid() => new(
         "A current online check is required. The cached authorization is missing, expired, or does not match this account, project and component package.",
-        ErrorCode: "offline_authorization_invalid");
+        errorCode: "offline_authorization_invalid");
 
     internal static JsonSerializerOptions Json { get; } = new(JsonSerializerDefaults.Web)
     {

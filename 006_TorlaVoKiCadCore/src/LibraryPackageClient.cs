@@ -189,7 +189,7 @@ public sealed class LibraryPackageClient : ILibraryPackageClient
     /// <summary>
     /// OverrideInProject counts as enforced, since it is the project's own active setting.
     /// </summary>
-    private static bool Enforced(LibraryEffectivePolicyRuleSnapshot rule) => rule.Mode is LibraryPolicyMode.Enforced or LibraryPolicyMode.OverrideInProject;
+    private static bool Enforced(LibraryEffectivePolicyRuleSnapshot rule) => rule.Mode is LibraryPolicyMode.Always or LibraryPolicyMode.OverrideInProject;
     private static bool OneValue<T>(IReadOnlyList<string> values) where T : struct, Enum => values.Count == 1 && EnumValue<T>(values[0]);
     /// <summary>
     /// Matching is against the camel-case enum name, the same form that ExactEnumConverter reads

@@ -2,28 +2,15 @@ using System.Text.Json.Serialization;
 
 namespace TorlaVo.KiCad.Core;
 
-/// <summary>
-/// Each item owns one bit so completed items combine with |; a new item needs an unused shift, as a
-/// reused bit merges two items.
-/// </summary>
-[Flags]
-public enum LibraryReviewChecklist
-{
-    /// <summary>
-    /// Zero means no item completed.
-    /// </summary>
-    None = 0,
-    SchematicFootprintKeepOut = 1 << 0,
-    SymbolPinMapping = 1 << 1,
-    FootprintBoardGeometry = 1 << 2,
-    MechanicalMounts = 1 << 3,
-    DiagnosticsResolved = 1 << 4,
-}
-
 public enum LibraryReviewStatus
 {
     PendingReview,
     Approved,
+    Draft,
+    Reviewed,
+    InReview,
+    Rejected,
+    None,
 }
 
 public sealed record LibraryReviewSnapshot(

@@ -8,4 +8,3 @@ namespace TorlaVo.KiCad.Core;
 /// Review states are ordered Draft, Reviewed, Approved.
 /// </summary>
 public enum LibraryReviewRequirement { Optional, Required }
-public enum LibraryReviewStatus { Draft, Reviewed, Approved }

@@ -81,8 +81,8 @@ public sealed class LibraryReviewRequestClient : ILibraryReviewRequestClient
             response.Requests is { } requests && requests.Count <= limit &&
             ValidCursor(response.NextCursor) &&
             response.IsTruncated == (response.NextCursor is not null) &&
-            !requests.Any(r => r is not { ComponentId: not Guid.Empty,
-                RevisionId: not Guid.Empty, ProjectId: not Guid.Empty } ||
+            !requests.Any(r => r is null || r.ComponentId == Guid.Empty ||
+                r.RevisionId == Guid.Empty || r.ProjectId == Guid.Empty ||
                 context.ProjectId is { } expected &&
                     r.ProjectId != expected ||
                 !LibraryReviewClient.IsDigest(r.ContentKey) ||
@@ -222,7 +222,7 @@ public sealed class LibraryReviewRequestClient : ILibraryReviewRequestClient
             // current one, and no earlier than it was requested. For example, a request made at
             // review version 3 can complete at 4 or 5 when the current version is 5, but not at 3
             // or 6.
-            RequestId: not Guid.Empty,
+            RequestId: var requestId,
             State: LibraryReviewRequestState.Pending or
                 LibraryReviewRequestState.Completed,
             Version: > 0 and < long.MaxValue,
@@ -231,7 +231,7 @@ public sealed class LibraryReviewRequestClient : ILibraryReviewRequestClient
             RequestedByUserId: var requester,
             RequestedByDisplayName: var displayName,
             RequestedAtUtc: { Kind: DateTimeKind.Utc } requestedAt
-        } && Text(requester, 450) &&
+        } && requestId != Guid.Empty && Text(requester, 450) &&
             Text(displayName, 200) &&
             Text(reason, 2000, true) &&
             request.RequestedReviewVersion <= reviewVersion &&
