@@ -112,7 +112,7 @@ public sealed class CompanionWindowArrangementService : ICompanionWindowArrangem
                 var placement = CompanionWindowLayoutCalculator.CalculateAlongside(monitor.WorkArea,
                     companion.VisibleBounds, Floor(target.Limits, target.Dpi, monitor.Dpi, 640, 480), preferredSide);
                 var side = placement.Side;
-                var editorBounds = placement.Editor;
+                var editorBounds = placement.EditorRect;
 
                 // Both windows are captured again just before moving, so a change made while the
                 // layout was being computed aborts the run instead of being overwritten.

@@ -1,0 +1,3 @@
+// KiCadNativeWindowFrame.cs imports this namespace but uses no type from it; declaring it lets
+// that import resolve.
+namespace TorlaVo.KiCad.CompanionEvents.V1;
