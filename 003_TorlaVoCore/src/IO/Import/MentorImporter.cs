@@ -2,7 +2,7 @@ using System.Globalization;
 using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Layers;
 using TorlaVo.Core.Model.Connectivity;
-using TorlaVo.Core.Model.Geom;
+using TorlaVo.Core.Geometry;
 using TorlaVo.Core.Geometry;
 
 namespace TorlaVo.Core.IO.Import;
