@@ -11,14 +11,14 @@ public enum SimulationExpectationKind
     /// Assert the steady-state voltage at <see cref="SimulationExpectation.Node"/>
     /// is within tolerance of <see cref="SimulationExpectation.ExpectedValue"/>.
     /// </summary>
-    OperatingPointVoltage,
+    NodeVoltageOp,
 
     /// <summary>
     /// Assert the steady-state voltage between <see cref="SimulationExpectation.Node"/>
     /// and <see cref="SimulationExpectation.ReferenceNode"/> is within tolerance.
     /// This is the common case for supply rails relative to ground.
     /// </summary>
-    OperatingPointVoltageBetween,
+    DifferentialVoltage,
 
     /// <summary>
     /// Assert the steady-state DC current through a named voltage source is
@@ -33,14 +33,20 @@ public enum SimulationExpectationKind
     /// matches <see cref="SimulationExpectation.ExpectedValue"/> at time
     /// <see cref="SimulationExpectation.AtTimeSeconds"/> within tolerance.
     /// </summary>
-    TransientValueAtTime,
+    NodeVoltageSettled,
+
+    /// <summary>Assert the ratio V(Node)/V(ReferenceNode, else the deck's supply) is within tolerance.</summary>
+    DividerRatio,
+
+    /// <summary>Assert the rail at Node has settled to ExpectedValue by AtTimeSeconds.</summary>
+    RailSettlesWithin,
 }
 
 /// <summary>
 /// Single behavioural assertion. Tolerances compose as
 /// <c>|actual - expected| &lt;= max(AbsoluteTolerance, RelativeTolerance * |expected|)</c>.
 /// </summary>
-public readonly record struct SimulationExpectation(
+public readonly partial record struct SimulationExpectation(
     string Id,
     SimulationExpectationKind Kind,
     string Node,
