@@ -9,12 +9,14 @@ namespace TorlaVo.Specification;
 
 public sealed partial class SpecificationEdit
 {
+#if false // Repeat of PreparationArtifactUpdate: the copy in SpecificationEdit.12.cs is built.
     private sealed partial record PreparationArtifactUpdate(
         DesignContract Contract,
         SetDomainArtifactRefOperation Operation,
         IdentityRegistry Registry,
         IReadOnlyDictionary<string, byte[]> Files,
         IReadOnlyList<AuthoritativeDesignInput> Inputs);
+#endif
 
     private sealed partial class IntakeEditBuilder
     {

@@ -5,7 +5,7 @@ namespace TorlaVo.Specification;
 /// step appends preparation rules and an application-derived gap check that never grants design
 /// authorization.
 /// </summary>
-internal static class SpecificationIntakeGuidance
+internal static partial class SpecificationIntakeGuidance
 {
     /// <summary>
     /// Identifies the guidance after WithPreparation has replaced PreviousHeader. It is placed at
