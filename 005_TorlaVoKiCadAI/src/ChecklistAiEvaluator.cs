@@ -104,7 +104,7 @@ public sealed class ChecklistAiEvaluator : IChecklistAiEvaluator
         {
             // Calling the delegate sits in its own try so a synchronous throw gets the same
             // handling as a faulted task.
-            call = _complete(new LlmRequest(_route, SystemPrompt, packed.Prompt, estimate, []), cancellationSource.Token);
+            call = _complete(new LlmRequest(_route, packed.Prompt, SystemPrompt), cancellationSource.Token);
         }
         catch (Exception exception)
         {

@@ -98,7 +98,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
                 _tools,
                 new AiProviderSettings
                 {
-                    Provider = AiProviderType.OpenAICompatible,
+                    Provider = AiProviderType.TorlaVoWeb,
                     Endpoint = endpoint,
                     ModelId = "pcb-assist-lite",
                     ApiKey = key,

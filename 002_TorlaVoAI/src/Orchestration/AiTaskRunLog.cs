@@ -86,7 +86,7 @@ public sealed class AiTaskRunLog
             // Sums are taken as long so totals across many calls can pass the int range.
             long prompt = calls.Sum(c => c.InputTokens);
             long completion = calls.Sum(c => c.OutputTokens);
-            bool anyEstimated = calls.Any(c => c.Estimated);
+            bool anyEstimated = calls.Any(c => c.TokensAreEstimated);
             string estimateNote = anyEstimated ? " (includes estimates)" : string.Empty;
             sb.AppendLine(CultureInfo.InvariantCulture,
                 $"- Model calls: {calls.Count} ({prompt} prompt + {completion} completion tokens){estimateNote}");
