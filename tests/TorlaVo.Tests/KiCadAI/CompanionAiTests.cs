@@ -1,0 +1,104 @@
+using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.SemanticKernel;
+using Microsoft.SemanticKernel.ChatCompletion;
+using Microsoft.SemanticKernel.Connectors.OpenAI;
+using TorlaVo.AI.Configuration;
+using TorlaVo.AI.Gateway;
+using Xunit;
+
+namespace TorlaVo.Tests.KiCadAI;
+
+public class CompanionAiTests
+{
+    public sealed class BoardPlugin
+    {
+        [KernelFunction("board_summary"), Description("Summarizes the saved board.")]
+        public string BoardSummary() => "2 layers";
+    }
+
+    /// <summary>
+    /// An OpenAI-compatible endpoint on loopback: it records each request and answers with the
+    /// offered tool names and the last user message, so the reply depends on what was sent.
+    /// </summary>
+    private static (string Endpoint, List<(string Path, string? Auth, string? Run, JsonObject Body)> Seen, Task Server) StartEndpoint(int replies)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var seen = new List<(string, string?, string?, JsonObject)>();
+        var server = Task.Run(async () =>
+        {
+            for (int i = 0; i < replies; i++)
+            {
+                var context = await listener.GetContextAsync();
+                using var reader = new StreamReader(context.Request.InputStream);
+                var body = JsonNode.Parse(await reader.ReadToEndAsync())!.AsObject();
+                seen.Add((context.Request.Url!.AbsolutePath, context.Request.Headers["Authorization"],
+                    context.Request.Headers["X-PCBA-Run"], body));
+                var tools = body["tools"]?.AsArray().Select(t => t!["function"]!["name"]!.GetValue<string>()) ?? [];
+                var last = body["messages"]!.AsArray().Last(m => m!["role"]!.GetValue<string>() == "user")!["content"]!;
+                string text = last is JsonArray parts ? parts[0]!["text"]!.GetValue<string>() : last.GetValue<string>();
+                var answer = new JsonObject
+                {
+                    ["id"] = "c1", ["object"] = "chat.completion", ["created"] = 1, ["model"] = body["model"]!.GetValue<string>(),
+                    ["choices"] = new JsonArray(new JsonObject
+                    {
+                        ["index"] = 0, ["finish_reason"] = "stop",
+                        ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = $"tools=[{string.Join(",", tools)}] you said: {text}" },
+                    }),
+                    ["usage"] = new JsonObject { ["prompt_tokens"] = 12, ["completion_tokens"] = 5, ["total_tokens"] = 17 },
+                };
+                var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.Close();
+            }
+            listener.Stop();
+        });
+        return ($"http://127.0.0.1:{port}/v1", seen, server);
+    }
+
+    [Fact]
+    public async Task Chat_turn_through_the_gateway_carries_route_key_and_tools_and_returns_the_answer()
+    {
+        var (endpoint, seen, server) = StartEndpoint(replies: 2);
+        var gateway = TorlaVoWebGateway.FromSettings(new AiProviderSettings
+        {
+            Provider = AiProviderType.TorlaVoWeb, Endpoint = endpoint, ModelId = "pcb-assist-lite", ApiKey = "key-123",
+        });
+
+        var kernel = gateway.CreateKernel("pcb-assist-lite", new BoardPlugin());
+        var history = new ChatHistory();
+        history.AddUserMessage("check my board");
+        var reply = await kernel.GetRequiredService<IChatCompletionService>().GetChatMessageContentAsync(history,
+            new OpenAIPromptExecutionSettings { FunctionChoiceBehavior = FunctionChoiceBehavior.Auto(), MaxTokens = 300 }, kernel);
+
+        var completion = await gateway.CompleteAsync(new LlmRequest("pcb-assist-lite", "hello", "be brief", 200));
+        await server.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal("tools=[Board-board_summary] you said: check my board", reply.Content);
+        Assert.Equal("tools=[] you said: hello", completion.Content);
+        Assert.True(completion.Usage.IsAuthoritative);
+        Assert.Equal(12, completion.Usage.InputTokens);
+        Assert.All(seen, request =>
+        {
+            Assert.Equal("/v1/chat/completions", request.Path);
+            Assert.Equal("Bearer key-123", request.Auth);
+            Assert.False(string.IsNullOrEmpty(request.Run));
+            Assert.Equal("pcb-assist-lite", request.Body["model"]!.GetValue<string>());
+        });
+        // The completion cap reaches the gateway as max_tokens from both the connector and CompleteAsync.
+        Assert.Equal(300, seen[0].Body["max_tokens"]!.GetValue<int>());
+        Assert.Equal(200, seen[1].Body["max_tokens"]!.GetValue<int>());
+        Assert.Equal("system", seen[1].Body["messages"]![0]!["role"]!.GetValue<string>());
+    }
+}
