@@ -88,17 +88,8 @@ public sealed partial class ChecklistPanel : UserControl
     private string _resolutionUnavailableReason;
     private string _issueFixUnavailableReason;
     //--- State and cancellation ---
-    private readonly Dictionary<string, DraftState> _drafts;
-    private readonly HashSet<string> _fixChecks;
-    private StoredChecklist[] _projects, _libraries;
     private ChecklistDefinition? _definition;
-    /// <summary>
-    /// This holds the results on display. It starts as an empty array rather than null, so
-    /// CurrentResults and SelectedFixes work before any run.
-    /// </summary>
-    private CheckResult[] _boundResults;
     private bool _loaded, _updating, _running, _resultsStale, _refreshingResultRows;
-    private CancellationTokenSource _bindingCancellation;
 
     /// <summary>Creates the checklist presentation controls.</summary>
     public ChecklistPanel(ChecklistStore? store = null)

@@ -11,9 +11,4 @@ namespace TorlaVo.KiCad;
 public sealed partial class ChecklistPanel : UserControl
 {
     private sealed record LocateIssue(string CheckId, int Index, CheckEvidence Evidence);
-    /// <summary>
-    /// IssueIndex is nullable, so a selection can carry evidence and a target without naming an
-    /// issue.
-    /// </summary>
-    private sealed record LocateSelection(string CheckId, int? IssueIndex, CheckEvidence Evidence, CrossProbeTarget Target);
 }

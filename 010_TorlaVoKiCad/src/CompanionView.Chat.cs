@@ -20,21 +20,6 @@ namespace TorlaVo.KiCad;
 
 public sealed partial class CompanionView
 {
-    private sealed record PendingChangeApproval(
-        CompanionProposal Proposal,
-        int Connection,
-        long Sequence)
-    {
-        public bool Reviewed;
-    }
-
-    private sealed record ExpiredChangeApproval(
-        Guid TaskId,
-        Guid ProposalId,
-        CompanionToolName ToolName,
-        long AccessRevision,
-        int Connection);
-
     private List<CompanionAttachment> DraftAttachments(Guid taskId)
     {
         if (!_attachmentDrafts.TryGetValue(taskId, out var draft))

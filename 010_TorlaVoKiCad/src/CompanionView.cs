@@ -45,7 +45,6 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
     private readonly Dictionary<Guid, CompanionChangeApprovalView> _changeApprovalViews;
     private readonly HashSet<Guid> _changeApprovalActions;
     private long _changeApprovalSequence;
-    private readonly Dictionary<Guid, ExpiredChangeApproval> _expiredChangeApprovals;
     private readonly Dictionary<Guid, CompanionExpiredChangeApprovalView> _expiredChangeViews;
     private Button _reviewSelectedProposal;
     private Button _applyReviewedProposal;
@@ -74,7 +73,6 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
     private int _checklistTargetVersion;
     private bool _crossProbingChecklist;
     private readonly HashSet<Guid> _childChatCreations;
-    private string _nativeProjectFile;
     private readonly Func<Settings> _settings;
     private readonly Func<string> _key;
     private readonly Func<CloudTransport> _libraryTransport;

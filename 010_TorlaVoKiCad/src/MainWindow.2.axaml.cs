@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
     /// geometry. Returns without change while another rail change runs, when already in the
     /// requested state, after closing starts, or during a window arrangement that is not following.
     /// </summary>
-    private async Task SetCollapsedAsync(bool collapsed)
+    private async Task SetRailCollapsedAsync(bool collapsed)
     {
         if (_railTransition || _railCollapsed == collapsed || _closeStarted
             || (_arrangingWindows && !_followingWindows))

@@ -53,6 +53,7 @@ public sealed partial class MainWindow : Window
         // were loaded here or update services were passed in. A failed settings load turns
         // auto-connect off, so it also suppresses the checks.
         _automaticUpdateChecks = autoConnect && (settings is null || addInUpdateServices is not null);
+        _autoConnect = autoConnect;
         Title = $"TorlaVo Companion · {(editor == EditorKind.Schematic ? "Schematic" : "PCB")}";
         Width = 1440; Height = 940; MinWidth = 560; MinHeight = 600;
         Background = new SolidColorBrush(Color.Parse("#FAFBF9"));
@@ -65,7 +66,7 @@ public sealed partial class MainWindow : Window
         };
         header.Children.Add(BuildWindowArrangementToolbar());
         _updateBadge.Name = "AddInUpdatesIndicator";
-        _updateBadge.Click += async (_, _) => await CheckForAndCommitAddInUpdatesAsync();
+        _updateBadge.Click += OnAddInUpdates;
         Grid.SetColumn(_updateBadge, 1);
         header.Children.Add(_updateBadge);
         _connectionBadge.Name = "ConnectionIndicator";
@@ -77,7 +78,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(_connectionBadge, 2);
         header.Children.Add(_connectionBadge);
         _collapseCompanion = ArrangementButton("Collapse Companion to icon rail", "CollapseCompanion",
-            UiIcon.DockLeft, () => CollapseToRailAsync());
+            UiIcon.DockLeft, ToggleCollapsed);
         Grid.SetColumn(_collapseCompanion, 3);
         header.Children.Add(_collapseCompanion);
         layout.Children.Add(header);
@@ -102,9 +103,9 @@ public sealed partial class MainWindow : Window
         _status.Text = startupError ?? "Ready";
         NavigateTo(CompanionPage.Tasks);
         _filter.TextChanged += (_, _) => RenderProjects();
-        _projects.SelectionChanged += (_, _) => _ = UpdateProjectFilesAsync();
+        _projects.SelectionChanged += Directory_SelectionChanged;
         // Connecting and the update check start only once the window has opened.
-        Opened += (_, _) => { if (autoConnect) _ = RunAsync(() => ConnectAsync(false)); if (_automaticUpdateChecks) _ = RunAddInUpdateCheckAsync(); };
+        Opened += Window_Loaded;
         // Setting _closeStarted makes later NavigateTo calls do nothing. The token is cancelled
         // before the companion is disposed. The text fields are copied back into the settings
         // before saving, so edits made in them are kept.
@@ -168,9 +169,9 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(splitter, 1);
         browser.Children.Add(splitter);
         browser.SizeChanged += (_, _) => UpdateProjectBrowserColumns(browser, splitter);
-        _projectFiles.SourceRequested += source => _ = LoadProjectFileSourceAsync(source);
+        _projectFiles.SourceRequested += BrowseFileSource;
         _projectFiles.DownloadRequested += (snapshot, file) => _ = DownloadProjectFileAsync(snapshot, file);
-        _projectFiles.CancelDownloadRequested += () => CancelProjectFileDownload();
+        _projectFiles.CancelDownloadRequested += CancelFileDownload;
         Grid.SetRow(browser, 1);
         panel.Children.Add(browser);
         WrapPanel actions = new() { Orientation = Orientation.Horizontal };
@@ -178,7 +179,7 @@ public sealed partial class MainWindow : Window
         actions.Children.Add(Action("Open in KiCad", OpenSelectedAsync));
         actions.Children.Add(Action("Create project…", CreateAsync));
         actions.Children.Add(Action("Add current project…", ImportAsync));
-        actions.Children.Add(Action("Open web page", () => UiOperations.RunBrowser($"{_settings.ServerUrl}/manage-projects")));
+        actions.Children.Add(Action("Open web page", () => UiOperations.RunBrowser($"{_settings.WebUrl}/manage-projects")));
         foreach (var child in actions.Children) child.Margin = new(0, 0, 8, 8);
         Grid.SetRow(actions, 2);
         panel.Children.Add(actions);

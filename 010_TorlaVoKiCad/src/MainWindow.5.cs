@@ -299,10 +299,6 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial record ExpandedWindowGeometry(double Width, double Height, double MinWidth, double MaxWidth,
-        Avalonia.Controls.WindowDecorations Decorations, bool CanResize, Avalonia.Controls.WindowState State,
-        PixelPoint Position, PixelRect? WorkArea);
-
     private bool AutomaticRefreshStale(long? followGeneration, long? selectionVersion)
     {
         // A refresh counts as stale once close starts or when a given generation or selection

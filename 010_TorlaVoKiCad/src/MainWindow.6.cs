@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
     {
         await RunAsync(() =>
         {
-            var openBrowser = _openBrowser;
+            var openBrowser = _libraryOpenBrowser;
             // A substituted browser opener is used when set; otherwise the system browser opens.
             openBrowser ??= BrowserSignIn.OpenBrowser;
             openBrowser(_settings.WebUrl.TrimEnd('/') + "/app/dashboard");

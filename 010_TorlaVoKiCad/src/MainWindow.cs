@@ -392,7 +392,7 @@ public sealed partial class MainWindow : Window
                 _connections.SaveSettings(_settings);
             },
             () => !_busy && !_closeStarted && !_companion.HasActiveWork,
-            ConfirmAddInInstallationAsync,
+            ConfirmInstallAsync,
             Close);
         _addInUpdates.AvailabilityChanged += RefreshUpdateBadge;
         // Checks stop once closing has begun, so the timer cannot start network work during

@@ -7,7 +7,7 @@ namespace TorlaVo.KiCad;
 
 public static class Program
 {
-	public static EditorKind Editor { get; private set; } = EditorKind.PcbEditor;
+	public static EditorKind Editor { get; private set; } = EditorKind.Pcb;
 	public static bool Preview { get; private set; }
 
 	[STAThread]
@@ -53,7 +53,7 @@ public static class Program
 		}
 		// This matching is case-sensitive and exact, so only the bare word "schematic" selects the
 		// schematic editor.
-		if (args.Contains("schematic")) Editor = EditorKind.SchematicEditor;
+		if (args.Contains("schematic")) Editor = EditorKind.Schematic;
 		Preview = args.Contains("--preview");
 
 		if (args.Contains("--probe-project"))
