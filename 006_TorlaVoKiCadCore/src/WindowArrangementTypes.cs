@@ -46,7 +46,7 @@ public sealed record KicadEditorWindow(NativeWindowIdentity Identity, EditorKind
 /// <summary>
 /// The bounds computed for Companion and the editor when both share a monitor.
 /// </summary>
-public sealed record CompanionWindowLayout(WindowPixelRect Companion, WindowPixelRect Editor);
+public sealed record CompanionWindowLayout(WindowPixelRect CompanionBounds, WindowPixelRect EditorBounds);
 
 /// <summary>
 /// A performed arrangement: the editor, the side Companion took and the bounds both windows were

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace TorlaVo.KiCad.Core.Checklists;
 
-public sealed class ChecklistValidationException(
+public sealed partial class ChecklistValidationException(
     IReadOnlyList<string> errors) : Exception(string.Join("; ", errors))
 {
     public IReadOnlyList<string> Errors { get; } = errors;
