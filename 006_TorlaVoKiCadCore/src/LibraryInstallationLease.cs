@@ -4,7 +4,7 @@ using TorlaVo.KiCad.Core.Companion;
 namespace TorlaVo.KiCad.Core;
 
 /// <summary>Owns one receiving editor's project workspace for a setup or rollback.</summary>
-public sealed class LibraryInstallationLease : IAsyncDisposable
+public sealed partial class LibraryInstallationLease : IAsyncDisposable
 {
     readonly KicadSessionContext _expected;
     readonly Func<CancellationToken, Task<KicadSessionContext>> _capture;

@@ -18,9 +18,12 @@ public sealed class VerifiedLibraryPackage
     internal LibraryCadNode Symbol { get; }
     /// <summary>The footprint, or null for a non-physical component that ships none.</summary>
     internal LibraryCadNode? Footprint { get; }
+    /// <summary>The verified bytes of every asset, by asset id, for installation.</summary>
+    internal IReadOnlyDictionary<Guid, byte[]> AssetContent { get; }
 
-    private VerifiedLibraryPackage(LibraryPlacementPackage package, LibraryPackageManifest manifest, LibraryClipboardMetadata metadata, LibraryCadNode symbol, LibraryCadNode? footprint)
+    private VerifiedLibraryPackage(LibraryPlacementPackage package, LibraryPackageManifest manifest, LibraryClipboardMetadata metadata, LibraryCadNode symbol, LibraryCadNode? footprint, IReadOnlyDictionary<Guid, byte[]> assetContent)
     {
+        AssetContent = assetContent;
         Package = package;
         Manifest = manifest;
         Metadata = metadata;
@@ -53,6 +56,6 @@ public sealed class VerifiedLibraryPackage
         // A physical part needs exactly one footprint; a non-physical one may ship none.
         if (footprints.Length > 1 || footprints.Length == 0 && !manifest.NonPhysical) throw LibraryPackageValidation.Invalid();
         var footprint = footprints.Length == 0 ? null : LibraryCadSyntax.Parse(LibraryCadSyntax.Decode(assets[footprints[0].AssetId]), "footprint");
-        return new(package with { Assets = Array.AsReadOnly(package.Assets.ToArray()) }, manifest, metadata, symbols[0], footprint);
+        return new(package with { Assets = Array.AsReadOnly(package.Assets.ToArray()) }, manifest, metadata, symbols[0], footprint, package.Assets.ToDictionary(static asset => asset.AssetId, asset => assets[asset.AssetId].ToArray()).AsReadOnly());
     }
 }
