@@ -442,3 +442,79 @@ public readonly record struct DomainArtifactRefId(StableDesignId Value) : IDesig
 
     public override string ToString() => Value.ToString();
 }
+
+/// <summary>Stable identity of a board region (kind "region").</summary>
+[JsonConverter(typeof(DesignTokenJsonConverter<DesignRegionId>))]
+public readonly record struct DesignRegionId(StableDesignId Value) : IDesignToken<DesignRegionId>
+{
+    private const string IdKind = "region";
+
+    public bool IsKnown => Value.IsKnown;
+
+    public static DesignRegionId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
+        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
+
+    public static DesignRegionId Derive(PackageId packageId, CreationKey key) =>
+        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+
+    static DesignRegionId IDesignToken<DesignRegionId>.ParseToken(string text) => new(StableDesignId.Parse(text));
+
+    public override string ToString() => Value.ToString();
+}
+
+/// <summary>Stable identity of a copper zone (kind "zone").</summary>
+[JsonConverter(typeof(DesignTokenJsonConverter<DesignZoneId>))]
+public readonly record struct DesignZoneId(StableDesignId Value) : IDesignToken<DesignZoneId>
+{
+    private const string IdKind = "zone";
+
+    public bool IsKnown => Value.IsKnown;
+
+    public static DesignZoneId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
+        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
+
+    public static DesignZoneId Derive(PackageId packageId, CreationKey key) =>
+        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+
+    static DesignZoneId IDesignToken<DesignZoneId>.ParseToken(string text) => new(StableDesignId.Parse(text));
+
+    public override string ToString() => Value.ToString();
+}
+
+/// <summary>Stable identity of a logical bus (kind "bus").</summary>
+[JsonConverter(typeof(DesignTokenJsonConverter<DesignBusId>))]
+public readonly record struct DesignBusId(StableDesignId Value) : IDesignToken<DesignBusId>
+{
+    private const string IdKind = "bus";
+
+    public bool IsKnown => Value.IsKnown;
+
+    public static DesignBusId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
+        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
+
+    public static DesignBusId Derive(PackageId packageId, CreationKey key) =>
+        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+
+    static DesignBusId IDesignToken<DesignBusId>.ParseToken(string text) => new(StableDesignId.Parse(text));
+
+    public override string ToString() => Value.ToString();
+}
+
+/// <summary>Stable identity of an electrical domain crossing (kind "domain-crossing").</summary>
+[JsonConverter(typeof(DesignTokenJsonConverter<DesignDomainCrossingId>))]
+public readonly record struct DesignDomainCrossingId(StableDesignId Value) : IDesignToken<DesignDomainCrossingId>
+{
+    private const string IdKind = "domain-crossing";
+
+    public bool IsKnown => Value.IsKnown;
+
+    public static DesignDomainCrossingId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
+        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
+
+    public static DesignDomainCrossingId Derive(PackageId packageId, CreationKey key) =>
+        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+
+    static DesignDomainCrossingId IDesignToken<DesignDomainCrossingId>.ParseToken(string text) => new(StableDesignId.Parse(text));
+
+    public override string ToString() => Value.ToString();
+}
