@@ -7,6 +7,8 @@ namespace TorlaVo.Core.Model;
 public sealed class UnknownSExprNode
 {
     public string RawText { get; }
+    /// <summary>Where in its parent's grammar the token stood, so it can be written back there.</summary>
+    public SExprPhase Phase { get; set; }
 
     public UnknownSExprNode(string rawText)
     {
