@@ -72,8 +72,8 @@ public static class SimulationGate
             return new SimulationGateReport(
                 [],
                 [],
-                engineRan: false,
-                deckText: string.Empty)
+                EngineRan: false,
+                Deck: string.Empty)
             {
                 TreatNotEvaluableAsFailure = options.TreatNotEvaluableAsFailure
             };
@@ -150,7 +150,7 @@ public static class SimulationGate
             .Select(expectation => EvaluateOne(expectation, vectorsByNode, deck))
             .ToList();
 
-        return new SimulationGateReport(results, findings, engineRan: true, deckText)
+        return new SimulationGateReport(results, findings, EngineRan: true, deckText)
         {
             TreatNotEvaluableAsFailure = options.TreatNotEvaluableAsFailure
         };
@@ -170,12 +170,12 @@ public static class SimulationGate
                 expectation,
                 SimulationExpectationStatus.NotEvaluable,
                 ActualValue: null,
-                Deviation: null,
-                Tolerance: ComputeTolerance(expectation),
+                AbsoluteError: null,
+                AppliedTolerance: ComputeTolerance(expectation),
                 Message: reason))
             .ToList();
 
-        return new SimulationGateReport(results, findings, engineRan: false, deckText)
+        return new SimulationGateReport(results, findings, EngineRan: false, deckText)
         {
             TreatNotEvaluableAsFailure = options.TreatNotEvaluableAsFailure
         };
@@ -410,7 +410,7 @@ public static class SimulationGate
 
         return new SimulationExpectationResult(
             expectation,
-            passed ? SimulationExpectationStatus.Passed : SimulationExpectationStatus.Failed,
+            passed ? SimulationExpectationStatus.Pass : SimulationExpectationStatus.Fail,
             actual,
             deviation,
             tolerance,
