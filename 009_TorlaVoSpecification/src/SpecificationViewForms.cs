@@ -125,7 +125,7 @@ public sealed class SpecificationFlowEditor : SpecificationViewForm
         if (sender is SpecificationStepEditor)
             foreach (var transition in Transitions)
                 transition.RefreshRoute();
-        Changed(nameof(Content));
+        Changed(nameof(FormContent));
     }
 
     public ReadOnlyObservableCollection<SpecificationFlowInputEditor> Inputs { get; private set; }
@@ -169,7 +169,7 @@ public sealed class SpecificationFlowEditor : SpecificationViewForm
             "New condition input",
             "switch",
             ""));
-        Changed(nameof(Content));
+        Changed(nameof(FormContent));
     }
 
     private void AddInput(SpecificationFlowInput input)
@@ -187,7 +187,7 @@ public sealed class SpecificationFlowEditor : SpecificationViewForm
     {
         foreach (var transition in Transitions)
             transition.RefreshInputs();
-        Changed(nameof(Content));
+        Changed(nameof(FormContent));
     }
 
     public void RemoveInput(SpecificationFlowInputEditor input)
@@ -200,7 +200,7 @@ public sealed class SpecificationFlowEditor : SpecificationViewForm
         if (!_inputs.Remove(input))
             throw new ArgumentException("Choose an input in this walkthrough.");
         input.PropertyChanged -= InputChanged;
-        Changed(nameof(Content));
+        Changed(nameof(FormContent));
     }
 
     public void AddCondition(SpecificationTransitionEditor path)
