@@ -95,7 +95,7 @@ public static class ConnectionWidthReviewService
    foreach(BoardItem item in collection) yield return item;
   // Footprint children follow the top-level collections so their UUIDs can be matched too.
   foreach(Footprint footprint in board.Footprints)
-  foreach(BoardItem item in footprint.Pads.Concat(footprint.Zones).Concat(footprint.Graphics).Concat(footprint.PropertyTexts))
+  foreach(BoardItem item in footprint.Pads.Concat<BoardItem>(footprint.Zones).Concat(footprint.Graphics).Concat(footprint.PropertyTexts))
    yield return item;
  }
  static bool ScanPolygon(Paths saved,long limit,double measured,double tolerance,List<ConnectionWidthSpan> output,HashSet<ConnectionWidthSpan> seen,ref int work,out string? limitation)
