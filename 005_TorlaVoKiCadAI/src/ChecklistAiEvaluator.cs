@@ -66,7 +66,7 @@ public sealed class ChecklistAiEvaluator : IChecklistAiEvaluator
         // The endpoint is run through ServerUrl.Normalize with HTTP disallowed before any gateway
         // is built. The normalized value is not kept.
         if (!string.IsNullOrWhiteSpace(settings.Endpoint))
-            ServerUrl.Normalize(settings.Endpoint, allowHttp: false);
+            ServerUrl.Normalize(settings.Endpoint, allowInsecureLoopback: false);
         var gateway = TorlaVoWebGateway.FromSettings(settings);
         _route = settings.ModelId;
         _complete = async (request, token) =>

@@ -9,6 +9,8 @@ using Microsoft.SemanticKernel.ChatCompletion;
 using Microsoft.SemanticKernel.Connectors.OpenAI;
 using TorlaVo.AI.Configuration;
 using TorlaVo.AI.Gateway;
+using TorlaVo.KiCad.AI;
+using TorlaVo.KiCad.Core.Checklists;
 using Xunit;
 
 namespace TorlaVo.Tests.KiCadAI;
@@ -100,5 +102,48 @@ public class CompanionAiTests
         Assert.Equal(300, seen[0].Body["max_tokens"]!.GetValue<int>());
         Assert.Equal(200, seen[1].Body["max_tokens"]!.GetValue<int>());
         Assert.Equal("system", seen[1].Body["messages"]![0]!["role"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task Checklist_evaluator_turns_a_cited_model_answer_into_check_results_and_refuses_an_unsupported_pass()
+    {
+        string sha = new('a', 64);
+        var footprint = "0f8fad5b-d9cb-469f-a165-70867728950e";
+        using var inputs = JsonDocument.Parse("""{"datasheet":"https://example.com/c3.pdf"}""");
+        using var context = JsonDocument.Parse("""{"taskId":"t1","documents":[]}""");
+        var request = new ChecklistAiRequest(
+            new CheckDefinition { Id = "decoupling", Title = "Decoupling capacitor near U1", Severity = "error" },
+            context.RootElement,
+            new Dictionary<string, JsonElement> { ["datasheet"] = inputs.RootElement.GetProperty("datasheet") },
+            [new ChecklistCapturedInput("board.kicad_pcb", sha)],
+            [new CrossProbeTarget { ComponentReference = "C3", FootprintUuid = footprint }],
+            new ReviewFingerprint { DesignSha256 = sha, InputsSha256 = new string('b', 64) },
+            CoverageComplete: true);
+        string Answer(string outcome, string missing) => $$"""
+            {"checkId":"decoupling","outcome":"{{outcome}}","summary":"C3 is 18 mm from U1.","missingInputs":[{{missing}}],"assumptions":[],
+             "targets":[{"componentReference":"C3","footprintUuid":"{{footprint}}"}],
+             "evidence":[{"source":"./board.kicad_pcb","revision":"{{sha.ToUpperInvariant()}}","location":"C3 pad 1","description":"C3 is 18 mm from U1 pin 4.",
+               "uri":"https://example.com/c3.pdf","severity":"error","ruleId":"decoupling_distance","category":"violations","excluded":false,
+               "itemDescriptions":["C3"],"omittedItemCount":0,"targets":[{"componentReference":"C3","footprintUuid":"{{footprint.ToUpperInvariant()}}"}]}]}
+            """;
+        var sent = new List<LlmRequest>();
+        string reply = Answer("failed", "");
+        var evaluator = new ChecklistAiEvaluator("pcb-assist-lite", (call, _) => { sent.Add(call); return Task.FromResult(reply); });
+
+        var failed = await evaluator.EvaluateAsync(request);
+        reply = Answer("passed", "\"U1 supply current\"");
+        var refused = await evaluator.EvaluateAsync(request);
+
+        Assert.Equal("pcb-assist-lite", sent[0].Route);
+        Assert.Contains("decoupling", sent[0].Prompt);
+        Assert.False(string.IsNullOrEmpty(sent[0].System));
+        Assert.True(failed.Outcome == "failed", failed.Summary);
+        Assert.Equal("error", failed.Severity);
+        var evidence = Assert.Single(failed.Evidence);
+        Assert.Equal("board.kicad_pcb", evidence.Source);
+        Assert.Equal(sha, evidence.Revision);
+        Assert.Equal(footprint, Assert.Single(evidence.Targets).FootprintUuid);
+        Assert.Equal("needs_information", refused.Outcome);
+        Assert.StartsWith("AI returned an invalid pass result.", refused.Summary);
     }
 }
