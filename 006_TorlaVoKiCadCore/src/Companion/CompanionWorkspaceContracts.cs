@@ -25,6 +25,9 @@ public enum CompanionWorkspaceMode
 {
     Direct,
     Worktree,
+    // The names the task views use for the same two modes.
+    InPlace = Direct,
+    Changes = Worktree,
 }
 
 /// <summary>
