@@ -242,7 +242,8 @@ public sealed class CompanionTaskStore
         try
         {
             var task = await ReadSnapshotAsync(id, cancellationToken).ConfigureAwait(false);
-            var lease = new WorkspaceWriteLease(this, id, expectedAccessRevision ?? task.AccessRevision, writer);
+            var lease = new WorkspaceWriteLease(this, id, expectedAccessRevision ?? task.AccessRevision, writer,
+                task.ProjectPath is { } project ? Path.GetDirectoryName(project)! : task.WorkspacePath);
             lease.RequireAccess(task);
             return lease;
         }
@@ -327,21 +328,34 @@ public sealed class CompanionTaskStore
 /// <summary>
 /// The right to change one task's saved files, held until disposed. It checks that the task's
 /// access has not changed and that the workspace is still in its expected state, and records the
-/// completed change as the new expected state.
+/// completed change as the new expected state. Library installations publish into the task's
+/// project folder through it.
 /// </summary>
-public sealed class WorkspaceWriteLease : IAsyncDisposable
+public sealed class WorkspaceWriteLease : IAsyncDisposable, ILibraryInstallationTarget
 {
     private readonly CompanionTaskStore _store;
     private readonly Guid _id;
     private readonly long _accessRevision;
     private SemaphoreSlim? _writer;
 
-    internal WorkspaceWriteLease(CompanionTaskStore store, Guid id, long accessRevision, SemaphoreSlim writer)
+    internal WorkspaceWriteLease(CompanionTaskStore store, Guid id, long accessRevision, SemaphoreSlim writer, string projectDirectory)
     {
         _store = store;
         _id = id;
         _accessRevision = accessRevision;
         _writer = writer;
+        ProjectDirectory = projectDirectory;
+    }
+
+    public string ProjectDirectory { get; }
+
+    /// <summary>
+    /// Rechecks access before each file is published and returns its path inside the project.
+    /// </summary>
+    public async Task<string> BeforePublishAsync(string relativePath, CancellationToken cancellationToken)
+    {
+        await EnsureCurrentAccessAsync(cancellationToken).ConfigureAwait(false);
+        return Files.Within(ProjectDirectory, relativePath);
     }
 
     public async Task EnsureCurrentAccessAsync(CancellationToken cancellationToken = default) =>
