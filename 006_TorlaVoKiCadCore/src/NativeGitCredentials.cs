@@ -32,7 +32,7 @@ internal static class MacSecret
  /// </summary>
  public static void Delete(string service,string account){ int status=Find(service,account,out _,out var data,out var item); if(status==-25300)return;Check(status);try{Check(SecKeychainItemDelete(item));}finally{SecKeychainItemFreeContent(IntPtr.Zero,data);CFRelease(item);} }
 }
-public sealed class NativeGitCredentials
+public sealed partial class NativeGitCredentials
 {
     private readonly string _registry;
     public NativeGitCredentials(string?directory=null)=>_registry=Path.Combine(directory??Settings.DirectoryPath,"native-git.json");
