@@ -12,8 +12,9 @@ public enum CompanionAccessMode
     AskForApproval,
     Automatic,
     FullAccess,
-    // The client's frozen access level per request (joined from CompanionTaskModels.cs); Review
-    // and Full are the names the task tools and the chat view use for the same levels.
+    // Joined from CompanionTaskModels.cs:
+    /// 客户端为某次请求冻结的 Companion 访问档位。
+    // Review and Full are the names the task tools and the chat view use for the same levels.
     Review = AskForApproval,
     Full = FullAccess,
 }
@@ -43,7 +44,8 @@ public enum CompanionTaskStatus
     Cancelled,
     Failed,
     RecoveryRequired,
-    // The persisted V1.4 task states (joined from CompanionTaskModels.cs).
+    // Joined from CompanionTaskModels.cs:
+    /// V1.4 的持久任务状态。
     Pending,
     Succeeded,
     // The states the task views, tools and mention service test for.
