@@ -15,7 +15,7 @@ public sealed record CheckDefinition
     public CheckExecution Execution { get; init; } = new();
 }
 
-public sealed record CheckExecution
+public sealed partial record CheckExecution
 {
     public string RunnerId { get; init; } = null!;
     public IReadOnlyDictionary<string, JsonElement> Parameters { get; init; } = null!;
