@@ -48,14 +48,17 @@ public enum CompanionTaskStatus
     /// V1.4 的持久任务状态。
     Pending,
     Succeeded,
-    // The states the task views, tools and mention service test for.
-    Draft,
-    Idle,
-    Paused,
-    Interrupted,
+    // States only the task views and tools name.
     WaitingForUser,
-    WaitingForApproval,
+    Interrupted,
     Applied,
+    // The names the chat view, tools, mention service and fix prompt use for the same states: a
+    // task with no turn running is Ready (Idle, Draft), one waiting for the engineer's answer is
+    // WaitingForUser (Paused).
+    Idle = Ready,
+    Draft = Ready,
+    Paused = WaitingForUser,
+    WaitingForApproval = AwaitingReview,
     Canceled = Cancelled,
     NeedsRecovery = RecoveryRequired,
 }
