@@ -28,16 +28,17 @@ public static class ConnectionProfiles
         Environment.GetEnvironmentVariable("TORLAVO_KICAD_DEBUG_ENVIRONMENTS") == "1";
 
     /// <summary>
-    /// The development profile needs debug environments and both development addresses; anything
-    /// else is production, with the stored addresses while production was selected and the
-    /// defaults after leaving another environment.
+    /// The development profile needs debug environments and both development addresses (the web
+    /// address https, as Settings.Load requires of web_url; the API may be plain http on this
+    /// computer); anything else is production, with the stored addresses while production was
+    /// selected and the defaults after leaving another environment.
     /// </summary>
     public static ConnectionProfile GetActive(Settings settings, bool? debugEnvironmentsEnabled = null)
     {
         if (settings.SelectedEnvironment == DevelopmentId && (debugEnvironmentsEnabled ?? DebugEnvironmentsEnabled)
             && settings.DevelopmentWebUrl.Length > 0 && settings.DevelopmentApiUrl.Length > 0)
             return new(DevelopmentId, "Development",
-                ServerUrl.Normalize(settings.DevelopmentWebUrl, true), ServerUrl.Normalize(settings.DevelopmentApiUrl, true));
+                ServerUrl.Normalize(settings.DevelopmentWebUrl, false), ServerUrl.Normalize(settings.DevelopmentApiUrl, true));
         return settings.SelectedEnvironment == ProductionId ? Production with { WebUrl = settings.WebUrl, ApiUrl = settings.ApiUrl } : Production;
     }
 
