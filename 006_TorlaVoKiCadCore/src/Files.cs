@@ -41,9 +41,7 @@ public static class Files
     public static bool IsLink(string path)
     {
         FileSystemInfo info = Directory.Exists(path) ? new DirectoryInfo(path) : new FileInfo(path);
-        return info.Exists || info.LinkTarget is not null
-            ? info.LinkTarget is not null || info.Attributes.HasFlag(FileAttributes.ReparsePoint)
-            : false;
+        return info.LinkTarget is not null || info.Exists && info.Attributes.HasFlag(FileAttributes.ReparsePoint);
     }
 
     /// <summary>
