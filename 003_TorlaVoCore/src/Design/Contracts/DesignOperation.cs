@@ -74,6 +74,7 @@ public abstract record DesignOperation<TPayload> : DesignOperation
 
     public TPayload Payload { get; }
 
+    [JsonIgnore]
     public override object? PayloadValue => Payload;
 }
 
