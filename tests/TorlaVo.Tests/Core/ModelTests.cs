@@ -1,6 +1,7 @@
 using TorlaVo.Core.Geometry;
 using TorlaVo.Core.IO;
 using TorlaVo.Core.Model;
+using TorlaVo.Core.Model.Schematic;
 using Xunit;
 
 namespace TorlaVo.Tests.Core;
@@ -64,6 +65,69 @@ public class ModelTests
         Assert.Equal(board.Shapes[0].AbsoluteEnd, reread.Shapes[0].AbsoluteEnd);
         Assert.Single(reread.Vias);
         Assert.Equal(2, reread.Nets.Count);
+    }
+
+    const string SchematicText = """
+        (kicad_sch
+        	(version 20231120)
+        	(generator "eeschema")
+        	(generator_version "8.0")
+        	(uuid "2b0c1a8e-0000-4000-8000-000000000001")
+        	(paper "A4")
+        	(lib_symbols
+        		(symbol "Device:R"
+        			(in_bom yes)
+        			(on_board yes)
+        			(property "Reference" "R" (at 2.032 0 90) (effects (font (size 1.27 1.27))))
+        			(property "Value" "R" (at 0 0 90) (effects (font (size 1.27 1.27))))
+        			(symbol "R_0_1"
+        				(rectangle (start -1.016 -2.54) (end 1.016 2.54) (stroke (width 0.254) (type default)) (fill (type none)))
+        			)
+        			(symbol "R_1_1"
+        				(pin passive line (at 0 3.81 270) (length 1.27) (name "~" (effects (font (size 1.27 1.27)))) (number "1" (effects (font (size 1.27 1.27)))))
+        				(pin passive line (at 0 -3.81 90) (length 1.27) (name "~" (effects (font (size 1.27 1.27)))) (number "2" (effects (font (size 1.27 1.27)))))
+        			)
+        		)
+        	)
+        	(junction (at 100.33 50.8) (diameter 0) (color 0 0 0 0) (uuid "2b0c1a8e-0000-4000-8000-000000000002"))
+        	(wire (pts (xy 100.33 46.99) (xy 100.33 50.8)) (stroke (width 0) (type default)) (uuid "2b0c1a8e-0000-4000-8000-000000000003"))
+        	(label "VIN" (at 100.33 46.99 0) (effects (font (size 1.27 1.27)) (justify left bottom)) (uuid "2b0c1a8e-0000-4000-8000-000000000004"))
+        	(symbol (lib_id "Device:R") (at 100.33 54.61 0) (unit 1) (in_bom yes) (on_board yes) (dnp no) (uuid "2b0c1a8e-0000-4000-8000-000000000005")
+        		(property "Reference" "R1" (at 102.87 53.34 0) (effects (font (size 1.27 1.27)) (justify left)))
+        		(property "Value" "10k" (at 102.87 55.88 0) (effects (font (size 1.27 1.27)) (justify left)))
+        		(pin "1" (uuid "2b0c1a8e-0000-4000-8000-000000000006"))
+        		(pin "2" (uuid "2b0c1a8e-0000-4000-8000-000000000007"))
+        		(instances (project "demo" (path "/2b0c1a8e-0000-4000-8000-000000000001" (reference "R1") (unit 1))))
+        	)
+        	(sheet_instances (path "/" (page "1")))
+        )
+
+        """;
+
+    [Fact]
+    public void Kicad_schematic_read_and_written_back_keeps_its_content_and_follows_edits()
+    {
+        var schematic = KicadSchParser.Parse(SchematicText);
+
+        Assert.Equal(SchematicText, KicadSchSerializer.Serialize(schematic));
+
+        var r1 = Assert.Single(schematic.Symbols);
+        Assert.Equal(("R1", "10k"), (r1.Reference, r1.Value));
+        // 1 schematic unit = 100 nm: 100.33 mm is 1 003 300 units.
+        Assert.Equal(new Vector2L(1_003_300, 546_100), r1.Position);
+        Assert.Equal(2, schematic.LibSymbols[0].SubSymbols[1].Pins.Count);
+        Assert.Equal("VIN", schematic.Labels[0].Name);
+
+        r1.Position += new Vector2L(25_400, 0);
+        r1.Value = "22k";
+        schematic.Wires.Add(new SchWire { Start = new Vector2L(1_003_300, 508_000), End = new Vector2L(1_028_700, 508_000) });
+        var reread = KicadSchParser.Parse(KicadSchSerializer.Serialize(schematic));
+
+        Assert.Equal(new Vector2L(1_028_700, 546_100), reread.Symbols[0].Position);
+        Assert.Equal("22k", reread.Symbols[0].Value);
+        Assert.Equal(2, reread.Wires.Count);
+        Assert.Equal(schematic.LibSymbols[0].SubSymbols[1].Pins[1].Position, reread.LibSymbols[0].SubSymbols[1].Pins[1].Position);
+        Assert.Equal("demo", reread.Symbols[0].Instances[0].ProjectName);
     }
 
     [Fact]
