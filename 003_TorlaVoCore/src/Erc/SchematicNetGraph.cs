@@ -149,12 +149,12 @@ public sealed class SchematicNetGraph
                 for (int b = a + 1; b < wires.Count; b++)
                 {
                     var (wa, wb) = (wires[a].Wire, wires[b].Wire);
-                    if (OnSegment(wa.Start, wb) || OnSegment(wa.End, wb) || OnSegment(wb.Start, wa) || OnSegment(wb.End, wa))
+                    if (OnWire(wa.Start, wb) || OnWire(wa.End, wb) || OnWire(wb.Start, wa) || OnWire(wb.End, wa))
                         uf.Union(wires[a].Node, wires[b].Node);
                 }
             foreach (var (at, node, _) in points)
                 foreach (var (wire, wireNode) in wires)
-                    if (OnSegment(at, wire)) uf.Union(node, wireNode);
+                    if (OnWire(at, wire)) uf.Union(node, wireNode);
             foreach (var group in points.GroupBy(p => p.At))
             {
                 var first = group.First().Node;
@@ -224,11 +224,5 @@ public sealed class SchematicNetGraph
     }
 
     /// <summary>True when the point lies on the wire, its ends included.</summary>
-    static bool OnSegment(Vector2L p, SchWire wire)
-    {
-        var (a, b) = (wire.Start, wire.End);
-        var cross = (b.X - a.X) * (p.Y - a.Y) - (b.Y - a.Y) * (p.X - a.X);
-        return cross == 0 && p.X >= Math.Min(a.X, b.X) && p.X <= Math.Max(a.X, b.X)
-            && p.Y >= Math.Min(a.Y, b.Y) && p.Y <= Math.Max(a.Y, b.Y);
-    }
+    static bool OnWire(Vector2L p, SchWire wire) => SegmentGeometry.OnSegment(wire.Start, wire.End, p);
 }

@@ -1,0 +1,42 @@
+namespace TorlaVo.Core.Geometry;
+
+/// <summary>
+/// Distances between points and segments in integer coordinates; squared forms avoid the root.
+/// </summary>
+public static class SegmentGeometry
+{
+    /// <summary>Squared distance from <paramref name="p"/> to the segment a–b.</summary>
+    public static double SquaredPointToSegmentDistance(Vector2L p, Vector2L a, Vector2L b)
+    {
+        double dx = b.X - a.X, dy = b.Y - a.Y;
+        var len2 = dx * dx + dy * dy;
+        var t = len2 == 0 ? 0 : Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / len2, 0, 1);
+        double ex = p.X - (a.X + t * dx), ey = p.Y - (a.Y + t * dy);
+        return ex * ex + ey * ey;
+    }
+
+    /// <summary>Squared distance between segments a–b and c–d; 0 when they cross or touch.</summary>
+    public static double SquaredSegmentToSegmentDistance(Vector2L a, Vector2L b, Vector2L c, Vector2L d)
+    {
+        if (Intersect(a, b, c, d)) return 0;
+        return Math.Min(
+            Math.Min(SquaredPointToSegmentDistance(a, c, d), SquaredPointToSegmentDistance(b, c, d)),
+            Math.Min(SquaredPointToSegmentDistance(c, a, b), SquaredPointToSegmentDistance(d, a, b)));
+    }
+
+    /// <summary>True when <paramref name="p"/> lies exactly on the segment a–b, ends included.</summary>
+    public static bool OnSegment(Vector2L a, Vector2L b, Vector2L p) =>
+        Cross(a, b, p) == 0 && p.X >= Math.Min(a.X, b.X) && p.X <= Math.Max(a.X, b.X)
+        && p.Y >= Math.Min(a.Y, b.Y) && p.Y <= Math.Max(a.Y, b.Y);
+
+    static long Cross(Vector2L a, Vector2L b, Vector2L p) => (b.X - a.X) * (p.Y - a.Y) - (b.Y - a.Y) * (p.X - a.X);
+
+    static bool Intersect(Vector2L a, Vector2L b, Vector2L c, Vector2L d)
+    {
+        long d1 = Math.Sign(Cross(c, d, a)), d2 = Math.Sign(Cross(c, d, b));
+        long d3 = Math.Sign(Cross(a, b, c)), d4 = Math.Sign(Cross(a, b, d));
+        if (d1 * d2 < 0 && d3 * d4 < 0) return true;
+        return (d1 == 0 && OnSegment(c, d, a)) || (d2 == 0 && OnSegment(c, d, b))
+            || (d3 == 0 && OnSegment(a, b, c)) || (d4 == 0 && OnSegment(a, b, d));
+    }
+}
