@@ -503,7 +503,7 @@ public static class SimulationCheckService
 
         return electricalType switch
         {
-            PinElectricalType.PowerInput or PinElectricalType.PowerOutput
+            PinElectricalType.PowerIn or PinElectricalType.PowerOut
                 => SpiceStubPinRole.PowerSupply,
             PinElectricalType.Unspecified => SpiceStubPinRole.Unknown,
             _ => SpiceStubPinRole.Signal,
