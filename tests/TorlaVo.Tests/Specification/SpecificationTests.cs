@@ -1,5 +1,6 @@
 using TorlaVo.Core.Design.Artifacts;
 using TorlaVo.Core.Design.Serialization;
+using TorlaVo.Specification;
 using TorlaVo.Specification.Transport;
 using Xunit;
 
@@ -34,5 +35,19 @@ public class SpecificationTests
             SpecificationTransferProtocol.WriteAsync(new MemoryStream(), header, changed, CancellationToken.None));
         var tampered = header with { ReviewedManifestHash = CanonicalDesignJson.ComputeHash(manifest with { ObjectCount = 4 }) };
         Assert.Throws<InvalidDataException>(() => SpecificationTransferProtocol.EncodeHeader(tampered));
+    }
+
+    [Fact]
+    public void A_form_reports_an_edited_field_once_and_ignores_an_unchanged_value()
+    {
+        var row = new SpecificationCadTrackingRow("board.kicad_pcb", "hardware/board.kicad_pcb");
+        var changed = new List<string?>();
+        row.PropertyChanged += (_, args) => changed.Add(args.PropertyName);
+
+        row.ProjectPath = "hardware/main.kicad_pcb";
+        row.ProjectPath = "hardware/main.kicad_pcb";
+
+        Assert.Equal("hardware/main.kicad_pcb", row.ProjectPath);
+        Assert.Equal([nameof(SpecificationCadTrackingRow.ProjectPath)], changed);
     }
 }
