@@ -88,14 +88,14 @@ public sealed class SpecificationSnapshot
             .Select(input => new ArtifactManifestEntry(input.Kind, "authoritative-input", input.Artifact))
             .DistinctBy(entry => entry.Artifact.RelativePath, StringComparer.Ordinal)
             .ToArray();
-        var manifest = new ArtifactManifest(PackageSchemaId + ".artifact-manifest", SchemaVersion,
+        var manifest = new ArtifactManifest("torlavo.design.artifact-manifest", SchemaVersion,
             Derive(root.PackageId, "artifact-manifest"), root.PackageId, root.Revision, revisionHash, entries);
-        var ledger = new EvidenceLedger(PackageSchemaId + ".evidence-ledger", SchemaVersion,
+        var ledger = new EvidenceLedger("torlavo.design.evidence-ledger", SchemaVersion,
             Derive(root.PackageId, "evidence-ledger"), root.PackageId, root.Revision, revisionHash,
             Array.Empty<EvidenceRecord>(), Array.Empty<VerificationReport>(), Array.Empty<GateDecision>(), null, null);
         var package = new DesignPackage(PackageSchemaId, SchemaVersion, root.PackageId, root.Revision,
             root.ParentRevision, root.ParentDesignRevisionHash, revisionHash, root, manifest,
-            Array.Empty<ArtifactSet>(), ledger, ApprovalLedger.Empty(root.PackageId, root.Revision, revisionHash),
+            Array.Empty<ArtifactSet>(), ledger, new ApprovalLedger("torlavo.design.approval-ledger", SchemaVersion, root.PackageId),
             Array.Empty<DesignProposal>(), Array.Empty<ArtifactRef>(), Array.Empty<ArtifactQualification>(),
             Array.Empty<LegacyPackageHashProvenance>());
         next[PackagePath] = CanonicalDesignJson.SerializeToUtf8Bytes(package);
