@@ -1,0 +1,47 @@
+using System.Security.Cryptography;
+using TorlaVo.Core.Model;
+
+namespace TorlaVo.KiCad.Engineering;
+
+/// <summary>
+/// One saved design document as captured for review: its path, the exact bytes read (hashed, so
+/// a later write can be checked against what was reviewed) and the parsed board or schematic.
+/// </summary>
+public sealed class DesignSnapshot
+{
+  private readonly byte[] _content;
+
+  public DesignSnapshot(string path, DesignKind kind, byte[] content, Board? board = null,
+    TorlaVo.Core.Model.Schematic.Schematic? schematic = null)
+  {
+    ArgumentException.ThrowIfNullOrWhiteSpace(path);
+    ArgumentNullException.ThrowIfNull(content);
+    if ((kind == DesignKind.Board) != (board is not null) || (kind == DesignKind.Schematic) != (schematic is not null))
+      throw new ArgumentException("A snapshot carries the parsed model of its own kind only.", nameof(kind));
+    Path = path;
+    Kind = kind;
+    _content = content.ToArray();
+    ContentHash = Convert.ToHexStringLower(SHA256.HashData(_content));
+    Board = board;
+    Schematic = schematic;
+  }
+
+  public string Path { get; }
+  public DesignKind Kind { get; }
+  public Board? Board { get; }
+  public TorlaVo.Core.Model.Schematic.Schematic? Schematic { get; }
+
+  /// <summary>SHA-256 (lowercase hex) of the captured bytes.</summary>
+  public string ContentHash { get; }
+
+  public long ContentByteCount => _content.LongLength;
+
+  /// <summary>One line naming the file and counting its principal items.</summary>
+  public string Summary => Board is { } board
+    ? $"{System.IO.Path.GetFileName(Path)}: {board.Footprints.Count} footprints · {board.Tracks.Count + board.Arcs.Count} tracks · {board.Vias.Count} vias · {board.Zones.Count} zones"
+    : $"{System.IO.Path.GetFileName(Path)}: {Schematic!.Symbols.Count} symbols · {Schematic.Wires.Count} wires · "
+      + $"{Schematic.Labels.Count + Schematic.GlobalLabels.Count + Schematic.HierarchicalLabels.Count} labels · {Schematic.Sheets.Count} sheets";
+
+  /// <summary>A copy of the bytes exactly as captured.</summary>
+  public byte[] GetCapturedBytes() => _content.ToArray();
+}
