@@ -95,7 +95,7 @@ public sealed partial class LibraryLocalWhereUsedPanel : UserControl, IDisposabl
             selected.OrganizationId != context.OrganizationId ||
             selected.ProjectId != context.ProjectId) return;
         _boundSelection = selected; _boundRevision = _context.Revision;
-        _boundEndpoint = ServerUrl.Normalize(_endpoint(), allowLocal: true);
+        _boundEndpoint = ServerUrl.Normalize(_endpoint(), allowInsecureLoopback: true);
         _componentId = componentId; _revisionId = revisionId;
         _componentName = string.IsNullOrWhiteSpace(componentName) ? "Selected component" : componentName!.Trim();
         _revisionLabel = string.IsNullOrWhiteSpace(revisionLabel) ? "Selected revision" : revisionLabel!.Trim();
@@ -198,7 +198,7 @@ public sealed partial class LibraryLocalWhereUsedPanel : UserControl, IDisposabl
             _boundSelection != _context.Selection) return false;
         // An endpoint that can no longer be normalized counts as a changed context, not as an
         // error.
-        try { return _boundEndpoint == ServerUrl.Normalize(_endpoint(), allowLocal: true); }
+        try { return _boundEndpoint == ServerUrl.Normalize(_endpoint(), allowInsecureLoopback: true); }
         catch (PluginException) { return false; }
     }
     private LibraryLocalUsageSource? Source() => _source.SelectedIndex switch

@@ -81,9 +81,9 @@ public static class LibraryPolicyHistoryPresentation
 
     static string Display(object? value) => value switch
     {
-        LibrarySeparationOfDuties.DifferentPeople => "Require different people",
+        LibrarySeparationOfDuties.RequireDistinctActors => "Require different people",
         LibraryOfflinePlacementPolicy.RequireOnlineValidation => "Require online validation",
-        LibraryOfflinePlacementPolicy.AllowVerifiedCache => "Allow verified cached policy",
+        LibraryOfflinePlacementPolicy.AllowCachedPolicy => "Allow verified cached policy",
         LibraryLifecycleStatus.NotRecommendedForNewDesigns => "Not recommended for new designs",
         LibraryLifecycleStatus.LastTimeBuy => "Last time buy",
         LibraryLifecycleStatus.EndOfLife => "End of life",

@@ -111,7 +111,7 @@ public sealed class LibraryReviewReconciliationPanel : UserControl, IDisposable 
         if (_disposed || _busy || _webUrl is null || _openBrowser is null || _boundRevision != _context.Revision || _response?.OrganizationId is not { } organizationId || !_response.Scopes.Any(scope => scope.Scope == "organization")) return;
         // The base URL is normalized with insecure schemes disallowed before the organization id
         // is appended.
-        _openBrowser(TorlaVo.KiCad.Core.ServerUrl.Normalize(_webUrl(), allowInsecure: false) + $"/app/team/{organizationId}/library-policies");
+        _openBrowser(TorlaVo.KiCad.Core.ServerUrl.Normalize(_webUrl(), allowInsecureLoopback: false) + $"/app/team/{organizationId}/library-policies");
     }
     /// <summary>
     /// Capabilities are sorted ordinally so the same set always yields the same string regardless
