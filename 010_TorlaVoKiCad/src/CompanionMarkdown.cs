@@ -16,6 +16,7 @@ using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
 using Markdown = Markdig.Markdown;
 using MenuItem = Avalonia.Controls.MenuItem;
+using CodeInline = Markdig.Syntax.Inlines.CodeInline;
 using TorlaVo.KiCad.Engineering;
 using TextMateSharp.Grammars;
 
@@ -286,7 +287,7 @@ public static class CompanionMarkdown
 						// Autolinks using the internal scheme become plain text for the same
 						// reason; ToArray is needed because ReplaceBy changes the tree being
 						// walked.
-						autolink.ReplaceBy(new LiteralInline(autolink.Url) { Span = autolink.Span }, includeDescendants: true);
+						autolink.ReplaceBy(new LiteralInline(autolink.Url) { Span = autolink.Span }, copyChildren: true);
 					}
 					references?.LinkDocument(document);
 				};
