@@ -367,7 +367,7 @@ public sealed partial class SpecificationGitRepository
         var receiptParent = RequireCommit(repository, incoming.Sha);
         var receipt = repository.ObjectDatabase.CreateCommit(
             signature, signature, "Specification Git transfer receipt",
-            repository.ObjectDatabase.CreateTree(receiptTree), [receiptParent], prettify: false);
+            repository.ObjectDatabase.CreateTree(receiptTree), [receiptParent], prettifyMessage: false);
         updates.Append(CultureInfo.InvariantCulture, $"create {TransferReceiptRef(operationId)} {receipt.Sha}\n");
         // This is the last cancellation point; after publishing, the draft, refs and receipt are
         // all written together in one update.
