@@ -25,7 +25,7 @@ public sealed record DesignChangeSet : ExtensibleDesignRecord
         DesignImpactSet declaredImpactSet,
         IReadOnlyList<DesignPrecondition> preconditions,
         string idempotencyKey,
-        ArtifactHash? designChangeSetHash = null,
+        DesignChangeSetHash? designChangeSetHash = null,
         IReadOnlyDictionary<string, JsonElement>? extensionData = null)
         : base(extensionData)
     {
@@ -63,7 +63,7 @@ public sealed record DesignChangeSet : ExtensibleDesignRecord
     public string IdempotencyKey { get; }
 
     /// <summary>Canonical hash of the unsealed change set; null until <see cref="Seal"/>.</summary>
-    public ArtifactHash? DesignChangeSetHash { get; }
+    public DesignChangeSetHash? DesignChangeSetHash { get; }
 
     /// <summary>
     /// True when the set is sealed with a matching hash, uses the change set schema in a version
@@ -85,7 +85,7 @@ public sealed record DesignChangeSet : ExtensibleDesignRecord
     /// <summary>Returns this change set carrying its canonical hash.</summary>
     public DesignChangeSet Seal() => WithHash(DesignChangeSetHasher.Compute(this));
 
-    internal DesignChangeSet WithHash(ArtifactHash? hash) =>
+    internal DesignChangeSet WithHash(DesignChangeSetHash? hash) =>
         new(SchemaId, SchemaVersion, Id, BaseRevisionHash, Operations, DeclaredImpactSet, Preconditions, IdempotencyKey, hash, ExtensionData);
 }
 
@@ -93,10 +93,10 @@ public sealed record DesignChangeSet : ExtensibleDesignRecord
 public static class DesignChangeSetHasher
 {
     /// <summary>SHA-256 of the canonical JSON of the change set without its hash member.</summary>
-    public static ArtifactHash Compute(DesignChangeSet changeSet)
+    public static DesignChangeSetHash Compute(DesignChangeSet changeSet)
     {
         ArgumentNullException.ThrowIfNull(changeSet);
-        return CanonicalDesignJson.ComputeHash(changeSet.WithHash(null));
+        return new DesignChangeSetHash(CanonicalDesignJson.ComputeHash(changeSet.WithHash(null)));
     }
 
     /// <summary>True when the change set is sealed and its hash matches its content.</summary>

@@ -54,3 +54,16 @@ public readonly record struct EvidenceRecordHash(ArtifactHash Value) : IDesignTo
 
     public override string ToString() => Value.ToString();
 }
+
+/// <summary>Canonical hash of a sealed design change set (see <see cref="Changes.DesignChangeSetHasher"/>).</summary>
+[JsonConverter(typeof(DesignTokenJsonConverter<DesignChangeSetHash>))]
+public readonly record struct DesignChangeSetHash(ArtifactHash Value) : IDesignToken<DesignChangeSetHash>
+{
+    public bool IsKnown => Value.IsKnown;
+
+    public static DesignChangeSetHash Parse(string text) => new(ArtifactHash.Parse(text));
+
+    static DesignChangeSetHash IDesignToken<DesignChangeSetHash>.ParseToken(string text) => Parse(text);
+
+    public override string ToString() => Value.ToString();
+}
