@@ -64,7 +64,8 @@ public sealed partial class KicadPcbParser
                     item = Header(node, text);
                     break;
                 case "paper":
-                    board.PageSettings.Paper = GetString(node, 1);
+                    board.PageSettings.PaperSize = GetString(node, 1);
+                    board.PageSettings.IsPortrait = node.Children.Any(c => c.Value == "portrait");
                     item = Header(node, text);
                     break;
                 case "title_block":

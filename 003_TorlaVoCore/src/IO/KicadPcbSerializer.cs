@@ -131,7 +131,7 @@ public static class KicadPcbSerializer
         emit($"(generator {Q(board.Generator)})");
         if (board.GeneratorVersion is { } gv) emit($"(generator_version {Q(gv)})");
         emit($"(general (thickness {Mm(board.Stackup.BoardThickness)}))");
-        emit($"(paper {Q(board.PageSettings.Paper)})");
+        emit($"(paper {Q(board.PageSettings.PaperSize)}{(board.PageSettings.IsPortrait ? " portrait" : "")})");
         if (board.PageSettings.Title is { } title) emit($"(title_block (title {Q(title)}))");
         emit(LayersText(board));
         var setup = new StringBuilder("(setup");

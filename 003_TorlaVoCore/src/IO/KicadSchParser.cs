@@ -30,7 +30,7 @@ public static class KicadSchParser
         var sch = new Schematic();
         foreach (var node in root.Children.Skip(1).Where(c => c.IsList))
         {
-            object item = null!;
+            object? item = null;
             var raw = SExprWriter.ToRawText(node, text);
             switch (node.Keyword)
             {
@@ -164,9 +164,14 @@ public static class KicadSchParser
                 }
                 KicadSchSerializer.Remember(schItem);
             }
-            sch.FileOrderedItems.Add(item ?? new UnknownSExprNode(raw));
+            if (item is SchematicItem placed)
+                sch.FileOrderedItems.Add(placed);
+            else if (sch.FileOrderedItems.Count == 0 && node.Keyword is not ("sheet_instances" or "symbol_instances" or "embedded_fonts"))
+                sch.LeadingTokens.Add(new UnknownSExprNode(raw));
+            else
+                sch.TrailingTokens.Add(new UnknownSExprNode(raw));
         }
-        foreach (var header in sch.FileOrderedItems.OfType<UnknownSExprNode>())
+        foreach (var header in sch.LeadingTokens.Concat(sch.TrailingTokens))
             KicadSchSerializer.RememberHeader(sch, header);
         return sch;
     }

@@ -10,8 +10,8 @@ namespace TorlaVo.Core.IO;
 /// <summary>
 /// Writes a <see cref="Schematic"/> as .kicad_sch text. Items and header sections read from a file
 /// are written back as their exact source text while their modelled state is unchanged; edited or
-/// new ones are written from the model. Items keep the order of <see cref="Schematic.FileOrderedItems"/>;
-/// items added since come after them.
+/// new ones are written from the model. Header tokens come first, then the items in the order of
+/// <see cref="Schematic.FileOrderedItems"/> (items added since after them), then the instance tables.
 /// </summary>
 public static class KicadSchSerializer
 {
@@ -44,40 +44,31 @@ public static class KicadSchSerializer
     {
         var sb = new StringBuilder("(kicad_sch\n");
         void Emit(string text) => sb.Append('\t').Append(text.Trim()).Append('\n');
-        var headers = sch.FileOrderedItems.OfType<UnknownSExprNode>().ToList();
-        if (headers.Count == 0)
+        bool fromFile = sch.LeadingTokens.Count + sch.TrailingTokens.Count > 0;
+        if (fromFile)
+        {
+            foreach (var header in sch.LeadingTokens) Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
+        }
+        else
         {
             foreach (var keyword in new[] { "version", "generator", "generator_version", "uuid", "paper", "title_block", "lib_symbols" })
                 if (HeaderText(sch, keyword) is { Length: > 0 } text) Emit(text);
         }
-        var live = new HashSet<object>(sch.AllItems(), ReferenceEqualityComparer.Instance);
-        var written = new HashSet<object>(ReferenceEqualityComparer.Instance);
-        var trailing = new List<UnknownSExprNode>();
-        foreach (var entry in sch.FileOrderedItems)
-        {
-            if (entry is UnknownSExprNode header)
-            {
-                var keyword = KeywordOf(header.RawText);
-                // Sections that follow the items in KiCad's order wait until new items are written.
-                if (keyword is "sheet_instances" or "symbol_instances" or "embedded_fonts")
-                {
-                    trailing.Add(header);
-                    continue;
-                }
-                Emit(HeaderOrRaw(sch, header, keyword));
-                continue;
-            }
-            if (live.Contains(entry) && written.Add(entry)) Emit(SerializeItem(sch, (SchematicItem)entry));
-        }
+        var live = new HashSet<SchematicItem>(sch.AllItems(), ReferenceEqualityComparer.Instance);
+        var written = new HashSet<SchematicItem>(ReferenceEqualityComparer.Instance);
+        foreach (var item in sch.FileOrderedItems)
+            if (live.Contains(item) && written.Add(item)) Emit(SerializeItem(sch, item));
         foreach (var item in sch.AllItems())
             if (written.Add(item)) Emit(SerializeItem(sch, item));
-        if (headers.Count == 0)
+        if (fromFile)
+        {
+            foreach (var header in sch.TrailingTokens) Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
+        }
+        else
         {
             foreach (var keyword in new[] { "sheet_instances", "symbol_instances", "embedded_fonts" })
                 if (HeaderText(sch, keyword) is { Length: > 0 } text) Emit(text);
         }
-        foreach (var header in trailing)
-            Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
         return sb.Append(")\n").ToString();
     }
 

@@ -22,7 +22,7 @@ public sealed class Board
     /// <summary>True when the file had its own (net n "name") table.</summary>
     public bool HasFileNetTable { get; set; }
 
-    public PageSettings PageSettings { get; } = new();
+    public PageSettings PageSettings { get; set; } = new();
     public Dictionary<LayerId, LayerDescriptor> LayerDescriptors { get; } = [];
     /// <summary>Layers in the order of the file's layers table.</summary>
     public List<LayerId> LayerOrder { get; } = [];

@@ -1,5 +1,6 @@
 using TorlaVo.Core.Geometry;
 using TorlaVo.Core.Model.Connectivity;
+using TorlaVo.Core.Model.Schematic;
 
 namespace TorlaVo.Core.Model;
 
@@ -23,10 +24,13 @@ public sealed class BoardSetup
     public Dictionary<string, NetClass> NetClasses { get; } = new(StringComparer.Ordinal);
 }
 
-/// <summary>The drawing sheet: paper size and title block.</summary>
+/// <summary>The drawing sheet: paper size (KiCad name, turned when portrait) and title block.</summary>
 public sealed class PageSettings
 {
-    public string Paper { get; set; } = "A4";
+    public string PaperSize { get; set; } = "A4";
+    public bool IsPortrait { get; set; }
+    public long WidthMm => SchematicGeometry.PaperSizeMm(PaperSize, IsPortrait).Width;
+    public long HeightMm => SchematicGeometry.PaperSizeMm(PaperSize, IsPortrait).Height;
     public string? Title { get; set; }
     public string? Date { get; set; }
     public string? Revision { get; set; }

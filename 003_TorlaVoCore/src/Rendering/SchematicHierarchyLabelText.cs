@@ -21,9 +21,11 @@ public enum SchematicHierarchyTextKind
 public enum SchematicHierarchyTextEndpointCap
 {
     /// <summary>
-    /// Round is the only declared member and is also the zero default.
+    /// Round is the zero default.
     /// </summary>
-    Round
+    Round,
+    Horizontal,
+    SymmetricVertical
 }
 
 /// <summary>

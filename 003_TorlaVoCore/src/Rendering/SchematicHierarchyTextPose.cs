@@ -2,12 +2,6 @@ using TorlaVo.Core.Model.Schematic;
 
 namespace TorlaVo.Core.Rendering;
 
-public enum SchematicHierarchyTextEndpointCap
-{
-    Horizontal,
-    SymmetricVertical
-}
-
 /// <summary>
 /// Record value equality covers every field, so two poses differing only in Failure or EndpointCap
 /// compare unequal.

@@ -48,8 +48,11 @@ public sealed class Schematic
     public List<SchSheetInstance> SheetInstances { get; set; } = [];
     /// <summary>The legacy root-level symbol_instances table.</summary>
     public List<SchSymbolInstance> SymbolInstances { get; set; } = [];
-    /// <summary>Items and unmodelled tokens in file order (new items are appended).</summary>
-    public List<object> FileOrderedItems { get; set; } = [];
+    /// <summary>Items in file order (new items are appended).</summary>
+    public List<SchematicItem> FileOrderedItems { get; set; } = [];
+    /// <summary>Header tokens before the first item and tokens after the items, as read.</summary>
+    internal List<UnknownSExprNode> LeadingTokens { get; } = [];
+    internal List<UnknownSExprNode> TrailingTokens { get; } = [];
 
     /// <summary>Every item of the sheet (not of child sheets).</summary>
     public IEnumerable<SchematicItem> AllItems() =>
@@ -61,13 +64,14 @@ public sealed class Schematic
     /// <summary>Makes the serializer write the sheet's uuid even though it was not read from a file.</summary>
     public void MarkUuidForSerialization() => HasExplicitUuid = true;
 
-    /// <summary>The sheet's paper size in mm, turned for portrait.</summary>
-    public SchematicPageSettings ToPageSettings()
+    /// <summary>The sheet's paper and title block as page settings (size in mm, turned for portrait).</summary>
+    public PageSettings ToPageSettings() => new()
     {
-        var (width, height) = SchematicGeometry.PaperSizeMm(Paper, IsPortraitPaper);
-        return new SchematicPageSettings(Paper, IsPortraitPaper, width, height);
-    }
+        PaperSize = Paper,
+        IsPortrait = IsPortraitPaper,
+        Title = Title,
+        Date = Date,
+        Revision = Revision,
+        Company = Company,
+    };
 }
-
-/// <summary>A sheet's paper name and size in mm.</summary>
-public sealed record SchematicPageSettings(string Paper, bool IsPortrait, long WidthMm, long HeightMm);
