@@ -57,6 +57,12 @@ public sealed record QualityViolation(
 {
     /// <summary>Set when settings or the profile exclude the finding from the score.</summary>
     public bool IsExcluded { get; init; }
+
+    /// <summary>Set when the profile exempts the finding's rule from the score.</summary>
+    public bool IsScoreExempt { get; init; }
+
+    /// <summary>Set when the finding is waived on the sheet itself (it carries a waiver reason).</summary>
+    public bool IsLocallyWaived { get; init; }
 }
 
 /// <summary>
@@ -138,7 +144,14 @@ public interface IQualityRule
 
     DrcSeverity DefaultSeverity { get; }
 
-    QualityConfidence Confidence { get; }
+    /// <summary>Confidence of the rule's findings; a rule that does not say is deterministic.</summary>
+    QualityConfidence Confidence => QualityConfidence.Deterministic;
+}
+
+/// <summary>A rule that reviews one schematic sheet.</summary>
+public interface ISchematicQualityRule : IQualityRule
+{
+    IReadOnlyList<QualityViolation> Check(Schematic schematic, SchematicQualityContext context);
 }
 
 /// <summary>A rule that reviews a board.</summary>
