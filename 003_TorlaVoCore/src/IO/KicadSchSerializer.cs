@@ -37,6 +37,33 @@ public static class KicadSchSerializer
             Snapshots.AddOrUpdate(header, new Snapshot(generated, header.RawText));
     }
 
+    /// <summary>A copy of a definition that writes back as the original does.</summary>
+    internal static LibSymbol CloneLibSymbol(LibSymbol definition)
+    {
+        var copy = KicadSchParser.ParseLibSymbolDefinition(SerializeLibSymbolDefinition(definition));
+        copy.SourceLibraryName = definition.SourceLibraryName;
+        return copy;
+    }
+
+    /// <summary>Gives a copied schematic the source header tokens of the original, with their read state.</summary>
+    internal static void CopyTokens(Schematic source, Schematic copy)
+    {
+        UnknownSExprNode Copy(UnknownSExprNode token)
+        {
+            var clone = new UnknownSExprNode(token.RawText);
+            CopySnapshot(token, clone);
+            return clone;
+        }
+        copy.LeadingTokens.AddRange(source.LeadingTokens.Select(Copy));
+        copy.TrailingTokens.AddRange(source.TrailingTokens.Select(Copy));
+    }
+
+    /// <summary>Lets a copy of an item write back as the original would (verbatim while unchanged since the read).</summary>
+    internal static void CopySnapshot(object original, object copy)
+    {
+        if (Snapshots.TryGetValue(original, out var snap)) Snapshots.AddOrUpdate(copy, snap);
+    }
+
     public static void SerializeToFile(Schematic schematic, string path) =>
         File.WriteAllText(path, Serialize(schematic), new UTF8Encoding(false));
 
