@@ -18,7 +18,11 @@ public sealed record DrcViolation(
 }
 
 /// <summary>The findings of one DRC run.</summary>
-public sealed record DrcResult(List<DrcViolation> Violations);
+public sealed record DrcResult(List<DrcViolation> Violations)
+{
+    /// <summary>Error-severity findings not excluded by the user.</summary>
+    public int ErrorCount => Violations.Count(v => !v.IsExcluded && v.Severity == DrcSeverity.Error);
+}
 
 /// <summary>A design rule: its id, default severity and check.</summary>
 public interface IDrcRule

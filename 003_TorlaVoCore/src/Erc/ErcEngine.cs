@@ -113,4 +113,5 @@ public sealed record ErcResult(IReadOnlyList<ErcViolation> Violations)
 {
     public int ErrorCount => Violations.Count(v => !v.IsExcluded && v.Severity == ErcSeverity.Error);
     public int WarningCount => Violations.Count(v => !v.IsExcluded && v.Severity == ErcSeverity.Warning);
+    public int ExcludedCount => Violations.Count(v => v.IsExcluded);
 }

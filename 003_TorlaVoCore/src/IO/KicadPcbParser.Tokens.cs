@@ -226,7 +226,9 @@ public sealed partial class KicadPcbParser
                 case "stroke":
                     if (child.FindChild("width") is { } width) shape.StrokeWidth = ParseMmToIu(width);
                     break;
-                case "fill": shape.IsFilled = GetString(child, 1) is "yes" or "solid"; break;
+                case "fill":
+                    shape.Fill = GetString(child, 1) switch { "yes" or "solid" => FillType.Solid, "hatch" => FillType.Hatch, _ => FillType.NoFill };
+                    break;
                 case "layer": shape.Layer = ParseLayer(child); break;
                 case "layers":
                     shape.Layers = ParseLayerList(child).ToList();

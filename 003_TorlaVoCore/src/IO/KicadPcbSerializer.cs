@@ -339,7 +339,7 @@ public static class KicadPcbSerializer
             ShapeType.Bezier => $"{prefix}curve {Pts([P(s.AbsoluteStart), P(s.AbsoluteBezierControl1), P(s.AbsoluteBezierControl2), P(s.AbsoluteEnd)])}",
             _ => $"{prefix}line (start {Xy(P(s.AbsoluteStart))}) (end {Xy(P(s.AbsoluteEnd))})",
         };
-        var fill = s.ShapeType is ShapeType.Rectangle or ShapeType.Circle or ShapeType.Polygon ? $" (fill {(s.IsFilled ? "yes" : "no")})" : "";
+        var fill = s.ShapeType is ShapeType.Rectangle or ShapeType.Circle or ShapeType.Polygon ? $" (fill {s.Fill switch { FillType.Solid => "yes", FillType.Hatch => "hatch", _ => "no" }})" : "";
         var layer = s.Layers is { Count: > 1 } many ? $"(layers {string.Join(' ', many.Select(l => Q(Layer(l))))})" : $"(layer {Q(Layer(s.Layer))})";
         var net = s.NetCode > 0 ? $" (net {N(s.NetCode)})" : "";
         return $"({geometry} (stroke (width {Mm(s.StrokeWidth)}) (type solid)){fill} {layer}{net} (uuid {Q(s.Id)}))";

@@ -54,7 +54,10 @@ public static class KicadSchParser
                 case "embedded_fonts": sch.EmbeddedFonts = S(node, 1) == "yes"; break;
                 case "lib_symbols":
                     foreach (var def in node.FindChildren("symbol"))
-                        sch.LibSymbols.Add(ParseLibSymbolNode(def, text));
+                    {
+                        var definition = ParseLibSymbolNode(def, text);
+                        sch.LibSymbols[definition.Name] = definition;
+                    }
                     break;
                 case "symbol": item = Add(sch.Symbols, ParseSymbol(node)); break;
                 case "wire":
@@ -390,6 +393,10 @@ public static class KicadSchParser
             label.TextWidth = probe.TextWidth;
             label.JustifyH = probe.JustifyH;
             label.JustifyV = probe.JustifyV;
+            label.Thickness = probe.Thickness;
+            label.IsBold = probe.IsBold;
+            label.IsItalic = probe.IsItalic;
+            label.IsMirrored = probe.IsMirrored;
         }
         return label;
     }

@@ -139,7 +139,7 @@ public static class KicadSchSerializer
         "paper" => $"(paper {Q(sch.Paper)}{(sch.IsPortraitPaper ? " portrait" : "")})",
         "title_block" => sch.Title is null && sch.Date is null && sch.Revision is null && sch.Company is null ? ""
             : "(title_block" + Opt("title", sch.Title) + Opt("date", sch.Date) + Opt("rev", sch.Revision) + Opt("company", sch.Company) + ")",
-        "lib_symbols" => "(lib_symbols" + string.Concat(sch.LibSymbols.Select(d => "\n\t\t" + SerializeLibSymbolDefinition(d))) + (sch.LibSymbols.Count > 0 ? "\n\t)" : ")"),
+        "lib_symbols" => "(lib_symbols" + string.Concat(sch.LibSymbols.Values.Select(d => "\n\t\t" + SerializeLibSymbolDefinition(d))) + (sch.LibSymbols.Count > 0 ? "\n\t)" : ")"),
         "sheet_instances" => "(sheet_instances" + string.Concat((sch.SheetInstances.Count > 0 ? sch.SheetInstances : [new SchSheetInstance { Path = "/", Page = "1" }])
             .Select(i => $" (path {Q(i.Path)} (page {Q(i.Page)}))")) + ")",
         "symbol_instances" => sch.SymbolInstances.Count == 0 ? "" : "(symbol_instances" + string.Concat(sch.SymbolInstances
@@ -169,7 +169,7 @@ public static class KicadSchSerializer
     };
 
     static string LabelText(string keyword, SchLabelBase l, LabelShape? shape) =>
-        $"({keyword} {Q(l.Name)}{(shape is { } s ? $" (shape {ShapeToken(s)})" : "")} (at {Xy(l.Position)} {Num(l.Orientation)}) (effects (font (size {Mm(l.TextHeight)} {Mm(l.TextWidth)})){Justify(l.JustifyH, l.JustifyV, false)}){Uuid(l)})";
+        $"({keyword} {Q(l.Name)}{(shape is { } s ? $" (shape {ShapeToken(s)})" : "")} (at {Xy(l.Position)} {Num(l.Orientation)}) (effects (font (size {Mm(l.TextHeight)} {Mm(l.TextWidth)}){(l.Thickness is { } t ? $" (thickness {Mm(t)})" : "")}{(l.IsBold ? " (bold yes)" : "")}{(l.IsItalic ? " (italic yes)" : "")}){Justify(l.JustifyH, l.JustifyV, l.IsMirrored)}){Uuid(l)})";
 
     static string ShapeText(SchShape s) => s.ShapeType switch
     {

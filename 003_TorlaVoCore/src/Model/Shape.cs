@@ -20,7 +20,7 @@ public sealed class Shape : LayeredBoardItem
     public List<Vector2L> AbsolutePolyPoints { get; set; } = [];
     public long Radius { get; set; }
     public long StrokeWidth { get; set; }
-    public bool IsFilled { get; set; }
+    public FillType Fill { get; set; }
     public int NetCode { get; set; }
     /// <summary>Extra layers of a multi-layer shape; null when the shape sits on Layer alone.</summary>
     public List<LayerId>? Layers { get; set; }

@@ -115,7 +115,7 @@ public class ModelTests
         Assert.Equal(("R1", "10k"), (r1.Reference, r1.Value));
         // 1 schematic unit = 100 nm: 100.33 mm is 1 003 300 units.
         Assert.Equal(new Vector2L(1_003_300, 546_100), r1.Position);
-        Assert.Equal(2, schematic.LibSymbols[0].SubSymbols[1].Pins.Count);
+        Assert.Equal(2, schematic.LibSymbols["Device:R"].SubSymbols[1].Pins.Count);
         Assert.Equal("VIN", schematic.Labels[0].Name);
 
         r1.Position += new Vector2L(25_400, 0);
@@ -126,7 +126,7 @@ public class ModelTests
         Assert.Equal(new Vector2L(1_028_700, 546_100), reread.Symbols[0].Position);
         Assert.Equal("22k", reread.Symbols[0].Value);
         Assert.Equal(2, reread.Wires.Count);
-        Assert.Equal(schematic.LibSymbols[0].SubSymbols[1].Pins[1].Position, reread.LibSymbols[0].SubSymbols[1].Pins[1].Position);
+        Assert.Equal(schematic.LibSymbols["Device:R"].SubSymbols[1].Pins[1].Position, reread.LibSymbols["Device:R"].SubSymbols[1].Pins[1].Position);
         Assert.Equal("demo", reread.Symbols[0].Instances[0].ProjectName);
     }
 

@@ -26,7 +26,8 @@ public sealed class Schematic
     public string? SourceFilePath { get; set; }
     public ErcSettings ErcSettings { get; set; } = new();
 
-    public List<LibSymbol> LibSymbols { get; set; } = [];
+    /// <summary>Embedded symbol definitions by the name written in the file ("Library:Symbol").</summary>
+    public Dictionary<string, LibSymbol> LibSymbols { get; set; } = new(StringComparer.Ordinal);
     public List<SchSymbol> Symbols { get; set; } = [];
     public List<SchWire> Wires { get; set; } = [];
     public List<SchBus> Buses { get; set; } = [];

@@ -25,7 +25,7 @@ public sealed partial class SchematicGeometry
     {
         if (_pins.TryGetValue(symbol, out var pins)) return pins;
         pins = ResolveLibSymbol(_sheet, symbol) is { } def
-            ? Pins(def, symbol.Position, symbol.Orientation, symbol.Mirror, symbol.Unit, symbol.BodyStyle, _sheet.LibSymbols)
+            ? Pins(def, symbol.Position, symbol.Orientation, symbol.Mirror, symbol.Unit, symbol.BodyStyle, _sheet.LibSymbols.Values.ToList())
             : [];
         _pins[symbol] = pins;
         return pins;
@@ -38,7 +38,7 @@ public sealed partial class SchematicGeometry
     public static LibSymbol? ResolveLibSymbol(Schematic sheet, SchSymbol symbol)
     {
         var name = symbol.LibName ?? symbol.LibId;
-        return sheet.LibSymbols.FirstOrDefault(d => d.Name == name);
+        return sheet.LibSymbols.GetValueOrDefault(name);
     }
 
     /// <summary>

@@ -73,7 +73,7 @@ public static class SchematicCloning
             IO.KicadSchSerializer.CopySnapshot(item, clone);
             return clone;
         }
-        copy.LibSymbols = source.LibSymbols.Select(IO.KicadSchSerializer.CloneLibSymbol).ToList();
+        copy.LibSymbols = source.LibSymbols.ToDictionary(p => p.Key, p => IO.KicadSchSerializer.CloneLibSymbol(p.Value), StringComparer.Ordinal);
         copy.Symbols = source.Symbols.Select(C).ToList();
         copy.Wires = source.Wires.Select(C).ToList();
         copy.Buses = source.Buses.Select(C).ToList();

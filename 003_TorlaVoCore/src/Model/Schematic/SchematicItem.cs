@@ -61,6 +61,10 @@ public abstract class SchLabelBase : SchematicItem
     public double Orientation { get; set; }
     public long TextHeight { get; set; } = 12_700;
     public long TextWidth { get; set; } = 12_700;
+    public long? Thickness { get; set; }
+    public bool IsBold { get; set; }
+    public bool IsItalic { get; set; }
+    public bool IsMirrored { get; set; }
     public TextJustifyH JustifyH { get; set; }
     public TextJustifyV JustifyV { get; set; }
 }
