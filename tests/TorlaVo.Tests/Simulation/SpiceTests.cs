@@ -9,7 +9,7 @@ public class SpiceTests
         result.Vectors.Single(vector => vector.Name == name).Values[0];
 
     [Fact]
-    public void Operating_point_solves_a_divider_and_a_forward_biased_diode()
+    public void Engine_solves_a_divider_a_forward_biased_diode_and_an_rc_transient()
     {
         var divider = EmbeddedSpiceEngine.Run(["* divider", "V1 in 0 10", "R1 in out 1k", "R2 out 0 3k", ".op", ".end"]);
         Assert.True(divider.Succeeded, divider.Error);
@@ -20,21 +20,16 @@ public class SpiceTests
         var drop = Node(diode, "a");
         Assert.InRange(drop, 0.65, 0.75);
         // The drop satisfies Shockley's law for the current the resistor carries.
-        var current = (5 - drop) / 1000;
-        Assert.Equal(0.0258646 * Math.Log(current / 1e-14 + 1), drop, 3);
-    }
+        Assert.Equal(0.0258646 * Math.Log((5 - drop) / 1000 / 1e-14 + 1), drop, 3);
 
-    [Fact]
-    public void Transient_of_an_rc_starts_at_the_operating_point_and_spans_the_window()
-    {
-        var result = EmbeddedSpiceEngine.Run(["V1 in 0 5", "R1 in out 1k", "C1 out 0 1u", ".tran 10u 5m"]);
-
-        Assert.True(result.Succeeded, result.Error);
-        var time = result.Vectors.Single(vector => vector.Name == "time").Values;
-        var output = result.Vectors.Single(vector => vector.Name == "out").Values;
+        // The transient starts at the operating point (the capacitor charged) and, the source
+        // being DC, holds it over the whole window, one sample per step.
+        var rc = EmbeddedSpiceEngine.Run(["V1 in 0 5", "R1 in out 1k", "C1 out 0 1u", ".op", ".tran 10u 5m"]);
+        Assert.True(rc.Succeeded, rc.Error);
+        var time = rc.Vectors.Single(vector => vector.Name == "time").Values;
         Assert.Equal(501, time.Count);
         Assert.Equal(5e-3, time[^1], 9);
-        Assert.All(output, value => Assert.Equal(5, value, 6));
+        Assert.All(rc.Vectors.Single(vector => vector.Name == "out").Values, value => Assert.Equal(5, value, 6));
     }
 
     [Theory]
