@@ -1,7 +1,4 @@
-using System.Text;
-using TorlaVo.Core.Design.Artifacts;
 using TorlaVo.Core.Design.Contracts;
-using TorlaVo.Core.Design.Serialization;
 
 namespace TorlaVo.Specification;
 
@@ -12,15 +9,8 @@ public sealed partial record SpecificationDesignViews
     /// <summary>Reads the saved design views of a snapshot, or null when none were saved.</summary>
     public static SpecificationDesignViews? Read(SpecificationSnapshot snapshot)
     {
-        ArgumentNullException.ThrowIfNull(snapshot);
-        var reference = snapshot.Root.DesignContract.DomainArtifacts.SingleOrDefault(value => value.DomainId == DomainId);
-        if (reference is null) return null;
-        if (!snapshot.ExportFiles().TryGetValue(reference.Artifact.RelativePath, out var bytes) ||
-            ArtifactHash.Compute(bytes) != reference.Artifact.ContentHash)
-            throw new InvalidDataException("The saved design views are missing or altered.");
-        var views = CanonicalDesignJson.Deserialize<SpecificationDesignViews>(new UTF8Encoding(false, true).GetString(bytes))
-            ?? throw new InvalidDataException("The saved design views are empty.");
-        views.Validate(snapshot.Root);
+        var views = SpecificationPreparationArtifacts.Read<SpecificationDesignViews>(snapshot, DomainId);
+        views?.Validate(snapshot.Root);
         return views;
     }
 
