@@ -18,4 +18,4 @@ public sealed record SpecificationConnectionPart(
     IReadOnlyList<string> Pads);
 
 /// <summary>How one logical pin of a defined part maps to its symbol pin and footprint pad.</summary>
-public sealed record SpecificationDefinitionPin(DesignPinId PinId, string SymbolPinKey, string? FootprintPadKey);
+public sealed record SpecificationDefinitionPin(DesignPinId PinId, string SymbolPinKey, string FootprintPadKey);
