@@ -1,7 +1,4 @@
 using TorlaVo.Core.Design.Artifacts;
-using TorlaVo.Core.Design.Contracts;
-using TorlaVo.Core.Design.Logical;
-using TorlaVo.Core.Design.Serialization;
 
 namespace TorlaVo.Specification;
 
@@ -17,18 +14,3 @@ public sealed record SpecificationPartDefinition(
     ArtifactRef FootprintArtifact,
     ArtifactHash DefinitionHash,
     ArtifactRef? Artifact);
-
-/// <summary>
-/// A retained component replacement: the revision it produced and the one it was based on, the
-/// definition it replaced, the part binding before and after, the reviewed request and the
-/// resulting pin map.
-/// </summary>
-public sealed record SpecificationPartDefinitionRecord(
-    string SchemaId,
-    long Revision,
-    DesignRevisionHash BaseRevision,
-    ArtifactHash PreviousDefinitionHash,
-    LogicalPartBinding Before,
-    LogicalPartBinding After,
-    SpecificationPartReplacement Request,
-    IReadOnlyList<SpecificationDefinitionPin> Pins);
