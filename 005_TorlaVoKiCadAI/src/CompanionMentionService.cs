@@ -40,7 +40,7 @@ public sealed class CompanionMentionService {
         }
         references.Add((new(taskId, "sheet", sheet.DisplayPath, "",
         Key(taskId, "sheet", fileReference, sheet.Key), fileReference,
-        SheetKey: sheet.Key, Detail: "schematic"), fileReference));
+        SheetKey: sheet.Key, Domain: "schematic"), fileReference));
       }
       foreach (DesignComponent component in index.Components) {
         cancellationToken.ThrowIfCancellationRequested();
@@ -69,7 +69,7 @@ public sealed class CompanionMentionService {
       string fingerprint = ExternalMcpConfiguration.Fingerprint(server);
       references.Add((new(taskId, "mcp", server.Name.Trim(), "",
         Key(taskId, "mcp", server.Id.ToString("D")), ServerId: server.Id,
-        Fingerprint: fingerprint, Enabled: server.Enabled, Trusted: server.Trusted),
+        ConfigurationFingerprint: fingerprint, Enabled: server.Enabled, Trusted: server.Trusted),
         server.Enabled && server.Trusted ? "MCP server | enabled" : "MCP server | disabled or untrusted"));
     }
     var catalog = new List<CompanionMentionItem>();
