@@ -1,4 +1,6 @@
 using System.Security.Cryptography;
+using System.Text;
+using TorlaVo.Core.IO;
 using TorlaVo.Core.Model;
 
 namespace TorlaVo.KiCad.Engineering;
@@ -41,6 +43,24 @@ public sealed class DesignSnapshot
     ? $"{System.IO.Path.GetFileName(Path)}: {board.Footprints.Count} footprints · {board.Tracks.Count + board.Arcs.Count} tracks · {board.Vias.Count} vias · {board.Zones.Count} zones"
     : $"{System.IO.Path.GetFileName(Path)}: {Schematic!.Symbols.Count} symbols · {Schematic.Wires.Count} wires · "
       + $"{Schematic.Labels.Count + Schematic.GlobalLabels.Count + Schematic.HierarchicalLabels.Count} labels · {Schematic.Sheets.Count} sheets";
+
+  /// <summary>
+  /// The schematic as one sheet instance shows it: a fresh copy read from the captured bytes, with
+  /// each symbol's reference and unit taken from its instance at <paramref name="sheetKey"/>. Null
+  /// for a board.
+  /// </summary>
+  public TorlaVo.Core.Model.Schematic.Schematic? GetDisplaySchematic(string sheetKey)
+  {
+    if (Schematic is null) return null;
+    var copy = KicadSchParser.Parse(Encoding.UTF8.GetString(_content));
+    foreach (var symbol in copy.Symbols)
+      if (symbol.Instances.FirstOrDefault(instance => string.Equals(instance.Path, sheetKey, StringComparison.OrdinalIgnoreCase)) is { } instance)
+      {
+        symbol.Reference = instance.Reference;
+        symbol.Unit = instance.Unit;
+      }
+    return copy;
+  }
 
   /// <summary>A copy of the bytes exactly as captured.</summary>
   public byte[] GetCapturedBytes() => _content.ToArray();
