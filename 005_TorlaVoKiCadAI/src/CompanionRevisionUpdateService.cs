@@ -206,7 +206,7 @@ public sealed class CompanionRevisionUpdateService
             if (index.Warnings.Count != 0 || index.Sheets.Any(sheet => sheet.Snapshot is null))
                 throw new PluginException("The complete saved hierarchy is unavailable or ambiguous. Resolve its navigation warnings before a coordinated revision update.");
             var selected = index.Components.SingleOrDefault(component =>
-                component.Key == selectedComponentKey && component.Kind == DesignKind.SchematicSymbol)
+                component.Key == selectedComponentKey && component.Kind == DesignKind.Schematic)
                 ?? throw new PluginException("Select one exact saved schematic occurrence from this task's current hierarchy.");
             // An empty reference, or one still containing '?', cannot be used to find the matching
             // units of one physical part.
@@ -224,12 +224,12 @@ public sealed class CompanionRevisionUpdateService
             {
                 before = occurrenceKeys.Count;
                 foreach (var component in index.Components.Where(component =>
-                             component.Kind == DesignKind.SchematicSymbol && references.Contains(component.Reference)))
+                             component.Kind == DesignKind.Schematic && references.Contains(component.Reference)))
                     occurrenceKeys.Add(component.Key);
                 var sourceIds = index.Components.Where(component => occurrenceKeys.Contains(component.Key))
                     .Select(component => (Path.GetFullPath(component.FilePath), component.ItemId)).Distinct().ToArray();
                 foreach (var component in index.Components.Where(component =>
-                             component.Kind == DesignKind.SchematicSymbol && sourceIds.Any(source =>
+                             component.Kind == DesignKind.Schematic && sourceIds.Any(source =>
                                  Files.SamePath(source.Item1, component.FilePath) && source.Item2 == component.ItemId)))
                 {
                     // Every reference reached through a reused sheet must be annotated as well,
@@ -298,7 +298,7 @@ public sealed class CompanionRevisionUpdateService
                     .Single(snapshot => Files.SamePath(snapshot.Path, component.FilePath)).Schematic.Symbols
                     .Single(symbol => symbol.Id == component.ItemId).Unit)).ToArray(), targetBinding,
                 Array.AsReadOnly(selectedOccurrences.SelectMany(index.CrossProbe).Where(component =>
-                        component.Kind == DesignKind.PcbFootprint).DistinctBy(component => component.Key).ToArray()),
+                        component.Kind == DesignKind.Board).DistinctBy(component => component.Key).ToArray()),
                 index.BoardSnapshot?.ContentHash);
             // Rejects a seventeenth preview, or one that would push retained closure and proposed
             // bytes past 512 MiB. This new preview's own bytes count toward the limit.
