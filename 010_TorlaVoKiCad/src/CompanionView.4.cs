@@ -230,7 +230,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         if (_selected != id || version != _selectionVersion)
             return;
         // Document index 0 is the PCB view; any other index shows the schematic hierarchy.
-        ShowNavigation(navigation, _document.SelectedIndex == 0 ? DesignKind.Pcb : DesignKind.Schematic);
+        ShowNavigation(navigation, _document.SelectedIndex == 0 ? DesignKind.Board : DesignKind.Schematic);
         await RefreshChecklistStalenessAsync(id);
         _findingList.ItemsSource = null;
         CompanionTaskRecord refreshed = await _tasks.GetAsync(id, _closing.Token);

@@ -31,7 +31,7 @@ public sealed partial class CompanionView
     private static bool IsCheckError(CheckResult result) => result.Outcome == "error";
 
     private static bool ShowsPcb(FloatingDesignNavigation view) =>
-        view.Viewer.Snapshot?.Kind == DesignKind.Pcb;
+        view.Viewer.Snapshot?.Kind == DesignKind.Board;
 
     private static Guid FootprintId(Footprint footprint) => footprint.Id;
 
@@ -63,7 +63,7 @@ public sealed partial class CompanionView
         !ReferenceEquals(view.Viewer, viewer);
 
     private static bool IsOwnerFootprint(DesignComponent item, Guid[] ownerIds) =>
-        item.Kind == DesignKind.Pcb && item.ItemId == ownerIds[0];
+        item.Kind == DesignKind.Board && item.ItemId == ownerIds[0];
 
     private static bool OwnsClickedItem(Footprint footprint, ChecklistIssueReview boardIssue) =>
         footprint.Id == boardIssue.ClickedItemId ||
@@ -90,7 +90,7 @@ public sealed partial class CompanionView
             SheetInstancePath = sheetKey,
             Components = index.Components
                 .Where(component => component.Kind == snapshot?.Kind &&
-                                    (component.Kind == DesignKind.Pcb || component.SheetKey == sheetKey))
+                                    (component.Kind == DesignKind.Board || component.SheetKey == sheetKey))
                 .ToArray(),
         };
         var navigation = new FloatingDesignNavigation(index, viewer);
@@ -189,9 +189,9 @@ public sealed partial class CompanionView
         /// only symbol UUIDs.
         /// </summary>
         internal bool MatchesTargetItem(DesignComponent component) =>
-            (Target.FootprintUuid != null && component.Kind == DesignKind.Pcb &&
+            (Target.FootprintUuid != null && component.Kind == DesignKind.Board &&
              component.ItemId.ToString() == Target.FootprintUuid) ||
-            (Target.BoardItemUuid != null && component.Kind == DesignKind.Pcb &&
+            (Target.BoardItemUuid != null && component.Kind == DesignKind.Board &&
              component.ItemId.ToString() == Target.BoardItemUuid) ||
             (Target.SymbolUuid != null && component.Kind == DesignKind.Schematic &&
              component.ItemId.ToString() == Target.SymbolUuid);
@@ -201,7 +201,7 @@ public sealed partial class CompanionView
         /// their three sheet identifiers equals the requested path.
         /// </summary>
         internal bool IsOnSheet(DesignComponent component) =>
-            component.Kind == DesignKind.Pcb ||
+            component.Kind == DesignKind.Board ||
             component.SheetPath == SheetPath ||
             component.SheetKey == SheetPath ||
             component.SymbolPath == SheetPath;

@@ -76,9 +76,9 @@ namespace TorlaVo.KiCad
                     {
                         await RefreshChecklistGraphicsAsync(id, navigation);
                         if (!IsCurrent()) return;
-                        copperView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Pcb)?.Viewer;
+                        copperView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Board)?.Viewer;
                     }
-                    else { ShowNavigation(navigation, DesignKind.Pcb, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); copperView = _viewer; }
+                    else { ShowNavigation(navigation, DesignKind.Board, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); copperView = _viewer; }
                     _crossProbingChecklist = true;
                     bool focused;
                     try
@@ -122,16 +122,16 @@ namespace TorlaVo.KiCad
                         .Select(footprint => footprint.Id).Take(2).ToArray();
                     // Take(2) again, so a footprint mapped to several PCB components is treated as
                     // ambiguous rather than picking one.
-                    var ownerComponent = ownerIds.Length == 1 ? navigation.Components.Where(candidate => candidate.Kind == DesignKind.Pcb && candidate.Footprint?.Id == ownerIds[0]).Take(2).ToArray() : Array.Empty<DesignComponent>();
+                    var ownerComponent = ownerIds.Length == 1 ? navigation.Components.Where(candidate => candidate.Kind == DesignKind.Board && candidate.Footprint?.Id == ownerIds[0]).Take(2).ToArray() : Array.Empty<DesignComponent>();
                     DesignComponent? focusComponent = ownerComponent.Length == 1 ? ownerComponent[0] : null;
                     DesignReviewControl? boardIssueView;
                     if (_checklistWindow != null || IsDockedChecklistReview)
                     {
                         await RefreshChecklistGraphicsAsync(id, navigation);
                         if (!IsCurrent()) return;
-                        boardIssueView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Pcb)?.Viewer;
+                        boardIssueView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Board)?.Viewer;
                     }
-                    else { ShowNavigation(navigation, DesignKind.Pcb, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); boardIssueView = _viewer; }
+                    else { ShowNavigation(navigation, DesignKind.Board, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); boardIssueView = _viewer; }
                     _crossProbingChecklist = true;
                     bool focused;
                     try
@@ -159,7 +159,7 @@ namespace TorlaVo.KiCad
             }
             // Board targets also match by footprint name, which narrows items of the same kind
             // before any reference or sheet filter.
-            var matching = navigation.Components.Where(item => item.Kind == target.Kind && (target.Kind != DesignKind.Pcb || item.Footprint?.Name == target.FootprintName)).ToArray();
+            var matching = navigation.Components.Where(item => item.Kind == target.Kind && (target.Kind != DesignKind.Board || item.Footprint?.Name == target.FootprintName)).ToArray();
             bool hasStableIdentity = target.FootprintUuid != null || target.SymbolUuid != null || target.BoardItemUuid != null;
             // Without a UUID the reference designator is the only identity, so it replaces the
             // kind-based list entirely.
@@ -190,7 +190,7 @@ namespace TorlaVo.KiCad
                             item.ReflectSelection(component, target.PinNumber);
                             // Each viewer is tried in turn, and the last viewer that succeeds is
                             // the one reported in the status.
-                            if (courtyardIssueIds.Length == 2 && item.Viewer.Snapshot?.Kind == DesignKind.Pcb && item.Viewer.FocusCourtyardOverlap(courtyardIssueIds, item.Viewer.SelectedComponent)) courtyardView = item.Viewer;
+                            if (courtyardIssueIds.Length == 2 && item.Viewer.Snapshot?.Kind == DesignKind.Board && item.Viewer.FocusCourtyardOverlap(courtyardIssueIds, item.Viewer.SelectedComponent)) courtyardView = item.Viewer;
                             if (targetIssuePackage != null && item.Viewer.Snapshot?.Kind == DesignKind.Schematic && item.Viewer.FocusChecklistIssue(targetIssuePackage, component)) issueView = item.Viewer;
                         }
                     }
@@ -210,7 +210,7 @@ namespace TorlaVo.KiCad
                     : courtyardView.CourtyardGeometryNote is { } note ? note + ". Showing available saved courtyard outlines; the native finding is retained." : "Highlighted both saved courtyards; no nominal outline intersection was found. The native finding is retained.");
                 else if (issueView != null && targetIssuePackage != null) _status($"Showing {targetIssuePackage.Title.ToLowerInvariant()} with {targetIssuePackage.ItemIds.Count} exact saved contributor(s) in this sheet. {targetIssuePackage.GeometryNote}");
                 else if (target.PinNumber != null) { var pinView = _checklistWindow != null || IsDockedChecklistReview ? _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == component.Kind)?.Viewer : _viewer; _status(pinView?.FocusedPinNumber == target.PinNumber ? $"Highlighted {component.Reference} pin {target.PinNumber} in its saved sheet." : $"Highlighted {component.Reference}; pin {target.PinNumber} geometry is unavailable or ambiguous in the saved design."); }
-                else _status(component.Kind == DesignKind.Pcb ? $"Highlighted {component.Reference} footprint in the saved PCB." : $"Highlighted {component.Reference} in its saved schematic sheet.");
+                else _status(component.Kind == DesignKind.Board ? $"Highlighted {component.Reference} footprint in the saved PCB." : $"Highlighted {component.Reference} in its saved schematic sheet.");
                 return;
             }
             // ERC or DRC findings with a stable UUID that matched no component are not shown at
@@ -240,10 +240,10 @@ namespace TorlaVo.KiCad
                 {
                     await RefreshChecklistGraphicsAsync(id, navigation);
                     if (!IsCurrent()) return;
-                    var boardView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Pcb)?.Viewer;
+                    var boardView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Board)?.Viewer;
                     if (boardView != null) { _crossProbingChecklist = true; try { boardView.FocusFinding(finding); foreach (var item in _checklistViews.Where(item => !ReferenceEquals(item.Viewer, boardView))) item.ReflectSelection(boardView.SelectedComponent, null); } finally { _crossProbingChecklist = false; } FocusReferencedNet(boardView); }
                 }
-                else { ShowNavigation(navigation, DesignKind.Pcb, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); _viewer.FocusFinding(finding); FocusReferencedNet(_viewer); }
+                else { ShowNavigation(navigation, DesignKind.Board, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); _viewer.FocusFinding(finding); FocusReferencedNet(_viewer); }
                 return;
             }
             string? netName;
@@ -255,10 +255,10 @@ namespace TorlaVo.KiCad
                 {
                     await RefreshChecklistGraphicsAsync(id, navigation);
                     if (!IsCurrent()) return;
-                    DesignReviewControl? currentPcbView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Pcb)?.Viewer;
+                    DesignReviewControl? currentPcbView = _checklistViews.FirstOrDefault(item => item.Viewer.Snapshot?.Kind == DesignKind.Board)?.Viewer;
                     if (currentPcbView != null) currentPcbView.HighlightedNetCode = net.NetCode;
                 }
-                else { ShowNavigation(navigation, DesignKind.Pcb, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); _viewer.HighlightedNetCode = net.NetCode; }
+                else { ShowNavigation(navigation, DesignKind.Board, null); _reviewTabs.SelectedIndex = 0; ShowCompactInspector(); _viewer.HighlightedNetCode = net.NetCode; }
                 _status($"Highlighted saved PCB net {netName}.");
                 return;
             }

@@ -33,7 +33,7 @@ public sealed class FloatingDesignNavigation : UserControl
         var layers = new PcbLayerSelector(viewer);
         // Layers apply only to a board layout, and the sheet list shows only for a schematic, so
         // at most one is active.
-        layers.SetBoardMode(viewer.Snapshot?.Kind == DesignKind.PcbLayout);
+        layers.SetBoardMode(viewer.Snapshot?.Kind == DesignKind.Board);
         var sheets = new ComboBox
         {
             Name = "FloatingSchematicSheets",
@@ -91,7 +91,7 @@ public sealed class FloatingDesignNavigation : UserControl
             return true;
         }
         // The visible sheet list is what marks schematic mode; otherwise the board is assumed.
-        var kind = _sheets.IsVisible ? DesignKind.Schematic : DesignKind.PcbLayout;
+        var kind = _sheets.IsVisible ? DesignKind.Schematic : DesignKind.Board;
         var matches = source.Kind == kind
             ? Index.Components.Where(item => item.Key == source.Key).ToArray()
             : Index.CrossProbe(source).Where(item => item.Kind == kind).ToArray();
