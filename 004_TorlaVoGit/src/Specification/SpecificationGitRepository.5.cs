@@ -40,7 +40,7 @@ public sealed partial class SpecificationGitRepository
 		// Any existing draft, operation, baseline, revision ref or baseline tag for this workflow
 		// means the name is already in use; forking only ever starts a workflow with no retained
 		// state.
-		if(DirectTarget(repository,DraftRef) is not null||repository.Refs.Any(item=>item.CanonicalName==DraftRef||item.CanonicalName=="refs/spec-operations/"+_workflowId||item.CanonicalName=="refs/spec-baselines/"+_workflowId||item.CanonicalName=="refs/spec-revisions/"+_workflowId)||ReferenceNames(repository,"refs/tags/spec-baselines/"+_workflowId+"/").Length!=0)
+		if(DirectTarget(repository,DraftRef) is not null||repository.Refs.Any(item=>item.CanonicalName==DraftRef||item.CanonicalName=="refs/spec-operations/"+_workflowId||item.CanonicalName=="refs/spec-baselines/"+_workflowId||item.CanonicalName=="refs/spec-revisions/"+_workflowId)||ReferenceNames(repository,["refs/tags/spec-baselines/"+_workflowId+"/"]).Length!=0)
 			throw new InvalidOperationException("That workflow already has retained work. Choose a new workflow name.");
 		RequireUnselectedBranch();
 		var sourceRepository=new SpecificationGitRepository(_projectDirectory,request.SourceWorkflow,_isBare,_actorName,_actorEmail);

@@ -1,0 +1,80 @@
+using LibGit2Sharp;
+using TorlaVo.Specification;
+using TorlaVo.Specification.Transport;
+
+namespace TorlaVo.Git.Specification;
+
+public sealed partial class SpecificationGitRepository
+{
+    /// <summary>
+    /// Opens the workflow's snapshot at a commit of any repository, a staged transfer included,
+    /// without reading or filling the snapshot caches.
+    /// </summary>
+    private SpecificationSnapshot SnapshotAtCommit(Commit commit)
+    {
+        if (commit.Tree[_prefix.TrimEnd('/')]?.Target is not Tree tree)
+            throw new InvalidDataException("This commit does not contain the requested specification workflow.");
+        var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        ReadTree(tree, string.Empty, files);
+        return SpecificationSnapshot.Open(files);
+    }
+
+    /// <summary>Adds one regular file to a tree being built, refusing a path Git would ignore.</summary>
+    private void IncludeBlob(Repository repository, TreeDefinition tree, string path, byte[] content)
+    {
+        if (!_isBare && repository.Ignore.IsPathIgnored(path))
+            throw new InvalidOperationException(
+                "Required specification file is ignored by Git: " + path + ". Update the project's ignore policy explicitly.");
+        // Wrapped read-only, so writing the blob cannot alter the caller's bytes.
+        using var stream = new MemoryStream(content, writable: false);
+        tree.Add(path, repository.ObjectDatabase.CreateBlob(stream), Mode.NonExecutableFile);
+    }
+
+    /// <summary>
+    /// Reads the checkpoints this repository already retains under a transferred intake ref,
+    /// newest first; an intake ref not retained here has none.
+    /// </summary>
+    private IReadOnlyList<SpecificationIntakeCheckpointView> ValidateIntakeCheckpointHistory(SpecificationGitTransferRef reference)
+    {
+        var text = reference.Name[IntakePrefix.Length..];
+        if (!Guid.TryParseExact(text, "N", out var id) || id == Guid.Empty || text != id.ToString("N"))
+            throw new InvalidDataException("A saved conversation reference has an invalid identity.");
+        using var repository = OpenRepository();
+        var target = DirectTarget(repository, reference.Name);
+        return target is null ? [] : ReadIntakeHistory(repository, new(id, target));
+    }
+
+    /// <summary>
+    /// Reads each fetched draft at its ref's tip, ordered by ref name. A draft that cannot be read
+    /// is listed with its issue instead of a revision, so one broken clone hides no other.
+    /// </summary>
+    private IReadOnlyList<SpecificationTrackedDraft> ReadTrackedDrafts(
+        Repository repository, IReadOnlyList<CatalogRef> references, CancellationToken token)
+    {
+        if (references.Count > MaximumTrackedDrafts)
+            throw new InvalidDataException("Cloned draft discovery exceeds its limit.");
+        List<SpecificationTrackedDraft> drafts = [];
+        foreach (var reference in references.OrderBy(reference => reference.Name, StringComparer.Ordinal))
+        {
+            token.ThrowIfCancellationRequested();
+            SpecificationTrackedDraftIdentity identity = new(reference.Name, reference.Target);
+            try
+            {
+                identity.Validate(_workflowId);
+                var snapshot = Read(RequireCommit(repository, reference.Target));
+                drafts.Add(new SpecificationTrackedDraft(
+                    Identity: identity,
+                    ProductName: snapshot.Root.DesignContract.ProductName ?? _workflowId,
+                    Revision: snapshot.Root.Revision,
+                    RevisionHash: snapshot.RevisionHash,
+                    Issue: null));
+            }
+            catch (Exception ex) when (ex is InvalidDataException or ArgumentException or KeyNotFoundException)
+            {
+                drafts.Add(new SpecificationTrackedDraft(
+                    Identity: identity, ProductName: _workflowId, Revision: null, RevisionHash: null, Issue: ex.Message));
+            }
+        }
+        return drafts;
+    }
+}
