@@ -1,6 +1,5 @@
 using LibGit2Sharp;
 using TorlaVo.Specification;
-using TorlaVo.Specification.Transport;
 
 namespace TorlaVo.Git.Specification;
 
@@ -28,20 +27,6 @@ public sealed partial class SpecificationGitRepository
         // Wrapped read-only, so writing the blob cannot alter the caller's bytes.
         using var stream = new MemoryStream(content, writable: false);
         tree.Add(path, repository.ObjectDatabase.CreateBlob(stream), Mode.NonExecutableFile);
-    }
-
-    /// <summary>
-    /// Reads the checkpoints this repository already retains under a transferred intake ref,
-    /// newest first; an intake ref not retained here has none.
-    /// </summary>
-    private IReadOnlyList<SpecificationIntakeCheckpointView> ValidateIntakeCheckpointHistory(SpecificationGitTransferRef reference)
-    {
-        var text = reference.Name[IntakePrefix.Length..];
-        if (!Guid.TryParseExact(text, "N", out var id) || id == Guid.Empty || text != id.ToString("N"))
-            throw new InvalidDataException("A saved conversation reference has an invalid identity.");
-        using var repository = OpenRepository();
-        var target = DirectTarget(repository, reference.Name);
-        return target is null ? [] : ReadIntakeHistory(repository, new(id, target));
     }
 
     /// <summary>
