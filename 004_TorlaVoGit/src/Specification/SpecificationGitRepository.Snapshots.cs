@@ -49,7 +49,7 @@ public sealed partial class SpecificationGitRepository
                 var snapshot = Read(RequireCommit(repository, reference.Target));
                 drafts.Add(new SpecificationTrackedDraft(
                     Identity: identity,
-                    ProductName: snapshot.Root.DesignContract.ProductName ?? _workflowId,
+                    ProductName: snapshot.Root.DesignContract.ProductName,
                     Revision: snapshot.Root.Revision,
                     RevisionHash: snapshot.RevisionHash,
                     Issue: null));
