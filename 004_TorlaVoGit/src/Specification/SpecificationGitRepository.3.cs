@@ -217,7 +217,7 @@ public sealed partial class SpecificationGitRepository
             ReadRunPlan(repository, planIdentity),
             execution,
             artifact,
-            ReadBaseline(repository, reference, resolveRoles: true),
+            ReadBaseline(repository, reference, requireCurrentTag: true),
             token);
     }
 

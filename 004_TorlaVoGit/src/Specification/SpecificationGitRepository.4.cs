@@ -61,7 +61,7 @@ public sealed partial class SpecificationGitRepository
         if (diff.Count != 1 || diff.Single().Status != ChangeKind.Added ||
             diff.Single().Path.Replace('\\', '/') != RunPlanPath(stored.RunId))
             throw new InvalidDataException("A run-plan commit may only add its own downstream request.");
-        var source = ReadBaseline(repository, stored.Source, requireRetainedTag: false);
+        var source = ReadBaseline(repository, stored.Source, requireCurrentTag: false);
         RequireRunSource(stored, source);
         // The tag ref must still point directly at the recorded tag object. Reading the baseline
         // alone does not require this, because the retained-tag check is turned off there.
@@ -411,7 +411,7 @@ public sealed partial class SpecificationGitRepository
             commit.Parents.FirstOrDefault()?.Sha != result.Checkpoint.ParentCommitId)
             throw new InvalidDataException("Transfer receipt disagrees with its retained specification.");
         // Every baseline the result names must still be readable with its retained tag.
-        foreach (var identity in result.Baselines) ReadBaseline(repository, identity, requireRetainedTag: true);
+        foreach (var identity in result.Baselines) ReadBaseline(repository, identity, requireCurrentTag: true);
     }
 
     private SpecificationGitTransferArchive CopyTransfer(SpecificationGitTransferArchive archive)

@@ -23,7 +23,7 @@ public sealed partial class SpecificationGitRepository {
                 throw new System.InvalidOperationException("This run identity already belongs to another request. The existing plan is preserved.");
             return existing;
         }
-        var baseline = ReadBaseline(repository, plan.Source, verifyTag: true);
+        var baseline = ReadBaseline(repository, plan.Source, requireCurrentTag: true);
         RequireRunSource(plan, baseline);
         var metadataCommit = RequireCommit(repository, plan.Source.MetadataCommit);
         // The plan commit is built on the source's metadata commit. Research sequence 1 must have

@@ -208,7 +208,7 @@ public sealed partial class SpecificationGitRepository
                 "A current draft already exists. Open it before continuing this design.");
         }
 
-        var baseline = ReadBaseline(repository, identity, exerciseFaults: true);
+        var baseline = ReadBaseline(repository, identity, requireCurrentTag: true);
         RequireUnselectedBranch();
         var sourceCommit = RequireCommit(repository, identity.ContentCommit);
         // The continuation draft points at the frozen content commit itself, so its reported
@@ -278,7 +278,7 @@ public sealed partial class SpecificationGitRepository
         foreach (var identity in baselines)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            _ = ReadBaseline(repository, identity, exerciseFaults: true);
+            _ = ReadBaseline(repository, identity, requireCurrentTag: true);
             for (var commit = RequireCommit(repository, identity.ContentCommit);
                 commit is not null && seen.Add(commit.Sha);)
             {
