@@ -59,4 +59,39 @@ public class GitTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public void Ai_task_rollback_requires_restored_files_and_returns_to_the_exact_base()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-git-").FullName;
+        try
+        {
+            Repository.Init(dir);
+            var board = Path.Combine(dir, "board.kicad_pcb");
+            File.WriteAllText(board, "base\n");
+            using var git = new GitService(dir);
+            git.StageAll();
+            var baseSha = git.Commit("base");
+            var manager = new AiTaskBranchManager(git);
+            var baseBranch = manager.CurrentBranch;
+
+            var task = manager.BeginTask("t3");
+            File.WriteAllText(board, "changed\n");
+            var taskSha = manager.CommitChangesExact(task, "edit", ["board.kicad_pcb"]);
+            Assert.Throws<InvalidOperationException>(() => manager.RollbackTask(task, taskSha, ["board.kicad_pcb"]));
+            Assert.Equal("ai/t3", manager.CurrentBranch);
+
+            File.WriteAllText(board, "base\n");
+            manager.RollbackTask(task, taskSha, ["board.kicad_pcb"]);
+            Assert.Equal(baseBranch, manager.CurrentBranch);
+            Assert.Equal(baseSha, manager.HeadCommitSha);
+            Assert.Null(git.GetBranchTipSha("ai/t3"));
+            Assert.False(manager.HasWorkingChanges);
+            manager.RollbackTask(task, taskSha, ["board.kicad_pcb"]);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }
