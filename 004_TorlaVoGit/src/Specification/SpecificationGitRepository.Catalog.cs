@@ -16,8 +16,9 @@ public sealed partial class SpecificationGitRepository
         query.Validate();
         using var repository = OpenRepository();
         const string drafts = "refs/heads/spec-drafts/", baselines = "refs/tags/spec-baselines/";
-        // Remote-tracking refs count only when they name a fetched draft, as in TrackedDrafts.
-        var references = ReferenceNames(repository, [drafts, baselines, "refs/remotes/"])
+        // Remote-tracking refs count only when fetched drafts are asked for and they name one, as
+        // in TrackedDrafts, so a fetch changes no other catalogue's hash.
+        var references = ReferenceNames(repository, query.IncludeTrackedDrafts ? [drafts, baselines, "refs/remotes/"] : [drafts, baselines])
             .Where(name => name.StartsWith(drafts, StringComparison.Ordinal) ||
                 name.StartsWith(baselines, StringComparison.Ordinal) || TrackedWorkflow(name) is not null)
             .Order(StringComparer.Ordinal)
