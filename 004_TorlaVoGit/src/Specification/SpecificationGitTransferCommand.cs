@@ -41,9 +41,10 @@ internal static class SpecificationGitTransferCommand
             process.StandardInput.BaseStream.Write(input.Span);
             process.StandardInput.Close();
         }
-        catch (IOException) when (process.HasExited || cancellationToken.IsCancellationRequested)
+        catch (IOException)
         {
-            // The child stopped reading; its exit code and error text say why.
+            // The child stopped reading (it failed, was cancelled or overflowed its output); the
+            // checks below say which.
         }
         process.WaitForExit();
         cancellationToken.ThrowIfCancellationRequested();
