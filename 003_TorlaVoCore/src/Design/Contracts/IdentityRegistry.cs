@@ -55,6 +55,20 @@ public sealed record IdentityRegistry : ExtensibleDesignRecord
         return new IdentityRegistry(SchemaId, SchemaVersion, PackageId, [.. ActiveBindings, binding], Tombstones, SupersessionEdges, ExtensionData);
     }
 
+    /// <summary>
+    /// Returns a registry in which the identity is retired: its binding leaves the active bindings
+    /// and stays as a tombstone, so the id can never be created again.
+    /// </summary>
+    /// <exception cref="DesignContractException">Thrown with NotFound when the id is not active.</exception>
+    public IdentityRegistry Remove(StableDesignId id)
+    {
+        var binding = ActiveBindings.SingleOrDefault(value => value.Id == id)
+            ?? throw new DesignContractException(DesignContractError.NotFound, $"Identity {id} is not active.");
+        return new IdentityRegistry(SchemaId, SchemaVersion, PackageId,
+            [.. ActiveBindings.Where(value => value.Id != id)], [.. Tombstones, new IdentityTombstone(binding)],
+            SupersessionEdges, ExtensionData);
+    }
+
     /// <summary>True when the id is active or tombstoned.</summary>
     public bool IsOccupied(StableDesignId id) =>
         ActiveBindings.Any(binding => binding.Id == id) || Tombstones.Any(tombstone => tombstone.Binding.Id == id);
