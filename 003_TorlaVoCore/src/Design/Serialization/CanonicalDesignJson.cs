@@ -10,9 +10,9 @@ using TorlaVo.Core.Design.Artifacts;
 namespace TorlaVo.Core.Design.Serialization;
 
 /// <summary>
-/// Deterministic JSON for design documents: camelCase members, nulls omitted, enums as camelCase
-/// strings, object members sorted ordinally, no whitespace, no byte order mark and no trailing
-/// line feed. Collections marked as sets by <see cref="CanonicalCollectionAttribute"/> are sorted,
+/// Deterministic JSON for design documents: camelCase members (fields included), nulls omitted,
+/// enums as camelCase strings, numbers without trailing fractional zeros, object members sorted
+/// ordinally, no whitespace, no byte order mark and no trailing line feed. Collections marked as sets by <see cref="CanonicalCollectionAttribute"/> are sorted,
 /// so equal content gives equal bytes and an equal SHA-256 hash whatever order it was built in.
 /// </summary>
 public static class CanonicalDesignJson
@@ -66,10 +66,24 @@ public static class CanonicalDesignJson
                 foreach (var item in array) WriteCanonical(writer, item);
                 writer.WriteEndArray();
                 break;
+            case JsonValue value when value.GetValueKind() == JsonValueKind.Number:
+                writer.WriteRawValue(CanonicalNumber(value.ToJsonString()), skipInputValidation: true);
+                break;
             default:
                 node.WriteTo(writer);
                 break;
         }
+    }
+
+    /// <summary>
+    /// One spelling per number: trailing fractional zeros are dropped, so 1.50 and 1.5 (and 2.0
+    /// and 2) are written alike. Exponent forms are kept as System.Text.Json writes them.
+    /// </summary>
+    private static string CanonicalNumber(string text)
+    {
+        if (!text.Contains('.') || text.Contains('e') || text.Contains('E')) return text;
+        var trimmed = text.TrimEnd('0').TrimEnd('.');
+        return trimmed is "-0" or "" ? "0" : trimmed;
     }
 
     private static string CanonicalText(object? value)
@@ -90,6 +104,8 @@ public static class CanonicalDesignJson
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            // Fields are included so tuples and field-bearing values hash by their content.
+            IncludeFields = true,
             TypeInfoResolver = resolver
         };
         options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
