@@ -7,7 +7,7 @@ using TorlaVo.Core.Design.Serialization;
 namespace TorlaVo.Core.Design.Changes;
 
 /// <summary>Moves an endpoint to a net (or leaves it unconnected when NetId is null), expecting it on ExpectedNetId.</summary>
-public sealed record SetEndpointConnectionPayload(StableDesignId EndpointId, DesignNetId? NetId, DesignNetId? ExpectedNetId = null);
+public sealed record SetEndpointConnectionPayload(StableDesignId EndpointId, DesignNetId? NetId, DesignNetId? ExpectedNetId = null, string? Rationale = null);
 
 /// <summary>Marks an endpoint deliberately unconnected, or clears that mark, expecting its current state.</summary>
 public sealed record SetNoConnectPayload(
@@ -16,7 +16,8 @@ public sealed record SetNoConnectPayload(
     bool Enabled,
     string? Reason,
     NoConnectExpectation? Expected = null,
-    CreationBinding? Creation = null);
+    CreationBinding? Creation = null,
+    string? Rationale = null);
 
 /// <summary>Value written into the CAD extension fields of targets: a name, or named JSON fields.</summary>
 public sealed record CadTargetValue

@@ -9,17 +9,20 @@ namespace TorlaVo.Core.Design.Changes;
 /// "object-absent" (ObjectId), "object-hash-equals" (ObjectId, StateHash), "physical-hash-equals"
 /// (StateHash), "endpoint-connection-equals" (ObjectId, ExpectedConnection; null means
 /// unconnected), "artifact-hash-equals" (TargetPath, ExpectedHash) and "no-connect-state-equals"
-/// (ObjectId, ExpectedEnabled, ExpectedReason).
+/// (ObjectId, ExpectedEnabled, ExpectedReason, ExpectedNoConnectId). ExpectedKind, when set,
+/// also requires the object at ObjectId to be of that kind.
 /// </summary>
 public sealed record DesignPrecondition(
     string Kind,
     StableDesignId? ObjectId = null,
     StateHash? StateHash = null,
-    DesignNetId? ExpectedConnection = null,
     string? TargetPath = null,
     ArtifactHash? ExpectedHash = null,
+    string? ExpectedKind = null,
+    DesignNetId? ExpectedConnection = null,
+    bool? ExpectedEnabled = null,
     string? ExpectedReason = null,
-    bool? ExpectedEnabled = null)
+    DesignNoConnectId? ExpectedNoConnectId = null)
 {
     public string Kind { get; init; } = ContractPrimitives.RequireText(Kind, nameof(Kind));
 }

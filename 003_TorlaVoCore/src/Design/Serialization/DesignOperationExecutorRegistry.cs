@@ -114,6 +114,8 @@ public sealed class DesignOperationExecutorRegistry
                                       Artifacts(root).Any(artifact => artifact.RelativePath == path && artifact.ContentHash == expected),
             _ => throw new DesignContractException(DesignContractError.Invalid, $"Precondition kind '{precondition.Kind}' is not supported.")
         };
+        if (holds && precondition.ExpectedKind is { } kind && precondition.ObjectId is { } subject && subject.Kind != kind)
+            holds = false;
         if (!holds)
             throw new DesignContractException(DesignContractError.Conflict,
                 $"Precondition '{precondition.Kind}' does not hold{(precondition.ObjectId is { } target ? " for " + target : "")}.");
@@ -122,6 +124,7 @@ public sealed class DesignOperationExecutorRegistry
     private static bool NoConnectStateEquals(DesignRevisionRoot root, StableDesignId endpoint, DesignPrecondition precondition)
     {
         var intent = root.LogicalDesignGraph.NoConnects.SingleOrDefault(value => value.EndpointId == endpoint);
+        if (precondition.ExpectedNoConnectId is { } expectedId && intent?.Id != expectedId) return false;
         return precondition.ExpectedEnabled switch
         {
             false => intent is null,
