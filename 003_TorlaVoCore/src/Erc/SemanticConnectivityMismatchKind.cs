@@ -7,8 +7,6 @@ public enum SemanticConnectivityMismatchKind
 {
     /// <summary>A pin expected on a net is on no net.</summary>
     PinUnconnected,
-    /// <summary>A pin is on a net other than the expected one.</summary>
-    PinOnWrongNet,
     /// <summary>Pins expected on one net are split over several nets.</summary>
     NetSplit,
     /// <summary>Pins expected on different nets share one net.</summary>

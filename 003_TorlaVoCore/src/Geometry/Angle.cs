@@ -7,8 +7,6 @@ public readonly record struct Angle(double Degrees)
 {
     public static readonly Angle Zero = new(0);
 
-    public double Radians => Degrees * Math.PI / 180.0;
-
     /// <summary>The same angle brought into [0, 360).</summary>
     public Angle Normalize()
     {
@@ -18,6 +16,5 @@ public readonly record struct Angle(double Degrees)
     }
 
     public static Angle operator +(Angle a, Angle b) => new(a.Degrees + b.Degrees);
-    public static Angle operator -(Angle a, Angle b) => new(a.Degrees - b.Degrees);
     public static Angle operator -(Angle a) => new(-a.Degrees);
 }

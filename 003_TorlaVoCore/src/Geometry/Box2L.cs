@@ -39,9 +39,6 @@ public readonly record struct Box2L(Vector2L Position, Vector2L Size)
         new(Math.Min(Left, other.Left), Math.Min(Top, other.Top)),
         new(Math.Max(Right, other.Right), Math.Max(Bottom, other.Bottom)));
 
-    /// <summary>The smallest box holding this box and the point.</summary>
-    public Box2L Union(Vector2L p) => Union(new Box2L(p, Vector2L.Zero));
-
     /// <summary>The box grown by <paramref name="amount"/> on every side (shrunk when negative).</summary>
     public Box2L Inflate(long amount) =>
         new(new(Position.X - amount, Position.Y - amount), new(Size.X + 2 * amount, Size.Y + 2 * amount));

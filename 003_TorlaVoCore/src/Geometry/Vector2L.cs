@@ -12,7 +12,6 @@ public readonly record struct Vector2L(long X, long Y)
     public static Vector2L operator -(Vector2L a, Vector2L b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2L operator -(Vector2L a) => new(-a.X, -a.Y);
     public static Vector2L operator *(Vector2L a, long k) => new(a.X * k, a.Y * k);
-    public static Vector2L operator /(Vector2L a, long k) => new(a.X / k, a.Y / k);
 
     /// <summary>Squared distance to <paramref name="other"/>, exact in integers.</summary>
     public long SquaredDistanceTo(Vector2L other)

@@ -9,7 +9,6 @@ public readonly record struct MeshVertex(float X, float Y, float Z, float NX, fl
         new(x, y, z, nx, ny, nz, r, g, b, a);
 
     public Vector3 Position => new(X, Y, Z);
-    public Vector3 Normal => new(NX, NY, NZ);
 }
 
 /// <summary>A triangle mesh: vertices and three indices per triangle.</summary>

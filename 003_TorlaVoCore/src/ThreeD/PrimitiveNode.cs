@@ -10,27 +10,17 @@ namespace TorlaVo.Core.ThreeD;
 public sealed class PrimitiveNode : SceneNode
 {
     Mesh? _mesh;
-    PrimitiveParams _parameters;
 
     public PrimitiveNode(string name, PrimitiveType type, PrimitiveParams? parameters = null) : base(name)
     {
         Type = type;
-        _parameters = parameters ?? new PrimitiveParams();
+        Parameters = parameters ?? new PrimitiveParams();
     }
 
     public PrimitiveType Type { get; }
+    public PrimitiveParams Parameters { get; }
 
-    public PrimitiveParams Parameters
-    {
-        get => _parameters;
-        set
-        {
-            _parameters = value;
-            _mesh = null;
-        }
-    }
-
-    public Mesh Mesh => _mesh ??= Mesh.FromTriangles(Triangles(Type, _parameters));
+    public Mesh Mesh => _mesh ??= Mesh.FromTriangles(Triangles(Type, Parameters));
 
     public override BoundingBox3 GetLocalBounds() => Mesh.Bounds;
 

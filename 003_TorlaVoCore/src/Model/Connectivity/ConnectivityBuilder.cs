@@ -77,7 +77,7 @@ public static class ConnectivityBuilder
             }
 
             var clusters = parent.Keys.GroupBy(Find, ReferenceEqualityComparer.Instance)
-                .Select(g => new CopperCluster(net, g.ToList())).ToList();
+                .Select(g => new CopperCluster(g.ToList())).ToList();
             state.Clusters.AddRange(clusters);
             if (clusters.Count < 2) continue;
 
@@ -162,7 +162,7 @@ public static class ConnectivityBuilder
 }
 
 /// <summary>Copper of one net found touching: pads, tracks, arcs, vias and zones.</summary>
-public sealed record CopperCluster(int NetCode, IReadOnlyList<BoardItem> Items);
+public sealed record CopperCluster(IReadOnlyList<BoardItem> Items);
 
 /// <summary>A missing link of a net, from a point of one cluster to the nearest point of another.</summary>
 public sealed record RatsnestLine(int NetCode, Vector2L Start, Vector2L End, CopperCluster ClusterA, CopperCluster ClusterB);

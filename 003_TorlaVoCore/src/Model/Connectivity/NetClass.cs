@@ -5,7 +5,6 @@ namespace TorlaVo.Core.Model.Connectivity;
 /// </summary>
 public sealed class NetClass
 {
-    public string Name { get; set; } = "";
     public long Clearance { get; set; }
     public long TrackWidth { get; set; }
     public long ViaDiameter { get; set; }

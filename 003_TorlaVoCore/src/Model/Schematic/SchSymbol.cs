@@ -83,8 +83,6 @@ public sealed class SchField
     public bool IsMirrored { get; set; }
     public TextJustifyH JustifyH { get; set; }
     public TextJustifyV JustifyV { get; set; }
-    /// <summary>The property's exact source text when it was read from a file.</summary>
-    public string? RawSExpr { get; set; }
 
     public SchField Clone() => (SchField)MemberwiseClone();
 }

@@ -1,7 +1,7 @@
 namespace TorlaVo.Core.Model.Schematic;
 
 /// <summary>One occurrence of a sheet in a hierarchy: its path ("root/Power") and content.</summary>
-public sealed record SchematicSheet(string Path, Schematic Schematic, SchSheet? Box);
+public sealed record SchematicSheet(string Path, Schematic Schematic);
 
 /// <summary>
 /// Walks a loaded hierarchy (<see cref="SchSheet.SubSchematic"/>) depth first from the root.
@@ -12,16 +12,16 @@ public static class SchematicHierarchy
     public static IReadOnlyList<SchematicSheet> EnumerateSheets(Schematic root, string rootName = "root")
     {
         var result = new List<SchematicSheet>();
-        void Visit(Schematic sheet, string path, SchSheet? box, HashSet<Schematic> ancestors)
+        void Visit(Schematic sheet, string path, HashSet<Schematic> ancestors)
         {
-            result.Add(new SchematicSheet(path, sheet, box));
+            result.Add(new SchematicSheet(path, sheet));
             if (!ancestors.Add(sheet)) return;
             foreach (var child in sheet.Sheets)
                 if (child.SubSchematic is { } sub && !ancestors.Contains(sub))
-                    Visit(sub, $"{path}/{child.SheetName}", child, ancestors);
+                    Visit(sub, $"{path}/{child.SheetName}", ancestors);
             ancestors.Remove(sheet);
         }
-        Visit(root, rootName, null, new HashSet<Schematic>(ReferenceEqualityComparer.Instance));
+        Visit(root, rootName, new HashSet<Schematic>(ReferenceEqualityComparer.Instance));
         return result;
     }
 }
