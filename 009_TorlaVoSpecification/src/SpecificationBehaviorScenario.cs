@@ -58,6 +58,9 @@ public sealed partial record SpecificationBehaviorScenario(
         }
     }
 
+    /// <summary>The first visit of any track whose departing path cannot be followed, described; null when every path can.</summary>
+    public string? TraversalIssue() => new SpecificationScenarioSignals(this).TraversalIssue();
+
     /// <summary>True when the walkthroughs and energy budget this scenario copied are unchanged in the given views.</summary>
     public bool InputsMatch(SpecificationDesignViews views)
     {
@@ -136,4 +139,10 @@ public sealed partial record SpecificationBehaviorScenario(
         }
         return new(visits, intervals, SpecificationOperatingModes.Inspect(Energy, visits, intervals), timingKnown, peak, estimate);
     }
+}
+
+public sealed partial record SpecificationScenarioTrack
+{
+    /// <summary>The track as a scenario of its own against the given energy budget, for rehearsing it alone.</summary>
+    public SpecificationBehaviorScenario AsScenario(SpecificationEnergyBudget energy) => new(Id, Title, Flow, energy, Visits, "", "");
 }

@@ -17,7 +17,7 @@ public sealed record SpecificationScenarioVisit(
 public sealed record SpecificationScenarioInputValue(string InputId, decimal? Value);
 
 /// <summary>A track of a scenario: a walkthrough rehearsed from its start time, beside the others.</summary>
-public sealed record SpecificationScenarioTrack(
+public sealed partial record SpecificationScenarioTrack(
     string Id,
     string Title,
     decimal? StartSeconds,
