@@ -34,6 +34,21 @@ public sealed partial class CompanionView
             task.Status is CompanionTaskStatus.WaitingForUser or CompanionTaskStatus.WaitingForApproval),
         _railUnread.Count);
 
+    /// <summary>
+    /// The account, environment or external MCP servers changed: active AI turns stop, their
+    /// sessions and pending questions and approvals are retired, and callbacks of the previous
+    /// connection are ignored from now on. Task history is kept.
+    /// </summary>
+    public void ConnectionChanged()
+    {
+        _connectionVersion++;
+        _connectionIdentity = null;
+        foreach (var running in _running.Values) running.Cancel();
+        _conversations.Clear();
+        CompleteQuestionViews();
+        RefreshRailNotifications();
+    }
+
     private void RequestPage(CompanionPage page) => NavigationRequested?.Invoke(page);
 
     /// <summary>Shows another page's content over the chat and review panes, or the task workspace for none.</summary>
