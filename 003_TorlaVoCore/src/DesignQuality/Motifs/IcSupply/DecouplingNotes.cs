@@ -154,7 +154,7 @@ public static class DecouplingNotes
         List<string> identified = [];
         foreach ((SchSymbol cap, HashSet<string> wired) in WiredIcs(sheet, geometry, graph))
         {
-            (NoteDecision entry, _)? decision = DecisionOf(sheet, cap);
+            (NoteDecision entry, NoteGroup)? decision = DecisionOf(sheet, cap);
             // No recorded decision, or a note read as Unrelated, never vetoes.
             if (decision is null || decision.Value.entry.Intent == NoteIntent.Unrelated)
             {
