@@ -104,7 +104,9 @@ public sealed class SchematicQualityEngine
 
     public static SchematicQualityEngine CreateDefault() => new(
     [
-        new DanglingOrNearMissWireRule()
+        new DanglingOrNearMissWireRule(),
+        new CrystalLoadCapsPresentRule(),
+        new CrystalAtXtalPinsRule()
     ]);
 
     /// <summary>
