@@ -106,7 +106,10 @@ public sealed class SchematicQualityEngine
     [
         new DanglingOrNearMissWireRule(),
         new CrystalLoadCapsPresentRule(),
-        new CrystalAtXtalPinsRule()
+        new CrystalAtXtalPinsRule(),
+        new SymbolOverlapRule(),
+        new SymbolOverlapsWireRule(),
+        new AllContentWithinSheetFrameRule()
     ]);
 
     /// <summary>
