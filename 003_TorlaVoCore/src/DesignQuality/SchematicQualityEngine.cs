@@ -109,7 +109,9 @@ public sealed class SchematicQualityEngine
         new CrystalAtXtalPinsRule(),
         new SymbolOverlapRule(),
         new SymbolOverlapsWireRule(),
-        new AllContentWithinSheetFrameRule()
+        new AllContentWithinSheetFrameRule(),
+        new NetCornerBudgetRule(),
+        new BlockLocalWireCrossingsRule()
     ]);
 
     /// <summary>
