@@ -108,6 +108,7 @@ public sealed class SchematicQualityEngine
         new CrystalLoadCapsPresentRule(),
         new CrystalAtXtalPinsRule(),
         new SymbolOverlapRule(),
+        new MinSymbolSpacingRule(),
         new SymbolOverlapsWireRule(),
         new AllContentWithinSheetFrameRule(),
         new NetCornerBudgetRule(),
