@@ -16,6 +16,13 @@ public static class SchematicItemOperations
     }
 
     /// <summary>
+    /// The angle a symbol field is drawn at: its own angle turned with the symbol, folded to 0
+    /// (horizontal) or 90 (vertical) because KiCad never draws field text upside down.
+    /// </summary>
+    public static double ComputeFieldDrawnOrientation(SchField field, double symbolOrientation) =>
+        ((field.Orientation + symbolOrientation) % 180 + 180) % 180;
+
+    /// <summary>
     /// Commands moving a symbol by <paramref name="delta"/> with its fields (KiCad's move: wires
     /// stay where they are).
     /// </summary>
