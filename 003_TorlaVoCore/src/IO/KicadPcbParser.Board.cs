@@ -204,8 +204,10 @@ public sealed partial class KicadPcbParser
                     break;
             }
             board.FileOrderedItems.Add(item);
-            if (item is not UnknownSExprNode)
-                KicadPcbSerializer.Remember(item, RawOf(node, text), board.Nets);
+            if (item is UnknownSExprNode) continue;
+            var raw = RawOf(node, text);
+            if (item is LayeredBoardItem placed) placed.RawSExpr ??= raw;
+            KicadPcbSerializer.Remember(item, raw, board.Nets);
         }
         return board;
     }

@@ -171,15 +171,24 @@ public static class KicadPcbSerializer
         if (item is Pad pad && owner is not null)
         {
             var padText = PadText(pad, owner);
-            return Snapshots.TryGetValue(pad, out var ps) && ps.Generated == padText ? ps.Raw : padText;
+            return Snapshots.TryGetValue(pad, out var ps) && ps.Generated == padText ? ps.Raw : UnmodelledTokens.Merge(padText, pad.RawSExpr, PadModelled);
         }
         var generated = Generate(item, owner);
         if (Snapshots.TryGetValue(item, out var snap) && snap.Generated == generated)
             return snap.Raw;
         if (item is Footprint fp)
             return FootprintText(fp, child => Write(child, fp));
-        return generated ?? (item as LayeredBoardItem)?.RawSExpr ?? (item as UnknownSExprNode)?.RawText ?? "";
+        var raw = (item as LayeredBoardItem)?.RawSExpr ?? (item as Zone)?.RawSExpr;
+        return generated is null ? raw ?? (item as UnknownSExprNode)?.RawText ?? "" : UnmodelledTokens.Merge(generated, raw, Modelled);
     }
+
+    /// <summary>Keywords the pad generator writes itself.</summary>
+    static readonly HashSet<string> PadModelled = ["at", "size", "drill", "layers", "roundrect_rratio", "chamfer_ratio", "net", "locked", "uuid", "tstamp"];
+
+    /// <summary>Keywords the item generators write themselves.</summary>
+    static readonly HashSet<string> Modelled = ["start", "mid", "end", "center", "pts", "width", "stroke", "fill", "layer", "layers",
+        "net", "net_name", "uuid", "tstamp", "locked", "at", "size", "drill", "effects", "hide", "name", "priority", "connect_pads",
+        "min_thickness", "keepout", "polygon", "filled_polygon", "unlocked", "render_cache"];
 
     /// <summary>The item's text from its modelled state alone; null for items kept only as source text.</summary>
     static string? Generate(object item, Footprint? owner) => item switch

@@ -106,13 +106,21 @@ public static class KicadSchSerializer
         return Snapshots.TryGetValue(header, out var snap) && snap.Generated == generated ? snap.Raw : generated;
     }
 
-    /// <summary>One item as written in the sheet: its source text when unchanged, else from the model.</summary>
+    /// <summary>
+    /// One item as written in the sheet: its source text when unchanged, else from the model with
+    /// the source tokens the model does not hold.
+    /// </summary>
     public static string SerializeItem(Schematic schematic, SchematicItem item)
     {
         var generated = Generate(item);
         if (Snapshots.TryGetValue(item, out var snap) && snap.Generated == generated) return snap.Raw;
-        return generated ?? item.RawSExpr ?? "";
+        return generated is null ? item.RawSExpr ?? "" : UnmodelledTokens.Merge(generated, item.RawSExpr, Modelled);
     }
+
+    /// <summary>Keywords the item generators write themselves.</summary>
+    static readonly HashSet<string> Modelled = ["lib_id", "lib_name", "at", "mirror", "unit", "body_style", "convert", "in_bom",
+        "on_board", "dnp", "uuid", "property", "pin", "instances", "pts", "stroke", "size", "diameter", "color", "shape",
+        "effects", "start", "end", "center", "radius", "fill"];
 
     /// <summary>A symbol definition, <c>(symbol "Lib:Name" ...)</c>: its source text when unchanged, else from the model.</summary>
     public static string SerializeLibSymbolDefinition(LibSymbol definition)
