@@ -104,7 +104,15 @@ public sealed class SchematicQualityEngine
 
     public static SchematicQualityEngine CreateDefault() => new(
     [
-        new DanglingOrNearMissWireRule()
+        new DanglingOrNearMissWireRule(),
+        new CrystalLoadCapsPresentRule(),
+        new CrystalAtXtalPinsRule(),
+        new SymbolOverlapRule(),
+        new MinSymbolSpacingRule(),
+        new SymbolOverlapsWireRule(),
+        new AllContentWithinSheetFrameRule(),
+        new NetCornerBudgetRule(),
+        new BlockLocalWireCrossingsRule()
     ]);
 
     /// <summary>
