@@ -486,6 +486,7 @@ public sealed partial class KicadPcbParser
                     }
                     break;
                 case "min_thickness": zone.MinThickness = ParseMmToIu(child); break;
+                case "attr": zone.IsTeardrop = child.FindChild("teardrop") is not null; break;
                 case "keepout":
                     zone.IsRuleArea = true;
                     bool NotAllowed(string what) => child.FindChild(what) is { } k && GetString(k, 1) == "not_allowed";

@@ -188,7 +188,7 @@ public static class KicadPcbSerializer
     /// <summary>Keywords the item generators write themselves.</summary>
     static readonly HashSet<string> Modelled = ["start", "mid", "end", "center", "pts", "width", "stroke", "fill", "layer", "layers",
         "net", "net_name", "uuid", "tstamp", "locked", "at", "size", "drill", "effects", "hide", "name", "priority", "connect_pads",
-        "min_thickness", "keepout", "polygon", "filled_polygon", "unlocked", "render_cache"];
+        "min_thickness", "keepout", "polygon", "filled_polygon", "unlocked", "render_cache", "attr"];
 
     /// <summary>The item's text from its modelled state alone; null for items kept only as source text.</summary>
     static string? Generate(object item, Footprint? owner) => item switch
@@ -313,6 +313,7 @@ public static class KicadPcbSerializer
         if (z.Name.Length > 0) sb.Append($" (name {Q(z.Name)})");
         if (z.IsLocked) sb.Append(" (locked yes)");
         if (z.Priority != 0) sb.Append($" (priority {z.Priority.ToString(CultureInfo.InvariantCulture)})");
+        if (z.IsTeardrop) sb.Append(" (attr (teardrop (type padvia)))");
         var connect = z.PadConnection switch
         {
             ZoneConnection.Solid => " yes",

@@ -29,6 +29,8 @@ public sealed class Zone : BoardItem
     public bool HasExplicitFill { get; set; }
     public ZoneIslandRemovalMode IslandRemovalMode { get; set; }
 
+    /// <summary>A teardrop KiCad generated at a pad or via (zone attr teardrop).</summary>
+    public bool IsTeardrop { get; set; }
     public bool IsRuleArea { get; set; }
     public bool KeepoutNoTracks { get; set; }
     public bool KeepoutNoVias { get; set; }

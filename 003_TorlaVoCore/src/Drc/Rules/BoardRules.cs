@@ -134,12 +134,12 @@ public sealed class StrandedThermalRule : IDrcRule
                 {
                     foreach (var layer in zone.Layers.Where(l => ConnectivityBuilder.PadPresentsCopperOnLayer(pad, l)))
                     {
-                        if (!zone.Outlines.Any(o => ConnectivityBuilder.InsidePolygon(pad.AbsolutePosition, o))) continue;
+                        if (!zone.Outlines.Any(o => CopperPourConnectHelper.PointInPolygon(pad.AbsolutePosition, o))) continue;
                         var fill = zone.FilledPolygons.GetValueOrDefault(layer) ?? [];
                         var size = pad.Padstack.GetCopperProps(layer)?.Shape.Size ?? Vector2L.Zero;
                         var reach = Math.Max(size.X, size.Y) / 2 + zone.ThermalGap + zone.ThermalSpokeWidth;
                         var probes = new[] { new Vector2L(reach, 0), new Vector2L(-reach, 0), new Vector2L(0, reach), new Vector2L(0, -reach) };
-                        if (probes.Any(d => fill.Any(poly => ConnectivityBuilder.InsidePolygon(pad.AbsolutePosition + d, poly)))) continue;
+                        if (probes.Any(d => fill.Any(poly => CopperPourConnectHelper.PointInPolygon(pad.AbsolutePosition + d, poly)))) continue;
                         found.Add(new DrcViolation(RuleId, DefaultSeverity,
                             $"Pad {fp.Reference}.{pad.Number} is not reached by the fill of zone {zone.Name} on {layer}", [pad, zone]));
                         break;
@@ -177,7 +177,7 @@ internal static class CopperAt
                     return true;
         foreach (var zone in board.Zones)
             if (zone.NetCode == net && zone.FilledPolygons.TryGetValue(layer, out var polys)
-                && polys.Any(p => ConnectivityBuilder.InsidePolygon(at, p)))
+                && polys.Any(p => CopperPourConnectHelper.PointInPolygon(at, p)))
                 return true;
         return false;
     }

@@ -71,7 +71,7 @@ public static class ConnectivityBuilder
                     parent.TryAdd(zone, zone);
                     foreach (var anchor in anchors)
                         foreach (var (layer, polygons) in zone.FilledPolygons)
-                            if (anchor.Layers.Contains(layer) && polygons.Any(poly => InsidePolygon(anchor.At, poly)))
+                            if (anchor.Layers.Contains(layer) && polygons.Any(poly => CopperPourConnectHelper.PointInPolygon(anchor.At, poly)))
                                 Union(anchor.Item, zone);
                 }
             }
@@ -146,18 +146,6 @@ public static class ConnectivityBuilder
             default:
                 return Math.Abs(local.X) <= hx + halfWidth && Math.Abs(local.Y) <= hy + halfWidth;
         }
-    }
-
-    internal static bool InsidePolygon(Vector2L p, IReadOnlyList<Vector2L> poly)
-    {
-        bool inside = false;
-        for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-        {
-            if ((poly[i].Y > p.Y) != (poly[j].Y > p.Y)
-                && p.X < (double)(poly[j].X - poly[i].X) * (p.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
-                inside = !inside;
-        }
-        return inside;
     }
 }
 
