@@ -11,7 +11,7 @@ public sealed record SpecificationFlow(
     string Purpose,
     IReadOnlyList<SpecificationFlowStep> Steps,
     IReadOnlyList<SpecificationFlowTransition> Transitions,
-    IReadOnlyList<SpecificationFlowInput>? Inputs);
+    IReadOnlyList<SpecificationFlowInput>? Inputs = null);
 
 /// <summary>One step of a walkthrough, placed in a lane and linked to the specification objects it concerns.</summary>
 public sealed record SpecificationFlowStep(

@@ -21,10 +21,11 @@ public sealed record SpecificationGuardResult(SpecificationConditionState State,
 /// <summary>The state of one path condition and the text describing it.</summary>
 public sealed record SpecificationConditionResult(SpecificationConditionState State, string Description);
 
-/// <summary>An outgoing path offered from the last visit, the title of the step it leads to, and its guard.</summary>
-public sealed record SpecificationFlowPath(SpecificationFlowTransition Transition, string Target, SpecificationGuardResult Guard)
+/// <summary>An outgoing path, the title of the step it leads to and, where it was evaluated in a rehearsal, its guard.</summary>
+public sealed record SpecificationFlowPath(SpecificationFlowTransition Transition, string Target, SpecificationGuardResult? Guard = null)
 {
-    public bool CanFollow => Guard.CanFollow;
+    /// <summary>Only an evaluated path whose guard allows it may be followed.</summary>
+    public bool CanFollow => Guard?.CanFollow == true;
 }
 
 /// <summary>A followed path of another track that can send a signal: the track, the sending visit and the path.</summary>
