@@ -1,8 +1,8 @@
 namespace TorlaVo.Specification.Transport;
 
 /// <summary>
-/// One newline-delimited frame of a circuit research stream: progress text, interim findings, or
-/// the final circuit record (kind "result", which ends the stream).
+/// One newline-delimited frame of a circuit research stream: progress text, interim findings, and,
+/// in the frame of kind "result" that ends the stream, the final circuit record.
 /// </summary>
 public sealed record SpecificationCircuitStreamFrame(
     int Sequence,
@@ -11,24 +11,18 @@ public sealed record SpecificationCircuitStreamFrame(
     SpecificationCircuitProgress? Findings,
     SpecificationCircuitRecord? Result)
 {
-    /// <summary>Checks that the frame is numbered within the stream limit and carries what its kind names.</summary>
+    /// <summary>Checks that the frame is numbered within the stream limit, names its kind, and carries a result when it ends the stream.</summary>
     public void Validate()
     {
-        if (Sequence is < 1 or > SpecificationCircuitStreamProtocol.MaximumFrames || Activity is null || Activity.Length > 4000 ||
-            Kind switch
-            {
-                "activity" => Activity.Length == 0 || Findings is not null || Result is not null,
-                "findings" => Findings is null || Result is not null,
-                "result" => Result is null,
-                _ => true,
-            })
+        if (Sequence is < 1 or > SpecificationCircuitStreamProtocol.MaximumFrames || string.IsNullOrWhiteSpace(Kind) || Kind.Length > 40 ||
+            Activity is null || Activity.Length > 4000 || Kind == "result" && Result is null)
             throw new InvalidDataException("The research stream frame is invalid.");
     }
 }
 
 /// <summary>
 /// One newline-delimited frame of a durable research stream: progress text, interim findings, a
-/// retained checkpoint, or the terminal view (kind "paused" or "complete").
+/// retained checkpoint, and, in the terminal frame of kind "paused" or "complete", the research view.
 /// </summary>
 public sealed record SpecificationResearchStreamFrame(
     int Sequence,
@@ -38,18 +32,11 @@ public sealed record SpecificationResearchStreamFrame(
     SpecificationResearchCheckpointIdentity? Checkpoint,
     SpecificationResearchCheckpointView? Result)
 {
-    /// <summary>Checks that the frame is numbered within the stream limit and carries what its kind names.</summary>
+    /// <summary>Checks that the frame is numbered within the stream limit, names its kind, and carries a result when it ends the stream.</summary>
     public void Validate()
     {
-        if (Sequence is < 1 or > SpecificationResearchStreamProtocol.MaximumFrames || Activity is null || Activity.Length > 4000 ||
-            Kind switch
-            {
-                "activity" => Activity.Length == 0 || Findings is not null || Checkpoint is not null || Result is not null,
-                "findings" => Findings is null || Checkpoint is not null || Result is not null,
-                "checkpoint" => Checkpoint is null || Result is not null,
-                "paused" or "complete" => Result is null,
-                _ => true,
-            })
+        if (Sequence is < 1 or > SpecificationResearchStreamProtocol.MaximumFrames || string.IsNullOrWhiteSpace(Kind) || Kind.Length > 40 ||
+            Activity is null || Activity.Length > 4000 || Kind is "paused" or "complete" && Result is null)
             throw new InvalidDataException("The research stream frame is invalid.");
     }
 }
