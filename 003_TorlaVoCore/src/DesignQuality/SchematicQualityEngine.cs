@@ -106,7 +106,13 @@ public sealed class SchematicQualityEngine
     [
         new DanglingOrNearMissWireRule(),
         new CrystalLoadCapsPresentRule(),
-        new CrystalAtXtalPinsRule()
+        new CrystalAtXtalPinsRule(),
+        new SymbolOverlapRule(),
+        new MinSymbolSpacingRule(),
+        new SymbolOverlapsWireRule(),
+        new AllContentWithinSheetFrameRule(),
+        new NetCornerBudgetRule(),
+        new BlockLocalWireCrossingsRule()
     ]);
 
     /// <summary>
