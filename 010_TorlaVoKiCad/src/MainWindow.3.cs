@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         UpdateConnectionStatus();
         _status.Text = startupError ?? "Ready";
         NavigateTo(CompanionPage.Tasks);
-        _filter.TextChanged += (_, _) => RenderProjects();
+        _filter.TextChanged += Search_TextChanged;
         _projects.SelectionChanged += Directory_SelectionChanged;
         // Connecting and the update check start only once the window has opened.
         Opened += Window_Loaded;
@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
         Closing += (_, _) => { _updateTimer.Stop(); _resizeFollowTimer.Stop(); _closeStarted = true; _closing.Cancel(); _companion.Dispose(); SaveWindowState(); _settings.Workspace = _workspace.Text ?? ""; _settings.KicadExecutable = _executable.Text ?? ""; _settings.Save(); };
         // The cancellation sources are disposed only here, after Closing has already cancelled
         // _closing.
-        Closed += (_, _) => { _libraryScopeCancellation.Cancel(); _libraryScopeCancellation.Dispose(); _libraryContextReader?.Dispose(); _projectFiles.Dispose(); _companion.Dispose(); _closing.Dispose(); _ = DisposeProjectRepositoryAsync(); };
+        Closed += (_, _) => { _libraryScopeCancellation.Cancel(); _libraryScopeCancellation.Dispose(); _libraryContextReader?.Dispose(); _projectFiles.Dispose(); _companion.Dispose(); _closing.Dispose(); _ = DrainProjectFilesAsync(); };
     }
 
     public CompanionPage CurrentPage => _companion.CurrentPage;
@@ -168,7 +168,6 @@ public sealed partial class MainWindow : Window
         GridSplitter splitter = new() { ResizeDirection = GridResizeDirection.Columns, HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(splitter, 1);
         browser.Children.Add(splitter);
-        browser.SizeChanged += (_, _) => UpdateProjectBrowserColumns(browser, splitter);
         _projectFiles.SourceRequested += BrowseFileSource;
         _projectFiles.DownloadRequested += (snapshot, file) => _ = DownloadProjectFileAsync(snapshot, file);
         _projectFiles.CancelDownloadRequested += CancelFileDownload;
@@ -190,8 +189,7 @@ public sealed partial class MainWindow : Window
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto
         };
-        browserScroll.SizeChanged += (_, _) => UpdateProjectBrowserScroll(browserScroll);
-        browserScroll.PropertyChanged += (_, change) => OnProjectBrowserScrollPropertyChanged(browserScroll, change);
+        BrowserLayout(browser, splitter, browserScroll, panel);
         return browserScroll;
     }
 
