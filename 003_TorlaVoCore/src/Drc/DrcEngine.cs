@@ -5,7 +5,8 @@ namespace TorlaVo.Core.Drc;
 
 /// <summary>
 /// Runs design rules over a board, applying the settings' mode, severity overrides, exclusions
-/// and per-rule limits. Zones are checked with the fill the board holds.
+/// and per-rule limits. With RefillZonesBeforeCheck the board's zones are refilled first (the
+/// board is changed), as KiCad does; otherwise they are checked with the fill the board holds.
 /// </summary>
 public sealed class DrcEngine(IReadOnlyList<IDrcRule> rules)
 {
@@ -23,6 +24,7 @@ public sealed class DrcEngine(IReadOnlyList<IDrcRule> rules)
 
     public DrcResult Run(Board board, DrcSettings settings)
     {
+        if (settings.RefillZonesBeforeCheck) ZoneFiller.FillAllZones(board);
         var violations = new List<DrcViolation>();
         foreach (var rule in rules)
         {
