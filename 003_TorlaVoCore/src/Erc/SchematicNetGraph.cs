@@ -107,10 +107,8 @@ public sealed class SchematicNetGraph
             foreach (var symbol in sheet.Symbols)
             {
                 var power = geometry.IsPowerSymbol(symbol);
-                foreach (var qp in geometry.Pins(symbol))
+                foreach (var (libPin, qp) in geometry.PlacedPins(symbol))
                 {
-                    var libPin = SchematicGeometry.ResolveLibSymbol(sheet, symbol)!.SubSymbols
-                        .SelectMany(u => u.Pins).First(p => p.Number == qp.PinNumber);
                     var pin = new SchNetPin(symbol, libPin, qp.PinNumber, qp.World, s);
                     var node = PointNode(qp.World, true);
                     pins.Add((pin, node, power, power ? symbol.Value : null));

@@ -47,7 +47,17 @@ public sealed partial class SchematicGeometry
     /// <paramref name="library"/>.
     /// </summary>
     public static IReadOnlyList<QualityPin> Pins(LibSymbol def, Vector2L origin, double orientation,
-        MirrorDirection mirror, int unit = 1, int bodyStyle = 1, IReadOnlyList<LibSymbol>? library = null)
+        MirrorDirection mirror, int unit = 1, int bodyStyle = 1, IReadOnlyList<LibSymbol>? library = null) =>
+        PlacedPins(def, origin, orientation, mirror, unit, bodyStyle, library).Select(p => p.Placed).ToList();
+
+    /// <summary>The placed pins of a symbol of the sheet with the library pins they come from.</summary>
+    internal IEnumerable<(LibSymbolPin Pin, QualityPin Placed)> PlacedPins(SchSymbol symbol) =>
+        ResolveLibSymbol(_sheet, symbol) is { } def
+            ? PlacedPins(def, symbol.Position, symbol.Orientation, symbol.Mirror, symbol.Unit, symbol.BodyStyle, _sheet.LibSymbols.Values.ToList())
+            : [];
+
+    static IEnumerable<(LibSymbolPin Pin, QualityPin Placed)> PlacedPins(LibSymbol def, Vector2L origin, double orientation,
+        MirrorDirection mirror, int unit, int bodyStyle, IReadOnlyList<LibSymbol>? library)
     {
         var source = def;
         if (def.Extends is { } parentName && library is not null)
@@ -55,7 +65,6 @@ public sealed partial class SchematicGeometry
             var prefix = def.Name.Contains(':') ? def.Name[..(def.Name.IndexOf(':') + 1)] : "";
             source = library.FirstOrDefault(d => d.Name == prefix + parentName || d.Name == parentName) ?? def;
         }
-        var result = new List<QualityPin>();
         foreach (var sub in source.SubSymbols)
         {
             if (sub.Unit != 0 && sub.Unit != unit) continue;
@@ -66,10 +75,9 @@ public sealed partial class SchematicGeometry
                 // The pin runs from its connection point into the body along its orientation, so
                 // it points outward the opposite way.
                 var inward = ToWorld(Vector2L.Rotate(new Vector2L(1000, 0), -pin.Orientation), Vector2L.Zero, orientation, mirror);
-                result.Add(new QualityPin(pin.Name, pin.Number, world, new Vector2L(-Math.Sign(inward.X), -Math.Sign(inward.Y)), pin.ElectricalType));
+                yield return (pin, new QualityPin(pin.Name, pin.Number, world, new Vector2L(-Math.Sign(inward.X), -Math.Sign(inward.Y)), pin.ElectricalType));
             }
         }
-        return result;
     }
 
     /// <summary>A library-space point (Y up) placed on the sheet (Y down).</summary>
