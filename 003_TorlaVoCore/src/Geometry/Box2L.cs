@@ -12,8 +12,6 @@ public readonly record struct Box2L(Vector2L Position, Vector2L Size)
     public long Bottom => Position.Y + Size.Y;
     public long Width => Size.X;
     public long Height => Size.Y;
-    public Vector2L End => new(Right, Bottom);
-    public Vector2L Center => new(Position.X + Size.X / 2, Position.Y + Size.Y / 2);
 
     /// <summary>The box spanning two corners given in any order.</summary>
     public static Box2L FromCorners(Vector2L a, Vector2L b)
@@ -38,9 +36,6 @@ public readonly record struct Box2L(Vector2L Position, Vector2L Size)
     public Box2L Union(Box2L other) => FromCorners(
         new(Math.Min(Left, other.Left), Math.Min(Top, other.Top)),
         new(Math.Max(Right, other.Right), Math.Max(Bottom, other.Bottom)));
-
-    /// <summary>The smallest box holding this box and the point.</summary>
-    public Box2L Union(Vector2L p) => Union(new Box2L(p, Vector2L.Zero));
 
     /// <summary>The box grown by <paramref name="amount"/> on every side (shrunk when negative).</summary>
     public Box2L Inflate(long amount) =>

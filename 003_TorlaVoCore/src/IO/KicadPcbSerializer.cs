@@ -131,7 +131,7 @@ public static class KicadPcbSerializer
         emit($"(generator {Q(board.Generator)})");
         if (board.GeneratorVersion is { } gv) emit($"(generator_version {Q(gv)})");
         emit($"(general (thickness {Mm(board.Stackup.BoardThickness)}))");
-        emit($"(paper {Q(board.PageSettings.Paper)})");
+        emit($"(paper {Q(board.PageSettings.PaperSize)}{(board.PageSettings.IsPortrait ? " portrait" : "")})");
         if (board.PageSettings.Title is { } title) emit($"(title_block (title {Q(title)}))");
         emit(LayersText(board));
         var setup = new StringBuilder("(setup");
@@ -171,15 +171,24 @@ public static class KicadPcbSerializer
         if (item is Pad pad && owner is not null)
         {
             var padText = PadText(pad, owner);
-            return Snapshots.TryGetValue(pad, out var ps) && ps.Generated == padText ? ps.Raw : padText;
+            return Snapshots.TryGetValue(pad, out var ps) && ps.Generated == padText ? ps.Raw : UnmodelledTokens.Merge(padText, pad.RawSExpr, PadModelled);
         }
         var generated = Generate(item, owner);
         if (Snapshots.TryGetValue(item, out var snap) && snap.Generated == generated)
             return snap.Raw;
         if (item is Footprint fp)
             return FootprintText(fp, child => Write(child, fp));
-        return generated ?? (item as LayeredBoardItem)?.RawSExpr ?? (item as UnknownSExprNode)?.RawText ?? "";
+        var raw = (item as LayeredBoardItem)?.RawSExpr ?? (item as Zone)?.RawSExpr;
+        return generated is null ? raw ?? (item as UnknownSExprNode)?.RawText ?? "" : UnmodelledTokens.Merge(generated, raw, Modelled);
     }
+
+    /// <summary>Keywords the pad generator writes itself.</summary>
+    static readonly HashSet<string> PadModelled = ["at", "size", "drill", "layers", "roundrect_rratio", "chamfer_ratio", "net", "locked", "uuid", "tstamp"];
+
+    /// <summary>Keywords the item generators write themselves.</summary>
+    static readonly HashSet<string> Modelled = ["start", "mid", "end", "center", "pts", "width", "stroke", "fill", "layer", "layers",
+        "net", "net_name", "uuid", "tstamp", "locked", "at", "size", "drill", "effects", "hide", "name", "priority", "connect_pads",
+        "min_thickness", "keepout", "polygon", "filled_polygon", "unlocked", "render_cache", "attr"];
 
     /// <summary>The item's text from its modelled state alone; null for items kept only as source text.</summary>
     static string? Generate(object item, Footprint? owner) => item switch
@@ -304,6 +313,7 @@ public static class KicadPcbSerializer
         if (z.Name.Length > 0) sb.Append($" (name {Q(z.Name)})");
         if (z.IsLocked) sb.Append(" (locked yes)");
         if (z.Priority != 0) sb.Append($" (priority {z.Priority.ToString(CultureInfo.InvariantCulture)})");
+        if (z.IsTeardrop) sb.Append(" (attr (teardrop (type padvia)))");
         var connect = z.PadConnection switch
         {
             ZoneConnection.Solid => " yes",
@@ -339,7 +349,7 @@ public static class KicadPcbSerializer
             ShapeType.Bezier => $"{prefix}curve {Pts([P(s.AbsoluteStart), P(s.AbsoluteBezierControl1), P(s.AbsoluteBezierControl2), P(s.AbsoluteEnd)])}",
             _ => $"{prefix}line (start {Xy(P(s.AbsoluteStart))}) (end {Xy(P(s.AbsoluteEnd))})",
         };
-        var fill = s.ShapeType is ShapeType.Rectangle or ShapeType.Circle or ShapeType.Polygon ? $" (fill {(s.IsFilled ? "yes" : "no")})" : "";
+        var fill = s.ShapeType is ShapeType.Rectangle or ShapeType.Circle or ShapeType.Polygon ? $" (fill {s.Fill switch { FillType.Solid => "yes", FillType.Hatch => "hatch", _ => "no" }})" : "";
         var layer = s.Layers is { Count: > 1 } many ? $"(layers {string.Join(' ', many.Select(l => Q(Layer(l))))})" : $"(layer {Q(Layer(s.Layer))})";
         var net = s.NetCode > 0 ? $" (net {N(s.NetCode)})" : "";
         return $"({geometry} (stroke (width {Mm(s.StrokeWidth)}) (type solid)){fill} {layer}{net} (uuid {Q(s.Id)}))";

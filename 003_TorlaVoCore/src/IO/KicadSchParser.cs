@@ -30,7 +30,7 @@ public static class KicadSchParser
         var sch = new Schematic();
         foreach (var node in root.Children.Skip(1).Where(c => c.IsList))
         {
-            object item = null!;
+            object? item = null;
             var raw = SExprWriter.ToRawText(node, text);
             switch (node.Keyword)
             {
@@ -54,7 +54,10 @@ public static class KicadSchParser
                 case "embedded_fonts": sch.EmbeddedFonts = S(node, 1) == "yes"; break;
                 case "lib_symbols":
                     foreach (var def in node.FindChildren("symbol"))
-                        sch.LibSymbols.Add(ParseLibSymbolNode(def, text));
+                    {
+                        var definition = ParseLibSymbolNode(def, text);
+                        sch.LibSymbols[definition.Name] = definition;
+                    }
                     break;
                 case "symbol": item = Add(sch.Symbols, ParseSymbol(node)); break;
                 case "wire":
@@ -164,9 +167,14 @@ public static class KicadSchParser
                 }
                 KicadSchSerializer.Remember(schItem);
             }
-            sch.FileOrderedItems.Add(item ?? new UnknownSExprNode(raw));
+            if (item is SchematicItem placed)
+                sch.FileOrderedItems.Add(placed);
+            else if (sch.FileOrderedItems.Count == 0 && node.Keyword is not ("sheet_instances" or "symbol_instances" or "embedded_fonts"))
+                sch.LeadingTokens.Add(new UnknownSExprNode(raw));
+            else
+                sch.TrailingTokens.Add(new UnknownSExprNode(raw));
         }
-        foreach (var header in sch.FileOrderedItems.OfType<UnknownSExprNode>())
+        foreach (var header in sch.LeadingTokens.Concat(sch.TrailingTokens))
             KicadSchSerializer.RememberHeader(sch, header);
         return sch;
     }
@@ -385,6 +393,10 @@ public static class KicadSchParser
             label.TextWidth = probe.TextWidth;
             label.JustifyH = probe.JustifyH;
             label.JustifyV = probe.JustifyV;
+            label.Thickness = probe.Thickness;
+            label.IsBold = probe.IsBold;
+            label.IsItalic = probe.IsItalic;
+            label.IsMirrored = probe.IsMirrored;
         }
         return label;
     }

@@ -10,8 +10,8 @@ namespace TorlaVo.Core.IO;
 /// <summary>
 /// Writes a <see cref="Schematic"/> as .kicad_sch text. Items and header sections read from a file
 /// are written back as their exact source text while their modelled state is unchanged; edited or
-/// new ones are written from the model. Items keep the order of <see cref="Schematic.FileOrderedItems"/>;
-/// items added since come after them.
+/// new ones are written from the model. Header tokens come first, then the items in the order of
+/// <see cref="Schematic.FileOrderedItems"/> (items added since after them), then the instance tables.
 /// </summary>
 public static class KicadSchSerializer
 {
@@ -37,6 +37,33 @@ public static class KicadSchSerializer
             Snapshots.AddOrUpdate(header, new Snapshot(generated, header.RawText));
     }
 
+    /// <summary>A copy of a definition that writes back as the original does.</summary>
+    internal static LibSymbol CloneLibSymbol(LibSymbol definition)
+    {
+        var copy = KicadSchParser.ParseLibSymbolDefinition(SerializeLibSymbolDefinition(definition));
+        copy.SourceLibraryName = definition.SourceLibraryName;
+        return copy;
+    }
+
+    /// <summary>Gives a copied schematic the source header tokens of the original, with their read state.</summary>
+    internal static void CopyTokens(Schematic source, Schematic copy)
+    {
+        UnknownSExprNode Copy(UnknownSExprNode token)
+        {
+            var clone = new UnknownSExprNode(token.RawText);
+            CopySnapshot(token, clone);
+            return clone;
+        }
+        copy.LeadingTokens.AddRange(source.LeadingTokens.Select(Copy));
+        copy.TrailingTokens.AddRange(source.TrailingTokens.Select(Copy));
+    }
+
+    /// <summary>Lets a copy of an item write back as the original would (verbatim while unchanged since the read).</summary>
+    internal static void CopySnapshot(object original, object copy)
+    {
+        if (Snapshots.TryGetValue(original, out var snap)) Snapshots.AddOrUpdate(copy, snap);
+    }
+
     public static void SerializeToFile(Schematic schematic, string path) =>
         File.WriteAllText(path, Serialize(schematic), new UTF8Encoding(false));
 
@@ -44,40 +71,31 @@ public static class KicadSchSerializer
     {
         var sb = new StringBuilder("(kicad_sch\n");
         void Emit(string text) => sb.Append('\t').Append(text.Trim()).Append('\n');
-        var headers = sch.FileOrderedItems.OfType<UnknownSExprNode>().ToList();
-        if (headers.Count == 0)
+        bool fromFile = sch.LeadingTokens.Count + sch.TrailingTokens.Count > 0;
+        if (fromFile)
+        {
+            foreach (var header in sch.LeadingTokens) Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
+        }
+        else
         {
             foreach (var keyword in new[] { "version", "generator", "generator_version", "uuid", "paper", "title_block", "lib_symbols" })
                 if (HeaderText(sch, keyword) is { Length: > 0 } text) Emit(text);
         }
-        var live = new HashSet<object>(sch.AllItems(), ReferenceEqualityComparer.Instance);
-        var written = new HashSet<object>(ReferenceEqualityComparer.Instance);
-        var trailing = new List<UnknownSExprNode>();
-        foreach (var entry in sch.FileOrderedItems)
-        {
-            if (entry is UnknownSExprNode header)
-            {
-                var keyword = KeywordOf(header.RawText);
-                // Sections that follow the items in KiCad's order wait until new items are written.
-                if (keyword is "sheet_instances" or "symbol_instances" or "embedded_fonts")
-                {
-                    trailing.Add(header);
-                    continue;
-                }
-                Emit(HeaderOrRaw(sch, header, keyword));
-                continue;
-            }
-            if (live.Contains(entry) && written.Add(entry)) Emit(SerializeItem(sch, (SchematicItem)entry));
-        }
+        var live = new HashSet<SchematicItem>(sch.AllItems(), ReferenceEqualityComparer.Instance);
+        var written = new HashSet<SchematicItem>(ReferenceEqualityComparer.Instance);
+        foreach (var item in sch.FileOrderedItems)
+            if (live.Contains(item) && written.Add(item)) Emit(SerializeItem(sch, item));
         foreach (var item in sch.AllItems())
             if (written.Add(item)) Emit(SerializeItem(sch, item));
-        if (headers.Count == 0)
+        if (fromFile)
+        {
+            foreach (var header in sch.TrailingTokens) Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
+        }
+        else
         {
             foreach (var keyword in new[] { "sheet_instances", "symbol_instances", "embedded_fonts" })
                 if (HeaderText(sch, keyword) is { Length: > 0 } text) Emit(text);
         }
-        foreach (var header in trailing)
-            Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
         return sb.Append(")\n").ToString();
     }
 
@@ -88,13 +106,21 @@ public static class KicadSchSerializer
         return Snapshots.TryGetValue(header, out var snap) && snap.Generated == generated ? snap.Raw : generated;
     }
 
-    /// <summary>One item as written in the sheet: its source text when unchanged, else from the model.</summary>
+    /// <summary>
+    /// One item as written in the sheet: its source text when unchanged, else from the model with
+    /// the source tokens the model does not hold.
+    /// </summary>
     public static string SerializeItem(Schematic schematic, SchematicItem item)
     {
         var generated = Generate(item);
         if (Snapshots.TryGetValue(item, out var snap) && snap.Generated == generated) return snap.Raw;
-        return generated ?? item.RawSExpr ?? "";
+        return generated is null ? item.RawSExpr ?? "" : UnmodelledTokens.Merge(generated, item.RawSExpr, Modelled);
     }
+
+    /// <summary>Keywords the item generators write themselves.</summary>
+    static readonly HashSet<string> Modelled = ["lib_id", "lib_name", "at", "mirror", "unit", "body_style", "convert", "in_bom",
+        "on_board", "dnp", "uuid", "property", "pin", "instances", "pts", "stroke", "size", "diameter", "color", "shape",
+        "effects", "start", "end", "center", "radius", "fill"];
 
     /// <summary>A symbol definition, <c>(symbol "Lib:Name" ...)</c>: its source text when unchanged, else from the model.</summary>
     public static string SerializeLibSymbolDefinition(LibSymbol definition)
@@ -121,7 +147,7 @@ public static class KicadSchSerializer
         "paper" => $"(paper {Q(sch.Paper)}{(sch.IsPortraitPaper ? " portrait" : "")})",
         "title_block" => sch.Title is null && sch.Date is null && sch.Revision is null && sch.Company is null ? ""
             : "(title_block" + Opt("title", sch.Title) + Opt("date", sch.Date) + Opt("rev", sch.Revision) + Opt("company", sch.Company) + ")",
-        "lib_symbols" => "(lib_symbols" + string.Concat(sch.LibSymbols.Select(d => "\n\t\t" + SerializeLibSymbolDefinition(d))) + (sch.LibSymbols.Count > 0 ? "\n\t)" : ")"),
+        "lib_symbols" => "(lib_symbols" + string.Concat(sch.LibSymbols.Values.Select(d => "\n\t\t" + SerializeLibSymbolDefinition(d))) + (sch.LibSymbols.Count > 0 ? "\n\t)" : ")"),
         "sheet_instances" => "(sheet_instances" + string.Concat((sch.SheetInstances.Count > 0 ? sch.SheetInstances : [new SchSheetInstance { Path = "/", Page = "1" }])
             .Select(i => $" (path {Q(i.Path)} (page {Q(i.Page)}))")) + ")",
         "symbol_instances" => sch.SymbolInstances.Count == 0 ? "" : "(symbol_instances" + string.Concat(sch.SymbolInstances
@@ -151,7 +177,7 @@ public static class KicadSchSerializer
     };
 
     static string LabelText(string keyword, SchLabelBase l, LabelShape? shape) =>
-        $"({keyword} {Q(l.Name)}{(shape is { } s ? $" (shape {ShapeToken(s)})" : "")} (at {Xy(l.Position)} {Num(l.Orientation)}) (effects (font (size {Mm(l.TextHeight)} {Mm(l.TextWidth)})){Justify(l.JustifyH, l.JustifyV, false)}){Uuid(l)})";
+        $"({keyword} {Q(l.Name)}{(shape is { } s ? $" (shape {ShapeToken(s)})" : "")} (at {Xy(l.Position)} {Num(l.Orientation)}) (effects (font (size {Mm(l.TextHeight)} {Mm(l.TextWidth)}){(l.Thickness is { } t ? $" (thickness {Mm(t)})" : "")}{(l.IsBold ? " (bold yes)" : "")}{(l.IsItalic ? " (italic yes)" : "")}){Justify(l.JustifyH, l.JustifyV, l.IsMirrored)}){Uuid(l)})";
 
     static string ShapeText(SchShape s) => s.ShapeType switch
     {

@@ -71,13 +71,13 @@ public static class ConnectivityBuilder
                     parent.TryAdd(zone, zone);
                     foreach (var anchor in anchors)
                         foreach (var (layer, polygons) in zone.FilledPolygons)
-                            if (anchor.Layers.Contains(layer) && polygons.Any(poly => InsidePolygon(anchor.At, poly)))
+                            if (anchor.Layers.Contains(layer) && polygons.Any(poly => CopperPourConnectHelper.PointInPolygon(anchor.At, poly)))
                                 Union(anchor.Item, zone);
                 }
             }
 
             var clusters = parent.Keys.GroupBy(Find, ReferenceEqualityComparer.Instance)
-                .Select(g => new CopperCluster(net, g.ToList())).ToList();
+                .Select(g => new CopperCluster(g.ToList())).ToList();
             state.Clusters.AddRange(clusters);
             if (clusters.Count < 2) continue;
 
@@ -147,22 +147,10 @@ public static class ConnectivityBuilder
                 return Math.Abs(local.X) <= hx + halfWidth && Math.Abs(local.Y) <= hy + halfWidth;
         }
     }
-
-    internal static bool InsidePolygon(Vector2L p, IReadOnlyList<Vector2L> poly)
-    {
-        bool inside = false;
-        for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-        {
-            if ((poly[i].Y > p.Y) != (poly[j].Y > p.Y)
-                && p.X < (double)(poly[j].X - poly[i].X) * (p.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
-                inside = !inside;
-        }
-        return inside;
-    }
 }
 
 /// <summary>Copper of one net found touching: pads, tracks, arcs, vias and zones.</summary>
-public sealed record CopperCluster(int NetCode, IReadOnlyList<BoardItem> Items);
+public sealed record CopperCluster(IReadOnlyList<BoardItem> Items);
 
 /// <summary>A missing link of a net, from a point of one cluster to the nearest point of another.</summary>
 public sealed record RatsnestLine(int NetCode, Vector2L Start, Vector2L End, CopperCluster ClusterA, CopperCluster ClusterB);
