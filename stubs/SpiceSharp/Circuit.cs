@@ -27,8 +27,6 @@ public class Circuit : IEnumerable<IEntity>
         }
     }
 
-    public int Count => _entities.Count;
-
     public bool TryGetEntity(string name, out IEntity entity) => _byName.TryGetValue(name, out entity!);
 
     public IEnumerator<IEntity> GetEnumerator() => _entities.GetEnumerator();

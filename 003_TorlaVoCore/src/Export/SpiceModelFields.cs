@@ -3,26 +3,22 @@ using TorlaVo.Core.Model.Schematic;
 namespace TorlaVo.Core.Export;
 
 /// <summary>
-/// A symbol's KiCad simulation fields: <c>Sim.Device</c>, <c>Sim.Type</c>, <c>Sim.Name</c>,
-/// <c>Sim.Library</c>, <c>Sim.Pins</c>, <c>Sim.Params</c>, <c>Sim.Enable</c>, or their legacy forms
-/// <c>Spice_Primitive</c>, <c>Spice_Model</c>, <c>Spice_Lib_File</c>, <c>Spice_Node_Sequence</c>,
-/// <c>Spice_Netlist_Enabled</c>.
+/// The KiCad simulation fields of a symbol that choose its SPICE card: <c>Sim.Device</c>,
+/// <c>Sim.Name</c>, <c>Sim.Pins</c>, <c>Sim.Enable</c>, or their legacy forms <c>Spice_Primitive</c>,
+/// <c>Spice_Model</c>, <c>Spice_Node_Sequence</c>, <c>Spice_Netlist_Enabled</c>.
 /// </summary>
 public sealed class SpiceModelFields
 {
     public string? Device { get; private init; }
-    public string? Type { get; private init; }
 
     /// <summary>The model (or subcircuit) name the part simulates as.</summary>
     public string? Model { get; private init; }
-    public string? Library { get; private init; }
 
     /// <summary><c>Sim.Pins</c>: "symbol-pin=model-pin" pairs.</summary>
     public string? Pins { get; private init; }
 
     /// <summary><c>Spice_Node_Sequence</c>: the symbol pin numbers in node order.</summary>
     public string? NodeSequence { get; private init; }
-    public string? Params { get; private init; }
 
     /// <summary>The part is switched off for simulation (<c>Sim.Enable</c> 0, <c>Spice_Netlist_Enabled</c> N).</summary>
     public bool ExcludeFromSim { get; private init; }
@@ -55,12 +51,9 @@ public sealed class SpiceModelFields
         return new SpiceModelFields
         {
             Device = Field("Sim.Device", "Spice_Primitive"),
-            Type = Field("Sim.Type"),
             Model = Field("Sim.Name", "Spice_Model"),
-            Library = Field("Sim.Library", "Spice_Lib_File"),
             Pins = Field("Sim.Pins"),
             NodeSequence = Field("Spice_Node_Sequence"),
-            Params = Field("Sim.Params"),
             ExcludeFromSim = enable is "0" or "N" or "n" || string.Equals(enable, "false", StringComparison.OrdinalIgnoreCase),
             HasAny = symbol.Fields.Any(f => f.Name.StartsWith("Sim.", StringComparison.OrdinalIgnoreCase)
                 || f.Name.StartsWith("Spice_", StringComparison.OrdinalIgnoreCase)),
