@@ -10,6 +10,8 @@ namespace TorlaVo.Core.Drc;
 /// </summary>
 public sealed class DrcEngine(IReadOnlyList<IDrcRule> rules)
 {
+    public IReadOnlyList<IDrcRule> Rules { get; } = rules;
+
     /// <summary>Rules checking connectivity alone; the only ones run in ConnectivityOnly mode.</summary>
     static readonly HashSet<string> ConnectivityRules = [UnconnectedItemsRule.RuleId, DanglingTrackRule.RuleId, DanglingViaRule.RuleId];
 
@@ -26,7 +28,7 @@ public sealed class DrcEngine(IReadOnlyList<IDrcRule> rules)
     {
         if (settings.RefillZonesBeforeCheck) ZoneFiller.FillAllZones(board);
         var violations = new List<DrcViolation>();
-        foreach (var rule in rules)
+        foreach (var rule in Rules)
         {
             if (settings.Mode == DrcMode.ConnectivityOnly && !ConnectivityRules.Contains(rule.Id)) continue;
             var severity = settings.SeverityOverrides.TryGetValue(rule.Id, out var chosen) ? chosen : rule.DefaultSeverity;

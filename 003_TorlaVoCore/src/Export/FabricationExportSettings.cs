@@ -59,7 +59,7 @@ public sealed class FabricationExportSettings
 }
 
 /// <summary>Gerber X2 project attributes: project name and id, revision, and the id shared by files of the same coordinates.</summary>
-public sealed record GerberProjectIdentity(string ProjectName, string ProjectId, string Revision, string SameCoordinatesId);
+public sealed record GerberProjectIdentity(string Name, string ProjectId, string Revision, string SameCoordinatesId);
 
 /// <summary>Gerber number format: 4.6 mm, 4 or 6 decimal places, or integer nanometres.</summary>
 public enum GerberCoordinateFormat

@@ -96,7 +96,7 @@ public sealed partial class KicadPcbParser
                     item = fp;
                     break;
                 case "segment":
-                    var track = ParseSegment(node, ResolveNet);
+                    var track = ParseSegment(node, text, ResolveNet);
                     board.Tracks.Add(track);
                     item = track;
                     break;
@@ -329,7 +329,7 @@ public sealed partial class KicadPcbParser
         return layer;
     }
 
-    static Track ParseSegment(SExprNode node, Func<string, int> resolveNet)
+    static Track ParseSegment(SExprNode node, string sourceText, Func<string, int> resolveNet)
     {
         var track = new Track();
         foreach (var child in node.Children.Where(c => c.IsList))
@@ -349,6 +349,7 @@ public sealed partial class KicadPcbParser
                 case "solder_mask_margin": track.SolderMaskMargin = ParseMmToIu(child); break;
                 case "uuid":
                 case "tstamp": track.Id = ParseUuid(child); break;
+                default: track.UnknownTokens.Add(MakeUnknownStatic(child, sourceText)); break;
             }
         }
         if (node.Children.Any(c => c.Value == "locked")) track.IsLocked = true;

@@ -38,10 +38,13 @@ public sealed class Shape : LayeredBoardItem
         AbsolutePolyPoints = AbsolutePolyPoints.Select(Place).ToList();
     }
 
-    /// <summary>Start and end relative to a footprint at <paramref name="position"/>/<paramref name="orientation"/>.</summary>
-    public ShapeLocalGeometry LocalGeometry(Vector2L position, Angle orientation) => new(
-        Vector2L.Rotate(AbsoluteStart - position, -orientation.Degrees),
-        Vector2L.Rotate(AbsoluteEnd - position, -orientation.Degrees));
+    /// <summary>The shape's points relative to a footprint at <paramref name="position"/>/<paramref name="orientation"/>.</summary>
+    public ShapeLocalGeometry LocalGeometry(Vector2L position, Angle orientation)
+    {
+        Vector2L Local(Vector2L p) => Vector2L.Rotate(p - position, -orientation.Degrees);
+        return new(Local(AbsoluteStart), Local(AbsoluteEnd), Local(AbsoluteMid), Local(AbsoluteCenter),
+            AbsolutePolyPoints.Select(Local).ToList());
+    }
 
     public Shape Clone()
     {
@@ -52,5 +55,5 @@ public sealed class Shape : LayeredBoardItem
     }
 }
 
-/// <summary>A shape's end points in footprint-local coordinates.</summary>
-public readonly record struct ShapeLocalGeometry(Vector2L Start, Vector2L End);
+/// <summary>A shape's points in footprint-local coordinates.</summary>
+public sealed record ShapeLocalGeometry(Vector2L Start, Vector2L End, Vector2L Mid, Vector2L Center, IReadOnlyList<Vector2L> PolyPoints);

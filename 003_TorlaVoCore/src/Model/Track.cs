@@ -17,6 +17,8 @@ public sealed class Track : LayeredBoardItem
     /// <summary>The net code read from the file before any renumbering.</summary>
     public int? SourceNetCode { get; set; }
     public long? SolderMaskMargin { get; set; }
+    /// <summary>Source tokens of the segment the model does not interpret.</summary>
+    public List<UnknownSExprNode> UnknownTokens { get; } = [];
 }
 
 /// <summary>

@@ -153,13 +153,36 @@ public static class ConnectivityBuilder
 public sealed record CopperCluster(IReadOnlyList<BoardItem> Items);
 
 /// <summary>A missing link of a net, from a point of one cluster to the nearest point of another.</summary>
-public sealed record RatsnestLine(int NetCode, Vector2L Start, Vector2L End, CopperCluster ClusterA, CopperCluster ClusterB);
+public sealed record RatsnestLine(int NetCode, Vector2L Start, Vector2L End, CopperCluster ClusterA, CopperCluster ClusterB)
+{
+    public double Distance => Start.DistanceTo(End);
+}
 
 /// <summary>The clusters of every net and the ratsnest lines still to route.</summary>
 public class ConnectivityGraph
 {
     public List<CopperCluster> Clusters { get; } = [];
     public List<RatsnestLine> RatsnestLines { get; } = [];
+
+    /// <summary>The clusters of one net.</summary>
+    public IReadOnlyList<CopperCluster> GetClusters(int netCode) =>
+        Clusters.Where(c => c.Items.Count > 0 && NetOf(c.Items[0]) == netCode).ToList();
+
+    /// <summary>The cluster holding <paramref name="item"/>, or null when it is on no net.</summary>
+    public CopperCluster? FindClusterContaining(BoardItem item) =>
+        Clusters.FirstOrDefault(c => c.Items.Any(i => ReferenceEquals(i, item)));
+
+    public IReadOnlyList<RatsnestLine> GetRatsnestLines(int netCode) => RatsnestLines.Where(l => l.NetCode == netCode).ToList();
+
+    static int NetOf(BoardItem item) => item switch
+    {
+        Pad p => p.NetCode,
+        Track t => t.NetCode,
+        TrackArc a => a.NetCode,
+        Via v => v.NetCode,
+        Zone z => z.NetCode,
+        _ => 0,
+    };
 }
 
 /// <summary>A board's connectivity as built, with the tolerance and zone setting it was built with.</summary>
