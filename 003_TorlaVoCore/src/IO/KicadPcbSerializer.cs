@@ -306,7 +306,7 @@ public static class KicadPcbSerializer
 
     static string ZoneText(Zone z)
     {
-        var sb = new StringBuilder($"(zone (net {N(z.NetCode)})");
+        var sb = new StringBuilder($"(zone (net {N(z.NetCode)}) (net_name {Q(s_nets?.GetByCode(z.NetCode)?.Name ?? "")})");
         var layers = z.Layers.ToList();
         sb.Append(layers.Count == 1 ? $" (layer {Q(Layer(layers[0]))})" : $" (layers {string.Join(' ', layers.Select(l => Q(Layer(l))))})");
         sb.Append($" (uuid {Q(z.Id)})");
