@@ -258,6 +258,17 @@ public static class KicadSchParser
                 sub.Pins.Add(pin);
                 continue;
             }
+            if (child.Keyword == "text")
+            {
+                sub.Texts.Add(new LibSymbolText(S(child, 1), At(child), AtAngle(child), SExprWriter.Write(child)));
+                continue;
+            }
+            if (child.Keyword == "text_box")
+            {
+                var (boxStart, boxEnd) = StartEnd(child);
+                sub.TextBoxes.Add(new LibSymbolTextBox(S(child, 1), boxStart, boxEnd, SExprWriter.Write(child)));
+                continue;
+            }
             var shape = child.Keyword switch
             {
                 "rectangle" => SchShapeType.Rectangle,

@@ -126,8 +126,13 @@ public static class KicadSchSerializer
     public static string SerializeLibSymbolDefinition(LibSymbol definition)
     {
         var generated = LibSymbolText(definition, "\t");
-        return Snapshots.TryGetValue(definition, out var snap) && snap.Generated == generated ? snap.Raw : generated;
+        return Snapshots.TryGetValue(definition, out var snap) && snap.Generated == generated
+            ? snap.Raw
+            : UnmodelledTokens.Merge(generated, definition.RawSExpr, LibModelled);
     }
+
+    /// <summary>Keywords the symbol definition generator writes itself.</summary>
+    static readonly HashSet<string> LibModelled = ["extends", "power", "in_bom", "on_board", "property", "symbol"];
 
     static string KeywordOf(string raw)
     {
@@ -238,6 +243,8 @@ public static class KicadSchSerializer
         {
             sb.Append($"{inner}(symbol {Q(sub.Name)}");
             foreach (var g in sub.Graphics) sb.Append(inner).Append('\t').Append(GraphicText(g));
+            foreach (var t in sub.Texts) sb.Append(inner).Append('\t').Append(t.RawSExpr);
+            foreach (var t in sub.TextBoxes) sb.Append(inner).Append('\t').Append(t.RawSExpr);
             foreach (var p in sub.Pins)
                 sb.Append(inner).Append('\t').Append($"(pin {PinTypeToken(p.ElectricalType)} {PinShapeToken(p.GraphicShape)} (at {Xy(p.Position)} {Num(p.Orientation)}) (length {Mm(p.Length)}){(p.IsHidden ? " (hide yes)" : "")} (name {Q(p.Name)} (effects (font (size {Mm(p.NameTextSize)} {Mm(p.NameTextSize)})))) (number {Q(p.Number)} (effects (font (size {Mm(p.NumberTextSize)} {Mm(p.NumberTextSize)})))))");
             sb.Append(inner).Append(')');

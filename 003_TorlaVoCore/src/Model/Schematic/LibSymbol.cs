@@ -35,7 +35,15 @@ public sealed class LibSubSymbol
     public int BodyStyle { get; set; } = 1;
     public List<LibSymbolGraphic> Graphics { get; } = [];
     public List<LibSymbolPin> Pins { get; } = [];
+    public List<LibSymbolText> Texts { get; } = [];
+    public List<LibSymbolTextBox> TextBoxes { get; } = [];
 }
+
+/// <summary>A text drawn as part of a symbol body, kept with its source text.</summary>
+public sealed record LibSymbolText(string Value, Vector2L Position, double Orientation, string RawSExpr);
+
+/// <summary>A text box drawn as part of a symbol body, kept with its source text.</summary>
+public sealed record LibSymbolTextBox(string Value, Vector2L Start, Vector2L End, string RawSExpr);
 
 /// <summary>A symbol pin: connection point Position, direction Orientation (degrees), Length.</summary>
 public sealed class LibSymbolPin
