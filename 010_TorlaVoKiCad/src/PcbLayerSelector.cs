@@ -24,7 +24,7 @@ public sealed class PcbLayerSelector : UserControl
 		var layers = new StackPanel { Spacing = 2 };
 		// Copper layers come first, in enum order, except that Bottom sorts as 64 so it lands
 		// after the other copper layers.
-		foreach (var layer in Enum.GetValues<LayerId>().OrderBy(l => !l.IsCopperLayer()).ThenBy(l => l is LayerId.Bottom ? 64 : (int)l))
+		foreach (var layer in Enum.GetValues<LayerId>().OrderBy(l => !l.IsCopperLayer()).ThenBy(l => l is LayerId.BCu ? 64 : (int)l))
 		{
 			var name = LayerNameMap.GetLayerName(layer) ?? layer.ToString();
 			var visible = new CheckBox { Name = "Layer" + layer, Content = name, Tag = layer, IsChecked = viewer.IsLayerVisible(layer), HorizontalAlignment = HorizontalAlignment.Stretch };
