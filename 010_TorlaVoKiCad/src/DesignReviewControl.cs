@@ -6,7 +6,6 @@ using TorlaVo.Core.Geometry;
 using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Layers;
 using TorlaVo.KiCad.Engineering;
-using TorlaVo.Simulation;
 
 namespace TorlaVo.KiCad;
 
@@ -16,7 +15,7 @@ namespace TorlaVo.KiCad;
 /// are picked with a click; findings, pins, nets, checklist issues and proposed pin changes are
 /// highlighted and framed. Coordinates are KiCad nanometres.
 /// </summary>
-public sealed class DesignReviewControl : Control
+public sealed partial class DesignReviewControl : Control
 {
     private const long HeavyBoardItems = 20_000;
     private readonly Dictionary<LayerId, bool> _layers = [];
@@ -143,19 +142,6 @@ public sealed class DesignReviewControl : Control
         if (component is not null) SelectedComponent = component;
         if (review.FocusBounds is { } bounds) FrameBox(bounds); else InvalidateVisual();
         return true;
-    }
-
-    /// <summary>Marks the changed pins of a proposal when this view shows the matching snapshot; false when none can be shown.</summary>
-    public bool ShowProposalPinChanges(IReadOnlyList<ProposalPinElectricalTypeChange> changes, ProposalPinElectricalTypeChange selected,
-        string contentHash, bool after, Box2L? bounds)
-    {
-        _markers.Clear();
-        if (_snapshot?.ContentHash != contentHash) { InvalidateVisual(); return false; }
-        var selectedPin = after ? selected.AfterPinPosition : selected.BeforePinPosition;
-        foreach (var change in changes)
-            if ((after ? change.AfterPinPosition : change.BeforePinPosition) is { } pin) _markers.Add(pin);
-        if (bounds is { } box) FrameBox(box); else InvalidateVisual();
-        return selectedPin is not null;
     }
 
     public void ClearCourtyardHighlight() { _highlightedItems.Clear(); InvalidateVisual(); }
