@@ -882,7 +882,7 @@ public sealed class CompanionAiSession
         var step = _activeStep.Value;
         if (step is not null)
         {
-            await RecordActivityAsync(step.Value with { Status = "waiting", Summary = "Waiting for external tool approval" }, cancellationToken);
+            await RecordActivityAsync(step with { Status = "waiting", Summary = "Waiting for external tool approval" }, cancellationToken);
         }
         try { return await _externalApprovals.RequestAsync(invocation, cancellationToken); }
         finally
@@ -892,7 +892,7 @@ public sealed class CompanionAiSession
             // from the tool filter describes the outcome instead.
             if (step is not null && !cancellationToken.IsCancellationRequested)
             {
-                await RecordActivityAsync(step.Value with { Status = "running", Summary = "Continuing external tool request" }, cancellationToken);
+                await RecordActivityAsync(step with { Status = "running", Summary = "Continuing external tool request" }, cancellationToken);
             }
         }
     }

@@ -18,6 +18,10 @@ public sealed class VerifiedLibraryPackage
     internal LibraryCadNode Symbol { get; }
     /// <summary>The footprint, or null for a non-physical component that ships none.</summary>
     internal LibraryCadNode? Footprint { get; }
+    /// <summary>The KiCad text of the package's symbol definition, as verified.</summary>
+    public string SymbolDefinitionText => Symbol.Raw;
+    /// <summary>The KiCad text of the package's footprint (.kicad_mod), or null when it ships none.</summary>
+    public string? FootprintDefinitionText => Footprint?.Raw;
     /// <summary>The verified bytes of every asset, by asset id, for installation.</summary>
     internal IReadOnlyDictionary<Guid, byte[]> AssetContent { get; }
 

@@ -16,6 +16,12 @@ public sealed record DesignProposal(
   EngineeringAnalysis BeforeAnalysis,
   EngineeringAnalysis AfterAnalysis)
 {
+  /// <summary>
+  /// Saved documents the proposal was derived from besides its own (a footprint link reads the
+  /// schematic); a change to any of them makes the proposal stale.
+  /// </summary>
+  public IReadOnlyList<DesignSnapshot> Dependencies { get; init; } = [];
+
   /// <summary>Bytes held in memory for this proposal (both captured documents).</summary>
   public long CapturedByteCount => Before.ContentByteCount + After.ContentByteCount;
 }

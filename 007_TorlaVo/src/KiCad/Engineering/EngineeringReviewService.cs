@@ -15,7 +15,7 @@ namespace TorlaVo.KiCad.Engineering;
 /// PCB, ERC and schematic DQA for one schematic sheet. Checks run on a fresh copy read from the
 /// captured bytes, so a snapshot is never changed.
 /// </summary>
-public sealed class EngineeringReviewService
+public sealed partial class EngineeringReviewService
 {
   private const string BoardScope = "TorlaVo DRC and DQA over this saved PCB as filed (zones are not refilled). Not KiCad's native DRC, "
     + "not schematic parity and not fabrication approval; run verify_native for KiCad's own checks.";
