@@ -204,8 +204,10 @@ public sealed partial class KicadPcbParser
                     break;
             }
             board.FileOrderedItems.Add(item);
-            if (item is not UnknownSExprNode)
-                KicadPcbSerializer.Remember(item, RawOf(node, text), board.Nets);
+            if (item is UnknownSExprNode) continue;
+            var raw = RawOf(node, text);
+            if (item is LayeredBoardItem placed) placed.RawSExpr ??= raw;
+            KicadPcbSerializer.Remember(item, raw, board.Nets);
         }
         return board;
     }
@@ -484,6 +486,7 @@ public sealed partial class KicadPcbParser
                     }
                     break;
                 case "min_thickness": zone.MinThickness = ParseMmToIu(child); break;
+                case "attr": zone.IsTeardrop = child.FindChild("teardrop") is not null; break;
                 case "keepout":
                     zone.IsRuleArea = true;
                     bool NotAllowed(string what) => child.FindChild(what) is { } k && GetString(k, 1) == "not_allowed";
