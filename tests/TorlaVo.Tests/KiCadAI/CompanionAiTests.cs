@@ -10,7 +10,10 @@ using Microsoft.SemanticKernel.Connectors.OpenAI;
 using TorlaVo.AI.Configuration;
 using TorlaVo.AI.Gateway;
 using TorlaVo.KiCad.AI;
+using TorlaVo.KiCad.Core;
 using TorlaVo.KiCad.Core.Checklists;
+using TorlaVo.KiCad.Core.Companion;
+using TorlaVo.KiCad.Engineering;
 using Xunit;
 
 namespace TorlaVo.Tests.KiCadAI;
@@ -145,5 +148,32 @@ public class CompanionAiTests
         Assert.Equal(footprint, Assert.Single(evidence.Targets).FootprintUuid);
         Assert.Equal("needs_information", refused.Outcome);
         Assert.StartsWith("AI returned an invalid pass result.", refused.Summary);
+    }
+
+    [Fact]
+    public async Task Tool_router_prepares_an_edit_under_review_access_and_refuses_it_under_read_only()
+    {
+        var root = Directory.CreateTempSubdirectory("torlavo-router-").FullName;
+        var tasks = new CompanionTaskStore(Path.Combine(root, "store"));
+        var task = await tasks.CreateDesignAsync(new NewDesignTaskRequest("Router", root, "demo"));
+        var router = new CompanionToolRouter(tasks, new EngineeringReviewService());
+        using var edit = JsonDocument.Parse("""
+            {"document":"schematic","edits":[{"operation":"add_wire","arguments":{"x1Mm":10,"y1Mm":10,"x2Mm":30,"y2Mm":10}}]}
+            """);
+        var schematic = Path.ChangeExtension(task.ProjectPath!, ".kicad_sch");
+        var saved = await File.ReadAllBytesAsync(schematic);
+
+        var prepared = JsonNode.Parse(await router.ExecuteAsync(task.Id, "propose_edits", edit.RootElement))!;
+        await tasks.UpdateAsync(task.Id, record => record with { AccessMode = CompanionAccessMode.ReadOnly, AccessRevision = record.AccessRevision + 1 }, CancellationToken.None);
+        var refused = await Assert.ThrowsAsync<PluginException>(() => router.ExecuteAsync(task.Id, "propose_edits", edit.RootElement));
+        var inspected = JsonNode.Parse(await router.ExecuteAsync(task.Id, "inspect", JsonDocument.Parse("""{"document":"schematic","kind":"wire"}""").RootElement))!;
+
+        Assert.Equal("awaiting_user_review", prepared["Status"]!.GetValue<string>());
+        Assert.Single(router.GetProposals(task.Id));
+        Assert.Contains("Read only", refused.Message);
+        Assert.Single(router.GetProposals(task.Id));
+        // Nothing was written: the saved sheet still has the bytes it had and no wire.
+        Assert.Equal(saved, await File.ReadAllBytesAsync(schematic));
+        Assert.Equal(0, inspected["total"]!.GetValue<int>());
     }
 }
