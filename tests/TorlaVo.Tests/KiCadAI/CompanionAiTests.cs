@@ -1,9 +1,14 @@
 using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.SemanticKernel;
 using Microsoft.SemanticKernel.ChatCompletion;
 using Microsoft.SemanticKernel.Connectors.OpenAI;
@@ -175,5 +180,76 @@ public class CompanionAiTests
         // Nothing was written: the saved sheet still has the bytes it had and no wire.
         Assert.Equal(saved, await File.ReadAllBytesAsync(schematic));
         Assert.Equal(0, inspected["total"]!.GetValue<int>());
+    }
+
+    /// <summary>
+    /// A chat turn of the Companion: the session accepts only an https endpoint, so the
+    /// OpenAI-compatible server here is Kestrel on loopback with a self-signed certificate that
+    /// .NET trusts (current-user root store) for the test's duration. The server streams back the
+    /// last line of the user message and the offered tool count.
+    /// </summary>
+    [Fact]
+    public async Task Chat_turn_through_the_companion_session_reaches_the_endpoint_and_streams_the_answer_back()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Add(new X509Certificate2(certificate.Export(X509ContentType.Cert)));
+        var seen = new List<(string? Auth, JsonObject Body)>();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0, listen => listen.UseHttps(certificate)));
+        await using var app = builder.Build();
+        app.MapPost("/v1/chat/completions", async (HttpContext context) =>
+        {
+            var body = (await JsonNode.ParseAsync(context.Request.Body))!.AsObject();
+            lock (seen) seen.Add((context.Request.Headers.Authorization.ToString(), body));
+            var last = body["messages"]!.AsArray().Last(m => m!["role"]!.GetValue<string>() == "user")!["content"]!;
+            var text = last is JsonArray parts ? parts[0]!["text"]!.GetValue<string>() : last.GetValue<string>();
+            var answer = $"{body["tools"]?.AsArray().Count ?? 0} tools; you asked: {text.Trim().Split('\n')[^1]}";
+            context.Response.ContentType = "text/event-stream";
+            foreach (var (delta, finish) in new[] { (answer[..5], (string?)null), (answer[5..], null), ("", "stop") })
+            {
+                var chunk = new JsonObject
+                {
+                    ["id"] = "c1", ["object"] = "chat.completion.chunk", ["created"] = 1, ["model"] = body["model"]!.GetValue<string>(),
+                    ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = delta.Length == 0 ? new JsonObject() : new JsonObject { ["role"] = "assistant", ["content"] = delta }, ["finish_reason"] = finish }),
+                };
+                await context.Response.WriteAsync($"data: {chunk.ToJsonString()}\n\n");
+            }
+            await context.Response.WriteAsync("data: [DONE]\n\n");
+        });
+        try
+        {
+            await app.StartAsync();
+            var root = Directory.CreateTempSubdirectory("torlavo-chat-").FullName;
+            var tasks = new CompanionTaskStore(Path.Combine(root, "store"));
+            var task = await tasks.CreateDesignAsync(new NewDesignTaskRequest("Chat", root, "demo"));
+            var session = new CompanionAiSession(task.Id, new CompanionToolRouter(tasks, new EngineeringReviewService()), new AiProviderSettings
+            {
+                Provider = AiProviderType.TorlaVoWeb, Endpoint = app.Urls.Single().Replace("localhost", "127.0.0.1") + "/v1", ModelId = "pcb-assist-lite", ApiKey = "key-123",
+            });
+
+            var streamed = new StringBuilder();
+            await foreach (var chunk in session.StreamAsync("check my board", Array.Empty<CompanionAttachment>()))
+                streamed.Append(chunk);
+
+            var sent = Assert.Single(seen);
+            Assert.Equal("Bearer key-123", sent.Auth);
+            Assert.Equal("pcb-assist-lite", sent.Body["model"]!.GetValue<string>());
+            var tools = sent.Body["tools"]!.AsArray().Select(tool => tool!["function"]!["name"]!.GetValue<string>()).ToArray();
+            Assert.Contains("CompanionEngineering-engineering", tools);
+            Assert.Equal($"{tools.Length} tools; you asked: check my board", streamed.ToString());
+            Assert.Contains((await tasks.GetAsync(task.Id)).Events, entry => entry.Message.Contains("check my board"));
+        }
+        finally
+        {
+            roots.Remove(new X509Certificate2(certificate.Export(X509ContentType.Cert)));
+        }
     }
 }
