@@ -91,8 +91,9 @@ public sealed partial class EngineeringReviewService
 
   /// <summary>
   /// Writes an approved proposal: the saved document and every dependency must still hold the
-  /// reviewed bytes. The current bytes are copied to a recovery file beside the document first,
-  /// and the proposed bytes replace the document through a temporary file. Returns the recovery path.
+  /// reviewed bytes. The current bytes are first copied to a recovery file in the Companion's
+  /// private directory (outside the workspace, so Git and the task's saved state never see it),
+  /// then the proposed bytes replace the document through a temporary file. Returns the recovery path.
   /// </summary>
   public async Task<string> SaveProposalAsync(DesignProposal proposal, CancellationToken cancellationToken = default)
   {
@@ -101,9 +102,9 @@ public sealed partial class EngineeringReviewService
     if (Hash(current) != proposal.Before.ContentHash)
       throw new PluginException("The saved document changed after this proposal was prepared. Prepare it again.");
     await EnsureDependenciesAsync(proposal.Dependencies.Select(item => (item.Path, item.ContentHash)), cancellationToken).ConfigureAwait(false);
-    var directory = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(proposal.Path))!, ".torlavo", "recovery");
+    var directory = Path.Combine(Settings.DirectoryPath, "companion", "recovery", Files.Hash(Path.GetFullPath(proposal.Path))[..16]);
     Directory.CreateDirectory(directory);
-    var recovery = Path.Combine(directory, $"{Path.GetFileName(proposal.Path)}.{DateTimeOffset.UtcNow:yyyyMMddTHHmmssfff}.{proposal.Before.ContentHash[..12]}");
+    var recovery = Path.Combine(directory, $"{DateTimeOffset.UtcNow:yyyyMMddTHHmmssfff}.{proposal.Before.ContentHash[..12]}.{Path.GetFileName(proposal.Path)}");
     await File.WriteAllBytesAsync(recovery, current, cancellationToken).ConfigureAwait(false);
     var temporary = proposal.Path + ".torlavo-tmp";
     await File.WriteAllBytesAsync(temporary, proposal.After.GetCapturedBytes(), CancellationToken.None).ConfigureAwait(false);
