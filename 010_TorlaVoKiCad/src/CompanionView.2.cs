@@ -149,7 +149,7 @@ public sealed partial class CompanionView:UserControl, IAsyncDisposable
         if(project!=null)panel.Children.Add(Label(CompanionProjectIdentity.Title(project),12));
         foreach(var kind in CompanionTaskKinds.Available)
         {
-            var choice=UiIcons.Button(kind.DisplayName,kind.Id=="design_review"?UiIcon.History:UiIcon.Tasks);
+            var choice=UiIcons.Button(kind.DisplayName,kind.Id=="design_review"?UiIcon.Analyze:UiIcon.Task);
             choice.Name="TaskKind_"+kind.Id;choice.HorizontalAlignment=HorizontalAlignment.Stretch;
             choice.HorizontalContentAlignment=HorizontalAlignment.Left;choice.Padding=new(12);
             var text=new StackPanel{Spacing=5};
@@ -159,7 +159,7 @@ public sealed partial class CompanionView:UserControl, IAsyncDisposable
                 Text=kind.Description,FontSize=12,TextWrapping=TextWrapping.Wrap,Opacity=.8
             });
             var body=new Grid{ColumnDefinitions=new("Auto,*"),ColumnSpacing=12};
-            body.Children.Add(UiIcons.Icon(kind.Id=="design_review"?UiIcon.History:UiIcon.Tasks));
+            body.Children.Add(UiIcons.Icon(kind.Id=="design_review"?UiIcon.Analyze:UiIcon.Task));
             Grid.SetColumn(text,1);body.Children.Add(text);choice.Content=body;
             choice.Click+=(_,_)=>dialog.Close(kind.Id);panel.Children.Add(choice);
         }

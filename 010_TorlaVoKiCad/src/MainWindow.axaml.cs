@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
         // A pending message such as "Signing in…" takes precedence over the computed state until
         // the next call without an argument.
         string tip = (pending ?? (connected ? "Connected" : "Not connected")) + " · " + profile.DisplayName;
-        Control badge = UiIcons.Icon(connected ? UiIcon.Connected : UiIcon.Account, Avalonia.Media.Brush.Parse(connected ? "#16734D" : "#66716F"), 18);
+        Control badge = UiIcons.Icon(connected ? UiIcon.Link : UiIcon.Unlink, Avalonia.Media.Brush.Parse(connected ? "#16734D" : "#66716F"), 18);
         badge.HorizontalAlignment = HorizontalAlignment.Center;
         _connectionBadge.Content = badge;
         ToolTip.SetTip(_connectionBadge, tip);

@@ -226,7 +226,7 @@ public sealed class ProjectFilesBrowser : UserControl
 		var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 10, Margin = new(6, 8) };
 		// The template can be given a null item, so an empty row is returned instead of failing.
 		if (entry is null) return grid;
-		grid.Children.Add(UiIcons.Icon(entry.IsFolder ? UiIcon.Folder : UiIcon.File));
+		grid.Children.Add(UiIcons.Icon(entry.IsFolder ? UiIcon.Folder : UiIcon.Task));
 		var name = new TextBlock { Text = entry.Name, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
 		Grid.SetColumn(name, 1);
 		grid.Children.Add(name);
