@@ -12,6 +12,7 @@ public readonly record struct Box2L(Vector2L Position, Vector2L Size)
     public long Bottom => Position.Y + Size.Y;
     public long Width => Size.X;
     public long Height => Size.Y;
+    public Vector2L Center => new(Position.X + Size.X / 2, Position.Y + Size.Y / 2);
 
     /// <summary>The box spanning two corners given in any order.</summary>
     public static Box2L FromCorners(Vector2L a, Vector2L b)
