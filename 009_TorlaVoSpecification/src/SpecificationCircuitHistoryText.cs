@@ -9,7 +9,7 @@ namespace TorlaVo.Specification;
 /// <summary>
 /// Separates verbatim circuit request text from machine facts in archived exploration.
 /// </summary>
-internal static class SpecificationCircuitHistoryText
+internal static partial class SpecificationCircuitHistoryText
 {
     internal const int MinimumChunkBytes = 512, MaximumChunkBytes = 4_096, MaximumExpandedBytes = 64 * 1024 * 1024;
     private const int MaximumChunks = 16_384;
