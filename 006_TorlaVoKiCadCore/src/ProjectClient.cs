@@ -15,7 +15,7 @@ public sealed record CloudProjectFileSnapshot(
 /// The account's cloud projects on the connected server: listing, creation, their Git remotes and
 /// the files saved in their releases and drafts.
 /// </summary>
-public sealed class ProjectClient(CloudTransport transport)
+public sealed partial class ProjectClient(CloudTransport transport)
 {
     public string Endpoint => transport.Endpoint;
 
