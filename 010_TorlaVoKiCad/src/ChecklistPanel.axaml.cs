@@ -210,7 +210,7 @@ public sealed partial class ChecklistPanel : UserControl
             _results.SelectedItem = selectedRow.Length == 1 ? selectedRow[0] : null;
         }
         finally { _refreshingResultRows = false; }
-        ShowResult(_results.SelectedItem as CheckResult, select: false);
+        ShowResult(_results.SelectedItem as CheckResult, navigate: false);
         _resultStatus.Text = results.Count == 0 ? "Run the checklist to review findings."
             : $"{results.Count} checks · {results.Count(result => result.HasFinding)} findings · {results.Count(result => result.Outcome == "needs_information")} need information";
         RefreshControls();
@@ -301,7 +301,7 @@ public sealed partial class ChecklistPanel : UserControl
         // is unchanged.
         try { _results.ItemsSource = null; _results.ItemsSource = _boundResults; _results.SelectedItem = selected; }
         finally { _refreshingResultRows = false; }
-        ShowResult(_results.SelectedItem as CheckResult, select: false);
+        ShowResult(_results.SelectedItem as CheckResult, navigate: false);
     }
 
     private void ChangeHeader()

@@ -16,6 +16,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TorlaVo.KiCad.AI;
 using TorlaVo.KiCad.Core;
+using TorlaVo.KiCad.Core.Companion;
 
 namespace TorlaVo.KiCad;
 

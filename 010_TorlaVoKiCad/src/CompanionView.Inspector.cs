@@ -13,6 +13,7 @@ using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Connectivity;
 using TorlaVo.KiCad.Companion;
 using TorlaVo.KiCad.Core;
+using TorlaVo.KiCad.Core.Checklists;
 using TorlaVo.KiCad.Core.Companion;
 using TorlaVo.KiCad.Engineering;
 
@@ -25,7 +26,7 @@ namespace TorlaVo.KiCad
         /// first, then board issue contributors, then a component, then a coordinate or item
         /// anchor, then a net. Each branch ends with exactly one status message and returns.
         /// </summary>
-        private async Task OpenTaskTargetAsync(Guid id, CompanionTaskEvidence? evidence, ChecklistTargetReference target)
+        private async Task OpenTaskTargetAsync(Guid id, CheckEvidence? evidence, CrossProbeTarget target)
         {
             // Only the currently selected task whose checklist panel is open may navigate; a stale
             // click does nothing.

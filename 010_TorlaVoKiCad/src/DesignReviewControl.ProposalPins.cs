@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using TorlaVo.Core.Geometry;
+using TorlaVo.KiCad.Engineering;
 using TorlaVo.Simulation;
 
 namespace TorlaVo.KiCad;
