@@ -185,10 +185,10 @@ public sealed partial class CompanionView:UserControl, IAsyncDisposable
         // is used when the source is blank.
         var initialProject=preferred!=null
             ?choices.FirstOrDefault(choice=>choice.Reference.Kind== CompanionProjectKind.LocalFolder&&
-                PathsEqual(choice.Reference.RepositoryPath,preferred.RepositoryPath))
+                Files.SamePath(choice.Reference.RepositoryPath,preferred.RepositoryPath))
             :string.IsNullOrWhiteSpace(currentSource)?choices.FirstOrDefault()
             :choices.FirstOrDefault(choice=>choice.SourcePath is not null&&
-                PathsEqual(choice.SourcePath,currentSource));
+                Files.SamePath(choice.SourcePath,currentSource));
         var initialSource=preferred==null&&!string.IsNullOrWhiteSpace(currentSource)?currentSource
             :initialProject?.SourcePath;
         var panel=new StackPanel{Margin=new(24),Spacing=10};
@@ -295,7 +295,7 @@ public sealed partial class CompanionView:UserControl, IAsyncDisposable
                 // Typing a path that matches no choice clears the project selection, so a custom
                 // saved design isn't tied to a stale project.
                 project.SelectedItem=choices.FirstOrDefault(choice=>choice.SourcePath is not null&&
-                    source.Text is string text&&PathsEqual(choice.SourcePath,text));
+                    source.Text is string text&&Files.SamePath(choice.SourcePath,text));
             }finally{synchronizingProject=false;}
         };
         branch.PropertyChanged+=(_,e)=>
@@ -331,10 +331,10 @@ public sealed partial class CompanionView:UserControl, IAsyncDisposable
             Foreground=Brushes.DarkRed,IsVisible=false};
         var progress=new ProgressBar{IsIndeterminate=true,Height=3,IsVisible=false};
         var buttons=new WrapPanel();
-        var cancel=UiIcons.Button("Cancel",showBusy:false);
+        var cancel=UiIcons.Button("Cancel",UiIcon.Cancel);
         cancel.Margin=new(0,8,10,0);
         cancel.Click+=(_,_)=>dialog.Close(false);
-        var proceed=UiIcons.Button("Create task",showBusy:false,defaultAction:true);
+        var proceed=UiIcons.Button("Create task",primary:true);proceed.IsDefault=true;
         proceed.Margin=new(0,8,0,0);
         proceed.Click+=async(_,_)=>
         {

@@ -370,7 +370,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
     /// Compared with ordinal string equality, so only this exact kind string counts.
     /// </summary>
     private bool IsDesignReviewTask => _selectedTaskKind == "design_review";
-    private bool IsDockedChecklistReview => CurrentPage == Pages.Conversation && IsDesignReviewTask
+    private bool IsDockedChecklistReview => CurrentPage == CompanionPage.Tasks && IsDesignReviewTask
         && !_reviewChangesOpen && _checklistWindow is null;
 
     private Control BuildReviewTaskHeader()

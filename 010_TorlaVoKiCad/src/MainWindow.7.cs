@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(new TextBlock { Text = "This closes Companion. Save your designs and close all KiCad and Companion windows. The updater waits for them to close before replacing the add-in, and keeps a rollback backup. Your project files, settings and chats are retained. Reopen Companion from KiCad after installation.", TextWrapping = TextWrapping.Wrap });
         var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
         var cancel = UiIcons.Button("Cancel", UiIcon.Cancel);
-        var install = UiIcons.Button("Install update", UiIcon.Download, accent: true);
+        var install = UiIcons.Button("Install update", UiIcon.Download, primary: true);
         cancel.Margin = new Thickness(0, 0, 8, 0);
         // The dialog result is the button pressed. Closing the window any other way yields false,
         // so only Install confirms.
