@@ -15,24 +15,24 @@ public sealed record DesignQuantity : ExtensibleDesignRecord
     public DesignQuantity(
         string quantityKind,
         string unit,
-        decimal? nominal = null,
+        decimal? value = null,
         decimal? tolerance = null,
-        DesignRange? range = null,
+        DesignRange? operatingRange = null,
         IReadOnlyList<ArtifactRef>? provenance = null,
         IReadOnlyDictionary<string, JsonElement>? extensionData = null)
         : base(extensionData)
     {
         QuantityKind = ContractPrimitives.RequireText(quantityKind, nameof(quantityKind));
         Unit = ContractPrimitives.RequireText(unit, nameof(unit));
-        if (nominal is null && range is null) throw new ArgumentException("A quantity needs a nominal value or a range.", nameof(nominal));
-        if (tolerance is not null && (nominal is null || tolerance < 0))
+        if (value is null && operatingRange is null) throw new ArgumentException("A quantity needs a nominal value or a range.", nameof(value));
+        if (tolerance is not null && (value is null || tolerance < 0))
             throw new ArgumentException("A tolerance is non-negative and needs a nominal value.", nameof(tolerance));
         // The range is stated in the quantity's own kind and unit; nothing is converted.
-        if (range is not null && (range.QuantityKind != QuantityKind || range.Unit != Unit))
-            throw new ArgumentException("The range must use the quantity's kind and unit.", nameof(range));
-        Nominal = nominal;
+        if (operatingRange is not null && (operatingRange.QuantityKind != QuantityKind || operatingRange.Unit != Unit))
+            throw new ArgumentException("The range must use the quantity's kind and unit.", nameof(operatingRange));
+        Value = value;
         Tolerance = tolerance;
-        Range = range;
+        OperatingRange = operatingRange;
         Provenance = ContractPrimitives.Freeze(provenance);
     }
 
@@ -40,11 +40,11 @@ public sealed record DesignQuantity : ExtensibleDesignRecord
 
     public string Unit { get; }
 
-    public decimal? Nominal { get; }
+    public decimal? Value { get; }
 
     public decimal? Tolerance { get; }
 
-    public DesignRange? Range { get; }
+    public DesignRange? OperatingRange { get; }
 
     [Serialization.CanonicalCollection(Serialization.CanonicalCollectionSemantics.Set)]
     public IReadOnlyList<ArtifactRef> Provenance { get; }
@@ -53,5 +53,5 @@ public sealed record DesignQuantity : ExtensibleDesignRecord
     public bool IsSupportedForQualification =>
         DesignUnitCatalog.IsSupported(QuantityKind, Unit) &&
         ExtensionData.Count == 0 &&
-        (Range is null || Range.IsSupportedForQualification);
+        (OperatingRange is null || OperatingRange.IsSupportedForQualification);
 }

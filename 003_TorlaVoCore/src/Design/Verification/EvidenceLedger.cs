@@ -65,6 +65,9 @@ public sealed record EvidenceTraceIndex(IReadOnlyDictionary<StableDesignId, IRea
 /// </summary>
 public sealed record EvidenceLedger : ExtensibleDesignRecord
 {
+    public const string V1SchemaId = "torlavo.design.evidence-ledger";
+    public const string V1SchemaVersion = "v1";
+
     [JsonConstructor]
     public EvidenceLedger(
         string schemaId,
@@ -112,6 +115,19 @@ public sealed record EvidenceLedger : ExtensibleDesignRecord
     public IReadOnlyList<GateDecision> GateDecisions { get; }
 
     public EvidenceTraceIndex? EvidenceTraceIndex { get; }
+
+    /// <summary>
+    /// True for the exact v1 schema with no unknown members, whose records, reports and decisions
+    /// all belong to this package revision and whose records and reports are qualifiable.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsSupportedForQualification =>
+        SchemaId == V1SchemaId &&
+        SchemaVersion == V1SchemaVersion &&
+        ExtensionData.Count == 0 &&
+        EvidenceRecords.All(record => record.IsQualifiable && record.PackageId == PackageId && record.PackageRevision == PackageRevision) &&
+        VerificationReports.All(report => report.IsQualifiable && report.PackageId == PackageId && report.PackageRevision == PackageRevision) &&
+        GateDecisions.All(decision => decision.ExtensionData.Count == 0);
 
     /// <summary>
     /// Checks that this ledger is the earlier one with entries appended: same identity and
