@@ -1,0 +1,6 @@
+// Namespaces imported by files that use nothing from them (DesignQuality/Repair/DecouplingPlacementHooks.cs).
+namespace TorlaVo.Core.DesignQuality.Layout { }
+namespace TorlaVo.Core.Graph { }
+namespace TorlaVo.Core.Graph.Evaluation { }
+namespace TorlaVo.Core.Graph.Geometry { }
+namespace TorlaVo.Core.Graph.Nets { }
