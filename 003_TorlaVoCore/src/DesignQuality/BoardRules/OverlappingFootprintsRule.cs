@@ -125,7 +125,7 @@ public sealed class OverlappingFootprintsRule : IBoardQualityRule
         {
             // A through-hole pad is recorded even when it has no copper box, so it still enables
             // pairing across board sides.
-            if (pad.Attribute == PadMountType.ThroughHole)
+            if (pad.Attribute == PadMountType.Pth)
             {
                 hasPth = true;
             }
