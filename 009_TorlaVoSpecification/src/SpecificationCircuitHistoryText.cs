@@ -85,9 +85,9 @@ internal static partial class SpecificationCircuitHistoryText
         {
             if (node?[Name(nameof(SpecificationCircuitExchange.Request))] is not JsonObject request)
                 throw Invalid();
-            yield return (request, Name(nameof(SpecificationCircuitRequest.ContextJson)), 960_000);
-            yield return (request, Name(nameof(SpecificationCircuitRequest.SystemInstruction)), 80_000);
-            if (request[Name(nameof(SpecificationCircuitRequest.ResponseFormat))] is JsonObject format)
+            yield return (request, Name(nameof(SpecificationIntakeRequest.ContextJson)), 960_000);
+            yield return (request, Name(nameof(SpecificationIntakeRequest.SystemInstruction)), 80_000);
+            if (request[Name(nameof(SpecificationIntakeRequest.ResponseFormat))] is JsonObject format)
                 yield return (format, Name(nameof(SpecificationStructuredResponseFormat.Schema)), 8 * 1024 * 1024);
         }
     }

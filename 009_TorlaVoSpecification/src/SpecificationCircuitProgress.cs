@@ -1,0 +1,20 @@
+namespace TorlaVo.Specification;
+
+/// <summary>Interim findings of a circuit run: a summary, the facts read, the model calls made, the research map and the drawings retained.</summary>
+public sealed record SpecificationCircuitProgress(
+    string Summary,
+    IReadOnlyList<SpecificationCircuitFact> Facts,
+    IReadOnlyList<SpecificationCircuitExchange> Exchanges,
+    SpecificationCircuitResearch? Research,
+    IReadOnlyList<SpecificationCircuitVisual>? Visuals)
+{
+    public void Validate()
+    {
+        // More than 96 exchanges is never archived, so it is not shown either.
+        if (Summary is null || Facts is null || Facts.Any(fact => fact is null) ||
+            Exchanges is null || Exchanges.Count > 96 || Exchanges.Any(exchange => exchange is null))
+            throw new InvalidDataException("The circuit progress is invalid.");
+        Research?.Validate();
+        if (Visuals is not null) SpecificationCircuitVisual.Validate(Visuals, Facts, Research);
+    }
+}
