@@ -1,4 +1,7 @@
+using System.Text;
+using System.Text.Json.Nodes;
 using TorlaVo.Core.Design.Artifacts;
+using TorlaVo.Core.Design.Contracts;
 using TorlaVo.Core.Design.Serialization;
 using TorlaVo.Specification;
 using TorlaVo.Specification.Transport;
@@ -49,5 +52,32 @@ public class SpecificationTests
 
         Assert.Equal("hardware/main.kicad_pcb", row.ProjectPath);
         Assert.Equal([nameof(SpecificationCadTrackingRow.ProjectPath)], changed);
+    }
+    [Fact]
+    public void A_circuit_record_archives_its_request_text_in_chunks_and_reads_it_back_but_refuses_an_altered_chunk()
+    {
+        string context = "{\"notes\":\"" + string.Concat(Enumerable.Range(0, 2000).Select(index => $"µ-line {index}; ")) + "\"}";
+        var request = new SpecificationIntakeRequest(new PackageId(Guid.NewGuid()),
+            new DesignRevisionHash(ArtifactHash.Compute(Encoding.UTF8.GetBytes("revision"))), "Trace the circuit.", context,
+            new SpecificationStructuredResponseFormat("torlavo_circuit_exploration_v13", "{\"type\":\"object\"}"));
+        var record = new SpecificationCircuitRecord("torlavo.specification.circuit-exploration.v13",
+            new SpecificationRunPlanIdentity(Guid.NewGuid(), new string('c', 40)), "Done.", ["Which supply?"], null, null, [],
+            [new SpecificationCircuitExchange(request, new SpecificationModelResponse("{}", "provider", "model"))], null, null);
+
+        byte[] exported = record.Export();
+        var read = SpecificationCircuitRecord.Read(exported);
+
+        Assert.DoesNotContain("µ-line 1999", Encoding.UTF8.GetString(exported));
+        Assert.Equal(context, read.Exchanges.Single().Request.ContextJson);
+        Assert.Equal("Trace the circuit.", read.Exchanges.Single().Request.SystemInstruction);
+        Assert.Equal(exported, read.Export());
+
+        var altered = JsonNode.Parse(exported)!.AsObject();
+        var table = altered["historyText"]!.AsObject();
+        string address = table.First().Key;
+        byte[] chunk = Convert.FromBase64String(table[address]!.GetValue<string>());
+        chunk[0] ^= 1;
+        table[address] = Convert.ToBase64String(chunk);
+        Assert.Throws<InvalidDataException>(() => SpecificationCircuitRecord.Read(Encoding.UTF8.GetBytes(altered.ToJsonString())));
     }
 }
