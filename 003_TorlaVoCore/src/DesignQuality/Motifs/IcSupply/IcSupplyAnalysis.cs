@@ -53,7 +53,8 @@ internal sealed class IcSupplyAnalysis
         }
 
         // The units of one part share its reference, so a part's pins are gathered across units.
-        var byPart = pins.Where(p => !string.IsNullOrEmpty(p.Symbol.Reference))
+        // Power symbols ("#PWR…") are net names, not parts, and are left out.
+        var byPart = pins.Where(p => !string.IsNullOrEmpty(p.Symbol.Reference) && !p.Symbol.Reference.StartsWith('#'))
             .GroupBy(p => p.Symbol.Reference, StringComparer.Ordinal)
             .OrderBy(g => g.Key, StringComparer.Ordinal).ToList();
         List<IcPart> ics = byPart
@@ -61,7 +62,7 @@ internal sealed class IcSupplyAnalysis
             .Select(g => new IcPart(g.First().Symbol, g.Key, g.First().Symbol.LibId, [.. g]))
             .ToList();
         List<SupplyCap> caps = [];
-        foreach (var part in byPart.Where(g => g.Key.StartsWith('C') && g.Count() == 2))
+        foreach (var part in byPart.Where(g => g.Key.Length > 1 && g.Key[0] == 'C' && char.IsAsciiDigit(g.Key[1]) && g.Count() == 2))
         {
             SchSymbol symbol = part.First().Symbol;
             if (symbol.Dnp || IcSupplyNames.IsNotPopulatedValue(symbol.Value)) continue;
