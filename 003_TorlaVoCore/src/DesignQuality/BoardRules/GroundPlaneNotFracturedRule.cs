@@ -45,7 +45,7 @@ public sealed class GroundPlaneNotFracturedRule : IBoardQualityRule
             violations.Add(new BoardQualityViolation(
                 $"{Id}:{plane.Key.Net}:{layer}", Id,
                 $"Ground plane '{plane.Key.Net}' on {layer} is filled as {pieces.Count} separate pieces; join them so return currents need not detour.",
-                DefaultSeverity, Category, region.Centre(), plane.Select(pour => (BoardItem)pour.Zone).Distinct().ToList(),
+                DefaultSeverity, Category, region.Center, plane.Select(pour => (BoardItem)pour.Zone).Distinct().ToList(),
                 PenaltyValue, region, Occurrences: pieces.Count - 1));
         }
 

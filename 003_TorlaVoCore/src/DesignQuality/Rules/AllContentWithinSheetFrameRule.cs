@@ -32,7 +32,7 @@ public sealed class AllContentWithinSheetFrameRule : ISchematicQualityRule
             if (IsBoxInsideFrame(box, frame)) continue;
             violations.Add(new QualityViolation(
                 $"{Id}:{item.Id}", Id, $"'{name}' reaches outside the sheet frame; move it onto the paper.",
-                DefaultSeverity, Category, box.Centre(), [item], PenaltyValue, box));
+                DefaultSeverity, Category, box.Center, [item], PenaltyValue, box));
         }
         return violations;
     }

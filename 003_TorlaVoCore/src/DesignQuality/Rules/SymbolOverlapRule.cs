@@ -39,7 +39,7 @@ public sealed class SymbolOverlapRule : ISchematicQualityRule
                 violations.Add(new QualityViolation(
                     $"{Id}:{a.Id}:{b.Id}", Id,
                     $"Symbols '{a.Reference}' and '{b.Reference}' overlap; move them apart.",
-                    DefaultSeverity, Category, overlap.Centre(), [a, b], PenaltyValue, overlap));
+                    DefaultSeverity, Category, overlap.Center, [a, b], PenaltyValue, overlap));
             }
         }
         return violations;
