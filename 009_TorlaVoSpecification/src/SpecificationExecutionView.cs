@@ -1,0 +1,47 @@
+using TorlaVo.Core.Design.Artifacts;
+
+namespace TorlaVo.Specification;
+
+/// <summary>One design workflow recorded at an exact commit.</summary>
+public sealed record SpecificationExecutionIdentity(string CommitId, string WorkflowId);
+
+/// <summary>One file an execution declared for a stage, with whether it can be served.</summary>
+public sealed record SpecificationExecutionArtifact(string StageId, string Path, string Availability, string? BlobId, long Size)
+{
+    public bool IsAvailable => Availability == "Available";
+
+    /// <summary>An available KiCad board or schematic file, the only kinds the evaluator reads.</summary>
+    public bool IsDesignArtifact => IsAvailable &&
+        (Path.EndsWith(".kicad_pcb", StringComparison.OrdinalIgnoreCase) || Path.EndsWith(".kicad_sch", StringComparison.OrdinalIgnoreCase));
+}
+
+/// <summary>One workflow stage of an execution: its recorded status and generation mode, whether
+/// the plan asked for it, and the artifacts it declared.</summary>
+public sealed record SpecificationExecutionStage(string Id, string Title, string Status, string GenerationMode,
+    bool IsRequested, IReadOnlyList<SpecificationExecutionArtifact> Artifacts);
+
+/// <summary>A recorded execution of a saved run plan, read at its exact commit.</summary>
+public sealed record SpecificationExecutionView(
+    SpecificationExecutionIdentity Identity,
+    SpecificationRunPlanIdentity Plan,
+    ArtifactHash InputHash,
+    long CommittedAt,
+    string CurrentStage,
+    IReadOnlyList<SpecificationExecutionStage> Stages,
+    IReadOnlyList<string> Notes,
+    ArtifactHash ConfigurationHash)
+{
+    /// <summary>The workflow stages in their order; a plan's destination is an index into it.</summary>
+    public static IReadOnlyList<string> StageIds { get; } =
+    [
+        "RequirementsIntake", "ProjectScaffolding", "PinAllocation", "ComponentSelection",
+        "SchematicGeneration", "BoardPlacement", "Routing", "ProductionExport"
+    ];
+
+    /// <summary>The stage id in words: "PinAllocation" reads "Pin allocation".</summary>
+    public static string StageTitle(string stageId) =>
+        string.Concat(stageId.Select((c, i) => i > 0 && char.IsUpper(c) ? " " + char.ToLowerInvariant(c) : c.ToString()));
+
+    /// <summary>Every declared artifact of every stage, in stage order.</summary>
+    public IReadOnlyList<SpecificationExecutionArtifact> Artifacts => [.. Stages.SelectMany(stage => stage.Artifacts)];
+}
