@@ -23,3 +23,6 @@ public sealed record SpecificationRunPlanView(
     SpecificationRunPlanIdentity Identity,
     SpecificationRunPlan Plan,
     SpecificationBaselineView Baseline);
+
+/// <summary>One step of the path a run plan shows: its number, title, what it covers and where it stands.</summary>
+public sealed record SpecificationRunPlanStage(string Number, string Title, string Detail, string Status);
