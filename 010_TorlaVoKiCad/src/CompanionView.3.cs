@@ -297,7 +297,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         // kept selected.
         actions.Children.Add(Button("Clear proposals", async () =>
         {
-            var id = SelectedId(); ClearProposals(id); await ReloadTasksAsync(id);
+            var id = SelectedId(); _tools.ClearProposals(id); await ReloadTasksAsync(id);
         }));
         _proposalApprovalReason.Name = "ProposalApprovalReason";
         var footer = new StackPanel { Spacing = 6 };

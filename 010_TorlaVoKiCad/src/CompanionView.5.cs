@@ -286,7 +286,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         // Proposals and the cached session are dropped because both were built against the old
         // baseline; the next send starts a fresh session.
         await _tasks.AcceptCurrentStateAsync(id, _closing.Token, null);
-        ClearProposals(id);
+        _tools.ClearProposals(id);
         _conversations.Remove(id);
         await ReloadTasksAsync(id);
     }

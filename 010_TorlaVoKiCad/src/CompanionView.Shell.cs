@@ -54,6 +54,7 @@ public sealed partial class CompanionView
     /// <summary>Shows another page's content over the chat and review panes, or the task workspace for none.</summary>
     public void ShowPage(CompanionPage page, Control? content)
     {
+        CurrentPage = page;
         _pageContent.Content = content;
         _pageHost.IsVisible = content is not null;
         _pageTitle.Text = page.ToString();

@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
             if (keepFollowing && !_closeStarted && SelectedArrangementMatches())
             {
                 SetWindowResizeLinked(true);
-                _resizeFollowCompletion = FollowWindowResizeAsync(sendNativeHints: false);
+                _resizeFollowCompletion = FollowWindowResizeAsync();
                 await _resizeFollowCompletion;
             }
         }

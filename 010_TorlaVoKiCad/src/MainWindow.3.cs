@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
         string? startupError = null;
         try
         {
-            _settings = settings ?? Settings.Load(debugConnectionEnvironmentsEnabled: _debugEnvironmentsEnabled);
+            _settings = settings ?? Core.Settings.Load(debugConnectionEnvironmentsEnabled: _debugEnvironmentsEnabled);
             ConnectionProfiles.ApplyActive(_settings, _debugEnvironmentsEnabled);
         }
         catch (PluginException error)
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
         layout.Children.Add(header);
         // The settings and filter are passed as lambdas, so the companion always reads the current
         // _settings and filter text rather than their values at construction.
-        _companion = new(editor, () => _settings, () => _filter.Text ?? "", ShowCloudProjects,
+        _companion = new(editor, Settings, Key, Save,
             taskStore, connectEditorOnAttach, () => _ = ResetTaskStateAsync(),
             cloudTransport: () => ConfiguredCloudTransport.Create(_settings, _key));
         _pages[CompanionPage.Projects] = BuildProjects();
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
         layout.Children.Add(_companion);
         Grid.SetRow(_status, 2); layout.Children.Add(_status);
         Content = BuildRailShell(layout);
-        SizeChanged += (_, _) => ApplyWindowArrangement();
+        SizeChanged += (_, _) => WindowArrangementGeometryChanged();
         // These boxes start from the settings and are written back to them when the window closes.
         _workspace.Text = _settings.Workspace; _executable.Text = _settings.KicadExecutable;
         UpdateConnectionStatus();
@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
         Closing += (_, _) => { _updateTimer.Stop(); _resizeFollowTimer.Stop(); _closeStarted = true; _closing.Cancel(); _companion.Dispose(); SaveWindowState(); _settings.Workspace = _workspace.Text ?? ""; _settings.KicadExecutable = _executable.Text ?? ""; _settings.Save(); };
         // The cancellation sources are disposed only here, after Closing has already cancelled
         // _closing.
-        Closed += (_, _) => { _libraryScopeCancellation.Cancel(); _libraryScopeCancellation.Dispose(); _libraryContextReader?.Dispose(); _projectFiles.Dispose(); _companion.Dispose(); _closing.Dispose(); _ = DrainProjectFilesAsync(); };
+        Closed += (_, _) => { _libraryScopeCancellation.Cancel(); _libraryScopeCancellation.Dispose(); _libraryContext.Dispose(); _projectFiles.Dispose(); _companion.Dispose(); _closing.Dispose(); _ = DrainProjectFilesAsync(); };
     }
 
     public CompanionPage CurrentPage => _companion.CurrentPage;

@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
         // starting cleanup twice.
         _closeStarted = true;
         RefreshRailActions();
-        StopWindowResizeFollowing(restore: false);
+        StopWindowResizeFollowing(allowRelink: false);
         _companion.IsEnabled = false;
         _connectionBadge.IsEnabled = false;
         if (_arrangementToolbar is not null)

@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
     readonly ConnectionServices _connections;
     readonly bool _debugEnvironmentsEnabled;
     readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap };
-    readonly ListBox _projects = new() { SelectionMode = SelectionMode.Extended };
+    readonly ListBox _projects = new() { SelectionMode = SelectionMode.Multiple };
     readonly Dictionary<CompanionPage, Control> _pages;
     readonly List<Control> _actions = new();
     readonly CancellationTokenSource _closing = new();
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
         });
         var search = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         search.Children.Add(_componentQuery);
-        var searchButton = Action("Search", SearchLibraryAsync);
+        var searchButton = Action("Search", LoadSymbolsAsync);
         searchButton.Margin = new Thickness(8, 0, 0, 0);
         Grid.SetColumn(searchButton, 1);
         search.Children.Add(searchButton);
@@ -246,7 +246,7 @@ public sealed partial class MainWindow : Window
         page.Children.Add(selection);
         // Enter is ignored while another action runs. Handled stops the keystroke from reaching
         // the default button or the text box.
-        _componentQuery.KeyDown += async (_, e) => { if (e.Key == Avalonia.Input.Key.Enter && !_busy) { e.Handled = true; await RunAsync(SearchLibraryAsync); } };
+        _componentQuery.KeyDown += async (_, e) => { if (e.Key == Avalonia.Input.Key.Enter && !_busy) { e.Handled = true; await RunAsync(LoadSymbolsAsync); } };
         // Any change of selection discards the loaded placement, so the copy path can never use a
         // part other than the one selected.
         _components.SelectionChanged += (_, _) => ClearLoadedComponent();
@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
         var placement = await Task.Run(() => new LibraryPlacement(component, file, _editor));
         // The original file is saved along with its licence and attribution before the load counts
         // as complete. Its path appears in the details text.
-        var original = await Task.Run(() => LibraryClient.SaveSource(Settings.DirectoryPath, _transport!.Endpoint, component, file));
+        var original = await Task.Run(() => LibraryClient.SaveSource(Core.Settings.DirectoryPath, _transport!.Endpoint, component, file));
         // Checked again because building the placement and saving the source both awaited off the
         // UI thread, so the scope or selection may have moved on.
         if (!LibraryReadCurrent(read)

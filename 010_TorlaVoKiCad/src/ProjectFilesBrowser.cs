@@ -9,7 +9,7 @@ using TorlaVo.KiCad.Core;
 
 namespace TorlaVo.KiCad;
 
-public sealed class ProjectFilesBrowser : UserControl
+public sealed partial class ProjectFilesBrowser : UserControl
 {
 	private readonly ComboBox _sources;
 	private readonly ListBox _files;
