@@ -159,4 +159,15 @@ public sealed partial class ChecklistPanel
         state.Error = null;
         RefreshResolutionViews();
     }
+
+    /// <summary>
+    /// Whether tailored AI proposals (an AI connection) and AI issue fixes (edits allowed for the
+    /// task as well) may be offered; the issue views are rebuilt to match.
+    /// </summary>
+    public void SetIssueResolutionAvailability(bool resolutionAvailable, bool issueFixAvailable)
+    {
+        _resolutionAvailable = resolutionAvailable;
+        _issueFixAvailable = resolutionAvailable && issueFixAvailable;
+        RefreshResolutionViews();
+    }
 }

@@ -83,4 +83,22 @@ public sealed partial class CompanionView
         _parameters.ShowParameters(null);
         if (_sheetBar is not null) _sheetBar.IsVisible = false;
     }
+
+    // Whether the window has an AI connection for issue proposals and fixes.
+    private bool _issueResolutionConnected;
+
+    /// <summary>The window's connection changed: issue proposals and fixes follow it.</summary>
+    public void SetIssueResolutionConnectionAvailable(bool available)
+    {
+        _issueResolutionConnected = available;
+        RefreshIssueFixAvailability();
+    }
+
+    /// <summary>Fixes need the connection and a selected task whose settled access mode allows changes.</summary>
+    private void RefreshIssueFixAvailability()
+    {
+        bool edits = _selected is { } id && !_accessChanges.Contains(id)
+            && _accessModes.TryGetValue(id, out var mode) && CompanionAccessPolicy.AllowsChanges(mode);
+        _checklistPanel.SetIssueResolutionAvailability(_issueResolutionConnected, edits);
+    }
 }

@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
         layout.Children.Add(header);
         // The settings and filter are passed as lambdas, so the companion always reads the current
         // _settings and filter text rather than their values at construction.
-        _companion = new(editor, Settings, Key, Save,
+        _companion = new(editor, Settings, Key, Status, Save,
             taskStore, connectEditorOnAttach, () => _ = ResetTaskStateAsync(),
             cloudTransport: () => ConfiguredCloudTransport.Create(_settings, _key));
         _pages[CompanionPage.Projects] = BuildProjects();
