@@ -226,7 +226,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         CompanionTaskRecord task = await _tasks.GetAsync(id, _closing.Token);
         // The navigation index is rebuilt on every explicit load so edits saved since the last
         // load are picked up.
-        DesignNavigationIndex navigation = await GetNavigationAsync(task, forceRefresh: true);
+        DesignNavigationIndex navigation = await GetNavigationAsync(task, refresh: true);
         if (_selected != id || version != _selectionVersion)
             return;
         // Document index 0 is the PCB view; any other index shows the schematic hierarchy.
@@ -247,7 +247,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         if (_selected != id || version != _selectionVersion)
             return;
         string path = DesignPath(task);
-        DesignNavigationIndex navigation = await GetNavigationAsync(task, forceRefresh: true);
+        DesignNavigationIndex navigation = await GetNavigationAsync(task, refresh: true);
         // The snapshot must match the selected path: the board snapshot first, then a sheet whose
         // file is the same path; anything else fails rather than analysing a different file.
         DesignSnapshot snapshot = navigation.BoardSnapshot is { } board && Files.SamePath(board.Path, path)

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using TorlaVo.Core.Geometry;
 using TorlaVo.KiCad.Core.Companion;
 
 namespace TorlaVo.KiCad;
@@ -101,4 +102,7 @@ public sealed partial class CompanionView
             && _accessModes.TryGetValue(id, out var mode) && CompanionAccessPolicy.AllowsChanges(mode);
         _checklistPanel.SetIssueResolutionAvailability(_issueResolutionConnected, edits);
     }
+
+    /// <summary>The union of the bounds that exist (a missing snapshot has none); null when none do.</summary>
+    private static Box2L? CombineBounds(IReadOnlyList<Box2L?> bounds) => CombineBounds(bounds.OfType<Box2L>().ToArray());
 }

@@ -320,7 +320,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
     private Control BuildAttachmentComposer()
     {
         StackPanel panel = new() { Spacing = 6 };
-        WrapPanel actions = [];
+        WrapPanel actions = new();
         _attachFiles = UiIcons.Button("Add files", UiIcon.Plus, false);
         _pasteImage = UiIcons.Button("Paste image", UiIcon.Copy, false);
         _attachFiles.Click += async (_, _) => await SafeAsync(AddAttachmentFilesAsync);

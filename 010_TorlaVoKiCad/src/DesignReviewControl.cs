@@ -71,7 +71,7 @@ public sealed partial class DesignReviewControl : Control
     public static Box2L? CalculateBounds(DesignSnapshot? snapshot)
     {
         Box2L? bounds = null;
-        void Add(Vector2L point) => bounds = bounds is { } box ? box.Union(point) : new Box2L(point, Vector2L.Zero);
+        void Add(Vector2L point) => bounds = bounds is { } box ? box.Union(new Box2L(point, Vector2L.Zero)) : new Box2L(point, Vector2L.Zero);
         if (snapshot?.Board is { } board)
         {
             foreach (var track in board.Tracks) { Add(track.Start); Add(track.End); }
@@ -161,7 +161,7 @@ public sealed partial class DesignReviewControl : Control
         new((long)Math.Round(component.XMillimeters * 1_000_000), (long)Math.Round(component.YMillimeters * 1_000_000));
 
     private static Box2L FootprintBox(Footprint footprint) =>
-        footprint.Pads.Aggregate(new Box2L(footprint.Position, Vector2L.Zero), (box, pad) => box.Union(pad.AbsolutePosition)).Inflate(500_000);
+        footprint.Pads.Aggregate(new Box2L(footprint.Position, Vector2L.Zero), (box, pad) => box.Union(new Box2L(pad.AbsolutePosition, Vector2L.Zero))).Inflate(500_000);
 
     private void Frame(Vector2L center, long half) => FrameBox(new Box2L(new Vector2L(center.X - half, center.Y - half), new Vector2L(2 * half, 2 * half)));
 
@@ -218,7 +218,7 @@ public sealed partial class DesignReviewControl : Control
                     if (_highlightedItems.Contains(pad.Id)) context.DrawRectangle(highlight, rect);
                 }
                 var box = FootprintBox(footprint);
-                var outline = new Rect(Map(box.Position, t), Map(box.End, t)).Normalize();
+                var outline = new Rect(Map(box.Position, t), Map(new Vector2L(box.Right, box.Bottom), t)).Normalize();
                 context.DrawRectangle(selected ? highlight : new Pen(dark ? Brushes.Gray : Brushes.DimGray, 0.5), outline);
                 DrawText(context, footprint.Reference, outline.TopLeft, dark);
             }
