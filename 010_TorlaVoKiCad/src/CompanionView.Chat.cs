@@ -121,7 +121,7 @@ public sealed partial class CompanionView
         var extension = Path.GetExtension(attachment.Name);
         // Only extensions in the supported list are written out, so the desktop handler opens a
         // known file type.
-        if (!CompanionLocalAttachment.SupportedExtensions.Contains(extension))
+        if (!CompanionAttachmentService.SupportedExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase))
             throw new PluginException("This attachment's file type is not supported.");
         var root = Path.Combine(_tasks.RootDirectory, ".attachment-open");
         Directory.CreateDirectory(root);
