@@ -292,5 +292,5 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         }
         _status("Engineering check complete. Inspect coverage and unavailable checks with the findings.");
     }
-    private Task SendAsync() => SendTaskMessageAsync();
+    private Task SendAsync() => SendTaskMessageAsync(null);
 }

@@ -373,7 +373,7 @@ public sealed partial class CompanionView
                 "The previous change preview in this chat is no longer available. Reconsider the original fix request " +
                 "using the current saved design. Recapture readable datasheet evidence and check the exact affected components " +
                 "before preparing a new before/after proposal for my review. Ask about missing information. Do not apply " +
-                "changes or claim the issue resolved before approval and fresh verification.", expectedTaskId: expired.TaskId);
+                "changes or claim the issue resolved before approval and fresh verification.", targetTaskId: expired.TaskId);
         }
         finally
         { _changeApprovalActions.Remove(expired.TaskId); RefreshQuestionComposer(); }
