@@ -40,4 +40,13 @@ public sealed partial class CompanionView
         if (stale && _checklistPanel.TaskId == id && ReferenceEquals(definition, _checklistPanel.CurrentDefinition))
             _checklistPanel.MarkResultsStale("The saved design or checklist changed since this review. Run the checklist again.");
     }
+
+    /// <summary>
+    /// The task's saved design changed: the shown results, when they are this task's, are marked
+    /// stale with the reason (a kept report is judged again by its fingerprint when restored).
+    /// </summary>
+    private void InvalidateChecklistResults(Guid taskId, string reason)
+    {
+        if (_checklistPanel.TaskId == taskId) _checklistPanel.MarkResultsStale(reason);
+    }
 }
