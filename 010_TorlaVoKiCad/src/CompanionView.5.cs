@@ -111,8 +111,8 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
                 _mentions);
             // Handlers capture this turn's connection version, so a session created under an old
             // connection stays tied to that version even if reused later.
-            session.Activity += activity => OnSessionActivity(id, connectionVersion, activity);
-            session.ActivityChanged += activityEvent => OnSessionActivityChanged(id, connectionVersion, activityEvent);
+            session.Activity += activity => UpdateAiActivity(id, connectionVersion, activity);
+            session.ActivityChanged += activityEvent => ReceiveActivity(id, connectionVersion, activityEvent);
             _conversations.Add(id, session);
         }
 
