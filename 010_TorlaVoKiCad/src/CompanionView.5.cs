@@ -111,8 +111,8 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
                 _mentions);
             // Handlers capture this turn's connection version, so a session created under an old
             // connection stays tied to that version even if reused later.
-            session.Activity += activity => OnSessionActivity(id, connectionVersion, activity);
-            session.ActivityChanged += activityEvent => OnSessionActivityChanged(id, connectionVersion, activityEvent);
+            session.Activity += activity => UpdateAiActivity(id, connectionVersion, activity);
+            session.ActivityChanged += activityEvent => ReceiveActivity(id, connectionVersion, activityEvent);
             _conversations.Add(id, session);
         }
 
@@ -286,7 +286,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         // Proposals and the cached session are dropped because both were built against the old
         // baseline; the next send starts a fresh session.
         await _tasks.AcceptCurrentStateAsync(id, _closing.Token, null);
-        ClearProposals(id);
+        _tools.ClearProposals(id);
         _conversations.Remove(id);
         await ReloadTasksAsync(id);
     }
