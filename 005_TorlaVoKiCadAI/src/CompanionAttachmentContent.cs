@@ -7,7 +7,7 @@ namespace TorlaVo.KiCad.AI;
 /// An attachment together with its extracted text, optional preview image bytes
 /// and, for documents, the loaded pages.
 /// </summary>
-public sealed record CompanionAttachmentContent(CompanionAttachment Attachment, string Text, byte[]? ImageBytes)
+public sealed partial record CompanionAttachmentContent(CompanionAttachment Attachment, string Text, byte[]? ImageBytes)
 {
     /// <summary>
     /// Stays null unless set in an object initializer, since the constructor does not take it.

@@ -132,6 +132,7 @@ public sealed partial class CompanionAttachmentService
         throw new PluginException("The saved attachment metadata does not match its content.");
       return new CompanionAttachmentContent(attachment, prepared.Text, attachment.Kind == "image" ? bytes : null)
       {
+        Bytes = bytes,
         DocumentPages = prepared.DocumentPages
       };
     }

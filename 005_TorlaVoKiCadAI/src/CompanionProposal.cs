@@ -6,7 +6,7 @@ namespace TorlaVo.KiCad.AI;
 /// <summary>
 /// Value equality covers every member; unset CreatedAt stays default(DateTimeOffset).
 /// </summary>
-public sealed record CompanionProposal(
+public sealed partial record CompanionProposal(
     Guid Id,
     Guid TaskId,
     DesignProposal Design,

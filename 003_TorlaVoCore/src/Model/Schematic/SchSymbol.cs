@@ -6,7 +6,7 @@ namespace TorlaVo.Core.Model.Schematic;
 /// A placed symbol: library id, placement (schematic units, degrees), unit, fields and pins.
 /// Reference, Value and Footprint read and write the fields of those names.
 /// </summary>
-public sealed class SchSymbol : SchematicItem
+public sealed partial class SchSymbol : SchematicItem
 {
     public const string ReferenceField = "Reference";
     public const string ValueField = "Value";

@@ -8,7 +8,7 @@ namespace TorlaVo.KiCad.Engineering;
 /// (the sheet-uuid path ending in the symbol uuid; a footprint carries its symbol's path), empty
 /// when unknown. Positions are in mm.
 /// </summary>
-public sealed record DesignComponent(
+public sealed partial record DesignComponent(
   DesignKind Kind,
   string Key,
   string Reference,

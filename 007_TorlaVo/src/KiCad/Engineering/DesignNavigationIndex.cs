@@ -6,7 +6,7 @@ namespace TorlaVo.KiCad.Engineering;
 /// A task's saved PCB and schematic hierarchy with every component occurrence, for locating and
 /// cross-probing components. Warnings list what could not be loaded or resolved.
 /// </summary>
-public sealed class DesignNavigationIndex(
+public sealed partial class DesignNavigationIndex(
   DesignSnapshot? boardSnapshot,
   IReadOnlyList<DesignSheet> sheets,
   IReadOnlyList<DesignComponent> components,

@@ -9,7 +9,7 @@ namespace TorlaVo.KiCad.Engineering;
 /// Builds a <see cref="DesignNavigationIndex"/> from a project's saved files: the board beside the
 /// .kicad_pro and the schematic hierarchy from its root sheet. Nothing is written.
 /// </summary>
-public sealed class DesignNavigationService
+public sealed partial class DesignNavigationService
 {
   public async Task<DesignNavigationIndex> LoadAsync(string workspacePath, string projectPath, CancellationToken cancellationToken = default)
   {
