@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace TorlaVo.KiCad.Core;
 
-public sealed class CompanionWindowArrangementService : ICompanionWindowArrangementService
+public sealed partial class CompanionWindowArrangementService : ICompanionWindowArrangementService
 {
     private readonly IWindowArrangementPlatform _platform;
     private readonly SemaphoreSlim _gate = new(1, 1);

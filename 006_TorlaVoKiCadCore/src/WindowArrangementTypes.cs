@@ -74,7 +74,7 @@ internal struct NativeRect
 /// Places Companion beside a KiCad editor window, keeps the editor following Companion's resizes
 /// and restores both windows.
 /// </summary>
-public interface ICompanionWindowArrangementService
+public partial interface ICompanionWindowArrangementService
 {
     bool IsSupported { get; }
     Task<IReadOnlyList<KicadEditorWindow>> GetEditorsAsync(CancellationToken cancellationToken = default);

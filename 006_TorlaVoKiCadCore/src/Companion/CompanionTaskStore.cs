@@ -11,7 +11,7 @@ namespace TorlaVo.KiCad.Core.Companion;
 /// and expected workspace state, and its event history. Record updates are serialized; writes to a
 /// task's files go through a WorkspaceWriteLease.
 /// </summary>
-public sealed class CompanionTaskStore
+public sealed partial class CompanionTaskStore
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly ConcurrentDictionary<Guid, SemaphoreSlim> _writers = new();
