@@ -5,7 +5,7 @@ namespace TorlaVo.KiCad;
 /// <summary>
 /// The hosted update service, verification, storage, and KiCad-owned installer.
 /// </summary>
-public sealed class AddInUpdateUiServices
+public sealed partial class AddInUpdateUiServices
 {
     private static string InstalledVersion(Version? version) => version?.ToString(version.Revision > 0 ? 4 : 3) ?? "0.0.0";
 

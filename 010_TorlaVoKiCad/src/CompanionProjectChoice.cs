@@ -6,8 +6,19 @@ namespace TorlaVo.KiCad;
 /// <summary>A project a new task can be started for: its grouping key, title, repository and saved design file.</summary>
 public sealed record CompanionProjectChoice(string Key, string Title, string RepositoryPath, string? SourcePath)
 {
+    /// <summary>Where the project lives; every choice is a local repository folder.</summary>
+    public CompanionProjectReference Reference => new(CompanionProjectKind.LocalFolder, RepositoryPath);
+
     public override string ToString() => Title;
 }
+
+public enum CompanionProjectKind
+{
+    LocalFolder
+}
+
+/// <summary>The kind and repository folder of a project choice.</summary>
+public sealed record CompanionProjectReference(CompanionProjectKind Kind, string RepositoryPath);
 
 /// <summary>
 /// How tasks are grouped by project: by the original design file (without its extension, so the

@@ -69,12 +69,12 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
 
     private async Task ShowDesignNavigationAsync(Guid taskId, DesignNavigationIndex index)
     {
-        var floating = new FloatingDesignNavigation(index, _solver);
+        var floating = new FloatingDesignNavigation(index, CreateFloatingViewer());
         var viewer = floating.Viewer;
         // The floating viewer copies layer visibility, units and theme from the main viewer so
         // both views match.
         foreach (var (layer, visible) in index.Layers.Select(layer => new KeyValuePair<LayerId, bool>(layer, _viewer.IsLayerVisible(layer))))
-            viewer.SetLayerVisibility(layer, visible);
+            viewer.SetLayerVisible(layer, visible);
         viewer.Units = _viewer.Units;
         viewer.CurrentThemeName = _viewer.CurrentThemeName;
         void synchronizeSelection(DesignComponent component) => SynchronizeFloatingSelection(taskId, floating, component);
@@ -143,7 +143,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
             // 8388608 bytes is 8 × 1024 × 1024, the 8 MiB limit. It is applied to the encoded
             // stream, not the bitmap's pixel size.
             if (stream.Length > 8388608L)
-                throw new PluginException("The pasted image exceeds the 8 MiB file limit.", default(int?), default(string?), default(long?));
+                throw new PluginException("The pasted image exceeds the 8 MiB file limit.", default(int?), default(string?), default(string?));
             return stream.ToArray();
         }, _closing.Token).ConfigureAwait(true);
         CompanionAttachment attachment = await _attachments.ImportImageAsync(

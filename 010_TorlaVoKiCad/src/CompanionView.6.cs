@@ -123,7 +123,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
             (id, reference, kind) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
                 if (id == _selected)
-                    MarkReferenceMentions(reference, kind);
+                    NavigateReference(id, reference, kind);
             }));
         return indexed;
     }

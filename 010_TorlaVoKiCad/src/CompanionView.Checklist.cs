@@ -44,7 +44,7 @@ public sealed partial class CompanionView
     private static Control ProposalSummaryLabel(CompanionProposal? proposal, INameScope scope)
     {
         var summary = proposal is null ||
-                      proposal.Design.Operation.Kind != DesignOperationKind.SetPinElectricalType
+                      proposal.Design.Operation.Kind != DesignOperationKind.SchematicPinType
             ? proposal?.Design.Description ?? ""
             : "Pin electrical type correction · " + proposal.Design.Operation.Reference;
         return Label(summary, 12);

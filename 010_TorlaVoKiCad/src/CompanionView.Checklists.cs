@@ -86,7 +86,7 @@ public sealed partial class CompanionView
     /// </summary>
     private static string FixExcerpt(string value, int maximum) => value.Length <= maximum ? value : value[..maximum] + "…";
 
-    private Task LocateChecklistTargetAsync(Guid id, CrossProbeTarget target) => LocateChecklistIssueTargetAsync(id, target, null);
+    private Task LocateChecklistTargetAsync(Guid id, CrossProbeTarget target) => OpenTaskTargetAsync(id, null, target);
 
     /// <summary>
     /// Returns the two footprint ids of a courtyard overlap only when the evidence is complete,
@@ -301,9 +301,9 @@ public sealed partial class CompanionView
         var grid = new Grid { RowDefinitions = new RowDefinitions("*,6,*") };
         // Only the first sheet that has a snapshot is shown in the schematic section.
         var schematic = index.Sheets.FirstOrDefault(item => item.Snapshot is not null);
-        Add(grid, Section("Schematic", schematic?.Snapshot, schematic?.Key), 0, 0);
+        Add(grid, CreateChecklistReviewView(index, views, id, "Schematic", schematic?.Snapshot, schematic?.Key), 0, 0);
         Add(grid, new GridSplitter { ResizeDirection = GridResizeDirection.Rows, VerticalAlignment = VerticalAlignment.Stretch }, 0, 1);
-        Add(grid, Section("PCB", index.BoardSnapshot, null), 0, 2);
+        Add(grid, CreateChecklistReviewView(index, views, id, "PCB", index.BoardSnapshot, null), 0, 2);
         _checklistViews = views;
         _checklistGraphicsTask = id;
         _checklistGraphicsIndex = index;

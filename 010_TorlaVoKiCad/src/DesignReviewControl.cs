@@ -93,7 +93,7 @@ public sealed partial class DesignReviewControl : Control
         InvalidateVisual();
     }
 
-    public void SelectComponent(DesignComponent? component) { SelectedComponent = component; InvalidateVisual(); }
+    public void SelectComponent(DesignComponent? component) { SelectedComponent = component; FocusedPinNumber = null; InvalidateVisual(); }
 
     public void FocusComponent(DesignComponent component)
     {
@@ -106,6 +106,7 @@ public sealed partial class DesignReviewControl : Control
     {
         SelectComponent(component);
         var pad = component.Footprint?.Pads.FirstOrDefault(item => item.Number == pinNumber);
+        FocusedPinNumber = pad?.Number;
         Frame(pad?.AbsolutePosition ?? Position(component), 3_000_000);
     }
 
@@ -126,7 +127,8 @@ public sealed partial class DesignReviewControl : Control
         ClearCourtyardHighlight();
         foreach (var footprint in footprints) _highlightedItems.Add(footprint.Id);
         if (component is not null) SelectedComponent = component;
-        FrameBox(footprints.Select(FootprintBox).Aggregate((a, b) => a.Union(b)));
+        MeasureCourtyardOverlap(footprints);
+        FrameBox(CourtyardOverlapBounds ?? footprints.Select(FootprintBox).Aggregate((a, b) => a.Union(b)));
         return true;
     }
 

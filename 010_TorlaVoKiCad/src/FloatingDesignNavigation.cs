@@ -25,6 +25,8 @@ public sealed class FloatingDesignNavigation : UserControl
     public DesignReviewControl Viewer { get; }
     public bool IsChangingSheet => _changingSheet;
     public event Action SheetChangedByUser;
+    /// <summary>Raised when the user brings this view's window forward with a component selected, so the other views follow it.</summary>
+    public event Action<DesignComponent> SelectionRequested;
 
     public FloatingDesignNavigation(DesignNavigationIndex index, DesignReviewControl viewer)
     {
@@ -119,5 +121,21 @@ public sealed class FloatingDesignNavigation : UserControl
         if (pinNumber == null) Viewer.FocusComponent(target);
         else Viewer.FocusPin(target, pinNumber);
         return true;
+    }
+
+    /// <summary>A window holding this selector above its viewer.</summary>
+    public Window CreateWindow()
+    {
+        var title = Viewer.Snapshot?.Kind == DesignKind.Board ? "PCB" : "Schematic";
+        var body = new DockPanel();
+        DockPanel.SetDock(this, Dock.Top);
+        body.Children.Add(this);
+        body.Children.Add(Viewer);
+        var window = new Window { Title = $"TorlaVo - {title}", Width = 900, Height = 700, Content = body };
+        window.Activated += (_, _) =>
+        {
+            if (Viewer.SelectedComponent is { } component) SelectionRequested?.Invoke(component);
+        };
+        return window;
     }
 }
