@@ -20,4 +20,7 @@ public sealed partial class CompanionView
         Func<CompanionTaskRecord, LibraryContext, CancellationToken, Task> validateTargetContext) =>
         new(_tasks, _engineering, installer, privateRecoveryDirectory, packages, currentContext, endpoint,
             validateHistoricalIdentity, validateTargetContext);
+
+    /// <summary>After a revision update changed a task's saved design: its checklist results are invalidated and the tasks reloaded.</summary>
+    public Task RefreshRevisionTaskAsync(Guid taskId) => SynchronizeChangedTasksAsync(taskId);
 }
