@@ -23,6 +23,60 @@ public static class SchematicItemOperations
         ((field.Orientation + symbolOrientation) % 180 + 180) % 180;
 
     /// <summary>
+    /// The drawn box of a symbol field: its text measured in the stroke font, placed at the field's
+    /// position at its drawn angle. The justification is the field's own in the symbol's frame, so it
+    /// flips along an axis the symbol's rotation or mirror turns against the drawn text.
+    /// </summary>
+    public static Box2L ComputeFieldBounds(SchField field, SchSymbol symbol)
+    {
+        double drawn = ComputeFieldDrawnOrientation(field, symbol.Orientation);
+        bool Reversed(Vector2L local, Vector2L drawnAxis)
+        {
+            var d = Vector2L.Rotate(local, field.Orientation);
+            if (symbol.Mirror is MirrorDirection.X or MirrorDirection.XY) d = new Vector2L(d.X, -d.Y);
+            if (symbol.Mirror is MirrorDirection.Y or MirrorDirection.XY) d = new Vector2L(-d.X, d.Y);
+            d = Vector2L.Rotate(d, symbol.Orientation);
+            var a = Vector2L.Rotate(drawnAxis, drawn);
+            return (double)d.X * a.X + (double)d.Y * a.Y < 0;
+        }
+        var unitX = new Vector2L(1_000_000, 0);
+        var unitY = new Vector2L(0, 1_000_000);
+        var justifyH = Reversed(unitX, unitX) ? field.JustifyH switch
+        {
+            TextJustifyH.Left => TextJustifyH.Right,
+            TextJustifyH.Right => TextJustifyH.Left,
+            var h => h,
+        } : field.JustifyH;
+        var justifyV = Reversed(unitY, unitY) ? field.JustifyV switch
+        {
+            TextJustifyV.Top => TextJustifyV.Bottom,
+            TextJustifyV.Bottom => TextJustifyV.Top,
+            var v => v,
+        } : field.JustifyV;
+        return SchematicGeometry.TextLineBoxes(field.Value, field.Position, drawn, field.TextWidth, field.TextHeight,
+            justifyH, justifyV).Aggregate((a, b) => a.Union(b));
+    }
+
+    /// <summary>
+    /// The advance of <paramref name="text"/> in KiCad's stroke font at glyph size
+    /// <paramref name="size"/>: each glyph's advance is a share of the size by its shape (narrow
+    /// strokes, round lower case, capitals and digits, wide letters); the widest line of a
+    /// multi-line text.
+    /// </summary>
+    public static long MeasureStrokeTextWidth(string text, long size) =>
+        text.Split('\n').Max(line => (long)Math.Round(line.Sum(GlyphAdvance) * size));
+
+    static double GlyphAdvance(char c) => c switch
+    {
+        ' ' => 0.70,
+        '.' or ',' or ':' or ';' or '\'' or '!' or '|' or '`' or 'i' or 'l' => 0.40,
+        '(' or ')' or '[' or ']' or '{' or '}' or 'I' or 'j' or 'f' or 't' or 'r' or '1' or '-' => 0.56,
+        'M' or 'W' or 'm' or 'w' or '@' or '%' => 1.10,
+        _ when char.IsUpper(c) || char.IsDigit(c) => 0.90,
+        _ => 0.80,
+    };
+
+    /// <summary>
     /// Commands moving a symbol by <paramref name="delta"/> with its fields (KiCad's move: wires
     /// stay where they are).
     /// </summary>

@@ -20,7 +20,7 @@ public sealed partial class FieldPlacementRepair
     /// <summary>The standard pin length (2.54 mm) drawn from a pin's connection point into its body.</summary>
     private const long PinLengthIu = 25400L;
 
-    private static Vector2L Centre(Box2L box) => box.Centre();
+    private static Vector2L Centre(Box2L box) => box.Center;
 
     private static Box2L WireBox(SchWire wire) => Box2L.FromCorners(wire.Start, wire.End);
 
