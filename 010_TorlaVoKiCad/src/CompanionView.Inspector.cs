@@ -66,7 +66,7 @@ namespace TorlaVo.KiCad
             if (evidence?.RuleId == "connection_width" && evidence.Source == "KiCad DRC")
             {
                 var review = navigation.BoardSnapshot?.Board is { } copperBoard
-                    ? await Task.Run(() => ConnectionWidthReviewer.Build(copperBoard), _closing.Token) : null;
+                    ? await Task.Run(() => ConnectionWidthReviewService.Create(copperBoard, evidence, target), _closing.Token) : null;
                 if (!IsCurrent()) return;
                 if (review != null)
                 {
@@ -113,13 +113,13 @@ namespace TorlaVo.KiCad
             // the generic issue reviewer is skipped for it.
             if (courtyardIssueIds.Length != 2 && evidence != null && (navigation.BoardSnapshot?.Board is { } issueBoard))
             {
-                var boardIssueReview = await Task.Run(() => ChecklistIssueReviewer.Build(issueBoard, evidence), _closing.Token);
+                var boardIssueReview = await Task.Run(() => ChecklistIssueReviewService.Create(issueBoard, evidence, target), _closing.Token);
                 if (!IsCurrent()) return;
                 if (boardIssueReview != null)
                 {
                     // Take(2) only has to tell one owner from several; a net touched by two or
                     // more footprints yields no focus component.
-                    var ownerIds = issueBoard.Footprints.Where(footprint => footprint.Pads.Any(pad => pad.Net == boardIssueReview.Net || pad.ConnectedNets.Contains(boardIssueReview.Net)))
+                    var ownerIds = issueBoard.Footprints.Where(footprint => OwnsClickedItem(footprint, boardIssueReview))
                         .Select(footprint => footprint.Id).Take(2).ToArray();
                     // Take(2) again, so a footprint mapped to several PCB components is treated as
                     // ambiguous rather than picking one.
@@ -160,13 +160,13 @@ namespace TorlaVo.KiCad
             }
             // Board targets also match by footprint name, which narrows items of the same kind
             // before any reference or sheet filter.
-            var matching = navigation.Components.Where(item => item.Kind == target.Kind && (target.Kind != DesignKind.Board || item.Footprint?.Name == target.FootprintName)).ToArray();
+            var matching = navigation.Components.Where(new ChecklistEvidenceRequest { Target = target }.MatchesTargetItem).ToArray();
             bool hasStableIdentity = target.FootprintUuid != null || target.SymbolUuid != null || target.BoardItemUuid != null;
             // Without a UUID the reference designator is the only identity, so it replaces the
             // kind-based list entirely.
             if (!hasStableIdentity && !string.IsNullOrEmpty(target.ComponentReference)) matching = navigation.FindComponents(target.ComponentReference!).ToArray();
             string? sheetPath = target.SheetPath;
-            if (!string.IsNullOrEmpty(sheetPath)) matching = matching.Where(item => string.Equals(item.SheetName, sheetPath, StringComparison.OrdinalIgnoreCase)).ToArray();
+            if (!string.IsNullOrEmpty(sheetPath)) matching = matching.Where(item => string.Equals(item.SheetPath, sheetPath, StringComparison.OrdinalIgnoreCase)).ToArray();
             // May ask the user when several candidates remain, hence the currency check after it.
             DesignComponent? component = await ChooseComponentAsync(matching);
             if (!IsCurrent()) return;
@@ -177,7 +177,7 @@ namespace TorlaVo.KiCad
                 // Only schematic components get an issue package built from their displayed sheet;
                 // board issues were handled above.
                 if (component.Kind == DesignKind.Schematic && evidence != null && navigation.GetSnapshot(component)?.GetDisplaySchematic(component.SheetKey) is { } issueSchematic)
-                    targetIssuePackage = await Task.Run(() => ChecklistIssueReviewer.Build(issueSchematic, evidence), _closing.Token);
+                    targetIssuePackage = await Task.Run(() => ChecklistIssueReviewService.Create(issueSchematic, evidence, target, component.SheetKey), _closing.Token);
                 if (!IsCurrent()) return;
                 if (_checklistWindow != null || IsDockedChecklistReview)
                 {

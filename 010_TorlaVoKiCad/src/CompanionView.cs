@@ -449,8 +449,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
             throw new PluginException("Attach at most four files per message.");
         await ImportAttachmentsAsync(taskId, async () =>
         {
-            CompanionAttachment attachment = await _attachments.ImportBitmapAsync(taskId, ownedBitmap, _closing.Token);
-            AddAttachmentDraft(taskId, attachment);
+            await AttachPastedImageAsync(taskId, ownedBitmap);
         });
     }
 
