@@ -166,7 +166,7 @@ namespace TorlaVo.KiCad
             // kind-based list entirely.
             if (!hasStableIdentity && !string.IsNullOrEmpty(target.ComponentReference)) matching = navigation.FindComponents(target.ComponentReference!).ToArray();
             string? sheetPath = target.SheetPath;
-            if (!string.IsNullOrEmpty(sheetPath)) matching = matching.Where(item => string.Equals(item.SheetPath, sheetPath, StringComparison.OrdinalIgnoreCase)).ToArray();
+            if (!string.IsNullOrEmpty(sheetPath)) matching = matching.Where(item => string.Equals(item.SheetName, sheetPath, StringComparison.OrdinalIgnoreCase)).ToArray();
             // May ask the user when several candidates remain, hence the currency check after it.
             DesignComponent? component = await ChooseComponentAsync(matching);
             if (!IsCurrent()) return;

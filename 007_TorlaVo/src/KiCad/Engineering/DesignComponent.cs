@@ -19,7 +19,14 @@ public sealed partial record DesignComponent(
   string SymbolPath,
   double XMillimeters,
   double YMillimeters,
-  Footprint? Footprint = null);
+  Footprint? Footprint = null)
+{
+  /// <summary>
+  /// The sheet as KiCad's reports name it, which is the display path ("/" for the root sheet,
+  /// "/Power/" for a child): the same text as SheetPath.
+  /// </summary>
+  public string SheetName => SheetPath;
+}
 
 /// <summary>
 /// One sheet instance of the saved schematic hierarchy. Key is the instance path of sheet uuids
