@@ -163,7 +163,15 @@ public static class ChecklistIssueReviewService
     var marked = paths.Where(path => path.Role != ChecklistIssueGeometryRole.Drill && path.Role != ChecklistIssueGeometryRole.Context).GroupBy(path => path.ItemId).ToArray();
     if (marked.Length == 2)
     {
-      var (start, end) = Closest(marked[0].ToArray(), marked[1].ToArray());
+      var (start, end, startWidth, endWidth) = Closest(marked[0].ToArray(), marked[1].ToArray());
+      // A gap is measured between the items' edges, so it is trimmed by half of each marker width.
+      var length = start.DistanceTo(end);
+      if (role == ChecklistIssueSpanRole.Gap && length > (startWidth + endWidth) / 2.0)
+      {
+        Vector2L Toward(Vector2L from, Vector2L to, long width) =>
+          from + new Vector2L((long)Math.Round((to.X - from.X) * width / 2.0 / length), (long)Math.Round((to.Y - from.Y) * width / 2.0 / length));
+        (start, end) = (Toward(start, end, startWidth), Toward(end, start, endWidth));
+      }
       spans.Add(new(start, end, measured, role));
     }
     else if (marked.Length == 1 && role == ChecklistIssueSpanRole.Width && marked[0].First() is { Points.Count: 2, Width: > 0 } line)
@@ -192,14 +200,14 @@ public static class ChecklistIssueReviewService
 
   /// <summary>
   /// The closest pair of points between two groups of markers, each point taken against the other
-  /// group's segments (or lone points).
+  /// group's segments (or lone points), with the widths of the two markers they lie on.
   /// </summary>
-  static (Vector2L, Vector2L) Closest(ChecklistIssuePath[] first, ChecklistIssuePath[] second)
+  static (Vector2L, Vector2L, long, long) Closest(ChecklistIssuePath[] first, ChecklistIssuePath[] second)
   {
-    (Vector2L, Vector2L) best = (first[0].Points[0], second[0].Points[0]);
+    (Vector2L, Vector2L, long, long) best = (first[0].Points[0], second[0].Points[0], first[0].Width, second[0].Width);
     var distance = double.MaxValue;
     foreach (var (from, to, swap) in new[] { (first, second, false), (second, first, true) })
-      foreach (var point in from.SelectMany(path => path.Points))
+      foreach (var (point, width) in from.SelectMany(path => path.Points.Select(point => (point, path.Width))))
         foreach (var path in to)
           for (int index = 0; index < path.Points.Count; index++)
           {
@@ -207,7 +215,7 @@ public static class ChecklistIssueReviewService
             var b = index + 1 < path.Points.Count ? path.Points[index + 1] : path.Closed && path.Points.Count > 2 ? path.Points[0] : a;
             var nearest = Project(point, a, b);
             var length = point.DistanceTo(nearest);
-            if (length < distance) { distance = length; best = swap ? (nearest, point) : (point, nearest); }
+            if (length < distance) { distance = length; best = swap ? (nearest, point, path.Width, width) : (point, nearest, width, path.Width); }
           }
     return best;
   }
