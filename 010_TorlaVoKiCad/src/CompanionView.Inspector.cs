@@ -117,7 +117,7 @@ namespace TorlaVo.KiCad
                 if (!IsCurrent()) return;
                 if (boardIssueReview != null)
                 {
-                    // Take(2) only has to tell one owner from several; a net touched by two or
+                    // Take(2) only has to tell one owner from several; an item owned by two or
                     // more footprints yields no focus component.
                     var ownerIds = issueBoard.Footprints.Where(footprint => OwnsClickedItem(footprint, boardIssueReview))
                         .Select(footprint => footprint.Id).Take(2).ToArray();
