@@ -1,5 +1,6 @@
 using TorlaVo.Core.Geometry;
 using TorlaVo.Core.Model.Schematic;
+using TorlaVo.Core.Rendering;
 
 namespace TorlaVo.Core.Editing;
 
@@ -29,32 +30,10 @@ public static class SchematicItemOperations
     /// </summary>
     public static Box2L ComputeFieldBounds(SchField field, SchSymbol symbol)
     {
-        double drawn = ComputeFieldDrawnOrientation(field, symbol.Orientation);
-        bool Reversed(Vector2L local, Vector2L drawnAxis)
-        {
-            var d = Vector2L.Rotate(local, field.Orientation);
-            if (symbol.Mirror is MirrorDirection.X or MirrorDirection.XY) d = new Vector2L(d.X, -d.Y);
-            if (symbol.Mirror is MirrorDirection.Y or MirrorDirection.XY) d = new Vector2L(-d.X, d.Y);
-            d = Vector2L.Rotate(d, symbol.Orientation);
-            var a = Vector2L.Rotate(drawnAxis, drawn);
-            return (double)d.X * a.X + (double)d.Y * a.Y < 0;
-        }
-        var unitX = new Vector2L(1_000_000, 0);
-        var unitY = new Vector2L(0, 1_000_000);
-        var justifyH = Reversed(unitX, unitX) ? field.JustifyH switch
-        {
-            TextJustifyH.Left => TextJustifyH.Right,
-            TextJustifyH.Right => TextJustifyH.Left,
-            var h => h,
-        } : field.JustifyH;
-        var justifyV = Reversed(unitY, unitY) ? field.JustifyV switch
-        {
-            TextJustifyV.Top => TextJustifyV.Bottom,
-            TextJustifyV.Bottom => TextJustifyV.Top,
-            var v => v,
-        } : field.JustifyV;
-        return SchematicGeometry.TextLineBoxes(field.Value, field.Position, drawn, field.TextWidth, field.TextHeight,
-            justifyH, justifyV).Aggregate((a, b) => a.Union(b));
+        var pose = SchematicStrokeTextGeometry.ResolveSymbolFieldPose(field.Orientation, symbol.Orientation,
+            symbol.Mirror, field.JustifyH, field.JustifyV);
+        return SchematicGeometry.TextLineBoxes(field.Value, field.Position, pose.OrientationDegrees, field.TextWidth,
+            field.TextHeight, pose.JustifyH, pose.JustifyV).Aggregate((a, b) => a.Union(b));
     }
 
     /// <summary>
