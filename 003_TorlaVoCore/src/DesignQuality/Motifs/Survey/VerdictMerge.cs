@@ -13,8 +13,8 @@ public sealed record VerdictMergeResult(VerdictsDocument Verdicts, IReadOnlyList
 public static partial class VerdictMerge
 {
     /// <summary>
-    /// A stored verdict on an earlier drawing goes back to pending and keeps itself as the previous
-    /// verdict. An export replaces the stored entry only when it judges the example's current drawing
+    /// A stored verdict on an earlier drawing goes back to pending on the current drawing and keeps
+    /// itself as the previous verdict. An export replaces the stored entry only when it judges the example's current drawing
     /// and the entry does not, the entry is pending or absent, or the export's time is a strictly
     /// later instant; the verdict then records the feature values it saw. Exports for another
     /// motif, an unknown example, an earlier drawing, or without an accept/reject verdict and a
@@ -30,13 +30,13 @@ public static partial class VerdictMerge
         var byId = examples.Examples.ToDictionary(e => e.Id, StringComparer.Ordinal);
         foreach (var example in examples.Examples)
         {
-            if (merged.TryGetValue(example.Id, out var stored) && stored.Fingerprint != example.Fingerprint
-                && stored.Verdict != "pending")
-            {
-                merged[example.Id] = new StoredVerdict(example.Fingerprint, "pending", string.Empty, null, null,
-                    stored with { Previous = null });
+            if (!merged.TryGetValue(example.Id, out var stored) || stored.Fingerprint == example.Fingerprint)
+                continue;
+            // A pending entry on an earlier drawing keeps the verdict it already holds as previous.
+            merged[example.Id] = new StoredVerdict(example.Fingerprint, "pending", string.Empty, null, null,
+                stored.Verdict == "pending" ? stored.Previous : stored with { Previous = null });
+            if (stored.Verdict != "pending")
                 notices.Add($"{example.Id}: the drawing changed since the {stored.Verdict} verdict; it is pending again.");
-            }
         }
 
         foreach (var export in exports)
