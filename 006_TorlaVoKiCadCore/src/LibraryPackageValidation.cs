@@ -52,7 +52,8 @@ internal static class LibraryPackageValidation
         if (manifest.ComponentId != package.ComponentId || manifest.RevisionId != package.RevisionId || manifest.ContentKey != package.ContentKey ||
             manifest.ValidatorVersion != package.ValidatorVersion || manifest.EngineeringFingerprint != package.EngineeringFingerprint)
             throw Invalid();
-        return package with { Assets = Array.AsReadOnly(package.Assets.ToArray()) };
+        // The package is bound to the library context it was read in.
+        return package with { Assets = Array.AsReadOnly(package.Assets.ToArray()), AccountId = context.AccountId, OrganizationId = context.OrganizationId, ProjectId = context.ProjectId };
     }
 
     /// <summary>

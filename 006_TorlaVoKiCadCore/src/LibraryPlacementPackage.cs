@@ -18,7 +18,13 @@ public sealed record LibraryPlacementPackage(
     string LibraryAlias,
     string SymbolLibraryPath,
     string FootprintLibraryPath,
-    IReadOnlyList<LibraryPlacementPackageAsset> Assets);
+    IReadOnlyList<LibraryPlacementPackageAsset> Assets)
+{
+    /// <summary>The account, organization and project whose library context the package was prepared in.</summary>
+    public string AccountId { get; init; } = "";
+    public int? OrganizationId { get; init; }
+    public Guid? ProjectId { get; init; }
+}
 
 /// <summary>
 /// One downloadable file of a package; ProjectRelativePath is where it lands inside the receiving

@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         _companionWindowHandle = companionWindowHandle ?? (() => TryGetPlatformHandle()?.Handle ?? 0);
         // Yields no working area when the window has no native handle yet.
         _companionWorkingArea = companionWorkingArea ?? (() => TryGetPlatformHandle()?.Handle is { } handle && handle != 0
-            ? _windowArrangement.WorkingAreaContaining(handle) : null);
+            && _windowArrangement.WorkingAreaContaining(handle) is { } area ? new PixelRect(area.X, area.Y, area.Width, area.Height) : null);
         _debugEnvironmentsEnabled = debugEnvironmentsEnabled ?? ConnectionProfiles.DebugEnvironmentsEnabled;
         string? startupError = null;
         try

@@ -57,6 +57,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetName(_libraryContextRefresh, "Refresh cloud library context");
         // The project list always starts with NoCloudProject, so a selection exists before any
         // cloud projects are loaded.
+        _libraryProject.DisplayMemberBinding = null; // Avalonia refuses both a DisplayMemberBinding and an ItemTemplate.
         _libraryProject.ItemTemplate = new FuncDataTemplate<CloudLibraryProjectChoice>(
             (choice, _) => new TextBlock { Text = choice?.Name, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
         _libraryProject.ItemsSource = new[] { NoCloudProject };

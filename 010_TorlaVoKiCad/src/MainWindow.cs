@@ -73,20 +73,20 @@ public sealed partial class MainWindow : Window
     Task _resizeFollowCompletion = Task.CompletedTask;
     readonly EditorKind _editor;
     Settings _settings;
-    readonly TextBox _workspace;
-    readonly TextBox _executable;
-    readonly TextBox _filter;
-    readonly ComboBox _environment;
-    readonly Button _connectionBadge;
-    readonly Border _connectionCardStatus;
-    readonly TextBlock _connectionDescription;
+    readonly TextBox _workspace = new();
+    readonly TextBox _executable = new();
+    readonly TextBox _filter = new();
+    readonly ComboBox _environment = new();
+    readonly Button _connectionBadge = new();
+    readonly Border _connectionCardStatus = new();
+    readonly TextBlock _connectionDescription = new();
     Button? _signInButton;
     Button? _disconnectButton;
     readonly ConnectionServices _connections;
     readonly bool _debugEnvironmentsEnabled;
     readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap };
     readonly ListBox _projects = new() { SelectionMode = SelectionMode.Multiple };
-    readonly Dictionary<CompanionPage, Control> _pages;
+    readonly Dictionary<CompanionPage, Control> _pages = new();
     readonly List<Control> _actions = new();
     readonly CancellationTokenSource _closing = new();
     CloudTransport? _transport;
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
     bool _libraryContextBusy;
     bool _suppressLibrarySelection;
 
-    readonly ProjectFilesBrowser _projectFiles;
+    readonly ProjectFilesBrowser _projectFiles = new();
     CancellationTokenSource? _projectFileBrowse;
     int _projectFileBrowseVersion;
     ProjectRepositoryFiles? _repositoryFiles;
