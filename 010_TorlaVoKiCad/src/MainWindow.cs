@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
     };
     readonly string _libraryReceivingEditorIdentity;
     readonly Action<string> _libraryOpenBrowser;
-    CancellationTokenSource? _libraryScopeCancellation;
+    CancellationTokenSource? _libraryScopeCancellation = new();
     CancellationTokenSource? _libraryContextOperation;
     ILibraryContextReader? _libraryContextReader;
     ILibraryGovernanceClient? _libraryGovernance;
