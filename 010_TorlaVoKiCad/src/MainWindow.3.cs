@@ -95,6 +95,7 @@ public sealed partial class MainWindow : Window
         Grid.SetRow(_companion, 1);
         layout.Children.Add(_companion);
         Grid.SetRow(_status, 2); layout.Children.Add(_status);
+        EnsureChrome(layout);
         Content = BuildRailShell(layout);
         SizeChanged += (_, _) => WindowArrangementGeometryChanged();
         // These boxes start from the settings and are written back to them when the window closes.
