@@ -85,7 +85,9 @@ public sealed partial class CompanionView
         _componentLocation = Label("", 12);
         _parameters = new ComponentPropertiesTable();
         _designDetails = new TabControl { Name = "DesignDetails" };
-        _pageHost = new Grid { Name = "CompanionPageHost", RowDefinitions = new("Auto,*"), IsVisible = false };
+        // Opaque in the window's colour, so the page covers the task panes beneath it.
+        _pageHost = new Grid { Name = "CompanionPageHost", RowDefinitions = new("Auto,*"), IsVisible = false,
+            Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#FAFBF9")) };
         _pageContent = new ContentControl();
         _pageTitle = Label("", 16);
         _sidebarNewTask = UiIcons.Button("New task", UiIcon.Plus);
