@@ -17,7 +17,7 @@ public class MainWindowTests
     {
         var home = Directory.CreateTempSubdirectory("torlavo-window-").FullName;
         Environment.SetEnvironmentVariable("TORLAVO_KICAD_CONFIG_HOME", home);
-        using var session = HeadlessUnitTestSession.StartNew(typeof(KiCad.App));
+        using var session = HeadlessUnitTestSession.StartNew(typeof(global::TorlaVo.KiCad.App));
         await session.Dispatch(() =>
         {
             // As Program opens it with --preview: new default settings and no automatic connection.
