@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         _companionWindowHandle = companionWindowHandle ?? (() => TryGetPlatformHandle()?.Handle ?? 0);
         // Yields no working area when the window has no native handle yet.
         _companionWorkingArea = companionWorkingArea ?? (() => TryGetPlatformHandle()?.Handle is { } handle && handle != 0
-            ? _windowArrangement.WorkingAreaContaining(handle) : null);
+            && _windowArrangement.WorkingAreaContaining(handle) is { } area ? new PixelRect(area.X, area.Y, area.Width, area.Height) : null);
         _debugEnvironmentsEnabled = debugEnvironmentsEnabled ?? ConnectionProfiles.DebugEnvironmentsEnabled;
         string? startupError = null;
         try
@@ -95,6 +95,7 @@ public sealed partial class MainWindow : Window
         Grid.SetRow(_companion, 1);
         layout.Children.Add(_companion);
         Grid.SetRow(_status, 2); layout.Children.Add(_status);
+        EnsureChrome(layout);
         Content = BuildRailShell(layout);
         SizeChanged += (_, _) => WindowArrangementGeometryChanged();
         // These boxes start from the settings and are written back to them when the window closes.
