@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
     Settings _settings;
     readonly TextBox _workspace = new();
     readonly TextBox _executable = new();
-    readonly TextBox _filter = new() { PlaceholderText = "Filter cloud projects" };
+    readonly TextBox _filter = new();
     readonly ComboBox _environment = new();
     readonly Button _connectionBadge = new();
     readonly Border _connectionCardStatus = new();
