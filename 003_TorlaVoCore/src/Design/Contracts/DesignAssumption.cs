@@ -35,6 +35,19 @@ public sealed record DesignAssumption : ExtensibleDesignRecord
         Provenance = ContractPrimitives.Freeze(provenance);
     }
 
+    /// <summary>An assumption stated with its status and the artifacts it traces back to.</summary>
+    public DesignAssumption(
+        DesignAssumptionId id,
+        string kind,
+        string statement,
+        string? consequence,
+        bool isBlocking,
+        string Status,
+        IReadOnlyList<ArtifactRef> Traceability)
+        : this(id, kind, statement, consequence, isBlocking, Status, provenance: Traceability)
+    {
+    }
+
     public DesignAssumptionId Id { get; }
 
     public string Kind { get; }

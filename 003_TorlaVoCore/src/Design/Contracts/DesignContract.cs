@@ -51,6 +51,21 @@ public sealed record DesignContract : ExtensibleDesignRecord
         if (ids.Distinct().Count() != ids.Length) throw new ArgumentException("Design contract IDs must be unique.", nameof(Requirements));
     }
 
+    /// <summary>A contract whose assumptions are its open questions.</summary>
+    public DesignContract(
+        string SchemaId,
+        string SchemaVersion,
+        string ProductId,
+        string ProductName,
+        string ProductRevision,
+        string IntentSummary,
+        IReadOnlyList<DesignRequirement> Requirements,
+        IReadOnlyList<DesignAssumption> OpenQuestions)
+        : this(SchemaId, SchemaVersion, ProductId, ProductName, ProductRevision, IntentSummary,
+            Requirements: Requirements, Assumptions: OpenQuestions)
+    {
+    }
+
     public string SchemaId { get; }
 
     public string SchemaVersion { get; }

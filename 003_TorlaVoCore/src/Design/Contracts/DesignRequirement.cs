@@ -44,6 +44,19 @@ public sealed record DesignRequirement : ExtensibleDesignRecord
         Provenance = ContractPrimitives.Freeze(provenance);
     }
 
+    /// <summary>A requirement stated with its lifecycle status and the artifacts it traces back to.</summary>
+    public DesignRequirement(
+        DesignRequirementId id,
+        string kind,
+        string statement,
+        string origin,
+        string? sourceReference,
+        string Status,
+        IReadOnlyList<ArtifactRef> Traceability)
+        : this(id, kind, statement, origin, sourceReference, lifecycleStatus: Status, provenance: Traceability)
+    {
+    }
+
     public DesignRequirementId Id { get; }
 
     public string Kind { get; }

@@ -112,6 +112,12 @@ public sealed record TraceGraph : ExtensibleDesignRecord
             throw new ArgumentException("Trace edge IDs must be unique.", nameof(edges));
     }
 
+    /// <summary>A trace graph holding only trace edges.</summary>
+    public TraceGraph(string schemaId, string schemaVersion, IReadOnlyList<DesignTraceEdge> Traceability)
+        : this(schemaId, schemaVersion, edges: Traceability)
+    {
+    }
+
     public string SchemaId { get; }
 
     public string SchemaVersion { get; }
