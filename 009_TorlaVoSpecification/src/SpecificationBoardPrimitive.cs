@@ -30,7 +30,7 @@ public sealed record SpecificationBoardPrimitive(string Kind, IReadOnlyList<Spec
         var shape = new Shape { Layer = LayerId.EdgeCuts };
         switch (Kind)
         {
-            case "line": shape.ShapeType = ShapeType.Segment; shape.AbsoluteStart = points[0]; shape.AbsoluteEnd = points[1]; break;
+            case "line": shape.ShapeType = ShapeType.Line; shape.AbsoluteStart = points[0]; shape.AbsoluteEnd = points[1]; break;
             case "rectangle": shape.ShapeType = ShapeType.Rectangle; shape.AbsoluteStart = points[0]; shape.AbsoluteEnd = points[1]; break;
             case "arc": shape.ShapeType = ShapeType.Arc; shape.AbsoluteStart = points[0]; shape.AbsoluteMid = points[1]; shape.AbsoluteEnd = points[2]; break;
             case "circle": shape.ShapeType = ShapeType.Circle; shape.AbsoluteCenter = points[0]; shape.AbsoluteEnd = points[1]; break;

@@ -139,7 +139,7 @@ public static class SpecificationOutlineGeometry {
                 points.Select(point => Point(owner.Position + TorlaVo.Core.Geometry.Vector2L.Rotate(point, owner.Orientation))).ToArray());
         }
         return shape.ShapeType switch {
-            TorlaVo.Core.Model.ShapeType.Segment => new SpecificationBoardPrimitive("line", [Point(shape.AbsoluteStart), Point(shape.AbsoluteEnd)]),
+            TorlaVo.Core.Model.ShapeType.Line => new SpecificationBoardPrimitive("line", [Point(shape.AbsoluteStart), Point(shape.AbsoluteEnd)]),
             TorlaVo.Core.Model.ShapeType.Rectangle => new SpecificationBoardPrimitive("rectangle", [Point(shape.AbsoluteStart), Point(shape.AbsoluteEnd)]),
             TorlaVo.Core.Model.ShapeType.Arc => new SpecificationBoardPrimitive("arc", [Point(shape.AbsoluteStart), Point(shape.AbsoluteMid), Point(shape.AbsoluteEnd)]),
             TorlaVo.Core.Model.ShapeType.Circle => new SpecificationBoardPrimitive("circle", [Point(shape.AbsoluteCenter), Point(shape.AbsoluteEnd)]),
