@@ -18,4 +18,20 @@ public sealed record SpecificationResearchCheckpointIdentity(Guid Id, string Com
 public sealed record SpecificationIntakeCheckpointIdentity(Guid ConversationId, string CommitId);
 
 /// <summary>A fetched draft: the ref it was fetched under and the commit that ref targeted.</summary>
-public sealed record SpecificationTrackedDraftIdentity(string Reference, string CommitId);
+public sealed record SpecificationTrackedDraftIdentity(string Reference, string CommitId)
+{
+    /// <summary>
+    /// Checks the identity names a remote-tracking draft of this workflow under a remote name,
+    /// at an exact commit.
+    /// </summary>
+    public void Validate(string workflow)
+    {
+        Transport.SpecificationRemoteProtocol.ValidateWorkflow(workflow);
+        Transport.SpecificationRemoteProtocol.ValidateCommit(CommitId);
+        const string remotes = "refs/remotes/";
+        var suffix = "/spec-drafts/" + workflow;
+        if (Reference is not { Length: > 0 and <= 512 } || !Reference.StartsWith(remotes, StringComparison.Ordinal) ||
+            !Reference.EndsWith(suffix, StringComparison.Ordinal) || Reference.Length <= remotes.Length + suffix.Length)
+            throw new ArgumentException("The fetched draft belongs to a different workflow.", nameof(Reference));
+    }
+}
