@@ -11,12 +11,13 @@ public sealed record SpecificationPinPortOption(string Key, string Label, Design
 public sealed record SpecificationReplacementPinSource(string Key, string Label, LogicalPin? Pin, string Details);
 
 /// <summary>
-/// A requirement offered as an environmental target: its id and state hash, its statement, the
+/// A requirement offered as an environmental target: its id and state hash (null for the
+/// placeholder offered before a choice), its statement, the
 /// range it describes, any gap against the topic, and the entered minimum, maximum and unit.
 /// </summary>
 public sealed record SpecificationEnvironmentRequirement(
-    DesignRequirementId Id,
-    StateHash Hash,
+    DesignRequirementId? Id,
+    StateHash? Hash,
     string Title,
     string Description,
     string Gap,

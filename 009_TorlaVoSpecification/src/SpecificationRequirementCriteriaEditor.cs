@@ -48,7 +48,7 @@ public sealed class SpecificationRequirementCriteriaEditor : SpecificationViewFo
         // HasChanges, which would otherwise loop back through the Reviewed setter.
         Measurement.PropertyChanged += (_, args) =>
         {
-            if (args.PropertyName is not nameof(Reviewed) and not nameof(HasChanges))
+            if (args.PropertyName is not nameof(Reviewed) and not nameof(Measurement.HasChanges))
             {
                 InvalidateReview();
                 Changed(nameof(MappingNotice));
