@@ -95,7 +95,7 @@ public sealed partial class SpecificationEdit
                     : operations.Any(operation => operation.OperationVersion == "v2")
                         ? "v2"
                         : "v1";
-        DesignChangeSet changeSet = new("torlavo.design.change-set",
+        DesignChangeSet changeSet = new DesignChangeSet("torlavo.design.change-set",
             changeSetVersion,
             DesignChangeSetId.Derive(predecessor.PackageId, new CreationKey($"change-{editKey}")), snapshot.RevisionHash,
             operations, new DesignImpactSet(targets, DomainArtifactRefIds: [.. targets.Where(value => value.Kind == "domain-ref").Select(value => new DomainArtifactRefId(value))]),

@@ -113,7 +113,7 @@ public sealed partial class SpecificationEdit
             originalDesign.DomainArtifacts, originalDesign.ExtensionData);
         return Materialize(snapshot, design, operations,
             [.. operations.SelectMany(operation => operation.TargetIds).Append(change.Id.Value).Distinct()],
-            editKey, snapshot.GetPredecessorHistory(), registry, files: edit?.Files, inputs: edit?.Inputs);
+            editKey, snapshot.GetPredecessorHistory(), registry, supportingFiles: edit?.Files, authoritativeInputs: edit?.Inputs);
     }
 
     public static SpecificationEdit SetDesignViews(
@@ -169,6 +169,6 @@ public sealed partial class SpecificationEdit
             bytes, editKey, additionalFiles, additionalInputs);
         return Materialize(
             snapshot, edit.Contract, [edit.Operation], edit.Operation.TargetIds, editKey,
-            snapshot.GetPredecessorHistory(), edit.Registry, files: edit.Files, inputs: edit.Inputs);
+            snapshot.GetPredecessorHistory(), edit.Registry, supportingFiles: edit.Files, authoritativeInputs: edit.Inputs);
     }
 }

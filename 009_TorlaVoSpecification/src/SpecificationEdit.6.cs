@@ -108,7 +108,7 @@ public sealed partial class SpecificationEdit
             before.Buses, noConnects, before.DomainCrossings, before.RequirementTraits, before.ExtensionData);
         return Materialize(snapshot, snapshot.Root.DesignContract, operations,
             operations.SelectMany(operation => operation.TargetIds).Distinct().ToArray(), editKey,
-            snapshot.GetPredecessorHistory(), registry, logicalDocument: after);
+            snapshot.GetPredecessorHistory(), registry, logicalGraph: after);
 
         DesignNetId? NetOf(StableDesignId endpointId)
         {

@@ -46,7 +46,7 @@ public sealed partial class SpecificationEdit
         // Inputs and the registry start as copies of the current revision; Update appends to them
         // and replaces the registry through ref, and only these results reach Materialize.
         List<AuthoritativeDesignInput> inputs = [.. snapshot.Root.AuthoritativeInputs];
-        DesignIdentityRegistry registry = snapshot.Root.IdentityRegistry;
+        IdentityRegistry registry = snapshot.Root.IdentityRegistry;
         // The outline and stackup are updated in that order with the same shared files, inputs and
         // registry; each call sees identities registered by the one before it.
         ArtifactRef outlineRef = Update(prior.Outline, definition.Outline, "outline", files, inputs, ref registry);
@@ -84,7 +84,7 @@ public sealed partial class SpecificationEdit
             new SetBoardSetupPayload(nextSetup, physical.Regions, ExpectedRevisionHash: expectedHash),
             [new DesignPrecondition("object-hash-equals", prior.Id.Value, expectedHash)]);
         return Materialize(snapshot, snapshot.Root.DesignContract, [operation], targets, editKey,
-            snapshot.GetPredecessorHistory(), registry, files: files, inputs: inputs, physical: nextPhysical);
+            snapshot.GetPredecessorHistory(), registry, supportingFiles: files, authoritativeInputs: inputs, physicalPlan: nextPhysical);
     }
 
     /// <summary>Saves a reviewed mapping as an immutable current preparation artifact.</summary>
@@ -219,7 +219,7 @@ public sealed partial class SpecificationEdit
             new Dictionary<StableDesignId, string> { [selection.ObjectId] = statement },
             editKey,
             predecessorHistory,
-            acceptanceMethod: acceptanceMethod is null ? null
+            acceptanceMethods: acceptanceMethod is null ? null
                 : new Dictionary<StableDesignId, string> { [selection.ObjectId] = normalizedMethod! });
     }
 

@@ -39,9 +39,25 @@ public sealed record AuthoritativeDesignInput : ExtensibleDesignRecord
         AncestorDesignRevisionHash = ancestorDesignRevisionHash;
     }
 
-    public DesignAuthoritativeInputId Id { get; }
+    /// <summary>The same input with the ancestor hash and extension data before the input dependencies.</summary>
+    public AuthoritativeDesignInput(
+        DesignAuthoritativeInputId id,
+        string kind,
+        string dependencyKind,
+        ArtifactRef artifact,
+        string? sourceObjectKey,
+        ArtifactRef? identityMapping,
+        DesignRevisionHash? ancestorDesignRevisionHash,
+        IReadOnlyDictionary<string, JsonElement>? extensionData,
+        IReadOnlyList<DesignAuthoritativeInputId>? inputDependencies)
+        : this(id, kind, dependencyKind, artifact, sourceObjectKey, identityMapping, inputDependencies,
+            ancestorDesignRevisionHash, extensionData)
+    {
+    }
 
-    public string Kind { get; }
+    public DesignAuthoritativeInputId Id { get; init; }
+
+    public string Kind { get; init; }
 
     public string DependencyKind { get; }
 
@@ -52,7 +68,7 @@ public sealed record AuthoritativeDesignInput : ExtensibleDesignRecord
     public ArtifactRef? IdentityMapping { get; }
 
     [CanonicalCollection(CanonicalCollectionSemantics.Set)]
-    public IReadOnlyList<DesignAuthoritativeInputId> InputDependencies { get; }
+    public IReadOnlyList<DesignAuthoritativeInputId> InputDependencies { get; init; }
 
     public DesignRevisionHash? AncestorDesignRevisionHash { get; }
 }
