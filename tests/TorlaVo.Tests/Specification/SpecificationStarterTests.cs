@@ -1,3 +1,5 @@
+using System.Text;
+using TorlaVo.Core.Design;
 using TorlaVo.Core.Design.Contracts;
 using TorlaVo.Specification;
 using Xunit;
@@ -19,5 +21,26 @@ public class SpecificationStarterTests
         SpecificationSnapshot reopened = SpecificationSnapshot.Open(snapshot.ExportFiles());
         Assert.Equal(snapshot.RevisionHash, reopened.RevisionHash);
         Assert.Throws<ArgumentException>(() => SpecificationStarters.Create("Smart-Watch", package));
+    }
+
+    [Fact]
+    public void Evidence_appended_to_a_viewed_starter_revision_reads_back_and_a_stale_view_is_refused()
+    {
+        var package = new PackageId(Guid.Parse("4f1c2a9e-8d3b-4c5e-9a7f-1b2c3d4e5f61"));
+        SpecificationSnapshot before = SpecificationStarters.Create(SpecificationStarters.SmokeAlarm, package);
+        DesignRequirement requirement = before.Root.DesignContract.Requirements[0];
+        var input = new SpecificationEvidenceInput("Sensor datasheet", "page 3", "The sensor meets the smoke threshold.",
+            SpecificationEvidence.Outcomes[0], [requirement.Id.Value.ToString()], "datasheet.txt",
+            Encoding.UTF8.GetBytes("Smoke threshold 0.1 dB/m."), new CanonicalInstant(new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero)));
+
+        SpecificationSnapshot after = SpecificationEvidence.Append(before, before.RevisionHash, input, "Reviewer", Guid.NewGuid());
+
+        SpecificationEvidenceView captured = Assert.Single(SpecificationEvidence.Read(after));
+        Assert.Equal("The sensor meets the smoke threshold.", captured.Statement);
+        Assert.Equal(before.RevisionHash, captured.Record.DesignRevisionHash);
+        Assert.Empty(SpecificationEvidence.Read(before));
+        SpecificationSnapshot other = SpecificationStarters.Create(SpecificationStarters.Watch, package);
+        Assert.Throws<InvalidOperationException>(() =>
+            SpecificationEvidence.Append(before, other.RevisionHash, input, "Reviewer", Guid.NewGuid()));
     }
 }
