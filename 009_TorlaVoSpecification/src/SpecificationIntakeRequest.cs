@@ -17,4 +17,7 @@ public sealed record SpecificationIntakeRequest(
 {
     public IReadOnlyList<SpecificationSourceImage>? SourceImages { get; init; }
     public IReadOnlyList<SpecificationCircuitVisualReference>? CircuitVisualReferences { get; init; }
+
+    /// <summary>The project guidance records supplied with the request, which suggestions may cite.</summary>
+    public SpecificationKnowledgeContext? Knowledge { get; init; }
 }
