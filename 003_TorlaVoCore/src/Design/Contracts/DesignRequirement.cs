@@ -57,6 +57,12 @@ public sealed record DesignRequirement : ExtensibleDesignRecord
     {
     }
 
+    /// <summary>A draft requirement stated by the user, with no source, criteria or payload yet.</summary>
+    public DesignRequirement(DesignRequirementId id, string kind, string statement)
+        : this(id, kind, statement, "user")
+    {
+    }
+
     public DesignRequirementId Id { get; }
 
     public string Kind { get; }
