@@ -5,17 +5,6 @@ namespace TorlaVo.Specification;
 /// <summary>The measured body of a fixed part on the board: its corners in millimetres.</summary>
 public sealed record SpecificationPlacedBody(string Reference, IReadOnlyList<SpecificationBoardPoint> Corners);
 
-/// <summary>A fixed part drawn on the positioning diagram at its projected origin.</summary>
-public sealed record SpecificationComponentPositionMarker(
-    SpecificationComponentPositionRow Row,
-    double U,
-    double V,
-    double Rotation,
-    bool IsSelected)
-{
-    public string Reference => Row.Reference;
-}
-
 /// <summary>The outline of a fixed part's body on the diagram, as an SVG points list.</summary>
 public sealed record SpecificationComponentPositionOutline(string Reference, string Points, bool IsSelected, string Side);
 
