@@ -6,13 +6,17 @@ namespace TorlaVo.Specification;
 public sealed record SpecificationExecutionIdentity(string CommitId, string WorkflowId);
 
 /// <summary>One file an execution declared for a stage, with whether it can be served.</summary>
-public sealed record SpecificationExecutionArtifact(string StageId, string Path, string Availability, string? BlobId, long Size)
+public sealed record SpecificationExecutionArtifact(string Stage, string Path, string Availability, string? BlobId, long Size)
 {
     public bool IsAvailable => Availability == "Available";
 
     /// <summary>An available KiCad board or schematic file, the only kinds the evaluator reads.</summary>
     public bool IsDesignArtifact => IsAvailable &&
         (Path.EndsWith(".kicad_pcb", StringComparison.OrdinalIgnoreCase) || Path.EndsWith(".kicad_sch", StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>An available schematic qualification review recorded by the schematic stage.</summary>
+    public bool IsSchematicReview => IsAvailable && Stage == "SchematicGeneration" &&
+        Path.EndsWith("/schematic-review/schematic-qualification.json", StringComparison.Ordinal);
 }
 
 /// <summary>One workflow stage of an execution: its recorded status and generation mode, whether
