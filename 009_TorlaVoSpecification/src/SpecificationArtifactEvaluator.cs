@@ -279,7 +279,7 @@ public static class SpecificationArtifactEvaluator
             return (null, null, "Footprint-owned Edge.Cuts need a separate dimension review.");
         var outlineShapes = board.Shapes.Where(shape => shape.Layer == TorlaVo.Core.Model.Layers.LayerId.EdgeCuts).ToArray();
         // Do not infer an arbitrary rectangle from curves.
-        if (outlineShapes.Any(shape => shape.ShapeType is not (ShapeType.Segment or ShapeType.Rectangle or ShapeType.Circle or ShapeType.Polygon)))
+        if (outlineShapes.Any(shape => shape.ShapeType is not (ShapeType.Line or ShapeType.Rectangle or ShapeType.Circle or ShapeType.Polygon)))
             return (null, null, "Arc or Bezier outline extents are not measured by this criterion version.");
         // Measure only the validated manufacturing outline; if it is absent or unusable, leave the criterion unmeasured.
         var outline = TorlaVo.Core.Geometry.BoardOutlineService.AnalyzeBoardOutline(board);
@@ -351,7 +351,7 @@ public static class SpecificationArtifactEvaluator
             var position = new TorlaVo.Core.Geometry.Vector2L(Nm(hole.X), Nm(hole.Y));
             // Exactly one unplated round drill must sit at the position with the stated diameter.
             // Two identical holes at one spot count as a difference.
-            var matched = drills.Count(item => item.Position == position && item.Drill.Shape == PadDrillShape.Rounded && item.Drill.Size == new TorlaVo.Core.Geometry.Vector2L(Nm(hole.Diameter), Nm(hole.Diameter))) == 1;
+            var matched = drills.Count(item => item.Position == position && item.Drill.Shape == PadDrillShape.Circle && item.Drill.Size == new TorlaVo.Core.Geometry.Vector2L(Nm(hole.Diameter), Nm(hole.Diameter))) == 1;
             // The counter numbers holes from 1 in declaration order. It does not count matches.
             checks.Add(new("hole-" + (++matchedHoles), "Mounting hole " + matchedHoles, Match(matched), FormattableString.Invariant($"({hole.X}, {hole.Y}) mm · Ø{hole.Diameter} mm"), matched ? "Matching round unplated hole" : "Required hole missing, changed or duplicated", new[] { physicalId }));
         }
@@ -387,7 +387,7 @@ public static class SpecificationArtifactEvaluator
         }
         foreach (var shape in shapes)
         {
-            if (shape.ShapeType == ShapeType.Segment) edges.Add((shape.AbsoluteStart, shape.AbsoluteEnd));
+            if (shape.ShapeType == ShapeType.Line) edges.Add((shape.AbsoluteStart, shape.AbsoluteEnd));
             else if (shape.ShapeType == ShapeType.Rectangle) AddLoop(edges, new[] { shape.AbsoluteStart, new TorlaVo.Core.Geometry.Vector2L(shape.AbsoluteEnd.X, shape.AbsoluteStart.Y), shape.AbsoluteEnd, new TorlaVo.Core.Geometry.Vector2L(shape.AbsoluteStart.X, shape.AbsoluteEnd.Y) });
             else if (shape.ShapeType == ShapeType.Polygon) AddLoop(edges, shape.AbsolutePolyPoints);
             else return null;

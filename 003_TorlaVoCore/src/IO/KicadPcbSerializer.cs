@@ -130,7 +130,7 @@ public static class KicadPcbSerializer
         emit($"(version {board.FormatVersion.ToString(CultureInfo.InvariantCulture)})");
         emit($"(generator {Q(board.Generator)})");
         if (board.GeneratorVersion is { } gv) emit($"(generator_version {Q(gv)})");
-        emit($"(general (thickness {Mm(board.Stackup.BoardThickness)}))");
+        emit(board.Stackup.BoardThickness is { } thickness ? $"(general (thickness {Mm(thickness)}))" : "(general)");
         emit($"(paper {Q(board.PageSettings.PaperSize)}{(board.PageSettings.IsPortrait ? " portrait" : "")})");
         if (board.PageSettings.Title is { } title) emit($"(title_block (title {Q(title)}))");
         emit(LayersText(board));

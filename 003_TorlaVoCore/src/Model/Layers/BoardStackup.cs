@@ -6,8 +6,8 @@ namespace TorlaVo.Core.Model.Layers;
 public sealed class BoardStackup
 {
     public List<StackupLayer> Layers { get; } = [];
-    /// <summary>Total board thickness in nm.</summary>
-    public long BoardThickness { get; set; } = 1_600_000;
+    /// <summary>Total board thickness in nm; null when the board records none.</summary>
+    public long? BoardThickness { get; set; } = 1_600_000;
     public string? FinishType { get; set; }
     public bool? HasDielectricConstraints { get; set; }
     public bool HasDielectricLayers { get; set; }
