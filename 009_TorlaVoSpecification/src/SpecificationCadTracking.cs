@@ -31,7 +31,7 @@ public sealed record SpecificationCadTracking(
 
     /// <summary>
     /// Checks a mapping before saving: a known version, a branch name Git accepts (required by v1
-    /// once sources are bound), and one relative or project path per distinct source name.
+    /// once sources are bound), and one project path per distinct source name.
     /// </summary>
     public void ValidateEdit(SpecificationSnapshot snapshot)
     {
@@ -40,15 +40,13 @@ public sealed record SpecificationCadTracking(
             throw new ArgumentException("Unsupported CAD tracking document.");
         if (SchemaVersion == "v1" && Bindings.Count != 0 && string.IsNullOrWhiteSpace(Branch))
             throw new ArgumentException("Choose the branch the CAD sources are tracked on.");
-        if (Branch.Length > 255 || Branch != Branch.Trim() || Branch.StartsWith('-') || Branch.EndsWith('/') || Branch.EndsWith(".lock", StringComparison.Ordinal)
-            || Branch.Contains("..", StringComparison.Ordinal) || Branch.Any(c => char.IsWhiteSpace(c) || char.IsControl(c) || "~^:?*[\\".Contains(c)))
+        if (Branch.StartsWith('-') || Branch.Contains("..", StringComparison.Ordinal) || Branch.Any(c => char.IsWhiteSpace(c) || char.IsControl(c) || "~^:?*[\\".Contains(c)))
             throw new ArgumentException("Enter a valid Git branch name for the CAD sources.");
-        if (Bindings.Count > 256 || Bindings.Select(binding => binding?.SourceName).Distinct(StringComparer.Ordinal).Count() != Bindings.Count)
+        if (Bindings.Select(binding => binding?.SourceName).Distinct(StringComparer.Ordinal).Count() != Bindings.Count)
             throw new ArgumentException("Map each CAD source at most once.");
         foreach (var binding in Bindings)
         {
-            if (string.IsNullOrWhiteSpace(binding.SourceName) || string.IsNullOrWhiteSpace(binding.ProjectPath)
-                || binding.ProjectPath.Length > 4096 || binding.ProjectPath != binding.ProjectPath.Trim())
+            if (string.IsNullOrWhiteSpace(binding.SourceName) || string.IsNullOrWhiteSpace(binding.ProjectPath))
                 throw new ArgumentException("Map each CAD source to a project file path.");
         }
     }

@@ -20,7 +20,7 @@ public sealed record SpecificationProductionPackageIndex(
     public void Validate()
     {
         if (Schema != "torlavo.specification.production-index.v1" || string.IsNullOrWhiteSpace(WorkflowId) ||
-            !RunInputHash.IsKnown || Census is null || Files is null || Files.Count > 10_000)
+            !RunInputHash.IsKnown || Census is null || Files is null)
             throw new InvalidDataException("Unsupported production package inventory.");
         ArtifactRef.ValidatePortableRelativePath(DirectoryPath);
         var paths = new HashSet<string>(StringComparer.Ordinal);

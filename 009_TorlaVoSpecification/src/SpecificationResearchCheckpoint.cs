@@ -23,8 +23,8 @@ public sealed record SpecificationResearchRequest(
     public void Validate()
     {
         if (Id == Guid.Empty || Plan is null || Plan.RunId == Guid.Empty || string.IsNullOrWhiteSpace(Plan.CommitId) ||
-            string.IsNullOrWhiteSpace(Message) || Message.Length > 12_000 || History is null || History.Count > 96 ||
-            History.Any(turn => turn is null || turn.Role is not ("user" or "assistant") || turn.Text is null || turn.Text.Length > 24_000) ||
+            string.IsNullOrWhiteSpace(Message) || History is null ||
+            History.Any(turn => turn is null || turn.Role is not ("user" or "assistant") || turn.Text is null) ||
             PreviousHash is not null && !ArtifactHash.TryParse(PreviousHash, out _))
             throw new InvalidDataException("The research request is invalid.");
     }

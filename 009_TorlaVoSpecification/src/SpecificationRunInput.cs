@@ -51,8 +51,8 @@ public sealed record SpecificationRunInput(
                 throw new InvalidDataException("A version 1 run input cannot list generator assets.");
             return;
         }
-        if (RunnerAssets is null || RunnerAssets.Count > 256)
-            throw new InvalidDataException("The run input's generator assets are missing or too many.");
+        if (RunnerAssets is null)
+            throw new InvalidDataException("The run input has no generator asset list.");
         string? previous = null;
         foreach (var asset in RunnerAssets)
         {
