@@ -8,7 +8,7 @@ namespace TorlaVo.Specification;
 /// instance of its footprints; a schematic root is expanded sheet by sheet into instances, each with
 /// the KiCad instance path its symbols are annotated under. Missing or unsafe sheets are problems.
 /// </summary>
-public sealed class SpecificationCadHierarchy
+public sealed partial class SpecificationCadHierarchy
 {
     private const int MaximumInstances = 256, MaximumDepth = 16;
     private readonly SpecificationCadDocument _document;
