@@ -18,4 +18,10 @@ public abstract class SpecificationViewForm : INotifyPropertyChanged
 
     /// <summary>Raises a change of one property; an empty name tells views that every property changed.</summary>
     protected void Changed(string? name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+
+    /// <summary>Raises a change of each named property in order.</summary>
+    protected void Changed(params string[] names)
+    {
+        foreach (string name in names) Changed(name);
+    }
 }
