@@ -4,8 +4,8 @@ using TorlaVo.Core.Design.Serialization;
 
 namespace TorlaVo.Specification;
 
-/// <summary>An interface port a pin may be assigned to, the net already joined to that port, and its descriptor text.</summary>
-public sealed record SpecificationPinPortOption(string Key, string Label, DesignPortId PortId, DesignNetId? NetId, string Details);
+/// <summary>An interface port a pin may be assigned to (none for the "no assignment" choice), the net already joined to that port, and its descriptor text.</summary>
+public sealed record SpecificationPinPortOption(string Key, string Label, DesignPortId? PortId, DesignNetId? NetId, string Details);
 
 /// <summary>Where a replacement part's terminal comes from: an existing pin of the replaced part, or a new terminal.</summary>
 public sealed record SpecificationReplacementPinSource(string Key, string Label, LogicalPin? Pin, string Details);
