@@ -64,9 +64,3 @@ public sealed record SpecificationPinDraftInput(
     SpecificationDocumentSource Document,
     IReadOnlyList<SpecificationPinDraftTarget> Pins,
     IReadOnlyList<SpecificationCircuitFact> Pages);
-
-/// <summary>A model's answer to a pin draft input, as returned by its provider.</summary>
-public sealed partial record SpecificationPinCapabilityDraft(
-    string Schema,
-    SpecificationPinDraftInput Input,
-    SpecificationModelResponse Response);
