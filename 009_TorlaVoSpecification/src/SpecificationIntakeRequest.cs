@@ -20,4 +20,7 @@ public sealed record SpecificationIntakeRequest(
 
     /// <summary>The project guidance records supplied with the request, which suggestions may cite.</summary>
     public SpecificationKnowledgeContext? Knowledge { get; init; }
+
+    /// <summary>The traced CAD pin the request discusses; its computed trace is in the "cadTrace" context section.</summary>
+    public SpecificationCadTraceFocus? CadTraceFocus { get; init; }
 }
