@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using TorlaVo.Core.Design.Artifacts;
 using TorlaVo.Core.Design.Changes;
 
@@ -35,16 +36,19 @@ public sealed record SpecificationIntakeReview(
     public IReadOnlyList<SpecificationRejectedSuggestion>? Rejected { get; init; }
 
     /// <summary>"intake/" followed by the hash of the exported review, e.g. "intake/sha256:ab12…".</summary>
+    [JsonIgnore]
     public string ChangeKey => "intake/" + ArtifactHash.Compute(ExportBytes());
 
     /// <summary>The review's file: the hash without its "sha256:" prefix under intake/reviews.</summary>
+    [JsonIgnore]
     public string RelativePath => "intake/reviews/" + ArtifactHash.Compute(ExportBytes()).ToString()[7..] + ".json";
 
     public byte[] ExportBytes() => JsonSerializer.SerializeToUtf8Bytes(this, SpecificationIntake.JsonOptions);
 
     /// <summary>
-    /// Reads a retained review and checks it belongs where it was found: the file name matches its
-    /// content hash and exactly one sealed change carries its change key.
+    /// Reads a retained review and checks it belongs where it was found: it is stored in its exact
+    /// exported form, the file name matches its content hash and exactly one sealed change carries
+    /// its change key.
     /// </summary>
     public static SpecificationIntakeReview Read(string path, byte[] bytes, IReadOnlyList<DesignChangeSet> changes)
     {
@@ -61,7 +65,7 @@ public sealed record SpecificationIntakeReview(
         if (!review.SchemaId.StartsWith("torlavo.specification.intake-review.v", StringComparison.Ordinal) ||
             review.Accepted is null || review.Request is null || review.ModelResponse is null)
             throw new InvalidDataException("Unsupported intake review.");
-        if (review.RelativePath != path)
+        if (!review.ExportBytes().AsSpan().SequenceEqual(bytes) || review.RelativePath != path)
             throw new InvalidDataException("An intake review does not match its retained name.");
         if (changes.Count(change => change.IsExecutable && change.IdempotencyKey == review.ChangeKey) != 1)
             throw new InvalidDataException("An intake review is missing its sealed change.");
