@@ -54,13 +54,8 @@ public sealed record SpecificationIntakeDecisions(
 
     public byte[] ExportBytes() => CanonicalDesignJson.SerializeToUtf8Bytes(this);
 
-    /// <summary>
-    /// The key of a proposal is the canonical hash of the whole suggestion, so the same proposal
-    /// offered again in a later reply has the same key, while any change of its text, target or
-    /// payload gives another.
-    /// </summary>
-    public static string Key(SpecificationIntakeSuggestion suggestion) =>
-        CanonicalDesignJson.ComputeHash(suggestion).ToString();
+    /// <summary>The key a decision on a proposal is saved under: its derived proposal key.</summary>
+    public static string Key(SpecificationIntakeSuggestion suggestion) => SpecificationDerivedArtifacts.ProposalKey(suggestion);
 
     /// <summary>Each saved decision with its suggestion, read from the retained review that made it.</summary>
     public IReadOnlyList<SpecificationIntakeDecisionView> Inspect(SpecificationSnapshot snapshot)
