@@ -77,7 +77,7 @@ public sealed record SpecificationPreparationReport(
     }
 
     public string ChoicesLabel => string.Create(CultureInfo.InvariantCulture,
-        $"{AnsweredCount} of {Questions.Count} questions answered" + (PartialAnswers > 0 ? $", {PartialAnswers} partly" : ""));
+        $"{AnsweredCount} of {Questions.Count} questions answered{(PartialAnswers > 0 ? $", {PartialAnswers} partly" : "")}");
 
     private IReadOnlyList<string> BlockingItems
     {
