@@ -45,7 +45,8 @@ public sealed record SpecificationArtifactEvaluation(
         if (!Schemas.Contains(value.Schema) || value.Execution is null || value.Plan is null || value.Baseline is null ||
             string.IsNullOrEmpty(value.Path) || string.IsNullOrEmpty(value.BlobId) || value.Checks is null || value.Quality is null ||
             value.Requirements is null || value.Limits is null ||
-            value.Schema == Schemas[0] != (value.Measurements is null) || value.Schema == Schemas[2] != (value.GenerationSource is not null) ||
+            value.Schema == Schemas[0] && value.Measurements is not null || value.Schema == Schemas[1] && value.Measurements is null ||
+            value.Schema == Schemas[2] != (value.GenerationSource is not null) ||
             !CanonicalDesignJson.SerializeToUtf8Bytes(value).AsSpan().SequenceEqual(bytes))
             throw new InvalidDataException("The artifact evaluation is invalid or not canonical.");
         return value;
