@@ -64,6 +64,10 @@ public sealed record DesignAssumption : ExtensibleDesignRecord
 
     [CanonicalCollection(CanonicalCollectionSemantics.Set)]
     public IReadOnlyList<ArtifactRef> Provenance { get; }
+
+    /// <summary>The artifacts the assumption rests on, by their other name; not serialized.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<ArtifactRef> ProvenanceArtifactIds => Provenance;
 }
 
 /// <summary>One alternative of a design decision: its key, summary and trade-offs.</summary>
@@ -134,4 +138,8 @@ public sealed record DesignDecision : ExtensibleDesignRecord
 
     [CanonicalCollection(CanonicalCollectionSemantics.Set)]
     public IReadOnlyList<ArtifactRef> Provenance { get; }
+
+    /// <summary>The artifacts the decision rests on, by their other name; not serialized.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<ArtifactRef> ProvenanceArtifactIds => Provenance;
 }

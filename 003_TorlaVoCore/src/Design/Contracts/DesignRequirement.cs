@@ -85,4 +85,8 @@ public sealed record DesignRequirement : ExtensibleDesignRecord
 
     [CanonicalCollection(CanonicalCollectionSemantics.Set)]
     public IReadOnlyList<ArtifactRef> Provenance { get; }
+
+    /// <summary>The artifacts the requirement rests on, by their other name; not serialized.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<ArtifactRef> EvidenceArtifactIds => Provenance;
 }
