@@ -24,7 +24,7 @@ public sealed partial class SpecificationEdit
             : null;
         if (selected is not null && prior is null) throw new ArgumentException(
             "Select an existing signal.");
-        var operations = new List<TorlaVo.Core.Design.Changes.DesignOperation>();
+        var operations = new List<TorlaVo.Core.Design.Contracts.DesignOperation>();
         var registry = snapshot.Root.IdentityRegistry;
         var nets = graph.Nets.ToList();
         var noConnects = graph.NoConnects.ToList();

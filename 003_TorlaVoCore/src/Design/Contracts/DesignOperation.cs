@@ -43,6 +43,16 @@ public abstract record DesignOperation : ExtensibleDesignRecord
 
     public IReadOnlyList<StableDesignId> TargetIds { get; }
 
+    /// <summary>The objects the operation affects, by the other names callers use; not serialized.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<StableDesignId> AffectedStableIds => TargetIds;
+
+    [JsonIgnore]
+    public IReadOnlyList<StableDesignId> AffectedObjectIds => TargetIds;
+
+    [JsonIgnore]
+    public IReadOnlyList<StableDesignId> AffectedIds => TargetIds;
+
     public string PayloadSchemaId { get; }
 
     public string ExecutorId { get; }

@@ -61,6 +61,10 @@ public sealed record LogicalNoConnectIntent : ExtensibleDesignRecord
 
     public StableDesignId EndpointId { get; }
 
+    /// <summary>The endpoint when it is a pin, by the name pin editors use; not serialized.</summary>
+    [JsonIgnore]
+    public DesignPinId PinId => new(EndpointId);
+
     public string? Reason { get; }
 }
 
