@@ -1,5 +1,9 @@
 using LibGit2Sharp;
+using TorlaVo.Core.Design.Contracts;
+using TorlaVo.Core.Design.Serialization;
 using TorlaVo.Git;
+using TorlaVo.Git.Specification;
+using TorlaVo.Specification;
 using Xunit;
 
 namespace TorlaVo.Tests.Git;
@@ -92,6 +96,74 @@ public class GitTests
         finally
         {
             Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    private static SpecificationSnapshot WatchSpecification() =>
+        SpecificationStarters.Create(SpecificationStarters.Watch, new PackageId(Guid.Parse("4f1c2a9e-8d3b-4c5e-9a7f-1b2c3d4e5f60")));
+
+    [Fact]
+    public void A_specification_baseline_is_written_and_read_back_from_a_bare_repository()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-spec-bare-").FullName;
+        try
+        {
+            Repository.Init(dir, isBare: true);
+            var snapshot = WatchSpecification();
+            var writer = SpecificationGitRepository.OpenBare(dir, "watch", "Tester", "tester@example.com");
+            var checkpoint = writer.Checkpoint(snapshot, null, Guid.NewGuid(), "Start the watch specification");
+            Assert.Equal(checkpoint.CommitId, writer.GetDraftTip());
+            var frozen = writer.Freeze(checkpoint.CommitId, "first", ["US", "EU/EEA", "US"], Guid.NewGuid());
+            Assert.Throws<InvalidOperationException>(() => writer.Freeze(checkpoint.CommitId, "first", ["US"], Guid.NewGuid()));
+
+            var reader = SpecificationGitRepository.OpenBare(dir, "watch");
+            var baseline = reader.OpenBaseline("first", frozen.Identity.TagObjectId);
+            Assert.Equal(frozen.Identity, baseline.Identity);
+            Assert.Equal(checkpoint.CommitId, baseline.Identity.ContentCommit);
+            Assert.Equal(["EU/EEA", "US"], baseline.Record.MarketScope);
+            Assert.True(baseline.Snapshot.HasSameContent(snapshot));
+            Assert.Equal(checkpoint.CommitId, Assert.Single(reader.FrozenHistory([baseline.Identity])).CommitId);
+            var entry = Assert.Single(reader.Catalog(new SpecificationCatalogQuery(null, null, true, false)).Entries);
+            Assert.Equal(("watch", "LTE-M smart watch", 1), (entry.WorkflowId, entry.ProductName, entry.BaselineCount));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void A_specification_transfer_is_exported_and_imported_into_another_repository()
+    {
+        var source = Directory.CreateTempSubdirectory("torlavo-spec-from-").FullName;
+        var destination = Directory.CreateTempSubdirectory("torlavo-spec-to-").FullName;
+        try
+        {
+            SpecificationGitRepository.Initialize(source);
+            var snapshot = WatchSpecification();
+            var checkpoint = new SpecificationGitRepository(source, "watch").Checkpoint(snapshot, null, Guid.NewGuid(), "Start");
+            var archive = new SpecificationGitRepository(source, "watch").ExportTransfer();
+            Assert.Equal(checkpoint.CommitId, archive.Manifest.DraftCommit);
+
+            SpecificationGitRepository.Initialize(destination);
+            var receiver = new SpecificationGitRepository(destination, "watch");
+            var reviewed = CanonicalDesignJson.ComputeHash(receiver.InspectTransfer(archive));
+            var tampered = archive with { Bundle = [.. archive.Bundle[..^1], (byte)(archive.Bundle[^1] ^ 1)] };
+            Assert.ThrowsAny<InvalidDataException>(() => receiver.ImportTransfer(tampered, reviewed, null, Guid.NewGuid()));
+            Assert.Null(receiver.GetDraftTip());
+
+            var operation = Guid.NewGuid();
+            var result = receiver.ImportTransfer(archive, reviewed, null, operation);
+            Assert.Equal(checkpoint.CommitId, result.Checkpoint.CommitId);
+            Assert.Equal(checkpoint.CommitId, receiver.GetDraftTip());
+            Assert.Equal(snapshot.RevisionHash, receiver.Read(checkpoint.CommitId).RevisionHash);
+            Assert.Equal(CanonicalDesignJson.Serialize(result),
+                CanonicalDesignJson.Serialize(receiver.ImportTransfer(archive, reviewed, null, operation)));
+        }
+        finally
+        {
+            Directory.Delete(source, recursive: true);
+            Directory.Delete(destination, recursive: true);
         }
     }
 }
