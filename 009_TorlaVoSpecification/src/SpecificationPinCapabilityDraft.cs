@@ -61,6 +61,10 @@ public sealed record SpecificationPinCapabilityDraft(
         JsonSerializer.Deserialize<SpecificationPinDraftSuggestions>(Response.Content, ReplyOptions)
         ?? throw new InvalidDataException("The pin draft reply is empty.");
 
+    /// <summary>The document pages the draft read, as a reading of its captured sources.</summary>
+    [JsonIgnore]
+    public SpecificationDocumentExploration Documents => new(Input.Pages);
+
     /// <summary>
     /// Checks the draft against a snapshot: made for this package, from a document still readable with
     /// its evidence and a source still retained, with at most one suggestion per asked pin, each
