@@ -28,6 +28,9 @@ public sealed record SpecificationElectricalIntent(
         // A pin's net is the one the review connects it to; pins no net claims are unconnected.
         var netOf = review.Connections.GroupBy(endpoint => (endpoint.Reference, endpoint.Number))
             .ToDictionary(group => group.Key, group => group.First().Net);
+        var declared = review.Connections.Select(endpoint => endpoint.Net).ToHashSet(StringComparer.Ordinal);
+        if (Nets.Count != declared.Count || !Nets.Select(net => net.Name).ToHashSet(StringComparer.Ordinal).SetEquals(declared))
+            throw new ArgumentException("Review every declared net exactly once.");
         var netKinds = Nets.ToDictionary(net => net.Name, net => net.Kind, StringComparer.Ordinal);
         foreach (var part in Parts)
         {
@@ -63,9 +66,6 @@ public sealed record SpecificationElectricalIntent(
             }
         }
         SpecificationCircuitReferenceAssignment.Validate(snapshot, Parts);
-        var declared = review.Connections.Select(endpoint => endpoint.Net).ToHashSet(StringComparer.Ordinal);
-        if (Nets.Count != declared.Count || !Nets.Select(net => net.Name).ToHashSet(StringComparer.Ordinal).SetEquals(declared))
-            throw new ArgumentException("Review every declared net exactly once.");
         var existing = snapshot.Root.LogicalDesignGraph.Nets.Select(net => net.Id).ToHashSet();
         foreach (var net in Nets)
         {
