@@ -35,4 +35,26 @@ public class SpecificationIntakeTests
         Assert.Contains("Explore: " + spark.Wish, prompt);
         Assert.Equal(prompt.IndexOf(spark.Wish, StringComparison.Ordinal), prompt.LastIndexOf(spark.Wish, StringComparison.Ordinal));
     }
+
+    [Fact]
+    public void A_reply_question_is_read_against_its_snapshot_and_reviewed_for_acceptance()
+    {
+        var snapshot = SpecificationStarters.Create(SpecificationStarters.Watch, new PackageId(Guid.Parse("7a1e5c3b-9d2f-4b6a-8c0e-1f2a3b4c5d6e")));
+        var request = new SpecificationIntakeRequest(snapshot.Root.PackageId, snapshot.RevisionHash, SpecificationIntake.SystemPrompt, "{\"message\":\"Battery?\"}", null);
+        var reply = SpecificationIntake.ReadReply(snapshot, request, new SpecificationModelResponse(
+            "{\"message\":\"Let us agree the battery.\",\"followUpQuestions\":[],\"suggestions\":[{\"kind\":\"add-question\",\"targetId\":null,\"text\":\"Which battery chemistry is preferred?\",\"rationale\":\"The runtime depends on it.\",\"knowledgeIds\":[]}]}",
+            "test", "model"));
+
+        var review = SpecificationSuggestionReview.CreateBatch(snapshot, reply.Response.Suggestions).Single();
+        review.Text = "Which battery chemistry and capacity are preferred?";
+        review.Include = true;
+        var accepted = review.Build();
+
+        Assert.Equal("Explore an open question", review.ActionLabel);
+        Assert.Equal(0, accepted.Index);
+        Assert.Equal("Which battery chemistry and capacity are preferred?", accepted.Text);
+        Assert.Throws<InvalidDataException>(() => SpecificationIntake.ReadReply(snapshot, request, new SpecificationModelResponse(
+            "{\"message\":\"x\",\"followUpQuestions\":[],\"suggestions\":[{\"kind\":\"add-question\",\"targetId\":\"requirement:none\",\"text\":\"Q?\",\"rationale\":\"R\"}]}",
+            "test", "model")));
+    }
 }
