@@ -91,8 +91,6 @@ public sealed record SpecificationBomCadPart(
 /// <summary>A BOM/CAD comparison already captured as evidence in a revision.</summary>
 public sealed record SpecificationSavedBomCadComparison(SpecificationEvidenceView Evidence, SpecificationBomCadComparison Comparison)
 {
-    public string Title => $"{Evidence.Title} · {Comparison.CadRoot} · {Comparison.Changes.Count} differences · {Comparison.Problems.Count} problems";
-
     /// <summary>Every captured "bom-cad-comparison.json" of a snapshot, each read back and checked.</summary>
     public static IReadOnlyList<SpecificationSavedBomCadComparison> Read(SpecificationSnapshot snapshot)
     {

@@ -131,10 +131,4 @@ public sealed class SpecificationCadStackup
 }
 
 /// <summary>One written stack row: its position, KiCad name and type, and the physical layer it describes.</summary>
-public sealed record SpecificationCadStackLayer(int Index, string Name, string Type, SpecificationPhysicalLayer Value)
-{
-    public string Label => $"{Name} · {Type}";
-
-    public string Summary => (Value.ThicknessMm is { } thickness ? thickness.ToString("G29", CultureInfo.InvariantCulture) + " mm" : "Thickness not written") +
-        (Value.Material is null ? "" : " · " + Value.Material);
-}
+public sealed record SpecificationCadStackLayer(int Index, string Name, string Type, SpecificationPhysicalLayer Value);

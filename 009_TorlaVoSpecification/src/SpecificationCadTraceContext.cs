@@ -35,15 +35,10 @@ public sealed class SpecificationCadWorkbench
     public SpecificationCadWorkbench(SpecificationSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
-        Snapshot = snapshot;
         var files = snapshot.ExportFiles();
-        Document = SpecificationCadDocument.Read(snapshot) ?? throw new InvalidDataException("Import the CAD sources before exploring them.");
-        Observations = Document.Inspect(files);
-        Hierarchy = new SpecificationCadHierarchy(Document, files, Observations);
+        var document = SpecificationCadDocument.Read(snapshot) ?? throw new InvalidDataException("Import the CAD sources before exploring them.");
+        Hierarchy = new SpecificationCadHierarchy(document, files, document.Inspect(files));
     }
 
-    public SpecificationSnapshot Snapshot { get; }
-    public SpecificationCadDocument Document { get; }
-    public IReadOnlyList<SpecificationCadObservation> Observations { get; }
     public SpecificationCadHierarchy Hierarchy { get; }
 }

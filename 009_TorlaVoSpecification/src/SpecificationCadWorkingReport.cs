@@ -6,11 +6,7 @@ namespace TorlaVo.Specification;
 public sealed record SpecificationCadWorkingReport(
     DesignRevisionHash Revision,
     IReadOnlyList<SpecificationCadWorkingFileStatus> Files,
-    IReadOnlyList<string> Notes)
-{
-    /// <summary>Whether any working file is new or differs from its retained copy.</summary>
-    public bool HasChanges => Files.Any(file => file.Status is "New working source" or "Changed serialized CAD");
-}
+    IReadOnlyList<string> Notes);
 
 /// <summary>One working file and how it compares with its retained copy.</summary>
 public sealed record SpecificationCadWorkingFileStatus(string Name, string Status);

@@ -6,7 +6,4 @@ public sealed record SpecificationComponentPositionMarker(
     double U,
     double V,
     double Rotation,
-    bool IsSelected)
-{
-    public string Reference => Row.Reference;
-}
+    bool IsSelected);

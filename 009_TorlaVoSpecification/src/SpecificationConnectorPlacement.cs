@@ -8,10 +8,7 @@ namespace TorlaVo.Specification;
 public sealed record SpecificationConnectorAnchor(decimal X, decimal Y, decimal Rotation, string Explanation);
 
 /// <summary>One board edge a connector can face, with the anchor that puts it there.</summary>
-public sealed record SpecificationConnectorOption(SpecificationBoardEdge Edge, SpecificationConnectorAnchor Anchor)
-{
-    public string Label => $"{Edge} edge · {Anchor.Explanation}";
-}
+public sealed record SpecificationConnectorOption(SpecificationBoardEdge Edge, SpecificationConnectorAnchor Anchor);
 
 /// <summary>
 /// Places a connector against a board edge: turned so its inferred mating face points out through

@@ -3,8 +3,6 @@ namespace TorlaVo.Specification;
 /// <summary>A BOM comparison already captured as evidence in a revision, checked against its BOMs.</summary>
 public sealed record SpecificationSavedBomComparison(SpecificationEvidenceView Evidence, SpecificationBomComparison Comparison)
 {
-    public string Title => $"{Evidence.Title} · {Comparison.EarlierParts} → {Comparison.LaterParts} parts · {Comparison.Changes.Count} differences";
-
     /// <summary>Every captured "bom-comparison.json" of a snapshot, each read back and compared again.</summary>
     public static IReadOnlyList<SpecificationSavedBomComparison> Read(SpecificationSnapshot snapshot)
     {

@@ -109,7 +109,6 @@ public sealed record SpecificationSetupField(string Label, string Value);
 /// <summary>The setup one accepted circuit preparation was made with, as retained in the revision.</summary>
 public sealed record SpecificationSharedSetupSource(
     ArtifactRef Artifact,
-    string Title,
     SpecificationSharedSetupValues Values,
     IReadOnlyList<SpecificationSetupField> Fields)
 {
@@ -146,7 +145,7 @@ public sealed record SpecificationSharedSetupSource(
             new("Package preference", SpecificationSharedSetup.PackageChoices.FirstOrDefault(choice => choice.Key == package)?.Label ?? package),
             new("Stacking header", values.StackingHeaderChoice)
         ];
-        return new(artifact, Path.GetFileName(artifact.RelativePath), values, fields);
+        return new(artifact, values, fields);
     }
 }
 
