@@ -7,6 +7,9 @@ namespace TorlaVo.Specification;
 
 public sealed partial class SpecificationEdit
 {
+    /// <summary>The canonical bytes of a change, recorded as the rationale of the edit made from it.</summary>
+    private static byte[] Canonical<T>(T change) => CanonicalDesignJson.SerializeToUtf8Bytes(change);
+
     /// <summary>
     /// The edited text of one field among an object's changed fields; a field left out of the
     /// changes keeps its prior value, and a missing prior value becomes empty text.
