@@ -22,15 +22,19 @@ public class SpecificationIntakeTests
     }
 
     [Fact]
-    public void An_idea_spark_joins_the_conversation_brief_once()
+    public void An_idea_spark_joins_the_conversation_brief_once_and_the_canvas_reports_it()
     {
         var canvas = new SpecificationIdeaCanvas();
         var spark = canvas.Sparks[0];
+        var changed = new List<string?>();
+        canvas.PropertyChanged += (_, args) => changed.Add(args.PropertyName);
 
         canvas.AddSpark(spark);
         canvas.AddSpark(spark);
 
         Assert.Equal(1, canvas.IncludedCount);
+        Assert.Contains(nameof(SpecificationIdeaCanvas.BriefSummary), changed);
+        Assert.Contains(nameof(SpecificationIdeaCanvas.InspirationStatus), changed);
         var prompt = canvas.BuildPrompt();
         Assert.Contains("Explore: " + spark.Wish, prompt);
         Assert.Equal(prompt.IndexOf(spark.Wish, StringComparison.Ordinal), prompt.LastIndexOf(spark.Wish, StringComparison.Ordinal));
