@@ -23,8 +23,6 @@ public readonly struct ArtifactHash : IEquatable<ArtifactHash>, IComparable<Arti
     public static ArtifactHash Compute(ReadOnlySpan<byte> bytes) =>
         new(Prefix + Convert.ToHexStringLower(SHA256.HashData(bytes)));
 
-    public static ArtifactHash Compute(byte[] bytes) => Compute(bytes.AsSpan());
-
     public static ArtifactHash Compute(ReadOnlyMemory<byte> bytes) => Compute(bytes.Span);
 
     /// <exception cref="FormatException">Thrown unless the text is "sha256:" and 64 lowercase hex digits.</exception>

@@ -14,9 +14,6 @@ public readonly record struct DesignModuleId(StableDesignId Value) : IDesignToke
     public static DesignModuleId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignModuleId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignModuleId IDesignToken<DesignModuleId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -32,9 +29,6 @@ public readonly record struct DesignInterfaceId(StableDesignId Value) : IDesignT
 
     public static DesignInterfaceId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignInterfaceId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignInterfaceId IDesignToken<DesignInterfaceId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -52,9 +46,6 @@ public readonly record struct DesignPortId(StableDesignId Value) : IDesignToken<
     public static DesignPortId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignPortId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignPortId IDesignToken<DesignPortId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -71,9 +62,6 @@ public readonly record struct DesignPartId(StableDesignId Value) : IDesignToken<
     public static DesignPartId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignPartId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignPartId IDesignToken<DesignPartId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -89,9 +77,6 @@ public readonly record struct DesignPinId(StableDesignId Value) : IDesignToken<D
 
     public static DesignPinId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignPinId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignPinId IDesignToken<DesignPinId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -112,9 +97,6 @@ public readonly record struct DesignNetId(StableDesignId Value) : IDesignToken<D
     public static DesignNetId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignNetId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignNetId IDesignToken<DesignNetId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -131,9 +113,6 @@ public readonly record struct DesignNoConnectId(StableDesignId Value) : IDesignT
     public static DesignNoConnectId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignNoConnectId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignNoConnectId IDesignToken<DesignNoConnectId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -143,15 +122,7 @@ public readonly record struct DesignNoConnectId(StableDesignId Value) : IDesignT
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignRailId>))]
 public readonly record struct DesignRailId(StableDesignId Value) : IDesignToken<DesignRailId>
 {
-    private const string IdKind = "rail";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignRailId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignRailId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignRailId IDesignToken<DesignRailId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -169,9 +140,6 @@ public readonly record struct DesignRequirementId(StableDesignId Value) : IDesig
     public static DesignRequirementId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignRequirementId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignRequirementId IDesignToken<DesignRequirementId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -181,15 +149,7 @@ public readonly record struct DesignRequirementId(StableDesignId Value) : IDesig
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignRequirementTraitId>))]
 public readonly record struct DesignRequirementTraitId(StableDesignId Value) : IDesignToken<DesignRequirementTraitId>
 {
-    private const string IdKind = "requirement-trait";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignRequirementTraitId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignRequirementTraitId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignRequirementTraitId IDesignToken<DesignRequirementTraitId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -207,9 +167,6 @@ public readonly record struct DesignAssumptionId(StableDesignId Value) : IDesign
     public static DesignAssumptionId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignAssumptionId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignAssumptionId IDesignToken<DesignAssumptionId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -225,9 +182,6 @@ public readonly record struct DesignDecisionId(StableDesignId Value) : IDesignTo
 
     public static DesignDecisionId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignDecisionId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignDecisionId IDesignToken<DesignDecisionId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -245,9 +199,6 @@ public readonly record struct DesignTraceEdgeId(StableDesignId Value) : IDesignT
     public static DesignTraceEdgeId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignTraceEdgeId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignTraceEdgeId IDesignToken<DesignTraceEdgeId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -257,15 +208,7 @@ public readonly record struct DesignTraceEdgeId(StableDesignId Value) : IDesignT
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignConstraintId>))]
 public readonly record struct DesignConstraintId(StableDesignId Value) : IDesignToken<DesignConstraintId>
 {
-    private const string IdKind = "constraint";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignConstraintId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignConstraintId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignConstraintId IDesignToken<DesignConstraintId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -283,9 +226,6 @@ public readonly record struct DesignAuthoritativeInputId(StableDesignId Value) :
     public static DesignAuthoritativeInputId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignAuthoritativeInputId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignAuthoritativeInputId IDesignToken<DesignAuthoritativeInputId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -299,11 +239,8 @@ public readonly record struct DesignOperationId(StableDesignId Value) : IDesignT
 
     public bool IsKnown => Value.IsKnown;
 
-    public static DesignOperationId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
     public static DesignOperationId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+        new(StableIdDerivation.Derive(packageId, IdKind, IdentityScope.ForPackage(packageId), key));
 
     static DesignOperationId IDesignToken<DesignOperationId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -318,11 +255,8 @@ public readonly record struct DesignChangeSetId(StableDesignId Value) : IDesignT
 
     public bool IsKnown => Value.IsKnown;
 
-    public static DesignChangeSetId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
     public static DesignChangeSetId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+        new(StableIdDerivation.Derive(packageId, IdKind, IdentityScope.ForPackage(packageId), key));
 
     static DesignChangeSetId IDesignToken<DesignChangeSetId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -340,9 +274,6 @@ public readonly record struct DesignBoardPlanId(StableDesignId Value) : IDesignT
     public static DesignBoardPlanId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignBoardPlanId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignBoardPlanId IDesignToken<DesignBoardPlanId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -358,9 +289,6 @@ public readonly record struct DesignPlacementPlanId(StableDesignId Value) : IDes
 
     public static DesignPlacementPlanId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignPlacementPlanId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignPlacementPlanId IDesignToken<DesignPlacementPlanId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -378,9 +306,6 @@ public readonly record struct DesignPlacementId(StableDesignId Value) : IDesignT
     public static DesignPlacementId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DesignPlacementId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DesignPlacementId IDesignToken<DesignPlacementId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -390,15 +315,7 @@ public readonly record struct DesignPlacementId(StableDesignId Value) : IDesignT
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignRoutingIntentId>))]
 public readonly record struct DesignRoutingIntentId(StableDesignId Value) : IDesignToken<DesignRoutingIntentId>
 {
-    private const string IdKind = "routing-intent";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignRoutingIntentId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignRoutingIntentId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignRoutingIntentId IDesignToken<DesignRoutingIntentId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -409,15 +326,7 @@ public readonly record struct DesignRoutingIntentId(StableDesignId Value) : IDes
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignRoutingPlanId>))]
 public readonly record struct DesignRoutingPlanId(StableDesignId Value) : IDesignToken<DesignRoutingPlanId>
 {
-    private const string IdKind = "routing-plan";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignRoutingPlanId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignRoutingPlanId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignRoutingPlanId IDesignToken<DesignRoutingPlanId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -435,9 +344,6 @@ public readonly record struct DomainArtifactRefId(StableDesignId Value) : IDesig
     public static DomainArtifactRefId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
         new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
 
-    public static DomainArtifactRefId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
-
     static DomainArtifactRefId IDesignToken<DomainArtifactRefId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
     public override string ToString() => Value.ToString();
@@ -447,15 +353,7 @@ public readonly record struct DomainArtifactRefId(StableDesignId Value) : IDesig
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignRegionId>))]
 public readonly record struct DesignRegionId(StableDesignId Value) : IDesignToken<DesignRegionId>
 {
-    private const string IdKind = "region";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignRegionId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignRegionId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignRegionId IDesignToken<DesignRegionId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -466,15 +364,7 @@ public readonly record struct DesignRegionId(StableDesignId Value) : IDesignToke
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignZoneId>))]
 public readonly record struct DesignZoneId(StableDesignId Value) : IDesignToken<DesignZoneId>
 {
-    private const string IdKind = "zone";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignZoneId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignZoneId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignZoneId IDesignToken<DesignZoneId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -485,15 +375,7 @@ public readonly record struct DesignZoneId(StableDesignId Value) : IDesignToken<
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignBusId>))]
 public readonly record struct DesignBusId(StableDesignId Value) : IDesignToken<DesignBusId>
 {
-    private const string IdKind = "bus";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignBusId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignBusId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignBusId IDesignToken<DesignBusId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -504,15 +386,7 @@ public readonly record struct DesignBusId(StableDesignId Value) : IDesignToken<D
 [JsonConverter(typeof(DesignTokenJsonConverter<DesignDomainCrossingId>))]
 public readonly record struct DesignDomainCrossingId(StableDesignId Value) : IDesignToken<DesignDomainCrossingId>
 {
-    private const string IdKind = "domain-crossing";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static DesignDomainCrossingId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static DesignDomainCrossingId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static DesignDomainCrossingId IDesignToken<DesignDomainCrossingId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 

@@ -32,10 +32,6 @@ public sealed record IdentityBinding : ExtensibleDesignRecord
     public string Kind => Id.Kind;
 
     public static IdentityBinding CreateDerived(StableDesignId id, IdentityCreationScope scope, CreationKey key) => new(id, scope, key);
-
-    /// <summary>True when the id is the one package, kind, scope and key derive.</summary>
-    public bool IsDerivedIn(PackageId packageId) =>
-        StableIdDerivation.Derive(packageId, Kind, CreationScope, CreationKey) == Id;
 }
 
 /// <summary>Declared creation of a new identity: the kind, scope and key and the id they must derive.</summary>

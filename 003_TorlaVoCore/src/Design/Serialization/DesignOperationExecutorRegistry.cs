@@ -41,8 +41,6 @@ public sealed class DesignOperationExecutorRegistry
             throw new ArgumentException("An operation kind and version can have only one executor.", nameof(registrations));
     }
 
-    public IReadOnlyList<DesignOperationExecutorRegistration> Registrations => _registrations;
-
     /// <summary>
     /// Checks, before execution, that the change set is sealed and executable; that every
     /// operation has a registered executor for its exact kind, version, payload schema and executor;

@@ -50,10 +50,6 @@ public sealed record GateDecision : ExtensibleDesignRecord
     public string? Rationale { get; }
     public CanonicalInstant DecidedAt { get; }
     public ArtifactHash? GateDecisionHash { get; }
-
-    public GateDecision Seal() => new(Id, DesignRevisionHash, Stage, Outcome, ReportIds, DecidedBy, Rationale, DecidedAt,
-        CanonicalDesignJson.ComputeHash(new GateDecision(Id, DesignRevisionHash, Stage, Outcome, ReportIds, DecidedBy, Rationale, DecidedAt, null, ExtensionData)),
-        ExtensionData);
 }
 
 /// <summary>Index from design objects to the evidence records that cite them.</summary>
