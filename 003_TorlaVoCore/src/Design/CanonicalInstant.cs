@@ -26,10 +26,8 @@ public readonly struct CanonicalInstant : IEquatable<CanonicalInstant>, ICompara
 
     public DateTimeOffset Value => new(new DateTime(_ticks, DateTimeKind.Utc));
 
-    public static CanonicalInstant Parse(string text) =>
+    static CanonicalInstant IDesignToken<CanonicalInstant>.ParseToken(string text) =>
         new(DateTimeOffset.ParseExact(text, Format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal));
-
-    static CanonicalInstant IDesignToken<CanonicalInstant>.ParseToken(string text) => Parse(text);
 
     public bool Equals(CanonicalInstant other) => _ticks == other._ticks;
 

@@ -9,9 +9,7 @@ public readonly record struct ArtifactSetHash(ArtifactHash Value) : IDesignToken
 {
     public bool IsKnown => Value.IsKnown;
 
-    public static ArtifactSetHash Parse(string text) => new(ArtifactHash.Parse(text));
-
-    static ArtifactSetHash IDesignToken<ArtifactSetHash>.ParseToken(string text) => Parse(text);
+    static ArtifactSetHash IDesignToken<ArtifactSetHash>.ParseToken(string text) => new(ArtifactHash.Parse(text));
 
     public override string ToString() => Value.ToString();
 }

@@ -86,16 +86,6 @@ public static class CanonicalDesignJson
         return trimmed is "-0" or "" ? "0" : trimmed;
     }
 
-    private static string CanonicalText(object? value)
-    {
-        var buffer = new ArrayBufferWriter<byte>();
-        using (var writer = new Utf8JsonWriter(buffer))
-        {
-            WriteCanonical(writer, ToNode(value));
-        }
-        return Encoding.UTF8.GetString(buffer.WrittenSpan);
-    }
-
     private static JsonSerializerOptions CreateOptions()
     {
         var resolver = new DefaultJsonTypeInfoResolver();
@@ -144,7 +134,7 @@ public static class CanonicalDesignJson
     {
         if (collection is not IEnumerable items) return collection;
         var keyed = items.Cast<object?>()
-            .Select(item => (Item: item, Text: CanonicalText(item)))
+            .Select(item => (Item: item, Text: Serialize(item)))
             .Select(entry => (entry.Item, entry.Text, Key: key is null ? entry.Text : MemberText(entry.Text, key)))
             .OrderBy(entry => entry.Key, StringComparer.Ordinal)
             .ThenBy(entry => entry.Text, StringComparer.Ordinal)

@@ -22,9 +22,7 @@ public readonly record struct StateHash(ArtifactHash Value) : IDesignToken<State
 {
     public bool IsKnown => Value.IsKnown;
 
-    public static StateHash Parse(string text) => new(ArtifactHash.Parse(text));
-
-    static StateHash IDesignToken<StateHash>.ParseToken(string text) => Parse(text);
+    static StateHash IDesignToken<StateHash>.ParseToken(string text) => new(ArtifactHash.Parse(text));
 
     public override string ToString() => Value.ToString();
 }
@@ -35,9 +33,7 @@ public readonly record struct ProposalHash(ArtifactHash Value) : IDesignToken<Pr
 {
     public bool IsKnown => Value.IsKnown;
 
-    public static ProposalHash Parse(string text) => new(ArtifactHash.Parse(text));
-
-    static ProposalHash IDesignToken<ProposalHash>.ParseToken(string text) => Parse(text);
+    static ProposalHash IDesignToken<ProposalHash>.ParseToken(string text) => new(ArtifactHash.Parse(text));
 
     public override string ToString() => Value.ToString();
 }
@@ -48,9 +44,7 @@ public readonly record struct EvidenceRecordHash(ArtifactHash Value) : IDesignTo
 {
     public bool IsKnown => Value.IsKnown;
 
-    public static EvidenceRecordHash Parse(string text) => new(ArtifactHash.Parse(text));
-
-    static EvidenceRecordHash IDesignToken<EvidenceRecordHash>.ParseToken(string text) => Parse(text);
+    static EvidenceRecordHash IDesignToken<EvidenceRecordHash>.ParseToken(string text) => new(ArtifactHash.Parse(text));
 
     public override string ToString() => Value.ToString();
 }
@@ -61,9 +55,7 @@ public readonly record struct DesignChangeSetHash(ArtifactHash Value) : IDesignT
 {
     public bool IsKnown => Value.IsKnown;
 
-    public static DesignChangeSetHash Parse(string text) => new(ArtifactHash.Parse(text));
-
-    static DesignChangeSetHash IDesignToken<DesignChangeSetHash>.ParseToken(string text) => Parse(text);
+    static DesignChangeSetHash IDesignToken<DesignChangeSetHash>.ParseToken(string text) => new(ArtifactHash.Parse(text));
 
     public override string ToString() => Value.ToString();
 }

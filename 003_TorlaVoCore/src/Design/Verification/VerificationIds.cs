@@ -12,11 +12,8 @@ public readonly record struct VerificationReportId(StableDesignId Value) : IDesi
 
     public bool IsKnown => Value.IsKnown;
 
-    public static VerificationReportId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
     public static VerificationReportId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+        new(StableIdDerivation.Derive(packageId, IdKind, IdentityScope.ForPackage(packageId), key));
 
     static VerificationReportId IDesignToken<VerificationReportId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -31,11 +28,8 @@ public readonly record struct VerificationFindingId(StableDesignId Value) : IDes
 
     public bool IsKnown => Value.IsKnown;
 
-    public static VerificationFindingId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
     public static VerificationFindingId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+        new(StableIdDerivation.Derive(packageId, IdKind, IdentityScope.ForPackage(packageId), key));
 
     static VerificationFindingId IDesignToken<VerificationFindingId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -50,11 +44,8 @@ public readonly record struct EvidenceRecordId(StableDesignId Value) : IDesignTo
 
     public bool IsKnown => Value.IsKnown;
 
-    public static EvidenceRecordId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
     public static EvidenceRecordId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
+        new(StableIdDerivation.Derive(packageId, IdKind, IdentityScope.ForPackage(packageId), key));
 
     static EvidenceRecordId IDesignToken<EvidenceRecordId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
@@ -65,15 +56,7 @@ public readonly record struct EvidenceRecordId(StableDesignId Value) : IDesignTo
 [JsonConverter(typeof(DesignTokenJsonConverter<GateDecisionId>))]
 public readonly record struct GateDecisionId(StableDesignId Value) : IDesignToken<GateDecisionId>
 {
-    private const string IdKind = "gate-decision";
-
     public bool IsKnown => Value.IsKnown;
-
-    public static GateDecisionId Derive(PackageId packageId, IdentityScope scope, CreationKey key) =>
-        new(StableIdDerivation.Derive(packageId, IdKind, scope, key));
-
-    public static GateDecisionId Derive(PackageId packageId, CreationKey key) =>
-        Derive(packageId, IdentityScope.ForPackage(packageId), key);
 
     static GateDecisionId IDesignToken<GateDecisionId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
