@@ -20,12 +20,6 @@ public readonly struct StableDesignId : IEquatable<StableDesignId>, IComparable<
     /// <summary>Object kind before the colon; empty for the unknown id.</summary>
     public string Kind => _text is null ? string.Empty : _text[.._text.IndexOf(':')];
 
-    public static StableDesignId Create(string kind, string value)
-    {
-        var text = kind + ":" + value;
-        return IsValid(text) ? new StableDesignId(text) : throw new FormatException($"'{text}' is not a stable design id.");
-    }
-
     /// <exception cref="FormatException">Thrown unless the text is a lowercase kind, a colon and a lowercase value.</exception>
     public static StableDesignId Parse(string text) =>
         IsValid(text) ? new StableDesignId(text) : throw new FormatException($"'{text}' is not a stable design id.");
@@ -135,6 +129,6 @@ public static class StableIdDerivation
             scope = scope.ToString(),
             creationKey = key.Value
         });
-        return StableDesignId.Create(kind, digest.ToString()["sha256:".Length..][..32]);
+        return StableDesignId.Parse(kind + ":" + digest.ToString()["sha256:".Length..][..32]);
     }
 }
