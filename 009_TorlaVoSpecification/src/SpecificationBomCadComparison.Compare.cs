@@ -92,12 +92,7 @@ public sealed record SpecificationBomCadPart(
 public sealed record SpecificationSavedBomCadComparison(SpecificationEvidenceView Evidence, SpecificationBomCadComparison Comparison)
 {
     /// <summary>Every captured "bom-cad-comparison.json" of a snapshot, each read back and checked.</summary>
-    public static IReadOnlyList<SpecificationSavedBomCadComparison> Read(SpecificationSnapshot snapshot)
-    {
-        ArgumentNullException.ThrowIfNull(snapshot);
-        var files = snapshot.ExportFiles();
-        return [.. SpecificationEvidence.Read(snapshot)
-            .Where(view => view.FileName == "bom-cad-comparison.json")
-            .Select(view => new SpecificationSavedBomCadComparison(view, SpecificationBomCadComparison.Read(snapshot, files[view.Source.RelativePath])))];
-    }
+    public static IReadOnlyList<SpecificationSavedBomCadComparison> Read(SpecificationSnapshot snapshot) =>
+        SpecificationSavedBomComparison.ReadCaptured(snapshot, "bom-cad-comparison.json",
+            (view, bytes) => new SpecificationSavedBomCadComparison(view, SpecificationBomCadComparison.Read(snapshot, bytes)));
 }

@@ -30,7 +30,6 @@ public sealed class SpecificationFlowProposalEditor : SpecificationViewForm
             _lastInputs = inputs;
             Reviewed = false;
             Changed(nameof(Title));
-            Changed(nameof(RemovedItems));
         };
     }
 
@@ -46,20 +45,6 @@ public sealed class SpecificationFlowProposalEditor : SpecificationViewForm
     public string Previous => _prior is null
         ? "New walkthrough"
         : $"{_prior.Title}: {_prior.Steps.Count} steps, {_prior.Transitions.Count} paths. {_prior.Purpose}";
-
-    /// <summary>The saved steps and paths the edited walkthrough no longer has.</summary>
-    public IEnumerable<string> RemovedItems
-    {
-        get
-        {
-            if (_prior is null) return [];
-            var current = TryBuild();
-            if (current is null) return [];
-            return _prior.Steps.Where(step => current.Steps.All(item => item.Id != step.Id)).Select(step => "Remove step: " + step.Title)
-                .Concat(_prior.Transitions.Where(path => current.Transitions.All(item => item.Id != path.Id))
-                    .Select(path => "Remove path: " + path.Trigger)).ToArray();
-        }
-    }
 
     public bool Reviewed { get => _reviewed; set => Set(ref _reviewed, value); }
 

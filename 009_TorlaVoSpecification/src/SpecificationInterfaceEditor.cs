@@ -74,19 +74,6 @@ public sealed class SpecificationInterfaceEditor : SpecificationViewForm
         Changed(nameof(Ports));
     }
 
-    public void AddPort()
-    {
-        Track(new SpecificationInterfacePortEditor(null, "", Direction, SignalType, Domain));
-        Changed(nameof(Ports));
-    }
-
-    /// <summary>A new port leaves the list; an existing port is marked for removal instead.</summary>
-    public void RemovePort(SpecificationInterfacePortEditor port)
-    {
-        if (port.Id is not null) port.Remove = true;
-        else if (_ports.Remove(port)) Changed(nameof(Ports));
-    }
-
     /// <summary>The reviewed new interface, checked for one to sixteen distinct valid ports.</summary>
     public SpecificationInterfaceProposal Build()
     {
