@@ -167,11 +167,7 @@ public sealed record SpecificationCadInstance(
     string Title,
     int Depth,
     bool IsAvailable,
-    IReadOnlyList<SpecificationCadComponent> Components)
-{
-    /// <summary>Identifies the instance within one walk.</summary>
-    public string Id => SourceName + "|" + InstancePath;
-}
+    IReadOnlyList<SpecificationCadComponent> Components);
 
 /// <summary>A placed symbol or footprint of an instance, by its observation.</summary>
 public sealed record SpecificationCadComponent(SpecificationCadObservation Observation);

@@ -15,7 +15,6 @@ public sealed class SpecificationInterfacePortEditor : SpecificationViewForm
     }
 
     public DesignPortId? Id { get; }
-    public bool IsNew => Id is null;
     public string Name { get => _name; set => Set(ref _name, value); }
     public string Direction { get => _direction; set => Set(ref _direction, value); }
     public string SignalType { get => _signalType; set => Set(ref _signalType, value); }
