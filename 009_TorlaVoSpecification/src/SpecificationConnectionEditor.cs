@@ -1,19 +1,17 @@
 namespace TorlaVo.Specification;
 
-/// <summary>A port offered for a proposed connection, by interface and port name.</summary>
+/// <summary>A port offered for a proposed connection, by its id.</summary>
 public sealed class SpecificationConnectionPortChoice : SpecificationViewForm
 {
     private bool _selected;
 
-    public SpecificationConnectionPortChoice(string id, string label, bool selected)
+    public SpecificationConnectionPortChoice(string id, bool selected)
     {
         Id = id;
-        Label = label;
         _selected = selected;
     }
 
     public string Id { get; }
-    public string Label { get; }
     public bool Selected { get => _selected; set => Set(ref _selected, value); }
 }
 
@@ -40,7 +38,6 @@ public sealed class SpecificationConnectionEditor : SpecificationViewForm
                 !graph.Nets.Any(net => net.EndpointIds.Contains(port.Id.Value)) &&
                 !graph.NoConnects.Any(open => open.EndpointId == port.Id.Value) && !graph.Pins.Any(pin => pin.PortId == port.Id))
             .Select(port => new SpecificationConnectionPortChoice(port.Id.ToString(),
-                graph.Interfaces.Single(item => item.Id == port.InterfaceId).Name + " · " + port.Name,
                 proposal.PortIds.Contains(port.Id.ToString(), StringComparer.Ordinal)))
             .ToArray();
         foreach (var port in Ports) port.PropertyChanged += (_, _) => Changed(nameof(Ports));

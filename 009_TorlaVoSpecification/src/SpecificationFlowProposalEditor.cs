@@ -93,7 +93,5 @@ public sealed class SpecificationCadSuggestionSource : SpecificationViewForm
 
     public SpecificationCadObservation Observation { get; }
     public string Key => Observation.Key;
-    public string Label => $"{Observation.Label} · {Observation.SourceName}:{Observation.Line}";
-    public string Description => Observation.Description;
     public bool Include { get => _include; set => Set(ref _include, value); }
 }

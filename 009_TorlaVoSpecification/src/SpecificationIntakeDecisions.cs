@@ -19,11 +19,8 @@ public sealed record SpecificationIntakeDecisionView(
     SpecificationIntakeSuggestion Suggestion,
     string? RejectionReason)
 {
-    public string ProposalKey => Decision.ProposalKey;
     public string Kind => Suggestion.Kind;
     public string Text => Suggestion.Text;
-    public string Rationale => Suggestion.Rationale;
-    public string? ReconsiderationReason => Decision.ReconsiderationReason;
 
     /// <summary>A rejection stays in force until it has been reopened with a reason.</summary>
     public bool IsRejected => Decision.ReconsiderationReason is null;
