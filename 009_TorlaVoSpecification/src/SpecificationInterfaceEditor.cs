@@ -15,7 +15,6 @@ public sealed class SpecificationInterfacePortEditor : SpecificationViewForm
     }
 
     public DesignPortId? Id { get; }
-    public bool IsNew => Id is null;
     public string Name { get => _name; set => Set(ref _name, value); }
     public string Direction { get => _direction; set => Set(ref _direction, value); }
     public string SignalType { get => _signalType; set => Set(ref _signalType, value); }
@@ -72,19 +71,6 @@ public sealed class SpecificationInterfaceEditor : SpecificationViewForm
         foreach (var port in change.Ports)
             Track(new SpecificationInterfacePortEditor(port.Id, port.Name, port.Direction, port.SignalType, port.Domain, port.Remove));
         Changed(nameof(Ports));
-    }
-
-    public void AddPort()
-    {
-        Track(new SpecificationInterfacePortEditor(null, "", Direction, SignalType, Domain));
-        Changed(nameof(Ports));
-    }
-
-    /// <summary>A new port leaves the list; an existing port is marked for removal instead.</summary>
-    public void RemovePort(SpecificationInterfacePortEditor port)
-    {
-        if (port.Id is not null) port.Remove = true;
-        else if (_ports.Remove(port)) Changed(nameof(Ports));
     }
 
     /// <summary>The reviewed new interface, checked for one to sixteen distinct valid ports.</summary>
