@@ -134,23 +134,21 @@ public sealed partial class EngineeringReviewService
     return restored with { Dependencies = dependencies.Select(item => Snapshot(item.Key, Path.GetExtension(item.Key).Equals(".kicad_pcb", StringComparison.OrdinalIgnoreCase) ? DesignKind.Board : DesignKind.Schematic, item.Value)).ToArray() };
   }
 
-  private async Task<DesignProposal> ProposeBoardAsync(DesignSnapshot snapshot, Func<Board, (string Description, DesignOperation Operation)> edit,
-    CancellationToken cancellationToken)
-  {
-    if (snapshot.Kind != DesignKind.Board) throw new PluginException("This change applies to a saved PCB.");
-    var board = KicadPcbParser.Parse(Encoding.UTF8.GetString(snapshot.GetCapturedBytes()));
-    var (description, operation) = edit(board);
-    var after = Snapshot(snapshot.Path, DesignKind.Board, Encoding.UTF8.GetBytes(KicadPcbSerializer.Serialize(board)));
-    return await CompleteAsync(snapshot, after, description, operation, cancellationToken).ConfigureAwait(false);
-  }
+  private Task<DesignProposal> ProposeBoardAsync(DesignSnapshot snapshot, Func<Board, (string Description, DesignOperation Operation)> edit,
+    CancellationToken cancellationToken) => ProposeAsync(snapshot, DesignKind.Board, "This change applies to a saved PCB.",
+      KicadPcbParser.Parse, KicadPcbSerializer.Serialize, edit, cancellationToken);
 
-  private async Task<DesignProposal> ProposeSchematicAsync(DesignSnapshot snapshot, Func<Schematic, (string Description, DesignOperation Operation)> edit,
-    CancellationToken cancellationToken)
+  private Task<DesignProposal> ProposeSchematicAsync(DesignSnapshot snapshot, Func<Schematic, (string Description, DesignOperation Operation)> edit,
+    CancellationToken cancellationToken) => ProposeAsync(snapshot, DesignKind.Schematic, "This change applies to a saved schematic sheet.",
+      KicadSchParser.Parse, KicadSchSerializer.Serialize, edit, cancellationToken);
+
+  private async Task<DesignProposal> ProposeAsync<TDocument>(DesignSnapshot snapshot, DesignKind kind, string wrongKind, Func<string, TDocument> parse,
+    Func<TDocument, string> serialize, Func<TDocument, (string Description, DesignOperation Operation)> edit, CancellationToken cancellationToken)
   {
-    if (snapshot.Kind != DesignKind.Schematic) throw new PluginException("This change applies to a saved schematic sheet.");
-    var schematic = KicadSchParser.Parse(Encoding.UTF8.GetString(snapshot.GetCapturedBytes()));
-    var (description, operation) = edit(schematic);
-    var after = Snapshot(snapshot.Path, DesignKind.Schematic, Encoding.UTF8.GetBytes(KicadSchSerializer.Serialize(schematic)));
+    if (snapshot.Kind != kind) throw new PluginException(wrongKind);
+    var document = parse(Encoding.UTF8.GetString(snapshot.GetCapturedBytes()));
+    var (description, operation) = edit(document);
+    var after = Snapshot(snapshot.Path, kind, Encoding.UTF8.GetBytes(serialize(document)));
     return await CompleteAsync(snapshot, after, description, operation, cancellationToken).ConfigureAwait(false);
   }
 
