@@ -86,6 +86,8 @@ public sealed partial class CompanionView
     /// </summary>
     private static string FixExcerpt(string value, int maximum) => value.Length <= maximum ? value : value[..maximum] + "…";
 
+    private Task LocateChecklistTargetAsync(Guid id, CrossProbeTarget target) => OpenTaskTargetAsync(id, null, target);
+
     /// <summary>
     /// Returns the two footprint ids of a courtyard overlap only when the evidence is complete,
     /// names exactly two targets and includes the clicked one; every other case returns an empty
