@@ -135,20 +135,20 @@ public sealed partial class EngineeringReviewService
   }
 
   private Task<DesignProposal> ProposeBoardAsync(DesignSnapshot snapshot, Func<Board, (string Description, DesignOperation Operation)> edit,
-    CancellationToken cancellationToken) => ProposeAsync(snapshot, DesignKind.Board, "This change applies to a saved PCB.",
-      KicadPcbParser.Parse, KicadPcbSerializer.Serialize, edit, cancellationToken);
+    CancellationToken cancellationToken) =>
+    ProposeAsync(snapshot, DesignKind.Board, "a saved PCB", KicadPcbParser.Parse, KicadPcbSerializer.Serialize, edit, cancellationToken);
 
   private Task<DesignProposal> ProposeSchematicAsync(DesignSnapshot snapshot, Func<Schematic, (string Description, DesignOperation Operation)> edit,
-    CancellationToken cancellationToken) => ProposeAsync(snapshot, DesignKind.Schematic, "This change applies to a saved schematic sheet.",
-      KicadSchParser.Parse, KicadSchSerializer.Serialize, edit, cancellationToken);
+    CancellationToken cancellationToken) =>
+    ProposeAsync(snapshot, DesignKind.Schematic, "a saved schematic sheet", KicadSchParser.Parse, KicadSchSerializer.Serialize, edit, cancellationToken);
 
-  private async Task<DesignProposal> ProposeAsync<TDocument>(DesignSnapshot snapshot, DesignKind kind, string wrongKind, Func<string, TDocument> parse,
-    Func<TDocument, string> serialize, Func<TDocument, (string Description, DesignOperation Operation)> edit, CancellationToken cancellationToken)
+  private async Task<DesignProposal> ProposeAsync<T>(DesignSnapshot snapshot, DesignKind kind, string document, Func<string, T> parse,
+    Func<T, string> serialize, Func<T, (string Description, DesignOperation Operation)> edit, CancellationToken cancellationToken)
   {
-    if (snapshot.Kind != kind) throw new PluginException(wrongKind);
-    var document = parse(Encoding.UTF8.GetString(snapshot.GetCapturedBytes()));
-    var (description, operation) = edit(document);
-    var after = Snapshot(snapshot.Path, kind, Encoding.UTF8.GetBytes(serialize(document)));
+    if (snapshot.Kind != kind) throw new PluginException($"This change applies to {document}.");
+    var design = parse(Encoding.UTF8.GetString(snapshot.GetCapturedBytes()));
+    var (description, operation) = edit(design);
+    var after = Snapshot(snapshot.Path, kind, Encoding.UTF8.GetBytes(serialize(design)));
     return await CompleteAsync(snapshot, after, description, operation, cancellationToken).ConfigureAwait(false);
   }
 
