@@ -43,7 +43,6 @@ public interface ILibraryInstallationTarget
 /// </summary>
 public sealed class ProjectLibraryInstallPlan
 {
-    public Guid PlanId { get; } = Guid.NewGuid();
     public string ProjectDirectory { get; }
     public VerifiedLibraryPackage Package { get; }
     public LibraryProjectExpectedState ExpectedState { get; }
