@@ -15,11 +15,12 @@ public sealed partial class CompanionView
     /// <summary>
     /// Builds the companion over the window's settings, account key, status line and settings
     /// saver. Tasks are read from the given store (the user's store when none is given); the
-    /// editor connection is attempted on first attach when asked; the library transport is the
-    /// window's configured cloud connection.
+    /// editor connection is attempted on first attach when asked; taskStateReset runs whenever the
+    /// task list is left with no task selected, so the host can drop what it keeps for the
+    /// previously selected task; the library transport is the window's configured cloud connection.
     /// </summary>
     public CompanionView(EditorKind editor, Func<Settings> settings, Func<string?> key, Action<string> status,
-        Action saveSettings, CompanionTaskStore? tasks = null, bool connectEditorOnAttach = true,
+        Action saveSettings, CompanionTaskStore? tasks, bool connectEditorOnAttach, Action taskStateReset,
         Func<CloudTransport>? cloudTransport = null)
     {
         var hooks = new ViewHooks { view = this, libraryTransport = cloudTransport };
@@ -114,6 +115,7 @@ public sealed partial class CompanionView
         AttachedToVisualTree += hooks.InitializeOnAttach;
         DetachedFromVisualTree += hooks.StopActivityTimer;
         Content = Build();
+        _taskList.SelectionChanged += (_, _) => { if (_taskList.SelectedItem is null) taskStateReset(); };
     }
 
     /// <summary>A runner over this companion's task store (runs, staleness checks, reports).</summary>
