@@ -1,4 +1,3 @@
-using TorlaVo.Core.Drc;
 using TorlaVo.Core.DesignQuality.BoardRules;
 using TorlaVo.Core.Model;
 
@@ -32,17 +31,9 @@ public sealed record BoardQualityScore(
     {
         ArgumentNullException.ThrowIfNull(violations);
         ArgumentNullException.ThrowIfNull(ruleCoverage);
-        var counted = violations.Where(violation => !violation.IsExcluded).ToArray();
-        var (overall, subscores, capped) = QualityScoring.Compute(
-            counted.Select(violation => (violation.RuleId, violation.Category, violation.Penalty * violation.NetWeight)), footprintCount);
-        return new BoardQualityScore(
-            overall,
-            subscores,
-            counted.Count(violation => violation.Severity == DrcSeverity.Error),
-            counted.Count(violation => violation.Severity == DrcSeverity.Warning),
-            capped,
-            violations,
-            ruleCoverage);
+        var (overall, subscores, errors, warnings, capped) = QualityScoring.Compute(violations.Where(violation => !violation.IsExcluded)
+            .Select(violation => (violation.RuleId, violation.Category, violation.Penalty * violation.NetWeight, violation.Severity)), footprintCount);
+        return new BoardQualityScore(overall, subscores, errors, warnings, capped, violations, ruleCoverage);
     }
 }
 
@@ -53,10 +44,7 @@ public sealed class BoardQualityEngine
 
     public BoardQualityEngine(IEnumerable<IBoardQualityRule> rules)
     {
-        ArgumentNullException.ThrowIfNull(rules);
-        _rules = rules.ToArray();
-        if (_rules.Select(rule => rule.Id).Distinct(StringComparer.Ordinal).Count() != _rules.Count)
-            throw new ArgumentException("Board quality rule IDs must be unique.", nameof(rules));
+        _rules = QualityScoring.UniqueRules(rules, rule => rule.Id, "Board");
     }
 
     public IReadOnlyList<IBoardQualityRule> Rules => _rules;

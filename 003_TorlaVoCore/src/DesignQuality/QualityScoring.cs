@@ -14,10 +14,14 @@ internal static class QualityScoring
 
     internal static double Score(double penalty, int size) => 100.0 / (1.0 + penalty / Math.Max(1, size));
 
-    /// <summary>Capped penalty per rule and category, and the IDs of the rules that hit the cap.</summary>
-    internal static (double Overall, IReadOnlyDictionary<QualityCategory, double> Subscores, IReadOnlyList<string> CappedRuleIds) Compute(
-        IEnumerable<(string RuleId, QualityCategory Category, double Penalty)> scored, int size)
+    /// <summary>
+    /// Capped penalty per rule and category, the error and warning counts, and the IDs of the rules
+    /// that hit the cap.
+    /// </summary>
+    internal static (double Overall, IReadOnlyDictionary<QualityCategory, double> Subscores, int ErrorCount, int WarningCount, IReadOnlyList<string> CappedRuleIds) Compute(
+        IEnumerable<(string RuleId, QualityCategory Category, double Penalty, DrcSeverity Severity)> counted, int size)
     {
+        var scored = counted.ToArray();
         var byRule = scored.GroupBy(item => item.RuleId, StringComparer.Ordinal).ToArray();
         var capped = byRule.Where(group => group.Sum(item => item.Penalty) > RulePenaltyCap)
             .Select(group => group.Key).Order(StringComparer.Ordinal).ToArray();
@@ -31,7 +35,8 @@ internal static class QualityScoring
         var subscores = Enum.GetValues<QualityCategory>().ToDictionary(
             category => category,
             category => Score(scaled.Where(item => item.Category == category).Sum(item => item.Penalty), size));
-        return (Score(scaled.Sum(item => item.Penalty), size), subscores, capped);
+        return (Score(scaled.Sum(item => item.Penalty), size), subscores,
+            scored.Count(item => item.Severity == DrcSeverity.Error), scored.Count(item => item.Severity == DrcSeverity.Warning), capped);
     }
 
     /// <summary>Severity after the profile's and the settings' overrides and the confidence ceiling.</summary>
@@ -39,5 +44,15 @@ internal static class QualityScoring
     {
         var result = settings.Profile.EffectiveSeverity(ruleId, severity, confidence);
         return settings.SeverityOverrides.TryGetValue(ruleId, out var overridden) ? overridden : result;
+    }
+
+    /// <summary>The rules as an array, after checking that no two share an ID.</summary>
+    internal static T[] UniqueRules<T>(IEnumerable<T> rules, Func<T, string> id, string kind)
+    {
+        ArgumentNullException.ThrowIfNull(rules);
+        var array = rules.ToArray();
+        if (array.Select(id).Distinct(StringComparer.Ordinal).Count() != array.Length)
+            throw new ArgumentException($"{kind} quality rule IDs must be unique.", nameof(rules));
+        return array;
     }
 }

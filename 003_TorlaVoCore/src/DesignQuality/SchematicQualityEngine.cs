@@ -73,17 +73,9 @@ public sealed record SchematicQualityScore(
         IReadOnlyList<SchematicQualityRuleResult> ruleResults)
     {
         ArgumentNullException.ThrowIfNull(violations);
-        var counted = violations.Where(violation => !violation.IsExcluded).ToArray();
-        var (overall, subscores, capped) = QualityScoring.Compute(
-            counted.Select(violation => (violation.RuleId, violation.Category, violation.Penalty)), symbolCount);
-        return new SchematicQualityScore(
-            overall,
-            subscores,
-            counted.Count(violation => violation.Severity == DrcSeverity.Error),
-            counted.Count(violation => violation.Severity == DrcSeverity.Warning),
-            capped,
-            violations,
-            ruleResults);
+        var (overall, subscores, errors, warnings, capped) = QualityScoring.Compute(violations.Where(violation => !violation.IsExcluded)
+            .Select(violation => (violation.RuleId, violation.Category, violation.Penalty, violation.Severity)), symbolCount);
+        return new SchematicQualityScore(overall, subscores, errors, warnings, capped, violations, ruleResults);
     }
 }
 
@@ -94,10 +86,7 @@ public sealed class SchematicQualityEngine
 
     public SchematicQualityEngine(IEnumerable<ISchematicQualityRule> rules)
     {
-        ArgumentNullException.ThrowIfNull(rules);
-        _rules = rules.ToArray();
-        if (_rules.Select(rule => rule.Id).Distinct(StringComparer.Ordinal).Count() != _rules.Count)
-            throw new ArgumentException("Schematic quality rule IDs must be unique.", nameof(rules));
+        _rules = QualityScoring.UniqueRules(rules, rule => rule.Id, "Schematic");
     }
 
     public IReadOnlyList<ISchematicQualityRule> Rules => _rules;

@@ -44,76 +44,56 @@ public sealed partial class KicadPcbParser
         foreach (var node in root.Children.Skip(1))
         {
             if (!node.IsList) continue;
-            object item;
+            object? item = null;
             switch (node.Keyword)
             {
                 case "version":
                     board.FormatVersion = int.Parse(GetString(node, 1), CultureInfo.InvariantCulture);
-                    item = Header(node, text);
                     break;
                 case "generator":
                     board.Generator = GetString(node, 1);
-                    item = Header(node, text);
                     break;
                 case "generator_version":
                     board.GeneratorVersion = GetString(node, 1);
-                    item = Header(node, text);
                     break;
                 case "general":
                     if (node.FindChild("thickness") is { } thickness) board.Stackup.BoardThickness = ParseMmToIu(thickness);
-                    item = Header(node, text);
                     break;
                 case "paper":
                     board.PageSettings.PaperSize = GetString(node, 1);
                     board.PageSettings.IsPortrait = node.Children.Any(c => c.Value == "portrait");
-                    item = Header(node, text);
                     break;
                 case "title_block":
                     ParseTitleBlock(node, board.PageSettings);
-                    item = Header(node, text);
                     break;
                 case "layers":
                     ParseLayers(node, board);
-                    item = Header(node, text);
                     break;
                 case "setup":
                     ParseSetup(node, board);
-                    item = Header(node, text);
                     break;
                 case "property":
                     board.Properties[GetString(node, 1)] = GetString(node, 2);
-                    item = Header(node, text);
                     break;
                 case "net":
                     board.HasFileNetTable = true;
                     board.Nets.Add(new NetInfo(int.Parse(GetString(node, 1), CultureInfo.InvariantCulture), GetString(node, 2)));
-                    item = Header(node, text);
                     break;
                 case "footprint":
                 case "module":
-                    var fp = ParseFootprintNode(node, text, ResolveNet, n => ParseTextBoxNode(n, text), n => ParseZoneNode(n, text, ResolveNet));
-                    board.Footprints.Add(fp);
-                    item = fp;
+                    item = Keep(board.Footprints, ParseFootprintNode(node, text, ResolveNet, n => ParseTextBoxNode(n, text), n => ParseZoneNode(n, text, ResolveNet)));
                     break;
                 case "segment":
-                    var track = ParseSegment(node, text, ResolveNet);
-                    board.Tracks.Add(track);
-                    item = track;
+                    item = Keep(board.Tracks, ParseSegment(node, text, ResolveNet));
                     break;
                 case "arc":
-                    var arc = ParseArcTrack(node, ResolveNet);
-                    board.Arcs.Add(arc);
-                    item = arc;
+                    item = Keep(board.Arcs, ParseArcTrack(node, ResolveNet));
                     break;
                 case "via":
-                    var via = ParseVia(node, ResolveNet);
-                    board.Vias.Add(via);
-                    item = via;
+                    item = Keep(board.Vias, ParseVia(node, ResolveNet));
                     break;
                 case "zone":
-                    var zone = ParseZoneNode(node, text, ResolveNet);
-                    board.Zones.Add(zone);
-                    item = zone;
+                    item = Keep(board.Zones, ParseZoneNode(node, text, ResolveNet));
                     break;
                 case "gr_line":
                 case "gr_rect":
@@ -121,7 +101,7 @@ public sealed partial class KicadPcbParser
                 case "gr_arc":
                 case "gr_poly":
                 case "gr_curve":
-                    var shape = ParseGraphicShapeStatic(node, node.Keyword switch
+                    item = Keep(board.Shapes, ParseGraphicShapeStatic(node, node.Keyword switch
                     {
                         "gr_rect" => ShapeType.Rectangle,
                         "gr_circle" => ShapeType.Circle,
@@ -129,35 +109,24 @@ public sealed partial class KicadPcbParser
                         "gr_poly" => ShapeType.Polygon,
                         "gr_curve" => ShapeType.Bezier,
                         _ => ShapeType.Line,
-                    }, text, ResolveNet);
-                    board.Shapes.Add(shape);
-                    item = shape;
+                    }, text, ResolveNet));
                     break;
                 case "gr_text":
-                    var grText = ParseFpTextStatic(node, text);
-                    board.Texts.Add(grText);
-                    item = grText;
+                    item = Keep(board.Texts, ParseFpTextStatic(node, text));
                     break;
                 case "gr_text_box":
-                    var box = ParseTextBoxNode(node, text);
-                    board.TextBoxes.Add(box);
-                    item = box;
+                    item = Keep(board.TextBoxes, ParseTextBoxNode(node, text));
                     break;
                 case "dimension":
-                    var dim = ParseDimensionStatic(node, text);
-                    board.Dimensions.Add(dim);
-                    item = dim;
+                    item = Keep(board.Dimensions, ParseDimensionStatic(node, text));
                     break;
                 case "barcode":
                     var barcode = ParseBarcode(node);
                     barcode.RawSExpr = RawOf(node, text);
-                    board.Barcodes.Add(barcode);
-                    item = barcode;
+                    item = Keep(board.Barcodes, barcode);
                     break;
                 case "table":
-                    var table = ParseTable(node, text);
-                    board.Tables.Add(table);
-                    item = table;
+                    item = Keep(board.Tables, ParseTable(node, text));
                     break;
                 case "target":
                     var target = new PcbTarget
@@ -168,42 +137,35 @@ public sealed partial class KicadPcbParser
                     FillPlaced(node, target, p => target.Position = p);
                     if (node.FindChild("size") is { } size) target.Size = ParseMmToIu(size);
                     if (node.FindChild("width") is { } width) target.StrokeWidth = ParseMmToIu(width);
-                    board.Targets.Add(target);
-                    item = target;
+                    item = Keep(board.Targets, target);
                     break;
                 case "image":
                     var image = new PcbImage { RawSExpr = RawOf(node, text) };
                     FillPlaced(node, image, p => image.Position = p);
-                    board.Images.Add(image);
-                    item = image;
+                    item = Keep(board.Images, image);
                     break;
                 case "point":
                     var point = new PcbPoint { RawSExpr = RawOf(node, text) };
                     FillPlaced(node, point, p => point.Position = p);
-                    board.Points.Add(point);
-                    item = point;
+                    item = Keep(board.Points, point);
                     break;
                 case "group":
                     var group = new PcbGroup { RawSExpr = RawOf(node, text), Name = GetString(node, 1) };
                     FillPlaced(node, group, _ => { });
                     if (node.FindChild("members") is { } members)
                         group.Members.AddRange(members.Children.Skip(1).Select(m => Guid.TryParse(m.Value, out var g) ? g : Guid.Empty));
-                    board.Groups.Add(group);
-                    item = group;
+                    item = Keep(board.Groups, group);
                     break;
                 case "generated":
                     var generator = new PcbGenerator { RawSExpr = RawOf(node, text) };
                     FillPlaced(node, generator, _ => { });
                     if (node.FindChild("type") is { } genType) generator.GeneratorType = GetString(genType, 1);
                     if (node.FindChild("name") is { } genName) generator.Name = GetString(genName, 1);
-                    board.Generators.Add(generator);
-                    item = generator;
-                    break;
-                default:
-                    item = Header(node, text);
+                    item = Keep(board.Generators, generator);
                     break;
             }
-            board.FileOrderedItems.Add(item);
+            // Header sections and tokens the model does not hold are kept as raw nodes.
+            board.FileOrderedItems.Add(item ??= MakeUnknownStatic(node, text));
             if (item is UnknownSExprNode) continue;
             var raw = RawOf(node, text);
             if (item is LayeredBoardItem placed) placed.RawSExpr ??= raw;
@@ -212,7 +174,11 @@ public sealed partial class KicadPcbParser
         return board;
     }
 
-    static UnknownSExprNode Header(SExprNode node, string text) => MakeUnknownStatic(node, text);
+    static T Keep<T>(List<T> list, T item)
+    {
+        list.Add(item);
+        return item;
+    }
 
     static void FillPlaced(SExprNode node, LayeredBoardItem item, Action<Vector2L> position)
     {

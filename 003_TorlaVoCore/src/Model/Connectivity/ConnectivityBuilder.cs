@@ -15,7 +15,7 @@ public static class ConnectivityBuilder
 
     public static ConnectivityState Build(Board board, long toleranceNm = 0, bool includeZones = true)
     {
-        var state = new ConnectivityState(toleranceNm, includeZones);
+        var state = new ConnectivityState();
         var byNet = new Dictionary<int, List<Anchor>>();
         void Add(int net, Anchor anchor)
         {
@@ -185,9 +185,5 @@ public class ConnectivityGraph
     };
 }
 
-/// <summary>A board's connectivity as built, with the tolerance and zone setting it was built with.</summary>
-public sealed class ConnectivityState(long toleranceNm, bool includeZones) : ConnectivityGraph
-{
-    public long ToleranceNm { get; } = toleranceNm;
-    public bool IncludeZones { get; } = includeZones;
-}
+/// <summary>A board's connectivity as built.</summary>
+public sealed class ConnectivityState : ConnectivityGraph;
