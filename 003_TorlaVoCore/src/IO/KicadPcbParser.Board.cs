@@ -81,19 +81,19 @@ public sealed partial class KicadPcbParser
                     break;
                 case "footprint":
                 case "module":
-                    item = Keep(board.Footprints, ParseFootprintNode(node, text, ResolveNet, n => ParseTextBoxNode(n, text), n => ParseZoneNode(n, text, ResolveNet)));
+                    item = Add(board.Footprints, ParseFootprintNode(node, text, ResolveNet, n => ParseTextBoxNode(n, text), n => ParseZoneNode(n, text, ResolveNet)));
                     break;
                 case "segment":
-                    item = Keep(board.Tracks, ParseSegment(node, text, ResolveNet));
+                    item = Add(board.Tracks, ParseSegment(node, text, ResolveNet));
                     break;
                 case "arc":
-                    item = Keep(board.Arcs, ParseArcTrack(node, ResolveNet));
+                    item = Add(board.Arcs, ParseArcTrack(node, ResolveNet));
                     break;
                 case "via":
-                    item = Keep(board.Vias, ParseVia(node, ResolveNet));
+                    item = Add(board.Vias, ParseVia(node, ResolveNet));
                     break;
                 case "zone":
-                    item = Keep(board.Zones, ParseZoneNode(node, text, ResolveNet));
+                    item = Add(board.Zones, ParseZoneNode(node, text, ResolveNet));
                     break;
                 case "gr_line":
                 case "gr_rect":
@@ -101,7 +101,7 @@ public sealed partial class KicadPcbParser
                 case "gr_arc":
                 case "gr_poly":
                 case "gr_curve":
-                    item = Keep(board.Shapes, ParseGraphicShapeStatic(node, node.Keyword switch
+                    item = Add(board.Shapes, ParseGraphicShapeStatic(node, node.Keyword switch
                     {
                         "gr_rect" => ShapeType.Rectangle,
                         "gr_circle" => ShapeType.Circle,
@@ -112,21 +112,21 @@ public sealed partial class KicadPcbParser
                     }, text, ResolveNet));
                     break;
                 case "gr_text":
-                    item = Keep(board.Texts, ParseFpTextStatic(node, text));
+                    item = Add(board.Texts, ParseFpTextStatic(node, text));
                     break;
                 case "gr_text_box":
-                    item = Keep(board.TextBoxes, ParseTextBoxNode(node, text));
+                    item = Add(board.TextBoxes, ParseTextBoxNode(node, text));
                     break;
                 case "dimension":
-                    item = Keep(board.Dimensions, ParseDimensionStatic(node, text));
+                    item = Add(board.Dimensions, ParseDimensionStatic(node, text));
                     break;
                 case "barcode":
                     var barcode = ParseBarcode(node);
                     barcode.RawSExpr = RawOf(node, text);
-                    item = Keep(board.Barcodes, barcode);
+                    item = Add(board.Barcodes, barcode);
                     break;
                 case "table":
-                    item = Keep(board.Tables, ParseTable(node, text));
+                    item = Add(board.Tables, ParseTable(node, text));
                     break;
                 case "target":
                     var target = new PcbTarget
@@ -137,31 +137,31 @@ public sealed partial class KicadPcbParser
                     FillPlaced(node, target, p => target.Position = p);
                     if (node.FindChild("size") is { } size) target.Size = ParseMmToIu(size);
                     if (node.FindChild("width") is { } width) target.StrokeWidth = ParseMmToIu(width);
-                    item = Keep(board.Targets, target);
+                    item = Add(board.Targets, target);
                     break;
                 case "image":
                     var image = new PcbImage { RawSExpr = RawOf(node, text) };
                     FillPlaced(node, image, p => image.Position = p);
-                    item = Keep(board.Images, image);
+                    item = Add(board.Images, image);
                     break;
                 case "point":
                     var point = new PcbPoint { RawSExpr = RawOf(node, text) };
                     FillPlaced(node, point, p => point.Position = p);
-                    item = Keep(board.Points, point);
+                    item = Add(board.Points, point);
                     break;
                 case "group":
                     var group = new PcbGroup { RawSExpr = RawOf(node, text), Name = GetString(node, 1) };
                     FillPlaced(node, group, _ => { });
                     if (node.FindChild("members") is { } members)
                         group.Members.AddRange(members.Children.Skip(1).Select(m => Guid.TryParse(m.Value, out var g) ? g : Guid.Empty));
-                    item = Keep(board.Groups, group);
+                    item = Add(board.Groups, group);
                     break;
                 case "generated":
                     var generator = new PcbGenerator { RawSExpr = RawOf(node, text) };
                     FillPlaced(node, generator, _ => { });
                     if (node.FindChild("type") is { } genType) generator.GeneratorType = GetString(genType, 1);
                     if (node.FindChild("name") is { } genName) generator.Name = GetString(genName, 1);
-                    item = Keep(board.Generators, generator);
+                    item = Add(board.Generators, generator);
                     break;
             }
             // Header sections and tokens the model does not hold are kept as raw nodes.
@@ -174,7 +174,8 @@ public sealed partial class KicadPcbParser
         return board;
     }
 
-    static T Keep<T>(List<T> list, T item)
+    /// <summary>Adds the item to the list and returns it.</summary>
+    internal static T Add<T>(List<T> list, T item)
     {
         list.Add(item);
         return item;

@@ -89,7 +89,7 @@ public sealed partial class KicadPcbParser
     internal static UnknownSExprNode MakeUnknownStatic(SExprNode node, string? sourceText) =>
         new(sourceText is null ? SExprWriter.Write(node) : SExprWriter.ToRawText(node, sourceText));
 
-    static string RawOf(SExprNode node, string? sourceText) => MakeUnknownStatic(node, sourceText).RawText;
+    internal static string RawOf(SExprNode node, string? sourceText) => MakeUnknownStatic(node, sourceText).RawText;
 
     static List<Vector2L> ParsePts(SExprNode? pts) =>
         pts is null ? [] : pts.FindChildren("xy").Select(ParseXy).ToList();

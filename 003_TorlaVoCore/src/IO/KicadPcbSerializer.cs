@@ -86,7 +86,7 @@ public static class KicadPcbSerializer
         {
             if (entry is UnknownSExprNode header)
             {
-                var keyword = KeywordOf(header.RawText);
+                var keyword = SExprWriter.KeywordOf(header.RawText);
                 if (keyword == "net")
                 {
                     // Nets are written from the model at the place of the first net token, so nets
@@ -116,14 +116,6 @@ public static class KicadPcbSerializer
         b.Footprints.Cast<object>().Concat(b.Shapes).Concat(b.Texts).Concat(b.TextBoxes).Concat(b.Dimensions)
             .Concat(b.Barcodes).Concat(b.Tables).Concat(b.Targets).Concat(b.Images).Concat(b.Points)
             .Concat(b.Tracks).Concat(b.Arcs).Concat(b.Vias).Concat(b.Zones).Concat(b.Groups).Concat(b.Generators);
-
-    static string KeywordOf(string raw)
-    {
-        var start = raw.IndexOf('(') + 1;
-        var end = start;
-        while (end < raw.Length && !char.IsWhiteSpace(raw[end]) && raw[end] != ')') end++;
-        return raw[start..end];
-    }
 
     static void WriteHeader(Board board, Action<string> emit, ref bool netsWritten)
     {

@@ -2,6 +2,7 @@ using System.Globalization;
 using TorlaVo.Core.Geometry;
 using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Schematic;
+using static TorlaVo.Core.IO.KicadPcbParser;
 
 namespace TorlaVo.Core.IO;
 
@@ -38,7 +39,7 @@ public static class KicadSchParser
                 case "generator": sch.Generator = S(node, 1); break;
                 case "generator_version": sch.GeneratorVersion = S(node, 1); break;
                 case "uuid":
-                    sch.Uuid = Uuid(node);
+                    sch.Uuid = ParseUuid(node);
                     sch.HasExplicitUuid = true;
                     break;
                 case "paper":
@@ -162,7 +163,7 @@ public static class KicadSchParser
                 schItem.RawSExpr = raw;
                 if (node.FindChild("uuid") is { } uuid)
                 {
-                    schItem.Id = Uuid(uuid);
+                    schItem.Id = ParseUuid(uuid);
                     schItem.HasExplicitUuid = true;
                 }
                 KicadSchSerializer.Remember(schItem);
@@ -193,7 +194,7 @@ public static class KicadSchParser
         var def = new LibSymbol
         {
             Name = S(node, 1),
-            RawSExpr = sourceText is null ? SExprWriter.Write(node) : SExprWriter.ToRawText(node, sourceText),
+            RawSExpr = RawOf(node, sourceText),
         };
         foreach (var child in node.Children.Skip(2).Where(c => c.IsList))
         {
@@ -326,7 +327,7 @@ public static class KicadSchParser
                     symbol.Pins.Add(new SchPin
                     {
                         Number = S(child, 1),
-                        Id = child.FindChild("uuid") is { } pinUuid ? Uuid(pinUuid) : Guid.Empty,
+                        Id = child.FindChild("uuid") is { } pinUuid ? ParseUuid(pinUuid) : Guid.Empty,
                         HasExplicitUuid = child.FindChild("uuid") is not null,
                     });
                     break;
@@ -369,7 +370,7 @@ public static class KicadSchParser
                     };
                     if (child.FindChild("uuid") is { } uuid)
                     {
-                        pin.Id = Uuid(uuid);
+                        pin.Id = ParseUuid(uuid);
                         pin.HasExplicitUuid = true;
                     }
                     if (child.FindChild("effects") is { } fx)
@@ -509,15 +510,8 @@ public static class KicadSchParser
         _ => SchStrokeType.Default,
     };
 
-    static T Add<T>(List<T> list, T item)
-    {
-        list.Add(item);
-        return item;
-    }
-
     static string S(SExprNode node, int index) => node.GetChildValue(index) ?? "";
     static string? Sub(SExprNode node, string keyword) => node.FindChild(keyword)?.GetChildValue(1);
-    static Guid Uuid(SExprNode node) => Guid.TryParse(S(node, 1), out var id) ? id : Guid.Empty;
 
     internal static long Mm(string text) =>
         (long)Math.Round(double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture) * IuPerMm, MidpointRounding.AwayFromZero);

@@ -33,7 +33,7 @@ public static class KicadSchSerializer
 
     internal static void RememberHeader(Schematic sch, UnknownSExprNode header)
     {
-        if (HeaderText(sch, KeywordOf(header.RawText)) is { } generated)
+        if (HeaderText(sch, SExprWriter.KeywordOf(header.RawText)) is { } generated)
             Snapshots.AddOrUpdate(header, new Snapshot(generated, header.RawText));
     }
 
@@ -74,7 +74,7 @@ public static class KicadSchSerializer
         bool fromFile = sch.LeadingTokens.Count + sch.TrailingTokens.Count > 0;
         if (fromFile)
         {
-            foreach (var header in sch.LeadingTokens) Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
+            foreach (var header in sch.LeadingTokens) Emit(HeaderOrRaw(sch, header, SExprWriter.KeywordOf(header.RawText)));
         }
         else
         {
@@ -89,7 +89,7 @@ public static class KicadSchSerializer
             if (written.Add(item)) Emit(SerializeItem(sch, item));
         if (fromFile)
         {
-            foreach (var header in sch.TrailingTokens) Emit(HeaderOrRaw(sch, header, KeywordOf(header.RawText)));
+            foreach (var header in sch.TrailingTokens) Emit(HeaderOrRaw(sch, header, SExprWriter.KeywordOf(header.RawText)));
         }
         else
         {
@@ -133,14 +133,6 @@ public static class KicadSchSerializer
 
     /// <summary>Keywords the symbol definition generator writes itself.</summary>
     static readonly HashSet<string> LibModelled = ["extends", "power", "in_bom", "on_board", "property", "symbol"];
-
-    static string KeywordOf(string raw)
-    {
-        var start = raw.IndexOf('(') + 1;
-        var end = start;
-        while (end < raw.Length && !char.IsWhiteSpace(raw[end]) && raw[end] != ')') end++;
-        return raw[start..end];
-    }
 
     /// <summary>A header section from the model; null for sections the model does not hold.</summary>
     static string? HeaderText(Schematic sch, string keyword) => keyword switch

@@ -35,6 +35,15 @@ public static class SExprWriter
         sb.Append(')');
     }
 
+    /// <summary>The keyword of a list written as text: the atom after its opening parenthesis.</summary>
+    internal static string KeywordOf(string raw)
+    {
+        var start = raw.IndexOf('(') + 1;
+        var end = start;
+        while (end < raw.Length && !char.IsWhiteSpace(raw[end]) && raw[end] != ')') end++;
+        return raw[start..end];
+    }
+
     /// <summary>A KiCad quoted string with backslash, quote and newline escaped.</summary>
     public static string Quote(string value)
     {
