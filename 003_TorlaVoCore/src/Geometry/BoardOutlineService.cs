@@ -114,13 +114,8 @@ public static class BoardOutlineService
     /// <summary>Points along the arc through start, mid and end (its circle found from the three points).</summary>
     static List<Vector2L> ArcPoints(Vector2L s, Vector2L m, Vector2L e)
     {
-        double ax = s.X, ay = s.Y, bx = m.X, by = m.Y, cx = e.X, cy = e.Y;
-        var d = 2 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
-        if (Math.Abs(d) < 1e-9) return [s, e];
-        var ux = ((ax * ax + ay * ay) * (by - cy) + (bx * bx + by * by) * (cy - ay) + (cx * cx + cy * cy) * (ay - by)) / d;
-        var uy = ((ax * ax + ay * ay) * (cx - bx) + (bx * bx + by * by) * (ax - cx) + (cx * cx + cy * cy) * (bx - ax)) / d;
-        var r = Math.Sqrt((ax - ux) * (ax - ux) + (ay - uy) * (ay - uy));
-        double a0 = Math.Atan2(ay - uy, ax - ux), am = Math.Atan2(by - uy, bx - ux), a1 = Math.Atan2(cy - uy, cx - ux);
+        if (!SegmentGeometry.TryArcCircle(s, m, e, out var ux, out var uy, out var r)) return [s, e];
+        double a0 = Math.Atan2(s.Y - uy, s.X - ux), am = Math.Atan2(m.Y - uy, m.X - ux), a1 = Math.Atan2(e.Y - uy, e.X - ux);
         double Sweep(double from, double to) => ((to - from) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
         // Go the way that passes the mid point.
         var sweep = Sweep(a0, am) <= Sweep(a0, a1) ? Sweep(a0, a1) : Sweep(a0, a1) - 2 * Math.PI;

@@ -39,4 +39,20 @@ public static class SegmentGeometry
         return (d1 == 0 && OnSegment(c, d, a)) || (d2 == 0 && OnSegment(c, d, b))
             || (d3 == 0 && OnSegment(a, b, c)) || (d4 == 0 && OnSegment(a, b, d));
     }
+
+    /// <summary>
+    /// The circle through start, mid and end of an arc: its centre (<paramref name="ux"/>,
+    /// <paramref name="uy"/>) and radius; false when the three points are in line.
+    /// </summary>
+    internal static bool TryArcCircle(Vector2L s, Vector2L m, Vector2L e, out double ux, out double uy, out double r)
+    {
+        double ax = s.X, ay = s.Y, bx = m.X, by = m.Y, cx = e.X, cy = e.Y;
+        var d = 2 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
+        (ux, uy, r) = (0, 0, 0);
+        if (Math.Abs(d) < 1e-9) return false;
+        ux = ((ax * ax + ay * ay) * (by - cy) + (bx * bx + by * by) * (cy - ay) + (cx * cx + cy * cy) * (ay - by)) / d;
+        uy = ((ax * ax + ay * ay) * (cx - bx) + (bx * bx + by * by) * (ax - cx) + (cx * cx + cy * cy) * (bx - ax)) / d;
+        r = Math.Sqrt((ax - ux) * (ax - ux) + (ay - uy) * (ay - uy));
+        return true;
+    }
 }

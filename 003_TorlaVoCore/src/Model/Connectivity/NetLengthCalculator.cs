@@ -21,12 +21,7 @@ public static class NetLengthCalculator
 
     static double ArcLength(TrackArc arc)
     {
-        double ax = arc.Start.X, ay = arc.Start.Y, bx = arc.Mid.X, by = arc.Mid.Y, cx = arc.End.X, cy = arc.End.Y;
-        var d = 2 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
-        if (Math.Abs(d) < 1e-9) return arc.Start.DistanceTo(arc.End);
-        var ux = ((ax * ax + ay * ay) * (by - cy) + (bx * bx + by * by) * (cy - ay) + (cx * cx + cy * cy) * (ay - by)) / d;
-        var uy = ((ax * ax + ay * ay) * (cx - bx) + (bx * bx + by * by) * (ax - cx) + (cx * cx + cy * cy) * (bx - ax)) / d;
-        var r = Math.Sqrt((ax - ux) * (ax - ux) + (ay - uy) * (ay - uy));
+        if (!SegmentGeometry.TryArcCircle(arc.Start, arc.Mid, arc.End, out _, out _, out var r)) return arc.Start.DistanceTo(arc.End);
         // The chord angles: the arc through the mid point spans both halves.
         double Half(Vector2L p, Vector2L q) => 2 * Math.Asin(Math.Min(1, p.DistanceTo(q) / (2 * r)));
         return r * (Half(arc.Start, arc.Mid) + Half(arc.Mid, arc.End));

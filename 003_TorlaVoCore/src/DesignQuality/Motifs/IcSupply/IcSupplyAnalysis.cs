@@ -82,7 +82,7 @@ internal sealed class IcSupplyAnalysis
         foreach (SupplyCap cap in caps)
         {
             var nearest = owners.Where(o => o.Pin.Net == cap.RailPin.Net)
-                .Select(o => (Owner: o, Distance: Distance(o.Pin.Position, cap.RailPin.Position)))
+                .Select(o => (Owner: o, Distance: (long)Math.Round(o.Pin.Position.DistanceTo(cap.RailPin.Position))))
                 .OrderBy(o => o.Distance).ThenBy(o => o.Owner.Reference, StringComparer.Ordinal).ToList();
             if (nearest.Count > 0) ownership[cap] = nearest[0];
         }
@@ -117,11 +117,5 @@ internal sealed class IcSupplyAnalysis
         }
 
         return new IcSupplyAnalysis(ics, caps, groups, rails);
-    }
-
-    private static long Distance(Vector2L a, Vector2L b)
-    {
-        double dx = a.X - b.X, dy = a.Y - b.Y;
-        return (long)Math.Round(Math.Sqrt(dx * dx + dy * dy));
     }
 }
