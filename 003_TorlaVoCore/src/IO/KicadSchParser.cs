@@ -150,12 +150,7 @@ public static class KicadSchParser
                     break;
                 case "symbol_instances":
                     foreach (var path in node.FindChildren("path"))
-                        sch.SymbolInstances.Add(new SchSymbolInstance
-                        {
-                            Path = S(path, 1),
-                            Reference = Sub(path, "reference") ?? "",
-                            Unit = int.TryParse(Sub(path, "unit"), CultureInfo.InvariantCulture, out var u) ? u : 1,
-                        });
+                        sch.SymbolInstances.Add(Instance("", path));
                     break;
             }
             if (item is SchematicItem schItem)
@@ -334,18 +329,21 @@ public static class KicadSchParser
                 case "instances":
                     foreach (var project in child.FindChildren("project"))
                         foreach (var path in project.FindChildren("path"))
-                            symbol.Instances.Add(new SchSymbolInstance
-                            {
-                                ProjectName = S(project, 1),
-                                Path = S(path, 1),
-                                Reference = Sub(path, "reference") ?? "",
-                                Unit = int.TryParse(Sub(path, "unit"), CultureInfo.InvariantCulture, out var u) ? u : 1,
-                            });
+                            symbol.Instances.Add(Instance(S(project, 1), path));
                     break;
             }
         }
         return symbol;
     }
+
+    /// <summary>(path "/uuid" (reference "R1") (unit 1)) of a symbol instance in the given project.</summary>
+    static SchSymbolInstance Instance(string projectName, SExprNode path) => new()
+    {
+        ProjectName = projectName,
+        Path = S(path, 1),
+        Reference = Sub(path, "reference") ?? "",
+        Unit = int.TryParse(Sub(path, "unit"), CultureInfo.InvariantCulture, out var u) ? u : 1,
+    };
 
     static SchSheet ParseSheet(SExprNode node)
     {
