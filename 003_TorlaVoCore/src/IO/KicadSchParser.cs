@@ -2,6 +2,7 @@ using System.Globalization;
 using TorlaVo.Core.Geometry;
 using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Schematic;
+using static TorlaVo.Core.IO.KicadPcbParser;
 
 namespace TorlaVo.Core.IO;
 
@@ -38,7 +39,7 @@ public static class KicadSchParser
                 case "generator": sch.Generator = S(node, 1); break;
                 case "generator_version": sch.GeneratorVersion = S(node, 1); break;
                 case "uuid":
-                    sch.Uuid = Uuid(node);
+                    sch.Uuid = ParseUuid(node);
                     sch.HasExplicitUuid = true;
                     break;
                 case "paper":
@@ -149,12 +150,7 @@ public static class KicadSchParser
                     break;
                 case "symbol_instances":
                     foreach (var path in node.FindChildren("path"))
-                        sch.SymbolInstances.Add(new SchSymbolInstance
-                        {
-                            Path = S(path, 1),
-                            Reference = Sub(path, "reference") ?? "",
-                            Unit = int.TryParse(Sub(path, "unit"), CultureInfo.InvariantCulture, out var u) ? u : 1,
-                        });
+                        sch.SymbolInstances.Add(Instance("", path));
                     break;
             }
             if (item is SchematicItem schItem)
@@ -162,7 +158,7 @@ public static class KicadSchParser
                 schItem.RawSExpr = raw;
                 if (node.FindChild("uuid") is { } uuid)
                 {
-                    schItem.Id = Uuid(uuid);
+                    schItem.Id = ParseUuid(uuid);
                     schItem.HasExplicitUuid = true;
                 }
                 KicadSchSerializer.Remember(schItem);
@@ -193,7 +189,7 @@ public static class KicadSchParser
         var def = new LibSymbol
         {
             Name = S(node, 1),
-            RawSExpr = sourceText is null ? SExprWriter.Write(node) : SExprWriter.ToRawText(node, sourceText),
+            RawSExpr = RawOf(node, sourceText),
         };
         foreach (var child in node.Children.Skip(2).Where(c => c.IsList))
         {
@@ -326,25 +322,28 @@ public static class KicadSchParser
                     symbol.Pins.Add(new SchPin
                     {
                         Number = S(child, 1),
-                        Id = child.FindChild("uuid") is { } pinUuid ? Uuid(pinUuid) : Guid.Empty,
+                        Id = child.FindChild("uuid") is { } pinUuid ? ParseUuid(pinUuid) : Guid.Empty,
                         HasExplicitUuid = child.FindChild("uuid") is not null,
                     });
                     break;
                 case "instances":
                     foreach (var project in child.FindChildren("project"))
                         foreach (var path in project.FindChildren("path"))
-                            symbol.Instances.Add(new SchSymbolInstance
-                            {
-                                ProjectName = S(project, 1),
-                                Path = S(path, 1),
-                                Reference = Sub(path, "reference") ?? "",
-                                Unit = int.TryParse(Sub(path, "unit"), CultureInfo.InvariantCulture, out var u) ? u : 1,
-                            });
+                            symbol.Instances.Add(Instance(S(project, 1), path));
                     break;
             }
         }
         return symbol;
     }
+
+    /// <summary>(path "/uuid" (reference "R1") (unit 1)) of a symbol instance in the given project.</summary>
+    static SchSymbolInstance Instance(string projectName, SExprNode path) => new()
+    {
+        ProjectName = projectName,
+        Path = S(path, 1),
+        Reference = Sub(path, "reference") ?? "",
+        Unit = int.TryParse(Sub(path, "unit"), CultureInfo.InvariantCulture, out var u) ? u : 1,
+    };
 
     static SchSheet ParseSheet(SExprNode node)
     {
@@ -369,7 +368,7 @@ public static class KicadSchParser
                     };
                     if (child.FindChild("uuid") is { } uuid)
                     {
-                        pin.Id = Uuid(uuid);
+                        pin.Id = ParseUuid(uuid);
                         pin.HasExplicitUuid = true;
                     }
                     if (child.FindChild("effects") is { } fx)
@@ -509,15 +508,8 @@ public static class KicadSchParser
         _ => SchStrokeType.Default,
     };
 
-    static T Add<T>(List<T> list, T item)
-    {
-        list.Add(item);
-        return item;
-    }
-
     static string S(SExprNode node, int index) => node.GetChildValue(index) ?? "";
     static string? Sub(SExprNode node, string keyword) => node.FindChild(keyword)?.GetChildValue(1);
-    static Guid Uuid(SExprNode node) => Guid.TryParse(S(node, 1), out var id) ? id : Guid.Empty;
 
     internal static long Mm(string text) =>
         (long)Math.Round(double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture) * IuPerMm, MidpointRounding.AwayFromZero);
