@@ -189,7 +189,7 @@ public sealed partial class SpecificationEdit
         /// it had before this edit, or, for a new object, must not exist yet. That is how a stale
         /// edit gets caught when it is applied.
         /// </summary>
-        private static DesignPrecondition[] Preconditions(StableDesignId id, StateHash? prior) =>
+        private static DesignPrecondition[] Preconditions(StableDesignId id, StateHash? prior = null) =>
         [
             prior is { } hash
                 ? new DesignPrecondition("object-hash-equals", id, hash)

@@ -20,7 +20,7 @@ public sealed partial class SpecificationEdit
         public SpecificationEdit Build()
         {
             LogicalDesignGraph graph = Snapshot.Root.LogicalDesignGraph;
-            var before = graph.Parts.Single(item => item.ModuleId == Plan.ModuleId);
+            var before = graph.Parts.Single(item => item.Id == Plan.Choice.PartId);
             SpecificationPartDefinition definition = SpecificationPartDefinitions.Read(Snapshot)
                 .Single(item => item.PartId == Plan.Choice.PartId);
             SpecificationPartChange choice = Plan.Choice;

@@ -77,7 +77,7 @@ public sealed partial class SpecificationEdit
 					    cadHash, "application/json", "torlavo.specification.cad-measurement-input.v1", "v1");
 					cad = new SpecificationCadMeasurement(metric, cadCheck.Rationale, basis, cadSource);
 					files[cadSource.RelativePath] = cadBytes;
-					inputs.Add(new AuthoritativeDesignInput(
+					inputs.Add(Input(
 					    new CreationKey("specification-cad-measurement-" + prior.Id.ToString().Replace(':', '-')), cadSource));
 				}
 				else if (!string.IsNullOrEmpty(cadCheck.Rationale))
@@ -88,10 +88,10 @@ public sealed partial class SpecificationEdit
 			measurement = new SpecificationMeasurement(cad is null ? "v1" : "v2", input, reviewed, source, ruleSource, cad);
 			files[source.RelativePath] = ids;
 			files[ruleSource.RelativePath] = catalog;
-			inputs.Add(new AuthoritativeDesignInput(new CreationKey("specification-numeric-source-" + prior.Id.ToString().Replace(':', '-')), source));
+			inputs.Add(Input(new CreationKey("specification-numeric-source-" + prior.Id.ToString().Replace(':', '-')), source));
 			// The rule key uses the schema id rather than the requirement id, so requirements that
 			// share a rule also share this input key.
-			inputs.Add(new AuthoritativeDesignInput(new CreationKey("specification-numeric-rule-" + rule.SchemaId), ruleSource));
+			inputs.Add(Input(new CreationKey("specification-numeric-rule-" + rule.SchemaId), ruleSource));
 		}
 		if (requireChange && requirementStatement == prior.Statement && method == prior.AcceptanceMethod)
 		{
@@ -123,5 +123,17 @@ public sealed partial class SpecificationEdit
 		    prior.Priority, method, prior.LifecycleStatus, schemaId,
 		    measurement is null ? null : JsonSerializer.Deserialize<JsonElement>(CanonicalDesignJson.Serialize(measurement)),
 		    provenance, prior.ExtensionData);
+
+		// A numeric source is retained as a provenance input whose id derives from the package and
+		// its key; a rule shared by several requirements replaces its earlier entry.
+		AuthoritativeDesignInput Input(CreationKey key, ArtifactRef artifact)
+		{
+			var scope = IdentityCreationScope.ForPackage(packageId);
+			var id = DesignAuthoritativeInputId.Derive(packageId, scope, key);
+			inputs.RemoveAll(existing => existing.Id == id);
+			bindings.RemoveAll(existing => existing.Id == id.Value);
+			bindings.Add(IdentityBinding.CreateDerived(id.Value, scope, key));
+			return new AuthoritativeDesignInput(id, "provenance", "independent-input", artifact);
+		}
 	}
 }

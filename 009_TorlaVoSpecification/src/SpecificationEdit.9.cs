@@ -81,7 +81,7 @@ public sealed partial class SpecificationEdit
                 CanonicalDesignJson.ComputeHash(replacement))
             {
                 var entry = OperationCatalogV1.GetRequired("UpsertNet");
-                var prior_hash = prior is null ? null : new StateHash(
+                var prior_hash = prior is null ? (StateHash?)null : new StateHash(
                     CanonicalDesignJson.ComputeHash(prior));
                 operations.Add(new UpsertNetOperation(NextOperationId(), entry.OperationKind,
                     entry.OperationVersion, new[] { id.Value },
@@ -178,5 +178,7 @@ public sealed partial class SpecificationEdit
         return Materialize(snapshot, snapshot.Root.DesignContract, operations,
             operations.SelectMany(operation => operation.TargetIds).Distinct().ToArray(),
             editKey, snapshot.GetPredecessorHistory(), registry, logicalGraph: replacementGraph);
+
+        DesignOperationId NextOperationId() => DesignOperationId.Derive(snapshot.Root.PackageId, new CreationKey($"net-edit/{editKey}/{operations.Count}"));
     }
 }

@@ -141,5 +141,7 @@ public sealed partial class SpecificationEdit
         return Materialize(snapshot, snapshot.Root.DesignContract, operations, operations.SelectMany(
             operation => operation.AffectedObjectIds).Distinct().ToArray(), editKey,
             snapshot.GetPredecessorHistory(), registry, logicalGraph: nextDesign);
+
+        DesignOperationId Op() => DesignOperationId.Derive(snapshot.Root.PackageId, new CreationKey($"interface-edit/{editKey}/{operations.Count}"));
     }
 }

@@ -1,3 +1,6 @@
+using TorlaVo.Core.Design.Contracts;
+using TorlaVo.Core.Design.Requirements;
+
 namespace TorlaVo.Specification;
 
 /// <summary>
@@ -11,7 +14,12 @@ public sealed record SpecificationMeasurementInput(
     string Unit,
     decimal? Value,
     decimal? Minimum,
-    decimal? Maximum);
+    decimal? Maximum)
+{
+    /// <summary>This input as the candidate of the requirement it limits.</summary>
+    public RequirementCandidate Candidate(DesignRequirementId requirementId) =>
+        new(requirementId.Value, Subject, Condition, Unit, Value, Minimum, Maximum);
+}
 
 /// <summary>A reviewed change of a requirement's numeric limit: the new input (null removes it) and the CAD check change, if any.</summary>
 public sealed record SpecificationMeasurementChange(SpecificationMeasurementInput? Input, SpecificationCadMeasurementChange? CadCheck);

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using TorlaVo.Core.Design.Contracts;
 using TorlaVo.Core.Design.Logical;
 
@@ -19,6 +20,10 @@ public sealed record SpecificationPartChange(
 
     /// <summary>The part's stable id.</summary>
     public StableDesignId Part => PartId.Value;
+
+    /// <summary>The part's id, under the name the intake edit matches parts by.</summary>
+    [JsonIgnore]
+    public DesignPartId BlockId => PartId;
 
     /// <summary>Checks the choices: a role, a known policy, and the part number or generic policy it requires.</summary>
     public void Validate()

@@ -1,3 +1,4 @@
+using TorlaVo.Core.Design.Contracts;
 using TorlaVo.Core.Design.Artifacts;
 
 namespace TorlaVo.Specification;
@@ -13,4 +14,8 @@ public sealed record SpecificationPartDefinition(
     ArtifactRef SymbolArtifact,
     ArtifactRef FootprintArtifact,
     ArtifactHash DefinitionHash,
-    ArtifactRef? Artifact);
+    ArtifactRef? Artifact)
+{
+    /// <summary>The part the definition belongs to.</summary>
+    public DesignPartId PartId => Identity.PartId;
+}

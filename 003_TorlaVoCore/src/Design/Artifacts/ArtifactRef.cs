@@ -25,6 +25,12 @@ public sealed record ArtifactRef : ExtensibleDesignRecord
     {
     }
 
+    /// <summary>A copy the package stores of an artifact it already holds.</summary>
+    public ArtifactRef(string path, ArtifactHash contentHash, string mediaType)
+        : this(path, contentHash, mediaType, "package-copy")
+    {
+    }
+
     [JsonConstructor]
     private ArtifactRef(
         string relativePath,

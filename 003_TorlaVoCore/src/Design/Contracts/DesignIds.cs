@@ -80,6 +80,8 @@ public readonly record struct DesignPinId(StableDesignId Value) : IDesignToken<D
 
     static DesignPinId IDesignToken<DesignPinId>.ParseToken(string text) => new(StableDesignId.Parse(text));
 
+    public static implicit operator StableDesignId(DesignPinId id) => id.Value;
+
     public override string ToString() => Value.ToString();
 }
 

@@ -80,6 +80,11 @@ public sealed record DesignRevisionRoot : ExtensibleDesignRecord
 
     public LogicalDesignGraph LogicalDesignGraph { get; }
 
+    /// <summary>Every symbol pin of the design: the pin and its symbol pin key.</summary>
+    [JsonIgnore]
+    public IEnumerable<(DesignPinId Pin, string SymbolPinKey)> SymbolPins =>
+        LogicalDesignGraph.Pins.Select(pin => (pin.Id, pin.SymbolPinKey));
+
     public ConstraintSet ConstraintSet { get; }
 
     public PhysicalDesignPlan PhysicalDesignPlan { get; }

@@ -20,6 +20,12 @@ public readonly struct StableDesignId : IEquatable<StableDesignId>, IComparable<
     /// <summary>Object kind before the colon; empty for the unknown id.</summary>
     public string Kind => _text is null ? string.Empty : _text[.._text.IndexOf(':')];
 
+    /// <summary>Object value after the colon; empty for the unknown id.</summary>
+    public string Value => _text is null ? string.Empty : _text[(_text.IndexOf(':') + 1)..];
+
+    /// <summary>The id a binding is registered under: the id itself.</summary>
+    public StableDesignId LogicalKey => this;
+
     /// <exception cref="FormatException">Thrown unless the text is a lowercase kind, a colon and a lowercase value.</exception>
     public static StableDesignId Parse(string text) =>
         IsValid(text) ? new StableDesignId(text) : throw new FormatException($"'{text}' is not a stable design id.");

@@ -33,9 +33,16 @@ public sealed record LogicalNet : ExtensibleDesignRecord
     public string Name { get; }
 
     [CanonicalCollection(CanonicalCollectionSemantics.Set)]
-    public IReadOnlyList<StableDesignId> EndpointIds { get; }
+    public IReadOnlyList<StableDesignId> EndpointIds { get; private init; }
+
+    /// <summary>The endpoint ids under the name the part-replacement edit writes them with.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<StableDesignId> Endpoints { get => EndpointIds; init => EndpointIds = ContractPrimitives.Freeze(value); }
 
     public string Kind { get; }
+
+    /// <summary>This net without the pin among its endpoints.</summary>
+    public LogicalNet WithoutEndpoint(DesignPinId pin) => this with { Endpoints = [.. EndpointIds.Where(id => id != pin.Value)] };
 
     public string ElectricalDomain { get; }
 }

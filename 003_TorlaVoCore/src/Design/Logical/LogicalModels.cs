@@ -157,6 +157,10 @@ public sealed record LogicalPartBinding : ExtensibleDesignRecord
 
     public DesignPartId Id { get; }
 
+    /// <summary>The part's id, under the name the intake edit matches parts by.</summary>
+    [JsonIgnore]
+    public DesignPartId BlockId => Id;
+
     public DesignModuleId ModuleId { get; }
 
     public string Role { get; }
@@ -217,6 +221,10 @@ public sealed record LogicalPin : ExtensibleDesignRecord
     }
 
     public DesignPinId Id { get; }
+
+    /// <summary>The pin's endpoint id, the one nets and no-connects list.</summary>
+    [JsonIgnore]
+    public StableDesignId LinkedEndpointId => Id.Value;
 
     public DesignPartId PartId { get; }
 

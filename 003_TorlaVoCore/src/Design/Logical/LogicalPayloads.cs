@@ -91,7 +91,12 @@ public sealed record PartSettingsPayload(
     IReadOnlyDictionary<string, JsonElement>? ExtensionFields);
 
 /// <summary>Retires a pin, expecting its state hash, detaching it from its net and no-connect intent.</summary>
-public sealed record RetirePinPayload(LogicalPin Pin, StateHash ExpectedPinHash, DesignNetId? NetId, LogicalNoConnectIntent? NoConnect, string Reason);
+public sealed record RetirePinPayload(LogicalPin Pin, StateHash ExpectedPinHash, DesignNetId? NetId, LogicalNoConnectIntent? NoConnect, string Reason)
+{
+    /// <summary>The ids leaving the design: the pin and its no-connect intent, when it has one.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<StableDesignId> RetiredIds => NoConnect is null ? [Pin.Id.Value] : [Pin.Id.Value, NoConnect.Id.Value];
+}
 
 /// <summary>Rebinds a pin to another symbol pin and footprint pad, expecting the pin's state hash.</summary>
 public sealed record SetPinPhysicalBindingPayload(DesignPartId PartId, DesignPinId PinId, string SymbolPinKey, string FootprintPadKey, StateHash ExpectedPinHash);
