@@ -43,4 +43,22 @@ public class SpecificationStarterTests
         Assert.Throws<InvalidOperationException>(() =>
             SpecificationEvidence.Append(before, other.RevisionHash, input, "Reviewer", Guid.NewGuid()));
     }
+
+    [Fact]
+    public void An_edited_document_gives_the_next_revision_and_an_edit_opened_on_the_old_one_is_refused()
+    {
+        var package = new PackageId(Guid.Parse("4f1c2a9e-8d3b-4c5e-9a7f-1b2c3d4e5f62"));
+        SpecificationSnapshot before = SpecificationStarters.Create(SpecificationStarters.Watch, package);
+        DesignRequirement requirement = before.Root.DesignContract.Requirements[0];
+
+        SpecificationEdit edit = SpecificationEdit.ApplyMarkdown(before,
+            $"## requirement {requirement.Id.Value}\n### Statement\nRun two days on one charge.\n", "document-1");
+
+        Assert.Equal(2, edit.After.Root.Revision);
+        Assert.Equal("Run two days on one charge.",
+            edit.After.Root.DesignContract.Requirements.Single(value => value.Id == requirement.Id).Statement);
+        Assert.Equal(requirement.Statement, before.Root.DesignContract.Requirements[0].Statement);
+        Assert.Throws<InvalidOperationException>(() => SpecificationEdit.ChangeNet(edit.After, before.RevisionHash,
+            new SpecificationNetChange(null, "VBAT", "power", "battery", [], false), "net-1"));
+    }
 }
