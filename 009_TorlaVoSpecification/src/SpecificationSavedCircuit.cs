@@ -35,20 +35,23 @@ public sealed record SpecificationSavedCircuit(
         return saved.AsReadOnly();
     }
 
-    private static bool IsCircuit(byte[] bytes)
+    private static bool IsCircuit(byte[] bytes) => SchemaOf(bytes) is { } schema
+        && (schema == SpecificationCircuitEvidenceArchive.CurrentSchema
+            || schema.StartsWith("torlavo.specification.circuit-exploration.v", StringComparison.Ordinal));
+
+    /// <summary>The "schema" text of a captured JSON object, or null when the bytes hold none.</summary>
+    internal static string? SchemaOf(byte[] bytes)
     {
         try
         {
             using var document = JsonDocument.Parse(bytes);
             return document.RootElement.ValueKind == JsonValueKind.Object
                 && document.RootElement.TryGetProperty("schema", out var schema)
-                && schema.ValueKind == JsonValueKind.String
-                && (schema.GetString() == SpecificationCircuitEvidenceArchive.CurrentSchema
-                    || schema.GetString()!.StartsWith("torlavo.specification.circuit-exploration.v", StringComparison.Ordinal));
+                && schema.ValueKind == JsonValueKind.String ? schema.GetString() : null;
         }
         catch (JsonException)
         {
-            return false;
+            return null;
         }
     }
 }

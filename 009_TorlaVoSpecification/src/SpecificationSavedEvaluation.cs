@@ -35,19 +35,6 @@ public sealed record SpecificationSavedEvaluation(SpecificationEvidenceView Evid
         return saved.AsReadOnly();
     }
 
-    private static bool IsEvaluation(byte[] bytes)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(bytes);
-            return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("schema", out var schema)
-                && schema.ValueKind == JsonValueKind.String
-                && schema.GetString()!.StartsWith(SchemaPrefix, StringComparison.Ordinal);
-        }
-        catch (JsonException)
-        {
-            return false;
-        }
-    }
+    private static bool IsEvaluation(byte[] bytes) =>
+        SpecificationSavedCircuit.SchemaOf(bytes)?.StartsWith(SchemaPrefix, StringComparison.Ordinal) == true;
 }
