@@ -87,7 +87,7 @@ public sealed partial class SpecificationEdit
                 NextOperationId(),
                 operation.OperationKind, operation.OperationVersion, deps, operation.PayloadSchemaId, operation.ExecutorId,
                 new SetEndpointConnectionPayload(pin.Id.Value, target, connectedNet, null),
-                [new DesignPrecondition("endpoint-connection-equals", pin.Id.Value, NetId: connectedNet)]));
+                [new DesignPrecondition("endpoint-connection-equals", pin.Id.Value, ExpectedConnection: connectedNet)]));
             // Later Connect calls take this as the prior net, so each operation's precondition
             // matches the state left by the previous one.
             connectedNet = target;

@@ -42,6 +42,7 @@ public sealed partial class SpecificationEdit
         List<LogicalNoConnectIntent> noConnects = before.NoConnects.ToList();
         IdentityRegistry registry = snapshot.Root.IdentityRegistry;
         List<DesignOperation> operations = [];
+        DesignOperationId OperationId() => DesignOperationId.Derive(snapshot.Root.PackageId, new CreationKey($"interface-map/{editKey}/{operations.Count}"));
         // Ordinal ordering keeps the operation sequence the same for the same input, whatever
         // order the graph holds pins in.
         foreach (LogicalPin pin in before.Pins.Where(pin => pin.PortId is not null
@@ -113,15 +114,14 @@ public sealed partial class SpecificationEdit
         DesignNetId? NetOf(StableDesignId endpointId)
         {
             // Reads the working net list, so it reflects attachments made earlier in this edit.
-            LogicalNet? net = nets.FirstOrDefault(candidate => candidate.Endpoints.Any(endpoint =>
-                endpoint.Kind == LogicalNetEndpointKind.Pin && endpoint.TargetId == endpointId));
+            LogicalNet? net = nets.FirstOrDefault(candidate => candidate.EndpointIds.Contains(endpointId));
             return net?.Id;
         }
 
         void AddConnection(DesignPinId pinId, DesignPortId? portId, string? function)
         {
             LogicalPin pin = pins[pinId];
-            pins[pinId] = new LogicalPin(pin.Id, pin.ComponentId, pin.Name, function, portId);
+            pins[pinId] = new LogicalPin(pin.Id, pin.PartId, pin.SymbolPinKey, pin.FootprintPadKey, pin.Descriptor, portId, function, pin.ExtensionData);
         }
 
         void Attach(StableDesignId targetId, DesignNetId? netId)
@@ -133,30 +133,13 @@ public sealed partial class SpecificationEdit
 
             // Single throws if the mapped net is not in the graph.
             LogicalNet net = nets.Single(net => net.Id == netId.Value);
-            // Port ids go into InterfacePortIds; any other target becomes a pin endpoint. Both
-            // lists stay sorted so the output is stable.
-            if (portIds.Any(portId => portId.Value == targetId))
-            {
-                if (!net.InterfacePortIds.Contains(targetId))
-                {
-                    nets[nets.FindIndex(candidate => candidate.Id == net.Id)] = net with
-                    {
-                        InterfacePortIds = net.InterfacePortIds.Append(targetId).OrderBy(item => item,
-                            StringComparer.Ordinal).ToArray()
-                    };
-                }
-
-                return;
-            }
-
-            if (!net.Endpoints.Any(endpoint => endpoint.Kind == LogicalNetEndpointKind.Pin
-                && endpoint.TargetId == targetId))
+            // Port and pin ids both join the net's endpoints, which stay sorted (kind, then id) so
+            // the output is stable.
+            if (!net.EndpointIds.Contains(targetId))
             {
                 nets[nets.FindIndex(candidate => candidate.Id == net.Id)] = net with
                 {
-                    Endpoints = net.Endpoints.Append(new LogicalNetEndpoint(LogicalNetEndpointKind.Pin, null,
-                        targetId)).OrderBy(endpoint => endpoint.Kind).ThenBy(endpoint => endpoint.TargetId,
-                        StringComparer.Ordinal).ToArray()
+                    Endpoints = net.EndpointIds.Append(targetId).Order().ToArray()
                 };
             }
         }

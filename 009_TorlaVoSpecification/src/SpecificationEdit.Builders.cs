@@ -1,3 +1,4 @@
+using TorlaVo.Core.Design.Artifacts;
 using TorlaVo.Core.Design.Changes;
 using TorlaVo.Core.Design.Contracts;
 using TorlaVo.Core.Design.Logical;
@@ -33,5 +34,20 @@ public sealed partial class SpecificationEdit
         private SpecificationCircuitAssets Assets => _assets;
         private string Request => _editKey;
         private string ipm => _editKey;
+    }
+
+    // The state a pin edit keeps while SpecificationEdit.20's steps add its operations; nothing in
+    // the tree opens a pin edit on it yet.
+    private sealed partial class sz(SpecificationSnapshot snapshot, LogicalPin pin, SpecificationPinChange change, string editKey)
+    {
+        private readonly List<DesignOperation> operations = [];
+        private readonly List<AuthoritativeDesignInput> addedInputs = [];
+        private readonly List<IdentityBinding> addedBindings = [];
+        private readonly Dictionary<string, byte[]> addedFiles = [];
+        private readonly DesignPortId? desiredPort = change.Port is null ? pin.PortId : change.Port.PortId;
+        private readonly LogicalNet? portNet = (change.Port is null ? pin.PortId : change.Port.PortId) is { } port
+            ? snapshot.Root.LogicalDesignGraph.Nets.SingleOrDefault(net => net.EndpointIds.Contains(port.Value)) : null;
+        private LogicalPin nextPin = pin;
+        private DesignNetId? connectedNet = snapshot.Root.LogicalDesignGraph.Nets.SingleOrDefault(net => net.EndpointIds.Contains(pin.Id.Value))?.Id;
     }
 }
