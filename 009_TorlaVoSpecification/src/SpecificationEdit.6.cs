@@ -133,8 +133,21 @@ public sealed partial class SpecificationEdit
 
             // Single throws if the mapped net is not in the graph.
             LogicalNet net = nets.Single(net => net.Id == netId.Value);
-            // Port and pin ids both join the net's endpoints, which stay sorted (kind, then id) so
-            // the output is stable.
+            // Port ids and pin ids both go into the net's endpoint ids, which stay sorted (kind, then
+            // id) so the output is stable.
+            if (portIds.Any(portId => portId.Value == targetId))
+            {
+                if (!net.EndpointIds.Contains(targetId))
+                {
+                    nets[nets.FindIndex(candidate => candidate.Id == net.Id)] = net with
+                    {
+                        Endpoints = net.EndpointIds.Append(targetId).Order().ToArray()
+                    };
+                }
+
+                return;
+            }
+
             if (!net.EndpointIds.Contains(targetId))
             {
                 nets[nets.FindIndex(candidate => candidate.Id == net.Id)] = net with
