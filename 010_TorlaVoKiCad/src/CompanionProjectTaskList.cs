@@ -16,6 +16,7 @@ public sealed class CompanionProjectTaskList : UserControl
 {
     private readonly StackPanel _groups = new() { Spacing = 10 };
     private readonly List<ListBox> _lists = [];
+    private readonly List<(Button Button, CompanionTaskRecord[] Group)> _childChats = [];
     private IReadOnlyList<CompanionTaskRecord> _items = [];
     private CompanionTaskRecord? _selected;
     private bool _changing;
@@ -41,6 +42,8 @@ public sealed class CompanionProjectTaskList : UserControl
             _changing = true;
             try { foreach (var list in _lists) list.SelectedItem = task is not null && list.Items.Contains(task) ? task : null; }
             finally { _changing = false; }
+            // New chat shows only under the group whose selected task is a design review.
+            foreach (var (button, group) in _childChats) button.IsVisible = task is { Kind: CompanionTaskKinds.DesignReview } && group.Contains(task);
             SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -62,6 +65,7 @@ public sealed class CompanionProjectTaskList : UserControl
         _items = tasks;
         _groups.Children.Clear();
         _lists.Clear();
+        _childChats.Clear();
         foreach (var group in tasks.GroupBy(CompanionProjectIdentity.Key))
         {
             var first = group.First();
@@ -82,11 +86,13 @@ public sealed class CompanionProjectTaskList : UserControl
             list.Tapped += (_, _) => { if (list.SelectedItem is CompanionTaskRecord task) TaskActivated?.Invoke(task); };
             var childChat = UiIcons.Button("New chat from this review", UiIcon.Plus, false, false);
             childChat.HorizontalAlignment = HorizontalAlignment.Left;
+            childChat.IsVisible = false;
             childChat.Click += (_, _) =>
             {
                 if (_selected is { Kind: CompanionTaskKinds.DesignReview } review && group.Contains(review)) NewChildChatRequested?.Invoke(review);
             };
             _lists.Add(list);
+            _childChats.Add((childChat, group.ToArray()));
             _groups.Children.Add(new StackPanel { Spacing = 4, Children = { header, list, childChat } });
         }
         var selected = _selected;

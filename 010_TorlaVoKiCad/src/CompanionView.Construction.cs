@@ -54,7 +54,7 @@ public sealed partial class CompanionView
         _taskAccess = new ComboBox
         {
             Name = "TaskAccess", HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemsSource = Enum.GetValues<CompanionAccessMode>().Select(mode => mode.ToString()).ToArray()
+            ItemsSource = Enum.GetValues<CompanionAccessMode>().Distinct().Select(mode => mode.ToString()).ToArray()
         };
         _attachmentTray = new StackPanel { Name = "AttachmentTray", Spacing = 4 };
         _proposalApprovalReason = Label("", 12);

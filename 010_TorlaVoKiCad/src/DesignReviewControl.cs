@@ -13,10 +13,17 @@ namespace TorlaVo.KiCad;
 /// Draws one saved board or schematic sheet for review: copper (tracks, vias, pads, zones) per
 /// visible layer and footprint outlines on a board, symbols and wires on a schematic. Components
 /// are picked with a click; findings, pins, nets, checklist issues and proposed pin changes are
-/// highlighted and framed. Coordinates are KiCad nanometres.
+/// highlighted and framed. Coordinates are KiCad nanometres; schematic items, saved in schematic
+/// units, are scaled to them.
 /// </summary>
 public sealed partial class DesignReviewControl : Control
 {
+    private const long NanometresPerSchematicUnit = 1_000_000 / TorlaVo.Core.Model.Schematic.SchematicGeometry.IuPerMm;
+
+    public DesignReviewControl() => ClipToBounds = true;
+
+    private static Vector2L Sch(Vector2L point) => new(point.X * NanometresPerSchematicUnit, point.Y * NanometresPerSchematicUnit);
+
     private const long HeavyBoardItems = 20_000;
     private readonly Dictionary<LayerId, bool> _layers = [];
     private DesignSnapshot? _snapshot;
@@ -81,8 +88,8 @@ public sealed partial class DesignReviewControl : Control
         }
         if (snapshot?.Schematic is { } schematic)
         {
-            foreach (var symbol in schematic.Symbols) Add(symbol.Position);
-            foreach (var wire in schematic.Wires) { Add(wire.Start); Add(wire.End); }
+            foreach (var symbol in schematic.Symbols) Add(Sch(symbol.Position));
+            foreach (var wire in schematic.Wires) { Add(Sch(wire.Start)); Add(Sch(wire.End)); }
         }
         return bounds;
     }
@@ -229,11 +236,11 @@ public sealed partial class DesignReviewControl : Control
         {
             var wirePen = new Pen(dark ? Brushes.LightGreen : Brushes.DarkGreen, 1.5);
             foreach (var wire in schematic.Wires)
-                context.DrawLine(_highlightedItems.Contains(wire.Id) ? highlight : wirePen, Map(wire.Start, t), Map(wire.End, t));
+                context.DrawLine(_highlightedItems.Contains(wire.Id) ? highlight : wirePen, Map(Sch(wire.Start), t), Map(Sch(wire.End), t));
             var shown = _components.Where(item => item.Kind == DesignKind.Schematic).Select(item => item.ItemId).ToHashSet();
             foreach (var symbol in schematic.Symbols.Where(item => shown.Count == 0 || shown.Contains(item.Id)))
             {
-                var center = Map(symbol.Position, t);
+                var center = Map(Sch(symbol.Position), t);
                 var half = Math.Max(4, 2_540_000 * t.Scale);
                 var rect = new Rect(center.X - half, center.Y - half, 2 * half, 2 * half);
                 var selected = SelectedComponent?.ItemId == symbol.Id || _highlightedItems.Contains(symbol.Id);

@@ -40,7 +40,11 @@ public sealed record DesignSheet(
   string DisplayPath,
   string FilePath,
   DesignSnapshot? Snapshot,
-  string? Problem = null);
+  string? Problem = null)
+{
+  /// <summary>The sheet pickers list a sheet by its name and its path in the hierarchy.</summary>
+  public override string ToString() => $"{Name} ({DisplayPath})";
+}
 
 /// <summary>
 /// The saved design around one checklist issue given to the AI: the captured context, the
