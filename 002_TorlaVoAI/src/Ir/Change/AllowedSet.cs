@@ -50,7 +50,7 @@ public sealed class AllowedSet {
    /// <summary>An edit on a sheet several occurrences use, refused while the scope's
    /// shared-sheet use is a conflict.</summary>
    public bool RefusesSharedEdit(Schematic file)
-      => _scope.SharedSheets == SharedSheetUse.Conflict
+      => _scope.SharedSheets == SharedSheetEdits.Refuse
          && _snapshot.Occurrences.Count(o => o.Sheet == file) > 1;
 
    /// <summary>A paper change on this occurrence's sheet: when the scope is everything

@@ -30,15 +30,6 @@ public enum RelationMode
     Withdraw,
 }
 
-public enum SchematicDesignEditStatus
-{
-    Edited,
-    NoChange,
-    Missing,
-    NotAnAddition,
-    Refused,
-}
-
 /// <summary>
 /// Refuse blocks edits to a sheet used by several occurrences; the other mode allows only edits
 /// identical in all of them.
@@ -77,4 +68,11 @@ public enum UnableReason
     ElectricalDelta,
     FindingRegression,
     FindingOnChangedItem,
+    // The names the engine reports under, for the same reasons.
+    OutOfScope = ScopeViolation,
+    CollateralChange = PreservationViolation,
+    ConnectivityMismatch = ElectricalDelta,
+    SpecificationRefused = FindingRegression,
+    ElectricalRefused = FindingOnChangedItem,
+    GeometryOutOfBounds = NoRoomOnPage,
 }

@@ -32,7 +32,7 @@ public static class DesignBatch
             parts.Add(new NewPart(
                 part.RefDes, part.Value, part.SymbolLibId, symbol,
                 part.FootprintLibId, part.BlockInstance, Pose: null,
-                DesignId: occurrencePath));
+                TargetOccurrencePath: occurrencePath));
             var pins = VisiblePins(part.SymbolLibId, symbol);
             // A pin number with no bound net is declared as a floating terminal.
             var bound = Bind(pins, part.PinNets);

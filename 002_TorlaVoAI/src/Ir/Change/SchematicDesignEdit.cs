@@ -1,4 +1,3 @@
-using TorlaVo.AI.Ir.BoardDesign;
 using TorlaVo.AI.Ir.Change.Planner;
 using TorlaVo.AI.Ir.Placement;
 using TorlaVo.Core.DesignQuality;
@@ -14,6 +13,8 @@ public enum SchematicDesignEditStatus
 {
 	/// <summary>The design is an addition of new parts, and they are now on the schematic.</summary>
 	Applied,
+	/// <summary>The same state under the name the repair executor reads.</summary>
+	Edited = Applied,
 	/// <summary>The design changes rather than adds: connectivity must be rewired, not patched.</summary>
 	NotAnAddition,
 	/// <summary>Nothing was new.</summary>
@@ -55,8 +56,8 @@ public static class SchematicDesignEdit
 	/// <returns>What happened and where.</returns>
 	public static async Task<SchematicDesignEditResult> ApplyAsync(
 		string schematicPath,
-		BoardDesign.BoardDesign before,
-		BoardDesign.BoardDesign after,
+		BoardDesign before,
+		BoardDesign after,
 		Func<IReadOnlyList<DesignPart>, Task<IReadOnlyDictionary<string, LibSymbol>>> load,
 		CancellationToken cancellationToken)
 	{

@@ -57,7 +57,7 @@ public static class SchematicPrimitives
 		}
 		// Appending is requested only when the sheet already has file-ordered items; an empty
 		// sheet takes the default placement.
-		operations.Add(new AddItemOp(symbol.Id, symbol, path, null, Added: true, AppendToFile: sheet.FileOrderedItems.Count > 0));
+		operations.Add(new AddItemOp(symbol.Id, symbol, path, null, Explicit: true, InFileOrder: sheet.FileOrderedItems.Count > 0));
 		return new ChangePatch([.. operations]);
 	}
 
@@ -66,7 +66,7 @@ public static class SchematicPrimitives
 	{
 		var (path, sheet) = Target(root, occurrencePath);
 		var wire = new SchWire { Start = start, End = end, HasExplicitUuid = true };
-		return new ChangePatch([new AddItemOp(wire.Id, wire, path, null, Added: true, AppendToFile: sheet.FileOrderedItems.Count > 0)]);
+		return new ChangePatch([new AddItemOp(wire.Id, wire, path, null, Explicit: true, InFileOrder: sheet.FileOrderedItems.Count > 0)]);
 	}
 
 	/// <summary>Adds a junction, appended to the sheet as KiCad appends a drawn item.</summary>
@@ -74,7 +74,7 @@ public static class SchematicPrimitives
 	{
 		var (path, sheet) = Target(root, occurrencePath);
 		var junction = new SchJunction { Position = position, HasExplicitUuid = true };
-		return new ChangePatch([new AddItemOp(junction.Id, junction, path, null, Added: true, AppendToFile: sheet.FileOrderedItems.Count > 0)]);
+		return new ChangePatch([new AddItemOp(junction.Id, junction, path, null, Explicit: true, InFileOrder: sheet.FileOrderedItems.Count > 0)]);
 	}
 
 	/// <summary>Applies a patch over the open document and records it as one undoable step.</summary>

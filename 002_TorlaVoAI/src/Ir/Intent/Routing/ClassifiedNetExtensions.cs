@@ -4,22 +4,22 @@ namespace TorlaVo.AI.Ir.Intent.Routing;
 /// classes without a switch. These are thin spellings over the existing <see cref="CriticalNetKind"/> branches.</summary>
 public static class ClassifiedNetExtensions
 {
-    /// <summary>True for <see cref="CriticalNetKind.HighSpeed"/> or <see cref="CriticalNetKind.LowFullSpeed"/>.</summary>
+    /// <summary>True for <see cref="CriticalNetKind.HighSpeed"/> or <see cref="CriticalNetKind.DifferentialPair"/>.</summary>
     public static bool IsHighSpeedClass(this ClassifiedNet net)
     {
         ArgumentNullException.ThrowIfNull(net);
-        // LowFullSpeed counts as high-speed here, so callers using this alias treat both kinds
-        // alike.
-        return net.Kind is CriticalNetKind.HighSpeed or CriticalNetKind.LowFullSpeed;
+        // A differential pair counts as high-speed here, so callers using this alias treat both
+        // kinds alike.
+        return net.Kind is CriticalNetKind.HighSpeed or CriticalNetKind.DifferentialPair;
     }
 
-    /// <summary>True for <see cref="CriticalNetKind.PowerHigh"/> or <see cref="CriticalNetKind.PowerLow"/>.</summary>
+    /// <summary>True for <see cref="CriticalNetKind.PowerRail"/> or <see cref="CriticalNetKind.Ground"/>.</summary>
     public static bool IsPowerClass(this ClassifiedNet net)
     {
         ArgumentNullException.ThrowIfNull(net);
-        // Both power kinds count, so a caller cannot tell PowerHigh from PowerLow through this
-        // alias.
-        return net.Kind is CriticalNetKind.PowerHigh or CriticalNetKind.PowerLow;
+        // Rails and ground both count, as the catalog's power strategy widens both, so a caller
+        // cannot tell them apart through this alias.
+        return net.Kind is CriticalNetKind.PowerRail or CriticalNetKind.Ground;
     }
 
     /// <summary>The listed classified nets of one kind, in input order.</summary>

@@ -9,6 +9,9 @@ using TorlaVo.Core.DesignQuality;
 
 namespace TorlaVo.AI.Ir.Intent.Routing;
 
+// The board model; the sibling namespace TorlaVo.AI.Ir.Intent.Board would shadow it.
+using Board = TorlaVo.Core.Model.Board;
+
 /// <summary>
 /// The canonical should-not-have-routed machine check: objective signals
 /// comparing a routed/re-routed candidate board against the deterministic

@@ -9,7 +9,7 @@ namespace TorlaVo.AI.Ir.Intent.Routing;
 /// what MVP-§24 structurally supports (order + width only): each profile is
 /// a menu item's worth of substrate, not free-form.
 /// </summary>
-/// <param name="AppliesToClasses">Which member-net classifications this strategy's promotion/width applies to.</param>
+/// <param name="ApplicableKinds">Which member-net classifications this strategy's promotion/width applies to.</param>
 /// <param name="PromotionRank">
 /// Lower routes earlier ahead of ordinary nets. The default (non-promoting)
 /// strategy uses <see cref="int.MaxValue"/> — earlier net order, not a
@@ -28,8 +28,8 @@ namespace TorlaVo.AI.Ir.Intent.Routing;
 /// through the live §24 router — rather than pretended per-leg.
 /// </param>
 public record RoutingStrategyProfile(
-    string Id,
+    string Name,
     string Description,
-    IReadOnlySet<CriticalNetKind> AppliesToClasses,
+    IReadOnlySet<CriticalNetKind> ApplicableKinds,
     int PromotionRank,
     long? TrackWidthNm);

@@ -85,7 +85,7 @@ public sealed class KicadModFootprintGeometryReader : IFootprintGeometryReader
         {
             // A pad with no front-copper properties counts as a point at its centre, contributing
             // its position only.
-            Vector2L size = pad.Padstack.GetCopperProps(LayerId.FrontCopper)?.Shape.Size ?? default;
+            Vector2L size = pad.Padstack.GetCopperProps(LayerId.FCu)?.Shape.Size ?? default;
             long halfX = size.X / 2, halfY = size.Y / 2;
             minX = Math.Min(minX, pad.AbsolutePosition.X - halfX); maxX = Math.Max(maxX, pad.AbsolutePosition.X + halfX);
             minY = Math.Min(minY, pad.AbsolutePosition.Y - halfY); maxY = Math.Max(maxY, pad.AbsolutePosition.Y + halfY);

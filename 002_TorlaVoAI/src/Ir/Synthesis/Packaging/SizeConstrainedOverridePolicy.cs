@@ -12,7 +12,7 @@ public sealed class SizeConstrainedOverridePolicy : IPackageOverridePolicy
         _maxAreaMm2 = maxAreaMm2;
     }
 
-    public IReadOnlyList<(string BasePartName, PackageConstraint Condition, string Trigger)> Evaluate(
+    public IReadOnlyList<(string InstanceReference, PackageConstraint Kind, string Summary)> Evaluate(
         IReadOnlyDictionary<string, PackageDecision> decisions)
     {
         var result = new List<(string, PackageConstraint, string)>();
