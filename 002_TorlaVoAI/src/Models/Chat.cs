@@ -9,6 +9,8 @@ namespace TorlaVo.AI.Models;
 public enum QuickReplyKind { Buttons, Select }
 /// <summary>The author of a chat message.</summary>
 public enum ChatRole { User, Assistant, System, Tool }
+#if false // repeat: SnakeCaseEnumConverter<T> is built from SnakeCaseEnumConverter.cs
 /// <summary>Snake-case JSON enum converter.</summary>
 public sealed class SnakeCaseEnumConverter<TEnum>() : JsonStringEnumConverter(namingPolicy: JsonNamingPolicy.SnakeCaseLower)
     where TEnum : struct, Enum;
+#endif

@@ -415,8 +415,8 @@ public sealed class ComponentCreationPlugin
         var layerId = ParseFootprintLayer(layer);
         long strokeWidth = layerId switch
         {
-            LayerId.FrontSilkscreen or LayerId.BackSilkscreen => 120_000L,
-            LayerId.FrontCourtyard or LayerId.BackCourtyard => 50_000L,
+            LayerId.FSilkS or LayerId.BSilkS => 120_000L,
+            LayerId.FCrtYd or LayerId.BCrtYd => 50_000L,
             _ => 100_000L,
         };
 
@@ -436,7 +436,7 @@ public sealed class ComponentCreationPlugin
                 break;
             case "line":
                 if (c.Length < 4) return Error("Line needs x1,y1,x2,y2.");
-                g.ShapeType = ShapeType.Segment;
+                g.ShapeType = ShapeType.Line;
                 g.AbsoluteStart = PcbMm(c[0], c[1]);
                 g.AbsoluteEnd = PcbMm(c[2], c[3]);
                 break;
@@ -648,15 +648,15 @@ public sealed class ComponentCreationPlugin
         // Silkscreen: package outline
         double cW = outerH / 2.0 + 0.12; // vertical extent
         double cL = outerW / 2.0;        // horizontal extent
-        AddRectGraphic(fp, LayerId.FrontSilkscreen, -cL, -cW, cL, cW, 120_000);
+        AddRectGraphic(fp, LayerId.FSilkS, -cL, -cW, cL, cW, 120_000);
 
         // Courtyard: around the pads
         double silkW = halfPitch + pw / 2.0 + 0.25;
         double silkH = Math.Max(ph, outerH) / 2.0 + 0.25;
-        AddRectGraphic(fp, LayerId.FrontCourtyard, -silkW, -silkH, silkW, silkH, 50_000);
+        AddRectGraphic(fp, LayerId.FCrtYd, -silkW, -silkH, silkW, silkH, 50_000);
 
         // Fabrication: package outline
-        AddRectGraphic(fp, LayerId.FrontFabrication, -outerW / 2, -outerH / 2, outerW / 2, outerH / 2, 100_000);
+        AddRectGraphic(fp, LayerId.FFab, -outerW / 2, -outerH / 2, outerW / 2, outerH / 2, 100_000);
 
         return fp;
     }
@@ -684,13 +684,13 @@ public sealed class ComponentCreationPlugin
         // Silkscreen
         double cY = (pinsPerSide - 1) * pitch / 2.0 + 1.5;
         double cX = rowSpacing / 2.0 + 1.5;
-        AddRectGraphic(fp, LayerId.FrontSilkscreen, -cX, -cY, cX, cY, 120_000);
+        AddRectGraphic(fp, LayerId.FSilkS, -cX, -cY, cX, cY, 120_000);
 
         // Courtyard
-        AddRectGraphic(fp, LayerId.FrontCourtyard, -cX - 0.5, -cY - 0.5, cX + 0.5, cY + 0.5, 50_000);
+        AddRectGraphic(fp, LayerId.FCrtYd, -cX - 0.5, -cY - 0.5, cX + 0.5, cY + 0.5, 50_000);
 
         // Fabrication
-        AddRectGraphic(fp, LayerId.FrontFabrication, -cX + 0.2, -cY + 0.2, cX - 0.2, cY - 0.2, 100_000);
+        AddRectGraphic(fp, LayerId.FFab, -cX + 0.2, -cY + 0.2, cX - 0.2, cY - 0.2, 100_000);
 
         return fp;
     }
@@ -718,10 +718,10 @@ public sealed class ComponentCreationPlugin
         // Silkscreen
         double cY = (pinsPerSide - 1) * pitch / 2.0 + 1.0;
         double cX = bodyWidth / 2.0 + padW / 2.0 + 0.3;
-        AddRectGraphic(fp, LayerId.FrontSilkscreen, -cX, -cY, cX, cY, 120_000);
+        AddRectGraphic(fp, LayerId.FSilkS, -cX, -cY, cX, cY, 120_000);
 
         // Courtyard
-        AddRectGraphic(fp, LayerId.FrontCourtyard, -cX - 0.25, -cY - 0.25, cX + 0.25, cY + 0.25, 50_000);
+        AddRectGraphic(fp, LayerId.FCrtYd, -cX - 0.25, -cY - 0.25, cX + 0.25, cY + 0.25, 50_000);
 
         return fp;
     }
@@ -761,8 +761,8 @@ public sealed class ComponentCreationPlugin
         }
 
         // Silkscreen and courtyard
-        AddRectGraphic(fp, LayerId.FrontSilkscreen, -1.7, -1.5, 1.7, 1.5, 120_000);
-        AddRectGraphic(fp, LayerId.FrontCourtyard, -2.0, -1.8, 2.0, 1.8, 50_000);
+        AddRectGraphic(fp, LayerId.FSilkS, -1.7, -1.5, 1.7, 1.5, 120_000);
+        AddRectGraphic(fp, LayerId.FCrtYd, -2.0, -1.8, 2.0, 1.8, 50_000);
 
         return fp;
     }
@@ -785,8 +785,8 @@ public sealed class ComponentCreationPlugin
             }
         };
 
-        AddRectGraphic(fp, LayerId.FrontSilkscreen, -pitch / 2 - 1.0, -1.0, pitch / 2 + 1.0, 1.0, 120_000);
-        AddRectGraphic(fp, LayerId.FrontCourtyard, -pitch / 2 - 1.5, -1.5, pitch / 2 + 1.5, 1.5, 50_000);
+        AddRectGraphic(fp, LayerId.FSilkS, -pitch / 2 - 1.0, -1.0, pitch / 2 + 1.0, 1.0, 120_000);
+        AddRectGraphic(fp, LayerId.FCrtYd, -pitch / 2 - 1.5, -1.5, pitch / 2 + 1.5, 1.5, 50_000);
 
         return fp;
     }
@@ -808,8 +808,8 @@ public sealed class ComponentCreationPlugin
 
         // Silkscreen and courtyard
         double cY = (n - 1) * pitch / 2.0 + 1.5;
-        AddRectGraphic(fp, LayerId.FrontSilkscreen, -cY, -1.5, cY, 1.5, 120_000);
-        AddRectGraphic(fp, LayerId.FrontCourtyard, -cY - 0.25, -1.75, cY + 0.25, 1.75, 50_000);
+        AddRectGraphic(fp, LayerId.FSilkS, -cY, -1.5, cY, 1.5, 120_000);
+        AddRectGraphic(fp, LayerId.FCrtYd, -cY - 0.25, -1.75, cY + 0.25, 1.75, 50_000);
 
         return fp;
     }
@@ -827,12 +827,12 @@ public sealed class ComponentCreationPlugin
             Attribute = PadMountType.Smd,
             Padstack =
             {
-                Layers = LayerSet.Of(LayerId.FrontCopper, LayerId.FrontPasteMask, LayerId.FrontMask),
+                Layers = LayerSet.Of(LayerId.FCu, LayerId.FPaste, LayerId.FMask),
                 CopperLayers =
                 {
-                    [LayerId.FrontCopper] = new CopperLayerProps
+                    [LayerId.FCu] = new CopperLayerProps
                     {
-                        Shape = new ShapeProps { Shape = PadShape.RoundRectangle, Size = PcbMm(wMm, hMm), RoundRectRadiusRatio = 0.25 },
+                        Shape = new ShapeProps { Shape = PadShape.RoundRect, Size = PcbMm(wMm, hMm), RoundRectRadiusRatio = 0.25 },
                     },
                 },
             },
@@ -849,15 +849,15 @@ public sealed class ComponentCreationPlugin
             Attribute = PadMountType.Pth,
             Padstack =
             {
-                Layers = LayerSet.Of(LayerId.FrontCopper, LayerId.BackCopper, LayerId.FrontMask, LayerId.BackMask),
+                Layers = LayerSet.Of(LayerId.FCu, LayerId.BCu, LayerId.FMask, LayerId.BMask),
                 Drill = new DrillProps
                 {
-                    Shape = PadDrillShape.Circular,
+                    Shape = PadDrillShape.Circle,
                     Size = new Vector2L((long)(drillDiaMm * PcbIuPerMm), (long)(drillDiaMm * PcbIuPerMm)),
                 },
                 CopperLayers =
                 {
-                    [LayerId.FrontCopper] = new CopperLayerProps
+                    [LayerId.FCu] = new CopperLayerProps
                     {
                         Shape = new ShapeProps { Shape = PadShape.Circle, Size = new Vector2L(padDia, padDia) },
                     },
@@ -881,13 +881,13 @@ public sealed class ComponentCreationPlugin
             "circle" => PadShape.Circle,
             "rect" or "rectangle" => PadShape.Rectangle,
             "oval" => PadShape.Oval,
-            "roundrect" or "round_rect" => PadShape.RoundRectangle,
-            _ => PadShape.RoundRectangle,
+            "roundrect" or "round_rect" => PadShape.RoundRect,
+            _ => PadShape.RoundRect,
         };
 
         var layers = attrType == PadMountType.Smd
-            ? LayerSet.Of(LayerId.FrontCopper, LayerId.FrontPasteMask, LayerId.FrontMask)
-            : LayerSet.Of(LayerId.FrontCopper, LayerId.BackCopper, LayerId.FrontMask, LayerId.BackMask);
+            ? LayerSet.Of(LayerId.FCu, LayerId.FPaste, LayerId.FMask)
+            : LayerSet.Of(LayerId.FCu, LayerId.BCu, LayerId.FMask, LayerId.BMask);
 
         var pad = new Pad
         {
@@ -899,9 +899,9 @@ public sealed class ComponentCreationPlugin
                 Layers = layers,
                 CopperLayers =
                 {
-                    [LayerId.FrontCopper] = new CopperLayerProps
+                    [LayerId.FCu] = new CopperLayerProps
                     {
-                        Shape = new ShapeProps { Shape = padShape, Size = PcbMm(wMm, hMm), RoundRectRadiusRatio = padShape == PadShape.RoundRectangle ? 0.25 : 0.0 },
+                        Shape = new ShapeProps { Shape = padShape, Size = PcbMm(wMm, hMm), RoundRectRadiusRatio = padShape == PadShape.RoundRect ? 0.25 : 0.0 },
                     },
                 },
             },
@@ -911,7 +911,7 @@ public sealed class ComponentCreationPlugin
         {
             pad.Padstack.Drill = new DrillProps
             {
-                Shape = PadDrillShape.Circular,
+                Shape = PadDrillShape.Circle,
                 Size = new Vector2L((long)(drillMm * PcbIuPerMm), (long)(drillMm * PcbIuPerMm)),
             };
         }
@@ -952,10 +952,10 @@ public sealed class ComponentCreationPlugin
         {
             "input" => PinElectricalType.Input,
             "output" => PinElectricalType.Output,
-            "bidirectional" or "bidi" => PinElectricalType.BiDirectional,
+            "bidirectional" or "bidi" => PinElectricalType.Bidirectional,
             "passive" => PinElectricalType.Passive,
-            "powerin" or "power_in" => PinElectricalType.PowerInput,
-            "powerout" or "power_out" => PinElectricalType.PowerOutput,
+            "powerin" or "power_in" => PinElectricalType.PowerIn,
+            "powerout" or "power_out" => PinElectricalType.PowerOut,
             "unspecified" => PinElectricalType.Unspecified,
             "open_collector" => PinElectricalType.OpenCollector,
             "open_emitter" => PinElectricalType.OpenEmitter,
@@ -968,13 +968,13 @@ public sealed class ComponentCreationPlugin
     private static LayerId ParseFootprintLayer(string s) =>
         s.Replace(".", "").ToLowerInvariant() switch
         {
-            "fsilks" or "f.silks" or "f_silks" or "front_silk" => LayerId.FrontSilkscreen,
-            "bsilks" or "b.silks" or "b_silks" => LayerId.BackSilkscreen,
-            "fcrtyd" or "f.crtyd" or "f_crtyd" => LayerId.FrontCourtyard,
-            "bcrtyd" or "b.crtyd" or "b_crtyd" => LayerId.BackCourtyard,
-            "ffab" or "f.fab" or "f_fab" => LayerId.FrontFabrication,
-            "bfab" or "b.fab" or "b_fab" => LayerId.BackFabrication,
-            _ => LayerId.FrontSilkscreen,
+            "fsilks" or "f.silks" or "f_silks" or "front_silk" => LayerId.FSilkS,
+            "bsilks" or "b.silks" or "b_silks" => LayerId.BSilkS,
+            "fcrtyd" or "f.crtyd" or "f_crtyd" => LayerId.FCrtYd,
+            "bcrtyd" or "b.crtyd" or "b_crtyd" => LayerId.BCrtYd,
+            "ffab" or "f.fab" or "f_fab" => LayerId.FFab,
+            "bfab" or "b.fab" or "b_fab" => LayerId.BFab,
+            _ => LayerId.FSilkS,
         };
 
     private static int ParseTrailingInt(string s, int fallback)

@@ -129,7 +129,7 @@ public sealed class MarkupOverlayPlugin
         var layer = GetActiveLayer();
         layer.Add(new AiMarkup
         {
-            Type = AiMarkupType.Label,
+            Type = AiMarkupType.Text,
             Center = MmToIu(xMm, yMm),
             Color = ParseColor(color),
             Label = text,

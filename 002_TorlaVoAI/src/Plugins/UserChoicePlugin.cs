@@ -153,3 +153,7 @@ public sealed class UserChoicePlugin
             "answer the current question before presenting another.";
     }
 }
+
+/// <summary>A question the model asks with its pipe-separated options and the recommended option's
+/// index (-1 for none), raised to the UI by <see cref="UserChoicePlugin.ChoicesPresented"/>.</summary>
+public sealed record UserChoiceRequest(string Question, string Options, int RecommendedOption);
