@@ -10,7 +10,7 @@ public interface ISpotAuditPolicy
     /// <summary>(isSpotCheck, chosenMode) for this subject/decision. Pure, sync, no side effects
     /// — implementations that need randomness must draw from an explicitly-seeded source passed at
     /// construction, never the ambient static Random. Must not throw.</summary>
-    (bool IsSpotCheck, string ChosenMode) Decide(
+    (bool IsSpotCheck, string? ChosenMode) Decide(
         string subjectId,
         bool accepted,
         IReadOnlyList<GateResult> gates);

@@ -13,17 +13,17 @@ namespace TorlaVo.AI.Acceptance
     {
         private readonly double _rate;
         private readonly bool _force;
-        public SamplingSpotAuditPolicy(double rate, bool force)
+        public SamplingSpotAuditPolicy(double rate, bool alwaysAudit)
         {
             _rate = rate;
-            _force = force;
+            _force = alwaysAudit;
         }
 
         /// <summary>
         /// The reason string is null exactly when no audit is required. Its possible values are
         /// "on-request", "reduced-assurance:&lt;gate id&gt;" and "sampled".
         /// </summary>
-        public (bool required, string? reason) Decide(string subjectId, bool accepted, IReadOnlyList<GateResult> gates)
+        public (bool IsSpotCheck, string? ChosenMode) Decide(string subjectId, bool accepted, IReadOnlyList<GateResult> gates)
         {
             if (!accepted)
                 return (false, null);

@@ -26,18 +26,3 @@ public enum PrefillSource
     ComponentSelection,          // an already approved component-selection value
     Unresolved                   // nothing grounded a value — the explicit blocked case, never a fabrication
 }
-
-/// <summary>The result of inserting a rail block.</summary>
-public enum RailBlockInsertStatus
-{
-    /// <summary>
-    /// The earlier statuses end before anything is changed; only Applied means the rail block
-    /// reached the design.
-    /// </summary>
-    NoProjectOpen,
-    NoWorkflow,
-    Rejected,
-    AssemblyFailed,
-    CompileFailed,
-    Applied
-}

@@ -17,8 +17,22 @@ internal static class DesignImpactSetOperations
         return new DesignImpactSet(
             concrete.SelectMany(value => value.DesignObjectIds).Distinct().ToArray(),
             concrete.SelectMany(value => value.ArtifactKinds).Distinct(StringComparer.Ordinal).ToArray(),
-            concrete.SelectMany(value => value.DomainArtifactIds).Distinct().ToArray(),
+            concrete.SelectMany(value => value.DomainArtifactRefIds).Distinct().ToArray(),
             concrete.SelectMany(value => value.PolicySelectors).Distinct().ToArray());
+    }
+
+    /// <summary>
+    /// True when every id, kind, domain reference and policy selector of the inner set also
+    /// stands in the outer one.
+    /// </summary>
+    internal static bool Covers(DesignImpactSet outer, DesignImpactSet inner)
+    {
+        ArgumentNullException.ThrowIfNull(outer);
+        ArgumentNullException.ThrowIfNull(inner);
+        return inner.DesignObjectIds.All(outer.DesignObjectIds.Contains) &&
+            inner.ArtifactKinds.All(kind => outer.ArtifactKinds.Contains(kind, StringComparer.Ordinal)) &&
+            inner.DomainArtifactRefIds.All(outer.DomainArtifactRefIds.Contains) &&
+            inner.PolicySelectors.All(outer.PolicySelectors.Contains);
     }
 
     /// <summary>

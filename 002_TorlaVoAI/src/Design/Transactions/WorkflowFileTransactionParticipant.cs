@@ -34,7 +34,7 @@ public sealed class WorkflowFileTransactionParticipant : IDesignTransactionParti
         _inner = new FileTreeTransactionParticipant(
             id,
             directory,
-            new ProjectPath(relativePath),
+            [relativePath],
             impact,
             (context, ct) => apply(context, fullPath, ct),
             null,

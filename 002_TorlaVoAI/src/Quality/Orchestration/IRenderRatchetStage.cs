@@ -14,6 +14,6 @@ public interface IRenderRatchetStage
     /// against the current best; a null result fails closed rather than counting as an improvement.
     /// </summary>
     Task<RenderRatchetRoundResult?> EvaluateAsync(
-        Schematic schematic, SchematicQualityScore schematicScore, ErcResult erc,
+        Schematic schematic, SchematicQualityScore schematicScore, ErcResult? erc,
         int bestErcErrors, long bestPageAreaMm2, CancellationToken ct);
 }

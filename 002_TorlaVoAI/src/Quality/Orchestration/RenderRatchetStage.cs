@@ -97,7 +97,7 @@ public sealed class RenderRatchetStage : IRenderRatchetStage
     }
 
     /// <inheritdoc/>
-    public async Task<RenderRatchetRoundResult> EvaluateAsync(
+    public async Task<RenderRatchetRoundResult?> EvaluateAsync(
         Schematic schematic,
         SchematicQualityScore schematicScore,
         ErcResult? erc,

@@ -82,6 +82,13 @@ public sealed record DesignChangeSet : ExtensibleDesignRecord
             OperationCatalogV5.Entries.Contains(new OperationCatalogEntry(
                 operation.OperationKind, operation.OperationVersion, operation.PayloadSchemaId, operation.ExecutorId)));
 
+    /// <summary>Refuses a design whose current revision is not the one this change set was made on.</summary>
+    public void ValidateBase(DesignRevisionHash currentRevisionHash)
+    {
+        if (currentRevisionHash != BaseRevisionHash)
+            throw new InvalidOperationException("The change set's base revision is not the current design revision.");
+    }
+
     /// <summary>Returns this change set carrying its canonical hash.</summary>
     public DesignChangeSet Seal() => WithHash(DesignChangeSetHasher.Compute(this));
 
