@@ -114,7 +114,7 @@ internal sealed class SessionAutoInvocationFilter : IAutoFunctionInvocationFilte
         var (inputTokens, outputTokens, fromResponse) =
             RecordingChatCompletionService.ExtractTokens(prompt, response, [roundMessage]);
         // Duration is zero because the round's timing is not measured in this filter.
-        _ledger.Record(new LlmCallUsage(_route, "specialist-session", inputTokens, outputTokens, fromResponse, TimeSpan.Zero));
+        _ledger.Record(new LlmCallUsage(_route, "specialist-session", inputTokens, outputTokens, !fromResponse, TimeSpan.Zero));
     }
 
     private bool TryArmBudgetStop(AutoFunctionInvocationContext context)
