@@ -10,6 +10,7 @@ using Xunit;
 
 namespace TorlaVo.Tests.App;
 
+[Collection(nameof(WindowJobTests))]
 public class MainWindowTests
 {
     [Fact]
