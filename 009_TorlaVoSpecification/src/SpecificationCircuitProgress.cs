@@ -8,6 +8,9 @@ public sealed record SpecificationCircuitProgress(
     SpecificationCircuitResearch? Research,
     IReadOnlyList<SpecificationCircuitVisual>? Visuals)
 {
+    /// <summary>The frozen plan these findings belong to; clients refuse findings of another plan.</summary>
+    public SpecificationRunPlanIdentity? Plan { get; init; }
+
     public void Validate()
     {
         // More than 96 exchanges is never archived, so it is not shown either.

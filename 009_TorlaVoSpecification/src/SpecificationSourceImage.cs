@@ -16,6 +16,15 @@ public sealed record SpecificationSourceImage(
     string ImageHash,
     byte[] Png)
 {
+    /// <summary>Checks the image and that it shows the page a text read of the same source returned.</summary>
+    public void ValidatePage(SpecificationDocumentPage page)
+    {
+        ArgumentNullException.ThrowIfNull(page);
+        Validate();
+        if (SourceHash != page.Source?.Hash || Page != page.Page || PageCount != page.PageCount)
+            throw new InvalidDataException("The page image shows another page than the text read.");
+    }
+
     /// <summary>Checks the page lies within the document, the size within the render bound, and the hash against the bytes.</summary>
     public void Validate()
     {

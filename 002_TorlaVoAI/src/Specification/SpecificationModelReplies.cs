@@ -9,7 +9,7 @@ public static class SpecificationModelReplies
     /// Turns a chat result into a specification reply, or throws with the reply length, finish
     /// reason and token usage when the reply is unusable.
     /// </summary>
-    public static SpecificationModelResponse Read(ChatMessageContent result, string provider, string model)
+    public static SpecificationModelResponse Read(Microsoft.SemanticKernel.ChatMessageContent result, string provider, string model)
     {
         ArgumentNullException.ThrowIfNull(result);
         var content = result.Content ?? "";

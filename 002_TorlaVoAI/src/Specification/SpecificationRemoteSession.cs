@@ -194,7 +194,7 @@ public sealed class SpecificationRemoteSession : IDisposable
         // The server is contacted before the journal lease is taken, so a slow or failed open
         // never blocks other sessions' journal access.
         var state = await _client.OpenAsync(
-            Target.ProjectId, Target.WorkflowId, withDraft: true, token);
+            Target.ProjectId, Target.WorkflowId, pagedHistory: true, token);
         using var lease = _journal.Acquire();
         // This may be null when nothing is pending. Pending mirrors the journal at open time only.
         Pending = _journal.Read();
@@ -306,11 +306,11 @@ public sealed class SpecificationRemoteSession : IDisposable
     public string ArchivePending()
     {
         using var lease = _journal.Acquire();
-        // Pending is refreshed from the journal and then cleared. Archiving with recovered: false
+        // Pending is refreshed from the journal and then cleared. Archiving with completed: false
         // marks the entry as set aside rather than sent.
         Pending = _journal.Read() ??
             throw new InvalidOperationException("There is no pending request to archive.");
-        var path = _journal.Archive(Pending, recovered: false);
+        var path = _journal.Archive(Pending, completed: false);
         Pending = null;
         return path;
     }
@@ -328,7 +328,7 @@ public sealed class SpecificationRemoteSession : IDisposable
         // The preflight runs before any mutation. A key for a different account is refused while
         // the journaled command is left in place.
         var preflight = await _client.OpenAsync(
-            Target.ProjectId, Target.WorkflowId, withDraft: true, token);
+            Target.ProjectId, Target.WorkflowId, pagedHistory: true, token);
         if (preflight.ActorId != command.ActorId)
             throw new InvalidOperationException(
                 "Use an API key for the account that prepared this pending request. " +
@@ -457,12 +457,12 @@ public sealed class SpecificationRemoteSession : IDisposable
 
         // The state is reopened after the mutation, so the save reports the hosted draft as it
         // stands after this command.
-        var final = await _client.OpenAsync(id, stream, withDraft: true, token);
+        var final = await _client.OpenAsync(id, stream, pagedHistory: true, token);
         // The archive happens inside the constructor arguments and after every hosted call has
         // succeeded. If archiving throws, Pending is not cleared and the command remains
         // journaled, even though the server has already applied it.
         var save = new SpecificationRemoteSave(
-            final, receipt, baseline, _journal.Archive(command, recovered: true),
+            final, receipt, baseline, _journal.Archive(command, completed: true),
             runPlan, job);
         Pending = null;
         return save;
@@ -511,5 +511,8 @@ public sealed class SpecificationRemoteSession : IDisposable
 
 public sealed class SpecificationRemoteException : HttpRequestException
 {
+    public SpecificationRemoteException(System.Net.HttpStatusCode status, string code, string message)
+        : base(message, null, status) => Code = code;
+
     public string Code { get; }
 }

@@ -43,10 +43,10 @@ public static class SpecificationSourceRenderer
         TimeSpan timeout,
         CancellationToken token)
     {
-        // The document is read and hashed here, so the worker renders exactly the bytes recorded
-        // by Sha256, not a later file.
-        var bytes = await File.ReadAllBytesAsync(source.Document.Path, token).ConfigureAwait(false);
-        if (ArtifactHash.Compute(bytes).ToString() != source.Document.Sha256)
+        // The captured bytes are hashed here, so the worker renders exactly the bytes the
+        // document's Hash records.
+        var bytes = source.Content.ToArray();
+        if (ArtifactHash.Compute(bytes).ToString() != source.Document.Hash)
         {
             throw new InvalidDataException("The source document changed before rendering.");
         }
