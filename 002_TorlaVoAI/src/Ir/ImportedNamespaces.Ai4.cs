@@ -6,6 +6,7 @@ namespace TorlaVo.AI.Ir.Semantics { }
 namespace TorlaVo.AI.Ir.Change.Planner { }
 namespace TorlaVo.AI.Ir.Synthesis.Tier0 { }
 namespace TorlaVo.Core.AI { }
+namespace TorlaVo.Core.AI.Abstractions { }
 namespace TorlaVo.Core.Infrastructure { }
 namespace TorlaVo.Core.Interfaces { }
 namespace TorlaVo.Core.Logging { }

@@ -18,7 +18,7 @@ public enum FlowDirection
 
 internal interface IBlockTemplateStrategy
 {
-    BlockLayoutTemplate TemplateFor(string signature);
+    BlockLayoutTemplate? TemplateFor(string signature);
 }
 
 /// <summary>

@@ -48,7 +48,7 @@ internal static class PhysicalStackupContractBoardService
                 ThicknessLocked = row.ThicknessLocked, Material = row.Material,
                 EpsilonR = row.EpsilonR, LossTangent = row.LossTangent, Color = row.Color,
             });
-            if (row.Kind == ResolvedPhysicalStackupRowKind.Copper && row.BoardLayer is LayerId layer)
+            if (row.Kind == TorlaVo.AI.Models.Workflow.PhysicalStackupLayerKind.Copper && row.BoardLayer is LayerId layer)
             {
                 if (!board.LayerDescriptors.TryGetValue(layer, out var descriptor))
                     throw new InvalidOperationException($"Physical stack names copper layer {layer}, but the board does not declare it.");
