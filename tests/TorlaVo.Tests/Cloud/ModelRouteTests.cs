@@ -1,0 +1,110 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using TorlaVo.AI.Configuration;
+using TorlaVo.CloudStub;
+using TorlaVo.KiCad.AI;
+using TorlaVo.KiCad.Core;
+using TorlaVo.KiCad.Core.Companion;
+using TorlaVo.KiCad.Engineering;
+using Xunit;
+
+namespace TorlaVo.Tests.Cloud;
+
+/// <summary>
+/// Chat turns of the Companion session against the cloud stand-in's model route, served over https
+/// with a certificate .NET trusts (current-user root store) for the test's duration, since the
+/// session takes only trusted https.
+/// </summary>
+public sealed class ModelRouteTests : IAsyncLifetime
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("torlavo-model-").FullName;
+    private readonly X509Store _roots = new(StoreName.Root, StoreLocation.CurrentUser);
+    private X509Certificate2 _authority = null!;
+    private WebApplication _cloud = null!;
+    private string _url = "";
+    private string _key = "";
+
+    public async Task InitializeAsync()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllText(Path.Combine(_root, "server.pem"), certificate.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(_root, "server.key"), key.ExportPkcs8PrivateKeyPem());
+        _authority = X509CertificateLoader.LoadCertificate(certificate.Export(X509ContentType.Cert));
+        _roots.Open(OpenFlags.ReadWrite);
+        _roots.Add(_authority);
+        _cloud = CloudServer.Build(["--data", Path.Combine(_root, "data"), "--urls", "https://127.0.0.1:0",
+            "--certificate", Path.Combine(_root, "server.pem"), "--certificate-key", Path.Combine(_root, "server.key")]);
+        await _cloud.StartAsync();
+        _url = _cloud.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        _key = Account.Key(_cloud.Services.GetRequiredService<CloudData>());
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        _roots.Remove(_authority);
+        _roots.Dispose();
+        Directory.Delete(_root, true);
+    }
+
+    private async Task<(CompanionTaskStore Tasks, CompanionTaskRecord Task)> TaskAsync()
+    {
+        var tasks = new CompanionTaskStore(Path.Combine(_root, "store"));
+        return (tasks, await tasks.CreateDesignAsync(new NewDesignTaskRequest("Chat", _root, "demo")));
+    }
+
+    private CompanionAiSession Session(CompanionTaskStore tasks, Guid task, string key) =>
+        new(task, new CompanionToolRouter(tasks, new EngineeringReviewService()), new AiProviderSettings
+        {
+            Provider = AiProviderType.TorlaVoWeb, Endpoint = _url + "/v1", ModelId = "pcb-assist-lite", ApiKey = key,
+        });
+
+    private static async Task<string> TurnAsync(CompanionAiSession session, string message, IReadOnlyList<CompanionAttachment>? attachments = null)
+    {
+        var streamed = new StringBuilder();
+        await foreach (var chunk in session.StreamAsync(message, attachments ?? [])) streamed.Append(chunk);
+        return streamed.ToString();
+    }
+
+    [Fact]
+    public async Task Chat_turn_with_a_file_and_an_image_is_answered_from_what_was_sent()
+    {
+        var (tasks, task) = await TaskAsync();
+        var notes = Path.Combine(_root, "notes.txt");
+        File.WriteAllText(notes, "Supply rail 3V3 at 2 A");
+        var attachments = new CompanionAttachmentService(tasks);
+        var file = await attachments.ImportFileAsync(task.Id, notes);
+        var image = await attachments.ImportImageAsync(task.Id, "shot.png",
+            Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+
+        var answer = await TurnAsync(Session(tasks, task.Id, _key), "Is the rail wide enough", [file, image]);
+
+        Assert.StartsWith("You asked:\n> Is the rail wide enough\n", answer);
+        Assert.Contains("- an image: image/png, ", answer);
+        Assert.Contains("Supply rail 3V3 at 2 A", answer);
+        Assert.Contains("`CompanionEngineering-engineering`", answer);
+        await Assert.ThrowsAnyAsync<Exception>(() => TurnAsync(Session(tasks, task.Id, "not-the-key"), "hello"));
+    }
+
+    [Fact]
+    public async Task Spelled_out_tool_call_runs_the_engineering_tool_and_its_result_is_summed_up()
+    {
+        var (tasks, task) = await TaskAsync();
+
+        var answer = await TurnAsync(Session(tasks, task.Id, _key), """Run CompanionEngineering-engineering {"operation":"documents"} now""");
+
+        Assert.StartsWith("`CompanionEngineering-engineering` returned an object with board: demo.kicad_pcb;", answer);
+    }
+}
