@@ -181,6 +181,8 @@ public sealed record SheetHeader(
 /// <summary>An ordered list of operations; applied in order, its receipt is the inverse.</summary>
 public sealed record ChangePatch(ImmutableArray<ChangeOperation> Operations)
 {
+    public static ChangePatch Empty { get; } = new([]);
+
     public bool IsEmpty => Operations.IsDefaultOrEmpty;
 }
 

@@ -47,6 +47,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
         _generation = generation;
     }
 
+#if false // A repeat of ComposeAsync: the one built is in LocalAdditionComposer.6.cs (README).
     public async Task<ChangePatch> ComposeAsync(
         ChangeSnapshot snapshot,
         ChangeBatch batch,
@@ -126,6 +127,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             UnableReason.PlacementIntentNotMet,
             "Attached symbols do not satisfy the required same-owner placement.");
     }
+#endif
 
     static (ChangeSnapshot Snapshot, ChangePatch Moves, ChangePatch Additions)? MakeRoom(
         ChangeSnapshot snapshot,
