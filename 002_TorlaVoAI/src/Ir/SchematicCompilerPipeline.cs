@@ -1,5 +1,5 @@
 using TorlaVo.Core.Library;
-using TorlaVo.Core.Model.Board;
+using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Schematic;
 
 namespace TorlaVo.AI.Ir;

@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using TorlaVo.AI.Ir.Layout;
 using TorlaVo.Core.IO;
-using TorlaVo.Core.Model.Board;
+using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Schematic;
 
 namespace TorlaVo.AI.Ir;

@@ -22,7 +22,7 @@ public sealed class LedGpioBlock : ICircuitBlock
         string gnd = inputs.GroundNet;
 
         // R = (Vcc - Vf) / I_LED with a 2 V forward drop and a 10 mA target.
-        var sol = UnitsCalculator.LedSeriesResistor(supplyVoltageV: inputs.SupplyVoltageV, forwardVoltageV: 2.0, targetCurrentA: 0.010);
+        var sol = UnitsCalculator.LedSeriesResistor(vSupplyV: inputs.SupplyVoltageV, vForwardV: 2.0, iLedA: 0.010);
         // Example: a 5 V supply gives (5 - 2) / 0.010 = 300 ohm before snapping to the nearest E24
         // value.
         double rohm = PassiveConstraintSolver.NearestE24(sol.Value);

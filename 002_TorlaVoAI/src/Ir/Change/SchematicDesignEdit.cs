@@ -1,4 +1,3 @@
-using TorlaVo.AI.Ir.BoardDesign;
 using TorlaVo.AI.Ir.Change.Planner;
 using TorlaVo.AI.Ir.Placement;
 using TorlaVo.Core.DesignQuality;
@@ -55,8 +54,8 @@ public static class SchematicDesignEdit
 	/// <returns>What happened and where.</returns>
 	public static async Task<SchematicDesignEditResult> ApplyAsync(
 		string schematicPath,
-		BoardDesign.BoardDesign before,
-		BoardDesign.BoardDesign after,
+		BoardDesign before,
+		BoardDesign after,
 		Func<IReadOnlyList<DesignPart>, Task<IReadOnlyDictionary<string, LibSymbol>>> load,
 		CancellationToken cancellationToken)
 	{

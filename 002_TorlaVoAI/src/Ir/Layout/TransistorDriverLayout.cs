@@ -1,5 +1,5 @@
 using TorlaVo.Core.Geometry;
-using TorlaVo.Core.Model.Footprint;
+using TorlaVo.Core.Model;
 using TorlaVo.Core.Model.Schematic;
 
 namespace TorlaVo.AI.Ir.Layout;
