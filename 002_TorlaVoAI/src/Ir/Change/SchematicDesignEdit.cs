@@ -13,6 +13,8 @@ public enum SchematicDesignEditStatus
 {
 	/// <summary>The design is an addition of new parts, and they are now on the schematic.</summary>
 	Applied,
+	/// <summary>The same state under the name the repair executor reads.</summary>
+	Edited = Applied,
 	/// <summary>The design changes rather than adds: connectivity must be rewired, not patched.</summary>
 	NotAnAddition,
 	/// <summary>Nothing was new.</summary>
