@@ -9,18 +9,35 @@ namespace TorlaVo.Specification;
 /// </summary>
 public sealed record SpecificationFlowArrangement(string SchemaId, IReadOnlyList<SpecificationArrangedFlow> Flows)
 {
-    private const string Schema = "torlavo.specification.flow-arrangement.v1", DomainId = "specification-flow-arrangement";
+    private const string Schema = "torlavo.specification.flow-arrangement.v1", DomainId = "specification-flow-arrangement",
+        PresentationPath = "presentation/flow-arrangement.json";
 
     /// <summary>The saved arrangement of a snapshot, or null when none was saved.</summary>
     public static SpecificationFlowArrangement? Read(SpecificationSnapshot snapshot)
     {
-        var arrangement = SpecificationPreparationArtifacts.Read<SpecificationFlowArrangement>(snapshot, DomainId);
+        var arrangement = SpecificationPreparationArtifacts.Read<SpecificationFlowArrangement>(snapshot, DomainId)
+            ?? (snapshot.ExportFiles().TryGetValue(PresentationPath, out var bytes)
+                ? CanonicalDesignJson.Deserialize<SpecificationFlowArrangement>(new System.Text.UTF8Encoding(false, true).GetString(bytes))
+                : null);
         arrangement?.Validate(snapshot.Root);
         return arrangement;
     }
 
     /// <summary>An arrangement with no saved walkthrough, so every diagram is arranged automatically.</summary>
     public static SpecificationFlowArrangement Empty(SpecificationSnapshot snapshot) => new(Schema, []);
+
+    /// <summary>
+    /// The snapshot with this arrangement saved beside it as its presentation file; the revision
+    /// and its hash stay as they are.
+    /// </summary>
+    public SpecificationSnapshot Apply(SpecificationSnapshot snapshot)
+    {
+        ArgumentNullException.ThrowIfNull(snapshot);
+        Validate(snapshot.Root);
+        var files = snapshot.ExportFiles().ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+        files[PresentationPath] = ExportBytes();
+        return SpecificationSnapshot.Open(files);
+    }
 
     /// <summary>The canonical bytes of the arrangement.</summary>
     public byte[] ExportBytes() => CanonicalDesignJson.SerializeToUtf8Bytes(this);

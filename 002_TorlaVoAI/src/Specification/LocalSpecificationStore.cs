@@ -611,7 +611,7 @@ public sealed class LocalSpecificationStore
         }
         ArtifactHash parsedDraftTree = default;
         if (expectedDraftTree is not null &&
-            !ArtifactHash.TryParse(expectedDraftTree, ref parsedDraftTree))
+            !ArtifactHash.TryParse(expectedDraftTree, out parsedDraftTree))
         {
             throw new ArgumentException("The expected local draft fingerprint is invalid.");
         }
@@ -929,8 +929,8 @@ public sealed class LocalSpecificationStore
             !Guid.TryParseExact(journal.TransactionId, "N", out Guid transactionNonce) ||
             transactionNonce.ToString("N") != journal.TransactionId ||
             journal.Kind is not ("create" or "edit" or "arrangement" or "evidence") ||
-            !ArtifactHash.TryParse(journal.AfterTree, ref parsedTree) ||
-            (journal.BeforeTree is not null && !ArtifactHash.TryParse(journal.BeforeTree, ref parsedTree)) ||
+            !ArtifactHash.TryParse(journal.AfterTree, out parsedTree) ||
+            (journal.BeforeTree is not null && !ArtifactHash.TryParse(journal.BeforeTree, out parsedTree)) ||
             (journal.Kind == "create") != (journal.BeforeTree is null))
             throw new InvalidDataException(
                 "Unsupported or mismatched specification recovery journal. All files were preserved.");
@@ -1054,8 +1054,8 @@ public sealed class LocalSpecificationStore
                     _observe?.Invoke(SpecificationStorageBoundary.StageWritten);
                     return ValueTask.CompletedTask;
                 },
-                materializeStateAsync: null,
-                observedStateProbeAsync: (_, _) =>
+                materialize: null,
+                validateReadBack: (_, _) =>
                 {
                     RequireExactBase(ReadSnapshot(stagePath), edit.After);
                     return ValueTask.CompletedTask;

@@ -15,6 +15,5 @@ using TorlaVo.AI.Ir.Routing;
 using TorlaVo.AI.Ir.Synthesis;
 using TorlaVo.AI.Quality.Orchestration;
 using TorlaVo.AI.Services.Workflow;
-using TorlaVo.Schematic;
 
 namespace TorlaVo.AI.Specification;

@@ -15,7 +15,6 @@ using TorlaVo.AI.Ir.Synthesis;
 using TorlaVo.AI.Quality.Orchestration;
 using TorlaVo.AI.Services.Workflow;
 using TorlaVo.ReviewReceipts;
-using TorlaVo.Schematic;
 using JsonValueKind = System.Text.Json.JsonValueKind;
 
 namespace TorlaVo.AI.Specification;

@@ -14,7 +14,6 @@ using TorlaVo.AI.Ir.Synthesis;
 using TorlaVo.AI.Quality.Orchestration;
 using TorlaVo.AI.Services.Workflow;
 using TorlaVo.ReviewReceipts;
-using TorlaVo.Schematic;
 
 namespace TorlaVo.AI.Specification;
 

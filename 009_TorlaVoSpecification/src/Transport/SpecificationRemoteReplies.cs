@@ -89,18 +89,6 @@ public sealed record SpecificationRunPlanSummary(SpecificationRunPlanIdentity Id
 /// <summary>One bounded project catalogue page, read for the authenticated account.</summary>
 public sealed record SpecificationRemoteCatalog(Guid ProjectId, string ActorId, SpecificationProjectCatalog Catalog);
 
-/// <summary>
-/// A reviewed hosted run: the activation that becomes the job id, the frozen plan, the project
-/// commit the workspace starts from, the execution it resumes (if any) and the reviewed layout
-/// model profile (if any).
-/// </summary>
-public sealed record SpecificationHostedRunRequest(
-    Guid ActivationId,
-    SpecificationRunPlanIdentity Plan,
-    string ProjectCommit,
-    SpecificationExecutionIdentity? ResumeFrom,
-    SpecificationHostedLayoutProfile? LayoutProfile);
-
 /// <summary>The server's review of a run: the request it would admit and what it says about it.</summary>
 public sealed record SpecificationHostedRunReview(SpecificationHostedRunRequest Request, string Summary);
 
