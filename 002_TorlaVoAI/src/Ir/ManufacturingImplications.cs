@@ -57,3 +57,14 @@ public sealed record ManufacturingImplications(
         return findings;
     }
 }
+
+/// <summary>What one part's package asks of manufacturing, with the overrides that led to it.</summary>
+public sealed record PartImplication(
+    string RefDes,
+    string SymbolLibId,
+    PackageFamily Family,
+    SolderabilityTier Tier,
+    double AssemblyCostFactor,
+    bool ForcesMicrovia,
+    string Rationale,
+    IReadOnlyList<PackageOverride> Overrides);
