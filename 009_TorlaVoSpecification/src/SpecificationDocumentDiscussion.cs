@@ -32,6 +32,9 @@ public sealed record SpecificationDocumentDiscussion(
 {
     private const int TextLimit = 12_000;
 
+    /// <summary>The exact page image retained with the reading, when it carries one; saved text readings carry none.</summary>
+    public SpecificationSourceImage? Image { get; init; }
+
     /// <summary>Two discussions are the same when their canonical JSON is, lists compared by content.</summary>
     public bool Equals(SpecificationDocumentDiscussion? other) =>
         other is not null && TorlaVo.Core.Design.Serialization.CanonicalDesignJson.Serialize(this) == TorlaVo.Core.Design.Serialization.CanonicalDesignJson.Serialize(other);

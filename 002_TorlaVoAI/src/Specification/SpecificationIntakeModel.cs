@@ -29,7 +29,7 @@ public sealed class SpecificationIntakeModel
             var chat = SpecificationSourceImageMessage.CreateHistory(request);
             var execution = CreateExecutionSettings(
                 request,
-                settings.Provider == AiProviderType.OpenAicompatible ? settings.ModelId : null);
+                settings.Provider == AiProviderType.OpenAI ? settings.ModelId : null);
             var reply = await kernel
                 .GetRequiredService<IChatCompletionService>()
                 .GetChatMessageContentAsync(chat, execution, kernel, cancellationToken)
