@@ -1,12 +1,5 @@
 namespace TorlaVo.AI.Ir.Intent;
 
-/// <summary>What a layout intent author returned: the plan (null when no attempt gave one) and a
-/// line per attempt.</summary>
-public sealed record LayoutIntentAuthorResult(LayoutIntentPlan? Plan, IReadOnlyList<string> Attempts);
-
-/// <summary>The candidate guard's answer: accepted when no reason was found.</summary>
-public sealed record IntentGuardVerdict(bool Accepted, IReadOnlyList<string> Reasons);
-
 /// <summary>One intent compile: the compile that ships, whether the intent was accepted into it,
 /// the reconciled intent it was compiled under, and the guard's reasons.</summary>
 public sealed record IntentCompileOutcome(

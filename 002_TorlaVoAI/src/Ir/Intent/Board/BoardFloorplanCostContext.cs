@@ -166,7 +166,7 @@ public sealed class BoardFloorplanCostContext
         TorlaVo.Core.Model.Board placedC0,
         double allBlocksContentAreaNm2)
     {
-        var outlineShapes = placedC0.Shapes.Where(s => s.Layer == LayerId.BoardOutline).ToList();
+        var outlineShapes = placedC0.Shapes.Where(s => s.Layer == LayerId.EdgeCuts).ToList();
         if (outlineShapes.Count == 0)
         {
             // No outline (minimal floorplan / test scaffold) — square canvas

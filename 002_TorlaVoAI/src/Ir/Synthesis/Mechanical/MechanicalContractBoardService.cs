@@ -96,7 +96,7 @@ internal static class MechanicalContractBoardService
         var pad = new Pad
         {
             Number = hole.Plating == MechanicalHolePlating.Plated ? "1" : string.Empty,
-            AbsolutePosition = hole.Center, Attribute = hole.Plating == MechanicalHolePlating.Plated ? PadMountType.Th : PadMountType.NonPlated,
+            AbsolutePosition = hole.Center, Attribute = hole.Plating == MechanicalHolePlating.Plated ? PadMountType.Pth : PadMountType.Npth,
             Layer = LayerId.FCu, NetCode = netCode, IsLocked = true, Orientation = hole.Rotation,
             Padstack = { Drill = new DrillProps
             {
@@ -107,7 +107,7 @@ internal static class MechanicalContractBoardService
         };
         pad.Padstack.CopperLayers[LayerId.FCu] = new CopperLayerProps
         {
-            Shape = new ShapeProps { Shape = hole.Shape == MechanicalHoleShape.Slot ? PadShape.Oblong : PadShape.Circle, Size = land }
+            Shape = new ShapeProps { Shape = hole.Shape == MechanicalHoleShape.Slot ? PadShape.Oval : PadShape.Circle, Size = land }
         };
         footprint.Pads.Add(pad);
         // Front and back courtyards both trace the hardware head diameter, so placement spacing is
@@ -200,7 +200,7 @@ internal static class MechanicalContractBoardService
             // this hole.
             if (footprint.Pads.Count != 1) { errors.Add($"mechanical hole '{expected.Id}' has {footprint.Pads.Count} pads, expected one"); continue; }
             var pad = footprint.Pads[0];
-            var expectedAttribute = expected.Plating == MechanicalHolePlating.Plated ? PadMountType.Th : PadMountType.NonPlated;
+            var expectedAttribute = expected.Plating == MechanicalHolePlating.Plated ? PadMountType.Pth : PadMountType.Npth;
             var expectedNumber = expected.Plating == MechanicalHolePlating.Plated ? "1" : string.Empty;
             var expectedDrillShape = expected.Shape == MechanicalHoleShape.Slot ? PadDrillShape.Oblong : PadDrillShape.Circle;
             var expectedDrill = DrillSize(expected);
@@ -215,7 +215,7 @@ internal static class MechanicalContractBoardService
                 errors.Add($"mechanical hole '{expected.Id}' drill/plating/rotation does not match the contract");
             var copper = pad.Padstack.GetPrimaryCopperProps()?.Shape;
             var expectedLand = CopperSize(expected);
-            var expectedShape = expected.Shape == MechanicalHoleShape.Slot ? PadShape.Oblong : PadShape.Circle;
+            var expectedShape = expected.Shape == MechanicalHoleShape.Slot ? PadShape.Oval : PadShape.Circle;
             if (copper is null || copper.Shape != expectedShape || copper.Offset != Vector2L.Zero || !Near(copper.Size, expectedLand, contract.GeometryTolerance))
                 errors.Add($"mechanical hole '{expected.Id}' copper/land geometry does not match the contract");
             var actualNet = board.Nets.GetByCode(pad.NetCode)?.Name;
@@ -267,7 +267,7 @@ internal static class MechanicalContractBoardService
         if (actual.ShapeType != expected.ShapeType) return false;
         return actual.ShapeType switch
         {
-            ShapeType.Segment => (Near(actual.AbsoluteStart, expected.AbsoluteStart, tolerance) && Near(actual.AbsoluteEnd, expected.AbsoluteEnd, tolerance))
+            ShapeType.Line => (Near(actual.AbsoluteStart, expected.AbsoluteStart, tolerance) && Near(actual.AbsoluteEnd, expected.AbsoluteEnd, tolerance))
                 || (Near(actual.AbsoluteStart, expected.AbsoluteEnd, tolerance) && Near(actual.AbsoluteEnd, expected.AbsoluteStart, tolerance)),
             ShapeType.Arc => Near(actual.AbsoluteMid, expected.AbsoluteMid, tolerance) && ((Near(actual.AbsoluteStart, expected.AbsoluteStart, tolerance) && Near(actual.AbsoluteEnd, expected.AbsoluteEnd, tolerance))
                 || (Near(actual.AbsoluteStart, expected.AbsoluteEnd, tolerance) && Near(actual.AbsoluteEnd, expected.AbsoluteStart, tolerance))),
