@@ -67,13 +67,13 @@ public static class SpecificationRunBinding
 
         // Binding is allowed only at the specification stages and before any stage has produced
         // artifact paths. Otherwise generated output could predate the frozen intent.
-        if (workflow.CurrentStage is not (WorkflowStage.SpecificationIntake or WorkflowStage.SpecificationGate) ||
+        if (workflow.CurrentStage is not (WorkflowStage.RequirementsIntake or WorkflowStage.ProjectScaffolding) ||
             workflow.Artifacts.Values.Any(paths => paths.Count > 0))
         {
             throw new InvalidOperationException("Bind the specification before generating design artifacts.");
         }
 
-        if (workflow.Spec.Archetype == BoardArchetype.Unknown)
+        if (!Enum.IsDefined(workflow.Spec.Archetype))
         {
             throw new InvalidOperationException(
                 "Choose an explicit custom-board generation archetype before binding this specification.");
@@ -476,7 +476,7 @@ public static class SpecificationRunBinding
 
         RequireExecution(workflow, stage);
         // Only layout and routing must also agree with the frozen circuit.
-        if (stage is WorkflowStage.Layout or WorkflowStage.Routing)
+        if (stage is WorkflowStage.BoardPlacement or WorkflowStage.Routing)
         {
             SpecificationBoardCircuitVerifier.RequireAgreement(workflow, board);
         }
@@ -504,7 +504,7 @@ public static class SpecificationRunBinding
 
         // Rejects undefined enum values and any stage outside the range from SpecificationIntake
         // to the plan's final stage, e.g. Routing when the plan ends at "schematic".
-        if (!Enum.IsDefined(stage) || stage < WorkflowStage.SpecificationIntake || stage > FinalStage(context))
+        if (!Enum.IsDefined(stage) || stage < WorkflowStage.RequirementsIntake || stage > FinalStage(context))
         {
             throw new InvalidOperationException(
                 $"The reviewed run plan ends at {FinalStage(context)}. Review a new plan before requesting {stage}.");
