@@ -117,4 +117,29 @@ public class SpecificationRemoteSessionTests
         Assert.Equal(3, SpecificationRequestDiscovery.Read(journal, new(IncludeCompleted: true)).Entries.Count);
         Directory.Delete(journal, true);
     }
+
+    [Fact]
+    public async Task A_hand_edited_pending_edit_is_refused_and_its_file_kept()
+    {
+        using var host = new HostedSpecification();
+        var journal = Path.Combine(Path.GetTempPath(), "torlavo-journal-" + Guid.NewGuid().ToString("N"));
+        var target = SpecificationRemoteTarget.Parse($"{host.Origin}/app/projects/{Guid.NewGuid():D}/specification/main-flow");
+        using var session = new SpecificationRemoteSession(target, "key-1", journal);
+        await session.OpenAsync();
+        host.EditReplies.Enqueue(500);
+        await Assert.ThrowsAsync<SpecificationRemoteException>(() => session.ExecuteAsync(Edit("first")));
+
+        // The text changes but the stored hash does not: retrying or archiving refuses it, and
+        // nothing is sent or moved.
+        var bytes = File.ReadAllText(session.PendingPath).Replace("first", "fixed");
+        File.WriteAllText(session.PendingPath, bytes);
+        await Assert.ThrowsAsync<InvalidDataException>(() => session.RetryAsync());
+        Assert.Throws<InvalidDataException>(() => session.ArchivePending());
+        Assert.Equal(bytes, File.ReadAllText(session.PendingPath));
+        Assert.Single(host.EditBodies);
+        var entry = Assert.Single(SpecificationRequestDiscovery.Read(journal, new()).Entries);
+        Assert.Equal("pending", entry.State);
+        Assert.NotNull(entry.Issue);
+        Directory.Delete(journal, true);
+    }
 }
