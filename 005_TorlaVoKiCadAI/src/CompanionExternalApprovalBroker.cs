@@ -11,6 +11,9 @@ public sealed class CompanionExternalApprovalBroker
     private readonly object _gate = new();
     private readonly Dictionary<Guid, (CompanionExternalApprovalRequest Request, TaskCompletionSource<bool> Decision)> _pending = [];
 
+    /// <summary>Raised with the task's id when a request is published and when it ends.</summary>
+    public event Action<Guid>? Changed;
+
     /// <summary>The request the task is waiting on, or null.</summary>
     public CompanionExternalApprovalRequest? GetPending(Guid taskId)
     {
@@ -33,6 +36,7 @@ public sealed class CompanionExternalApprovalBroker
         try
         {
             using var registration = cancellationToken.Register(() => decision.TrySetCanceled(cancellationToken));
+            Changed?.Invoke(invocation.TaskId);
             return await decision.Task.ConfigureAwait(false);
         }
         finally
@@ -42,6 +46,7 @@ public sealed class CompanionExternalApprovalBroker
                 if (_pending.TryGetValue(invocation.TaskId, out var pending) && pending.Request.RequestId == request.RequestId)
                     _pending.Remove(invocation.TaskId);
             }
+            Changed?.Invoke(invocation.TaskId);
         }
     }
 

@@ -110,6 +110,8 @@ public sealed partial class CompanionView
         _tools.ProposalPrepared += hooks.OnProposalReceived;
         _tools.ApplyRequested += hooks.OnProposalUpdated;
         _tools.ProposalApplied += hooks.OnTaskChanged;
+        _questions.Changed += QuestionsChanged;
+        _externalApprovals.Changed += QuestionsChanged;
         _activityTimer.Tick += hooks.OnActivityTimerTick;
         AttachedToVisualTree += hooks.StartActivityTimer;
         AttachedToVisualTree += hooks.InitializeOnAttach;

@@ -228,7 +228,10 @@ public static partial class Models
             if (root.ValueKind == JsonValueKind.Object)
                 return "an object with " + string.Join("; ", root.EnumerateObject().Take(12).Select(member => member.Name + ": " + member.Value.ValueKind switch
                 {
-                    JsonValueKind.Array => member.Value.GetArrayLength() + " entries",
+                    JsonValueKind.Array => member.Value.GetArrayLength() + " entries" + (member.Value.GetArrayLength() == 0 ? "" : " (" + string.Join(", ",
+                        member.Value.EnumerateArray().Take(5).Select(item => item.ValueKind == JsonValueKind.Object
+                            ? string.Join(" ", item.EnumerateObject().Where(inner => inner.Value.ValueKind is JsonValueKind.String or JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False).Take(3).Select(inner => inner.Name + "=" + Short(inner.Value.ToString())))
+                            : Short(item.ToString()))) + ")"),
                     JsonValueKind.Object => "{" + string.Join(", ", member.Value.EnumerateObject().Take(6).Select(inner => inner.Name)) + "}",
                     JsonValueKind.String => Short(member.Value.GetString()!),
                     _ => member.Value.GetRawText()

@@ -107,4 +107,24 @@ public sealed class ModelRouteTests : IAsyncLifetime
 
         Assert.StartsWith("`CompanionEngineering-engineering` returned an object with board: demo.kicad_pcb;", answer);
     }
+
+    [Fact]
+    public async Task Question_asked_through_the_tool_is_shown_answered_and_summed_up()
+    {
+        var (tasks, task) = await TaskAsync();
+        var questions = new CompanionQuestionBroker(tasks);
+        var published = new TaskCompletionSource<CompanionQuestionRequest>();
+        questions.Changed += id => { if (questions.GetPending(id) is { } pending) published.TrySetResult(pending); };
+        var session = new CompanionAiSession(task.Id, new CompanionToolRouter(tasks, new EngineeringReviewService()), new AiProviderSettings
+        {
+            Provider = AiProviderType.TorlaVoWeb, Endpoint = _url + "/v1", ModelId = "pcb-assist-lite", ApiKey = _key,
+        }, questions: questions);
+
+        var turn = TurnAsync(session, """CompanionEngineering-ask_user {"questions":[{"Id":"colour","Prompt":"Which LED colour","Options":[{"Id":"red","Label":"Red"},{"Id":"green","Label":"Green"}]}]}""");
+        var request = await published.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await questions.SubmitAsync(task.Id, request.RequestId, [new CompanionQuestionAnswer("colour", "red", null)], CancellationToken.None);
+
+        Assert.Contains("status: answered; answers: 1 entries (questionId=colour optionId=red)", await turn);
+        Assert.Null(questions.GetPending(task.Id));
+    }
 }
