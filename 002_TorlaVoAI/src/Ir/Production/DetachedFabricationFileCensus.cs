@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using TorlaVo.Core.Design.Artifacts;
 using TorlaVo.Core.Design.Serialization;
@@ -42,7 +43,7 @@ internal sealed record DetachedFabricationFileSnapshot(
     string RelativePath,
     ArtifactHash ContentHash,
     long ByteLength,
-    ReadOnlyMemory<byte> ExactBytes);
+    ImmutableArray<byte> ExactBytes);
 
 /// <summary>One payload file as the census control file describes it.</summary>
 internal sealed record DetachedFabricationFileDescriptor(
@@ -112,14 +113,14 @@ internal static class DetachedFabricationFileCensusReader
         DetachedFabricationFileCensusDocument? document;
         try
         {
-            document = CanonicalDesignJson.Deserialize<DetachedFabricationFileCensusDocument>(System.Text.Encoding.UTF8.GetString(control.ExactBytes.Span));
+            document = CanonicalDesignJson.Deserialize<DetachedFabricationFileCensusDocument>(System.Text.Encoding.UTF8.GetString(control.ExactBytes.AsSpan()));
         }
         catch (Exception ex) when (ex is System.Text.Json.JsonException or NotSupportedException or ArgumentException or FormatException)
         {
             document = null;
         }
 
-        if (document?.Body?.Files is null || !CanonicalDesignJson.SerializeToUtf8Bytes(document).AsSpan().SequenceEqual(control.ExactBytes.Span))
+        if (document?.Body?.Files is null || !CanonicalDesignJson.SerializeToUtf8Bytes(document).AsSpan().SequenceEqual(control.ExactBytes.AsSpan()))
         {
             return new(Refused(new(DetachedFabricationFileCensusEvaluationIssueCode.CensusInvalidOrNonCanonical, control.RelativePath,
                 "The census control file is not canonical census JSON."), control.ContentHash), files);
@@ -139,7 +140,7 @@ internal static class DetachedFabricationFileCensusReader
         if (DetachedFabricationFileCensusBody.ComputeFileSetHash(body.Files) != body.FileSetHash)
             issues.Add(new(DetachedFabricationFileCensusEvaluationIssueCode.FileSetSealMismatch, control.RelativePath, "The census file set does not match its seal."));
 
-        var payloads = files.Where(file => file != control).ToDictionary(file => file.RelativePath, StringComparer.Ordinal);
+        var payloads = files.Where(file => !ReferenceEquals(file, control)).ToDictionary(file => file.RelativePath, StringComparer.Ordinal);
         var listed = new HashSet<string>(StringComparer.Ordinal);
         foreach (var descriptor in body.Files)
         {
@@ -199,7 +200,7 @@ internal static class DetachedFabricationFileCensusReader
                 return false;
             }
             var bytes = File.ReadAllBytes(entry);
-            read.Add(new(relative, ArtifactHash.Compute(bytes), bytes.LongLength, bytes));
+            read.Add(new(relative, ArtifactHash.Compute(bytes), bytes.LongLength, [.. bytes]));
         }
 
         read.Sort((left, right) => string.CompareOrdinal(left.RelativePath, right.RelativePath));
