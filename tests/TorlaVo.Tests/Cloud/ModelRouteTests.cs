@@ -127,4 +127,47 @@ public sealed class ModelRouteTests : IAsyncLifetime
         Assert.Contains("status: answered; answers: 1 entries (questionId=colour optionId=red)", await turn);
         Assert.Null(questions.GetPending(task.Id));
     }
+
+    [Fact]
+    public async Task Proposal_prepared_through_the_tool_is_applied_after_review_and_refused_under_read_only()
+    {
+        var (tasks, task) = await TaskAsync();
+        var router = new CompanionToolRouter(tasks, new EngineeringReviewService());
+        var session = new CompanionAiSession(task.Id, router, new AiProviderSettings
+        {
+            Provider = AiProviderType.TorlaVoWeb, Endpoint = _url + "/v1", ModelId = "pcb-assist-lite", ApiKey = _key,
+        });
+        const string edit = """CompanionEngineering-engineering {"operation":"propose_edits","argumentsJson":"{\"document\":\"schematic\",\"edits\":[{\"operation\":\"add_wire\",\"arguments\":{\"x1Mm\":10,\"y1Mm\":10,\"x2Mm\":30,\"y2Mm\":10}}]}"}""";
+        var schematic = Path.ChangeExtension(task.ProjectPath!, ".kicad_sch");
+
+        Assert.Contains("Status: awaiting_user_review; Applied: false", await TurnAsync(session, edit));
+        var proposal = Assert.Single(router.GetProposals(task.Id));
+        await router.ApplyReviewedAsync(task.Id, proposal.Id);
+        Assert.Contains("(wire", File.ReadAllText(schematic));
+        Assert.Empty(router.GetProposals(task.Id));
+
+        await tasks.ChangeAccessModeAsync(task.Id, CompanionAccessMode.ReadOnly);
+        var saved = File.ReadAllBytes(schematic);
+        Assert.Contains("status: rejected; operation: propose_edits; message: This task has Read only access", await TurnAsync(session, edit));
+        Assert.Empty(router.GetProposals(task.Id));
+        Assert.Equal(saved, File.ReadAllBytes(schematic));
+    }
+
+    [Fact]
+    public async Task External_mcp_tool_called_from_the_chat_runs_after_approval()
+    {
+        var (tasks, task) = await TaskAsync();
+        var server = new ExternalMcpServerConfig(Guid.NewGuid(), "selftest", true, true, ExternalMcpTransport.Stdio, "", "dotnet",
+            [Path.Combine(AppContext.BaseDirectory, "TorlaVo.KiCad.dll"), "--mcp-test-server"]);
+        var approvals = new CompanionExternalApprovalBroker();
+        approvals.Changed += id => { if (approvals.GetPending(id) is { } pending) _ = approvals.ResolveAsync(id, pending.RequestId, true, CancellationToken.None); };
+        var session = new CompanionAiSession(task.Id, new CompanionToolRouter(tasks, new EngineeringReviewService()), new AiProviderSettings
+        {
+            Provider = AiProviderType.TorlaVoWeb, Endpoint = _url + "/v1", ModelId = "pcb-assist-lite", ApiKey = _key,
+        }, externalMcp: new ExternalMcpClientService(new ExternalMcpCredentialStore(), () => [server]), externalApprovals: approvals);
+
+        var answer = await TurnAsync(session, $$"""ExternalMcp-external_mcp {"operation":"call","serverId":"{{server.Id}}","toolName":"echo","argumentsJson":"{\"text\":\"hello from the chat\"}"}""").WaitAsync(TimeSpan.FromMinutes(2));
+
+        Assert.Contains("status: ok; text: hello from the chat", answer);
+    }
 }
