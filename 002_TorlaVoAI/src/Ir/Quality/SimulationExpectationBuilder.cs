@@ -216,11 +216,11 @@ namespace TorlaVo.AI.Ir.Quality
                 Id: $"role-derived:{SimulationExpectationKind.NodeVoltageOp}:{node}",
                 Kind: SimulationExpectationKind.NodeVoltageOp,
                 Node: node,
-                Reference: null,
+                ReferenceNode: null,
                 ExpectedValue: expectedValue,
                 RelativeTolerance: RoleDerivedRelativeTolerance,
-                AbsoluteToleranceFloor: 0.0,
-                MinimumValue: null,
+                AbsoluteTolerance: 0.0,
+                AtTimeSeconds: null,
                 Rationale: rationale);
     }
 }
