@@ -1,4 +1,4 @@
-// Namespaces imported by files of Ir/Synthesis, Ir/Change and Ir/Intent that use nothing from them.
+// Namespaces imported by files of Ir/Synthesis, Ir/Change, Ir/Intent (and Ir/Hierarchy/HubScaleHierarchy.cs) that use nothing from them.
 namespace TorlaVo.AI.IR.Schematic { }
 namespace TorlaVo.AI.Ir.Part { }
 namespace TorlaVo.AI.Ir.Planning { }
@@ -10,3 +10,4 @@ namespace TorlaVo.Core.AI.Abstractions { }
 namespace TorlaVo.Core.Infrastructure { }
 namespace TorlaVo.Core.Interfaces { }
 namespace TorlaVo.Core.Logging { }
+namespace TorlaVo.Core.Ir { }

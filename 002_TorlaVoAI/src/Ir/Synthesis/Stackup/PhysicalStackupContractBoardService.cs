@@ -93,7 +93,7 @@ internal static class PhysicalStackupContractBoardService
             if (!string.Equals(descriptor.LayerType, layerType, StringComparison.Ordinal))
                 errors.Add($"physical copper layer {expected.BoardLayer.Value} has board type '{descriptor.LayerType}'; " +
                     $"contract role {expected.CopperRole} requires '{layerType}'");
-            if (expected.CopperRole is LayerRole.Plane or LayerRole.SplitPlane)
+            if (expected.CopperRole is LayerRole.Ground or LayerRole.Power)
             {
                 // Reserved layers have exact net identity and must not be an
                 // ordinary signal role or an ordinary copper graphic surface.
