@@ -176,7 +176,7 @@ public static partial class Models
     private static string Capitalized(string label) => label[..1] + label[1..].ToLowerInvariant();
 
     /// <summary>
-    /// A JSON list by its entries' first text values, JSON by its size, text by its first line.
+    /// A JSON list by its entries' names (else first text values), JSON by its size, text by its first line.
     /// </summary>
     private static string Described(string body)
     {
@@ -185,7 +185,8 @@ public static partial class Models
             using var document = JsonDocument.Parse(body);
             if (document.RootElement.ValueKind == JsonValueKind.Array)
                 return document.RootElement.GetArrayLength() + " item(s): " + string.Join(", ", document.RootElement.EnumerateArray().Select(item =>
-                    item.ValueKind == JsonValueKind.Object && item.EnumerateObject().FirstOrDefault(member => member.Value.ValueKind == JsonValueKind.String) is { Value.ValueKind: JsonValueKind.String } first
+                    item.ValueKind == JsonValueKind.Object && item.EnumerateObject().Where(member => member.Value.ValueKind == JsonValueKind.String)
+                        .OrderBy(member => member.Name.Equals("name", StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault() is { Value.ValueKind: JsonValueKind.String } first
                         ? Short(first.Value.GetString()!) : Short(item.GetRawText())));
             return $"JSON of {body.Length} characters";
         }
