@@ -184,7 +184,7 @@ public sealed class TorlaVoWebGateway : ILlmGateway
             // Plugin names drop every "Plugin" substring from the type name, so a DesignPlugin
             // imports as "Design"; two types that reduce to the same name would collide.
             var pluginName = plugin.GetType().Name.Replace("Plugin", string.Empty);
-            kernel.ImportPluginFromObject(plugin, pluginName);
+            kernel.ImportPluginFromObject(plugin, JsonSerializerOptions.Web, pluginName);
         }
         return kernel;
     }

@@ -120,7 +120,7 @@ public sealed class ModelRouteTests : IAsyncLifetime
             Provider = AiProviderType.TorlaVoWeb, Endpoint = _url + "/v1", ModelId = "pcb-assist-lite", ApiKey = _key,
         }, questions: questions);
 
-        var turn = TurnAsync(session, """CompanionEngineering-ask_user {"questions":[{"Id":"colour","Prompt":"Which LED colour","Options":[{"Id":"red","Label":"Red"},{"Id":"green","Label":"Green"}]}]}""");
+        var turn = TurnAsync(session, """CompanionEngineering-ask_user {"questions":[{"id":"colour","prompt":"Which LED colour","options":[{"id":"red","label":"Red"},{"id":"green","label":"Green"}]}]}""");
         var request = await published.Task.WaitAsync(TimeSpan.FromSeconds(30));
         await questions.SubmitAsync(task.Id, request.RequestId, [new CompanionQuestionAnswer("colour", "red", null)], CancellationToken.None);
 
