@@ -64,11 +64,12 @@ internal static class NativeNng {
 			// between calls.
 			Check(nng_dial(socket, address, nint.Zero, 1));
 			Check(nng_send(socket, request, (nuint)request.Length, 0));
-			// Replies longer than 1 MiB cannot fit this buffer, so the receive fails and the
-			// exchange reports the editor as unreachable.
+			// Replies longer than 1 MiB cannot fit this buffer: libnng truncates them and reports
+			// their full length, and the exchange reports the editor as unreachable.
 			var buffer = new byte[1024 * 1024];
 			var size = (nuint)buffer.Length;
 			Check(nng_recv(socket, buffer, ref size, 0));
+			Check(size > (nuint)buffer.Length ? 1 : 0);
 			// size comes back holding the received length, so only that prefix is returned.
 			return buffer[..(int)size];
 		} finally { nng_close(socket); }

@@ -86,6 +86,23 @@ public class KiCadStandInTests
         Assert.Empty(sheet.SelectedIds);
     }
 
+    /// <summary>A reply larger than the 1 MiB receive buffer (a board of many selected footprints)
+    /// is reported as an unreachable editor, not thrown past the bind as another exception.</summary>
+    [Fact]
+    public async Task A_reply_past_the_receive_buffer_is_refused_as_an_unreachable_editor()
+    {
+        using var editor = new LaunchedEditor(EditorMode.Pcb);
+        var board = Path.Combine(editor.Folder, "blinky.kicad_pcb");
+        File.WriteAllText(board, "(kicad_pcb (version 20240108)\n" + string.Concat(Enumerable.Range(0, 12000).Select(i =>
+            $"(footprint \"R\" (layer \"F.Cu\") (uuid \"{Guid.NewGuid()}\") (at {i} 0) (property \"Reference\" \"R{i}\"))\n")) + ")");
+        using var large = new StandInEditor(new OpenProject(editor.Folder), EditorMode.Pcb, editor.Token);
+        var socket = $"ipc://{Path.Combine(editor.Folder, "large.sock")}";
+        large.Listen(socket);
+        Environment.SetEnvironmentVariable("KICAD_API_SOCKET", socket);
+        var refused = await Assert.ThrowsAsync<PluginException>(() => new KicadSessionBridge(EditorKind.Pcb).CaptureAsync());
+        Assert.StartsWith("Could not reach the launching KiCad editor.", refused.Message);
+    }
+
     [Fact]
     public async Task Open_in_KiCad_starts_the_editor_for_each_design_kind_on_that_file()
     {
