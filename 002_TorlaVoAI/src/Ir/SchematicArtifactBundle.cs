@@ -1,0 +1,145 @@
+using System.Collections.Immutable;
+using TorlaVo.AI.Ir.Layout;
+using TorlaVo.Core.Design.Artifacts;
+using TorlaVo.Core.IO;
+using TorlaVo.Core.Model.Schematic;
+
+namespace TorlaVo.AI.Ir;
+
+/// <summary>One schematic file of a bundle: its portable relative path and exact bytes.</summary>
+internal sealed class SchematicArtifactFile
+{
+    private const string IdentityPrefix = "schematic-artifact-file-sha256/v1:";
+
+    internal SchematicArtifactFile(string relativePath, IEnumerable<byte> exactBytes)
+    {
+        RelativePath = ArtifactRef.ValidatePortableRelativePath(relativePath);
+        ExactBytes = [.. exactBytes ?? throw new ArgumentNullException(nameof(exactBytes))];
+        ContentHash = ArtifactHash.Compute(ExactBytes.AsSpan());
+        StableIdentity = StableIdentityHash.Create(IdentityPrefix, writer =>
+        {
+            writer.Add(RelativePath);
+            writer.Add(ContentHash.ToString());
+        });
+    }
+
+    internal string RelativePath { get; }
+    internal ImmutableArray<byte> ExactBytes { get; }
+    internal ArtifactHash ContentHash { get; }
+    internal string StableIdentity { get; }
+}
+
+/// <summary>The files of one schematic hierarchy, with the path of its root sheet; paths are unique and the root is among them.</summary>
+internal sealed class SchematicArtifactBundle
+{
+    internal SchematicArtifactBundle(string rootRelativePath, IEnumerable<SchematicArtifactFile> files)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(rootRelativePath);
+        ArgumentNullException.ThrowIfNull(files);
+        Files = [.. files];
+        if (Files.Any(file => file is null))
+            throw new ArgumentException("A bundle cannot hold a null file.", nameof(files));
+        if (Files.Select(file => file.RelativePath).Distinct(StringComparer.Ordinal).Count() != Files.Length)
+            throw new ArgumentException("A bundle cannot hold two files at one path.", nameof(files));
+        if (!Files.Any(file => file.RelativePath.Equals(rootRelativePath, StringComparison.Ordinal)))
+            throw new ArgumentException("The root file must be part of the bundle.", nameof(rootRelativePath));
+        RootRelativePath = rootRelativePath;
+    }
+
+    internal string RootRelativePath { get; }
+    internal ImmutableArray<SchematicArtifactFile> Files { get; }
+}
+
+/// <summary>One reason a bundle could not be read strictly.</summary>
+internal sealed record SchematicArtifactBundleReadIssue(
+    SchematicArtifactBundleReadIssueCode Code,
+    string RelativePath,
+    string Diagnostic);
+
+/// <summary>One physical sheet as read: its path, root UUID, file identity, exact-bytes hash and screen identity.</summary>
+internal sealed record SchematicArtifactBundleReadScreen(
+    string RelativePath,
+    Guid RootUuid,
+    string StableIdentity,
+    ArtifactHash ExactBytesHash,
+    string ScreenIdentity);
+
+/// <summary>A sheet occurrence path and the physical screen drawn there.</summary>
+internal sealed record SchematicFinalistOccurrenceAlias(string OccurrencePath, string MaterializedScreenIdentity);
+
+/// <summary>The occurrence paths a hierarchy must have, the root's first.</summary>
+internal sealed class SchematicFinalistOccurrenceExpectation
+{
+    internal SchematicFinalistOccurrenceExpectation(string rootOccurrencePath, IEnumerable<string> occurrencePaths)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(rootOccurrencePath);
+        OccurrencePaths = [.. occurrencePaths];
+        if (OccurrencePaths.IsEmpty || OccurrencePaths[0] != rootOccurrencePath
+            || OccurrencePaths.Distinct(StringComparer.Ordinal).Count() != OccurrencePaths.Length)
+            throw new ArgumentException("Occurrence paths must be unique and start at the root.", nameof(occurrencePaths));
+        RootOccurrencePath = rootOccurrencePath;
+    }
+
+    internal string RootOccurrencePath { get; }
+    internal ImmutableArray<string> OccurrencePaths { get; }
+}
+
+/// <summary>Which screen each occurrence shows.</summary>
+internal sealed class SchematicFinalistOccurrenceMaterialization(IEnumerable<SchematicFinalistOccurrenceAlias> aliases)
+{
+    internal ImmutableArray<SchematicFinalistOccurrenceAlias> Aliases { get; } = [.. aliases];
+}
+
+/// <summary>A physical screen by identity and the SHA-256 (lowercase hex) of its exact bytes.</summary>
+internal sealed record SchematicFinalistMaterializedScreen(string ScreenIdentity, string ExactBytesSha256);
+
+/// <summary>The screens of a bundle and which one is the root.</summary>
+internal sealed class SchematicFinalistScreenInventory(string rootScreenIdentity, IEnumerable<SchematicFinalistMaterializedScreen> screens)
+{
+    internal string RootScreenIdentity { get; } = rootScreenIdentity;
+    internal ImmutableArray<SchematicFinalistMaterializedScreen> Screens { get; } = [.. screens];
+}
+
+/// <summary>A bundle that read back completely: its screens, occurrence census and screen inventory.</summary>
+internal sealed class SchematicArtifactBundleReadModel(
+    SchematicArtifactBundle bundle,
+    IEnumerable<SchematicArtifactBundleReadScreen> screens,
+    SchematicFinalistOccurrenceExpectation occurrenceExpectation,
+    SchematicFinalistOccurrenceMaterialization occurrenceMaterialization,
+    SchematicFinalistScreenInventory screenInventory)
+{
+    internal SchematicArtifactBundle Bundle { get; } = bundle;
+    internal ImmutableArray<SchematicArtifactBundleReadScreen> Screens { get; } = [.. screens];
+    internal SchematicFinalistOccurrenceExpectation OccurrenceExpectation { get; } = occurrenceExpectation;
+    internal SchematicFinalistOccurrenceMaterialization OccurrenceMaterialization { get; } = occurrenceMaterialization;
+    internal SchematicFinalistScreenInventory ScreenInventory { get; } = screenInventory;
+
+    /// <summary>Parses the exact bytes of one bundle file again, so callers never share a parsed model.</summary>
+    internal Schematic ParseFresh(string relativePath)
+    {
+        var file = Bundle.Files.Single(candidate => candidate.RelativePath.Equals(relativePath, StringComparison.Ordinal));
+        return KicadSchParser.Parse(SchematicArtifactBundleReader.DecodeExact(file.ExactBytes));
+    }
+}
+
+/// <summary>Holds either a complete read model or every issue found, never both.</summary>
+internal sealed class SchematicArtifactBundleReadResult
+{
+    private SchematicArtifactBundleReadResult(SchematicArtifactBundleReadModel? model, IEnumerable<SchematicArtifactBundleReadIssue> issues)
+    {
+        Issues = [.. issues];
+        if ((model is null) == Issues.IsEmpty)
+            throw new ArgumentException("A bundle read holds exactly one model or issues.");
+        Model = model;
+    }
+
+    internal SchematicArtifactBundleReadModel? Model { get; }
+    internal ImmutableArray<SchematicArtifactBundleReadIssue> Issues { get; }
+    internal bool IsComplete => Model is not null;
+
+    internal static SchematicArtifactBundleReadResult Complete(SchematicArtifactBundleReadModel model) =>
+        new(model ?? throw new ArgumentNullException(nameof(model)), []);
+
+    internal static SchematicArtifactBundleReadResult Indeterminate(IEnumerable<SchematicArtifactBundleReadIssue> issues) =>
+        new(null, issues);
+}
