@@ -464,13 +464,15 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
         SchematicLayoutPlan scratch = fragment.Scratch;
         // Every geometry kind is shifted by the same offset, and its net is renamed through the
         // member map, falling back to the canonical name.
-        target.Symbols.AddRange(scratch.Symbols.Select(symbol => new PlacedSymbol(symbol.Part, new Vector2L(symbol.Position.X + dx, symbol.Position.Y + dy), symbol.PinAssignments.ToDictionary(kvp => kvp.Key, kvp => member.MemberNetByCanonicalNet.GetValueOrDefault(kvp.Value, kvp.Value)), symbol.Orientation, symbol.Mirror)));
-        target.Wires.AddRange(scratch.Wires.Select(wire => new PlannedWire(new Vector2L(wire.Start.X + dx, wire.Start.Y + dy), new Vector2L(wire.End.X + dx, wire.End.Y + dy), member.MemberNetByCanonicalNet.GetValueOrDefault(wire.Net, wire.Net))));
-        target.Junctions.AddRange(scratch.Junctions.Select(junction => new PlannedJunction(new Vector2L(junction.At.X + dx, junction.At.Y + dy), member.MemberNetByCanonicalNet.GetValueOrDefault(junction.Net, junction.Net))));
-        target.PowerSymbols.AddRange(scratch.PowerSymbols.Select(power => new PlannedPowerSymbol(new Vector2L(power.At.X + dx, power.At.Y + dy), member.MemberNetByCanonicalNet.GetValueOrDefault(power.Net, power.Net), power.Symbol, power.HostToSymbolDir)));
-        target.BoundaryLabels.AddRange(scratch.BoundaryLabels.Select(label => new PlannedBoundaryLabel(new Vector2L(label.At.X + dx, label.At.Y + dy), member.MemberNetByCanonicalNet.GetValueOrDefault(label.Net, label.Net), label.Direction, label.Shape)));
-        target.FlagAnchors.AddRange(scratch.FlagAnchors.Select(flag => new PlannedFlagAnchor(new Vector2L(flag.At.X + dx, flag.At.Y + dy), member.MemberNetByCanonicalNet.GetValueOrDefault(flag.Net, flag.Net))));
-        target.Labels.AddRange(scratch.Labels.Select(label => new PlannedLabel(new Vector2L(label.Position.X + dx, label.Position.Y + dy), member.MemberNetByCanonicalNet.GetValueOrDefault(label.Net, label.Net), label.IsForcedTypeA, label.Orientation, label.Shape)));
-        target.NoConnects.AddRange(scratch.NoConnects.Select(nc => new PlannedNoConnect(nc.Net, new Vector2L(nc.At.X + dx, nc.At.Y + dy), nc.PinNumber)));
+        Vector2L Move(Vector2L p) => new(p.X + dx, p.Y + dy);
+        string Rename(string net) => member.MemberNetByCanonicalNet.GetValueOrDefault(net, net);
+        target.Symbols.AddRange(scratch.Symbols.Select(symbol => symbol with { Position = Move(symbol.Position) }));
+        target.Wires.AddRange(scratch.Wires.Select(wire => wire with { Start = Move(wire.Start), End = Move(wire.End), Net = wire.Net is null ? null : Rename(wire.Net) }));
+        target.Junctions.AddRange(scratch.Junctions.Select(junction => junction with { Position = Move(junction.Position) }));
+        target.PowerSymbols.AddRange(scratch.PowerSymbols.Select(power => power with { At = Move(power.At), Net = Rename(power.Net) }));
+        target.BoundaryLabels.AddRange(scratch.BoundaryLabels.Select(label => label with { At = Move(label.At), Net = Rename(label.Net) }));
+        target.FlagAnchors.AddRange(scratch.FlagAnchors.Select(flag => flag with { FlagOrigin = Move(flag.FlagOrigin), RailPoint = Move(flag.RailPoint), Net = Rename(flag.Net) }));
+        target.Labels.AddRange(scratch.Labels.Select(label => label with { Position = Move(label.Position), Net = Rename(label.Net) }));
+        target.NoConnects.AddRange(scratch.NoConnects.Select(nc => nc with { Position = Move(nc.Position) }));
     }
 }

@@ -7,7 +7,7 @@ using Engine;
 
 public sealed partial class ConnectorAnchoredLayoutPlanner
 {
-    private readonly partial struct ForeignPinHit : IEquatable<ForeignPinHit>
+    private readonly partial record struct ForeignPinHit : IEquatable<ForeignPinHit>
     {
         public void Deconstruct(out string RefDes, out string PinKey, out string Net, out Vector2L Position)
         {
