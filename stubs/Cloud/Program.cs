@@ -2,7 +2,8 @@
 // can't be had here: an ASP.NET minimal API on 127.0.0.1 with only the routes the compiled program
 // calls (../shared/CLOUD.md), storing what it is sent under its data folder and answering from it.
 // Each area keeps its routes in its own file: Account.cs (sign-in, access probes, web pages),
-// Projects.cs, GitHosting.cs, AddInReleases.cs, Models.cs (the OpenAI-compatible model route).
+// Projects.cs, GitHosting.cs, AddInReleases.cs, Models.cs (the OpenAI-compatible model route),
+// Library.cs (the /v1 and /v2 library routes of the Components page).
 //
 //   dotnet run --project stubs/Cloud -- --data DIR [--releases DIR] [--urls https://127.0.0.1:7443]
 //       [--certificate server.pem --certificate-key server.key]   (make-cert.sh makes and trusts them)
@@ -41,6 +42,7 @@ public static class CloudServer
         GitHosting.Map(app);
         AddInReleases.Map(app);
         Models.Map(app);
+        Library.Map(app);
         return app;
     }
 }

@@ -1,0 +1,62 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using TorlaVo.CloudStub;
+using TorlaVo.KiCad.Core;
+using Xunit;
+
+namespace TorlaVo.Tests.Cloud;
+
+/// <summary>
+/// The Components page's jobs through the program's own library clients, against the cloud
+/// stand-in started on a loopback port.
+/// </summary>
+public sealed class LibraryJobTests : IAsyncLifetime
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("torlavo-library-").FullName;
+    private WebApplication _cloud = null!;
+    private CloudTransport _transport = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--data", Path.Combine(_root, "data"), "--urls", "http://127.0.0.1:0"]);
+        await _cloud.StartAsync();
+        var url = _cloud.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        _transport = new CloudTransport(url, Account.Key(_cloud.Services.GetRequiredService<CloudData>()));
+    }
+
+    public async Task DisposeAsync()
+    {
+        _transport.Dispose();
+        await _cloud.DisposeAsync();
+        Directory.Delete(_root, true);
+    }
+
+    [Fact]
+    public async Task Personal_organization_and_project_scopes_are_validated_and_a_stranger_organization_is_refused()
+    {
+        var project = await new ProjectClient(_transport).CreateAsync("Board", "");
+        var reader = new LibraryContextClient(_transport);
+        var personal = await reader.GetAsync();
+        var organization = await reader.GetAsync(1, null, personal.AccountId);
+        var scoped = await reader.GetAsync(1, project.PublicId, personal.AccountId);
+        Assert.Equal(("personal", "organization", "project", "owner"), (personal.Scope, organization.Scope, scoped.Scope, scoped.ProjectRole));
+        Assert.True(organization.HasCapability("library:policy:organization"));
+        Assert.Equal(403, (await Assert.ThrowsAsync<PluginException>(() => reader.GetAsync(2))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Catalogue_search_finds_a_component_whose_revision_and_detail_read_back()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var catalogue = new LibraryCatalogClient(_transport);
+        var page = await catalogue.SearchAsync(context, "ne555");
+        var component = Assert.Single(page.Results);
+        var revision = await catalogue.GetRevisionAsync(context, component.ComponentId, component.Revisions[1].RevisionId);
+        Assert.Equal("r2", revision.Revision.Label);
+        var detail = await new LibraryComponentDetailClient(_transport).GetDetailAsync(context, component.ComponentId, revision.Revision.RevisionId, revision.Revision.ContentKey);
+        Assert.Equal(revision.Revision.ContentKey, detail.Revision.Revision.ContentKey);
+        Assert.Equal(404, (await Assert.ThrowsAsync<PluginException>(() => catalogue.GetRevisionAsync(context, component.ComponentId, Guid.NewGuid()))).StatusCode);
+    }
+}
