@@ -11,18 +11,18 @@ internal static class SpecificationCircuitSchema
     /// Built with a null page list. This takes the older path: the v6 name, an integer pageIndex
     /// and no page-based update shapes.
     /// </summary>
-    internal static SpecificationIntakeFormat Format { get; } = Create();
+    internal static SpecificationStructuredResponseFormat Format { get; } = Create();
     /// <summary>
     /// Built with an empty page list. This gives the current format name, but evidence arrays are
     /// capped at 0 items.
     /// </summary>
-    internal static SpecificationIntakeFormat CurrentFormat { get; } = Create([]);
+    internal static SpecificationStructuredResponseFormat CurrentFormat { get; } = Create([]);
 
     /// <summary>
     /// When no sources are given, they are taken from the pages' own sources. An empty page list
     /// therefore yields an empty source list.
     /// </summary>
-    internal static SpecificationIntakeFormat ForPages(
+    internal static SpecificationStructuredResponseFormat ForPages(
         IReadOnlyList<SpecificationDocumentPageView> pages,
         bool focusedFunctions = false,
         int? candidateCount = null,
@@ -37,7 +37,7 @@ internal static class SpecificationCircuitSchema
             visuals,
             allowUnchangedResearch);
 
-    private static SpecificationIntakeFormat Create(
+    private static SpecificationStructuredResponseFormat Create(
         IReadOnlyList<SpecificationDocumentPageView>? pages = null,
         bool focusedFunctions = false,
         int? candidateCount = null,

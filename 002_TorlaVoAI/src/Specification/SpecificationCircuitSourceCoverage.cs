@@ -201,7 +201,7 @@ internal static class SpecificationCircuitSourceCoverage
     /// kinds survive, the primary-only properties are removed, and outcome, functionGaps and
     /// functionChecks are replaced with review fields.
     /// </summary>
-    private static SpecificationIntakeFormat CreateFormat()
+    private static SpecificationStructuredResponseFormat CreateFormat()
     {
         var root = JsonNode.Parse(SpecificationCircuitSchema.CurrentFormat.Schema)!.AsObject();
         var properties = root["properties"]!.AsObject();
@@ -231,14 +231,14 @@ internal static class SpecificationCircuitSourceCoverage
         root["required"] = new JsonArray(
             "outcome", "message", "questions", "lookups", "functionGaps",
             "functionChecks");
-        return new SpecificationIntakeFormat(CurrentFormatName, root.ToJsonString());
+        return new SpecificationStructuredResponseFormat(CurrentFormatName, root.ToJsonString());
     }
 
     /// <summary>
     /// The cached base schema is reparsed so each request narrows its own copy and Format is never
     /// mutated.
     /// </summary>
-    private static SpecificationIntakeFormat ForSources(
+    private static SpecificationStructuredResponseFormat ForSources(
         IReadOnlyList<SpecificationDocumentSource> sources,
         SpecificationCircuitResearch? research)
     {
@@ -873,7 +873,7 @@ internal static class SpecificationCircuitSourceCoverage
     /// The base review schema is built once. ForSources copies it per request instead of changing
     /// it.
     /// </summary>
-    private static readonly SpecificationIntakeFormat Format = CreateFormat();
+    private static readonly SpecificationStructuredResponseFormat Format = CreateFormat();
     /// <summary>
     /// The default minimum of one forbids empty strings. Pass zero where an empty value is valid.
     /// </summary>
