@@ -85,7 +85,7 @@ namespace TorlaVo.AI.Ir.Placement
                 var threshold = Threshold(relation.Class);
                 // Every pin pair must be within the bound, and a distance equal to the threshold
                 // passes.
-                var status = pinDistances.All(d => d <= threshold) ? ObligationStatus.Satisfied : ObligationStatus.Unsatisfied;
+                var status = pinDistances.All(d => d <= threshold) ? ObligationStatus.Held : ObligationStatus.Missed;
                 results.Add(new ObligationOutcome(obligation, status, pinDistances.ToImmutableArray()));
             }
 

@@ -4,6 +4,7 @@ public enum AttachKind
 {
     Moving,
     Adjacent,
+    SameBlock,
 }
 
 public enum AttachSide
@@ -38,6 +39,12 @@ public enum ObligationClass
     PullToTransistorPin,
     SeriesToIcPin,
     Other,
+    Decoupling,
+    Bulk,
+    ResistorToWatchedPin,
+    DividerResistor,
+    PullupDownToWatchedPin,
+    MultiPinConsumer,
 }
 
 /// <summary>
