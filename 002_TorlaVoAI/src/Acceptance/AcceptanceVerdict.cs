@@ -8,4 +8,8 @@ public sealed record AcceptanceVerdict(
     string SubjectId,
     bool Accepted,
     bool SpotAuditRequired,
-    string? SpotAuditReason);
+    string? SpotAuditReason)
+{
+    /// <summary>Each gate's result, in the order the gates ran.</summary>
+    public IReadOnlyList<GateResult> Gates { get; init; } = [];
+}
