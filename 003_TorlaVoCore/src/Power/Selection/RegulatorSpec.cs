@@ -5,4 +5,14 @@ public sealed record RegulatorSpec(
     ConverterKind Kind,
     double VinNominalV,
     double VoutV,
-    double IoutA);
+    double IoutA)
+{
+    /// <summary>The spec a budget converter asks for; null when its input or output voltage is unknown.</summary>
+    public static RegulatorSpec? FromConverter(ConverterBudget converter)
+    {
+        ArgumentNullException.ThrowIfNull(converter);
+        return converter is { InputVoltageV: double vin, OutputVoltageV: double vout } && vin > 0 && vout > 0
+            ? new RegulatorSpec(converter.Kind, vin, vout, Math.Max(0, converter.OutputCurrentA))
+            : null;
+    }
+}
