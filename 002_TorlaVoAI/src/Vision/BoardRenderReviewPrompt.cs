@@ -50,10 +50,10 @@ public static class BoardRenderReviewPrompt
             sb.Append(System.FormattableString.Invariant($"""
 
                 DETERMINISTIC MEASUREMENTS (scope-limited tooling evidence):
-                - open connections (airwires): {anchor.Airwires}
-                - DRC error-severity violations: {anchor.DrcErrors}
-                - kicad-cli DRC errors: {anchor.KicadCliErrors}
-                - profile-relative aggregate board quality advisory score: {anchor.DqaOverall:F1} / 100
+                - open connections (airwires): {anchor.UnconnectedPads}
+                - DRC error-severity violations: {anchor.OurDrcErrors}
+                - kicad-cli DRC errors: {anchor.KicadCliErrorViolations}
+                - profile-relative aggregate board quality advisory score: {anchor.Dqa1Overall:F1} / 100
 
                 """));
             sb.Append("Authority and scope: open-connection and DRC counts are direct tooling measurements. " +
@@ -107,7 +107,7 @@ public static class BoardRenderReviewPrompt
                 return BoardRenderReviewJudgment.Disabled("render-review response is incomplete: missing scores for " + string.Join(", ", missing));
 
             var findings = ReadFindings(root, known);
-            return new BoardRenderReviewJudgment(scores, findings, Enabled: true, Reason: null);
+            return new BoardRenderReviewJudgment(scores, findings, Enabled: true, DisabledReason: null);
         }
         catch (System.Text.Json.JsonException ex)
         {
@@ -151,11 +151,11 @@ public static class BoardRenderReviewPrompt
                 Dimension: dim,
                 Severity: ReadString(item, "severity"),
                 View: ReadString(item, "view"),
-                Refdes: ReadString(item, "refdes"),
+                RefDes: ReadString(item, "refdes"),
                 Net: ReadString(item, "net"),
                 Location: ReadString(item, "location"),
                 Issue: ReadString(item, "issue"),
-                Repair: ReadString(item, "repair")));
+                SuggestedRepair: ReadString(item, "repair")));
         }
         return findings;
     }

@@ -7,5 +7,5 @@ namespace TorlaVo.AI.Vision;
 /// </summary>
 public interface ISchematicRasterizer
 {
-    byte[] RenderPng(Schematic schematic, string instancePath);
+    byte[] RenderPng(Schematic schematic, string? instancePath = null);
 }

@@ -41,7 +41,7 @@ public sealed class KernelVisionCompletion : IVisionCompletion
 
         // A fresh gateway and kernel are built per call with no session, so this request never
         // reads or writes the main conversation history.
-        var gateway = TorlaVoWebGateway.FromSettings(settings, session: null);
+        var gateway = TorlaVoWebGateway.FromSettings(settings);
         var kernel = gateway.CreateKernel(model);
         var chat = kernel.GetRequiredService<IChatCompletionService>();
 

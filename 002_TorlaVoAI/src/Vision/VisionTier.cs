@@ -6,5 +6,11 @@ namespace TorlaVo.AI.Vision;
 public enum VisionTier
 {
     Simple,
-    Architecture
+    Architecture,
+    /// <summary>The cheap per-edit review pass (a small model).</summary>
+    Fast,
+    /// <summary>The review a free account gets (a small model).</summary>
+    Free,
+    /// <summary>The paid review by a stronger model.</summary>
+    Skilled
 }

@@ -131,7 +131,7 @@ public sealed class CorpusRestReviewJudge : ISchematicReviewJudge
 
     /// <summary>
     /// Serialises the small review context the review endpoint expects: in
-    /// <see cref="ReviewMode.Review"/>, the seed rule set as findings; otherwise the
+    /// <see cref="ReviewMode.Seeded"/>, the seed rule set as findings; otherwise the
     /// findings are omitted entirely.
     /// </summary>
     private static string BuildContextJson(SchematicReviewRequest request)
@@ -139,7 +139,7 @@ public sealed class CorpusRestReviewJudge : ISchematicReviewJudge
         // Each seed rule id fills both ViolationId and RuleId, with empty description and
         // severity. A null list is dropped by WhenWritingNull, so outside Review mode, or with no
         // seed rules, the context serialises as "{}".
-        var dqaFindings = request.Mode == ReviewMode.Review && request.SeedRuleIds.Count > 0
+        var dqaFindings = request.Mode == ReviewMode.Seeded && request.SeedRuleIds.Count > 0
             ? request.SeedRuleIds.Select(id => new DqaFindingDto(id, id, string.Empty, string.Empty))
                 .ToList()
             : null;
@@ -163,10 +163,10 @@ public sealed class CorpusRestReviewJudge : ISchematicReviewJudge
         foreach (var issue in issues)
         {
             mapped.Add(new VisionIssue(
-                RuleId: issue.AntiPatternSlug ?? issue.RuleId ?? string.Empty,
+                PrincipleId: issue.AntiPatternSlug ?? issue.RuleId ?? string.Empty,
                 Severity: issue.Severity ?? string.Empty,
                 Region: FormatRegion(issue.Region),
-                Rationale: issue.Rationale ?? string.Empty));
+                Suggestion: issue.Rationale ?? string.Empty));
         }
 
         return mapped;

@@ -49,7 +49,7 @@ public sealed class LlmReviewGate : IAcceptanceGate<SchematicAcceptanceSubject>
         ArgumentNullException.ThrowIfNull(subject);
 
         // kill switch reached via constructor: a disabled judge is no judge at all.
-        if (!_enabled || !_judge.IsAvailable)
+        if (!_enabled || _judge is null || !_judge.IsAvailable)
             return Fallback("judge unavailable");
 
         // Both are assigned on every path that reaches the judge call; a render failure returns
@@ -135,7 +135,7 @@ public sealed class LlmReviewGate : IAcceptanceGate<SchematicAcceptanceSubject>
         // the default single sheet id — the gate sees one Schematic, not a set.
         var violations = SchematicQualityEngine.CreateDefault()
             .Run(subject.Schematic, new QualitySettings { Profile = QualityProfile.Generated },
-                subject.Annotations, sheetGraph: null, sheetId: "root").Violations;
+                subject.Annotations, netGraph: null, sheetName: "root").Violations;
         return violations
             .Where(v => !v.IsExcluded)
             .Select(v => v.RuleId)

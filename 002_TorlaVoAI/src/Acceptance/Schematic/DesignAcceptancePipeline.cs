@@ -20,7 +20,7 @@ namespace TorlaVo.AI.Acceptance.Schematic
             // pipeline may stop.
             var gates = new IAcceptanceGate<SchematicAcceptanceSubject>[]
             {
-                new SpecFidelityGate(floor: opts.CoverageFloor, netFloor: opts.NetRealizationFloor),
+                new SpecFidelityGate(coverageFloor: opts.CoverageFloor, realizationFloor: opts.NetRealizationFloor),
                 new DeterministicAcceptanceGate(dqaFloor: opts.DqaFloor),
                 new ManufacturingAdvisoryGate(),
                 new Review.LlmReviewGate(
@@ -28,9 +28,9 @@ namespace TorlaVo.AI.Acceptance.Schematic
                     rasterizer,
                     renderCache,
                     new CallCappedBudget(opts.MaxLlmCalls),
-                    threshold: opts.LlmThreshold,
+                    scoreThreshold: opts.LlmThreshold,
                     enabled: opts.LlmEnabled,
-                    principleVisionTier: VisionTier.Architecture),
+                    tier: VisionTier.Architecture),
                 new SimulationAcceptanceGate(sim)
             };
             // The audit policy is built from the same options, so AuditRate and ForceAudit take

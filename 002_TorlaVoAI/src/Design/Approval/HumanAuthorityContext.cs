@@ -1,5 +1,5 @@
 using TorlaVo.AI.Models.Workflow;
-using TorlaVo.Core.Models;
+using TorlaVo.Core.Model;
 
 namespace TorlaVo.AI.Design.Approval;
 

@@ -10,6 +10,18 @@ namespace TorlaVo.AI.Design.Verification;
 /// Creates canonical reports through the same immutable constructor used by persistence.
 internal static class VerificationReportFactory
 {
+    /// <summary>
+    /// Findings about the verification roster itself (the codes of MandatoryStageVerificationPolicies),
+    /// which no waiver may excuse.
+    /// </summary>
+    private static readonly HashSet<string> NonWaivableFindingCodes = new(StringComparer.Ordinal)
+    {
+        "mandatory-stage-checker-missing",
+        "mandatory-stage-checker-unexpected",
+        "mandatory-stage-checker-version-mismatch",
+        "mandatory-stage-policy-identity-mismatch",
+    };
+
     internal static VerificationReport Create(
         DesignVerificationInput input,
         VerificationPolicyDefinition policy,

@@ -239,7 +239,7 @@ public sealed class RenderRatchetStage : IRenderRatchetStage
         var issues = samples.SelectMany(s => s.Issues).ToList();
         var exemplars = samples.SelectMany(s => s.RetrievedExemplars).Distinct(StringComparer.Ordinal).ToList();
 
-        return new SchematicReviewJudgment(overall, dimensions, issues, exemplars, enabled: true);
+        return new SchematicReviewJudgment(overall, dimensions, issues, exemplars, Available: true);
     }
 
     private bool TryGetCached(string renderHash, out SchematicReviewJudgment? judgment)
