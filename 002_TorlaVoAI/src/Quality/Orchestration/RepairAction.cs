@@ -15,5 +15,7 @@ public enum RepairAction
     AddDecoupling,
     InsertBlock,
     SetZoneConnection,
-    BiasPlacement
+    BiasPlacement,
+    /// <summary>The finding needs no repair; the planner keeps it as a note.</summary>
+    NoAction
 }
