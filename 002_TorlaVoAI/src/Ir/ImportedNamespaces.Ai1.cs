@@ -1,0 +1,15 @@
+// Namespaces imported by files of the Ir root (SchematicPlanRealizer, SchematicRetainedBuildCore,
+// SchematicTextDeconflictionAgent, SchematicQualifiedArtifactPackageFactory) and Ir/Repairs
+// (DesignDeltaApplier) whose declared names their users take from nothing there.
+namespace TorlaVo.AI.Rules { }
+namespace TorlaVo.AI.Models.Electrical { }
+namespace TorlaVo.Contracts.Metrics { }
+namespace TorlaVo.Core.Geometry.Schematic { }
+namespace TorlaVo.Core.Model.Schematic.Primitives { }
+namespace TorlaVo.Core.Schematic { }
+namespace TorlaVo.Core.Text { }
+namespace TorlaVo.Core.Evidence { }
+namespace TorlaVo.Core.Rendering.Schematic { }
+namespace TorlaVo.Core.DesignQuality.Schematic { }
+// Its readability scene types (SchematicReadabilityScene, ...Text, ...Capsule, ...) are not written yet.
+namespace TorlaVo.Core.DesignQuality.Readability { }
