@@ -3,3 +3,8 @@
 namespace TorlaVo.AI.ChatRuns { }
 namespace TorlaVo.Core.Model.Constraints { }
 namespace TorlaVo.Specification.Definitions { }
+// Imported by Services/Workflow/WorkflowPersistenceService.cs, BoardProjectGenerator.cs and
+// SchematicGenerator.cs, which use nothing from them.
+namespace TorlaVo.AI.Exceptions { }
+namespace TorlaVo.AI.Services.Project { }
+namespace TorlaVo.Core.Services { }
