@@ -146,7 +146,7 @@ public sealed class SchematicPlanCompositionRequest
         });
     }
 
-    public BoardDesignPostprocessSnapshot Design { get; }
+    internal BoardDesignPostprocessSnapshot Design { get; }
     /// <summary>
     /// Seeds always holds at least one entry, either the compatibility seed or the census seeds.
     /// Every seed's context comes from the captured context.
@@ -359,8 +359,8 @@ public sealed class SchematicPlanCompositionAttemptRequest
     public SchematicPlanCompositionRequest CompositionRequest => RootRequest;
     public SchematicPlanCompositionSeed Seed { get; }
     public SchematicPlanFrontierCandidate Candidate { get; }
-    public SchematicPostprocessContextSnapshot PostprocessContext => Seed.PostprocessContext;
-    public ReconciledIntentSnapshot? PlanningIntent => Seed.PlanningIntent;
+    internal SchematicPostprocessContextSnapshot PostprocessContext => Seed.PostprocessContext;
+    internal ReconciledIntentSnapshot? PlanningIntent => Seed.PlanningIntent;
     public SchematicPlanChoiceVector Choices => Candidate.Choices;
     public SchematicPlanSelectionProfileSnapshot SelectionProfile => RootRequest.SelectionProfile;
     public SchematicPlanExecutionPolicySnapshot ExecutionPolicy => RootRequest.ExecutionPolicy;
