@@ -32,7 +32,7 @@ internal static class SupportClusterPlacementCandidateIdentity
             poses,
             pose => pose.PartId.ToString(),
             nameof(poses),
-            allowEmpty: true);
+            requireNonEmpty: false);
         var digest = new CandidateIdentityDigest(constraintHash, frozenPoses);
         var candidateDigest = CanonicalDesignJson.ComputeHash(digest);
         // The prefix is removed by length, so the digest text is expected to begin with "sha256:";
