@@ -156,3 +156,49 @@ internal sealed record SupportClusterConstraint
     public DesignNetId ReturnNetId { get; }
     public DesignRailId? ReturnRailId { get; }
 }
+
+/// <summary>
+/// The grid-search policy a plan names: its id and version, the grid step and ring count of the
+/// translations, the rotations tried and the cap on candidates evaluated. The search itself
+/// decides whether it supports the values.
+/// </summary>
+internal sealed record SupportClusterPlacementSearchPolicy
+{
+    [JsonConstructor]
+    public SupportClusterPlacementSearchPolicy(string policyId, int policyVersion, long gridStepNm, int ringCount,
+        IReadOnlyList<double> rotationDegrees, long maximumCandidateCount)
+    {
+        ArgumentNullException.ThrowIfNull(rotationDegrees);
+        if (rotationDegrees.Any(rotation => !double.IsFinite(rotation)))
+            throw new ArgumentException("Rotations must be finite.", nameof(rotationDegrees));
+        PolicyId = SupportClusterContractGuards.RequireText(policyId, nameof(policyId));
+        PolicyVersion = policyVersion;
+        GridStepNm = gridStepNm;
+        RingCount = ringCount;
+        RotationDegrees = [.. rotationDegrees];
+        MaximumCandidateCount = maximumCandidateCount;
+    }
+
+    public string PolicyId { get; }
+    public int PolicyVersion { get; }
+    public long GridStepNm { get; }
+    public int RingCount { get; }
+    public IReadOnlyList<double> RotationDegrees { get; }
+    public long MaximumCandidateCount { get; }
+}
+
+/// <summary>What one search runs on: the compiled constraint, the materialized board (never
+/// mutated), the content hash that board must have, and the policy.</summary>
+internal sealed record SupportClusterPlacementSearchInput(
+    SupportClusterConstraint Constraint,
+    TorlaVo.Core.Model.Board MaterializedBoard,
+    ArtifactHash SourceBoardContentHash,
+    SupportClusterPlacementSearchPolicy Policy);
+
+/// <summary>The outcome of a search, its census, the selected candidate (only when Selected) and
+/// the issue codes raised.</summary>
+internal sealed record SupportClusterPlacementSearchResult(
+    SupportClusterPlacementSearchOutcome Outcome,
+    SupportClusterPlacementCandidateCensus Census,
+    SupportClusterPlacementCandidate? SelectedCandidate,
+    IReadOnlyList<string> IssueCodes);
