@@ -61,6 +61,8 @@ public sealed partial class CompanionView
         _checklistPanel = new ChecklistPanel(CreateChecklistStore()) { OrganizationDirectory = settings().ChecklistOrganizationLibraryDirectory };
         _checklistScroll = new ScrollViewer { Content = _checklistPanel, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         _checklistHost = new ContentControl { Content = _checklistScroll };
+        _checklistPanel.FloatRequested += () => _ = SafeAsync(FloatChecklistAsync);
+        _checklistPanel.CancelRequested += () => { if (_checklistPanel.TaskId is { } id && _checklistRuns.TryGetValue(id, out var run)) run.Cancel(); };
         _checklistGraphics = new ContentControl();
         _checklistWorkspace = new Grid { Name = "ChecklistWorkspace", ColumnDefinitions = new("*,6,*"), IsVisible = false };
         _taskList = new CompanionProjectTaskList();

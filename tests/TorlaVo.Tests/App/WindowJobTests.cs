@@ -273,6 +273,51 @@ public sealed class WindowJobTests
     }
 
     [Fact]
+    public async Task The_project_checklist_is_edited_and_saved_with_the_project_and_its_review_floats()
+    {
+        var home = Home();
+        var store = new CompanionTaskStore(Path.Combine(home, "companion"));
+        var task = await store.CreateAsync(new TaskCreateRequest("Divider review", Path.GetDirectoryName(Project(home))!,
+            CompanionWorkspaceMode.Worktree, "companion/review", "HEAD", null, Project(home), CompanionTaskKinds.DesignReview));
+        await Run(async () =>
+        {
+            var window = Open(home, new Settings());
+            await Select(window, task.Id);
+            var checks = Find<ListBox>(window, "ChecklistChecks");
+            await Until(() => checks.ItemCount > 0);
+            var count = checks.ItemCount;
+
+            Click(ButtonNamed(window, "Add static check"));
+            Find<TextBox>(window, "ChecklistCheckTitle").Text = "Divider output is near 2.5 V";
+            Click(ButtonNamed(window, "Save check to draft"));
+            Assert.Equal(count + 1, checks.ItemCount);
+            var added = Find<TextBox>(window, "ChecklistCheckId").Text;
+            checks.ScrollIntoView(count);
+            await Until(() => Descendants(window).OfType<Button>().Any(button => button.Name == "ChecklistEdit_" + added));
+            Click(Find<Button>(window, "ChecklistEdit_" + added));
+            Click(ButtonNamed(window, "Remove check"));
+            Assert.Equal(count, checks.ItemCount);
+            Click(ButtonNamed(window, "Add static check"));
+            Find<TextBox>(window, "ChecklistCheckTitle").Text = "Divider output is near 2.5 V";
+            Click(ButtonNamed(window, "Save check to draft"));
+            Click(ButtonNamed(window, "Save"));
+            var workspace = (await store.GetAsync(task.Id)).WorkspacePath;
+            await Until(() => Directory.EnumerateFiles(workspace, "*.json", SearchOption.AllDirectories)
+                .Any(file => File.ReadAllText(file).Contains("Divider output is near 2.5 V")));
+
+            var opened = new List<Window>();
+            using (Window.WindowOpenedEvent.AddClassHandler<Window>((floating, _) => opened.Add(floating)))
+            {
+                Click(Find<Button>(window, "ChecklistFloat"));
+                await Until(() => opened.Any(floating => floating.Title == "TorlaVo · Design review"));
+            }
+            Click(ButtonNamed(opened.Single(), "Dock review"));
+            await Until(() => !opened.Single().IsVisible);
+            window.Close();
+        });
+    }
+
+    [Fact]
     public async Task The_mcp_switch_serves_the_tasks_on_loopback_with_a_token_and_switching_off_stops_it()
     {
         var home = Home();
