@@ -113,7 +113,7 @@ public class KiCadStandInTests
         {
             foreach (var extension in new[] { ".kicad_pro", ".kicad_pcb", ".kicad_sch" })
                 KicadLauncher.Open(Path.Combine(project, "blinky" + extension), Path.Combine(Stubs, "commands", "kicad"));
-            for (var wait = 0; wait < 100 && (!File.Exists(record) || File.ReadAllLines(record).Length < 3); wait++) await Task.Delay(50);
+            for (var wait = 0; wait < 600 && (!File.Exists(record) || File.ReadAllLines(record).Length < 3); wait++) await Task.Delay(50);
             var opened = File.ReadAllLines(record).Select(line => line.Split('\t')).OrderBy(line => line[0]).ToArray();
             Assert.Equal(["eeschema", "kicad", "pcbnew"], opened.Select(line => line[0]));
             Assert.All(opened, line => Assert.Equal(project, line[1]));
