@@ -15,7 +15,7 @@ public sealed record StoredRevision(Guid RevisionId, string Label, string Conten
 public sealed record StoredComponent(Guid ComponentId, string Name, string Manufacturer, string ManufacturerPartNumber, string LicenseId, string LicenseUrl,
     string Attribution, List<StoredRevision> Revisions);
 
-public static class Library
+public static partial class Library
 {
     /// <summary>The one organization the account belongs to.</summary>
     public const int OrganizationId = 1;
@@ -32,6 +32,8 @@ public static class Library
     {
         // The selected scope: personal with no ids, the organization, or one of the stored projects
         // (with or without the organization); the account's id never changes.
+        MapReview(app);
+
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new
             {

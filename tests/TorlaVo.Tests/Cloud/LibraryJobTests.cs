@@ -59,4 +59,21 @@ public sealed class LibraryJobTests : IAsyncLifetime
         Assert.Equal(revision.Revision.ContentKey, detail.Revision.Revision.ContentKey);
         Assert.Equal(404, (await Assert.ThrowsAsync<PluginException>(() => catalogue.GetRevisionAsync(context, component.ComponentId, Guid.NewGuid()))).StatusCode);
     }
+
+    [Fact]
+    public async Task Organization_review_reads_in_review_and_a_sent_review_request_is_stored_once()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var component = (await new LibraryCatalogClient(_transport).SearchAsync(context, "LM358")).Results.Single();
+        var revision = component.Revisions[0];
+        var review = await new LibraryReviewClient(_transport).GetAsync(context, component.ComponentId, revision.RevisionId, revision.ContentKey);
+        Assert.Equal(LibraryReviewStatus.InReview, review.Review.Status);
+        var requests = new LibraryReviewRequestClient(_transport);
+        var none = await requests.GetAsync(context, component.ComponentId, revision.RevisionId, revision.ContentKey);
+        Assert.Null(none.Request);
+        var sent = await requests.SubmitAsync(context, requests.Prepare(context, review, none, "Please check the pinout"));
+        Assert.Equal(("Please check the pinout", LibraryReviewRequestState.Pending), (sent.Request.Reason, sent.Request.State));
+        Assert.Equal(sent.Request.RequestId, (await requests.GetAsync(context, component.ComponentId, revision.RevisionId)).Request.RequestId);
+        Assert.Equal(409, (await Assert.ThrowsAsync<PluginException>(() => requests.SubmitAsync(context, requests.Prepare(context, review, none, "again")))).StatusCode);
+    }
 }
