@@ -48,7 +48,7 @@ public abstract class LibraryPanel : UserControl, IDisposable
     /// <summary>The same context was re-read: the panel is kept only while a context is still selected.</summary>
     public virtual void ContextAuthorityChanged()
     {
-        if (Context.Current is null) ContextChanged();
+        if (Context.Selection is null) ContextChanged();
     }
 
     protected abstract void Clear();

@@ -33,6 +33,7 @@ public static partial class Library
         // The selected scope: personal with no ids, the organization, or one of the stored projects
         // (with or without the organization); the account's id never changes.
         MapReview(app);
+        MapPolicies(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new

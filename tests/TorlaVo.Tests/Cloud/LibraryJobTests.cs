@@ -1,8 +1,15 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using TorlaVo.CloudStub;
+using TorlaVo.KiCad;
+using TorlaVo.KiCad.Core.Companion;
 using TorlaVo.KiCad.Core;
 using Xunit;
 
@@ -17,12 +24,13 @@ public sealed class LibraryJobTests : IAsyncLifetime
     private readonly string _root = Directory.CreateTempSubdirectory("torlavo-library-").FullName;
     private WebApplication _cloud = null!;
     private CloudTransport _transport = null!;
+    private string _url = "";
 
     public async Task InitializeAsync()
     {
         _cloud = CloudServer.Build(["--data", Path.Combine(_root, "data"), "--urls", "http://127.0.0.1:0"]);
         await _cloud.StartAsync();
-        var url = _cloud.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var url = _url = _cloud.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         _transport = new CloudTransport(url, Account.Key(_cloud.Services.GetRequiredService<CloudData>()));
     }
 
@@ -76,4 +84,57 @@ public sealed class LibraryJobTests : IAsyncLifetime
         Assert.Equal(sent.Request.RequestId, (await requests.GetAsync(context, component.ComponentId, revision.RevisionId)).Request.RequestId);
         Assert.Equal(409, (await Assert.ThrowsAsync<PluginException>(() => requests.SubmitAsync(context, requests.Prepare(context, review, none, "again")))).StatusCode);
     }
+
+    [Fact]
+    public async Task Policies_of_the_organization_and_project_read_with_their_history_and_reconciliation()
+    {
+        var project = await new ProjectClient(_transport).CreateAsync("Board", "");
+        var reader = new LibraryContextClient(_transport);
+        var organization = await reader.GetAsync(1);
+        var scoped = await reader.GetAsync(1, project.PublicId);
+        var governance = new LibraryGovernanceClient(_transport);
+        var policy = await governance.GetOrganizationAsync(organization);
+        Assert.Equal(LibraryOfflinePlacementPolicy.AllowCachedPolicy, policy.Policy.OfflineNewPlacement.Value);
+        Assert.Equal(policy.Policy.Version, (await governance.GetProjectAsync(scoped)).OrganizationPolicy.Version);
+        var history = await governance.GetOrganizationHistoryAsync(organization);
+        Assert.Equal(policy.Policy.Version, history.Entries.Single().AfterOrganization.Version);
+        Assert.Empty((await governance.GetProjectHistoryAsync(scoped)).Entries);
+        Assert.Equal(2, (await governance.GetReconciliationAsync(scoped)).Scopes.Count);
+    }
+
+    [Fact]
+    public async Task Components_page_validates_the_personal_scope_searches_and_selects_a_revision()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(_root, "config")).FullName;
+        Environment.SetEnvironmentVariable("TORLAVO_KICAD_CONFIG_HOME", home);
+        new CredentialStore().Set(_url, Account.Key(_cloud.Services.GetRequiredService<CloudData>()));
+        using var session = HeadlessUnitTestSession.StartNew(typeof(global::TorlaVo.KiCad.App));
+        await session.Dispatch(async () =>
+        {
+            var window = new MainWindow(EditorKind.Schematic, new Settings { ApiUrl = _url, WebUrl = _url }, true,
+                taskStore: new CompanionTaskStore(Path.Combine(home, "companion")), connectEditorOnAttach: false);
+            window.Show();
+            Find<Button>(window, "SidebarComponents").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (var i = 0; i < 200 && !window.GetLogicalDescendants().OfType<ListBox>().Any(c => c.Name == "CloudComponentResults"); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+            var results = Find<ListBox>(window, "CloudComponentResults");
+            Find<TextBox>(window, "CloudComponentSearch").Text = "NE555";
+            for (var i = 0; i < 200 && results.ItemCount == 0; i++)
+            {
+                Find<Button>(window, "CloudComponentSearchRun").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(50);
+            }
+            Assert.Equal(2, results.ItemCount);
+            results.SelectedIndex = 1;
+            var catalogue = window.GetLogicalDescendants().OfType<CloudComponentCataloguePanel>().First();
+            Find<Button>(window, "CloudComponentSelect").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (var i = 0; i < 100 && catalogue.SelectedRevision is null; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+            Assert.Equal("r2", catalogue.SelectedRevision?.Revision.Label);
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
+
+    private static T Find<T>(Window window, string name) where T : Control =>
+        window.GetLogicalDescendants().OfType<T>().First(control => control.Name == name);
 }
