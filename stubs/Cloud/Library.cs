@@ -34,6 +34,8 @@ public static partial class Library
         // (with or without the organization); the account's id never changes.
         MapReview(app);
         MapPolicies(app);
+        MapPublicSources(app);
+        MapWhereUsed(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new

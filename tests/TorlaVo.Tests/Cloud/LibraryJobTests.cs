@@ -17,8 +17,11 @@ namespace TorlaVo.Tests.Cloud;
 
 /// <summary>
 /// The Components page's jobs through the program's own library clients, against the cloud
-/// stand-in started on a loopback port.
+/// stand-in started on a loopback port; run alone, as its window test holds Avalonia's headless
+/// dispatcher and sets the settings folder.
 /// </summary>
+[Collection(nameof(LibraryJobTests))]
+[CollectionDefinition(nameof(LibraryJobTests), DisableParallelization = true)]
 public sealed class LibraryJobTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("torlavo-library-").FullName;
@@ -133,6 +136,29 @@ public sealed class LibraryJobTests : IAsyncLifetime
             window.Close();
             return true;
         }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Public_symbol_search_finds_a_KiCad_symbol_whose_download_holds_only_it()
+    {
+        var library = new LibraryClient(_transport);
+        var found = (await library.SearchAsync("NE555P")).Single(c => c.Kind == "symbol");
+        var file = await library.DownloadAsync(found);
+        var text = System.Text.Encoding.UTF8.GetString(file.Content);
+        Assert.StartsWith("(kicad_symbol_lib", text);
+        Assert.Contains("(symbol \"NE555P\"", text);
+        Assert.DoesNotContain("(symbol \"NE555D\"", text);
+        Assert.Equal("CC-BY-SA-4.0", file.License);
+    }
+
+    [Fact]
+    public async Task Where_used_reads_the_organization_usage_of_a_revision()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var component = (await new LibraryCatalogClient(_transport).SearchAsync(context, "10k")).Results.Single();
+        var usage = await new LibraryWhereUsedClient(_transport).SearchAsync(context, ComponentUsageScope.Organization, component.ComponentId, component.Revisions[0].RevisionId);
+        Assert.Equal((component.ComponentId, 0), (usage.ComponentId, usage.TotalProjects));
+        await Assert.ThrowsAsync<PluginException>(() => new LibraryWhereUsedClient(_transport).SearchAsync(context, ComponentUsageScope.Project, component.ComponentId));
     }
 
     private static T Find<T>(Window window, string name) where T : Control =>
