@@ -60,7 +60,7 @@ public sealed class LibraryReviewPanel : LibraryPanel
         _summary.Text = $"Review {review.Review.Status} · version {review.Review.Version} · created by {review.Review.CreatedByDisplayName}" +
             $"\n{(review.ReviewMatchesCurrentReadiness ? "The review matches the current CAD readiness." : "The review does not match the current CAD readiness.")}" +
             $"\n{review.History.Count} review transitions" +
-            (request is null ? "\nNo review request." : $"\nReview request {request.Request.State} · {request.Request.RequestedByDisplayName} · {request.Request.Reason}");
+            (request?.Request is null ? "\nNo review request." : $"\nReview request {request.Request.State} · {request.Request.RequestedByDisplayName} · {request.Request.Reason}");
         return "Review loaded.";
     }
 
