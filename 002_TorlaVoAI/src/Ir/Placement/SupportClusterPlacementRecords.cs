@@ -202,3 +202,26 @@ internal sealed record SupportClusterPlacementSearchResult(
     SupportClusterPlacementCandidateCensus Census,
     SupportClusterPlacementCandidate? SelectedCandidate,
     IReadOnlyList<string> IssueCodes);
+
+/// <summary>One source constraint as the compiler left it: resolved (with its compiled
+/// constraint), ambiguous or stale, and the issue codes found.</summary>
+internal sealed record SupportClusterConstraintCompilation
+{
+    [JsonConstructor]
+    public SupportClusterConstraintCompilation(DesignConstraintId constraintId, string disposition,
+        SupportClusterConstraint? compiledConstraint, IReadOnlyList<string> issueCodes)
+    {
+        if (!SupportClusterPlacementV1.IsKnownCompilationDisposition(disposition))
+            throw new ArgumentException("Unknown compilation disposition.", nameof(disposition));
+        ConstraintId = constraintId;
+        Disposition = disposition;
+        CompiledConstraint = compiledConstraint;
+        ArgumentNullException.ThrowIfNull(issueCodes);
+        IssueCodes = [.. issueCodes];
+    }
+
+    public DesignConstraintId ConstraintId { get; }
+    public string Disposition { get; }
+    public SupportClusterConstraint? CompiledConstraint { get; }
+    public IReadOnlyList<string> IssueCodes { get; }
+}
