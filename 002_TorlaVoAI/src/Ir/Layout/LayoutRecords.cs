@@ -42,3 +42,26 @@ public sealed record RegionReadingPlan(
 
 /// <summary>Regions that repeat one channel: their shared signature and the region ids, canonical first.</summary>
 public sealed record ReadingChannelGroup(string Signature, ImmutableArray<string> RegionIds);
+
+/// <summary>
+/// One offered reference/value pair geometry: the direction it came from, its outward step, the
+/// placement and both justifications. Two candidates are equal when their placement and
+/// justifications are, whatever direction or step offered them, so repeats are dropped.
+/// </summary>
+public readonly record struct SymbolTextPairCandidate(
+    string Kind,
+    int OutwardStep,
+    TextPlacement Placement,
+    Core.Model.Schematic.TextJustifyH ReferenceJustifyH,
+    Core.Model.Schematic.TextJustifyH ValueJustifyH)
+{
+    public bool Equals(SymbolTextPairCandidate other) =>
+        Placement == other.Placement
+        && ReferenceJustifyH == other.ReferenceJustifyH
+        && ValueJustifyH == other.ValueJustifyH;
+
+    public override int GetHashCode() => HashCode.Combine(Placement, ReferenceJustifyH, ValueJustifyH);
+}
+
+/// <summary>A power flag whose pin is not on the net it was placed for: the net it sits on, if any.</summary>
+public sealed record FlagAnchorRailFinding(string Net, string Reference, string? ActualNet);
