@@ -179,6 +179,20 @@ public sealed partial class KicadPcbParser
                     pad.Layer = ps.Layers.FirstOrDefault(l => l.IsCopperLayer());
                     break;
                 case "net": pad.NetCode = ParseNetCode(child, resolveNetName); break;
+                case "property":
+                    pad.Property = GetString(child, 1) switch
+                    {
+                        "pad_prop_bga" => PadProperty.Bga,
+                        "pad_prop_fiducial_glob" => PadProperty.FiducialGlobal,
+                        "pad_prop_fiducial_loc" => PadProperty.FiducialLocal,
+                        "pad_prop_testpoint" => PadProperty.TestPoint,
+                        "pad_prop_heatsink" => PadProperty.HeatSink,
+                        "pad_prop_castellated" => PadProperty.Castellated,
+                        "pad_prop_mechanical" => PadProperty.Mechanical,
+                        "pad_prop_pressfit" => PadProperty.PressFit,
+                        _ => PadProperty.None,
+                    };
+                    break;
                 case "uuid":
                 case "tstamp": pad.Id = ParseUuid(child); break;
                 case "locked": pad.IsLocked = ParseMaybeAbsentBool(child); break;

@@ -16,6 +16,8 @@ public sealed class Pad : LayeredBoardItem
     public Vector2L? SourceRelativePosition { get; set; }
     public Angle Orientation { get; set; }
     public int NetCode { get; set; }
+    /// <summary>The fabrication property of the pad (KiCad <c>(property pad_prop_…)</c>).</summary>
+    public PadProperty Property { get; set; }
     public bool IsLocked { get; set; }
     /// <summary>The layer names exactly as the file listed them (wildcards such as "*.Cu" kept).</summary>
     public List<string> OriginalLayerStrings { get; } = [];

@@ -197,7 +197,7 @@ public static class KicadSchematicParityPolicy
             bool fiducialRole =
                 string.Equals(footprint.Value, "Fiducial", StringComparison.Ordinal) ||
                 footprint.Tags.Contains("fiducial", StringComparison.OrdinalIgnoreCase) ||
-                footprint.Pads.Any(pad => pad.Property is PadProperty.Fiducial or PadProperty.FiducialLocal);
+                footprint.Pads.Any(pad => pad.Property is PadProperty.FiducialGlobal or PadProperty.FiducialLocal);
             if (fiducialRole)
             {
                 reason = KicadSchematicParityReason.QualifiedBoardOnlyFiducial;
@@ -205,7 +205,7 @@ public static class KicadSchematicParityPolicy
         }
         else if (footprint.LibraryId.StartsWith("MountingHole:", StringComparison.Ordinal))
         {
-            if (footprint.Pads.All(pad => pad.Attribute == PadMountType.Mechanical))
+            if (footprint.Pads.All(pad => pad.Attribute == PadMountType.Npth))
             {
                 reason = KicadSchematicParityReason.QualifiedBoardOnlyMountingHole;
             }
