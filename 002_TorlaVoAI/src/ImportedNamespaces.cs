@@ -8,3 +8,5 @@ namespace TorlaVo.Specification.Definitions { }
 namespace TorlaVo.AI.Exceptions { }
 namespace TorlaVo.AI.Services.Project { }
 namespace TorlaVo.Core.Services { }
+// Imported by Specialists/SpecialistEvalCorpus.cs, which uses nothing from it.
+namespace TorlaVo.AI.Specialists.Testing { }
