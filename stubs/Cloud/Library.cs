@@ -36,6 +36,7 @@ public static partial class Library
         MapPolicies(app);
         MapPublicSources(app);
         MapWhereUsed(app);
+        MapPackages(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new

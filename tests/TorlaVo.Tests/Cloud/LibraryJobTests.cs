@@ -161,6 +161,67 @@ public sealed class LibraryJobTests : IAsyncLifetime
         await Assert.ThrowsAsync<PluginException>(() => new LibraryWhereUsedClient(_transport).SearchAsync(context, ComponentUsageScope.Project, component.ComponentId));
     }
 
+    [Fact]
+    public async Task A_prepared_package_installs_into_a_KiCad_project_copies_and_a_changed_asset_is_refused()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var component = (await new LibraryCatalogClient(_transport).SearchAsync(context, "NE555")).Results.Single();
+        var packages = new LibraryPackageClient(_transport);
+        async Task<LibraryPlacementPackage> PrepareAsync(CloudRevisionSummary revision) =>
+            (await packages.SubmitPrepareAsync(context, packages.Prepare(context, component.ComponentId, revision.RevisionId, revision.ContentKey, 1, 0))).Package!;
+        var package = await PrepareAsync(component.Revisions[1]);
+        var assets = new Dictionary<Guid, byte[]>();
+        foreach (var asset in package.Assets)
+        {
+            using var buffer = new MemoryStream();
+            await packages.DownloadAssetAsync(context, package, asset, buffer);
+            assets[asset.AssetId] = buffer.ToArray();
+        }
+        var verified = await new TorlaVo.KiCad.LibraryPackageStore(Path.Combine(_root, "packages")).SaveAsync(package, assets);
+        Assert.Equal(409, (await Assert.ThrowsAsync<PluginException>(() => packages.SubmitPrepareAsync(context,
+            packages.Prepare(context, component.ComponentId, component.Revisions[1].RevisionId, component.Revisions[1].ContentKey, 2, 0)))).StatusCode);
+
+        var project = Directory.CreateDirectory(Path.Combine(_root, "receiving")).FullName;
+        File.WriteAllText(Path.Combine(project, "r.kicad_pro"), "{}");
+        File.WriteAllText(Path.Combine(project, "r.kicad_sch"), "(kicad_sch (version 20231120))");
+        var editor = new KicadSessionContext("editor-1", EditorKind.Schematic, "10.0.4", Path.Combine(project, "r.kicad_pro"), Path.Combine(project, "r.kicad_sch"), [], false);
+        var installer = new ProjectLibraryInstaller(Path.Combine(_root, "recovery"));
+        var plan = await installer.PrepareAsync(verified, project, await ProjectLibraryInstaller.CaptureExpectedStateAsync(project), Files.Hash(_url));
+        await using (var lease = await LibraryInstallationLease.AcquireAsync(editor, _ => Task.FromResult(editor), _ => Task.FromResult<IReadOnlyList<string>>([]), Path.Combine(_root, "locks")))
+            await installer.InstallAsync(plan, lease);
+        Assert.Contains("(name \"TorlaVo_NE555P_r2\")", File.ReadAllText(Path.Combine(project, "sym-lib-table")));
+        Assert.Contains("TorlaVo_NE555P_r2.pretty", File.ReadAllText(Path.Combine(project, "fp-lib-table")));
+        Assert.True(File.Exists(Path.Combine(project, "torlavo-library", "TorlaVo_NE555P_r2.pretty", "DIP-8_W7.62mm.kicad_mod")));
+        var copied = await packages.AuthorizeCopyAsync(context, verified.Package, 1, 0);
+        Assert.True(copied.Decision.IsAllowed);
+        Assert.Contains("(lib_id \"TorlaVo_NE555P_r2:NE555P\")", LibraryPackageClipboard.CreateSchematicText(verified, 1));
+
+        // The stand-in serves the bytes on its disk: a changed footprint no longer has its declared SHA-256.
+        var other = await PrepareAsync(component.Revisions[0]);
+        var footprint = other.Assets.Single(a => a.Role == "footprint");
+        var stored = Directory.GetFiles(Path.Combine(_root, "data", "library", "materializations", other.MaterializationId.ToString("N")), footprint.AssetId.ToString("N")).Single();
+        File.WriteAllBytes(stored, File.ReadAllBytes(stored).Reverse().ToArray());
+        var refused = await Assert.ThrowsAsync<PluginException>(() => packages.DownloadAssetAsync(context, other, footprint, new MemoryStream()));
+        Assert.Equal("integrity_failure", refused.ErrorCode);
+    }
+
+    [Fact]
+    public async Task An_offline_placement_receipt_is_signed_by_the_stand_in_key_and_verified_by_the_program()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var component = (await new LibraryCatalogClient(_transport).SearchAsync(context, "10k")).Results.Single();
+        var packages = new LibraryPackageClient(_transport);
+        var revision = component.Revisions[0];
+        var package = (await packages.SubmitPrepareAsync(context, packages.Prepare(context, component.ComponentId, revision.RevisionId, revision.ContentKey, 1, 0))).Package!;
+        var versions = new LibraryPolicyVersions(1, 0);
+        var (verifier, receipt) = await new LibraryOfflineAuthorizationClient(_transport).IssueAsync(context, package, versions);
+        var session = new LibraryOfflineAuthorizationSession();
+        session.RememberAuthenticatedResponse(verifier, receipt, context, package, versions);
+        Assert.Equal(LibraryPolicyOperation.CopyForPlacement, session.Require(context, package, versions).Decision.Operation);
+        Assert.Throws<PluginException>(() => verifier.Verify(receipt with { Payload = receipt.Payload[..^2] + "AA" }, context, package, versions, DateTimeOffset.UtcNow));
+        Assert.Throws<PluginException>(() => verifier.Verify(receipt, context, package, versions, DateTimeOffset.UtcNow.AddDays(8)));
+    }
+
     private static T Find<T>(Window window, string name) where T : Control =>
         window.GetLogicalDescendants().OfType<T>().First(control => control.Name == name);
 }
