@@ -37,6 +37,7 @@ public static partial class Library
         MapPublicSources(app);
         MapWhereUsed(app);
         MapPackages(app);
+        MapFootprintSelection(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new
@@ -57,7 +58,7 @@ public static partial class Library
 
         app.MapGet("/v1/library/components/{componentId:guid}/revisions/{revisionId:guid}", (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Find(data, componentId, revisionId) is not ({ } component, { } revision) ? Missing()
-                : Results.Json(RevisionDetail(component, revision, scope))));
+                : Results.Json(RevisionDetail(data, component, revision, scope))));
 
         // Which detail features this stand-in serves: v2 detail and v1 presentation reads.
         app.MapGet("/v1/library/catalog-capabilities", (HttpContext context, CloudData data) => Scoped(context, data, _ => Results.Json(new
@@ -70,7 +71,7 @@ public static partial class Library
 
         app.MapGet("/v2/library/components/{componentId:guid}/revisions/{revisionId:guid}/detail", (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Find(data, componentId, revisionId) is not ({ } component, { } revision) ? Missing()
-                : Results.Json(new { schemaVersion = 2, revision = RevisionDetail(component, revision, scope), metadata = (object?)null })));
+                : Results.Json(new { schemaVersion = 2, revision = RevisionDetail(data, component, revision, scope), metadata = (object?)null })));
 
         // No CAD presentation is prepared by this stand-in: the revision answers notPrepared.
         app.MapGet("/v1/library/components/{componentId:guid}/revisions/{revisionId:guid}/presentation", (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
@@ -122,14 +123,14 @@ public static partial class Library
         revisions = c.Revisions.Select(r => new { revisionId = r.RevisionId, label = r.Label, contentKey = r.ContentKey, cadReadiness = "ready" })
     };
 
-    private static object RevisionDetail(StoredComponent c, StoredRevision r, Scope scope) => new
+    private static object RevisionDetail(CloudData data, StoredComponent c, StoredRevision r, Scope scope) => new
     {
         schemaVersion = 1,
         component = Summary(c, scope),
         revision = new { revisionId = r.RevisionId, label = r.Label, contentKey = r.ContentKey, cadReadiness = "ready" },
         sourceDigest = Sha256(c.ComponentId + "/" + r.Label),
         licenseId = c.LicenseId, licenseUrl = c.LicenseUrl, attribution = c.Attribution, requiresAttribution = true, isShareAlike = true,
-        organizationReview = (object?)null, lifecycleStatus = "active", assets = Array.Empty<object>()
+        organizationReview = (object?)null, lifecycleStatus = "active", assets = SourceAssets(data, c, r)
     };
 
     private static (StoredComponent, StoredRevision)? Find(CloudData data, Guid componentId, Guid revisionId) =>

@@ -39,7 +39,7 @@ public static partial class Library
                     : Preparation("pending", Decision(component, revision, "preparePlacement", scope), null)));
 
         // Prepares (once) the revision's package under the policy versions the program last read.
-        app.MapPost(RevisionRoute + "/prepare", async (Guid componentId, Guid revisionId, HttpContext context, CloudData data, IConfiguration configuration) =>
+        app.MapPost(RevisionRoute + "/prepare", async (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
         {
             var body = await Body(context);
             return Scoped(context, data, scope =>
@@ -47,7 +47,7 @@ public static partial class Library
                 if (Find(data, componentId, revisionId) is not ({ } component, { } revision)) return Missing();
                 if (body is not { } sent) return Account.Error(400, "invalid_request", "The body is not JSON.");
                 if (VersionConflict(sent, scope) is { } conflict) return conflict;
-                var package = Package(data, revision.RevisionId) ?? Materialize(data, configuration, component, revision);
+                var package = Package(data, revision.RevisionId) ?? Materialize(data, component, revision);
                 return package is null ? Account.Error(422, "cad_unavailable", "The component's KiCad symbol or footprint is not installed on this server.")
                     : Preparation("ready", Decision(component, revision, "preparePlacement", scope), package);
             });
@@ -171,12 +171,11 @@ public static partial class Library
     /// under torlavo-library/ with an alias of its own, the manifest naming both, and the
     /// clipboard metadata read from the symbol's units, pins and fields.
     /// </summary>
-    private static StoredPackage? Materialize(CloudData data, IConfiguration configuration, StoredComponent component, StoredRevision revision)
+    private static StoredPackage? Materialize(CloudData data, StoredComponent component, StoredRevision revision)
     {
-        if (!CadSources.TryGetValue(component.ManufacturerPartNumber, out var source)) return null;
-        var root = configuration["kicad-library"] ?? "/usr/share/kicad";
-        var symbolPath = Path.Combine(root, "symbols", source.SymbolLibrary + ".kicad_sym");
-        var footprintPath = Path.Combine(root, "footprints", source.FootprintLibrary + ".pretty", source.Footprint + ".kicad_mod");
+        if (Source(data, component, revision) is not { } source) return null;
+        var symbolPath = Path.Combine(data.KicadLibrary, "symbols", source.SymbolLibrary + ".kicad_sym");
+        var footprintPath = Path.Combine(data.KicadLibrary, "footprints", source.FootprintLibrary + ".pretty", source.Footprint + ".kicad_mod");
         if (!File.Exists(symbolPath) || !File.Exists(footprintPath) || SymbolLibrary(symbolPath, source.Symbol) is not { } symbolText) return null;
         var alias = "TorlaVo_" + Regex.Replace(component.ManufacturerPartNumber, "[^A-Za-z0-9]", "_") + "_" + revision.Label;
         var symbolLibraryPath = $"torlavo-library/{alias}.kicad_sym";

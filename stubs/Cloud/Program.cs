@@ -25,7 +25,10 @@ public static class CloudServer
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var data = Path.GetFullPath(builder.Configuration["data"] ?? Path.Combine(Environment.CurrentDirectory, "cloud-data"));
         Directory.CreateDirectory(data);
-        var store = new CloudData(data, builder.Configuration["releases"] is { Length: > 0 } releases ? Path.GetFullPath(releases) : Path.Combine(data, "releases"));
+        var store = new CloudData(data, builder.Configuration["releases"] is { Length: > 0 } releases ? Path.GetFullPath(releases) : Path.Combine(data, "releases"))
+        {
+            KicadLibrary = builder.Configuration["kicad-library"] ?? "/usr/share/kicad"
+        };
         builder.Services.AddSingleton(store);
         if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("https://127.0.0.1:7443");
         if (builder.Configuration["certificate"] is { Length: > 0 } certificate)
@@ -56,5 +59,7 @@ public sealed class CloudData(string root, string releases)
     public string Root { get; } = root;
     public string Releases { get; } = releases;
     public string GitRoot => Path.Combine(Root, "git");
+    /// <summary>Where Debian's kicad-symbols and kicad-footprints are installed (--kicad-library).</summary>
+    public string KicadLibrary { get; init; } = "/usr/share/kicad";
     public object Gate { get; } = new();
 }

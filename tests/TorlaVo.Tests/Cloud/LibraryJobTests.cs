@@ -222,6 +222,28 @@ public sealed class LibraryJobTests : IAsyncLifetime
         Assert.Throws<PluginException>(() => verifier.Verify(receipt, context, package, versions, DateTimeOffset.UtcNow.AddDays(8)));
     }
 
+    [Fact]
+    public async Task A_chosen_footprint_appends_a_revision_whose_package_carries_it()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var catalogue = new LibraryCatalogClient(_transport);
+        var timer = (await catalogue.SearchAsync(context, "NE555")).Results.Single();
+        var resistor = (await catalogue.SearchAsync(context, "10k")).Results.Single();
+        var footprints = new LibraryFootprintSelectionClient(_transport);
+        var options = await footprints.GetOptionsAsync(context, timer.ComponentId, timer.Revisions[0].RevisionId);
+        var source = await catalogue.GetRevisionAsync(context, resistor.ComponentId, resistor.Revisions[0].RevisionId);
+        var asset = source.Assets.Single(a => a.Path.EndsWith(".kicad_mod", StringComparison.Ordinal));
+        var command = footprints.Prepare(context, options, resistor.ComponentId, resistor.Revisions[0].RevisionId, asset.AssetId, LibraryCadSelectionTarget.Personal, "SMD build");
+        Assert.Equal(options.ComponentVersion + 1, (await footprints.SubmitAsync(context, command)).ComponentVersion);
+        await Assert.ThrowsAsync<PluginException>(() => footprints.SubmitAsync(context, command));
+
+        var appended = (await catalogue.SearchAsync(context, "NE555")).Results.Single().Revisions.Last();
+        Assert.Equal("r3", appended.Label);
+        var packages = new LibraryPackageClient(_transport);
+        var package = (await packages.SubmitPrepareAsync(context, packages.Prepare(context, timer.ComponentId, appended.RevisionId, appended.ContentKey, 1, 0))).Package!;
+        Assert.Contains(package.Assets, a => a.ProjectRelativePath.EndsWith("/R_0805_2012Metric.kicad_mod", StringComparison.Ordinal));
+    }
+
     private static T Find<T>(Window window, string name) where T : Control =>
         window.GetLogicalDescendants().OfType<T>().First(control => control.Name == name);
 }
