@@ -8,3 +8,10 @@ namespace TorlaVo.Specification.Definitions { }
 namespace TorlaVo.AI.Exceptions { }
 namespace TorlaVo.AI.Services.Project { }
 namespace TorlaVo.Core.Services { }
+// Imported by Ir/Placement files (SupportClusterPlacementAdmission, ...PublicationPlanner,
+// ...SequencePreparation, ...ArtifactReader), which use nothing from them.
+namespace TorlaVo.AI.Design.Artifacts { }
+namespace TorlaVo.AI.Design.Changes { }
+namespace TorlaVo.AI.Ir.Analysis { }
+namespace TorlaVo.Core.Design.Validation { }
+namespace TorlaVo.Simulation.Placement { }

@@ -31,7 +31,13 @@ public static class BoardOutlineService
             diagnostics.Add(new("no_edge_cuts", "The board has no Edge.Cuts outline.", true));
             return new BoardOutlineAnalysis(false, contours, diagnostics);
         }
+        return AnalyzeContours(shapes, diagnostics);
+    }
 
+    /// <summary>Chains the given drawings into closed contours (see <see cref="AnalyzeBoardOutline"/>).</summary>
+    internal static BoardOutlineAnalysis AnalyzeContours(IReadOnlyList<Shape> shapes, List<BoardOutlineDiagnostic> diagnostics)
+    {
+        var contours = new Paths64();
         var open = new List<List<Vector2L>>();
         foreach (var shape in shapes)
         {

@@ -130,7 +130,7 @@ internal static class SupportClusterPlacementAdmission
             currentRoot.PhysicalDesignPlan.BoardSetup.Id,
             body.PlanId,
             input.SearchPolicy!);
-        if (replayed.Outcome != SupportClusterPlacementPlanIssuanceOutcome.Valid)
+        if (replayed.Outcome != SupportClusterPlacementPlanIssuanceOutcome.Issued)
         {
             return SupportClusterPlacementAdmissionResult.Indeterminate(
                 [.. replayed.IssueCodes.Select(code => IssuerIssuePrefix + code)
@@ -477,7 +477,7 @@ internal static class SupportClusterPlacementAdmission
         // must equal the hash of the current physical plan. The change set therefore applies only
         // to the physical state it was built against.
         if (model.ApprovedPlan.Id != body.PlanId
-            || model.ChangeSet.BaseDesignRevisionHash != sourceRevision
+            || model.ChangeSet.BaseRevisionHash != sourceRevision
             || !CanonicalEquals(payload.Plan, model.ApprovedPlan)
             || !CanonicalEquals(payload.PlanInput, model.PlanInput)
             || payload.PlanCreation.ExpectedDerivedId != body.PlanId.Value
@@ -487,11 +487,11 @@ internal static class SupportClusterPlacementAdmission
             || !operation.TargetIds.ToHashSet().SetEquals(expectedTargets)
             || !model.ChangeSet.DeclaredImpactSet.DesignObjectIds.ToHashSet().SetEquals(operation.TargetIds)
             || model.ChangeSet.DeclaredImpactSet.ArtifactKinds.Count != 0
-            || model.ChangeSet.DeclaredImpactSet.DomainArtifactIds.Count != 0
+            || model.ChangeSet.DeclaredImpactSet.DomainArtifactRefIds.Count != 0
             || model.ChangeSet.DeclaredImpactSet.PolicySelectors.Count != 0
             || operation.Preconditions.Count != 1
             || operation.Preconditions[0].Kind != "physical-hash-equals"
-            || operation.Preconditions[0].ExpectedStateHash != payload.BasePhysicalHash)
+            || operation.Preconditions[0].StateHash != payload.BasePhysicalHash)
         {
             issues.Add(IssueModelChangeSetInvalid);
         }
@@ -594,7 +594,7 @@ internal static class SupportClusterPlacementAdmission
             [
                 new DesignPrecondition(
                     "physical-hash-equals",
-                    expectedStateHash: basePhysicalHash)
+                    StateHash: basePhysicalHash)
             ]);
         // The change set is sealed before preflight. Preflight and ValidateModel both expect a
         // hashed, executable set.
@@ -702,7 +702,7 @@ internal static class SupportClusterPlacementAdmission
         // user or foreign placements.
         if (affectedResults.Length != 1
             || affectedResults[0].PartId != planned.Constraint.AnchorPartId
-            || affectedResults[0].IsUserLocked != false
+            || affectedResults[0].IsLocked != false
             || !string.Equals(affectedResults[0].Side, planned.Constraint.Side, StringComparison.Ordinal)
             || !string.Equals(affectedResults[0].Orientation, "orthogonal", StringComparison.Ordinal)
             || !approvedPlan.AffectedPartIds.Contains(planned.Constraint.AnchorPartId))
@@ -834,7 +834,7 @@ internal static class SupportClusterPlacementAdmission
     private static bool ScopeEquals(IdentityCreationScope left, IdentityCreationScope right)
     {
         return string.Equals(left.Kind, right.Kind, StringComparison.Ordinal)
-            && string.Equals(left.CanonicalValue, right.CanonicalValue, StringComparison.Ordinal);
+            && left.PackageId == right.PackageId && left.ParentId == right.ParentId;
     }
 
     /// <summary>

@@ -127,7 +127,7 @@ internal static class SupportClusterPlacementPlanIssuer
                 searchResult,
                 searchResult.IssueCodes);
         }
-        if (searchResult.Outcome != SupportClusterPlacementSearchOutcome.LegalPose)
+        if (searchResult.Outcome != SupportClusterPlacementSearchOutcome.Selected)
         {
             return SupportClusterPlacementPlanIssuanceResult.NotIssued(
                 SupportClusterPlacementPlanIssuanceOutcome.Indeterminate,
@@ -210,7 +210,7 @@ internal static class SupportClusterPlacementPlanIssuer
                 [plannedConstraint]);
             // Errors from building the receipt, the planned constraint, the body or the plan
             // record are all reported as IssueConstructionFailed.
-            SupportClusterPlacementPlanRecord plan = SupportClusterPlacementArtifactFactory.CreatePlan(body);
+            SupportClusterPlacementPlanArtifact plan = SupportClusterPlacementArtifactFactory.CreatePlan(body);
             return SupportClusterPlacementPlanIssuanceResult.Issued(plan, searchResult);
         }
         catch (Exception exception)

@@ -202,7 +202,7 @@ internal static class SupportClusterPlacementPublicationPlanner
         }
 
         if (readBack.Outcome !=
-            SupportClusterPlacementReadBackOutcome.Verified)
+            SupportClusterPlacementReadBackOutcome.Matched)
         {
             return SupportClusterPlacementPublicationResult.Indeterminate(
                 readBack.IssueCodes.Select(

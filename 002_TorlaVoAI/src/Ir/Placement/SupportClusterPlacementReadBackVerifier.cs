@@ -238,7 +238,7 @@ internal static class SupportClusterPlacementReadBackVerifier
             SupportClusterPlacementAdmissionModel admission = input.Admission;
             SupportClusterPlacementRevisionBuildResult rebuilt =
                 SupportClusterPlacementRevisionBuilder.Build(admission);
-            if (rebuilt.Outcome != SupportClusterPlacementRevisionBuildOutcome.Success)
+            if (rebuilt.Outcome != SupportClusterPlacementRevisionBuildOutcome.Built)
             {
                 return false;
             }
@@ -564,7 +564,7 @@ internal static class SupportClusterPlacementReadBackVerifier
                 .ToDictionary(
                     static pair => pair.Key,
                     static pair => pair.Value!);
-            SupportClusterPlacementMetricEvidence metrics =
+            SupportClusterPlacementMetrics metrics =
                 SupportClusterPlacementMetricCalculator.Compute(planned.Constraint, complete);
             if (metrics != planned.SelectionReceipt.SelectedMetrics)
             {
@@ -695,17 +695,17 @@ internal static class SupportClusterPlacementReadBackVerifier
         code switch
         {
             BoardPlacementLegalityCode.InvalidSide => LegalityPrefix + "invalid-side",
-            BoardPlacementLegalityCode.NotOrthogonalQuadrant => LegalityPrefix + "invalid-orientation",
-            BoardPlacementLegalityCode.MissingOutline => LegalityPrefix + "invalid-outline",
+            BoardPlacementLegalityCode.InvalidOrientation => LegalityPrefix + "invalid-orientation",
+            BoardPlacementLegalityCode.InvalidOutline => LegalityPrefix + "invalid-outline",
             BoardPlacementLegalityCode.InvalidOverhangAllowance =>
                 LegalityPrefix + "invalid-overhang-allowance",
-            BoardPlacementLegalityCode.MissingAuthorizedEnvelope => LegalityPrefix + "missing-envelope",
-            BoardPlacementLegalityCode.AuthorizedEnvelopeOutsideBoard =>
+            BoardPlacementLegalityCode.MissingEnvelope => LegalityPrefix + "missing-envelope",
+            BoardPlacementLegalityCode.OutsideBoardMaterial =>
                 LegalityPrefix + "outside-board-material",
             BoardPlacementLegalityCode.UnauthorizedOverhang => LegalityPrefix + "unauthorized-overhang",
-            BoardPlacementLegalityCode.PadOutsideBoard => LegalityPrefix + "pad-outside-board-material",
-            BoardPlacementLegalityCode.SiblingEnvelopeOverlap => LegalityPrefix + "occupied-envelope",
-            BoardPlacementLegalityCode.CopperKeepoutOverlap => LegalityPrefix + "keepout",
+            BoardPlacementLegalityCode.PadOutsideBoardMaterial => LegalityPrefix + "pad-outside-board-material",
+            BoardPlacementLegalityCode.OccupiedEnvelope => LegalityPrefix + "occupied-envelope",
+            BoardPlacementLegalityCode.Keepout => LegalityPrefix + "keepout",
             _ => LegalityPrefix + "unknown"
         };
 

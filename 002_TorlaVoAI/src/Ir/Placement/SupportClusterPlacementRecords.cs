@@ -115,11 +115,11 @@ internal sealed record QualifiedSupportClusterInputAssemblyIssue(
 internal sealed record SupportClusterConstraint
 {
     [JsonConstructor]
-    public SupportClusterConstraint(DesignConstraintId id, string applicability, string strength, string kind,
+    public SupportClusterConstraint(DesignConstraintId constraintId, string applicability, string strength, string kind,
         DesignPartId anchorPartId, string side, IReadOnlyList<SupportClusterParticipant> participants,
         DesignNetId returnNetId, DesignRailId? returnRailId)
     {
-        if (!id.IsKnown) throw new ArgumentException("Constraint ID must be known.", nameof(id));
+        if (!constraintId.IsKnown) throw new ArgumentException("Constraint ID must be known.", nameof(constraintId));
         if (!SupportClusterPlacementV1.IsKnownKind(kind)) throw new ArgumentException("Unknown support-cluster kind.", nameof(kind));
         if (!SupportClusterPlacementV1.IsKnownSide(side)) throw new ArgumentException("Side must be front or back.", nameof(side));
         if (!returnNetId.IsKnown) throw new ArgumentException("Return net must be known.", nameof(returnNetId));
@@ -136,7 +136,7 @@ internal sealed record SupportClusterConstraint
             : members.Count(r => r == SupportClusterPlacementV1.ParticipantRoleCrystal) == 1
               && members.All(r => r is SupportClusterPlacementV1.ParticipantRoleCrystal or SupportClusterPlacementV1.ParticipantRoleLoadCapacitor);
         if (!complete) throw new ArgumentException("The participants do not form a complete " + kind + " cluster.", nameof(participants));
-        Id = id;
+        ConstraintId = constraintId;
         Applicability = SupportClusterContractGuards.RequireText(applicability, nameof(applicability));
         Strength = SupportClusterContractGuards.RequireText(strength, nameof(strength));
         Kind = kind;
@@ -146,7 +146,7 @@ internal sealed record SupportClusterConstraint
         ReturnRailId = returnRailId;
     }
 
-    public DesignConstraintId Id { get; }
+    public DesignConstraintId ConstraintId { get; }
     public string Applicability { get; }
     public string Strength { get; }
     public string Kind { get; }
@@ -166,11 +166,9 @@ internal sealed record SupportClusterPlacementSearchPolicy
 {
     [JsonConstructor]
     public SupportClusterPlacementSearchPolicy(string policyId, int policyVersion, long gridStepNm, int ringCount,
-        IReadOnlyList<double> rotationDegrees, long maximumCandidateCount)
+        IReadOnlyList<int> rotationDegrees, long maximumCandidateCount)
     {
         ArgumentNullException.ThrowIfNull(rotationDegrees);
-        if (rotationDegrees.Any(rotation => !double.IsFinite(rotation)))
-            throw new ArgumentException("Rotations must be finite.", nameof(rotationDegrees));
         PolicyId = SupportClusterContractGuards.RequireText(policyId, nameof(policyId));
         PolicyVersion = policyVersion;
         GridStepNm = gridStepNm;
@@ -183,7 +181,7 @@ internal sealed record SupportClusterPlacementSearchPolicy
     public int PolicyVersion { get; }
     public long GridStepNm { get; }
     public int RingCount { get; }
-    public IReadOnlyList<double> RotationDegrees { get; }
+    public IReadOnlyList<int> RotationDegrees { get; }
     public long MaximumCandidateCount { get; }
 }
 

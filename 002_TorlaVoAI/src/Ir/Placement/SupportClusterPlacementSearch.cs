@@ -286,7 +286,7 @@ internal static class SupportClusterPlacementSearch
         var measured = footprint.Clone();
         measured.Reference = footprint.Reference;
         if (measured.Side != targetSide) new FlipFootprintCommand(measured).Execute();
-        var layer = targetSide == BoardSide.Front ? LayerId.CourtyardFront : LayerId.CourtyardBack;
+        var layer = targetSide == BoardSide.Front ? LayerId.FCrtYd : LayerId.BCrtYd;
         if (CourtyardPolygonBuilder.Build(measured, layer).Count == 0) issues.Add(IssueMissingEnvelope);
     }
 

@@ -47,13 +47,10 @@ internal static class SupportClusterPlacementSequenceIdentityFactory
         // The supplied hash is recomputed from the root's canonical JSON rather than trusted, so
         // every key below is tied to this exact revision content; a stale or mismatched hash is
         // rejected before any identifier exists.
-        string physicalRevisionHash =
+        ArtifactHash physicalRevisionHash =
             CanonicalDesignJson.ComputeHash(currentRoot);
 
-        if (!string.Equals(
-                physicalRevisionHash,
-                currentRevisionHash.Value,
-                StringComparison.Ordinal))
+        if (physicalRevisionHash != currentRevisionHash.Value)
         {
             throw new ArgumentException(
                 "Current revision hash must bind the exact supplied source root.",

@@ -232,7 +232,7 @@ internal sealed class SupportClusterPlacementSequenceSession : IDisposable
                 snapshot.Source.CurrentRoot.PhysicalDesignPlan.BoardSetup.Id,
                 identity.PlanId,
                 scheduled.SearchPolicy);
-            if (issuance.Outcome != SupportClusterPlacementPlanIssuanceOutcome.AppliedAccepted)
+            if (issuance.Outcome != SupportClusterPlacementPlanIssuanceOutcome.Issued)
             {
                 // NoLegalPose is reported as its own outcome; every other issuance failure is
                 // Indeterminate.
@@ -281,7 +281,7 @@ internal sealed class SupportClusterPlacementSequenceSession : IDisposable
                 snapshot.Source.ExactBoardBytes.AsMemory(),
                 new QualitySettings { Profile = QualityProfile.BoardGenerated with { } }));
 
-            if (publication.Outcome != SupportClusterPlacementPublicationOutcome.Built)
+            if (publication.Outcome != SupportClusterPlacementPublicationOutcome.Qualified)
             {
                 return NotPrepared(
                     scheduled,

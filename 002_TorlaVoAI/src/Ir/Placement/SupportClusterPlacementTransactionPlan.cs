@@ -2,6 +2,7 @@ using TorlaVo.AI.Design.Transactions;
 using TorlaVo.Core.Design.Artifacts;
 using TorlaVo.Core.Design.Changes;
 using TorlaVo.Core.Design.Contracts;
+using TorlaVo.Core.Design.Physical;
 using TorlaVo.Core.Design.Serialization;
 using TorlaVo.Core.DesignQuality;
 using TorlaVo.Core.IO;
@@ -174,7 +175,7 @@ internal sealed class SupportClusterPlacementTransactionPlan
             _bundle.Admission,
             _bundle.ReadBackInput.ExactSourceBoardBytes.AsMemory(),
             ExactBoardGeneratedSettings()));
-        if (rebuilt.Outcome != SupportClusterPlacementPublicationOutcome.ReadyForTransaction)
+        if (rebuilt.Outcome != SupportClusterPlacementPublicationOutcome.Qualified)
         {
             throw new System.ArgumentException(
                 $"Placement publication bundle cannot be reproduced: {string.Join(';', rebuilt.IssueCodes)}");
@@ -288,7 +289,7 @@ internal sealed class SupportClusterPlacementTransactionPlan
             !CanonicalEquals(candidate.SuccessorRoot, _bundle.SuccessorRoot) ||
             candidate.Files.Length != _bundle.Files.Length ||
             candidate.DqaPrecedence.Outcome != SupportClusterDqaPrecedenceOutcome.Matched ||
-            candidate.ReadBackResult.Outcome != SupportClusterPlacementReadBackOutcome.Verified)
+            candidate.ReadBackResult.Outcome != SupportClusterPlacementReadBackOutcome.Matched)
         {
             throw new System.IO.InvalidDataException("Fresh placement replay does not match the captured qualified bundle.");
         }

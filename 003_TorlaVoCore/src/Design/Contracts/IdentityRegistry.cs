@@ -69,6 +69,17 @@ public sealed record IdentityRegistry : ExtensibleDesignRecord
             SupersessionEdges, ExtensionData);
     }
 
+    /// <summary>
+    /// Retires the identity as <see cref="Remove(StableDesignId)"/> does and records that the
+    /// given identity supersedes it.
+    /// </summary>
+    public IdentityRegistry Remove(StableDesignId id, StableDesignId supersedingId)
+    {
+        var removed = Remove(id);
+        return new IdentityRegistry(SchemaId, SchemaVersion, PackageId, removed.ActiveBindings, removed.Tombstones,
+            [.. SupersessionEdges, new IdentitySupersessionEdge(id, supersedingId)], ExtensionData);
+    }
+
     /// <summary>True when the id is active or tombstoned.</summary>
     public bool IsOccupied(StableDesignId id) =>
         ActiveBindings.Any(binding => binding.Id == id) || Tombstones.Any(tombstone => tombstone.Binding.Id == id);
