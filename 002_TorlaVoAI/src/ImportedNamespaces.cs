@@ -15,3 +15,5 @@ namespace TorlaVo.AI.Design.Changes { }
 namespace TorlaVo.AI.Ir.Analysis { }
 namespace TorlaVo.Core.Design.Validation { }
 namespace TorlaVo.Simulation.Placement { }
+// Imported by Specialists/SpecialistEvalCorpus.cs, which uses nothing from it.
+namespace TorlaVo.AI.Specialists.Testing { }
