@@ -18,7 +18,7 @@ public sealed class Pad : LayeredBoardItem
     public int NetCode { get; set; }
     public bool IsLocked { get; set; }
     /// <summary>The layer names exactly as the file listed them (wildcards such as "*.Cu" kept).</summary>
-    public List<string> OriginalLayerStrings { get; } = [];
+    public List<string> OriginalLayerStrings { get; private set; } = [];
 
     // Set when the mask/paste value came from the footprint rather than the pad itself.
     public bool FrontSolderMaskMarginInherited { get; set; }
@@ -32,8 +32,8 @@ public sealed class Pad : LayeredBoardItem
     {
         var copy = (Pad)MemberwiseClone();
         copy.Padstack = Padstack.Clone();
-        copy.OriginalLayerStrings.Clear();
-        copy.OriginalLayerStrings.AddRange(OriginalLayerStrings);
+        // A list of its own: the memberwise copy shares the original's, which clearing would wipe.
+        copy.OriginalLayerStrings = [.. OriginalLayerStrings];
         return copy;
     }
 }
