@@ -25,4 +25,26 @@ public static class EffectiveGeometryService
             new Vector2L(corners.Min(c => c.X), corners.Min(c => c.Y)),
             new Vector2L(corners.Max(c => c.X), corners.Max(c => c.Y)));
     }
+
+    /// <summary>
+    /// The region within <paramref name="clearance"/> of the pad's copper on
+    /// <paramref name="layer"/> with the pad at <paramref name="position"/>, as closed paths: the
+    /// turned copper box grown by the clearance plus <paramref name="maxError"/>, a superset of
+    /// the true clearance shape. Empty when the pad has no copper on the layer.
+    /// </summary>
+    public static IReadOnlyList<IReadOnlyList<Vector2L>> BuildPadClearanceShapes(
+        Pad pad, Footprint footprint, Vector2L position, long clearance, LayerId layer, long maxError)
+    {
+        var shape = pad.Padstack.Layers.Contains(layer) ? pad.Padstack.GetCopperProps(layer)?.Shape : null;
+        if (shape is null) return [];
+        var angle = footprint.Orientation.Degrees + pad.Orientation.Degrees;
+        var (hx, hy) = (shape.Size.X / 2, shape.Size.Y / 2);
+        var corners = new[] { new Vector2L(-hx, -hy), new Vector2L(hx, -hy), new Vector2L(hx, hy), new Vector2L(-hx, hy) }
+            .Select(c => position + Vector2L.Rotate(c + shape.Offset, angle)).ToList();
+        // Rounding of the turned corners is covered by the extra maxError (at least 1 nm).
+        var grow = clearance + Math.Max(1, maxError);
+        var (minX, minY) = (corners.Min(c => c.X) - grow, corners.Min(c => c.Y) - grow);
+        var (maxX, maxY) = (corners.Max(c => c.X) + grow, corners.Max(c => c.Y) + grow);
+        return [new[] { new Vector2L(minX, minY), new Vector2L(maxX, minY), new Vector2L(maxX, maxY), new Vector2L(minX, maxY) }];
+    }
 }

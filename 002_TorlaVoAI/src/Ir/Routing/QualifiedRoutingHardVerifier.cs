@@ -83,7 +83,7 @@ internal static class QualifiedRoutingHardVerifier
                 !string.Equals(generation.RouterVersion, problem.RouterVersion, StringComparison.Ordinal))
             {
                 preflightIssues.Add(GlobalIssue(
-                    QualifiedRoutingVerificationIssueCode.GenerationContractViolation,
+                    QualifiedRoutingVerificationIssueCode.GenerationProblemHashMismatch,
                     problem.RoutingIntentId.ToString(),
                     "The generation router identity does not match the compiled routing problem."));
             }
@@ -94,7 +94,7 @@ internal static class QualifiedRoutingHardVerifier
                 generation.Attempts.Count != generation.Profile.AttemptedGeneratorIds.Count)
             {
                 preflightIssues.Add(GlobalIssue(
-                    QualifiedRoutingVerificationIssueCode.GenerationContractViolation,
+                    QualifiedRoutingVerificationIssueCode.GenerationCandidateCensusMismatch,
                     problem.RoutingIntentId.ToString(),
                     "The generation batch is not a complete fixed-profile candidate census."));
             }
@@ -147,7 +147,7 @@ internal static class QualifiedRoutingHardVerifier
             // A boundary exception anywhere discards every partial candidate result in favour of
             // one global undecided result.
             return GlobalIndeterminate(
-                QualifiedRoutingVerificationIssueCode.ToolchainNondeterminism,
+                QualifiedRoutingVerificationIssueCode.VerifierFailure,
                 problem.RoutingIntentId.ToString(),
                 "The absolute hard verifier could not seal a complete candidate census.");
         }

@@ -128,7 +128,7 @@ internal static class QualifiedRoutingPlanFinalizer
         catch (Exception exception) when (IsBoundaryException(exception))
         {
             return Indeterminate(
-                QualifiedRoutingPlanFinalizationIssueCode.InvalidSearchLineage,
+                QualifiedRoutingPlanFinalizationIssueCode.SearchLineageInvalid,
                 problem.RoutingIntentId.ToString(),
                 "Routing finalization requires one complete, mutually bound search-stage lineage.");
         }

@@ -41,7 +41,7 @@ internal static class QualifiedRoutingPostGateRanker
                 integrity.Add(Issue(QualifiedRoutingRankingIssueCode.VerificationSourcePcbHashMismatch,
                     problem.SourceBoardArtifact.RelativePath, "The hard-verification batch is bound to a different source PCB."));
             if (verification.GenerationCandidateSetHash != generation.CandidateSetHash)
-                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.GenerationVerificationSetMismatch,
+                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.VerificationGenerationCandidateSetHashMismatch,
                     problem.RoutingIntentId.ToString(), "Hard verification is bound to a different generated candidate set."));
 
             // Completeness needs the declared count to match the list, one attempt for each
@@ -51,7 +51,7 @@ internal static class QualifiedRoutingPostGateRanker
                 !string.Equals(generation.RouterId, problem.RouterId, System.StringComparison.Ordinal) ||
                 !string.Equals(generation.RouterVersion, problem.RouterVersion, System.StringComparison.Ordinal))
             {
-                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.IncompleteGeneration,
+                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.GenerationCandidateCensusMismatch,
                     problem.RoutingIntentId.ToString(), "Ranking requires the complete fixed-profile generation census."));
             }
             // The pass, fail and indeterminate counts must sum to the candidate count. The
@@ -62,7 +62,7 @@ internal static class QualifiedRoutingPostGateRanker
                 !string.Equals(verification.VerifierId, "torlavo.routing.absolute-hard-verifier", System.StringComparison.Ordinal) ||
                 !string.Equals(verification.VerifierVersion, "v1", System.StringComparison.Ordinal))
             {
-                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.IncompleteVerification,
+                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.VerificationCandidateCensusMismatch,
                     problem.RoutingIntentId.ToString(), "Ranking requires the complete fixed absolute-verifier census."));
             }
 
@@ -72,7 +72,7 @@ internal static class QualifiedRoutingPostGateRanker
             // generation order. The same pairs in a different order still count as incomplete
             // verification.
             if (!generatedIds.SequenceEqual(verifiedIds))
-                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.IncompleteVerification,
+                integrity.Add(Issue(QualifiedRoutingRankingIssueCode.VerificationCandidateCensusMismatch,
                     problem.RoutingIntentId.ToString(), "Generated and hard-verified candidate identities do not form the same exact set."));
 
             // All integrity problems are collected before returning, so the caller sees every
@@ -94,7 +94,7 @@ internal static class QualifiedRoutingPostGateRanker
                 var issueCodes = candidateVerification.Checks.SelectMany(static value => value.Issues)
                     .Select(static value => value.Code).Distinct().Order().ToArray();
                 QualifiedRoutingRankMetrics? metrics = null;
-                if (candidateVerification.Disposition == QualifiedRoutingVerificationDisposition.Pass &&
+                if (candidateVerification.Disposition == QualifiedRoutingHardDisposition.Pass &&
                     !TryBuildMetrics(candidate, candidateVerification, out metrics))
                 {
                     // One hard-pass candidate without usable evidence makes the whole batch
@@ -126,7 +126,7 @@ internal static class QualifiedRoutingPostGateRanker
         metrics = null;
         // Only a candidate whose every individual check passed gets metrics. Any other check
         // disposition makes the ranker report a failure for a hard-pass candidate.
-        if (verification.Checks.Any(static value => value.Disposition != QualifiedRoutingVerificationDisposition.Pass))
+        if (verification.Checks.Any(static value => value.Disposition != QualifiedRoutingHardDisposition.Pass))
             return false;
 
         // Exactly one aggregate route-length measurement is expected, with no subject and an exact

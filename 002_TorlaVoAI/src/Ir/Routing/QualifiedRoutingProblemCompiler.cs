@@ -49,7 +49,7 @@ internal static class QualifiedRoutingProblemCompiler
         var root = input.CurrentRoot;
         if (!root.LogicalDesignGraph.IsSupportedForQualification ||
             !root.PhysicalDesignPlan.IsSupportedForQualification)
-            findings.Add(QualifiedRoutingCompilationIssueCode.ContractUnsupported, root.PackageId.ToString(),
+            findings.Add(QualifiedRoutingCompilationIssueCode.SourceRootUnsupported, root.PackageId.ToString(),
                 "The source revision uses logical or physical contracts outside the qualified v1 surface.");
 
         var constraintSupport = root.ConstraintSet.AssessSupport();
@@ -72,14 +72,14 @@ internal static class QualifiedRoutingProblemCompiler
         }
         if (requestedMatches.Length != 1)
         {
-            findings.Add(QualifiedRoutingCompilationIssueCode.RoutingIntentDuplicate, input.RequestedRoutingIntentId.ToString(),
+            findings.Add(QualifiedRoutingCompilationIssueCode.RoutingIntentAmbiguous, input.RequestedRoutingIntentId.ToString(),
                 "The requested routing intent is not unique in the current revision.");
             return findings.Rejected();
         }
 
         var intent = requestedMatches[0];
         if (root.PhysicalDesignPlan.ApprovedRoutingPlan is not null)
-            findings.Add(QualifiedRoutingCompilationIssueCode.ExistingRoutingPlanUnsupported,
+            findings.Add(QualifiedRoutingCompilationIssueCode.ExistingApprovedRoutingPlan,
                 root.PhysicalDesignPlan.ApprovedRoutingPlan.Id.ToString(),
                 "The initial compiler will not replace an already approved routing plan.");
         ValidateIntentFrontier(intent, findings);
@@ -143,7 +143,7 @@ internal static class QualifiedRoutingProblemCompiler
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
         {
-            findings.Add(QualifiedRoutingCompilationIssueCode.CompilationContractViolation, root.PackageId.ToString(),
+            findings.Add(QualifiedRoutingCompilationIssueCode.SourceRootUnsupported, root.PackageId.ToString(),
                 "The compiled values did not close under the immutable routing-problem contract.");
             return findings.Rejected();
         }
@@ -180,7 +180,7 @@ internal static class QualifiedRoutingProblemCompiler
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or FormatException or OverflowException)
         {
-            findings.Add(QualifiedRoutingCompilationIssueCode.CompilationContractViolation, input.CurrentRoot.PackageId.ToString(),
+            findings.Add(QualifiedRoutingCompilationIssueCode.SourceRootInvalid, input.CurrentRoot.PackageId.ToString(),
                 "The current root and its complete genesis-rooted history are not a valid revision chain.");
             return false;
         }
@@ -189,7 +189,7 @@ internal static class QualifiedRoutingProblemCompiler
         // always bound to a concrete revision.
         if (!input.ExpectedCurrentRevisionHash.IsKnown || computedHash != input.ExpectedCurrentRevisionHash)
         {
-            findings.Add(QualifiedRoutingCompilationIssueCode.RevisionBindingInvalid, input.CurrentRoot.PackageId.ToString(),
+            findings.Add(QualifiedRoutingCompilationIssueCode.SourceRevisionHashMismatch, input.CurrentRoot.PackageId.ToString(),
                 "The expected revision hash does not bind the exact current root and history.");
             return false;
         }
@@ -651,7 +651,7 @@ internal static class QualifiedRoutingProblemCompiler
                 payload.ReferenceId is not null || payload.RelatedIds.Count != 0 || payload.MaxCount is not null ||
                 payload.RequiredState is not null || payload.DefinitionArtifact is null || !CanonicalArtifactEquals(payload.DefinitionArtifact, projectBinding.Artifact))
             {
-                findings.Add(QualifiedRoutingCompilationIssueCode.NetClassScopeUnsupported, constraint.Id.ToString(),
+                findings.Add(QualifiedRoutingCompilationIssueCode.NetClassConstraintUnsupported, constraint.Id.ToString(),
                     "The net-class payload does not use the exact compiler-v1 class-name/project definition shape.");
                 continue;
             }
@@ -663,7 +663,7 @@ internal static class QualifiedRoutingProblemCompiler
             {
                 var bindings = closure.Inputs.Where(value => CanonicalArtifactEquals(value.Artifact, artifact)).ToArray();
                 if (bindings.Length != 1)
-                    findings.Add(QualifiedRoutingCompilationIssueCode.NetClassScopeUnsupported, constraint.Id.ToString(),
+                    findings.Add(QualifiedRoutingCompilationIssueCode.NetClassConstraintUnsupported, constraint.Id.ToString(),
                         "Every net-class definition/provenance artifact must bind one exact routing input.");
                 else sourceInputIds.Add(bindings[0].InputId);
             }
@@ -674,7 +674,7 @@ internal static class QualifiedRoutingProblemCompiler
         // findings and return earlier.
         if (names.Count != 1)
         {
-            findings.Add(QualifiedRoutingCompilationIssueCode.NetClassNameAmbiguous, logicalNet.Id.ToString(),
+            findings.Add(QualifiedRoutingCompilationIssueCode.NetClassConstraintAmbiguous, logicalNet.Id.ToString(),
                 "Applicable net-class constraints name different exact classes.");
             return null;
         }
@@ -862,8 +862,8 @@ internal static class QualifiedRoutingProblemCompiler
             if (minimumOutcome != ProjectMinimumReadOutcome.Complete)
             {
                 findings.Add(minimumOutcome == ProjectMinimumReadOutcome.EdgeClearanceMissing
-                        ? QualifiedRoutingCompilationIssueCode.ProjectMinimumClearanceUnknown
-                        : QualifiedRoutingCompilationIssueCode.ProjectRuleMissing, subject,
+                        ? QualifiedRoutingCompilationIssueCode.EdgeClearanceMissing
+                        : QualifiedRoutingCompilationIssueCode.ProjectShapeUnsupported, subject,
                     minimumOutcome == ProjectMinimumReadOutcome.EdgeClearanceMissing
                         ? "The project lacks an explicit minimum copper-to-board-edge clearance."
                         : "The project lacks the five explicit board-level routing minimums or has invalid rule fields.");

@@ -53,6 +53,8 @@ public sealed record CopperLayerProps
 {
     public ShapeProps Shape { get; set; } = new();
     public ZoneConnection? ZoneConnection { get; set; }
+    /// <summary>Custom copper primitives drawn on this layer of a custom-shaped pad.</summary>
+    public List<Shape> CustomShapes { get; init; } = [];
 }
 
 /// <summary>The shape of a pad on one copper layer; Size and Offset in nm.</summary>
