@@ -3,16 +3,18 @@ using TorlaVo.Core.Geometry;
 namespace TorlaVo.Core.Model.Connectivity;
 
 /// <summary>
-/// Routed length of nets: the sum of their track segments and track arcs (arc length through the
-/// three arc points), in nm.
+/// Routed length of nets: the sum of their track segments (each truncated to whole nm) and track
+/// arcs (arc length through the three arc points, rounded), in nm.
 /// </summary>
 public static class NetLengthCalculator
 {
     public static NetLengthInfo ComputeNetLength(Board board, int netCode)
     {
-        double length = board.Tracks.Where(t => t.NetCode == netCode).Sum(t => t.Start.DistanceTo(t.End))
-            + board.Arcs.Where(a => a.NetCode == netCode).Sum(ArcLength);
-        return new NetLengthInfo(netCode, board.Nets.GetByCode(netCode)?.Name ?? "", (long)Math.Round(length));
+        // Each straight segment counts its length truncated to whole nm (3-4-5 gives 5, a 1x1 nm
+        // diagonal 1), so a route's length is the exact sum its planner computed per segment.
+        long segments = board.Tracks.Where(t => t.NetCode == netCode).Sum(t => (long)t.Start.DistanceTo(t.End));
+        double arcs = board.Arcs.Where(a => a.NetCode == netCode).Sum(ArcLength);
+        return new NetLengthInfo(netCode, board.Nets.GetByCode(netCode)?.Name ?? "", segments + (long)Math.Round(arcs));
     }
 
     /// <summary>The length of every net of the board that has a name (net 0 left out).</summary>
