@@ -157,7 +157,7 @@ public static class LoopEvalRunner
 
         // With a shared ledger, its before/after difference is used as this entry's spend;
         // otherwise the loop's own ledger total is used.
-        var spent = opts.SharedLedger == null ? loop.Ledger.SpentTokens : opts.SharedLedger.SpentTokens - sharedBefore;
+        var spent = opts.SharedLedger == null ? entryLedger.SpentTokens : opts.SharedLedger.SpentTokens - sharedBefore;
         // Parse metrics are read back from the transcript after the run, so they count exactly
         // what the recorder wrote.
         var (calls, parseFailures) = ReadParseMetrics(transcriptPath);

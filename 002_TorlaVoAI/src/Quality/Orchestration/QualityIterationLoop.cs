@@ -59,7 +59,10 @@ public sealed class QualityIterationLoop
             IterationRound? done;
             try
             {
-                done = await RunRoundAsync(round, evidence, rounds, schematicPath, boardPath, ct).ConfigureAwait(false);
+                using (LlmCallContext.Begin(round: round))
+                {
+                    done = await RunRoundAsync(round, evidence, rounds, schematicPath, boardPath, ct).ConfigureAwait(false);
+                }
             }
             catch (LlmBudgetExhaustedException ex)
             {
@@ -92,7 +95,12 @@ public sealed class QualityIterationLoop
     {
         IReadOnlyList<SpecialistFinding> findings = await _specialists.ReviewAsync(before, ct).ConfigureAwait(false);
         List<IterationRound> reverted = [.. history.Where(r => r.Reverted)];
-        RepairAgenda agenda = await _planner.SynthesizeAsync(before, findings, reverted, ct).ConfigureAwait(false);
+        RepairAgenda agenda;
+        using (LlmCallContext.Begin(stage: "planner-synthesize"))
+        {
+            agenda = await _planner.SynthesizeAsync(before, findings, reverted, ct).ConfigureAwait(false);
+        }
+
         if (agenda.Items.Count == 0)
         {
             return null;

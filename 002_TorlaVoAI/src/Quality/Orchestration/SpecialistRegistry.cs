@@ -36,9 +36,14 @@ public sealed class SpecialistRegistry
         foreach ((string id, string lens) in Specialists)
         {
             ct.ThrowIfCancellationRequested();
-            List<RawFinding>? raw = await StrictJson
-                .ParseWithOneRepairAsync<List<RawFinding>>(_sender, BuildPrompt(id, lens, evidence), ct)
-                .ConfigureAwait(false);
+            List<RawFinding>? raw;
+            using (Telemetry.LlmCallContext.Begin(stage: "specialist", specialistId: id))
+            {
+                raw = await StrictJson
+                    .ParseWithOneRepairAsync<List<RawFinding>>(_sender, BuildPrompt(id, lens, evidence), ct)
+                    .ConfigureAwait(false);
+            }
+
             foreach (RawFinding item in raw ?? [])
             {
                 if (string.IsNullOrWhiteSpace(item.Rationale))

@@ -40,7 +40,12 @@ public static class StrictJson
 
             Reply again with ONLY the JSON, exactly in the shape asked above: no prose, no markdown code fences.
             """;
-        string second = await sender(repair, ct).ConfigureAwait(false);
+        string second;
+        using (Telemetry.LlmCallContext.Begin(stage: "json-repair"))
+        {
+            second = await sender(repair, ct).ConfigureAwait(false);
+        }
+
         return TryParse(second, out value, out _) ? value : null;
     }
 
