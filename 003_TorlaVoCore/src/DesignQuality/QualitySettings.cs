@@ -79,4 +79,10 @@ public sealed record QualitySettings
 
     /// <summary>Accepted violations by ID, with the reason they were accepted.</summary>
     public IReadOnlyDictionary<string, string> Waivers { get; init; } = new Dictionary<string, string>(StringComparer.Ordinal);
+
+    /// <summary>The fabrication capability class the run is scored for.</summary>
+    public FabProfile Fab { get; init; } = FabProfile.MainstreamPrototype;
+
+    /// <summary>Footprints the run treats as placed by the user, by reference.</summary>
+    public IReadOnlyList<TorlaVo.Core.Model.Layout.FixedPlacement> FixedPlacements { get; init; } = [];
 }

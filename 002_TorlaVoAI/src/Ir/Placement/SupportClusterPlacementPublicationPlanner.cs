@@ -410,15 +410,15 @@ internal static class SupportClusterPlacementPublicationPlanner
         // The run ID is derived only from the successor hash, so repeating a publication of the
         // same revision gives the same ID. No proposal is attached.
         return new DesignVerificationInput(
-            runId:
+            transactionId:
                 $"support-cluster-placement-publication-v1:{successorHash}",
             packageId: successorRoot.PackageId,
-            currentRevision: successorRoot.Revision,
-            currentRevisionHash: successorHash,
-            proposalHash: null,
-            stageId: "placement",
-            artifactSetHashes: Array.Empty<ArtifactSetHash>(),
-            artifacts: new[] { planArtifact, boardArtifact });
+            packageRevision: successorRoot.Revision,
+            designRevisionHash: successorHash,
+            applicableProposalHash: null,
+            stage: "placement",
+            inspectedArtifactSetHashes: Array.Empty<ArtifactSetHash>(),
+            inspectedArtifacts: new[] { planArtifact, boardArtifact });
     }
 
     private static bool TryParseBoard(
