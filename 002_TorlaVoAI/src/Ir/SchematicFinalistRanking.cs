@@ -6,7 +6,7 @@ namespace TorlaVo.AI.Ir;
 /// The first ranking key on which two finalists differ: the key, both values as invariant text,
 /// and the comparison sign (negative: the left candidate ranks first).
 /// </summary>
-internal sealed record SchematicRankingKeyDifference(SchematicRankingKey Key, string Left, string Right, int Sign);
+internal sealed record SchematicRankingKeyDifference(SchematicRankingKey Key, string LeftValue, string RightValue, int Sign);
 
 /// <summary>
 /// What a finalist is ranked by, with the policy each number was measured under: the human-like

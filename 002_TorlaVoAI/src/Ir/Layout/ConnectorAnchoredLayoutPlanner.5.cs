@@ -256,10 +256,9 @@ public sealed partial class ConnectorAnchoredLayoutPlanner {
 					.OrderBy(pin => pin.Key, StringComparer.Ordinal)
 					.Select(pin => pin.Value)
 					.ToList();
-				var firstOwner = SupportOwnerInstance(part, pinNets[0], pinNets[1],
-					icPinInstancesByNet, connectorNets, semanticDevicesByNet);
-				var secondOwner = SupportOwnerInstance(part, pinNets[1], pinNets[0],
-					icPinInstancesByNet, connectorNets, semanticDevicesByNet);
+				var lookup = new OwnerLookup { icPinInstancesByNet = icPinInstancesByNet, connectorNets = connectorNets, semanticDevicesByNet = semanticDevicesByNet };
+				var firstOwner = SupportOwnerInstance(part, pinNets[0], pinNets[1], ref lookup);
+				var secondOwner = SupportOwnerInstance(part, pinNets[1], pinNets[0], ref lookup);
 				if (firstOwner is null && secondOwner is null) continue;
 				// When only the second lookup finds an owner, it is stored as the first owner.
 				// FirstOwnerInstance is therefore never null.

@@ -284,8 +284,9 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
             return ConnectorAnchoredLayoutPlanner.ChannelFillOrder.ByColumn;
         }
         // Trial layouts under each order: (unwired, crossings), lower wins.
-        System.ValueTuple<int, int> byColumn = ScoreFillOrder(ConnectorAnchoredLayoutPlanner.ChannelFillOrder.ByColumn, design);
-        System.ValueTuple<int, int> byRow = ScoreFillOrder(ConnectorAnchoredLayoutPlanner.ChannelFillOrder.ByRow, design);
+        var trial = new FillOrderTrial { design = design };
+        System.ValueTuple<int, int> byColumn = ScoreChannelFillOrder(ConnectorAnchoredLayoutPlanner.ChannelFillOrder.ByColumn, ref trial);
+        System.ValueTuple<int, int> byRow = ScoreChannelFillOrder(ConnectorAnchoredLayoutPlanner.ChannelFillOrder.ByRow, ref trial);
         // The tuples compare unwired counts first and crossings only on a tie. A full tie keeps
         // ByColumn, because ByRow must be strictly lower to win.
         ConnectorAnchoredLayoutPlanner.ChannelFillOrder chosen = byRow.CompareTo(byColumn) < 0

@@ -75,8 +75,8 @@ internal static class SelectionDisagreementReport {
 				Disagrees: false);
 		}
 
-		SchematicRankingKey left = x.ToRanking();
-		SchematicRankingKey right = y.ToRanking();
+		SchematicFinalistRankingEvidence left = x.ToRanking();
+		SchematicFinalistRankingEvidence right = y.ToRanking();
 		SchematicRankingKeyDifference? key = SchematicFinalistSelector.FirstDifferingKey(
 			left, x.Variant, right, y.Variant);
 		string selected = SelectedVariant(key, x.Variant, y.Variant);
