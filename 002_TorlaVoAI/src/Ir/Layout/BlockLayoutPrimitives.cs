@@ -55,14 +55,14 @@ public static class BlockLayoutPrimitives
         // Normal before mirrored at equal rotation.
         var candidates = new (double Rotation, MirrorDirection Mirror)[]
         {
-            (0, MirrorDirection.Normal), (0, MirrorDirection.Y),
-            (90, MirrorDirection.Normal), (90, MirrorDirection.X),
-            (270, MirrorDirection.Normal), (270, MirrorDirection.X),
+            (0, MirrorDirection.None), (0, MirrorDirection.Y),
+            (90, MirrorDirection.None), (90, MirrorDirection.X),
+            (270, MirrorDirection.None), (270, MirrorDirection.X),
         };
         // These defaults stand when no candidate puts the pins on one column with top above
         // bottom.
         double rotation = 0;
-        var mirror = MirrorDirection.Normal;
+        var mirror = MirrorDirection.None;
         foreach (var c in candidates)
         {
             var top = geom.PinPosition(part, topKey, new(0, 0), c.Rotation, c.Mirror);
@@ -108,8 +108,8 @@ public static class BlockLayoutPrimitives
 
         // Rotation 90 unless it puts the left pin east of the right pin; then 270.
         double rotation = 90;
-        var atIdentity = geom.PinPosition(part, leftKey, new(0, 0), rotation, MirrorDirection.Normal);
-        var rightAtIdentity = geom.PinPosition(part, rightKey, new(0, 0), rotation, MirrorDirection.Normal);
+        var atIdentity = geom.PinPosition(part, leftKey, new(0, 0), rotation, MirrorDirection.None);
+        var rightAtIdentity = geom.PinPosition(part, rightKey, new(0, 0), rotation, MirrorDirection.None);
         // Equal X keeps rotation 90; only a strictly east left pin flips to 270.
         if (atIdentity.X > rightAtIdentity.X) rotation = 270;
 
@@ -126,7 +126,7 @@ public static class BlockLayoutPrimitives
         var box = geom.SymbolBox(part, origin, rotation);
 
         plan.Symbols.Add(new PlacedSymbol(
-            part, origin, rotation, MirrorDirection.Normal,
+            part, origin, rotation, MirrorDirection.None,
             new TextPlacement(new Vector2L(0, -Grid * 2), new Vector2L(0, Grid * 2)),
             false));
 
@@ -189,7 +189,7 @@ public static class BlockLayoutPrimitives
             }
             plan.Labels.Add(new PlannedLabel(
                 net, anchor,
-                Rotation: 0, JustifyH: just, JustifyV: TextJustifyV.Bottom));
+                Orientation: 0, JustifyH: just, JustifyV: TextJustifyV.Bottom));
             if (nodeByNet is not null) nodeByNet[net] = anchor;
         }
     }

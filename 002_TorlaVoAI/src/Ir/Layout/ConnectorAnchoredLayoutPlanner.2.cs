@@ -88,7 +88,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
             if (bottomOfPreviousBlock is long bottom)
                 y = Math.Max(y, LayoutGrid.SnapCoordUp(bottom + 101_600L - _geom.SymbolBox(header, new Vector2L(HeaderColumnX, 0), 0, MirrorDirection.None).Position.Y));
             Vector2L origin = LayoutGrid.Snap(new Vector2L(HeaderColumnX, EvenStep(y)));
-            MirrorDirection mirror = HeaderPinsFaceRight(header, origin) ? MirrorDirection.None : MirrorDirection.Vertical;
+            MirrorDirection mirror = HeaderPinsFaceRight(header, origin) ? MirrorDirection.None : MirrorDirection.Y;
             headerOrigin[header.RefDes] = origin;
             headerMirror[header.RefDes] = mirror;
             Box2L box = _geom.SymbolBox(header, origin, 0, mirror);
@@ -256,7 +256,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
 
         // Header labels go on before the queued feeds are handled, so FeedNetAlreadyLabeledNearby
         // can find them.
-        LabelHeaderPins(plan, unplacedOnly: false);
+        LabelHeaderPins(plan, missingWiredOnly: false);
         LabelUnrealizedComponentSignalPins(plan, design);
 
         // A queued feed that already has a label nearby is wired back to its header pin, first from that label and
@@ -292,8 +292,8 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
         if (placementOnly) return plan;
         if (synthesized)
         {
-            LabelHeaderPins(plan, unplacedOnly: true);
-            LocalClusterWirer.Apply(plan, _geom, emitSuppressedFeedConnections: true);
+            LabelHeaderPins(plan, missingWiredOnly: true);
+            LocalClusterWirer.Apply(plan, _geom, feedLabelsConsolidated: true);
             WiredFeedLabelConsolidator.Result consolidation = WiredFeedLabelConsolidator.Apply(plan, _geom);
             WiredFeedConsolidationObserverForTests.Value?.Invoke(consolidation);
             foreach (string abstention in consolidation.Abstentions)
@@ -317,7 +317,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
                     plan,
                     _geom,
                     LocalClusterWirer.FeedRouteSearch.RegionBudgeted,
-                    emitSuppressedFeedConnections: false);
+                    ownLabelsMove: false);
             }
 
             WiredFeedLabelConsolidator.Result consolidation = WiredFeedLabelConsolidator.Apply(plan, _geom);

@@ -281,7 +281,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
     /// carries measured wiring geometry derive the window from <c>fragment.MeasuredExtent</c> relative to <c>fragment.BuildLaneY</c>, so the derived
     /// box and the placed block never diverge. Every other strategy falls back to <see cref="GenericBlockReach"/>, with extra reach below the block
     /// for a dense-IC block (<see cref="IsDenseIcBlock"/>).</summary>
-    internal (long BelowReach, long AboveReach) FragmentReach(LayoutFragment fragment, IReadOnlyList<DesignPart> block)
+    internal (long SupplyReachY, long PassiveBelowY) FragmentReach(LayoutFragment fragment, IReadOnlyList<DesignPart> block)
     {
         // Measured strategies take their reach from the fragment's own box. For example, with
         // BuildLaneY 1000 and an extent running from Y 400 to Y 1800, below is 600 and above is
@@ -320,7 +320,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
         var origin = new Vector2L(0, 0);
         foreach (DesignPart part in block)
         {
-            Box2L box = _geom.SymbolBox(part, origin, 0, MirrorDirection.Normal);
+            Box2L box = _geom.SymbolBox(part, origin, 0, MirrorDirection.None);
             minY = Math.Min(minY, box.Position.Y);
             maxY = Math.Max(maxY, box.Bottom);
             railNames.UnionWith(part.PinNets.Values.Where(LayoutNets.IsPositiveRail));
@@ -423,7 +423,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
                 }
                 else
                 {
-                    plan.Labels.Add(new PlannedLabel(pin.Value, labelPos, 0, labelJustify, TextJustifyV.Baseline));
+                    plan.Labels.Add(new PlannedLabel(pin.Value, labelPos, 0, labelJustify, TextJustifyV.Bottom));
                 }
             }
         }
@@ -505,7 +505,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
 
                 TextJustifyH labelJustify = outward.X < 0 ? TextJustifyH.Right : TextJustifyH.Left;
                 plan.Wires.Add(new PlannedWire(pinPos, stubEnd, null));
-                plan.Labels.Add(new PlannedLabel(net, stubEnd, 0, labelJustify, TextJustifyV.Baseline));
+                plan.Labels.Add(new PlannedLabel(net, stubEnd, 0, labelJustify, TextJustifyV.Bottom));
                 if (wireStaysOnPart)
                 {
                     labelled.Add(net);

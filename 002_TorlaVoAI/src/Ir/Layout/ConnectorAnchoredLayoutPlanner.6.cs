@@ -157,7 +157,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
             var contentBox = ScratchContentBox(scratch);
             // ContentBelowTopY is topY minus the top of the content box. Example: topY 1000 with
             // content starting at 400 gives 600.
-            measured.Add(new MeasuredBlock(instance, block, Width: scratchRight, contentBox.Size.Y, ContentBelowTopY: topY - contentBox.Position.Y));
+            measured.Add(new MeasuredBlock(instance, block, Width: scratchRight, contentBox.Size.Y, YOffset: topY - contentBox.Position.Y));
         }
         return measured;
     }
@@ -294,7 +294,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
             {
                 return;
             }
-            columns.Add(new PackedColumn(columnWidth, column) { Height = columnHeight });
+            columns.Add(new PackedColumn(column, columnWidth) { Height = columnHeight });
             shelfHeight = Math.Max(shelfHeight, columnHeight);
             // The gap is counted before every column, including the first.
             shelfWidth = shelfWidth + regionGap + columnWidth;
@@ -412,7 +412,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
         var fragment = CanonicalChannelFragment(state, member);
         // The canonical fragment's reach above its build lane sets the vertical offset, so every
         // member sits on the same snapped top line.
-        long budget = FragmentReach(fragment, member.CanonicalParts).Above;
+        long budget = FragmentReach(fragment, member.CanonicalParts).SupplyReachY;
         long ox = LayoutGrid.SnapCoord(x);
         // Snapping twice keeps the top aligned to the grid both before and after adding the
         // budget.

@@ -99,12 +99,12 @@ internal static class CrystalOscillatorLayout
         IReadOnlyList<PlacedSymbol> symbols =
         [
             new PlacedSymbol(leftCap.Part, leftOrigin, leftPose.Orientation, leftPose.Mirror,
-                CapText(leftShiftedBox, leftOrigin, side: -1), isRotated: false),
+                CapText(leftShiftedBox, leftOrigin, side: -1), HideValue: false),
             new PlacedSymbol(crystal, crystalOrigin, crystalPose.Orientation, crystalPose.Mirror,
                 SymbolTextPlacer.Place(crystalShiftedBox, crystalOrigin, SymbolTextConvention.StackedAbove),
-                isRotated: false),
+                HideValue: false),
             new PlacedSymbol(rightCap.Part, rightOrigin, rightPose.Orientation, rightPose.Mirror,
-                CapText(rightShiftedBox, rightOrigin, side: +1), isRotated: false),
+                CapText(rightShiftedBox, rightOrigin, side: +1), HideValue: false),
         ];
 
         var candidate = new SchematicLayoutPlan();
@@ -260,9 +260,9 @@ internal static class CrystalOscillatorLayout
         foreach (var candidate in new[]
         {
             new PartPose(0.0, MirrorDirection.None),
-            new PartPose(0.0, MirrorDirection.Horizontal),
+            new PartPose(0.0, MirrorDirection.Y),
             new PartPose(90.0, MirrorDirection.None),
-            new PartPose(90.0, MirrorDirection.Horizontal),
+            new PartPose(90.0, MirrorDirection.Y),
         })
         {
             try

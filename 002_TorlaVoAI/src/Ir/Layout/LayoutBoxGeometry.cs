@@ -24,7 +24,7 @@ public static class LayoutBoxGeometry
                 BlockInstance = string.Empty
             };
             // Power symbols are always measured unmirrored.
-            box = geom.SymbolBox(pwrPart, pwr.At, pwr.Orientation, MirrorDirection.NoMirror);
+            box = geom.SymbolBox(pwrPart, pwr.At, pwr.Orientation, MirrorDirection.None);
             return true;
         }
         catch (Exception ex) when (ex is SchematicCompilerContractException or KeyNotFoundException)

@@ -35,7 +35,7 @@ public interface IEffectiveSymbolVariantGeometry
 /// </summary>
 public interface IPinGeometry
 {
-    Vector2L PinPosition(DesignPart part, string pinKey, Vector2L origin, double orientation, MirrorDirection mirror);
+    Vector2L PinPosition(DesignPart part, string pinKey, Vector2L origin, double orientation = 0, MirrorDirection mirror = MirrorDirection.None);
 
     IReadOnlyList<Vector2L> AllPinPositions(DesignPart part, Vector2L origin, double orientation, MirrorDirection mirror);
 
@@ -43,7 +43,7 @@ public interface IPinGeometry
     /// SymbolBox and SymbolGraphicalBodyBox are separate queries over the same placement, so they
     /// need not coincide.
     /// </summary>
-    Box2L SymbolBox(DesignPart part, Vector2L origin, double orientation, MirrorDirection mirror);
+    Box2L SymbolBox(DesignPart part, Vector2L origin, double orientation = 0, MirrorDirection mirror = MirrorDirection.None);
 
     Box2L SymbolGraphicalBodyBox(DesignPart part, Vector2L origin, double orientation, MirrorDirection mirror);
 

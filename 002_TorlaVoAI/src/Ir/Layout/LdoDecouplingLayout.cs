@@ -200,7 +200,7 @@ public static class LdoDecouplingLayout
             long inLabelX = LayoutGrid.SnapCoord(railLeft - PowerStubLen);
             AddH(plan, inLabelX, railLeft, railY);
             plan.BoundaryLabels.Add(new PlannedBoundaryLabel(
-                inRail, new Vector2L(inLabelX, railY), 180.0, LabelShape.Right));
+                inRail, new Vector2L(inLabelX, railY), 180.0, LabelShape.Passive));
 
             long inVccX = LayoutGrid.SnapCoord(railLeft + PowerStubLen);
             plan.FlagAnchors.Add(new PlannedFlagAnchor(
@@ -234,7 +234,7 @@ public static class LdoDecouplingLayout
             long outLabelX = LayoutGrid.SnapCoord(railRight + GndRailDrop);
             AddH(plan, railRight, outLabelX, railY);
             plan.BoundaryLabels.Add(new PlannedBoundaryLabel(
-                outRail, new Vector2L(outLabelX, railY), 0, LabelShape.Right));
+                outRail, new Vector2L(outLabelX, railY), 0, LabelShape.Passive));
         }
 
         var outVcc = LayoutGrid.Snap(new Vector2L(railRight, railY - RailSymbolStub));
@@ -415,7 +415,7 @@ public static class LdoDecouplingLayout
         string railKey = cap.PinNets.First(kv => kv.Key != gndKey).Key;
         var relRail = geom.PinPosition(cap, railKey, origin, 0, MirrorDirection.None);
         var relGnd = geom.PinPosition(cap, gndKey, origin, 0, MirrorDirection.None);
-        var mirror = relGnd.Y < relRail.Y ? MirrorDirection.FlipY : MirrorDirection.None;
+        var mirror = relGnd.Y < relRail.Y ? MirrorDirection.X : MirrorDirection.None;
         return (railKey, gndKey, mirror);
     }
 

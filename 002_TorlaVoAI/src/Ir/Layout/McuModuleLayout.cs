@@ -155,7 +155,7 @@ public static class McuModuleLayout
             Text: new TextPlacement(
                 new Vector2L(labelDx, labelDy1),
                 new Vector2L(labelDx, labelDy2)),
-            IncludeRefDes: false));
+            HideValue: false));
 
         PlaceIcPowerSymbols(plan, geom, ic, icOrigin, icBox);
         PlaceOscAndReset(plan, geom, ic, icOrigin, icBox, block);
@@ -452,7 +452,7 @@ public static class McuModuleLayout
                 0,
                 mirrors[i],
                 Text: new TextPlacement(new Vector2L(Grid, -Grid), new Vector2L(Grid, Grid)),
-                IncludeRefDes: false));
+                HideValue: false));
         }
 
         // The rail symbol takes the first cap's rail net; caps are sorted by value, so the largest
@@ -552,7 +552,7 @@ public static class McuModuleLayout
             // The crystal's upper pin is aligned with the higher of the two OSC pins, so at least
             // that net can run straight across.
             Vector2L xtalPos = LayoutGrid.Snap(new Vector2L(crystalCol, Math.Min(oscInPin.Y, oscOutPin.Y) - pinYInLocal));
-            plan.Symbols.Add(new PlacedSymbol(crystal, xtalPos, xtalOrient, xtalMir, SideText(dir), IncludeRefDes: false));
+            plan.Symbols.Add(new PlacedSymbol(crystal, xtalPos, xtalOrient, xtalMir, SideText(dir), HideValue: false));
 
             crystalInPin = geom.PinPosition(crystal, osc1, xtalPos, xtalOrient, xtalMir);
             crystalOutPin = geom.PinPosition(crystal, osc2, xtalPos, xtalOrient, xtalMir);
@@ -657,7 +657,7 @@ public static class McuModuleLayout
         plan.Symbols.Add(new PlacedSymbol(
             cap, pos, 90, mir,
             Text: new TextPlacement(new Vector2L(0, -2 * Grid), new Vector2L(0, 2 * Grid)),
-            IncludeRefDes: false));
+            HideValue: false));
 
         Vector2L gndPin = geom.PinPosition(cap, "2", pos, orientation: 90, mirror: mir);
         Vector2L gndSym = new(gndPin.X, gndBandY);
@@ -689,7 +689,7 @@ public static class McuModuleLayout
         plan.Symbols.Add(new PlacedSymbol(
             cap, pos, 0, mir,
             Text: new TextPlacement(new Vector2L(textDx, -Grid / 2), new Vector2L(textDx, Grid / 2)),
-            IncludeRefDes: false));
+            HideValue: false));
 
         Vector2L gndPin = geom.PinPosition(cap, "2", pos, mirror: mir);
         // The GND symbol never sits less than one grid below the cap pin, even when the cap hangs
@@ -740,7 +740,7 @@ public static class McuModuleLayout
         plan.Symbols.Add(new PlacedSymbol(
             part, pos, 0, mir,
             Text: SideText(dir),
-            IncludeRefDes: false));
+            HideValue: false));
 
         Vector2L gndPin = geom.PinPosition(part, "2", pos, orientation: 0, mirror: mir);
         Vector2L gndSym = new(gndPin.X, gndPin.Y + 2 * Grid);
@@ -783,7 +783,7 @@ public static class McuModuleLayout
         plan.Symbols.Add(new PlacedSymbol(
             header, seed, 0, MirrorDirection.None,
             Text: SideText(dir),
-            IncludeRefDes: false));
+            HideValue: false));
 
         Vector2L pin1 = geom.PinPosition(header, "Pin_1", seed);
         Vector2L pin2 = geom.PinPosition(header, "Pin_2", seed);

@@ -66,8 +66,8 @@ public static class ParallelShuntLayout
             long pinYNone = geom.PinPosition(part, signal.Pin, origin, ShuntOrientation,
                 MirrorDirection.None).Y;
             var mir = geom.PinPosition(part, signal.Pin, origin, ShuntOrientation,
-                          MirrorDirection.MirrorX).Y < pinYNone
-                ? MirrorDirection.MirrorX : MirrorDirection.None;
+                          MirrorDirection.X).Y < pinYNone
+                ? MirrorDirection.X : MirrorDirection.None;
 
             // The box is taken with the chosen mirror so the next column is spaced from the pose
             // actually placed.

@@ -53,7 +53,7 @@ public static class RelayDriverLayout
     /// Terminal orientations the builder may mirror between, in preference order: identity, then
     /// the x-mirror.
     /// </summary>
-    private static readonly MirrorDirection[] TerminalMirrors = { MirrorDirection.None, MirrorDirection.MirrorXAxis };
+    private static readonly MirrorDirection[] TerminalMirrors = { MirrorDirection.None, MirrorDirection.X };
 
     /// <summary>
     /// On false, parts is always null.
@@ -138,7 +138,7 @@ public static class RelayDriverLayout
         // mirrored about the y axis. A tie keeps it unmirrored.
         MirrorDirection resMirror = geom.PinPosition(p.BaseRes, sigPin, resOrigin, 90, MirrorDirection.None).X <=
                                     geom.PinPosition(p.BaseRes, basePin, resOrigin, 90, MirrorDirection.None).X
-            ? MirrorDirection.None : MirrorDirection.MirrorYAxis;
+            ? MirrorDirection.None : MirrorDirection.Y;
         plan.Symbols.Add(new PlacedSymbol(p.BaseRes, resOrigin, 90, resMirror, new TextPlacement(new Vector2L(0, -2 * Grid), new Vector2L(0, PowerStubLen)), false));
 
         Vector2L resSigPin = geom.PinPosition(p.BaseRes, sigPin, resOrigin, 90, resMirror);

@@ -192,7 +192,7 @@ public static class Rs485Layout
         // the positive pad ends up on the supply side.
         MirrorDirection capMirror = Pin(geom, cap, capPos, new Vector2L(0, 0), MirrorDirection.None).Y
                                     > Pin(geom, cap, capNeg, new Vector2L(0, 0), MirrorDirection.None).Y
-            ? MirrorDirection.MirrorAlongYAxis
+            ? MirrorDirection.Y
             : MirrorDirection.None;
         // The cap's positive pad lands on the supply row, just right of the transceiver.
         Vector2L capOrigin = Pin(geom, cap, capPos, new Vector2L(0, 0), capMirror);
@@ -278,7 +278,7 @@ public static class Rs485Layout
         // The mirrored form is chosen only when the pad order drawn in the symbol disagrees with
         // bottomEnd, so a resistor drawn either way round ends with its other pad on the requested
         // side.
-        var mirror = bottomEnd == sharedIsUp ? MirrorDirection.None : MirrorDirection.MirrorAlongYAxis;
+        var mirror = bottomEnd == sharedIsUp ? MirrorDirection.None : MirrorDirection.Y;
         // Mirroring moves the shared pad, so its offset is measured again before the instance is
         // anchored to the node.
         sharedAtBase = geom.PinPosition(res, sharedKey, new Vector2L(0, 0), 0, mirror);

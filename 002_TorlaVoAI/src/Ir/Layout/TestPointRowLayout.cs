@@ -78,14 +78,14 @@ public static class TestPointRowLayout
             bool gnd = LayoutNets.IsGround(net);
             // Positive rails are mirrored about X so the pin faces up toward a symbol above it.
             // GND keeps native orientation with the symbol below.
-            MirrorDirection flipY = gnd ? MirrorDirection.Normal : MirrorDirection.MirrorX;
+            MirrorDirection flipY = gnd ? MirrorDirection.None : MirrorDirection.X;
             Vector2L pos = LayoutGrid.Snap(new Vector2L(x, laneY));
             // The flag position must use the same origin, rotation and mirror as the placed
             // symbol, or the stub would start off the pin.
             Vector2L flag = geom.PinPosition(tp, pin, pos, 0, flipY);
             // Ref des beside the flag, offset vertically by the symbol's top extent: upward
             // for GND, downward for a positive rail, snapped onto the grid.
-            Box2L symbolBox = geom.SymbolBox(tp, pos, 0, MirrorDirection.Normal);
+            Box2L symbolBox = geom.SymbolBox(tp, pos, 0, MirrorDirection.None);
             // The box is taken unmirrored, so this is the symbol's top extent whatever the rail.
             // The sign is applied on the next line.
             long boxOffset = Math.Abs(symbolBox.Position.Y - pos.Y);

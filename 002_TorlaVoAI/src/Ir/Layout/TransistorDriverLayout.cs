@@ -80,7 +80,7 @@ public static class TransistorDriverLayout
         // The load is mirrored when its output pin would otherwise face away to the left; its
         // refdes hangs below-left.
         MirrorDirection loadRotation = PinsFaceRight(geom, load, outP, a)
-            ? MirrorDirection.Normal : MirrorDirection.MirrorY;
+            ? MirrorDirection.None : MirrorDirection.Y;
         Box2L loadBox = geom.SymbolBox(load, a, 0, loadRotation);
         plan.Symbols.Add(new PlacedSymbol(load, a, 0, loadRotation, TextBelowLeft(loadBox, a)));
         Vector2L railPos = geom.PinPosition(load, railP, a, 0, loadRotation);
@@ -88,11 +88,11 @@ public static class TransistorDriverLayout
 
         Vector2L b = LayoutGrid.Snap(new Vector2L(
             LayoutGrid.SnapCoord(loadBox.Right + PartGap - FetLeftDx(geom, fet, 180)), laneY));
-        Box2L fetBox = geom.SymbolBox(fet, b, 180, MirrorDirection.Normal);
-        plan.Symbols.Add(new PlacedSymbol(fet, b, 180, MirrorDirection.Normal, TextRightOfBox(fetBox, b)));
-        Vector2L gateP2 = geom.PinPosition(fet, gateP, b, 180, MirrorDirection.Normal);
-        Vector2L drainP2 = geom.PinPosition(fet, drainP, b, 180, MirrorDirection.Normal);
-        Vector2L srcP2 = geom.PinPosition(fet, srcP, b, 180, MirrorDirection.Normal);
+        Box2L fetBox = geom.SymbolBox(fet, b, 180, MirrorDirection.None);
+        plan.Symbols.Add(new PlacedSymbol(fet, b, 180, MirrorDirection.None, TextRightOfBox(fetBox, b)));
+        Vector2L gateP2 = geom.PinPosition(fet, gateP, b, 180, MirrorDirection.None);
+        Vector2L drainP2 = geom.PinPosition(fet, drainP, b, 180, MirrorDirection.None);
+        Vector2L srcP2 = geom.PinPosition(fet, srcP, b, 180, MirrorDirection.None);
 
         var (resGateP, resSigP) = ResPins(res, gateNet);
         long c1x = LayoutGrid.SnapCoord(fetBox.Right + PartGap);
@@ -100,7 +100,7 @@ public static class TransistorDriverLayout
         // The resistor is flipped vertically unless its gate-side pin already sits at the bottom,
         // then moved so that pin lines up with the FET's gate pin.
         MirrorDirection resFlip = GatePinAtBottom(geom, res, resGateP, resSigP, c1s)
-            ? MirrorDirection.Normal : MirrorDirection.MirrorX;
+            ? MirrorDirection.None : MirrorDirection.X;
         // This is the gate pin's Y relative to the resistor origin for the chosen flip.
         // Subtracting it from the gate Y below makes the two pins share a row.
         long c1PinY = geom.PinPosition(res, resGateP, c1s, 0, resFlip).Y - c1s.Y;
@@ -227,19 +227,19 @@ public static class TransistorDriverLayout
     /// native orientation.
     /// </summary>
     private static bool PinsFaceRight(IPinGeometry geom, DesignPart load, string drainKey, Vector2L origin) =>
-        geom.PinPosition(load, drainKey, origin, 0, MirrorDirection.Normal).X >= origin.X;
+        geom.PinPosition(load, drainKey, origin, 0, MirrorDirection.None).X >= origin.X;
 
     /// <summary>
     /// X offset (from the origin) of the FET's symbol box left edge at the given orientation.
     /// </summary>
     private static long FetLeftDx(IPinGeometry geom, DesignPart fet, double orientation) =>
-        geom.SymbolBox(fet, new Vector2L(0, 0), orientation, MirrorDirection.Normal).Position.X;
+        geom.SymbolBox(fet, new Vector2L(0, 0), orientation, MirrorDirection.None).Position.X;
 
     /// <summary>True when the resistor's gate-facing pin sits at the symbol's bottom.</summary>
     private static bool GatePinAtBottom(
         IPinGeometry geom, DesignPart res, string gateKey, string sigKey, Vector2L origin) =>
-        geom.PinPosition(res, gateKey, origin, 0, MirrorDirection.Normal).Y
-        >= geom.PinPosition(res, sigKey, origin, 0, MirrorDirection.Normal).Y;
+        geom.PinPosition(res, gateKey, origin, 0, MirrorDirection.None).Y
+        >= geom.PinPosition(res, sigKey, origin, 0, MirrorDirection.None).Y;
 
     /// <summary>Refdes just right of the symbol box.</summary>
     private static TextPlacement TextRightOfBox(Box2L box, Vector2L origin)

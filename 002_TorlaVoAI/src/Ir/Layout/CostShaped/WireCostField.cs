@@ -204,7 +204,7 @@ public sealed class WireCostField
         var norm = ((int)Math.Round(l.Orientation) % 360 + 360) % 360;
         // The justification offset a shifts the run back along its axis; Centre moves it back by
         // half its width.
-        var a = l.JustifyH == TextJustifyH.Centre ? -width / 2
+        var a = l.JustifyH == TextJustifyH.Center ? -width / 2
             : l.JustifyH == TextJustifyH.Right ? -width : 0L;
         return norm switch
         {

@@ -17,7 +17,14 @@ public sealed record BlockLayoutContext(
     IReadOnlyList<string> FeedNets,
     bool EmitBoundaryLabels,
     IReadOnlyDictionary<string, NetScope> Scopes,
-    IReadOnlyList<(Vector2L Position, string Net)> ForeignPins);
+    IReadOnlyList<(Vector2L Position, string Net)> ForeignPins)
+{
+    /// <summary>Set when the block is laid in the power section, whose supplies stay on the dense IC's own face.</summary>
+    public bool DenseFaceLocalPower { get; init; }
+
+    /// <summary>The sheet's nets joined by name labels rather than wires; null when the caller gives none.</summary>
+    public IReadOnlySet<string>? ConnectByNameLabelNets { get; init; }
+}
 
 /// <summary>A net a fragment hands to the sheet outside it, wired or labelled.</summary>
 public sealed record BlockBoundaryPort(string Net, Vector2L At, PortRealization Realization);
