@@ -10,6 +10,7 @@ public enum ComponentPoseRole
     Shunt,
     Pullup,
     Series,
+    Divider,
 }
 
 public enum DecouplingOwnerResolutionKind

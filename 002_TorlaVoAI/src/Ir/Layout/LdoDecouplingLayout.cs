@@ -160,7 +160,7 @@ public static class LdoDecouplingLayout
 
     private static List<DesignPart> SortByCapacitanceDescending(IEnumerable<DesignPart> caps) =>
         caps
-            .OrderByDescending(c => CapacitanceValue.TryParse(c.Value, out double v) ? v : double.NegativeInfinity)
+            .OrderByDescending(c => TorlaVo.Core.DesignQuality.CapacitorValue.TryParseFarads(c.Value, out double v) ? v : double.NegativeInfinity)
             .ThenBy(c => c.RefDes, StringComparer.Ordinal)
             .ToList();
 

@@ -327,7 +327,7 @@ public static class McuModuleLayout
         // order and the rail net picked from the first cap are deterministic.
         List<DesignPart> caps = block
             .Where(IsRailGndCap)
-            .OrderByDescending(c => CapacitanceValue.TryParse(c.Value, out double f) ? f : double.NegativeInfinity)
+            .OrderByDescending(c => TorlaVo.Core.DesignQuality.CapacitorValue.TryParseFarads(c.Value, out double f) ? f : double.NegativeInfinity)
             .ThenBy(c => c.RefDes, StringComparer.Ordinal)
             .ToList();
 

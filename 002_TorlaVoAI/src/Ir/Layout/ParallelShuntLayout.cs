@@ -74,7 +74,7 @@ public static class ParallelShuntLayout
             var box = geom.SymbolBox(part, origin, ShuntOrientation, mir);
             plan.Symbols.Add(new PlacedSymbol(part, origin, ShuntOrientation, mir,
                 new TextPlacement(new Vector2L(RowStagger, -25400L),
-                    new Vector2L(RowStagger, Grid)), Mirror: false));
+                    new Vector2L(RowStagger, Grid)), HideValue: false));
 
             var sigPin = geom.PinPosition(part, signal.Pin, origin, ShuntOrientation, mir);
             var gndPin = geom.PinPosition(part, gndKey, origin, ShuntOrientation, mir);

@@ -119,7 +119,7 @@ public static class SymbolTextPlacer
         // Normalises to [0, 360) so negative angles are caught too, e.g. -90 becomes 270 and is
         // rejected. Only near-zero rotation within 0.1 degrees passes, so 359.95 is also rejected.
         var orientation = ((symbol.Orientation % 360.0) + 360.0) % 360.0;
-        if (orientation > 0.1 || symbol.Mirror != MirrorMode.None ||
+        if (orientation > 0.1 || symbol.Mirror != MirrorDirection.None ||
             reference.IsHidden || value.IsHidden ||
             string.IsNullOrEmpty(reference.Value) || string.IsNullOrEmpty(value.Value) ||
             Math.Abs(reference.Orientation) > 0.1 || Math.Abs(value.Orientation) > 0.1 ||

@@ -5,17 +5,30 @@ namespace TorlaVo.AI.Ir.Layout.CostShaped;
 /// <summary>
 /// One cell of the router's lattice: a world point divided by the layout grid step.
 /// </summary>
-public readonly record struct GridCell(long X, long Y)
+public readonly record struct GridCell(int X, int Y)
 {
     /// <summary>The cell holding <paramref name="p"/>, rounded to the nearest grid point.</summary>
     public static GridCell Of(Vector2L p) =>
-        new(LayoutGrid.SnapCoord(p.X) / LayoutGrid.Step, LayoutGrid.SnapCoord(p.Y) / LayoutGrid.Step);
+        new((int)(LayoutGrid.SnapCoord(p.X) / LayoutGrid.Step), (int)(LayoutGrid.SnapCoord(p.Y) / LayoutGrid.Step));
 
     /// <summary>The cell's point in sheet coordinates.</summary>
     public Vector2L World => new(X * LayoutGrid.Step, Y * LayoutGrid.Step);
 
     /// <summary>Grid steps between the two cells along X plus along Y.</summary>
-    public int Manhattan(GridCell other) => (int)(Math.Abs(X - other.X) + Math.Abs(Y - other.Y));
+    public int Manhattan(GridCell other) => Math.Abs(X - other.X) + Math.Abs(Y - other.Y);
+
+    /// <summary>The neighbouring cell in search direction <paramref name="dir"/> (0..3 = +x +y -x -y).</summary>
+    public GridCell Step(int dir) => dir switch
+    {
+        0 => new(X + 1, Y),
+        1 => new(X, Y + 1),
+        2 => new(X - 1, Y),
+        3 => new(X, Y - 1),
+        _ => throw new ArgumentOutOfRangeException(nameof(dir)),
+    };
+
+    /// <summary>Whether search direction <paramref name="dir"/> runs along X.</summary>
+    public static bool IsHorizontal(int dir) => dir % 2 == 0;
 }
 
 /// <summary>
