@@ -106,7 +106,7 @@ public class DesignWorkflowService
         // Only a single located bundle proceeds. None and Ambiguous map to their own statuses, and
         // any other location status counts as Invalid.
         var location = WorkflowProjectLocator.LocateExactlyOne(projectPath);
-        if (location.Status != WorkflowProjectLocationStatus.Located)
+        if (location.Status != WorkflowProjectLocationStatus.Resolved)
         {
             var status = location.Status switch
             {

@@ -61,7 +61,7 @@ internal static class WorkflowProductionExportBinding
     {
         // Only the comprehensive profile is accepted; every setting below is fixed for it, and
         // ComputeSettingsHash tags its digest with that profile.
-        if (request.Profile != ProductionFabricationProfile.Comprehensive)
+        if (request.Profile != ProductionFabricationOutputProfile.ComprehensiveV1)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(request),
