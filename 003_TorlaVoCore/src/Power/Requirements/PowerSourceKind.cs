@@ -10,5 +10,8 @@ public enum PowerSourceKind
     Usb,
     Battery,
     DcJack,
-    Adapter
+    Adapter,
+
+    /// <summary>A wall supply whose net names neither USB nor a battery.</summary>
+    Mains
 }
