@@ -464,7 +464,7 @@ public static class LoopDatasetBuilder
                 // The anchor is the text after the last '@'.
                 RepairAction.InsertBlock => target.LastIndexOf('@') is var at && at >= 0 ? target[(at + 1)..].Trim() : target,
                 // The anchor is the text before the first ':'.
-                RepairAction.AddBypassCapacitor or RepairAction.AddOutputCapacitor =>
+                RepairAction.SetZoneConnection or RepairAction.BiasPlacement =>
                     target.IndexOf(':', StringComparison.Ordinal) is var colon && colon >= 0 ? target[..colon].Trim() : target,
                 _ => target,
             };
