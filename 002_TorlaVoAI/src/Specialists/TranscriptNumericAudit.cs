@@ -9,7 +9,7 @@ namespace TorlaVo.AI.Specialists;
 /// states (a number with a unit: V, A, W, Ω, Hz, F, H, %, mm, °C and their prefixes) must be
 /// produced by a tool result of that turn or an earlier one. A figure matches a tool number when
 /// they agree to the precision the reply states it, allowing the unit-prefix scalings (×10^±3,
-/// ×10^±6, ×100 for a fraction stated in percent). A figure cited only by failure envelopes
+/// ×10^±6; ×100 for a fraction stated in percent). A figure cited only by failure envelopes
 /// (<c>{"error": ...}</c>, which only echo the caller's own input back) is echo-only cited: it
 /// passes, but is counted apart.
 /// </summary>
@@ -21,7 +21,9 @@ public static class TranscriptNumericAudit
 
     private static readonly Regex s_number = new(@"-?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    private static readonly double[] s_scales = [1, 1e3, 1e-3, 1e6, 1e-6, 100, 0.01];
+    private static readonly double[] s_scales = [1, 1e3, 1e-3, 1e6, 1e-6];
+
+    private static readonly double[] s_percentScales = [1, 100];
 
     /// <summary>One turn: the reply text and the results of the tools called in it.</summary>
     public sealed record AuditTurn(string Reply, IReadOnlyList<string> ToolResults);
@@ -66,13 +68,14 @@ public static class TranscriptNumericAudit
                 int dot = digits.IndexOf('.');
                 double tolerance = 0.5 * Math.Pow(10, dot < 0 ? 0 : -(digits.Length - dot - 1));
                 var claim = new NumericClaim(t, match.Value, value);
+                double[] scales = match.Groups["unit"].Value == "%" ? s_percentScales : s_scales;
                 all.Add(claim);
-                if (Cites(sourced, value, tolerance))
+                if (Cites(sourced, value, tolerance, scales))
                 {
                     continue;
                 }
 
-                if (Cites(echoed, value, tolerance))
+                if (Cites(echoed, value, tolerance, scales))
                 {
                     echoOnly++;
                     continue;
@@ -85,8 +88,8 @@ public static class TranscriptNumericAudit
         return new AuditResult(all, uncited, echoOnly);
     }
 
-    private static bool Cites(List<double> numbers, double value, double tolerance) =>
-        numbers.Any(n => s_scales.Any(scale => Math.Abs(n * scale - value) <= Math.Max(tolerance, Math.Abs(value) * 1e-9)));
+    private static bool Cites(List<double> numbers, double value, double tolerance, double[] scales) =>
+        numbers.Any(n => scales.Any(scale => Math.Abs(n * scale - value) <= Math.Max(tolerance, Math.Abs(value) * 1e-9)));
 
     private static IEnumerable<double> Numbers(string text) =>
         s_number.Matches(text ?? string.Empty)

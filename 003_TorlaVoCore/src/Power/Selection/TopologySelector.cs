@@ -134,7 +134,7 @@ public sealed class TopologySelector
         };
         double inputPower = efficiency > 0 ? pout / efficiency : 0;
         int partCount = 1 + supportCount;
-        double size = RegulatorAreaMm2 + (inductor ? InductorAreaMm2 + (supportCount - 1) * PassiveAreaMm2 : supportCount * PassiveAreaMm2);
+        double size = RegulatorAreaMm2 + (inductor ? InductorAreaMm2 + Math.Max(0, supportCount - 1) * PassiveAreaMm2 : supportCount * PassiveAreaMm2);
         bool feasible = direction && ok && part is not null;
         if (feasible)
         {
