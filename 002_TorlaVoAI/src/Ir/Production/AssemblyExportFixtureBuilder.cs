@@ -93,7 +93,7 @@ namespace TorlaVo.AI.Ir.Production
                     AssemblyExportFixtureManifestBody.ComputeOutputSetHash(outputs));
                 // The envelope hash covers only the body; it is computed before the document
                 // wrapper exists, because the wrapper holds the hash itself.
-                string envelopeHash = CanonicalDesignJson.ComputeHash(body);
+                var envelopeHash = CanonicalDesignJson.ComputeHash(body);
                 var document = new AssemblyExportFixtureManifestDocument(body, envelopeHash);
                 byte[] manifest = CanonicalDesignJson.SerializeToUtf8Bytes(document);
 

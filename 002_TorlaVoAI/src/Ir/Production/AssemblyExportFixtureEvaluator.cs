@@ -322,7 +322,7 @@ internal static class AssemblyExportFixtureEvaluator
             // Pose drift gets its own issue code only when membership, values and footprints all
             // line up. Any other difference is reported as a census mismatch.
             var code = mismatchKind == PickAndPlaceMismatchKind.Pose
-                ? AssemblyExportFixtureEvaluationIssueCode.PickAndPlaceComponentPoseMismatch
+                ? AssemblyExportFixtureEvaluationIssueCode.PickAndPlacePoseMismatch
                 : AssemblyExportFixtureEvaluationIssueCode.PickAndPlaceComponentCensusMismatch;
             issues.Add(Issue(code, "pick-and-place",
                 "The PnP rows do not exactly cover the effective placement census and poses."));

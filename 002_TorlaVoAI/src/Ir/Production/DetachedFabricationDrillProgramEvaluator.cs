@@ -653,7 +653,7 @@ internal static class DetachedFabricationDrillProgramEvaluator
     /// Checked arithmetic throws OverflowException rather than wrapping.
     /// </summary>
     private static ExcellonDrillHitObservation ExpectedMachineHit(
-        DrillProgramHit hit, DrillProgram program) => hit.Shape == PadDrillShape.Slot
+        DrillProgramHit hit, DrillProgram program) => hit.Shape == PadDrillShape.Oblong
         ? new(
             ExcellonDrillHitShape.Oblong,
             checked(hit.Position.X - program.Origin.X),
@@ -678,7 +678,7 @@ internal static class DetachedFabricationDrillProgramEvaluator
     private static ExcellonDrillHitObservation MapMachineHit(DrillMapHitObservation hit)
     {
         return new(
-            hit.Shape == PadDrillShape.Round
+            hit.Shape == PadDrillShape.Circle
                 ? ExcellonDrillHitShape.Circle
                 : ExcellonDrillHitShape.Oblong,
             hit.PlotXNm,

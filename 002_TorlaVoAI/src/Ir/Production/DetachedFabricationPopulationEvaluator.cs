@@ -385,9 +385,9 @@ internal static class DetachedFabricationPopulationEvaluator
         // A footprint with no pads is "Other". Any through-hole pad makes the whole footprint "TH"
         // even if it also has SMD pads; otherwise an SMD or connector pad gives "SMD".
         if (footprint.Pads.Count == 0) return "Other";
-        if (footprint.Pads.Any(pad => pad.Attribute == Core.Model.Padstack.PadMountType.ThroughHole)) return "TH";
+        if (footprint.Pads.Any(pad => pad.Attribute == Core.Model.Padstack.PadMountType.Pth)) return "TH";
         return footprint.Pads.Any(pad => pad.Attribute is Core.Model.Padstack.PadMountType.Smd
-            or Core.Model.Padstack.PadMountType.Connector) ? "SMD" : "Other";
+            or Core.Model.Padstack.PadMountType.Conn) ? "SMD" : "Other";
     }
 
     private static DetachedFabricationPopulationEvaluationResult Finish(
