@@ -39,10 +39,6 @@ internal sealed record AssemblyExportFixturePolicy
     public IReadOnlyList<string> PnpExcludedPrefixes { get; }
     public string MpnFieldName { get; }
     public string ManufacturerFieldName { get; }
-
-    /// <summary>Version 1 of the fixture profile with the given variant and the default field names.</summary>
-    internal static AssemblyExportFixturePolicy CreateV1(string? variantName, IReadOnlyList<string> pnpExcludedPrefixes) =>
-        new(AssemblyExportFixtureV1.ProfileId, AssemblyExportFixtureV1.ProfileVersion, variantName, pnpExcludedPrefixes, "MPN", "Manufacturer");
 }
 
 /// <summary>

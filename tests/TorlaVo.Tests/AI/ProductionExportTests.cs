@@ -1,0 +1,140 @@
+using System.Text;
+using TorlaVo.AI.Ir.Production;
+using TorlaVo.Core.Design.Artifacts;
+using TorlaVo.Core.Export;
+using TorlaVo.Core.IO;
+using TorlaVo.Core.Model;
+using Xunit;
+
+namespace TorlaVo.Tests.AI;
+
+public sealed class ProductionExportTests
+{
+    /// <summary>
+    /// The Divider board with a two-layer physical stackup, a drill/place origin, a through-hole
+    /// header (one round and one slotted hole), a non-plated mounting hole, a via and a DNP part,
+    /// in the writer's own canonical form.
+    /// </summary>
+    private static byte[] Board()
+    {
+        string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "Divider", "Divider.kicad_pcb"));
+        text = text.Replace("(pad_to_mask_clearance 0)", """
+            (stackup
+            	(layer "F.Cu" (type "copper") (thickness 0.035))
+            	(layer "dielectric 1" (type "core") (thickness 1.53) (material "FR4") (epsilon_r 4.5) (loss_tangent 0.02))
+            	(layer "B.Cu" (type "copper") (thickness 0.035))
+            	(copper_finish "None")
+            	(dielectric_constraints no)
+            )
+            (pad_to_mask_clearance 0)
+            (aux_axis_origin 104 112)
+            """);
+        int end = text.LastIndexOf(')');
+        text = text[..end] + """
+            (footprint "Connector_PinHeader_2.54mm:PinHeader_1x02_P2.54mm_Vertical"
+            	(layer "F.Cu")
+            	(uuid "9a000000-0000-4000-8000-000000000001")
+            	(at 124 104)
+            	(property "Reference" "J2" (at 0 -2.5 0) (layer "F.SilkS") (uuid "9a000000-0000-4000-8000-000000000002"))
+            	(property "Value" "Sense" (at 0 2.5 0) (layer "F.Fab") (uuid "9a000000-0000-4000-8000-000000000003"))
+            	(attr through_hole)
+            	(pad "1" thru_hole rect (at 0 0) (size 1.7 1.7) (drill 1) (layers "*.Cu" "*.Mask") (net 2 "OUT") (uuid "9a000000-0000-4000-8000-000000000004"))
+            	(pad "2" thru_hole oval (at 0 2.54) (size 1.7 2.6) (drill oval 1 1.8) (layers "*.Cu" "*.Mask") (net 3 "GND") (uuid "9a000000-0000-4000-8000-000000000005"))
+            )
+            (footprint "MountingHole:MountingHole_3.2mm_M3"
+            	(layer "F.Cu")
+            	(uuid "9b000000-0000-4000-8000-000000000001")
+            	(at 107 108)
+            	(property "Reference" "H1" (at 0 -4 0) (layer "F.SilkS") (uuid "9b000000-0000-4000-8000-000000000002"))
+            	(property "Value" "MountingHole" (at 0 4 0) (layer "F.Fab") (uuid "9b000000-0000-4000-8000-000000000003"))
+            	(attr exclude_from_pos_files exclude_from_bom)
+            	(pad "" np_thru_hole circle (at 0 0) (size 3.2 3.2) (drill 3.2) (layers "*.Cu" "*.Mask") (uuid "9b000000-0000-4000-8000-000000000004"))
+            )
+            (footprint "Capacitor_SMD:C_0805_2012Metric"
+            	(layer "F.Cu")
+            	(uuid "9c000000-0000-4000-8000-000000000001")
+            	(at 116 104)
+            	(property "Reference" "C1" (at 0 -1.65 0) (layer "F.SilkS") (uuid "9c000000-0000-4000-8000-000000000002"))
+            	(property "Value" "100n" (at 0 1.65 0) (layer "F.Fab") (uuid "9c000000-0000-4000-8000-000000000003"))
+            	(attr smd dnp)
+            	(pad "1" smd rect (at -0.95 0) (size 1 1.45) (layers "F.Cu" "F.Paste" "F.Mask") (net 2 "OUT") (uuid "9c000000-0000-4000-8000-000000000004"))
+            	(pad "2" smd rect (at 0.95 0) (size 1 1.45) (layers "F.Cu" "F.Paste" "F.Mask") (net 3 "GND") (uuid "9c000000-0000-4000-8000-000000000005"))
+            )
+            (via (at 112 100) (size 0.8) (drill 0.4) (layers "F.Cu" "B.Cu") (net 3) (uuid "9d000000-0000-4000-8000-000000000001"))
+            )
+
+            """;
+        string canonical = KicadPcbSerializer.Serialize(KicadPcbParser.Parse(text));
+        Assert.Equal(canonical, KicadPcbSerializer.Serialize(KicadPcbParser.Parse(canonical)));
+        return Encoding.UTF8.GetBytes(canonical);
+    }
+
+    private static FabricationExportSettings Settings() => new()
+    {
+        GenerationInstantUtc = new DateTimeOffset(2026, 12, 1, 8, 0, 0, TimeSpan.Zero),
+        GerberProjectIdentity = new GerberProjectIdentity("Divider", "divider-1", "A", "divider-1-A"),
+        ExportFrontMask = true, ExportBackMask = true, ExportFrontPaste = true, ExportBackPaste = true,
+        ExportFrontSilk = true, ExportBackSilk = true, ExportEdgeCuts = true,
+        ExportGerberPlacement = true, ExportFrontAssemblyDrawing = true, ExportBackAssemblyDrawing = true,
+        ExportDrillMapDrawing = true, GenerateGerberJobFile = true,
+        PnpExcludedPrefixes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "FID" },
+        UseDrillPlaceFileOrigin = true,
+        DnpIndication = DnpIndicationMode.IndicateDnp,
+        CoordinateFormat = GerberCoordinateFormat.Format4K,
+    };
+
+    [Fact]
+    public void PublishedFabricationPackageIsReadBackByItsCensusDrillAndPopulationReaders()
+    {
+        var parent = Directory.CreateTempSubdirectory("torlavo-production-").FullName;
+        try
+        {
+            byte[] source = Board();
+            var board = KicadPcbParser.Parse(Encoding.UTF8.GetString(source));
+
+            var census = DetachedFabricationFileCensusPublisher.Publish(board, parent, "fab", "divider", Settings());
+
+            Assert.True(census.IsExact, string.Join("; ", census.Issues.Select(issue => issue.Diagnostic)));
+            string folder = Path.Combine(parent, "fab");
+            var observation = DetachedFabricationFileCensusReader.Observe(folder);
+            Assert.Contains(observation.Files, file => file.RelativePath == "divider-PTH.drl");
+
+            var drill = DetachedFabricationDrillProgramEvaluator.Evaluate(source,
+                new DetachedFabricationDrillProgramProfile(DetachedFabricationDrillProgramV1.ProfileId, 1, "divider", true,
+                    DetachedFabricationDrillNumericFormat.MetricMillimetersThreeDecimals, DetachedFabricationDrillFilePolicy.StrictNamedRoles),
+                observation);
+            Assert.True(drill.Issues.Count == 0, string.Join("; ", drill.Issues.Select(issue => $"{issue.Code}: {issue.Diagnostic}")));
+            Assert.All(drill.Checks, check => Assert.Equal(DetachedFabricationDrillProgramCheckOutcome.Matched, check.Outcome));
+
+            var profile = new DetachedFabricationPopulationProfile(DetachedFabricationPopulationV1.ProfileId, 1, "divider",
+                new AssemblyExportFixturePolicy(AssemblyExportFixtureV1.ProfileId, 1, null, ["FID"], "MPN", "Manufacturer"), GerberCoordinateFormat.Format4K, false, DnpIndicationMode.IndicateDnp);
+            var population = DetachedFabricationPopulationEvaluator.Evaluate(source, ArtifactHash.Compute(source), profile, observation);
+            Assert.True(population.Issues.Count == 0, string.Join("; ", population.Issues.Select(issue => $"{issue.Code} {issue.Subject}: {issue.Diagnostic}")));
+            Assert.All(population.Checks, check => Assert.Equal(DetachedFabricationPopulationCheckOutcome.Matched, check.Outcome));
+        }
+        finally
+        {
+            Directory.Delete(parent, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void BoardWithoutAPhysicalStackupIsRefusedAndLeavesNoFolderBehind()
+    {
+        var parent = Directory.CreateTempSubdirectory("torlavo-production-").FullName;
+        try
+        {
+            var board = KicadPcbParser.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "Divider", "Divider.kicad_pcb")));
+
+            var refusal = Assert.Throws<InvalidOperationException>(() =>
+                DetachedFabricationFileCensusPublisher.Publish(board, parent, "fab", "divider", Settings()));
+
+            Assert.Contains("StackupMissing", refusal.Message);
+            Assert.Empty(Directory.EnumerateFileSystemEntries(parent));
+        }
+        finally
+        {
+            Directory.Delete(parent, recursive: true);
+        }
+    }
+}
