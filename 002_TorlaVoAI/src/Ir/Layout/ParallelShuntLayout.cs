@@ -66,15 +66,15 @@ public static class ParallelShuntLayout
             long pinYNone = geom.PinPosition(part, signal.Pin, origin, ShuntOrientation,
                 MirrorDirection.None).Y;
             var mir = geom.PinPosition(part, signal.Pin, origin, ShuntOrientation,
-                          MirrorDirection.MirrorX).Y < pinYNone
-                ? MirrorDirection.MirrorX : MirrorDirection.None;
+                          MirrorDirection.X).Y < pinYNone
+                ? MirrorDirection.X : MirrorDirection.None;
 
             // The box is taken with the chosen mirror so the next column is spaced from the pose
             // actually placed.
             var box = geom.SymbolBox(part, origin, ShuntOrientation, mir);
             plan.Symbols.Add(new PlacedSymbol(part, origin, ShuntOrientation, mir,
                 new TextPlacement(new Vector2L(RowStagger, -25400L),
-                    new Vector2L(RowStagger, Grid)), Mirror: false));
+                    new Vector2L(RowStagger, Grid)), HideValue: false));
 
             var sigPin = geom.PinPosition(part, signal.Pin, origin, ShuntOrientation, mir);
             var gndPin = geom.PinPosition(part, gndKey, origin, ShuntOrientation, mir);
