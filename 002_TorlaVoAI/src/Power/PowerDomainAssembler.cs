@@ -53,11 +53,11 @@ public static class PowerDomainAssembler
                 rail.InputNet,
                 rail.RailNet,
                 rail.GroundNet,
-                rail.BlockInstance,
+                rail.OwningBlockInstanceId,
                 rail.ReplacePartRefDes,
-                rail.VinV,
-                rail.VoutV,
-                rail.IoutA);
+                rail.InputVoltage,
+                rail.OutputVoltage,
+                rail.OutputCurrent);
             jobs.Add(new ConverterMaterializationJob(solution, site));
         }
 
