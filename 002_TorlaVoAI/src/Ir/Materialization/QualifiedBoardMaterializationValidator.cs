@@ -56,16 +56,16 @@ internal static class QualifiedBoardMaterializationValidator
             var byReference = board.Footprints.Where(value =>
                 string.Equals(value.Reference, row.MaterializedReference, StringComparison.Ordinal)).ToArray();
             // Absence is checked before uniqueness. If the UUID is missing and the reference is
-            // duplicated, only FootprintTargetMissing is reported for the row.
+            // duplicated, only FootprintMissing is reported for the row.
             if (byId.Length == 0 || byReference.Length == 0)
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintTargetMissing,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintMissing,
                     row.PartId.ToString(), "The mapped footprint UUID or reference is absent from the exact board.");
                 continue;
             }
             if (byId.Length != 1 || byReference.Length != 1)
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintTargetAmbiguous,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintAmbiguous,
                     row.PartId.ToString(), "The mapped footprint UUID or reference is not unique on the exact board.");
                 continue;
             }
@@ -73,7 +73,7 @@ internal static class QualifiedBoardMaterializationValidator
             // that each match one key are a mismatch even when both are unique.
             if (!ReferenceEquals(byId[0], byReference[0]))
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintTargetMismatch,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintIdentityMismatch,
                     row.PartId.ToString(), "The mapped footprint UUID and reference resolve to different board objects.");
                 continue;
             }
@@ -86,12 +86,12 @@ internal static class QualifiedBoardMaterializationValidator
             }
             if (!string.Equals(footprint.LibraryId, row.MaterializedFootprintLibraryId, StringComparison.Ordinal))
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintLibraryIdMismatch,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintLibraryMismatch,
                     row.PartId.ToString(), "The materialized footprint library ID does not match the exact footprint.");
             }
             if (part.FootprintArtifact.ContentHash != row.VerifiedFootprintContentHash)
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintArtifactDigestMismatch,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.FootprintHashMismatch,
                     row.PartId.ToString(), "The verified footprint bytes do not match the logical part binding.");
             }
             // Only footprints that passed the target checks are recorded here. The
@@ -108,7 +108,7 @@ internal static class QualifiedBoardMaterializationValidator
             }
             if (pin.PartId != row.PartId)
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.PinPartMismatch,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.PinOwnerMismatch,
                     row.PinId.ToString(), "The manifest assigns the logical pin to a different part.");
                 continue;
             }
@@ -140,7 +140,7 @@ internal static class QualifiedBoardMaterializationValidator
             // physical pads fails even when the manifest lists no pad IDs.
             if (pads.Length == 0 || !row.MaterializedPadIds.ToHashSet().SetEquals(pads.Select(value => value.Id)))
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.PadTargetMismatch,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.PadSetMismatch,
                     row.PinId.ToString(), "The manifest pad UUID set does not exactly cover every physical pad with the logical key.");
                 continue;
             }
@@ -177,7 +177,7 @@ internal static class QualifiedBoardMaterializationValidator
             var byName = board.Nets.GetByName(row.MaterializedNetName);
             if (byCode is null || byName is null)
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.NetTargetMissing,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.NetMissing,
                     row.NetId.ToString(), "The mapped positive board-net code or name is absent.");
             }
             else if (!ReferenceEquals(byCode, byName) ||
@@ -185,7 +185,7 @@ internal static class QualifiedBoardMaterializationValidator
                      byCode.NetCode != row.BoardNetCode ||
                      !string.Equals(byCode.Name, row.MaterializedNetName, StringComparison.Ordinal))
             {
-                Add(issues, QualifiedBoardMaterializationValidationIssueCode.NetIdentityMismatch,
+                Add(issues, QualifiedBoardMaterializationValidationIssueCode.NetMismatch,
                     row.NetId.ToString(), "Logical name and board name/code reverse mapping do not agree exactly.");
             }
         }
