@@ -4,44 +4,6 @@ using TorlaVo.Core.Design.Serialization;
 
 namespace TorlaVo.AI.Ir.Materialization;
 
-/// <summary>One logical part and the board footprint it became: UUID, reference, library id and verified footprint bytes.</summary>
-internal sealed record QualifiedBoardMaterializationPartRow(
-    DesignPartId PartId,
-    Guid FootprintId,
-    string MaterializedReference,
-    string MaterializedFootprintLibraryId,
-    ArtifactHash VerifiedFootprintContentHash);
-
-/// <summary>One logical pin, its part, its footprint pad key, its logical net (null when unconnected) and the pad UUIDs it became.</summary>
-internal sealed record QualifiedBoardMaterializationPinRow(
-    DesignPinId PinId,
-    DesignPartId PartId,
-    string FootprintPadKey,
-    DesignNetId? NetId,
-    IReadOnlyList<Guid> MaterializedPadIds);
-
-/// <summary>One logical net and the board net (positive code and name) it became.</summary>
-internal sealed record QualifiedBoardMaterializationNetRow(
-    DesignNetId NetId,
-    int BoardNetCode,
-    string MaterializedNetName);
-
-/// <summary>
-/// The sealed content of a board-materialization manifest: what it binds (package, board plan,
-/// source revision, logical graph, exact source board) and the complete part, pin and net mapping.
-/// </summary>
-internal sealed record QualifiedBoardMaterializationBody(
-    string SchemaId,
-    int SchemaVersion,
-    PackageId PackageId,
-    DesignBoardPlanId BoardPlanId,
-    DesignRevisionHash SourceDesignRevisionHash,
-    ArtifactHash LogicalGraphHash,
-    ArtifactRef SourceBoardArtifact,
-    IReadOnlyList<QualifiedBoardMaterializationPartRow> Parts,
-    IReadOnlyList<QualifiedBoardMaterializationPinRow> Pins,
-    IReadOnlyList<QualifiedBoardMaterializationNetRow> Nets);
-
 /// <summary>A materialization body and the hash that seals it.</summary>
 internal sealed record QualifiedBoardMaterializationDocument(
     QualifiedBoardMaterializationBody Body,
