@@ -290,10 +290,10 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
         // non-connector part. Otherwise blocks sort by class, then by lowest part reference.
         if (!HasSingleDenseOwnerBlock(blocks))
             return blocks.OrderBy(block => ClassifyBlock(block, null, busNets))
-                .ThenBy(MinPartRef, StringComparer.Ordinal).ToList();
+                .ThenBy(LowestRefDes, StringComparer.Ordinal).ToList();
         return blocks.OrderBy(block => ClassifyBlock(block, null, busNets))
             .ThenBy(block => IsCrystalCluster(block) ? 1 : 0)
-            .ThenBy(MinPartRef, StringComparer.Ordinal).ToList();
+            .ThenBy(LowestRefDes, StringComparer.Ordinal).ToList();
     }
 
     private static int IndexOfReference(IReadOnlyList<IReadOnlyList<DesignPart>> blocks,

@@ -41,8 +41,11 @@ public sealed class WireBlockGeneralStrategy : IBlockLayoutStrategy
             var origin = LayoutGrid.Snap(new Vector2L(cursorX - local.Position.X, laneY));
             var box = ctx.Geom.SymbolBox(part, origin, 0, MirrorDirection.None);
             symbols.Add(new PlacedSymbol(part, origin, 0, MirrorDirection.None,
-                SymbolTextPlacer.Place(box, origin, SymbolTextConvention.StackedAbove)));
-            cursorX = LayoutGrid.SnapCoordUp(box.Right + PartGapIu);
+                SymbolTextPlacer.Place(box, origin, SymbolTextConvention.ValueRightOfBody)));
+            // The fields stand right of the body, clear of the risers to the rails; the next part
+            // starts past the wider of the body and its text.
+            var textRight = LocalClusterWirer.ExplicitFieldTextBoxes(symbols[^1]).Select(t => t.Right).DefaultIfEmpty(box.Right).Max();
+            cursorX = LayoutGrid.SnapCoordUp(Math.Max(box.Right, textRight) + PartGapIu);
         }
 
         var plan = new SchematicLayoutPlan();
