@@ -696,11 +696,11 @@ internal static class DenseIcLayout
             var producerBox = ConnectorAnchoredLayoutPlanner.LabelTextBox(
                 hierarchyPose.Request.Anchor, label.Net, hierarchyPose.Request.JustifyH);
             var halfWidth = (hierarchyPose.EffectiveStrokeWidthIu + 1) / 2;
-            return (producerBox.Left - halfWidth, producerBox.Right + halfWidth);
+            return (producerBox.LeftX - halfWidth, producerBox.RightX + halfWidth);
         }
 
         var bbox = ConnectorAnchoredLayoutPlanner.LabelTextBox(label.Position, label.Net, label.JustifyH);
-        return (bbox.Left - 2 * Grid, bbox.Right + 2 * Grid);
+        return (bbox.LeftX - 2 * Grid, bbox.RightX + 2 * Grid);
     }
 
     private static (long Left, long Right) LocalLabelInkXBounds(PlannedLabel label)
@@ -712,7 +712,7 @@ internal static class DenseIcLayout
                     label.Net, label.Position, label.Orientation,
                     label.JustifyH, TextJustifyV.Center,
                     12_700L, 12_700L, 0,
-                    false, false, false, null, 0),
+                    false, false, false),
                 out var text,
                 out _))
         {
@@ -721,7 +721,7 @@ internal static class DenseIcLayout
 
         var box = ConnectorAnchoredLayoutPlanner.LabelTextBox(label.Position, label.Net, label.JustifyH);
         var halfWidth = 762L;
-        return (box.Left - halfWidth, box.Right + halfWidth);
+        return (box.LeftX - halfWidth, box.RightX + halfWidth);
     }
 
     // Bridge series resistors go first (they anchor nets other parts need),

@@ -68,10 +68,10 @@ public static class CostShapedConnectorFeedWirer
             {
                 // Pins are collected again on every pass because the previous pass appended a
                 // wire, which can change the pair the finder picks next.
-                var feed = LocalClusterWirer.CollectPins(plan, geom, net, external: false);
+                var feed = LocalClusterWirer.CollectPins(plan, geom, net, connectors: false);
                 var partners = LocalClusterWirer.WithoutSecondHeaderPins(
                     plan,
-                    LocalClusterWirer.CollectPins(plan, geom, net, external: true),
+                    LocalClusterWirer.CollectPins(plan, geom, net, connectors: true),
                     feed);
                 // Either side empty means there is nothing left to pair, which ends the net
                 // normally with no ledger entry.
@@ -184,10 +184,10 @@ public static class CostShapedConnectorFeedWirer
             var candidates = new List<(FeedCandidate Candidate, NetRoute Route, string Region)>();
             foreach (var net in group)
             {
-                var feed = LocalClusterWirer.CollectPins(plan, geom, net, external: false);
+                var feed = LocalClusterWirer.CollectPins(plan, geom, net, connectors: false);
                 var partners = LocalClusterWirer.WithoutSecondHeaderPins(
                     plan,
-                    LocalClusterWirer.CollectPins(plan, geom, net, external: true),
+                    LocalClusterWirer.CollectPins(plan, geom, net, connectors: true),
                     feed);
                 if (partners.Count == 0 || feed.Count == 0
                     || !LocalClusterWirer.TryFindTightestConnectorFeedPair(

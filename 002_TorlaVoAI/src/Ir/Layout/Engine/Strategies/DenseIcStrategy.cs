@@ -30,7 +30,7 @@ public sealed class DenseIcStrategy : IBlockLayoutStrategy
             ctx.FeedNets,
             feeds,
             ctx.ForeignPins,
-            emitBoundaryLabels: ctx.EmitBoundaryLabels);
+            reserveHierarchyFeedInk: ctx.EmitBoundaryLabels);
 
         // Every failed build is reported as a foreign-pin crossing, whatever the underlying cause.
         if (!ok) {
