@@ -91,4 +91,17 @@ internal sealed class HumanLikeSchematicPlanProfile(
     internal HumanLikeSchematicPlanWeights Weights { get; } = weights ?? HumanLikeSchematicPlanWeights.Default;
 
     internal IReadOnlyList<HumanLikeSchematicFlowEdge> FlowEdges { get; } = [.. flowEdges ?? []];
+
+    /// <summary>The profile's identity: every weight, then each flow edge in order.</summary>
+    internal string StableIdentity => StableIdentityHash.Create("human-like-schematic-plan-profile-sha256/v1:", writer =>
+    {
+        var w = Weights;
+        foreach (var weight in new[] { w.PageArea, w.WireLength, w.Bends, w.Crossings, w.Grid, w.BlockSpread, w.TextCollisions, w.BackwardFlow, w.Orientation })
+            writer.Add(weight);
+        foreach (var edge in FlowEdges)
+        {
+            writer.Add(edge.SourceReference);
+            writer.Add(edge.SinkReference);
+        }
+    });
 }
