@@ -27,4 +27,7 @@ public sealed record ReconciledIntent(
         BlockOrder.Count == 0 && RowBreakBefore.Count == 0 && Sheets.Count == 0
         && GroupingHints.Count == 0 && SupportOwnershipHints.Count == 0 && ChannelGroups.Count == 0
         && Templates.Count == 0 && Annotations.Count == 0 && Paper is null;
+
+    /// <summary>The identity of this intent's content, as a <see cref="ReconciledIntentSnapshot"/> of it records.</summary>
+    internal string StableIdentity => new ReconciledIntentSnapshot(this).StableIdentity;
 }
