@@ -42,7 +42,7 @@ public static class DemoHierarchyPipeline
         // the parts' "Current" annotation.
         var lookup = new AnnotationCurrentLookup("Current");
         var budget = PowerBudgetCalculator.Analyze(PowerTreeBuilder.Build(root, lookup));
-        var selection = SelectRegulators(budget, new BuiltInRegulatorCandidateSource());
+        var selection = SelectRegulators(budget, new TorlaVo.Core.Power.Catalog.CatalogRegulatorCandidateSource());
         var plan = DecouplingPlanner.Plan(root, budget, new HeuristicDecouplingAdvisor());
         // Selection can name a part whose symbol the demo did not require. When that adds a lib
         // id, the project libraries are rebuilt and rescanned before materialization resolves
@@ -112,7 +112,7 @@ public static class DemoHierarchyPipeline
     /// Each found solution carries the picked part, the required support passives, and any
     /// assumptions the passive sizing produced.
     /// </summary>
-    private static RegulatorSelectionReport SelectRegulators(PowerBudgetReport budget, BuiltInRegulatorCandidateSource source)
+    private static RegulatorSelectionReport SelectRegulators(PowerBudgetReport budget, TorlaVo.Core.Power.Catalog.CatalogRegulatorCandidateSource source)
     {
         var report = new RegulatorSelectionReport();
         foreach (var c in budget.Converters)
