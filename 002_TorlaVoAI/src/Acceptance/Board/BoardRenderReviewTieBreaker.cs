@@ -37,7 +37,7 @@ public static class BoardRenderReviewTieBreaker
         {
             var winner = deltaPoints > 0 ? a.Name : b.Name;
             // Outside the band the judge scores are never consulted, even when both are present.
-            return new BoardTieBreakVerdict(winner, BoardTieBreakReason.DldaFullAuthority, deltaPoints);
+            return new BoardTieBreakVerdict(winner, BoardTieBreakReason.DqaDecisive, deltaPoints);
         }
 
         if (a.JudgeOverallMedian is { } aJudge && b.JudgeOverallMedian is { } bJudge)
@@ -56,6 +56,6 @@ public static class BoardRenderReviewTieBreaker
             a.Name, b.Name, deadband);
         // With equal DQA overalls as well, a again wins, so argument order decides.
         var fallbackWinner = deltaPoints >= 0 ? a.Name : b.Name;
-        return new BoardTieBreakVerdict(fallbackWinner, BoardTieBreakReason.WithinDeadbandSentinel, deltaPoints);
+        return new BoardTieBreakVerdict(fallbackWinner, BoardTieBreakReason.JudgeUnavailableFallback, deltaPoints);
     }
 }
