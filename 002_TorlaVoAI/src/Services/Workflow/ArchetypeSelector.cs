@@ -48,7 +48,7 @@ public static class ArchetypeSelector
 
         // A stacking or synthesized spec with synthesis directives is
         // synthesized — the directive is the more explicit signal.
-        if (spec.Archetype is DesignArchetype.Stacking
+        if (spec.Archetype is DesignArchetype.ArduinoShield
                             or DesignArchetype.Synthesized
             && HasSynthesisDirective(spec))
         {

@@ -49,7 +49,7 @@ public static class BoardWorkflowSupport
         ArgumentNullException.ThrowIfNull(spec);
         // The Shield archetype is required, so a non-shield spec never qualifies even when its
         // family names an Arduino.
-        return spec.Archetype == BoardArchetype.Shield
+        return spec.Archetype == DesignArchetype.ArduinoShield
                && (IsArduinoFamily(spec.BoardFamily) || IsArduinoFamily(spec.StackingHeaderChoice));
     }
 
@@ -58,7 +58,7 @@ public static class BoardWorkflowSupport
     {
         ArgumentNullException.ThrowIfNull(workflow);
         // The workflow-level family is a fallback, but it still requires the Shield archetype.
-        return IsArduinoFamily(workflow.Spec) || (workflow.Spec.Archetype == BoardArchetype.Shield && IsArduinoFamily(workflow.BoardFamily));
+        return IsArduinoFamily(workflow.Spec) || (workflow.Spec.Archetype == DesignArchetype.ArduinoShield && IsArduinoFamily(workflow.BoardFamily));
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ public static class DesignPartRequirementSeeder
         }
 
         var workflow = workflowService.CurrentWorkflow;
-        if (workflow is not null && workflow.CurrentStage == WorkflowStage.Requirements)
+        if (workflow is not null && workflow.CurrentStage == WorkflowStage.RequirementsIntake)
         {
             // Directives are applied now, so any older buffered set is dropped rather than applied
             // later on top of these.

@@ -43,7 +43,7 @@ public sealed class WorkflowProductionExportPlugin
                 workflow,
                 WorkflowStage.ProductionExport,
                 artifacts,
-                mode: null,
+                generationMode: null,
                 runQualityGate: true))
     {
     }
