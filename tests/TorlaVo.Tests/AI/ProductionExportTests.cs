@@ -137,4 +137,40 @@ public sealed class ProductionExportTests
             Directory.Delete(parent, recursive: true);
         }
     }
+
+    [Fact]
+    public void DrillProgramWithAMovedHoleIsReportedAgainstTheSourceAndTheDrillMap()
+    {
+        var parent = Directory.CreateTempSubdirectory("torlavo-production-").FullName;
+        try
+        {
+            byte[] source = Board();
+            DetachedFabricationFileCensusPublisher.Publish(KicadPcbParser.Parse(Encoding.UTF8.GetString(source)), parent, "fab", "divider", Settings());
+            var observation = DetachedFabricationFileCensusReader.Observe(Path.Combine(parent, "fab"));
+            // The via at (8, 12) mm from the origin is drilled 0.1 mm to the right: still a valid program.
+            var moved = observation with
+            {
+                Files = [.. observation.Files.Select(file => file.RelativePath != "divider-PTH.drl" ? file : file with
+                {
+                    ExactBytes = [.. Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(file.ExactBytes.AsSpan()).Replace("X8.0Y12.0", "X8.1Y12.0"))],
+                })],
+            };
+
+            var drill = DetachedFabricationDrillProgramEvaluator.Evaluate(source,
+                new DetachedFabricationDrillProgramProfile(DetachedFabricationDrillProgramV1.ProfileId, 1, "divider", true,
+                    DetachedFabricationDrillNumericFormat.MetricMillimetersThreeDecimals, DetachedFabricationDrillFilePolicy.StrictNamedRoles),
+                moved);
+
+            Assert.Equal(
+                [DetachedFabricationDrillProgramIssueCode.ProgramFileSetMismatch, DetachedFabricationDrillProgramIssueCode.HitOrSlotGeometryMismatch,
+                    DetachedFabricationDrillProgramIssueCode.PlatingProcessOrLayerSpanMismatch, DetachedFabricationDrillProgramIssueCode.CoordinateOriginMismatch,
+                    DetachedFabricationDrillProgramIssueCode.MachineMapCrossOutputMismatch],
+                drill.Issues.Select(issue => issue.Code));
+            Assert.Equal(DetachedFabricationDrillProgramCheckOutcome.Matched, drill.Checks.Single(check => check.CheckId == "tool-census").Outcome);
+        }
+        finally
+        {
+            Directory.Delete(parent, recursive: true);
+        }
+    }
 }
