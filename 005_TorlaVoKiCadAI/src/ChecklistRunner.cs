@@ -13,7 +13,7 @@ namespace TorlaVo.KiCad.AI;
 /// it saw: the saved PCB and reachable schematic sheets, the checklist and its inputs, and the
 /// executor version; a report whose fingerprint no longer matches is stale.
 /// </summary>
-public sealed class ChecklistRunner(CompanionTaskStore tasks)
+public sealed partial class ChecklistRunner(CompanionTaskStore tasks)
 {
     /// <summary>The executor version the AI evaluator stamps on its results.</summary>
     internal const string ExecutorVersion = "checklist-5";

@@ -63,6 +63,9 @@ public sealed partial class CompanionView
         _checklistHost = new ContentControl { Content = _checklistScroll };
         _checklistPanel.FloatRequested += () => _ = SafeAsync(FloatChecklistAsync);
         _checklistPanel.CancelRequested += () => { if (_checklistPanel.TaskId is { } id && _checklistRuns.TryGetValue(id, out var run)) run.Cancel(); };
+        _checklistPanel.RunRequested += definition => _ = SafeAsync(() => RunChecklistAsync(definition));
+        _checklistPanel.FixRequested += selected => _ = SafeAsync(() => StartReviewFixAsync(selected));
+        _checklistPanel.IssueFixRequested += request => _ = SafeAsync(() => StartIssueFixAsync(request));
         _checklistGraphics = new ContentControl();
         _checklistWorkspace = new Grid { Name = "ChecklistWorkspace", ColumnDefinitions = new("*,6,*"), IsVisible = false };
         _taskList = new CompanionProjectTaskList();
