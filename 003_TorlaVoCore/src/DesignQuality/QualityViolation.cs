@@ -63,6 +63,9 @@ public sealed record QualityViolation(
 
     /// <summary>Set when the finding is waived on the sheet itself (it carries a waiver reason).</summary>
     public bool IsLocallyWaived { get; init; }
+
+    /// <summary>A stable name of what the finding is about (e.g. a reference), kept when the coordinate-based id moves; null when the rule names none.</summary>
+    public string? Subject { get; init; }
 }
 
 /// <summary>
