@@ -1,9 +1,13 @@
 using System.Text;
+using TorlaVo.AI.Ir.Materialization;
 using TorlaVo.AI.Ir.Routing;
 using TorlaVo.Core.Design.Artifacts;
+using TorlaVo.Core.Design.Constraints;
 using TorlaVo.Core.Design.Contracts;
+using TorlaVo.Core.Design.Logical;
 using TorlaVo.Core.Design.Physical;
 using TorlaVo.Core.Design.Serialization;
+using TorlaVo.Core.Design.Traceability;
 using Xunit;
 
 namespace TorlaVo.Tests.AI;
@@ -52,8 +56,78 @@ public class QualifiedRoutingTests
     private static readonly DesignNetId Net = new(StableDesignId.Parse("net:sig"));
     private static readonly DesignConstraintId NetClass = new(StableDesignId.Parse("constraint:sig-class"));
     private static readonly RoutingIntent Intent = new(
-        new DesignRoutingIntentId(StableDesignId.Parse("routing-intent:sig")), [Net], "shortest",
+        new DesignRoutingIntentId(StableDesignId.Parse("routing-intent:sig")), [Net], "auto",
         ["F.Cu"], [], [NetClass], 0);
+    private const string Project = """
+        {"board":{"design_settings":{"net_settings":{"classes":[{"clearance":0.2,"name":"Default","track_width":0.25,"via_diameter":0.6,"via_drill":0.3}],"netclass_assignments":{"SIG":["Default"]},"netclass_patterns":[]},"rules":{"min_clearance":0.2,"min_copper_edge_clearance":0.5,"min_track_width":0.2,"min_via_diameter":0.5,"min_via_drill":0.3}}}}
+        """;
+
+    /// <summary>
+    /// The routing problem as the compiler builds it from a genesis revision: logical graph, the
+    /// net-class constraint, the board setup with its outline, stackup and rule files, the routing
+    /// intent, and the board-materialization manifest of the exact source PCB.
+    /// </summary>
+    private static (QualifiedRoutingCompilationResult Result, QualifiedRoutingInputContent Source) Compiled(bool secondPinHasPad = true)
+    {
+        ArtifactRef Artifact(string path, byte[] bytes, string media) => new(path, ArtifactHash.Compute(bytes), media);
+        var pcb = Encoding.UTF8.GetBytes(Board);
+        var project = Encoding.UTF8.GetBytes(Project.Trim());
+        var outline = CanonicalDesignJson.SerializeToUtf8Bytes(new QualifiedRoutingOutlineDefinition(
+            QualifiedRoutingPhysicalV1.OutlineSchemaId, "v1", QualifiedRoutingPhysicalV1.AxisAlignedRectangle, 90_000_000, 40_000_000, 120_000_000, 70_000_000));
+        var stackup = CanonicalDesignJson.SerializeToUtf8Bytes(new QualifiedRoutingStackupDefinition(
+            QualifiedRoutingPhysicalV1.StackupSchemaId, "v1", [new QualifiedRoutingStackupLayer("F.Cu", "signal")]));
+        var files = new (string Id, string Role, ArtifactRef Artifact, byte[] Bytes)[]
+        {
+            ("source", QualifiedRoutingV1.InputSourcePcb, Artifact("demo.kicad_pcb", pcb, "application/x-kicad-pcb"), pcb),
+            ("project", QualifiedRoutingV1.InputProject, Artifact("demo.kicad_pro", project, "application/json"), project),
+            ("rules", QualifiedRoutingV1.InputDesignRules, Artifact("demo.kicad_dru", [], "text/plain"), []),
+            ("outline", QualifiedRoutingV1.InputOutline, Artifact("board/outline.json", outline, "application/json"), outline),
+            ("stackup", QualifiedRoutingV1.InputStackup, Artifact("board/stackup.json", stackup, "application/json"), stackup),
+        };
+        var module = new DesignModuleId(StableDesignId.Parse("module:main"));
+        var footprint = new ArtifactRef("footprints/tp.kicad_mod", ArtifactHash.Compute("footprint"u8), "application/x-kicad-footprint", "test");
+        DesignPartId Part(string name) => new(StableDesignId.Parse("part:" + name));
+        DesignPinId Pin(string name) => new(StableDesignId.Parse("pin:" + name + "-1"));
+        var graph = new LogicalDesignGraph(LogicalDesignGraph.V1SchemaId, LogicalDesignGraph.V1SchemaVersion,
+            modules: [new LogicalModule(module, "main", "root")],
+            parts: [.. new[] { "tp1", "tp2" }.Select(name => new LogicalPartBinding(Part(name), module, "test-point", "exact",
+                new ArtifactRef("symbols/tp.kicad_sym", ArtifactHash.Compute("symbol"u8), "application/x-kicad-symbol", "test"), footprint, "TP-1MM"))],
+            pins: [.. new[] { "tp1", "tp2" }.Select(name => new LogicalPin(Pin(name), Part(name), "1", "1",
+                new LogicalEndpointDescriptor("passive", "analog", "main")))],
+            nets: [new LogicalNet(Net, "SIG", [Pin("tp1").Value, Pin("tp2").Value], "signal", "main")]);
+        var constraints = new ConstraintSet(ConstraintSet.V1SchemaId, ConstraintSet.V1SchemaVersion,
+            [new DesignConstraint(NetClass, "net-class", [Net.Value], "mandatory", "hard",
+                new DesignConstraintPayload(requiredValues: ["Default"], definitionArtifact: files[1].Artifact))]);
+        var boardPlan = new DesignBoardPlanId(StableDesignId.Parse("board-plan:main"));
+        var physical = new PhysicalDesignPlan(PhysicalDesignPlan.V1SchemaId, PhysicalDesignPlan.V1SchemaVersion,
+            new BoardSetupIntent(boardPlan, files[3].Artifact, files[4].Artifact, [new PhysicalLayer("F.Cu", "signal")],
+                [files[1].Artifact, files[2].Artifact], [NetClass]),
+            routingIntents: [Intent]);
+        var root = new DesignRevisionRoot(DesignRevisionRoot.V1SchemaId, "v1", Package, 1, null, null,
+            new DesignContract(DesignContract.V1SchemaId, "v1", "product", "Product", "A", "Two test points on one net."),
+            new IdentityRegistry("torlavo.design.identity-registry", "v1", Package),
+            graph, constraints, physical, new TraceGraph(TraceGraph.V1SchemaId, "v1"),
+            [.. files.Select(file => new AuthoritativeDesignInput(
+                new DesignAuthoritativeInputId(StableDesignId.Parse("authoritative-input:" + file.Id)),
+                file.Role == QualifiedRoutingV1.InputSourcePcb ? "imported-design" : "physical-definition", "source", file.Artifact))]);
+        var revision = DesignRevisionHasher.Compute(root);
+        Guid Uuid(int n) => Guid.Parse($"7b000000-0000-4000-8000-00000000000{n}");
+        var manifest = QualifiedBoardMaterializationArtifactFactory.Create(new QualifiedBoardMaterializationBody(
+            QualifiedBoardMaterializationV1.SchemaId, QualifiedBoardMaterializationV1.SchemaVersion, Package, boardPlan, revision,
+            CanonicalDesignJson.ComputeHash(graph), files[0].Artifact,
+            [new QualifiedBoardMaterializationPart(Part("tp1"), Uuid(1), "TP1", "TestPoint:Pad_1mm", footprint.ContentHash),
+             new QualifiedBoardMaterializationPart(Part("tp2"), Uuid(4), "TP2", "TestPoint:Pad_1mm", footprint.ContentHash)],
+            [new QualifiedBoardMaterializationPin(Pin("tp1"), Part("tp1"), Net, "1", [Uuid(3)]),
+             new QualifiedBoardMaterializationPin(Pin("tp2"), Part("tp2"), Net, "1", secondPinHasPad ? [Uuid(6)] : [])],
+            [new QualifiedBoardMaterializationNet(Net, 1, "SIG")]));
+        var bindings = files.Select(file => new QualifiedRoutingInputBinding(file.Id, file.Role, file.Artifact))
+            .Append(new QualifiedRoutingInputBinding("manifest", QualifiedRoutingV1.InputMaterializationManifest, manifest.Artifact)).ToArray();
+        var contents = files.Select(file => new QualifiedRoutingInputContent(file.Id, file.Bytes))
+            .Append(new QualifiedRoutingInputContent("manifest", manifest.ExactBytes)).ToArray();
+        var result = QualifiedRoutingProblemCompiler.Compile(new QualifiedRoutingCompilerInput(
+            root, revision, [], Intent.Id, bindings, contents, "torlavo.routing.two-layer", "v1", "shortest-first", "v1"));
+        return (result, contents[0]);
+    }
 
     private static (QualifiedRoutingProblem Problem, QualifiedRoutingInputContent Source, byte[] Bytes) Problem(string board, long? maximumLengthNm = null)
     {
@@ -89,7 +163,10 @@ public class QualifiedRoutingTests
     [Fact]
     public void Two_pad_net_is_generated_verified_ranked_and_finalized_into_a_plan_that_reads_back()
     {
-        var (problem, source, bytes) = Problem(Board);
+        var (compiled, source) = Compiled();
+        Assert.True(compiled.Problem is not null, string.Join("\n", compiled.Issues.Select(i => i.Code + " " + i.Subject + " " + i.Diagnostic)));
+        var problem = compiled.RequireProblem();
+        var bytes = source.ExactBytes.ToArray();
 
         var generation = QualifiedRoutingCandidateGenerator.Generate(problem, source).RequireBatch();
         // Pads at (100,50) and (110,55): no vertical path; a straight one and the two L-shapes.
@@ -114,6 +191,17 @@ public class QualifiedRoutingTests
             problem.SourceDesignRevisionHash, problem.SourceBoardArtifact, problem.BoardPlanId, Intent);
         Assert.True(read.IsComplete, read.Issue?.Diagnostic);
         Assert.Equal(bytes, source.ExactBytes.ToArray());
+    }
+
+    [Fact]
+    public void An_endpoint_that_names_no_pad_is_a_compilation_issue_not_a_problem()
+    {
+        var (compiled, _) = Compiled(secondPinHasPad: false);
+
+        Assert.Null(compiled.Problem);
+        Assert.Equal(QualifiedRoutingCompilationOutcome.Indeterminate, compiled.Outcome);
+        Assert.Contains(compiled.Issues, value => value.Code == QualifiedRoutingCompilationIssueCode.MaterializedPadSetMismatch &&
+            value.Subject == "pin:tp2-1");
     }
 
     [Fact]

@@ -292,7 +292,7 @@ public sealed record ZoneIntent : ExtensibleDesignRecord
 /// <summary>The tokens the v1 physical plan qualifies; any other token builds but does not qualify.</summary>
 public static class PhysicalV1Tokens
 {
-    private static readonly HashSet<string> LayerKinds = new(StringComparer.Ordinal) { "copper", "dielectric", "solder-mask", "silkscreen", "paste", "edge-cuts" };
+    private static readonly HashSet<string> LayerKinds = new(StringComparer.Ordinal) { "copper", "signal", "power", "dielectric", "solder-mask", "silkscreen", "paste", "edge-cuts" };
     private static readonly HashSet<string> RegionKinds = new(StringComparer.Ordinal) { "placement", "keepout", "routing", "zone" };
     private static readonly HashSet<string> Sides = new(StringComparer.Ordinal) { "front", "back" };
     private static readonly HashSet<string> Orientations = new(StringComparer.Ordinal) { "any", "orthogonal", "fixed" };
