@@ -142,7 +142,7 @@ internal static class BlockTemplateRealizer
     {
         var ownerPin = PinOfNet(ownerPlaced, net, geom);
         if (ownerPin is not null && LocalClusterWirer.TryWirePair(scratch, geom, net, pin, ownerPin.Value,
-                LocalClusterWirer.FeedRouteSearch.FewestCrossings, allowWaypoints: false))
+                LocalClusterWirer.FeedRouteSearch.FewestCrossings, ownLabelsMove: false))
         {
             retainedFeeds.Add(new FeedPoint(net, pin));
             return;
@@ -155,7 +155,7 @@ internal static class BlockTemplateRealizer
         foreach (var target in SameNetTargets(scratch, geom, moved.Part.RefDes, net, pin))
         {
             if (LocalClusterWirer.TryWirePair(scratch, geom, net, pin, target,
-                    LocalClusterWirer.FeedRouteSearch.FewestCrossings, allowWaypoints: false))
+                    LocalClusterWirer.FeedRouteSearch.FewestCrossings, ownLabelsMove: false))
             {
                 retainedFeeds.Add(new FeedPoint(net, pin));
                 return;
@@ -177,7 +177,7 @@ internal static class BlockTemplateRealizer
         // the same net.
         var net = from.Part.PinNets[wire.FromPin];
         if (!LocalClusterWirer.TryWirePair(scratch, geom, net, fromPin, toPin,
-                LocalClusterWirer.FeedRouteSearch.FewestCrossings, allowWaypoints: false))
+                LocalClusterWirer.FeedRouteSearch.FewestCrossings, ownLabelsMove: false))
         {
             return false;
         }
