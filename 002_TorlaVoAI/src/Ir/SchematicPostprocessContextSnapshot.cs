@@ -103,8 +103,8 @@ internal sealed class SchematicPostprocessContextSnapshot
     internal SchematicCompilerAssetSnapshot Assets { get; }
     internal SchematicPostprocessPolicySnapshot Policy { get; }
 
-    /// <summary>Gets a fresh copy of the captured postprocess intent, or null.</summary>
-    internal ReconciledIntent? Intent => _intent?.Value;
+    /// <summary>The captured postprocess intent (its identity, and a fresh copy by Value), or null.</summary>
+    internal ReconciledIntentSnapshot? Intent => _intent;
 
     internal SchematicPostprocessContextBinding Binding { get; }
     internal string IncompleteReason { get; }

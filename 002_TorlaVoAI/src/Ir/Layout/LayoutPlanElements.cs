@@ -52,5 +52,8 @@ public sealed record PlannedLabel(
 /// <summary>A no-connect marker on an unused pin.</summary>
 public sealed record PlannedNoConnect(Vector2L Position);
 
-/// <summary>A point where a block takes its feed of <see cref="Net"/> from outside.</summary>
-public sealed record FeedPoint(string Net, Vector2L At);
+/// <summary>
+/// A point where a block takes its feed of <see cref="Net"/> from outside. A value type: a
+/// missing feed reads as the default (zero) point.
+/// </summary>
+public readonly record struct FeedPoint(string Net, Vector2L At);

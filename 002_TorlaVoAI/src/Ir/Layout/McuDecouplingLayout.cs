@@ -10,7 +10,8 @@ namespace TorlaVo.AI.Ir.Layout;
 /// rail to ground and ferrites between two positive rails. The MCU stands first on the build lane,
 /// the ferrites and then the capacitors (by rail, then reference) in a row to its right, and the
 /// row is wired as <see cref="WireBlockGeneralStrategy.WirePlaced"/> wires a block: each rail on
-/// its own rail above, ground on the rail below. The feeds are published at their leftmost pins.
+/// its own rail above, ground on the rail below. The feeds are published as
+/// <see cref="PassiveHubLayout.PublishFeeds"/> publishes them.
 /// </summary>
 internal static class McuDecouplingLayout
 {
@@ -84,18 +85,7 @@ internal static class McuDecouplingLayout
             return false;
         }
 
-        var placed = scratch;
-        feeds = ctx.FeedNets.Prepend(ctx.ConnectorNet)
-            .Distinct(StringComparer.Ordinal)
-            .Select(net => (Net: net, At: placed.Symbols
-                .SelectMany(s => s.Part.PinNets.Where(kv => kv.Value.Equals(net, StringComparison.Ordinal))
-                    .Select(kv => ctx.Geom.PinPosition(s.Part, kv.Key, s.Position, s.Orientation, s.Mirror)))
-                .OrderBy(p => p.X).ThenBy(p => p.Y)
-                .Cast<Vector2L?>()
-                .FirstOrDefault()))
-            .Where(feed => feed.At is not null)
-            .Select(feed => new FeedPoint(feed.Net, feed.At!.Value))
-            .ToList();
+        feeds = PassiveHubLayout.PublishFeeds(scratch, ctx.Geom, ctx.FeedNets.Prepend(ctx.ConnectorNet));
         return true;
     }
 

@@ -52,6 +52,9 @@ public sealed record SchematicPlanFrontierCandidate(
     bool IsPrimary,
     SchematicPlanBuildResult? DiscoveryBuildResult = null)
 {
+    /// <summary>The id of the intent candidate whose seed the candidate was composed on.</summary>
+    public string IntentCandidateId => Seed.IntentCandidateId;
+
     /// <summary>The id of a forced candidate: its intent's id and the choice vector's identity.</summary>
     public static string ComposedCandidateId(string intentCandidateId, SchematicPlanChoiceVector choices) =>
         intentCandidateId + "|" + choices.StableIdentity;

@@ -64,8 +64,9 @@ public sealed class BusPullUpBetweenConnectorsStrategy : IBlockLayoutStrategy
             Math.Min(boxes.Min(b => b.Position.Y), laneY),
             Math.Max(boxes.Max(b => b.Bottom), laneY));
         foreach (var rail in railPins.GroupBy(p => p.Net, StringComparer.Ordinal).OrderBy(g => g.Key, StringComparer.Ordinal)) {
-            var pins = rail.Select(p => new BlockNetRouter.ExitPin(
-                p.At, LayoutNets.IsPositiveRail(rail.Key) ? new Vector2L(0, -1) : new Vector2L(0, 1))).ToList();
+            // Each rail pin leaves by the face of its own body it sits on.
+            var pins = rail.Select(p => BlockNetRouter.Classify(
+                boxes.First(b => b.Contains(p.At)), p.At)).ToList();
             if (LayoutNets.IsPositiveRail(rail.Key)) router.RouteRailAbove(rail.Key, pins);
             else router.RouteGroundBelow(rail.Key, pins);
         }

@@ -8,7 +8,8 @@ namespace TorlaVo.AI.Ir.Layout.Engine.Strategies;
 /// along the build lane, left to right in natural reference order, and wired by
 /// <see cref="BlockNetRouter"/> (positive rails on bus rails above the row, ground below, every
 /// other net shared by two or more pins on an L-jog or its own row under the block). Each feed net
-/// the block carries is published at its leftmost pin.
+/// the block carries is published at its leftmost left-facing pin, or labelled
+/// (<see cref="PassiveHubLayout.PublishFeeds"/>).
 /// </summary>
 public sealed class WireBlockGeneralStrategy : IBlockLayoutStrategy
 {
@@ -51,12 +52,7 @@ public sealed class WireBlockGeneralStrategy : IBlockLayoutStrategy
         var plan = new SchematicLayoutPlan();
         WirePlaced(plan, ctx.Geom, symbols, laneY);
 
-        var feeds = new List<FeedPoint>();
-        foreach (var net in ctx.FeedNets.Prepend(ctx.ConnectorNet).Distinct(StringComparer.Ordinal)) {
-            if (LeftmostPin(plan, ctx.Geom, net) is { } at) {
-                feeds.Add(new FeedPoint(net, at));
-            }
-        }
+        var feeds = PassiveHubLayout.PublishFeeds(plan, ctx.Geom, ctx.FeedNets.Prepend(ctx.ConnectorNet));
 
         return BlockLayoutCandidate.Ok(new LayoutFragment(
             plan,
@@ -121,17 +117,6 @@ public sealed class WireBlockGeneralStrategy : IBlockLayoutStrategy
             if (LayoutNets.IsGround(net)) router.RouteGroundBelow(net, pins);
         }
     }
-
-    /// <summary>The leftmost placed pin on <paramref name="net"/>, or null when no placed pin carries it.</summary>
-    private static Vector2L? LeftmostPin(SchematicLayoutPlan plan, IPinGeometry geom, string net) =>
-        plan.Symbols
-            .SelectMany(s => s.Part.PinNets
-                .Where(kv => kv.Value.Equals(net, StringComparison.Ordinal))
-                .Select(kv => geom.PinPosition(s.Part, kv.Key, s.Position, s.Orientation, s.Mirror)))
-            .OrderBy(p => p.X)
-            .ThenBy(p => p.Y)
-            .Cast<Vector2L?>()
-            .FirstOrDefault();
 
     /// <summary>Reference prefix ordinally, then the trailing number numerically: R2 before R10.</summary>
     private static readonly Comparer<string> NaturalRefDes = Comparer<string>.Create((a, b) => {
