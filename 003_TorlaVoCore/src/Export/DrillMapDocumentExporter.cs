@@ -63,11 +63,12 @@ public static class DrillMapDocumentExporter
             writer.WriteStartElement("g", SvgNamespace);
             Attribute(writer, "id", "drill-legend");
             double legendX = maxX + 10, row = minY;
+            int symbol = 0;
             foreach (var tool in program.Files.SelectMany(file => file.Tools))
             {
                 writer.WriteStartElement("g", SvgNamespace);
                 Attribute(writer, "class", "legend-tool-symbol");
-                Path(writer, Circle(legendX, row + 2 + 4 * Array.IndexOf([.. program.Files.SelectMany(file => file.Tools)], tool), Mm(tool.DiameterNm) / 2), 0.05);
+                Path(writer, Circle(legendX, row + 2 + 4 * symbol++, Mm(tool.DiameterNm) / 2), 0.05);
                 writer.WriteEndElement();
             }
 
