@@ -960,7 +960,7 @@ internal static class SheetBlockLayout
 
     private static bool PassesOverlapComparator(long signedDistanceIu) =>
         SchematicReadabilityOpenCalibrationPolicy.CompareMinimumClearance(signedDistanceIu, 0)
-            != SchematicReadabilityOpenCalibrationComparatorOutcome.Violation;
+            != SchematicReadabilityOpenCalibrationComparatorOutcome.Fail;
 
     /// <summary>Bounding box of every item a block actually places (symbol
     /// bounds, wire ends, junctions, power symbols, no-connects, feeds) — the inset check
