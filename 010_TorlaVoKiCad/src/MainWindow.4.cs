@@ -274,9 +274,13 @@ public sealed partial class MainWindow : Window
 
     private void LocalUsageTargetChanged() => _libraryLocalUsagePanel?.TargetChanged();
 
+    private Task? _libraryContextEnsuring;
+
     private async Task<LibraryContext> EnsureLibraryContextAsync()
     {
-        await RefreshLibraryContextAsync(refreshPolicies: false);
+        // Panels that ask at once (a selected revision reaches seven) join the refresh in flight
+        // instead of each cancelling the one before it.
+        await (_libraryContextEnsuring is { IsCompleted: false } running ? running : _libraryContextEnsuring = RefreshLibraryContextAsync(refreshPolicies: false));
         // The failure recorded by the refresh is rethrown when there is one, so callers see the
         // server's message and status instead of the generic prompt.
         return _libraryContext.Current is { } context &&

@@ -38,6 +38,7 @@ public static partial class Library
         MapWhereUsed(app);
         MapPackages(app);
         MapFootprintSelection(app);
+        MapLifecycle(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new
