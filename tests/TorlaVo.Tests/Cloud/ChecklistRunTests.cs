@@ -181,6 +181,56 @@ public sealed class ChecklistRunTests : IAsyncLifetime
     private static async Task<List<CompanionTaskRecord>> Children(CompanionTaskStore store, Guid review) =>
         (await store.ListAsync()).Where(task => task.ParentTaskId == review).ToList();
 
+    [Fact]
+    public async Task The_library_tab_saves_templates_imports_one_and_replaces_the_project_copy_with_a_reviewed_update()
+    {
+        var project = Directory.CreateDirectory(Path.Combine(_root, "project")).FullName;
+        var organization = Directory.CreateDirectory(Path.Combine(_root, "organization")).FullName;
+        await Session.Dispatch(async () =>
+        {
+            var panel = new ChecklistPanel(new ChecklistStore(Path.Combine(_root, "user"), [organization]));
+            var window = new Window { Content = panel, Width = 900, Height = 900 };
+            window.Show();
+            try
+            {
+                await panel.BindTaskAsync(Guid.NewGuid(), project);
+                Find<TextBox>(panel, "ChecklistTemplateId").Text = "team.general";
+                Click(Find<Button>(panel, "ChecklistSaveUserTemplate"));
+                await Until(() => panel.LastStatus.Contains("to the user library"));
+                Click(Find<Button>(panel, "ChecklistSaveOrganizationTemplate"));
+                await Until(() => panel.LastStatus.StartsWith("Template was not saved"));
+                Find<TextBox>(panel, "ChecklistOrganizationFolder").Text = organization;
+                Click(Find<Button>(panel, "ChecklistSaveOrganizationTemplate"));
+                await Until(() => panel.LastStatus.Contains("to the organization library"));
+
+                var scopes = Find<TabControl>(panel, "ChecklistLibraryScopes");
+                var libraries = Find<ListBox>(panel, "ChecklistLibraryList");
+                scopes.SelectedIndex = 2;
+                Click(Find<Button>(panel, "ChecklistLibraryRefresh"));
+                await Until(() => libraries.ItemCount == 1);
+                libraries.SelectedIndex = 0;
+                Click(Find<Button>(panel, "ChecklistLibraryImport"));
+                await Until(() => panel.CurrentDefinition?.Source?.Id == "team.general");
+                Assert.True(File.Exists(Path.Combine(organization, "team.general", "1.0.0.json")));
+
+                Find<TextBox>(panel, "ChecklistTemplateVersion").Text = "1.1.0";
+                Click(Find<Button>(panel, "ChecklistSaveOrganizationTemplate"));
+                await Until(() => panel.LastStatus.Contains("1.1.0 to the organization library"));
+                scopes.SelectedIndex = 2;
+                await Until(() => libraries.ItemCount == 2);
+                libraries.SelectedItem = libraries.Items.OfType<StoredChecklist>().Single(item => item.Definition.Version == "1.1.0");
+                Click(Find<Button>(panel, "ChecklistPreviewUpdate"));
+                await Until(() => Find<Button>(panel, "ChecklistApplyUpdate").IsVisible);
+                Click(Find<Button>(panel, "ChecklistInspectUpdate"));
+                Click(Find<Button>(panel, "ChecklistApplyUpdate"));
+                await Until(() => panel.LastStatus == "Project checklist replaced with 1.1.0.");
+                Assert.Equal("1.1.0", panel.CurrentDefinition!.Source!.Version);
+            }
+            finally { window.Close(); }
+            return true;
+        }, CancellationToken.None);
+    }
+
     /// <summary>Until the review has this many fix chats, each answered by the model.</summary>
     private static async Task UntilChildren(CompanionTaskStore store, Guid review, int count)
     {
