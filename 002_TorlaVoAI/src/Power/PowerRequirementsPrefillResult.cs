@@ -2,18 +2,6 @@ using TorlaVo.Core.Power.Requirements;
 
 namespace TorlaVo.AI.Power;
 
-/// <summary>Where a prefilled requirement came from.</summary>
-public enum PrefillSource
-{
-    NetName,
-    PowerTreeTrace,
-    ComponentAnnotation,
-    ConsumptionEstimate,
-    DatasheetLookup,
-    ComponentSelection,
-    Unresolved,
-}
-
 /// <summary>One provenance line of a prefill: the item (<c>source</c>, <c>rail:+3V3</c>, <c>load:U1</c>...), its source and a note.</summary>
 public sealed record PrefillProvenanceEntry(string Id, PrefillSource Source, string Detail);
 

@@ -19,6 +19,8 @@ public enum PrefillSource
     /// actual origin for the prefilled value.
     /// </summary>
     SchematicNet,                // named-net correlation against the project's own schematic
+    NetName,                     // a rail or source read from its net name alone
+    PowerTreeTrace,              // traced through the power tree (converter input to output)
     RegulatorSymbol,             // a regulator symbol identified in the instantiated subgraph
     ComponentAnnotation,         // passive/FET identity from the deterministic component search
     ConsumptionEstimate,         // the supply-capacity analysis for the rail's regulator
