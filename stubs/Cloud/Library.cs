@@ -39,6 +39,7 @@ public static partial class Library
         MapPackages(app);
         MapFootprintSelection(app);
         MapLifecycle(app);
+        MapNative(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new

@@ -244,6 +244,28 @@ public sealed class LibraryJobTests : IAsyncLifetime
         Assert.Contains(package.Assets, a => a.ProjectRelativePath.EndsWith("/R_0805_2012Metric.kicad_mod", StringComparison.Ordinal));
     }
 
+    [Fact]
+    public async Task A_native_connection_is_created_read_by_KiCad_with_its_token_rotated_and_revoked()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var native = new LibraryNativeConnectionClient(_transport);
+        using var first = await native.IssueCredentialAsync(context, native.CreateConnection(context, "Bench KiCad"));
+        await native.CheckNativeCompatibilityAsync(context, first, CancellationToken.None);
+        var private_ = Path.Combine(_root, "private");
+        Assert.Contains(".kicad_httplib", await native.SavePrivateConfigurationAsync(context, first, private_, Path.Combine(_root, "receiving")));
+        Assert.Contains(first.Token!, File.ReadAllText(Directory.GetFiles(private_).Single()));
+
+        using var rotated = await native.IssueCredentialAsync(context, native.RotateCredential(context, first.Connection));
+        Assert.Equal(2, rotated.Connection.Version);
+        await Assert.ThrowsAsync<PluginException>(() => native.CheckNativeCompatibilityAsync(context, first, CancellationToken.None));
+        await native.CheckNativeCompatibilityAsync(context, rotated, CancellationToken.None);
+
+        var revoked = await native.RevokeAsync(context, native.RevokeConnection(context, rotated.Connection));
+        Assert.True(revoked.IsRevoked);
+        Assert.True((await native.ListAsync(context)).Single().IsRevoked);
+        await Assert.ThrowsAsync<PluginException>(() => native.CheckNativeCompatibilityAsync(context, rotated, CancellationToken.None));
+    }
+
     private static T Find<T>(Window window, string name) where T : Control =>
         window.GetLogicalDescendants().OfType<T>().First(control => control.Name == name);
 }
