@@ -213,7 +213,7 @@ public static class BoardFinisher
         foreach (var footprint in board.Footprints)
         foreach (var pad in footprint.Pads)
         {
-            if (pad.NetCode != gndNet || pad.Attribute != PadMountType.Tht)
+            if (pad.NetCode != gndNet || pad.Attribute != PadMountType.Pth)
                 continue;
             pads.Add((pad.AbsolutePosition, PadHalfExtent(pad)));
         }
@@ -925,7 +925,7 @@ public static class BoardFinisher
         var c2 = new Vector2L(hx, -hy);
         var c3 = new Vector2L(hx, hy);
         var c4 = new Vector2L(-hx, hy);
-        return Math.Min(
+        return (long)Math.Min(
             Math.Min(SegmentGeometry.SquaredSegmentToSegmentDistance(a0, b0, c1, c2),
                 SegmentGeometry.SquaredSegmentToSegmentDistance(a0, b0, c2, c3)),
             Math.Min(SegmentGeometry.SquaredSegmentToSegmentDistance(a0, b0, c3, c4),
@@ -1041,7 +1041,7 @@ public static class BoardFinisher
                                       Touches(track.End, point, track.Width, tol):
                     layers = layers.With(track.Layer);
                     break;
-                case Arc arc when Touches(arc.Start, point, arc.Width, tol) ||
+                case TrackArc arc when Touches(arc.Start, point, arc.Width, tol) ||
                                   Touches(arc.End, point, arc.Width, tol):
                     layers = layers.With(arc.Layer);
                     break;
