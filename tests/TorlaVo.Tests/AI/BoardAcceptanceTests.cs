@@ -29,7 +29,7 @@ public class BoardAcceptanceTests
     private static BoardAcceptanceSubject Subject(bool routed) =>
         new(KicadPcbParser.Parse(Board(routed)), new DrcSettings(), new QualitySettings());
 
-    private static string Board(bool routed) => $$"""
+    internal static string Board(bool routed) => $$"""
         (kicad_pcb (version 20240108) (generator "pcbnew") (generator_version "8.0")
           (general (thickness 1.6))
           (paper "A4")
