@@ -76,14 +76,14 @@ public sealed class SpecificationDocumentExploration
         Pages = pages;
         TextSearches = finds.Select(item => new SpecificationDocumentTextSearch(item.Lookup, item.Find, item.Hash,
             item.Find.Matches.Select(match => new SpecificationDocumentMatchView(item.Find.Source, match, pages)).ToArray())).ToArray();
-        Sections = sections;
+        SectionScans = sections;
     }
 
     public IReadOnlyList<SpecificationDocumentSource> Sources { get; }
     public IReadOnlyList<string> Problems { get; }
     public IReadOnlyList<SpecificationDocumentPageView> Pages { get; }
     public IReadOnlyList<SpecificationDocumentTextSearch> TextSearches { get; }
-    public IReadOnlyList<SpecificationDocumentSectionsView> Sections { get; }
+    public IReadOnlyList<SpecificationDocumentSectionsView> SectionScans { get; }
     public IReadOnlyList<SpecificationCircuitVisual> Visuals { get; }
 
     /// <summary>The page of the selected lookup, or the page read last when none was selected.</summary>

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using TorlaVo.Core.Design.Artifacts;
 
 namespace TorlaVo.Specification;
@@ -48,4 +49,28 @@ public sealed record SpecificationExecutionView(
 
     /// <summary>Every declared artifact of every stage, in stage order.</summary>
     public IReadOnlyList<SpecificationExecutionArtifact> Artifacts => [.. Stages.SelectMany(stage => stage.Artifacts)];
+
+    /// <summary>
+    /// Whether this recorded execution can be retried from its current stage: only a requested
+    /// stage that failed, was invalidated, was interrupted in progress or never started can be;
+    /// a complete run, or a stage awaiting or holding approval, cannot.
+    /// </summary>
+    [JsonIgnore]
+    public SpecificationExecutionResumeReview Resume
+    {
+        get
+        {
+            if (CurrentStage == "Complete")
+                return new(false, "This execution is complete; start a new reviewed run to change it.");
+            var stage = Stages.FirstOrDefault(item => item.Id == CurrentStage);
+            if (stage is null || !stage.IsRequested)
+                return new(false, $"{StageTitle(CurrentStage)} is outside this run plan; start a new reviewed run.");
+            return stage.Status is "Failed" or "Invalidated" or "InProgress" or "NotStarted"
+                ? new(true, $"Retry {stage.Title.ToLowerInvariant()} ({stage.Status}) from commit {Identity.CommitId[..Math.Min(8, Identity.CommitId.Length)]}")
+                : new(false, $"{stage.Title} is {stage.Status}; only a failed or interrupted stage can be retried.");
+        }
+    }
 }
+
+/// <summary>The continuation review of a recorded execution: whether it can be retried, and why in words.</summary>
+public sealed record SpecificationExecutionResumeReview(bool CanResume, string Summary);

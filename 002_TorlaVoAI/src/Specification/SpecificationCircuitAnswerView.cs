@@ -86,7 +86,7 @@ internal static class SpecificationCircuitAnswerView
     internal static bool CanSelectForRevision(SpecificationSourceCoverageReview? review) =>
         review is { Outcome: "revise", FunctionGaps: { Count: 0 }, FunctionChecks: { Count: > 0 } } &&
         review.FunctionChecks.Any(static check => check.Scope is "requested") &&
-        review.FunctionChecks.All(static check => check.Scope is "outside-request" or { Support.Verdict: "direct" });
+        review.FunctionChecks.All(static check => check is { Scope: "outside-request" } or { Support.Verdict: "direct" });
     /// <summary>
     /// Builds the JSON context for the answer request. Evidence, library inspections and the
     /// read-page index depend on the window chosen by Fit.
