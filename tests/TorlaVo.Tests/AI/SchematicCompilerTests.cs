@@ -1,0 +1,65 @@
+using TorlaVo.AI.Ir;
+using TorlaVo.Core.Library;
+using TorlaVo.Core.Model.Schematic;
+using Xunit;
+
+namespace TorlaVo.Tests.AI;
+
+public class SchematicCompilerTests
+{
+    private const string DebianSymbols = "/usr/share/kicad/symbols";
+
+    private static DesignPart Part(string refDes, string symbol, params (string Pin, string Net)[] pins)
+    {
+        var part = new DesignPart
+        {
+            RefDes = refDes, Value = refDes, SymbolLibId = symbol, FootprintLibId = "", BlockInstance = "B1",
+        };
+        foreach (var (pin, net) in pins)
+            part.PinNets[pin] = net;
+        return part;
+    }
+
+    [Fact]
+    public async Task Design_symbols_load_flattened_from_the_kicad_libraries_and_a_regulator_output_drives_its_rail()
+    {
+        Assert.True(Directory.Exists(DebianSymbols), "kicad-symbols is installed by .ci/run");
+        var project = Path.Combine(Path.GetTempPath(), "torlavo-compiler-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        try
+        {
+            File.WriteAllText(Path.Combine(project, "sym-lib-table"),
+                "(sym_lib_table (lib (name \"Regulator_Linear\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Regulator_Linear.kicad_sym\")(options \"\")(descr \"\"))"
+                + " (lib (name \"Device\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Device.kicad_sym\")(options \"\")(descr \"\")))");
+            var library = new LibraryService();
+            library.Configure(project, project);
+            await library.ScanLibrariesAsync();
+
+            var design = new BoardDesign();
+            // The 3.3 V part extends ADP7142ARDZ in the library: its pins come from the parent.
+            design.Parts.Add(Part("U1", "Regulator_Linear:ADP7142ARDZ-3.3", ("VOUT", "+3V3"), ("VIN", "+5V"), ("GND", "GND")));
+            design.Parts.Add(Part("R1", "Device:R", ("1", "+3V3"), ("2", "LED_A")));
+            design.Parts.Add(Part("U2", "Device:NoSuchRegulator", ("1", "+5V")));
+            var sheet = new Schematic();
+            var warnings = new List<string>();
+
+            var loaded = await SchematicCompiler.LoadSymbolsAsync(design, library, sheet, warnings);
+
+            Assert.Equal(["Regulator_Linear:ADP7142ARDZ-3.3", "Device:R"], loaded.Keys);
+            Assert.Same(loaded["Device:R"], sheet.LibSymbols["Device:R"]);
+            var regulator = loaded["Regulator_Linear:ADP7142ARDZ-3.3"];
+            Assert.Null(regulator.Extends);
+            Assert.Contains(SchematicCompiler.EnumeratePins(regulator), pin => pin.Name == "VOUT" && pin.ElectricalType == PinElectricalType.PowerOut);
+            Assert.Contains(warnings, warning => warning.Contains("Device:NoSuchRegulator", StringComparison.Ordinal));
+
+            // Only the regulator's power-output pin drives a rail; a passive or a power input does not.
+            Assert.Equal(["+3V3"], SchematicCompiler.ComputePowerOutputNets(design, loaded));
+            Assert.Equal(("U1", "1"), SchematicCompiler.FindPowerOutputDriver(design, loaded, "+3V3"));
+            Assert.Null(SchematicCompiler.FindPowerOutputDriver(design, loaded, "+5V"));
+        }
+        finally
+        {
+            Directory.Delete(project, true);
+        }
+    }
+}
