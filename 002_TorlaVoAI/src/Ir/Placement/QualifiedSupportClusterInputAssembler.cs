@@ -92,7 +92,7 @@ internal static class QualifiedSupportClusterInputAssembler
             // Read-back failure yields exactly one issue, falling back to the artifact path when
             // the reader gives no subject.
             return QualifiedSupportClusterInputAssemblyResult.Indeterminate([new QualifiedSupportClusterInputAssemblyIssue(
-                QualifiedSupportClusterInputAssemblyIssueCode.MaterializationArtifactInvalid,
+                QualifiedSupportClusterInputAssemblyIssueCode.MaterializationManifestInvalid,
                 issue?.RelativePath ?? materializationArtifact.RelativePath,
                 $"The board-materialization artifact failed strict read-back ({issue?.Code}).")]);
         }

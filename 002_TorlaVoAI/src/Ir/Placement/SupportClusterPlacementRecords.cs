@@ -104,8 +104,8 @@ internal sealed record SupportClusterPlacementCandidateCensus(
 /// <summary>Why the inputs to a support-cluster placement could not be assembled, and about what.</summary>
 internal sealed record QualifiedSupportClusterInputAssemblyIssue(
     QualifiedSupportClusterInputAssemblyIssueCode Code,
-    string Subject,
-    string Diagnostic);
+    string? Subject = null,
+    string Diagnostic = "");
 
 /// <summary>
 /// One compiled support relationship: the source constraint's id, applicability and strength, the
