@@ -63,3 +63,43 @@ public class SchematicCompilerTests
         }
     }
 }
+
+public class DemoShieldSymbolTests
+{
+    [Fact]
+    public async Task The_demo_shield_loads_from_the_kicad_6_libraries_but_the_relay_driver_transistor_they_lack()
+    {
+        var design = BoardDesignAssembler.AssembleDemoShield();
+        var project = Path.Combine(Path.GetTempPath(), "torlavo-demo-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        try
+        {
+            var nicknames = design.Parts.Select(part => part.SymbolLibId).Concat(design.RequiredSymbolLibIds)
+                .Select(id => id[..id.IndexOf(':')]).Distinct(StringComparer.Ordinal);
+            File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
+                + string.Concat(nicknames.Select(nick =>
+                    $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
+                + ")");
+            var library = new LibraryService();
+            library.Configure(project, project);
+            await library.ScanLibrariesAsync();
+            var sheet = new Schematic();
+            var warnings = new List<string>();
+
+            var loaded = await SchematicCompiler.LoadSymbolsAsync(design, library, sheet, warnings);
+
+            // Debian's KiCad 6 symbols have no MMBT2222A; the shield's relay driver names it, and the
+            // loader reports it and leaves it out. Every other symbol loads.
+            var missing = Assert.Single(warnings);
+            Assert.Contains("Transistor_BJT:MMBT2222A", missing, StringComparison.Ordinal);
+            Assert.All(design.Parts.Where(part => part.SymbolLibId != "Transistor_BJT:MMBT2222A"),
+                part => Assert.True(loaded.ContainsKey(part.SymbolLibId), part.SymbolLibId));
+            // The shield's 3.3 V rail comes from its LDO's power output, so it needs no PWR_FLAG.
+            Assert.Contains("+3V3", SchematicCompiler.ComputePowerOutputNets(design, loaded));
+        }
+        finally
+        {
+            Directory.Delete(project, true);
+        }
+    }
+}
