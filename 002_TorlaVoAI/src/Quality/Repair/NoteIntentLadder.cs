@@ -94,8 +94,8 @@ public sealed class NoteIntentLadder : INoteIntentInterpreter
             ["notes"] = group.Notes.Select(n => new Dictionary<string, object?>
             {
                 ["text"] = n.Text,
-                ["xMm"] = Math.Round(n.Position.X / IuPerMm, 2),
-                ["yMm"] = Math.Round(n.Position.Y / IuPerMm, 2),
+                ["xMm"] = Math.Round(n.At.X / IuPerMm, 2),
+                ["yMm"] = Math.Round(n.At.Y / IuPerMm, 2),
                 ["enclosing"] = n.Enclosing,
             }).ToList(),
             ["parts"] = context.Parts.Take(MaxParts).Select(p => new Dictionary<string, object?>
