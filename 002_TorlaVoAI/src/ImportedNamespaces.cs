@@ -17,3 +17,24 @@ namespace TorlaVo.Core.Design.Validation { }
 namespace TorlaVo.Simulation.Placement { }
 // Imported by Specialists/SpecialistEvalCorpus.cs, which uses nothing from it.
 namespace TorlaVo.AI.Specialists.Testing { }
+// Imported by the Services/Workflow/BoardGenerator parts, which use nothing from them.
+namespace TorlaVo.AI.KiCad { }
+namespace TorlaVo.AI.Ir.Audit { }
+namespace TorlaVo.AI.Ir.Intent.Stackup { }
+namespace TorlaVo.AI.Ir.Synthesis.Layout { }
+namespace TorlaVo.AI.Ir.Synthesis.Placement { }
+namespace TorlaVo.AI.Ir.Synthesis.ViaPolicy { }
+namespace TorlaVo.AI.Services.Workflow.Reports { }
+namespace TorlaVo.AI.Tools.Linking { }
+namespace TorlaVo.Core.Arduino { }
+namespace TorlaVo.Core.Commands { }
+namespace TorlaVo.Core.Dfa { }
+namespace TorlaVo.Core.DfmDrc { }
+namespace TorlaVo.Core.Diagnostics { }
+namespace TorlaVo.Core.IR.Canonical { }
+namespace TorlaVo.Core.Inspection { }
+namespace TorlaVo.Core.Signal { }
+namespace TorlaVo.Core.Model.Blocks { }
+namespace TorlaVo.Core.Model.Copper { }
+namespace TorlaVo.Core.Model.DesignRules { }
+namespace TorlaVo.Core.Model.ProjectFile { }

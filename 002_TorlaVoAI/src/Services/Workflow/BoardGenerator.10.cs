@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using TorlaVo.AI.Board;
 using TorlaVo.AI.Ir;
 using TorlaVo.AI.Ir.Audit;
 using TorlaVo.AI.Ir.Intent.Board;

@@ -67,7 +67,7 @@ public static partial class BoardGenerator
             }
         }
         List<(double dx, double dy)> directions = new(s_silkNudgeDirections);
-        PcbFootprintBodyEnvelope? ownerBody = packageBodies.FirstOrDefault(envelope => envelope.Footprint == selfId);
+        PcbFootprintBodyEnvelope? ownerBody = packageBodies.FirstOrDefault(envelope => envelope.Footprint.Id == selfId);
         if (ownerBody is not null)
         {
             double ownerX = ownerBody.Bounds.Position.X + ownerBody.Bounds.Size.X / 2.0;
