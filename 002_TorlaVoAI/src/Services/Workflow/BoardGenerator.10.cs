@@ -115,7 +115,7 @@ public static partial class BoardGenerator
         DesignPart part,
         Footprint loaded,
         Dictionary<string, BoardEdge> edgeByRef,
-        IReadOnlyDictionary<string, FixedPlacement>? fixedPlacements)
+        IReadOnlyDictionary<string, TorlaVo.Core.Model.Layout.FixedPlacement>? fixedPlacements)
     {
         // An orientation of zero within 1e-9 counts as unrotated. A part that has a fixed
         // placement keeps it and gets no mating pose.
@@ -445,7 +445,7 @@ public static partial class BoardGenerator
 
     internal static void ValidateFixedPlacementReferences(
         BoardDesign design,
-        IReadOnlyDictionary<string, FixedPlacement>? fixedPlacements)
+        IReadOnlyDictionary<string, TorlaVo.Core.Model.Layout.FixedPlacement>? fixedPlacements)
     {
         ArgumentNullException.ThrowIfNull(design);
         // A fixed placement must name a user part. Missing names are sorted in ordinal order so

@@ -17,7 +17,7 @@ public static partial class BoardGenerator
     /// </summary>
     private readonly record struct SilkCenterCandidate(Vector2L Center, long DisplacementRank, int StableRank);
 
-    public readonly record struct FixedPlacement(
+    private readonly record struct FixedPlacement(
         string BlockInstance,
         string Value,
         long SlotX,

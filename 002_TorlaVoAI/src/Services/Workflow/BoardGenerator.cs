@@ -206,7 +206,7 @@ public static partial class BoardGenerator
         double boardWidthMm = 0, double boardHeightMm = 0,
         DesignIntent? designIntent = null,
         int copperLayerCount = 2,
-        IReadOnlyDictionary<string, FixedPlacement>? fixedPlacements = null,
+        IReadOnlyDictionary<string, TorlaVo.Core.Model.Layout.FixedPlacement>? fixedPlacements = null,
         DateTime? routeSessionDeadlineUtc = default,
         ResolvedMechanicalContract? mechanicalContract = null,
         ResolvedPhysicalStackupContract? physicalStackupContract = null,
@@ -438,7 +438,7 @@ public static partial class BoardGenerator
         List<string> warnings,
         BoardLayout layout,
         CopperStackup stackup,
-        IReadOnlyDictionary<string, FixedPlacement>? fixedPlacements,
+        IReadOnlyDictionary<string, TorlaVo.Core.Model.Layout.FixedPlacement>? fixedPlacements,
         ResolvedMechanicalContract? mechanicalContract,
         ResolvedPhysicalStackupContract? physicalStackupContract = null,
         EditHistory? history = null)
@@ -555,7 +555,7 @@ public static partial class BoardGenerator
         double boardWidthMm = 0,
         double boardHeightMm = 0,
         int copperLayerCount = 2,
-        IReadOnlyDictionary<string, FixedPlacement>? fixedPlacements = null,
+        IReadOnlyDictionary<string, TorlaVo.Core.Model.Layout.FixedPlacement>? fixedPlacements = null,
         ResolvedMechanicalContract? mechanicalContract = null,
         ResolvedPhysicalStackupContract? physicalStackupContract = null,
         SpecificationBoardSetup? specificationMechanics = null)
