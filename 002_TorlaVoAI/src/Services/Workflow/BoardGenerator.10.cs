@@ -364,7 +364,7 @@ public static partial class BoardGenerator
     /// drawings where it has them, else its pad copper, widened either way by the
     /// footprint's own footprint/pad keep-out rule areas.
     /// </summary>
-    private static (long X, long Y, long Width, long Height) LocalExtent(Footprint fp, double orientationDegrees)
+    private static (long MinX, long MinY, long Width, long Height) LocalExtent(Footprint fp, double orientationDegrees)
     {
         Angle rotation = new(orientationDegrees);
         long left = long.MaxValue, top = long.MaxValue, right = long.MinValue, bottom = long.MinValue;
@@ -379,7 +379,7 @@ public static partial class BoardGenerator
         // Courtyard shapes on both sides are gathered together. Pads are used only when there are
         // no courtyard shapes at all.
         foreach (Shape shape in fp.Graphics.OfType<Shape>().Where(s =>
-                     s.Layer == LayerId.CourtyardBottom || s.Layer == LayerId.CourtyardTop))
+                     s.Layer == LayerId.BCrtYd || s.Layer == LayerId.FCrtYd))
             foreach (Vector2L point in CourtyardPoints(shape, fp))
                 Accumulate(point);
         if (!any)
@@ -412,7 +412,7 @@ public static partial class BoardGenerator
         var g = shape.LocalGeometry(fp.Position, fp.Orientation);
         switch (shape.ShapeType)
         {
-            case ShapeType.Segment:
+            case ShapeType.Line:
             case ShapeType.Rectangle:
                 yield return g.Start;
                 yield return g.End;
@@ -488,7 +488,7 @@ public static partial class BoardGenerator
     /// it visible, both in its raw property node and in its typed text.
     /// </summary>
     internal static void EnsureReferenceVisibleOnSilk(Footprint fp)
-        => EnsureReferenceVisible(fp, LayerId.SilkTop, "F.SilkS");
+        => EnsureReferenceVisible(fp, LayerId.FSilkS, "F.SilkS");
 
     private static void EnsureReferenceVisible(
         Footprint fp, LayerId layer, string layerName)
@@ -536,7 +536,7 @@ public static partial class BoardGenerator
     /// </summary>
     internal static void PrepareFiducialFabricationReference(Footprint fp)
     {
-        EnsureReferenceVisible(fp, LayerId.FabTop, "F.Fab");
+        EnsureReferenceVisible(fp, LayerId.FFab, "F.Fab");
         if (!fp.PropertyTexts.Any(text => text.FpTextKind == FpTextKind.Reference))
         {
             // Single throws unless there is exactly one Reference property node.
@@ -553,7 +553,7 @@ public static partial class BoardGenerator
         SyncFootprintText(fp, FpTextKind.Reference, fp.Reference);
         // This runs after the sync, so only the stock fabrication-layer placeholder label is
         // removed.
-        fp.Graphics.RemoveAll(item => item is PcbText { Layer: LayerId.FabTop, Value: "${REFERENCE}" });
+        fp.Graphics.RemoveAll(item => item is PcbText { Layer: LayerId.FFab, Value: "${REFERENCE}" });
     }
 
     /// <summary>

@@ -66,7 +66,7 @@ public static partial class BoardGenerator
         {
             NetCode = gndCode,
             Layers = layers,
-            FillMode = ZoneFillMode.Polygon,
+            FillMode = ZoneFillMode.Solid,
             PadConnection = padConnection,
             MinThickness = ZoneMinThicknessNm,
             ThermalSpokeWidth = 250_000,
@@ -429,7 +429,7 @@ public static partial class BoardGenerator
         }
         via.Padstack.Drill = new PradstackDrillProps
         {
-            Shape = PradstackPadDrillShape.Circular,
+            Shape = PradstackPadDrillShape.Circle,
             Size = new Vector2L(400_000, 400_000),
         };
         return via;
@@ -582,6 +582,6 @@ public static partial class BoardGenerator
     /// A surface-mount pad: one with the SMD or connector attribute.
     /// </summary>
     private static bool IsSurfaceMountPad(Pad pad) =>
-        pad.Attribute is PradstackPadMountType.Smd or PradstackPadMountType.Connect;
+        pad.Attribute is PradstackPadMountType.Smd or PradstackPadMountType.Conn;
 
 }

@@ -164,14 +164,14 @@ static void AddPowerPlaneZones(
             (LayerId.FPaste, "F.Paste", "user"), (LayerId.BPaste, "B.Paste", "user"),
             (LayerId.FSilkS, "F.Silkscreen", "user"), (LayerId.BSilkS, "B.Silkscreen", "user"),
             (LayerId.FMask, "F.Mask", "user"), (LayerId.BMask, "B.Mask", "user"),
-            (LayerId.UserDrawings, "User.Drawings", "user"), (LayerId.UserComments, "User.Comments", "user"),
+            (LayerId.DwgsUser, "User.Drawings", "user"), (LayerId.CmtsUser, "User.Comments", "user"),
             (LayerId.EdgeCuts, "Edge.Cuts", "user"), (LayerId.Margin, "Margin", "user"),
             (LayerId.FCrtYd, "F.Courtyard", "user"), (LayerId.BCrtYd, "B.Courtyard", "user"),
             (LayerId.FFab, "F.Fab", "user"), (LayerId.BFab, "B.Fab", "user")
         };
         // Copper layers are added before the technical layers, so LayerOrder lists copper first.
         // Each descriptor's ordinal is the numeric LayerId.
-        foreach (var item in copper.Concat(technical))
+        foreach (var item in copper.Concat<(LayerId id, string name, string type)>(technical))
         {
             board.LayerOrder.Add(item.id);
             board.LayerDescriptors[item.id] = new LayerDescriptor(item.id, item.name)
@@ -330,15 +330,15 @@ static bool ConnectorsOwnEdgeBand(Board board,
         foreach (var fp in board.Footprints)
         {
             var e = LocalExtent(fp, fp.Orientation.Degrees);
-            // LocalExtent's MaxX/MaxY are used as width and height here, so a non-positive pair
+            // A non-positive width and height from LocalExtent
             // means no measurable body.
-            if (e.MaxX <= 0 && e.MaxY <= 0) // footprints without any extent are skipped
+            if (e.Width <= 0 && e.Height <= 0) // footprints without any extent are skipped
                 continue;
             var minX = fp.Position.X + e.MinX;
             var minY = fp.Position.Y + e.MinY;
             var front = outward.X == -1 ? minX
-                : outward.X == 1 ? minX + e.MaxX
-                : outward.Y == 1 ? minY + e.MaxY
+                : outward.X == 1 ? minX + e.Width
+                : outward.Y == 1 ? minY + e.Height
                 : minY;
             // Skips footprints whose outward front edge sits farther than the margin inside the
             // extreme. Multiplying by the axis sign lets one comparison serve both low and high
@@ -367,8 +367,8 @@ static void SlideMatingConnectorsFlush(Board board,
             var e = LocalExtent(fp, fp.Orientation.Degrees);
             var minX = fp.Position.X + e.MinX;
             var minY = fp.Position.Y + e.MinY;
-            var maxX = minX + e.MaxX;
-            var maxY = minY + e.MaxY;
+            var maxX = minX + e.Width;
+            var maxY = minY + e.Height;
             (long Shift, (long Left, long Bottom, long Right, long Top) Band) = dir switch
             {
                 { X: -1 } => (minX, (0L, minY, minX, maxY)),

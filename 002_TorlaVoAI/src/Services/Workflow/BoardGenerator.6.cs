@@ -16,7 +16,7 @@ public static partial class BoardGenerator
     /// True if this footprint has any through-hole or connector pad.
     /// </summary>
     private static bool HasThroughHolePad(Footprint footprint) =>
-        footprint.Pads.Any(p => p.Attribute is PadMountType.ThroughHole or PadMountType.Connector);
+        footprint.Pads.Any(p => p.Attribute is PadMountType.Pth or PadMountType.Conn);
 
     /// <summary>
     /// Clearance boxes derived from the pads of one footprint, relative to the footprint origin.
@@ -26,7 +26,7 @@ public static partial class BoardGenerator
         // Pads with any other mount type yield no box.
         foreach (var pad in footprint.Pads)
         {
-            if (pad.Attribute is PadMountType.ThroughHole or PadMountType.Connector)
+            if (pad.Attribute is PadMountType.Pth or PadMountType.Conn)
             {
                 // Through-hole and connector pads use their unrotated pad size as the box.
                 yield return (pad.Position.X, pad.Position.Y, pad.PadSize.X / 2, pad.PadSize.Y / 2);
@@ -241,12 +241,12 @@ public static partial class BoardGenerator
                 var half = shape.StrokeWidth / 2 + 150_000;
                 switch (shape.ShapeType)
                 {
-                    case ShapeType.Segment:
+                    case ShapeType.Line:
                     // An arc is reduced to the straight chord between its ends.
                     case ShapeType.Arc:
                         segments.Add((footprint.Id, shape.AbsoluteStart, shape.AbsoluteEnd, half));
                         break;
-                    case ShapeType.Rect:
+                    case ShapeType.Rectangle:
                         var g = shape.LocalGeometry(footprint.Position, footprint.Orientation);
                         var a0 = shape.AbsoluteStart;
                         var a1 = shape.AbsoluteEnd;
@@ -270,7 +270,7 @@ public static partial class BoardGenerator
                             segments.Add((footprint.Id, shape.AbsolutePolyPoints[i],
                                 shape.AbsolutePolyPoints[(i + 1) % shape.AbsolutePolyPoints.Count], half));
                         break;
-                    case ShapeType.CurvedSegment:
+                    case ShapeType.Bezier:
                         // The bounding box of the end and control points encloses the curve.
                         var bezierMinX = Math.Min(shape.AbsoluteStart.X, Math.Min(shape.AbsoluteEnd.X,
                             Math.Min(shape.AbsoluteBezierControl1.X, shape.AbsoluteBezierControl2.X)));
@@ -320,8 +320,8 @@ public static partial class BoardGenerator
             .ToList();
 
     static bool IsExactSilkShapeSupported(Shape shape, Footprint owner) =>
-        shape.ShapeType is ShapeType.Segment or ShapeType.Circle or ShapeType.Arc
-            or ShapeType.Rect or ShapeType.Polygon
+        shape.ShapeType is ShapeType.Line or ShapeType.Circle or ShapeType.Arc
+            or ShapeType.Rectangle or ShapeType.Polygon
         && PcbSilkShapeClearanceGeometry.CanMeasure(shape, owner);
 
     static bool SilkBoxHitsObstacle(Vector2L center, long halfW, long halfH,

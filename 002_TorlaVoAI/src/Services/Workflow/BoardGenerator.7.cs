@@ -28,7 +28,7 @@ public static partial class BoardGenerator
     /// Half extents are measured from the text anchor to the farther ink edge on each axis.
     /// Justified text is not centred on its anchor, so one side can be much wider than the other.
     /// </summary>
-    private static (long halfW, long halfH) SilkTextHalfExtents(PcbText text)
+    private static (long HalfW, long HalfH) SilkTextHalfExtents(PcbText text)
     {
         if (PcbStrokeTextGeometry.TryBuild(text, out var primitive, out _) && primitive is not null)
         {

@@ -26,9 +26,9 @@ public static partial class BoardGenerator
             }
 
             if (TorlaVo.Core.Rendering.PcbSilkTextSpacingGeometry.HasInsufficientClearance(
-                TorlaVo.Core.Model.Layers.LayerId.FrontSilkscreen,
+                TorlaVo.Core.Model.Layers.LayerId.FSilkS,
                 candidateInkBounds,
-                TorlaVo.Core.Model.Layers.LayerId.FrontSilkscreen,
+                TorlaVo.Core.Model.Layers.LayerId.FSilkS,
                 otherInk))
             {
                 return true;
@@ -277,7 +277,7 @@ public static partial class BoardGenerator
         {
             Value = value,
             AbsolutePosition = spot.Value,
-            Layer = TorlaVo.Core.Model.Layers.LayerId.FrontSilkscreen,
+            Layer = TorlaVo.Core.Model.Layers.LayerId.FSilkS,
             TextHeight = height,
             TextWidth = height,
             StrokeWidth = stroke,
@@ -362,9 +362,9 @@ public static partial class BoardGenerator
         var candidate = SilkBox(center, halfW, halfH);
         return silkBoxes.Any(
             box => TorlaVo.Core.Rendering.PcbSilkTextSpacingGeometry.HasInsufficientClearance(
-                TorlaVo.Core.Model.Layers.LayerId.FrontSilkscreen,
+                TorlaVo.Core.Model.Layers.LayerId.FSilkS,
                 candidate,
-                TorlaVo.Core.Model.Layers.LayerId.FrontSilkscreen,
+                TorlaVo.Core.Model.Layers.LayerId.FSilkS,
                 SilkBox(box.Center, box.HalfW, box.HalfH)));
     }
 
