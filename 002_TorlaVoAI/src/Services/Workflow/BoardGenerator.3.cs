@@ -228,7 +228,7 @@ public static partial class BoardGenerator
         var hints = intent.SeparationHints
             .Where(h => h.Kind == BlockSeparationKind.Attract).ToList();
         if (hints.Count == 0) return;
-        index.byInstance = orderedBlocks.ToDictionary(b => b.instance, b => b.parts, StringComparer.Ordinal);
+        index.byInstance = orderedBlocks.ToDictionary(b => b.Name, b => b.Parts, StringComparer.Ordinal);
         index.byRef = board.Footprints.GroupBy(f => f.Reference, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         foreach (var hint in hints)

@@ -102,7 +102,7 @@ public static partial class BoardGenerator
     private static void AddConnectorSilkMarkings(TorlaVo.Core.Model.Board board, TorlaVo.AI.Ir.BoardDesign design)
     {
         var bounds = BoardOutlineBounds(board);
-        if (!bounds.has)
+        if (!bounds.ok)
         {
             return;
         }
@@ -116,7 +116,7 @@ public static partial class BoardGenerator
         // Mask openings and silk graphics are merged into one list of circles and one list of
         // segments. Labels then avoid both kinds of obstacle the same way.
         var allCircles = circles.Concat(silk.Select(o => (o.Center, o.Radius))).ToList();
-        var allSegments = segments.Concat(silkSegments.Select(o => (o.Start, o.End, o.Stroke))).ToList();
+        var allSegments = segments.Concat(silkSegments.Select(o => (o.A, o.B, o.HalfWidth))).ToList();
         // Reference designators already on the board: new labels keep their spacing from them.
         var silkBoxes = new System.Collections.Generic.List<(TorlaVo.Core.Geometry.Vector2L Center, long HalfW, long HalfH)>();
         foreach (var fp in board.Footprints)
