@@ -21,7 +21,7 @@ public static partial class BoardGenerator
         foreach (var header in BoardTemplateService.GetArduinoUnoR3Headers())
         {
             var fp = await LoadAndPlaceAsync(board, library, header.FootprintLibId, header.RefDes, header.Value,
-                header.Pin1, header.OrientationDegrees, pinned: true, warnings).ConfigureAwait(false);
+                header.Pin1, header.OrientationDegrees, locked: true, warnings).ConfigureAwait(false);
             if (fp is null) continue;
             placed++;
             if (headerParts.TryGetValue(header.RefDes, out var part))
@@ -30,7 +30,7 @@ public static partial class BoardGenerator
         foreach (var mount in BoardTemplateService.GetArduinoUnoR3MountingHoles())
         {
             var fp = await LoadAndPlaceAsync(board, library, mount.FootprintLibId, mount.RefDes, mount.Value,
-                mount.Pin1, mount.OrientationDegrees, pinned: true, warnings).ConfigureAwait(false);
+                mount.Pin1, mount.OrientationDegrees, locked: true, warnings).ConfigureAwait(false);
             if (fp is null) continue;
             // Mounting holes are flagged board-only, are pinned like the headers, and get no pad
             // nets.
@@ -101,7 +101,7 @@ public static partial class BoardGenerator
                 // Apply it right after placement, before the pad nets are assigned.
                 PlaceFootprint(board, fp, (fixedAt.Position.X, fixedAt.Position.Y),
                     fixedAt.Side == BoardSide.Back ? -fixedAt.RotationDegrees : fixedAt.RotationDegrees,
-                    pinned: true);
+                    locked: true);
                 // Rotation is negated for the back side before placing, and FlipToSide then
                 // mirrors the footprint. Keep this order: FlipToSide works on the footprint as it
                 // was just placed, and the pad nets below are assigned to the flipped pads.
@@ -143,7 +143,7 @@ public static partial class BoardGenerator
             }
             // The search works on courtyard corners, so the origin is moved back by the local
             // extent to land the courtyard at (x, y).
-            PlaceFootprint(board, fp, (x - minX, y - minY), slot.OrientationDegrees, pinned: false);
+            PlaceFootprint(board, fp, (x - minX, y - minY), slot.OrientationDegrees, locked: false);
             occupied.Add((x, y, x + w, y + h));
             placed++;
             padsNetted += await AssignPadNetsAsync(fp, part, library, netCodes, warnings).ConfigureAwait(false);
@@ -179,7 +179,7 @@ public static partial class BoardGenerator
                 var (biasedX, biasedY) = ApplyPlacementBias(design, part.RefDes, cursorX, cursorY);
                 var (slotX, slotY) = FindFreeSlot(biasedX, biasedY, w, h, occupied, layout, UserMarginNm);
                 var modelX = slotX - minX, modelY = slotY - minY;
-                PlaceFootprint(board, fp, (modelX, modelY), orientation, pinned: false);
+                PlaceFootprint(board, fp, (modelX, modelY), orientation, locked: false);
                 occupied.Add((slotX, slotY, slotX + w, slotY + h));
                 placed++;
                 padsNetted += await AssignPadNetsAsync(fp, part, library, netCodes, warnings).ConfigureAwait(false);
@@ -202,7 +202,7 @@ public static partial class BoardGenerator
         long bypassAttractMaxNm = synthesized ? 1_000_000L : 5_000_000L;
         DecouplingOwnershipResolution? ownership = synthesized
             ? DecouplingCapOwnership.Resolve(design.Parts) : null;
-        RelocateDecouplingCaps(board, layout, biased, attractMaxNm: bypassAttractMaxNm, ownership: ownership);
+        RelocateDecouplingCaps(board, layout, biased, maxDistanceNm: bypassAttractMaxNm, capOwnership: ownership);
         if (synthesized)
         {
             RelocateConnectorPullResistors(board, layout, biased);

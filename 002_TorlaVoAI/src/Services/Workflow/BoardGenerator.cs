@@ -112,7 +112,7 @@ public static partial class BoardGenerator
     }
 
     private static BoardLayout ArduinoUnoLayout()
-        => new(BoardTemplateService.GetOutlinePoints(BoardFamily), isTemplate: true);
+        => new(BoardTemplateService.GetOutlinePoints(BoardFamily), isArduinoTemplate: true);
 
     /// <summary>
     /// Precedence is a resolved mechanical contract first, then a known template outline for the
@@ -136,16 +136,16 @@ public static partial class BoardGenerator
                 .Where(contour => contour.Role == MechanicalContourRole.Cutout)
                 .Select(contour => contour.FlattenedPoints.Select(point => (point.X, point.Y)).ToArray())
                 .ToArray();
-            return new BoardLayout(points, isTemplate: false, shapes, cutouts);
+            return new BoardLayout(points, IsArduinoTemplate: false, shapes, cutouts);
         }
 
         IReadOnlyList<(long X, long Y)> templatePoints = BoardTemplateService.GetOutlinePoints(boardFamily);
         // A non-empty template outline wins over any requested width and height.
-        if (templatePoints.Count > 0) return new BoardLayout(templatePoints, isTemplate: true);
+        if (templatePoints.Count > 0) return new BoardLayout(templatePoints, isArduinoTemplate: true);
 
         return new BoardLayout(
             BoardTemplateService.GetOutlineForDesign(boardFamily, widthMm, heightMm),
-            isTemplate: false);
+            isArduinoTemplate: false);
     }
 
     /// <summary>
@@ -503,7 +503,7 @@ public static partial class BoardGenerator
         ReportMatingConnectorsHeldInsideTheirEdge(matingCandidates, layout, outlineShrunkToFit, warnings);
         await AddFiducials(board, library, warnings, layout).ConfigureAwait(false);
         // Pads are trimmed before the ground zones, so the pours see the final pad shapes.
-        TrimSmdPadsClearOfFootprintNpthHoles(board, warnings: null);
+        TrimSmdPadsClearOfFootprintNpthHoles(board, provenance: null);
         AddGroundZones(board, netCodes, layout, design, physicalStackupContract);
         // Stitching vias need the ground zones and placed footprints in place to find valid
         // positions.
