@@ -56,8 +56,8 @@ public static partial class BoardGenerator
 
     private sealed record DeclaredPlacementBoxes(
         string RefDes,
-        (long, long, long, long) Courtyard,
-        (long, long, long, long) Pads);
+        (long X, long Y, long Right, long Bottom) Courtyard,
+        (long X, long Y, long Right, long Bottom) Pads);
 
     private sealed partial class StitchingContext
     {

@@ -221,7 +221,7 @@ public static partial class BoardGenerator
             {
                 if (item is PcbText text)
                 {
-                    if (text.Layer == Constants.SilkscreenFront && !text.IsHidden)
+                    if (text.Layer == LayerId.FSilkS && !text.IsHidden)
                     {
                         var textExtents = SilkTextHalfExtents(text);
                         // Text is approximated by a circle through the corners of its half-extent
@@ -233,7 +233,7 @@ public static partial class BoardGenerator
                     // handling.
                     continue;
                 }
-                if (item is not Shape shape || shape.Layer != Constants.SilkscreenFront) continue;
+                if (item is not Shape shape || shape.Layer != LayerId.FSilkS) continue;
                 // When exact shapes are checked separately, they are skipped here so they are not
                 // counted twice.
                 if (!includeExactSupportedShapes && IsExactSilkShapeSupported(shape, footprint)) continue;
@@ -295,7 +295,7 @@ public static partial class BoardGenerator
             {
                 // The value text is always skipped, whatever its layer.
                 if (propertyText.FpTextKind == FpTextKind.Value) continue;
-                if (propertyText.Layer != Constants.SilkscreenFront || propertyText.IsHidden) continue;
+                if (propertyText.Layer != LayerId.FSilkS || propertyText.IsHidden) continue;
                 var extents = SilkTextHalfExtents(propertyText);
                 var radius = (long)Math.Sqrt((double)extents.HalfW * extents.HalfW + (double)extents.HalfH * extents.HalfH);
                 circles.Add((footprint.Id, propertyText.AbsolutePosition, radius));
@@ -312,7 +312,7 @@ public static partial class BoardGenerator
         board.Footprints
             .SelectMany(footprint => footprint.Graphics.OfType<Shape>()
                 .Select(shape => (Footprint: footprint, Shape: shape)))
-            .Where(obstacle => obstacle.Shape.Layer == Constants.SilkscreenFront &&
+            .Where(obstacle => obstacle.Shape.Layer == LayerId.FSilkS &&
                 IsExactSilkShapeSupported(obstacle.Shape, obstacle.Footprint))
             .OrderBy(obstacle => obstacle.Footprint.Reference, StringComparer.Ordinal)
             .ThenBy(obstacle => obstacle.Footprint.Id)

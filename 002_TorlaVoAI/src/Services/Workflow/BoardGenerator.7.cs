@@ -13,7 +13,7 @@ public static partial class BoardGenerator
     /// </summary>
     private static (long minX, long minY, long maxX, long maxY, bool ok) BoardOutlineBounds(Board board)
     {
-        var outline = board.Shapes.Where(s => s.Layer == Layers.Outline).ToList();
+        var outline = board.Shapes.Where(s => s.Layer == LayerId.EdgeCuts).ToList();
         if (outline.Count == 0)
             return (0, 0, 0, 0, false);
 
@@ -110,7 +110,7 @@ public static partial class BoardGenerator
             // Loose text of a footprint counts as documentation only when it has no visible
             // front-assembly reference. Footprints that do have one are handled as movable labels
             // instead.
-            if (!footprint.PropertyTexts.Any(text => text.FpTextKind == FpTextKind.Reference && text.Layer == Layers.FrontAssembly && !text.IsHidden))
+            if (!footprint.PropertyTexts.Any(text => text.FpTextKind == FpTextKind.Reference && text.Layer == LayerId.FFab && !text.IsHidden))
             {
                 foreach (var text in footprint.Graphics.OfType<PcbText>())
                     add(text, footprint);
@@ -153,7 +153,7 @@ public static partial class BoardGenerator
         // Other labels must clear this label's envelope, not only its roll box: rotating the ref can
         // overlap a neighbour that the AABB test passed.
         var placedLabelEnvelopes = new List<(Guid ownerId, Vector2L position, long envelopeRadius)>();
-        foreach (var t in board.Texts.Where(t => t.Layer == Layers.FrontAssembly && t.IsHidden == false))
+        foreach (var t in board.Texts.Where(t => t.Layer == LayerId.FFab && t.IsHidden == false))
         {
             var (halfW, halfH) = ExactSilkLabelHalfExtents(t.Value ?? string.Empty, t.TextHeight, t.StrokeWidth);
             // The envelope radius is the half-diagonal, so it covers the label at any rotation.
@@ -196,7 +196,7 @@ public static partial class BoardGenerator
             {
                 var refText = fp.PropertyTexts.FirstOrDefault(t =>
                     t.FpTextKind == FpTextKind.Reference
-                    && t.Layer == Layers.FrontAssembly
+                    && t.Layer == LayerId.FFab
                     && t.IsHidden == false);
                 if (refText == null)
                     continue;
