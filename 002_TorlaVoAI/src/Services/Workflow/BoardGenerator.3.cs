@@ -178,7 +178,7 @@ public static partial class BoardGenerator
                 // the bias is a seed, not a placement.
                 var (biasedX, biasedY) = ApplyPlacementBias(design, part.RefDes, cursorX, cursorY);
                 var (slotX, slotY) = FindFreeSlot(biasedX, biasedY, w, h, occupied, layout, UserMarginNm);
-                var modelX = slotX - minX, modelY = slotY - minY;
+                long modelX = slotX - minX, modelY = slotY - minY;
                 PlaceFootprint(board, fp, (modelX, modelY), orientation, locked: false);
                 occupied.Add((slotX, slotY, slotX + w, slotY + h));
                 placed++;
