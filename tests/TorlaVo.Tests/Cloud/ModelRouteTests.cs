@@ -1,10 +1,4 @@
-using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using TorlaVo.AI.Configuration;
 using TorlaVo.CloudStub;
@@ -24,38 +18,19 @@ namespace TorlaVo.Tests.Cloud;
 public sealed class ModelRouteTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("torlavo-model-").FullName;
-    private readonly X509Store _roots = new(StoreName.Root, StoreLocation.CurrentUser);
-    private X509Certificate2 _authority = null!;
-    private WebApplication _cloud = null!;
+    private HttpsCloud _cloud = null!;
     private string _url = "";
     private string _key = "";
 
     public async Task InitializeAsync()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest($"CN=127.0.0.1, O=torlavo-test-{Guid.NewGuid():N}", key, HashAlgorithmName.SHA256);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(IPAddress.Loopback);
-        request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        File.WriteAllText(Path.Combine(_root, "server.pem"), certificate.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(_root, "server.key"), key.ExportPkcs8PrivateKeyPem());
-        _authority = X509CertificateLoader.LoadCertificate(certificate.Export(X509ContentType.Cert));
-        _roots.Open(OpenFlags.ReadWrite);
-        _roots.Add(_authority);
-        _cloud = CloudServer.Build(["--data", Path.Combine(_root, "data"), "--urls", "https://127.0.0.1:0",
-            "--certificate", Path.Combine(_root, "server.pem"), "--certificate-key", Path.Combine(_root, "server.key")]);
-        await _cloud.StartAsync();
-        _url = _cloud.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        _key = Account.Key(_cloud.Services.GetRequiredService<CloudData>());
+        _cloud = await HttpsCloud.StartAsync(_root);
+        (_url, _key) = (_cloud.Url, _cloud.Key);
     }
 
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        _roots.Remove(_authority);
-        _roots.Dispose();
         Directory.Delete(_root, true);
     }
 
