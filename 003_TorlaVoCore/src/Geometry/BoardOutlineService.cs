@@ -35,7 +35,7 @@ public static class BoardOutlineService
     }
 
     /// <summary>Chains the given drawings into closed contours (see <see cref="AnalyzeBoardOutline"/>).</summary>
-    internal static BoardOutlineAnalysis AnalyzeContours(IReadOnlyList<Shape> shapes, List<BoardOutlineDiagnostic> diagnostics)
+    public static BoardOutlineAnalysis AnalyzeContours(IReadOnlyList<Shape> shapes, List<BoardOutlineDiagnostic> diagnostics)
     {
         var contours = new Paths64();
         var open = new List<List<Vector2L>>();

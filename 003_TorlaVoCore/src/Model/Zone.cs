@@ -15,6 +15,8 @@ public sealed class Zone : BoardItem
     public LayerSet Layers { get; set; }
     public List<List<Vector2L>> Outlines { get; set; } = [];
     public Dictionary<LayerId, List<List<Vector2L>>> FilledPolygons { get; } = [];
+    /// <summary>The filled regions (layer, index into FilledPolygons) the filler kept although no copper of the zone's net touches them.</summary>
+    public HashSet<(LayerId Layer, int Index)> IslandIndices { get; } = [];
     public int Priority { get; set; }
     public bool IsLocked { get; set; }
 

@@ -20,6 +20,7 @@ public static class ZoneFiller
         foreach (var zone in board.Zones.Where(z => !z.IsRuleArea).OrderByDescending(z => z.Priority))
         {
             zone.FilledPolygons.Clear();
+            zone.IslandIndices.Clear();
             foreach (var layer in zone.Layers.Where(l => l.IsCopperLayer()))
             {
                 var fill = Fill(board, zone, layer, outline);
@@ -86,25 +87,27 @@ public static class ZoneFiller
         clipper.AddSubject(copper);
         clipper.Execute(ClipType.Union, FillRule.NonZero, tree);
         var result = new List<List<Vector2L>>();
-        for (int i = 0; i < tree.Count; i++) Collect(tree[i], zone, anchors, result);
+        for (int i = 0; i < tree.Count; i++) Collect(tree[i], zone, layer, anchors, result);
         return result;
     }
 
     /// <summary>Adds each outer region (with its holes fractured in) and recurses into islands inside holes.</summary>
-    static void Collect(PolyPath64 outer, Zone zone, List<Vector2L> anchors, List<List<Vector2L>> result)
+    static void Collect(PolyPath64 outer, Zone zone, LayerId layer, List<Vector2L> anchors, List<List<Vector2L>> result)
     {
         var holes = new List<Path64>();
         for (int i = 0; i < outer.Count; i++)
         {
             var hole = outer[i];
             holes.Add(hole.Polygon!);
-            for (int j = 0; j < hole.Count; j++) Collect(hole[j], zone, anchors, result);
+            for (int j = 0; j < hole.Count; j++) Collect(hole[j], zone, layer, anchors, result);
         }
         var region = outer.Polygon!;
         bool Inside(Vector2L p) =>
             Clipper.PointInPolygon(new Point64(p.X, p.Y), region) != PointInPolygonResult.IsOutside
             && holes.All(h => Clipper.PointInPolygon(new Point64(p.X, p.Y), h) != PointInPolygonResult.IsInside);
-        if (zone.IslandRemovalMode == ZoneIslandRemovalMode.Always && zone.NetCode > 0 && !anchors.Any(Inside)) return;
+        bool island = zone.NetCode > 0 && !anchors.Any(Inside);
+        if (island && zone.IslandRemovalMode == ZoneIslandRemovalMode.Always) return;
+        if (island) zone.IslandIndices.Add((layer, result.Count));
         result.Add(Fracture(region, holes));
     }
 

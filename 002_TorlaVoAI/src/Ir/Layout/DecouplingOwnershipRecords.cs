@@ -27,4 +27,8 @@ public sealed record DecouplingOwnershipResolution(IReadOnlyList<DecouplingCapOw
     public ImmutableDictionary<string, string> ResolvedOwners { get; } = Capacitors
         .Where(c => c.IsResolved)
         .ToImmutableDictionary(c => c.CapacitorRefDes, c => c.OwnerRefDes!, StringComparer.Ordinal);
+
+    /// <summary>The resolution of the capacitor with this reference (ordinal), or null when it has none.</summary>
+    public DecouplingCapOwnerResolution? ForCapacitor(string capacitorRefDes) =>
+        Capacitors.FirstOrDefault(c => string.Equals(c.CapacitorRefDes, capacitorRefDes, StringComparison.Ordinal));
 }

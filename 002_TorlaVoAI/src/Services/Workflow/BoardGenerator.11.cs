@@ -315,7 +315,7 @@ public static partial class BoardGenerator
     internal static void TrimSmdPadsClearOfFootprintNpthHoles(Board board, IList<string>? provenance = null)
     {
         // If no minimum hole clearance is set, 250 µm is used.
-        var npthClearance = board.Setup.MinHoleClearance ?? 250_000L;
+        var npthClearance = board.Setup.MinHoleClearance > 0 ? board.Setup.MinHoleClearance : 250_000L;
         var clearance = npthClearance + NpthPadTrimMarginNm;
         foreach (var footprint in board.Footprints)
         {
@@ -549,7 +549,7 @@ public static partial class BoardGenerator
 
         var zoneConnection = design.ZoneConnectionOverrides.TryGetValue(NetGnd, out var z)
             ? z
-            : Core.Model.Padstack.ZoneConnection.OnePointClearance;
+            : Core.Model.Padstack.ZoneConnection.ThermalRelief;
 
         var copperLayers = board.LayerOrder.Where(l => l.IsCopperLayer()).ToList();
         Core.Model.Layers.CopperStackup fallbackStackup;

@@ -370,7 +370,7 @@ public static partial class BoardGenerator
         long squared = long.MaxValue;
         for (int index = 0; index < region.Count; index++)
         {
-            squared = Math.Min(squared, SegmentGeometry.SquaredPointToSegmentDistance(
+            squared = Math.Min(squared, (long)SegmentGeometry.SquaredPointToSegmentDistance(
                 point, region[index], region[(index + 1) % region.Count]));
         }
         // The square root is truncated to whole nanometres. region must have at least one point,

@@ -24,7 +24,7 @@ public static partial class BoardGenerator
         long SlotY,
         double OrientationDegrees);
 
-    private sealed record ConnectorMatingPose(
+    private sealed partial record ConnectorMatingPose(
         BoardEdge Edge,
         Vector2L Direction,
         double OrientationDegrees,

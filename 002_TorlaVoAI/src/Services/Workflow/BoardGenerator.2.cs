@@ -206,7 +206,7 @@ static void AddPowerPlaneZones(
         // An existing Default net class is kept unchanged. A new one gets the looser clearance via
         // sizes even for synthesized boards.
         if (!board.NetClasses.ContainsKey("Default"))
-            board.NetClasses["Default"] = new TorlaVo.Core.Model.Connectivity.NetClass("Default")
+            board.NetClasses["Default"] = new TorlaVo.Core.Model.Connectivity.NetClass
             {
                 Clearance = clearance,
                 TrackWidth = trackWidth,

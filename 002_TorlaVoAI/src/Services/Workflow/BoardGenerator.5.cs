@@ -420,7 +420,7 @@ public static partial class BoardGenerator
                 keepouts = BuildFootprintKeepouts(others.Where(f => f.Side == BoardSide.Back));
                 foreach (Footprint other in others.Where(f => f.Side != BoardSide.Back))
                 {
-                    keepouts.AddRange(ThroughHolePadBoxes(other));
+                    keepouts.AddRange(ThroughHolePadBoxes(other).Select(b => (b.CenterX - b.HalfWidth, b.CenterY - b.HalfHeight, b.CenterX + b.HalfWidth, b.CenterY + b.HalfHeight)));
                 }
 
                 AppendPlacementKeepouts(keepouts, board.Zones, BackPlacementLayers);

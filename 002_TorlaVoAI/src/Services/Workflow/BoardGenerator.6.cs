@@ -19,30 +19,31 @@ public static partial class BoardGenerator
         footprint.Pads.Any(p => p.Attribute is PadMountType.Pth or PadMountType.Conn);
 
     /// <summary>
-    /// Clearance boxes derived from the pads of one footprint, relative to the footprint origin.
+    /// Clearance boxes derived from the pads of one footprint, in board coordinates.
     /// </summary>
     private static IEnumerable<(long CenterX, long CenterY, long HalfWidth, long HalfHeight)> ThroughHolePadBoxes(Footprint footprint)
     {
         // Pads with any other mount type yield no box.
         foreach (var pad in footprint.Pads)
         {
+            var (at, size) = (pad.AbsolutePosition, pad.Padstack.GetPrimaryCopperProps()?.Shape.Size ?? default);
             if (pad.Attribute is PadMountType.Pth or PadMountType.Conn)
             {
                 // Through-hole and connector pads use their unrotated pad size as the box.
-                yield return (pad.Position.X, pad.Position.Y, pad.PadSize.X / 2, pad.PadSize.Y / 2);
+                yield return (at.X, at.Y, size.X / 2, size.Y / 2);
             }
             else if (pad.Attribute == PadMountType.Smd)
             {
                 // An SMD pad rotated by the pad orientation needs the axis-aligned box of the
                 // rotated rectangle. Example: a 2 mm by 1 mm pad at 90 degrees gives half sizes of
                 // 0.5 mm by 1 mm; at 45 degrees both become about 1.07 mm.
-                var angle = pad.Position.OrientationDegrees * Math.PI / 180.0;
+                var angle = (footprint.Orientation.Degrees + pad.Orientation.Degrees) * Math.PI / 180.0;
                 var cos = Math.Abs(Math.Cos(angle));
                 var sin = Math.Abs(Math.Sin(angle));
-                yield return (pad.Position.X,
-                    pad.Position.Y,
-                    (long)Math.Ceiling((pad.PadSize.X * cos + pad.PadSize.Y * sin) / 2d),
-                    (long)Math.Ceiling((pad.PadSize.X * sin + pad.PadSize.Y * cos) / 2d));
+                yield return (at.X,
+                    at.Y,
+                    (long)Math.Ceiling((size.X * cos + size.Y * sin) / 2d),
+                    (long)Math.Ceiling((size.X * sin + size.Y * cos) / 2d));
             }
         }
     }

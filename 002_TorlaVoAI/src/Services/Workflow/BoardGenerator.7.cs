@@ -133,7 +133,7 @@ public static partial class BoardGenerator
 
         var (obst, obstTopology) = CollectFrontMaskApertureObstacles(board);
         var (silkGraphicObst, silkGraphicTopology) = CollectFrontSilkGraphicObstacles(board);
-        var (otherSilkGraphicObst, otherSilkGraphicTopology) = CollectFrontSilkGraphicObstacles(board, includeReferenceAssociationInk: false);
+        var (otherSilkGraphicObst, otherSilkGraphicTopology) = CollectFrontSilkGraphicObstacles(board, includeExactSupportedShapes: false);
         var exactOtherSilkShapes = CollectFrontExactSilkShapes(board);
         var bodies = PcbReferenceAssociationGeometry.CollectPackageBodies(board, BoardSide.Front);
         var documentationText = CollectFrontDocumentationTextInk(board);

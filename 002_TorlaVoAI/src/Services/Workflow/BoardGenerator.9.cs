@@ -130,7 +130,7 @@ public static partial class BoardGenerator
         }
 
         var connectorRefs = new System.Collections.Generic.HashSet<string>(
-            design.Parts.Where(part => IsConnectorPartId(part.Id)).Select(part => part.Id),
+            design.Parts.Where(IsConnectorPart).Select(part => part.RefDes),
             System.StringComparer.Ordinal);
         // Returns early when no design part is a connector. The footprint loop would otherwise
         // find nothing to do.
@@ -141,8 +141,8 @@ public static partial class BoardGenerator
 
         // Connectors are ordered by reference so the result is deterministic. Earlier connectors
         // claim spots first, because every placed label is added to silkBoxes.
-        foreach (var connector in board.Footprints.Where(f => f.Part is not null && connectorRefs.Contains(f.Part.Id))
-            .OrderBy(f => f.Part!.Reference, System.StringComparer.Ordinal))
+        foreach (var connector in board.Footprints.Where(f => connectorRefs.Contains(f.Reference))
+            .OrderBy(f => f.Reference, System.StringComparer.Ordinal))
         {
             // Only pads with a net code above zero get a purpose tag.
             var ownPads = connector.Pads.Where(p => p.NetCode > 0).ToList();

@@ -6,7 +6,12 @@ using TorlaVo.Core.Model.Layers;
 namespace TorlaVo.AI.Ir.Synthesis.Mechanical;
 
 /// <summary>One validated contour of the board outline (outer or cutout) as its Edge.Cuts primitives.</summary>
-public sealed record ResolvedMechanicalContour(MechanicalContourRole Role, IReadOnlyList<Shape> Shapes);
+public sealed record ResolvedMechanicalContour(MechanicalContourRole Role, IReadOnlyList<Shape> Shapes)
+{
+    /// <summary>The contour's primitives chained into one closed polygon (curves cut into short chords); empty when they do not close.</summary>
+    public IReadOnlyList<Vector2L> FlattenedPoints =>
+        BoardOutlineService.AnalyzeContours(Shapes, []).ValidatedContours.FirstOrDefault()?.Select(point => new Vector2L(point.X, point.Y)).ToArray() ?? [];
+}
 
 /// <summary>
 /// One validated mechanical hole, in board units: its id and generated footprint reference, centre,
