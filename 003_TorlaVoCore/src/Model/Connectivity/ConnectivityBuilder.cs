@@ -13,7 +13,12 @@ public static class ConnectivityBuilder
 {
     sealed record Anchor(BoardItem Item, Footprint? Footprint, Vector2L At, LayerSet Layers, long Reach);
 
-    public static ConnectivityState Build(Board board, long toleranceNm = 0, bool includeZones = true)
+    /// <param name="checkDanglingEnds">
+    /// When true, a track or arc end touching no other copper of its net is not offered as a
+    /// ratsnest link end (unless its cluster has no other point), so links join the copper a stub
+    /// hangs from rather than the stub's loose tip.
+    /// </param>
+    public static ConnectivityState Build(Board board, long toleranceNm = 0, bool includeZones = true, bool checkDanglingEnds = false)
     {
         var state = new ConnectivityState();
         var byNet = new Dictionary<int, List<Anchor>>();
@@ -54,6 +59,7 @@ public static class ConnectivityBuilder
             }
             void Union(BoardItem a, BoardItem b) => parent[Find(a)] = Find(b);
             foreach (var anchor in anchors) parent.TryAdd(anchor.Item, anchor.Item);
+            var touching = new bool[anchors.Count];
 
             for (int i = 0; i < anchors.Count; i++)
             {
@@ -61,7 +67,10 @@ public static class ConnectivityBuilder
                 {
                     var (a, b) = (anchors[i], anchors[j]);
                     if (ReferenceEquals(a.Item, b.Item) || a.Layers.Intersection(b.Layers).IsEmpty) continue;
-                    if (Touches(a, b, toleranceNm) || Touches(b, a, toleranceNm)) Union(a.Item, b.Item);
+                    bool aOnB = Touches(a, b, toleranceNm), bOnA = Touches(b, a, toleranceNm);
+                    if (aOnB || bOnA) Union(a.Item, b.Item);
+                    touching[i] |= aOnB;
+                    touching[j] |= bOnA;
                 }
             }
             if (includeZones)
@@ -69,10 +78,13 @@ public static class ConnectivityBuilder
                 foreach (var zone in board.Zones.Where(z => z.NetCode == net && !z.IsRuleArea))
                 {
                     parent.TryAdd(zone, zone);
-                    foreach (var anchor in anchors)
+                    for (int k = 0; k < anchors.Count; k++)
                         foreach (var (layer, polygons) in zone.FilledPolygons)
-                            if (anchor.Layers.Contains(layer) && polygons.Any(poly => CopperPourConnectHelper.PointInPolygon(anchor.At, poly)))
-                                Union(anchor.Item, zone);
+                            if (anchors[k].Layers.Contains(layer) && polygons.Any(poly => CopperPourConnectHelper.PointInPolygon(anchors[k].At, poly)))
+                            {
+                                Union(anchors[k].Item, zone);
+                                touching[k] = true;
+                            }
                 }
             }
 
@@ -82,7 +94,9 @@ public static class ConnectivityBuilder
             if (clusters.Count < 2) continue;
 
             // Prim's tree over clusters, each link the closest pair of anchor points.
-            var points = clusters.Select(c => anchors.Where(a => c.Items.Contains(a.Item)).Select(a => a.At)
+            bool Offered(int k) => !checkDanglingEnds || touching[k] || anchors[k].Item is not (Track or TrackArc);
+            var points = clusters.Select(c => Enumerable.Range(0, anchors.Count).Where(k => c.Items.Contains(anchors[k].Item))
+                .OrderBy(k => Offered(k) ? 0 : 1).TakeWhile((k, n) => n == 0 || Offered(k)).Select(k => anchors[k].At)
                 .DefaultIfEmpty(c.Items.OfType<Zone>().SelectMany(z => z.Outlines).SelectMany(o => o).FirstOrDefault()).ToList()).ToList();
             var inTree = new HashSet<int> { 0 };
             while (inTree.Count < clusters.Count)
