@@ -150,6 +150,6 @@ public sealed partial class CompanionView
         var package = locked?.Packages.SingleOrDefault(item => item.LibraryAlias == alias)
             ?? throw new PluginException($"{component.Reference} does not use a pinned cloud library component.");
         if (_selected != id) throw new PluginException("The selected task changed. Capture the component again.", errorCode: "task_changed");
-        return new(id, component.Key, component.Reference, package.ComponentId, package.RevisionId, package.ContentKey);
+        return new(id, component.Key, component.Reference, package.ComponentId, package.RevisionId, package.ContentKey, task);
     }
 }

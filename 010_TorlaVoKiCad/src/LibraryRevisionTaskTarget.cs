@@ -2,7 +2,8 @@ namespace TorlaVo.KiCad;
 
 /// <summary>
 /// The component selected in a task's saved design that a revision update would replace: the
-/// task, the component's key and reference in the design, and the exact cloud revision it uses.
+/// task, the component's key and reference in the design, the exact cloud revision it uses, and
+/// the task as captured (its repository, workspace and base commit name its registered source).
 /// </summary>
 public sealed record LibraryRevisionTaskTarget(
     Guid TaskId,
@@ -10,4 +11,5 @@ public sealed record LibraryRevisionTaskTarget(
     string Reference,
     Guid ComponentId,
     Guid RevisionId,
-    string ContentKey);
+    string ContentKey,
+    TorlaVo.KiCad.Core.Companion.CompanionTaskRecord Task);

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using TorlaVo.KiCad.AI;
 using TorlaVo.KiCad.Core;
+using TorlaVo.KiCad.Core.Companion;
 
 namespace TorlaVo.KiCad;
 
@@ -17,6 +18,8 @@ public sealed class LibraryRevisionUpdatePanel : LibraryPanel
     private readonly TextBlock _preview = Label("");
     private readonly CheckBox _shared = new() { Name = "LibraryRevisionAcknowledgeShared", Content = "I reviewed every shared sheet instance this update changes" };
     private readonly ComboBox _recoveries = new() { Name = "LibraryRevisionRecoveries", PlaceholderText = "Interrupted updates", MinWidth = 240 };
+    private readonly CheckBox _restoreCommitted = new() { Name = "LibraryRevisionRestoreCommitted", Content = "Restore the previous saved revision of a committed update" };
+    private CompanionCloudBindingProposal? _association;
     private CloudComponentRevisionResponse? _revision;
     private LibraryRevisionTaskTarget? _task;
     private CompanionRevisionUpdatePreview? _proposal;
@@ -29,6 +32,8 @@ public sealed class LibraryRevisionUpdatePanel : LibraryPanel
         Body.Children.Add(_target);
         Body.Children.Add(Row(
             ActionButton("Capture task component", "LibraryRevisionCapture", CaptureAsync),
+            ActionButton("Review source association", "LibraryRevisionAssociate", AssociateAsync),
+            ActionButton("Confirm association", "LibraryRevisionConfirmAssociation", ConfirmAssociationAsync),
             ActionButton("Prepare update", "LibraryRevisionPrepare", PrepareAsync),
             ActionButton("Discard proposal", "LibraryRevisionDiscard", DiscardAsync)));
         Body.Children.Add(_preview);
@@ -37,6 +42,7 @@ public sealed class LibraryRevisionUpdatePanel : LibraryPanel
         Body.Children.Add(Row(_recoveries,
             ActionButton("Find interrupted updates", "LibraryRevisionListRecoveries", ListRecoveriesAsync),
             ActionButton("Recover", "LibraryRevisionRecover", RecoverAsync)));
+        Body.Children.Add(_restoreCommitted);
         Body.Children.Add(Result);
     }
 
@@ -52,7 +58,7 @@ public sealed class LibraryRevisionUpdatePanel : LibraryPanel
     {
         Cancel();
         DropProposal();
-        _task = null;
+        _task = null; _association = null;
         _recoveries.ItemsSource = null;
         ShowTarget();
     }
@@ -77,9 +83,32 @@ public sealed class LibraryRevisionUpdatePanel : LibraryPanel
     private Task CaptureAsync() => RunAsync("Capturing the task component…", async (_, token) =>
     {
         _task = await _services.CaptureTask(token);
+        _association = null;
         DropProposal();
         ShowTarget();
         return "Task component captured.";
+    }, _ensure);
+
+    /// <summary>
+    /// The saved task's schematic at its base commit, as the registered cloud project's source
+    /// proves it; shown for review before it is confirmed as the task's association.
+    /// </summary>
+    private Task AssociateAsync() => RunAsync("Verifying the task's registered source…", async (context, token) =>
+    {
+        var task = _task ?? throw new PluginException("Capture the task component first.");
+        _association = await _services.Bindings().ProposeAsync(task.Task, context, _services.Endpoint(), _services.SourceClient(), cancellationToken: token);
+        var source = _association.Binding.Source;
+        _preview.Text = $"Registered source {source.SourceReference} @ {source.SourceCommitSha[..12]} · {source.DesignPath} · SHA-256 {source.DesignSha256[..12]}…";
+        return "Review the registered source, then confirm the association.";
+    }, _ensure);
+
+    private Task ConfirmAssociationAsync() => RunAsync("Confirming the task's registered source…", async (context, token) =>
+    {
+        var task = _task ?? throw new PluginException("Capture the task component first.");
+        var association = _association ?? throw new PluginException("Review the source association first.");
+        await _services.Bindings().ConfirmAsync(task.Task, context, association, _services.SourceClient(), true, token);
+        _association = null; _preview.Text = "";
+        return "The task is associated with its registered cloud source.";
     }, _ensure);
 
     private Task PrepareAsync() => RunAsync("Preparing the revision update…", async (context, token) =>
@@ -131,7 +160,7 @@ public sealed class LibraryRevisionUpdatePanel : LibraryPanel
         if (_recoveries.SelectedItem is not Guid transaction) throw new PluginException("Choose an interrupted update first.");
         var coordinator = _services.Coordinator();
         var preview = await coordinator.InspectRecoveryAsync(task.TaskId, transaction, token);
-        await coordinator.RecoverAsync(preview.Id, true, cancellationToken: token);
+        await coordinator.RecoverAsync(preview.Id, true, _restoreCommitted.IsChecked == true, token);
         await _services.RefreshTask(task.TaskId);
         _recoveries.ItemsSource = await coordinator.ListRecoveriesAsync(task.TaskId, token);
         return "The saved design was restored from the interrupted update.";

@@ -40,6 +40,7 @@ public static partial class Library
         MapFootprintSelection(app);
         MapLifecycle(app);
         MapNative(app);
+        MapRevisionUpdates(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using TorlaVo.CloudStub;
 using TorlaVo.KiCad;
+using TorlaVo.KiCad.AI;
 using TorlaVo.KiCad.Core.Companion;
 using TorlaVo.KiCad.Core;
 using Xunit;
@@ -264,6 +265,76 @@ public sealed class LibraryJobTests : IAsyncLifetime
         Assert.True(revoked.IsRevoked);
         Assert.True((await native.ListAsync(context)).Single().IsRevoked);
         await Assert.ThrowsAsync<PluginException>(() => native.CheckNativeCompatibilityAsync(context, rotated, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task A_placed_component_is_updated_to_a_newer_revision_and_the_committed_update_restored()
+    {
+        await using var cloud = await HttpsCloud.StartAsync(Directory.CreateDirectory(Path.Combine(_root, "https")).FullName);
+        using var transport = new CloudTransport(cloud.Url, cloud.Key);
+        var project = await new ProjectClient(transport).CreateAsync("Timer board", "");
+        var context = await new LibraryContextClient(transport).GetAsync(1, project.PublicId);
+        var timer = (await new LibraryCatalogClient(transport).SearchAsync(context, "NE555")).Results.Single();
+        var packages = new LibraryPackageClient(transport);
+        var store = new TorlaVo.KiCad.LibraryPackageStore(Path.Combine(_root, "packages"));
+        async Task<VerifiedLibraryPackage> PackageAsync(CloudRevisionSummary revision)
+        {
+            var package = (await packages.SubmitPrepareAsync(context, packages.Prepare(context, timer.ComponentId, revision.RevisionId, revision.ContentKey, 1, 0))).Package!;
+            var assets = new Dictionary<Guid, byte[]>();
+            foreach (var asset in package.Assets)
+            {
+                using var buffer = new MemoryStream();
+                await packages.DownloadAssetAsync(context, package, asset, buffer);
+                assets[asset.AssetId] = buffer.ToArray();
+            }
+            return await store.SaveAsync(package, assets);
+        }
+        var (old, @new) = (await PackageAsync(timer.Revisions[0]), await PackageAsync(timer.Revisions[1]));
+
+        // The project as KiCad would save it: r1 installed, its symbol pasted and annotated U1, pushed to the cloud project.
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "Timer")).FullName;
+        File.WriteAllText(Path.Combine(folder, "Timer.kicad_pro"), "{}");
+        File.WriteAllText(Path.Combine(folder, "Timer.kicad_pcb"), "(kicad_pcb (version 20240108) (generator \"pcbnew\"))");
+        File.WriteAllText(Path.Combine(folder, "Timer.kicad_sch"), LibraryPackageClipboard.CreateSchematicText(old, 1).Replace("\"U?\"", "\"U1\""));
+        var editor = new KicadSessionContext("editor-1", EditorKind.Schematic, "10.0.4", Path.Combine(folder, "Timer.kicad_pro"), Path.Combine(folder, "Timer.kicad_sch"), [], false);
+        var installer = new ProjectLibraryInstaller(Path.Combine(_root, "recovery"));
+        var plan = await installer.PrepareAsync(old, folder, await ProjectLibraryInstaller.CaptureExpectedStateAsync(folder), Files.Hash(cloud.Url));
+        await using (var lease = await LibraryInstallationLease.AcquireAsync(editor, _ => Task.FromResult(editor), _ => Task.FromResult<IReadOnlyList<string>>([]), Path.Combine(_root, "locks")))
+            await installer.InstallAsync(plan, lease);
+        var bare = Path.Combine(_root, "https", "data", "git", project.PublicId.ToString("N") + ".git");
+        foreach (var arguments in new[] { "init -q -b main", "add -A", "-c user.name=Test -c user.email=test@example.invalid commit -qm timer",
+                     $"push -q {bare} main", $"remote add origin {bare}", "fetch -q origin", "remote set-head origin main", $"remote set-url origin {cloud.Url}/git/{project.PublicId:N}.git" })
+            using (var git = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", arguments) { WorkingDirectory = folder })!)
+                await git.WaitForExitAsync();
+
+        var tasks = new CompanionTaskStore(Path.Combine(_root, "companion"));
+        var task = await tasks.CreateAsync(new TaskCreateRequest("Timer update", folder, CompanionWorkspaceMode.Worktree, "companion/timer", "HEAD", null, Path.Combine(folder, "Timer.kicad_pro")));
+        task = await tasks.ChangeAccessModeAsync(task.Id, CompanionAccessMode.AskForApproval);
+        var bindings = new CompanionCloudProjectBindingStore(Path.Combine(_root, "bindings"));
+        var source = new LibraryProjectSourceIdentityClient(transport);
+        var proposal = await bindings.ProposeAsync(task, context, cloud.Url, source);
+        Assert.Equal(("refs/heads/main", "Timer.kicad_sch"), (proposal.Binding.Source.SourceReference, proposal.Binding.Source.DesignPath));
+        await bindings.ConfirmAsync(task, context, proposal, source, true);
+
+        var historical = new LibraryHistoricalIdentityClient(transport);
+        var service = new CompanionRevisionUpdateService(tasks, new TorlaVo.KiCad.Engineering.EngineeringReviewService(), new ProjectLibraryInstaller(Path.Combine(_root, "recovery")),
+            Path.Combine(_root, "revision-recovery"), () => packages, () => context, () => cloud.Url, historical.ValidateAsync,
+            (target, selected, token) => bindings.ValidateAsync(target, selected, cloud.Url, source, token));
+        var u1 = (await new TorlaVo.KiCad.Engineering.DesignNavigationService().LoadAsync(task.WorkspacePath, task.ProjectPath!)).Components
+            .Single(c => c.Reference == "U1" && c.Kind == TorlaVo.KiCad.Engineering.DesignKind.Schematic);
+        var preview = await service.PrepareAsync(task.Id, context, old, @new, u1.Key, []);
+        var schematic = Path.Combine(task.WorkspacePath, "Timer.kicad_sch");
+        var before = File.ReadAllText(schematic);
+        var receipt = await service.ApplyAsync(preview.Id, true, false);
+        Assert.Contains("(lib_id \"TorlaVo_NE555P_r2:NE555P\")", File.ReadAllText(schematic));
+        Assert.Contains("TorlaVo_NE555P_r2", File.ReadAllText(Path.Combine(task.WorkspacePath, "sym-lib-table")));
+
+        // The committed update is listed; it is restored only when the previous saved revision is chosen explicitly.
+        Assert.Equal([receipt.TransactionId], await service.ListRecoveriesAsync(task.Id));
+        var recovery = await service.InspectRecoveryAsync(task.Id, receipt.TransactionId);
+        await Assert.ThrowsAsync<PluginException>(() => service.RecoverAsync(recovery.Id, true));
+        await service.RecoverAsync(recovery.Id, true, restoreCommittedRevision: true);
+        Assert.Equal(before, File.ReadAllText(schematic));
     }
 
     private static T Find<T>(Window window, string name) where T : Control =>

@@ -14,7 +14,8 @@ namespace TorlaVo.KiCad.Engineering;
 public sealed class RevisionUpdateFileTransaction(string privateRecoveryDirectory)
 {
   private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-  private readonly string _root = Path.Combine(Path.GetFullPath(privateRecoveryDirectory), "transactions");
+  // Each transaction is <root>/<id:N>/transaction.json, where the task's recovery store looks for it.
+  private readonly string _root = Path.GetFullPath(privateRecoveryDirectory);
 
   private sealed record Manifest(int SchemaVersion, Guid TransactionId, string State, DateTimeOffset CreatedAt, IReadOnlyList<ManifestFile> Files);
   private sealed record ManifestFile(string RelativePath, string BeforeSha256, string AfterSha256);
@@ -135,7 +136,7 @@ public sealed class RevisionUpdateFileTransaction(string privateRecoveryDirector
 
   private static async Task SaveAsync(string directory, Manifest manifest, CancellationToken cancellationToken)
   {
-    var path = Path.Combine(directory, "manifest.json");
+    var path = Path.Combine(directory, "transaction.json");
     await File.WriteAllTextAsync(path + ".tmp", JsonSerializer.Serialize(manifest, Json), cancellationToken).ConfigureAwait(false);
     File.Move(path + ".tmp", path, overwrite: true);
   }
@@ -144,7 +145,7 @@ public sealed class RevisionUpdateFileTransaction(string privateRecoveryDirector
   {
     try
     {
-      var manifest = JsonSerializer.Deserialize<Manifest>(await File.ReadAllBytesAsync(Path.Combine(directory, "manifest.json"), cancellationToken).ConfigureAwait(false), Json);
+      var manifest = JsonSerializer.Deserialize<Manifest>(await File.ReadAllBytesAsync(Path.Combine(directory, "transaction.json"), cancellationToken).ConfigureAwait(false), Json);
       return manifest is { SchemaVersion: 1 } && manifest.TransactionId == transactionId ? manifest
         : throw new PluginException("The recovery record of this transaction is invalid.");
     }
