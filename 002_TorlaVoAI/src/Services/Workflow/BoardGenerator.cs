@@ -345,7 +345,7 @@ public static partial class BoardGenerator
             escapeViaDrillNm: synthesized ? SynthEscapeViaDrillNm : 0,
             routingStrategy: routingStrategy,
             sessionDeadlineUtc: routeSessionDeadlineUtc,
-            trustPlacement: synthesized,
+            normalizeSynthesizedResiduals: synthesized,
             cancellationToken: cancellationToken).ConfigureAwait(false);
         // This runs after routing, because thermal spokes can only be judged against the routed
         // copper.
