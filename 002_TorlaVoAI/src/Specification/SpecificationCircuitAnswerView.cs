@@ -146,9 +146,9 @@ internal static class SpecificationCircuitAnswerView
         IReadOnlyList<SpecificationDocumentSource> sources,
         IReadOnlyList<SpecificationCircuitVisual> visuals)
     {
-        // includePage is false, so the schema is built without a page field for this answer view.
+        // The answer view's schema offers the pages' reads and, with visuals, the visualObservations field.
         var baseFormat = SpecificationCircuitSchema.ForPages(
-            pages, includePage: false, sources: sources, visuals: visuals, visualContext: true);
+            pages, sources: sources, visuals: visuals);
         var root = JsonNode.Parse(
             baseFormat.Schema);
         // The schema forces research and setup to null, so the model cannot return research

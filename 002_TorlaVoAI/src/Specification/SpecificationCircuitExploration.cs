@@ -1,3 +1,4 @@
+using System.Text.Json;
 using TorlaVo.AI.Ir.Synthesis;
 using TorlaVo.Specification;
 
@@ -22,6 +23,29 @@ public sealed record SpecificationCircuitExploration(
     public IReadOnlyList<SpecificationCircuitVisual>? Visuals { get; init; }
     public SpecificationCircuitOrigin? Origin { get; init; }
     public SpecificationCircuitChapter? Chapter { get; init; }
+
+    /// <summary>The current schema of a saved circuit record, which the record converter reads.</summary>
+    internal const string CurrentRecordSchema = "torlavo.specification.circuit-exploration.v13";
+
+    // Camel case, as the assistant's options that read the configuration back on restore.
+    private static readonly JsonSerializerOptions ConfigurationOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+
+    /// <summary>
+    /// The saved record of this outcome with the conversation given: the setup's configuration and
+    /// its connection review, every fact, exchange, research map and drawing as they stand.
+    /// </summary>
+    internal SpecificationCircuitRecord ToRecord(IReadOnlyList<SpecificationConversationMessage> conversation) =>
+        new(CurrentRecordSchema, Plan, Message, Questions,
+            Proposal is null ? null : JsonSerializer.SerializeToElement(Proposal.CreateWorkflow().Spec, ConfigurationOptions),
+            Proposal?.Review, Facts, Exchanges, conversation, Research)
+        {
+            Visuals = Visuals,
+            Origin = Origin,
+            Chapter = Chapter
+        };
+
+    /// <summary>The canonical bytes of the saved record (SpecificationCircuitRecord.Read gives it back).</summary>
+    public byte[] ExportEvidence(IReadOnlyList<SpecificationConversationMessage> conversation) => ToRecord(conversation).Export();
 }
 
 /// <summary>
