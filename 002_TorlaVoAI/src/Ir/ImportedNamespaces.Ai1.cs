@@ -13,5 +13,5 @@ namespace TorlaVo.Core.Rendering.Schematic { }
 namespace TorlaVo.Core.DesignQuality.Schematic { }
 // SchematicEngineFacade imports it; nothing declared there is used.
 namespace TorlaVo.AI.Tools { }
-// Its readability scene types (SchematicReadabilityScene, ...Text, ...Capsule, ...) are not written yet.
-namespace TorlaVo.Core.DesignQuality.Readability { }
+// SchematicTextDeconflictionAgent imports it; nothing declared there is used.
+namespace TorlaVo.Core.Evidence.Geometry { }

@@ -127,7 +127,7 @@ internal static partial class SchematicProductionOccurrenceReadabilityPolicy
             // Either contradiction is reported per row, and that row adds no shortfall.
             if (scopeExcluded ? row.SignedDistanceIu is not null : row.SignedDistanceIu is null)
             {
-                issues.Add(Issue(SchematicProductionOccurrenceReadabilityIssueCode.MetricUnitMismatch, SchematicProductionOccurrenceReadabilityStatus.Indeterminate, row.Subject.Canonical, row.Obstacle?.Canonical, "A text/wire row has contradictory attachment and distance evidence."));
+                issues.Add(Issue(SchematicProductionOccurrenceReadabilityIssueCode.MetricBindingMismatch, SchematicProductionOccurrenceReadabilityStatus.Indeterminate, row.Subject.Canonical, row.Obstacle?.Canonical, "A text/wire row has contradictory attachment and distance evidence."));
                 continue;
             }
 
@@ -138,7 +138,7 @@ internal static partial class SchematicProductionOccurrenceReadabilityPolicy
                 {
                     // Only strictly negative distances count as overlap. A distance of exactly 0
                     // is not a failure, but it still adds the whole 3810 IU margin.
-                    issues.Add(Issue(SchematicProductionOccurrenceReadabilityIssueCode.HardOverlap, SchematicProductionOccurrenceReadabilityStatus.Fail, row.Subject.Canonical, row.Obstacle?.Canonical, $"Visible text ink overlaps an electrical wire by {-distance} IU."));
+                    issues.Add(Issue(SchematicProductionOccurrenceReadabilityIssueCode.TextWireOverlap, SchematicProductionOccurrenceReadabilityStatus.Reject, row.Subject.Canonical, row.Obstacle?.Canonical, $"Visible text ink overlaps an electrical wire by {-distance} IU."));
                 }
 
                 // This runs for overlapping rows as well. An overlap is reported as a failure and
@@ -188,7 +188,7 @@ internal static partial class SchematicProductionOccurrenceReadabilityPolicy
             bool componentFieldEvidence = row.Subject.Kind == SchematicReadabilityObjectKind.Text || row.Obstacle!.Value.Kind == SchematicReadabilityObjectKind.Text;
             if (distance < 0)
             {
-                issues.Add(Issue(SchematicProductionOccurrenceReadabilityIssueCode.ForeignTextOverlap, SchematicProductionOccurrenceReadabilityStatus.Fail, row.Subject.Canonical, row.Obstacle?.Canonical, componentFieldEvidence ? $"A component field overlaps visible text owned by another object by {-distance} IU." : $"Visible text overlaps visible text owned by another object by {-distance} IU."));
+                issues.Add(Issue(SchematicProductionOccurrenceReadabilityIssueCode.ForeignTextOverlap, SchematicProductionOccurrenceReadabilityStatus.Reject, row.Subject.Canonical, row.Obstacle?.Canonical, componentFieldEvidence ? $"A component field overlaps visible text owned by another object by {-distance} IU." : $"Visible text overlaps visible text owned by another object by {-distance} IU."));
             }
 
             if (componentFieldEvidence)

@@ -420,7 +420,7 @@ internal static class SchematicReadabilityFieldPairDeconflictionPass
                     pose.JustifyV,
                     field.TextHeight,
                     field.TextWidth,
-                    field.Thickness,
+                    field.Thickness ?? 0,
                     field.IsBold,
                     field.IsItalic,
                     field.IsMirrored),
@@ -657,7 +657,7 @@ internal static class SchematicReadabilityFieldPairDeconflictionPass
         SchematicReadabilityCandidateProbeResult probe, string candidate)
     {
         if (probe.IsComplete
-            && probe.Evidence is { Disposition: SchematicReadabilityOpenCalibrationDisposition.Clear, PositiveMarginCalibrated: false })
+            && probe.Evidence is { Disposition: SchematicReadabilityOpenCalibrationDisposition.Supported, PositiveMarginCalibrated: false })
         {
             return probe;
         }

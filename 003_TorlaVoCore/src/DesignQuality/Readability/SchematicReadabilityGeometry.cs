@@ -64,6 +64,8 @@ public enum SchematicReadabilityOpenCalibrationComparatorOutcome
     Pass,
     Fail,
     IncompleteEvidence,
+    /// <summary>The row is left out of the rule (a label drawn on the wire it names): neither pass nor fail.</summary>
+    Blocking,
 }
 
 /// <summary>The open-calibration comparators of the readability clearance rules.</summary>
