@@ -3,7 +3,8 @@
 // after a tool result it sums that result up; a last user message that spells out a tool call (an
 // offered tool's name followed by a JSON object) gets that call; a required tool choice with no
 // spelled call gets the named or the first argument-free offered tool; otherwise it quotes the
-// last user message, says what came with it and names the tools offered. Streaming (SSE chunks and
+// last user message, says what came with it and names the tools offered. A circuit-research request (a
+// torlavo_circuit_exploration_* response schema) is answered by the rules in ModelsCircuit.cs. Streaming (SSE chunks and
 // [DONE]) and plain replies; token usage is counted from the text (a token per four characters).
 using System.Security.Cryptography;
 using System.Text;
@@ -52,7 +53,7 @@ public static partial class Models
             .Select(tool => tool?["function"]).OfType<JsonObject>()
             .Select(function => (Name: (string?)function["name"] ?? "", Parameters: function["parameters"] as JsonObject))
             .Where(tool => tool.Name.Length > 0).ToList();
-        var reply = Answer(messages, tools, request["tool_choice"]);
+        var reply = CircuitReply(request, messages) is { } circuit ? new Reply(circuit, []) : Answer(messages, tools, request["tool_choice"]);
         var model = (string?)request["model"] ?? Route;
         var id = "chatcmpl-" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
         var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
