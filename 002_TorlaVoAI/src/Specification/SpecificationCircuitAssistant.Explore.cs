@@ -75,9 +75,9 @@ public static partial class SpecificationCircuitAssistant
                 await ReadAsync(lookup).ConfigureAwait(false);
                 pending.Remove(lookup);
             }
-            if (checkpoint is not null)
-                await checkpoint(new(Current(reply?.Message ?? "The investigation is in progress.", reply?.Questions ?? []).ToRecord(conversation),
-                    pending.ToArray(), responses, focused), token).ConfigureAwait(false);
+            await BoundaryAsync().ConfigureAwait(false);
+            if (exchanges.Count >= 96)
+                issues.Add("This conversation holds the 96 model exchanges a record keeps. Continue in a new research chapter.");
             if (responses >= MaximumResponses || exchanges.Count >= 96)
                 break;
 
@@ -145,6 +145,8 @@ public static partial class SpecificationCircuitAssistant
             }
             if (reply.Lookups.Count == 0 && issues.Count == 0 && pending.Count == 0)
                 break;
+            // The reply is saved with the reads it leaves owed, before they are made.
+            if (pending.Count > 0) await BoundaryAsync().ConfigureAwait(false);
         }
 
         if (reply?.Setup is { } setup && responses > 0)
@@ -158,13 +160,19 @@ public static partial class SpecificationCircuitAssistant
                 issues.Add("The proposed setup was not accepted: " + failure.Message);
             }
         }
-        var text = reply?.Message ?? "The model gave no usable answer within this turn's response budget.";
+        // A resumed turn that has no reply left to make keeps the saved checkpoint's message.
+        var resumedReply = resumed is { ResponsesUsed: > 0 } && previous is not null;
+        var text = reply?.Message ?? (resumedReply ? previous!.Message : "The model gave no usable answer within this turn's response budget.");
         if (issues.Count > 0)
             text += "\n\n" + string.Join('\n', issues.Distinct(StringComparer.Ordinal));
-        var result = Current(text, reply?.Questions ?? []);
+        var result = Current(text, reply?.Questions ?? (resumedReply ? previous!.Questions : []));
         if (checkpoint is not null)
             await checkpoint(new(result.ToRecord(conversation), [], responses, false), token).ConfigureAwait(false);
         return result;
+
+        Task BoundaryAsync() => checkpoint is null ? Task.CompletedTask : checkpoint(new(
+            Current(reply?.Message ?? "The investigation is in progress.", reply?.Questions ?? []).ToRecord(conversation),
+            pending.ToArray(), responses, focused), token);
 
         string Context(SpecificationCircuitContextWindow window, SpecificationDocumentExploration all)
         {
