@@ -2,6 +2,8 @@
 // SchematicTextDeconflictionAgent, SchematicQualifiedArtifactPackageFactory) and Ir/Repairs
 // (DesignDeltaApplier) whose declared names their users take from nothing there.
 namespace TorlaVo.AI.Rules { }
+namespace TorlaVo.AI.Providers.SemanticKernel { }
+namespace TorlaVo.Core.DesignQuality.Schematic.Occurrences { }
 namespace TorlaVo.AI.Models.Electrical { }
 namespace TorlaVo.Contracts.Metrics { }
 namespace TorlaVo.Core.Geometry.Schematic { }

@@ -48,6 +48,28 @@ internal sealed class SchematicArtifactBundle
 
     internal string RootRelativePath { get; }
     internal ImmutableArray<SchematicArtifactFile> Files { get; }
+
+    /// <summary>
+    /// The hash of the whole byte roster: the root path, then each file's path, length and
+    /// content hash in ordinal path order, so one changed, added or renamed byte set changes it.
+    /// </summary>
+    internal ArtifactHash OutputByteSetHash
+    {
+        get
+        {
+            var writer = new StableIdentityWriter();
+            writer.Add("torlavo.schematic-artifact-byte-set/v1");
+            writer.Add(RootRelativePath);
+            writer.Add(Files.Length);
+            foreach (var file in Files.OrderBy(file => file.RelativePath, StringComparer.Ordinal))
+            {
+                writer.Add(file.RelativePath);
+                writer.Add(file.ExactBytes.Length);
+                writer.Add(file.ContentHash.ToString());
+            }
+            return ArtifactHash.Compute(System.Text.Encoding.UTF8.GetBytes(writer.ToString()));
+        }
+    }
 }
 
 /// <summary>One reason a bundle could not be read strictly.</summary>
@@ -120,6 +142,25 @@ internal sealed class SchematicArtifactBundleReadModel(
         var file = Bundle.Files.Single(candidate => candidate.RelativePath.Equals(relativePath, StringComparison.Ordinal));
         return KicadSchParser.Parse(SchematicArtifactBundleReader.DecodeExact(file.ExactBytes));
     }
+
+    /// <summary>
+    /// Parses every file of the bundle afresh once and links each sheet box to the parsed child
+    /// it names, so the root carries the whole hierarchy (a sheet used twice is one object).
+    /// </summary>
+    internal Schematic CreateResolvedHierarchy()
+    {
+        var parsed = Bundle.Files.ToDictionary(
+            file => file.RelativePath,
+            file => ParseFresh(file.RelativePath),
+            StringComparer.Ordinal);
+        foreach (var (path, sheet) in parsed)
+            foreach (var box in sheet.Sheets)
+                box.SubSchematic = parsed.TryGetValue(
+                    SchematicArtifactBundleReader.ResolveChildPath(path, box.SheetFile), out var child)
+                    ? child
+                    : throw new InvalidDataException($"Sheet '{box.SheetName}' of '{path}' names a file absent from the bundle.");
+        return parsed[Bundle.RootRelativePath];
+    }
 }
 
 /// <summary>Holds either a complete read model or every issue found, never both.</summary>
@@ -136,6 +177,10 @@ internal sealed class SchematicArtifactBundleReadResult
     internal SchematicArtifactBundleReadModel? Model { get; }
     internal ImmutableArray<SchematicArtifactBundleReadIssue> Issues { get; }
     internal bool IsComplete => Model is not null;
+
+    internal SchematicArtifactBundleReadModel RequireModel() =>
+        Model ?? throw new InvalidOperationException(
+            "The bundle did not read back: " + string.Join("; ", Issues.Select(issue => $"{issue.Code}: {issue.Diagnostic}")));
 
     internal static SchematicArtifactBundleReadResult Complete(SchematicArtifactBundleReadModel model) =>
         new(model ?? throw new ArgumentNullException(nameof(model)), []);

@@ -316,7 +316,7 @@ internal static class SchematicArtifactBundleReader
     /// the parent's directory, so "sub/a.kicad_sch" referencing "b.kicad_sch" gives
     /// "sub/b.kicad_sch".
     /// </summary>
-    private static string ResolveChildPath(string parentPath, string sheetFile)
+    internal static string ResolveChildPath(string parentPath, string sheetFile)
     {
         var child = TorlaVo.Core.Design.Artifacts.ArtifactRef.ValidatePortableRelativePath(sheetFile);
         var slash = parentPath.LastIndexOf('/');

@@ -70,7 +70,7 @@ internal sealed class SchematicFinalistHistoricalSourceCandidate(
 		Map(attempt.Disposition),
 		attempt.AttemptRequest.StableIdentity,
 		attempt.PlanSemanticSignature,
-		attempt.AttemptRequest.Context.Snapshot,
+		attempt.AttemptRequest.PostprocessContext,
 		CaptureSourceAttemptIdentity(attempt))
 {
 	private const string SourceIdentityPrefix =

@@ -16,6 +16,13 @@ internal sealed record SchematicTextPostprocessSnapshot(
 {
     private const string IdentityPrefix = "schematic-text-postprocess-sha256/v1:";
 
+    /// <summary>Sweeps of the text pass the capture says were switched off (none unless set).</summary>
+    internal bool SkipPairRestack { get; init; }
+    internal bool SkipLabelSweep { get; init; }
+    internal bool SkipPowerSweep { get; init; }
+    internal bool SkipDedupSweep { get; init; }
+    internal bool SkipConsolidateSweep { get; init; }
+
     internal string StableIdentity => StableIdentityHash.Create(IdentityPrefix, writer =>
     {
         writer.Add(LocalizationPolicyConfigurationLoaded);
@@ -24,6 +31,11 @@ internal sealed record SchematicTextPostprocessSnapshot(
         writer.Add(TransliterationPolicyAvailable);
         writer.Add(LocalizationPolicyConfigured);
         writer.Add(TransliterationPolicyConfigured);
+        writer.Add(SkipPairRestack);
+        writer.Add(SkipLabelSweep);
+        writer.Add(SkipPowerSweep);
+        writer.Add(SkipDedupSweep);
+        writer.Add(SkipConsolidateSweep);
     });
 }
 
@@ -73,6 +85,10 @@ internal sealed record SchematicDocumentSnapshot(
     string SemanticNoisePolicyVersion)
 {
     private const string IdentityPrefix = "schematic-document-sha256/v1:";
+
+    /// <summary>The title and date as written into the sheet (empty when none).</summary>
+    internal string EffectiveTitle => Title ?? string.Empty;
+    internal string EffectiveDate => Date ?? string.Empty;
 
     internal string StableIdentity => StableIdentityHash.Create(IdentityPrefix, writer =>
     {

@@ -460,7 +460,7 @@ internal static class SchematicQualifiedArtifactPackageReader
                     bundle = null;
                     return false;
                 }
-                entries.Add(new SchematicArtifactFile(file.RelativePath, bytes));
+                entries.Add(new SchematicArtifactFile(file.RelativePath, bytes.ToArray()));
             }
             bundle = new SchematicArtifactBundle(manifest.RootRelativePath, entries);
             return bundle.OutputByteSetHash == manifest.OutputByteSetHash;

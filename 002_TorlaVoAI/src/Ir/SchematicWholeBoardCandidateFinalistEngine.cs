@@ -8,6 +8,7 @@ internal enum SchematicFinalistAuthorityClass
 {
     Production,
     Test,
+    HistoricalOwnerBound,
 }
 
 /// <summary>

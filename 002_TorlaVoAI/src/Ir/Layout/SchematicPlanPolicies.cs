@@ -203,4 +203,6 @@ public sealed class SchematicPlanCandidateEvaluation
     public IReadOnlyList<string> Blockers { get; }
     public SchematicPlanEvaluationPolicySnapshot Policy { get; }
     public bool IsHardRejected => Blockers.Count > 0;
+    internal SchematicPlanEvaluationPolicySnapshot EvaluationPolicy => Policy;
+    internal IReadOnlyList<string> LayoutIntegrityFindings => Blockers;
 }

@@ -55,4 +55,9 @@ public sealed record SchematicProtectedRuleExecutionCensus(
 
     [CanonicalCollection(CanonicalCollectionSemantics.Ordered)]
     public IReadOnlyList<SchematicProtectedRuleExecutionResult> Results { get; init; } = Results;
+
+    /// <summary>Every rule ran (passed or did not apply) with no finding and no suppression.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsClean => Results.Count > 0 && Results.All(result =>
+        result.Status is "pass" or "not-applicable" && result.Findings.Count == 0 && result.Suppression is null);
 }
