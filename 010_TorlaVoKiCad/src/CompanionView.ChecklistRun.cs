@@ -69,7 +69,8 @@ public sealed partial class CompanionView
         _checklistPanel.SetRunStatus(report.Cancelled ? "Review stopped." : "Review finished.", false);
         _checklistPanel.BindResults(report.Results);
         if (!report.InputStable)
-            _checklistPanel.MarkResultsStale("The saved design or checklist changed while the review ran.");
+            _checklistPanel.MarkResultsStale(report.Cancelled ? "The review was stopped before every check ran."
+                : "The saved design or checklist changed while the review ran.");
         else if (!ReferenceEquals(definition, _checklistPanel.CurrentDefinition))
             await RefreshChecklistStalenessAsync(id);
     }
