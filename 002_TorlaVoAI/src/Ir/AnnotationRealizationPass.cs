@@ -90,7 +90,7 @@ internal static class AnnotationRealizationPass
 
         // anchor id (Functional_Block_N / refdes) → its member refdes.
         var blockRefDes = ConnectorAnchoredLayoutPlanner.SynthesizedIntentBlocks(design)
-            .ToDictionary(b => b.BlockId, b => (IReadOnlyList<string>)b.Parts.Select(p => p.RefDes).ToList(), StringComparer.Ordinal);
+            .ToDictionary(b => b.Instance, b => (IReadOnlyList<string>)b.Parts.Select(p => p.RefDes).ToList(), StringComparer.Ordinal);
 
         // One refdes can appear in several rows; its boxes are merged into one enclosing box. The
         // key is the refdes even though the field is named NetName.

@@ -70,7 +70,7 @@ internal static class LabelledWireableFeedMeasure
         {
             var pins = geometry.Pins(symbols[part.RefDes]);
             var target = part.IsAnchorConnector ? anchorBlocks : restBlocks;
-            foreach (var pinNet in part.PinNets.OrderBy(p => p.PinKey, StringComparer.Ordinal))
+            foreach (var pinNet in part.PinNets.Select(p => (PinKey: p.Key, Net: p.Value)).OrderBy(p => p.PinKey, StringComparer.Ordinal))
             {
                 if (!IsFeedNet(pinNet.Net) || ChannelPresentationConsistency.ResolvePin(pins, pinNet.PinKey) is not { } pin) continue;
                 if (!target.TryGetValue(pinNet.Net, out var list)) target[pinNet.Net] = list = [];
@@ -84,7 +84,7 @@ internal static class LabelledWireableFeedMeasure
         {
             var pins = geometry.Pins(symbols[part.RefDes]);
             obstacle.AddRange(part.PinNets
-                .Select(pinNet => (Pin: ChannelPresentationConsistency.ResolvePin(pins, pinNet.PinKey), pinNet.Net))
+                .Select(pinNet => (Pin: ChannelPresentationConsistency.ResolvePin(pins, pinNet.Key), Net: pinNet.Value))
                 .Where(x => x.Pin is not null)
                 .Select(x => (x.Pin!.Value.World, x.Net)));
         }

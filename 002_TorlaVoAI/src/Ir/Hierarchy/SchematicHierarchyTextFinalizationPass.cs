@@ -164,7 +164,7 @@ internal static class SchematicHierarchyTextFinalizationPass
                 {
                     throw new SchematicTextDeconflictionAbstentionException(
                         SchematicTextDeconflictionAbstentionKind
-                            .BudgetExhausted,
+                            .CandidateBudgetExhausted,
                         "Strict hierarchy finalization cannot mutate shared physical screen " +
                         shared.Schematic.Uuid.ToString("D") +
                         " independently for its " +
@@ -245,8 +245,8 @@ internal static class SchematicHierarchyTextFinalizationPass
             // preparation, so a change made by preparation alone also reports Changed.
             var outcome =
                 string.Equals(beforeIdentity, afterIdentity, StringComparison.Ordinal)
-                    ? SchematicTextDeconflictionOutcome.Unchanged
-                    : SchematicTextDeconflictionOutcome.Changed;
+                    ? SchematicTextDeconflictionOutcome.CleanUnchanged
+                    : SchematicTextDeconflictionOutcome.Repaired;
 
             return new SchematicHierarchyTextFinalizationResult(
                 outcome,
@@ -515,7 +515,7 @@ internal static class SchematicHierarchyTextFinalizationPass
             .SelectMany(rule => rule.Occurrences)
             .Where(static occurrence =>
                 occurrence.ComparatorOutcome ==
-                SchematicReadabilityOpenCalibrationComparatorOutcome.Failed);
+                SchematicReadabilityOpenCalibrationComparatorOutcome.Fail);
     }
 
     private static int FailureCount(
@@ -523,7 +523,7 @@ internal static class SchematicHierarchyTextFinalizationPass
     {
         return rule.Occurrences.Count(static occurrence =>
             occurrence.ComparatorOutcome ==
-            SchematicReadabilityOpenCalibrationComparatorOutcome.Failed);
+            SchematicReadabilityOpenCalibrationComparatorOutcome.Fail);
     }
 
     /// <summary>

@@ -61,6 +61,10 @@ public readonly record struct SymbolTextPairCandidate(
         && ValueJustifyH == other.ValueJustifyH;
 
     public override int GetHashCode() => HashCode.Combine(Placement, ReferenceJustifyH, ValueJustifyH);
+
+    /// <summary>The candidate as one line: kind and step, then each field's offset and justification.</summary>
+    public string Canonical => System.FormattableString.Invariant(
+        $"{Kind}/step{OutwardStep}:ref({Placement.ReferenceOffset.X},{Placement.ReferenceOffset.Y}){ReferenceJustifyH};value({Placement.ValueOffset.X},{Placement.ValueOffset.Y}){ValueJustifyH}");
 }
 
 /// <summary>A power flag whose pin is not on the net it was placed for: the net it sits on, if any.</summary>
