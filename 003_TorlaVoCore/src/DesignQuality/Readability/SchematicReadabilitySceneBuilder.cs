@@ -125,24 +125,13 @@ public static class SchematicReadabilitySceneBuilder
                 }
             }
 
-            foreach (var label in sheet.Labels)
-            {
-                var key = new SchematicReadabilityObjectKey(SchematicReadabilityObjectKind.Text, path, label.Id);
-                AddText(key, key, SchematicReadabilityTextKind.NetLabel,
-                    new SchematicStrokeTextRequest(label.Name, label.Position, label.Orientation, label.JustifyH,
-                        label.JustifyV, label.TextHeight, label.TextWidth, label.Thickness ?? 0, label.IsBold,
-                        label.IsItalic, label.IsMirrored), label.Position);
-            }
-
-            foreach (var (label, kind) in sheet.GlobalLabels.Select(l => ((SchLabelBase)l, SchematicReadabilityTextKind.GlobalLabel))
+            foreach (var (label, kind) in sheet.Labels.Select(l => ((SchLabelBase)l, SchematicReadabilityTextKind.NetLabel))
+                         .Concat(sheet.GlobalLabels.Select(l => ((SchLabelBase)l, SchematicReadabilityTextKind.GlobalLabel)))
                          .Concat(sheet.HierarchicalLabels.Select(l => ((SchLabelBase)l, SchematicReadabilityTextKind.HierarchicalLabel))))
             {
                 var key = new SchematicReadabilityObjectKey(SchematicReadabilityObjectKind.Text, path, label.Id);
-                var pose = label is SchGlobalLabel global
-                    ? SchematicHierarchyTextGeometry.ResolveGlobalLabel(global)
-                    : SchematicHierarchyTextGeometry.ResolveHierarchicalLabel((SchHierarchicalLabel)label);
-                if (pose is null) continue;
-                AddText(key, key, kind, pose.Request, label.Position);
+                if (LabelRequest(label) is { } request)
+                    AddText(key, key, kind, request, label.Position);
             }
 
             foreach (var text in sheet.Texts)
@@ -180,6 +169,24 @@ public static class SchematicReadabilitySceneBuilder
             new SchematicReadabilityScene(sheets.ToImmutable(), texts.ToImmutable(), bodies.ToImmutable(),
                 wires.ToImmutable(), exclusions.ToImmutable(), renderSettings, identity, rootOccurrencePath, sha),
             ImmutableArray<SchematicReadabilitySceneIssue>.Empty);
+    }
+
+    /// <summary>
+    /// The stroke text a label is drawn with: a local label's name at its connection point, a
+    /// global or hierarchical label's moved off it past its flag; null for a label with no name.
+    /// </summary>
+    public static SchematicStrokeTextRequest? LabelRequest(SchLabelBase label)
+    {
+        ArgumentNullException.ThrowIfNull(label);
+        return label switch
+        {
+            SchGlobalLabel global => SchematicHierarchyTextGeometry.ResolveGlobalLabel(global)?.Request,
+            SchHierarchicalLabel hierarchical => SchematicHierarchyTextGeometry.ResolveHierarchicalLabel(hierarchical)?.Request,
+            _ when string.IsNullOrEmpty(label.Name) => null,
+            _ => new SchematicStrokeTextRequest(label.Name, label.Position, label.Orientation, label.JustifyH,
+                label.JustifyV, label.TextHeight, label.TextWidth, label.Thickness ?? 0, label.IsBold,
+                label.IsItalic, label.IsMirrored),
+        };
     }
 
     /// <summary>A scene text from a built stroke primitive: one capsule of the pen per ink segment.</summary>
