@@ -13,7 +13,7 @@ namespace TorlaVo.Core.Export;
 /// <summary>
 /// Writes a board's fabrication and assembly package into a directory: Gerber X2 layers (copper,
 /// mask, paste, silkscreen, outline) and their job file, Excellon drill programs and the drill
-/// map, BOM and pick-and-place CSV, Gerber X3 placement and SVG assembly drawings, as the settings
+/// map and the fabrication-notes drawing, BOM and pick-and-place CSV, Gerber X3 placement and SVG assembly drawings, as the settings
 /// ask. Every file is UTF-8 with LF line ends and its name is the prefix, a dash and its role;
 /// no file is replaced. Returns the full paths written.
 /// </summary>
@@ -87,6 +87,13 @@ public static class FabricationExporter
             Write(file.Suffix + ".drl", ExcellonExporter.GenerateFile(drill.Program, file.Suffix));
         if (settings.ExportDrillMapDrawing)
             Write("drill-map.svg", DrillMapDocumentExporter.Export(drill.Program, BoardOutlineService.AnalyzeBoardOutline(board)));
+        if (settings.ExportFabricationDocumentationDrawing)
+        {
+            var documentation = FabricationDocumentationObservation.Capture(board, null);
+            if (!documentation.IsQualified)
+                throw new InvalidOperationException("The fabrication documentation is not qualified: " + string.Join("; ", documentation.Issues.Select(issue => $"{issue.Code}: {issue.Message}")));
+            Write("fabrication.svg", FabricationDocumentationExporter.Export(documentation.Observation!));
+        }
 
         Write("bom.csv", BomExporter.Generate(board, settings));
         Write("pos.csv", PickAndPlaceExporter.Generate(board, settings));

@@ -18,6 +18,9 @@ public sealed class ProductionExportTests
     private static byte[] Board()
     {
         string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "Divider", "Divider.kicad_pcb"));
+        // Each part's value text gets an identity of its own (the hand-written file repeats one).
+        int values = 0;
+        text = System.Text.RegularExpressions.Regex.Replace(text, "0000000000a2", match => ++values == 1 ? match.Value : $"0000000000c{values}");
         text = text.Replace("(pad_to_mask_clearance 0)", """
             (stackup
             	(layer "F.Cu" (type "copper") (thickness 0.035))
@@ -61,6 +64,17 @@ public sealed class ProductionExportTests
             	(pad "2" smd rect (at 0.95 0) (size 1 1.45) (layers "F.Cu" "F.Paste" "F.Mask") (net 3 "GND") (uuid "9c000000-0000-4000-8000-000000000005"))
             )
             (via (at 112 100) (size 0.8) (drill 0.4) (layers "F.Cu" "B.Cu") (net 3) (uuid "9d000000-0000-4000-8000-000000000001"))
+            (gr_text "FR4 1.6 mm, HASL" (at 106 92 0) (layer "F.Fab") (uuid "9e000000-0000-4000-8000-000000000001")
+            	(effects (font (size 1 1) (thickness 0.15)) (justify left))
+            )
+            (dimension (type aligned) (layer "F.Fab") (uuid "9e000000-0000-4000-8000-000000000002")
+            	(pts (xy 104 112) (xy 128 112)) (height 4)
+            	(gr_text "24 mm" (at 116 117.15 0) (layer "F.Fab") (uuid "9e000000-0000-4000-8000-000000000003")
+            		(effects (font (size 1 1) (thickness 0.15)))
+            	)
+            	(format (prefix "") (suffix "") (units 2) (units_format 1) (precision 4) suppress_zeroes)
+            	(style (thickness 0.1) (arrow_length 1.27) (text_position_mode 0) (extension_height 0.58642) (extension_offset 0.5) keep_text_aligned)
+            )
             )
 
             """;
@@ -76,7 +90,7 @@ public sealed class ProductionExportTests
         ExportFrontMask = true, ExportBackMask = true, ExportFrontPaste = true, ExportBackPaste = true,
         ExportFrontSilk = true, ExportBackSilk = true, ExportEdgeCuts = true,
         ExportGerberPlacement = true, ExportFrontAssemblyDrawing = true, ExportBackAssemblyDrawing = true,
-        ExportDrillMapDrawing = true, GenerateGerberJobFile = true,
+        ExportDrillMapDrawing = true, ExportFabricationDocumentationDrawing = true, GenerateGerberJobFile = true,
         PnpExcludedPrefixes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "FID" },
         UseDrillPlaceFileOrigin = true,
         DnpIndication = DnpIndicationMode.IndicateDnp,
@@ -111,6 +125,20 @@ public sealed class ProductionExportTests
             var population = DetachedFabricationPopulationEvaluator.Evaluate(source, ArtifactHash.Compute(source), profile, observation);
             Assert.True(population.Issues.Count == 0, string.Join("; ", population.Issues.Select(issue => $"{issue.Code} {issue.Subject}: {issue.Diagnostic}")));
             Assert.All(population.Checks, check => Assert.Equal(DetachedFabricationPopulationCheckOutcome.Matched, check.Outcome));
+
+            var notes = new DetachedFabricationDocumentationProfile(DetachedFabricationDocumentationV1.ProfileId, 1, "divider",
+                DetachedFabricationDocumentationV1.SourceNoteLayers, DetachedFabricationDocumentationDimensionInclusionPolicy.AllBoardLevelDimensions,
+                1, DetachedFabricationDocumentationNormalization.PathOnlyPanelizedNewstroke, null);
+            var documentation = DetachedFabricationDocumentationEvaluator.Evaluate(source, notes, observation);
+            Assert.True(documentation.Issues.Count == 0, string.Join("; ", documentation.Issues.Select(issue => $"{issue.Code} {issue.Subject}: {issue.Diagnostic}")));
+            Assert.All(documentation.Checks, check => Assert.Equal(DetachedFabricationDocumentationCheckOutcome.Matched, check.Outcome));
+
+            // The same drawing no longer stands for a board whose note was edited after the export.
+            byte[] edited = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(source).Replace("FR4 1.6 mm, HASL", "FR4 1.6 mm, ENIG"));
+            var stale = DetachedFabricationDocumentationEvaluator.Evaluate(edited, notes, observation);
+            Assert.Equal(DetachedFabricationDocumentationCheckOutcome.Matched, stale.Checks.Single(check => check.CheckId == "source-and-policy").Outcome);
+            Assert.Equal(DetachedFabricationDocumentationCheckOutcome.Mismatch, stale.Checks.Single(check => check.CheckId == "source-note-census").Outcome);
+            Assert.Contains(stale.Issues, issue => issue.Code == DetachedFabricationDocumentationIssueCode.CanonicalPayloadMismatch);
         }
         finally
         {

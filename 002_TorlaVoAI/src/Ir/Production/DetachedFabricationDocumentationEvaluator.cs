@@ -231,7 +231,7 @@ internal static class DetachedFabricationDocumentationEvaluator
             && profile.ProfileVersion == 1
             && profile.SourceNoteLayers.SequenceEqual(DetachedFabricationDocumentationV1.SourceNoteLayers)
             && profile.DimensionInclusionPolicy ==
-                DetachedFabricationDocumentationDimensionInclusionPolicy.AllBoardLevelSupportedDimensions
+                DetachedFabricationDocumentationDimensionInclusionPolicy.AllBoardLevelDimensions
             && profile.CanonicalDrawingVersion == 1
             && profile.Normalization ==
                 DetachedFabricationDocumentationNormalization.PathOnlyPanelizedNewstroke
@@ -720,7 +720,7 @@ internal static class DetachedFabricationDocumentationEvaluator
         System.Numerics.BigInteger value;
         if (dimension.TypeFacts is FabricationOrthogonalDimensionFacts orthogonal)
         {
-            value = orthogonal.Orientation == FabricationDimensionOrientation.Horizontal
+            value = (FabricationDimensionOrientation)orthogonal.Orientation == FabricationDimensionOrientation.Horizontal
                 ? System.Numerics.BigInteger.Abs(
                     (System.Numerics.BigInteger)dimension.End.X - dimension.Start.X)
                 : System.Numerics.BigInteger.Abs(
