@@ -213,7 +213,7 @@ public static class KicadPcbSerializer
         if (fp.HasDescriptionToken || fp.Description.Length > 0) Line($"(descr {Q(fp.Description)})");
         if (fp.HasTagsToken || fp.Tags.Length > 0) Line($"(tags {Q(fp.Tags)})");
         if (fp.PropertyNodes.Count > 0)
-            foreach (var node in fp.PropertyNodes) Line(node.RawText);
+            foreach (var node in fp.PropertyNodes) Line(WithCurrentValue(node.RawText, fp));
         else
         {
             Line(PropertyText("Reference", fp.Reference, fp.PropertyTexts.FirstOrDefault(t => t.FpTextKind == FpTextKind.Reference), fp));
@@ -246,6 +246,23 @@ public static class KicadPcbSerializer
         if (fp.AllowMissingCourtyard) flags.Add("allow_missing_courtyard");
         if (fp.AllowSoldermaskBridges) flags.Add("allow_soldermask_bridges");
         return flags.Count == 0 ? null : $"(attr {string.Join(' ', flags)})";
+    }
+
+    static readonly System.Text.RegularExpressions.Regex PropertyValue = new(
+        @"^\s*\(\s*property\s+""(Reference|Value)""\s+""((?:[^""\\]|\\.)*)""", System.Text.RegularExpressions.RegexOptions.Compiled);
+
+    /// <summary>
+    /// A Reference or Value property kept raw from its source, carrying the footprint's current
+    /// reference or value: a library footprint placed on a board still holds "REF**" in its node.
+    /// </summary>
+    static string WithCurrentValue(string raw, Footprint fp)
+    {
+        var match = PropertyValue.Match(raw);
+        if (!match.Success) return raw;
+        var current = match.Groups[1].Value == "Reference" ? fp.Reference : fp.Value;
+        var value = match.Groups[2];
+        if (System.Text.RegularExpressions.Regex.Replace(value.Value, @"\\(.)", "$1") == current) return raw;
+        return raw[..(value.Index - 1)] + Q(current) + raw[(value.Index + value.Length + 1)..];
     }
 
     static string PropertyText(string name, string value, PcbText? shown, Footprint fp)

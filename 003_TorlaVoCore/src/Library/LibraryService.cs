@@ -114,6 +114,10 @@ public sealed partial class LibraryService
         foreach (var pad in footprint.Pads) pad.Id = Guid.NewGuid();
         foreach (var item in footprint.Graphics) item.Id = Guid.NewGuid();
         foreach (var text in footprint.PropertyTexts) text.Id = Guid.NewGuid();
+        // A legacy library footprint keeps its reference and value as fp_text items mirrored into
+        // its property texts; on a board they are the properties alone, as KiCad places them.
+        footprint.Graphics.RemoveAll(item => item is PcbText { FpTextKind: FpTextKind.Reference or FpTextKind.Value } text
+            && footprint.PropertyTexts.Exists(property => property.FpTextKind == text.FpTextKind));
         return footprint;
     }
 
