@@ -77,7 +77,7 @@ internal sealed class SpecificationBoardCircuitVerifier : IStageVerifier
                 // units), when the graph lists it as unconnected, or when its library pin is typed
                 // NoConnect.
                 string? expectedName = sheets[pin.SheetIndex].Schematic.NoConnects.Any(marker => marker.Position.SquaredDistanceTo(pin.WorldPosition) <= 10_000) ||
-                                       graph.UnconnectedPins.Contains(pin) || pin.LibPin.ElectricalType == PinElectricalType.NoConnect
+                                       graph.UnconnectedPins.Contains(pin) || pin.LibPin.ElectricalType == PinElectricalType.NotConnected
                     ? null : name;
                 // One pin number can appear on several units or nets; differing expectations for
                 // the same number cannot be checked against a single pad, so they are rejected

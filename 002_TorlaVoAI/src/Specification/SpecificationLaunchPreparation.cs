@@ -35,7 +35,7 @@ public sealed class SpecificationLaunchPreparation
         Electrical = electrical;
         // Accepted electrical intent, when present, supplies the parts; otherwise they come from
         // the extracted configuration.
-        Parts = electrical?.Parts ?? Array.AsReadOnly(extraction.Parts.ToArray());
+        Parts = Array.AsReadOnly((electrical is null ? extraction : SpecPartExtractor.Extract(electrical.Configuration())).Parts.ToArray());
         // Nets sharing a name are merged under ordinal comparison into one line like "VCC · U1.3 ↔
         // C1.1", with duplicate pins listed once.
         Nets = Array.AsReadOnly(extraction.Nets
