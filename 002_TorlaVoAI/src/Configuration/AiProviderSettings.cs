@@ -37,6 +37,9 @@ public sealed class AiProviderSettings
 
     public bool EnableBlockGrounding { get; set; }
 
+    /// <summary>Whether schematic generation runs the layout-intent author and guard (off: the plain compile).</summary>
+    public bool EnableLayoutIntent { get; set; }
+
     public bool EnableBoardLayoutIntent { get; set; }
 
     public bool EnableDeterministicBoardFloorplan { get; set; }

@@ -66,6 +66,9 @@ public sealed record QualityViolation(
 
     /// <summary>A stable name of what the finding is about (e.g. a reference), kept when the coordinate-based id moves; null when the rule names none.</summary>
     public string? Subject { get; init; }
+
+    /// <summary>The finding's identity as one inspection sees it: the rule and the ids of its items, sorted, so it holds while the items move.</summary>
+    public string DiagnosticKey => RuleId + "|" + string.Join(",", Items.Select(i => i.Id.ToString("N")).Order(StringComparer.Ordinal));
 }
 
 /// <summary>

@@ -20,7 +20,7 @@ public static class ChangeAcceptance
     /// Baselines are cached per snapshot instance and released with it, so evaluating several edits
     /// against one before-state runs the ERC on it only once.
     /// </summary>
-    private static readonly ConditionalWeakTable<ChangeSnapshot, Dictionary<string, DrcSeverity>> s_baselines = new();
+    private static readonly ConditionalWeakTable<ChangeSnapshot, Dictionary<string, ErcSeverity>> s_baselines = new();
 
     /// <param name="batch">
     /// Must be the batch this result was produced from — the intended-open check is
@@ -67,7 +67,7 @@ public static class ChangeAcceptance
             // existed before and its severity is no worse than it was.
             var wasAlreadyThere = baseline.TryGetValue(issue, out var previous) && violation.Severity >= previous;
 
-            if (violation.Severity == DrcSeverity.Error && !isOpen && !wasAlreadyThere)
+            if (violation.Severity == ErcSeverity.Error && !isOpen && !wasAlreadyThere)
             {
                 warnings.Add(string.Create(CultureInfo.InvariantCulture, $"{violation.RuleId}: {violation.Description}"));
             }
@@ -78,11 +78,11 @@ public static class ChangeAcceptance
         return ([.. errors.Distinct(StringComparer.Ordinal)], [.. warnings.Distinct(StringComparer.Ordinal)]);
     }
 
-    private static Dictionary<string, DrcSeverity> Findings(ChangeSnapshot snapshot)
+    private static Dictionary<string, ErcSeverity> Findings(ChangeSnapshot snapshot)
     {
         // Keyed by identity, not by rule: counting by rule let one new violation hide
         // beside one removed.
-        var map = new Dictionary<string, DrcSeverity>(StringComparer.Ordinal);
+        var map = new Dictionary<string, ErcSeverity>(StringComparer.Ordinal);
 
         foreach (var violation in Run(snapshot))
         {

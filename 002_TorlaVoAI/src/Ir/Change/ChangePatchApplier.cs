@@ -86,7 +86,7 @@ public static class ChangePatchApplier
         var receipt = new ChangePatch(inverses.ToArray().ToImmutableArray());
         return new AppliedChange(
             root,
-            ChangeSnapshot.Capture(root, generation: 0),
+            ChangeSnapshot.Capture(root, historyDepth: 0),
             receipt,
             affected.ToArray().ToImmutableHashSet());
     }

@@ -164,7 +164,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
                 // admitted cannot be null here: targets is non-empty only when admitted was set.
                 var threshold = IntentLocalityMeasure.Threshold(admitted!.Edge.Class);
                 poses = poses.Where(c => targets.All(t =>
-                    Distance(_projection.Geometry.PinPosition(design, t.PinNumber, c.At, c.Orientation), t.Position) <= threshold));
+                    Distance(_projection.Geometry.PinPosition(design, t.PinNumber, c.At, c.Orientation, MirrorDirection.None), t.Position) <= threshold));
             }
             // Only the first RankedPoses candidates are materialised and reordered; later ones
             // follow unranked in candidate order, which bounds the cost of measuring pin
@@ -173,7 +173,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             return poses.Take(RankedPoses).ToList()
                 .Select((c, i) => (Pose: c, Index: i,
                     Grounded: !_humanRules || groundPins.Count == 0 || GroundHangs(design, groundPins, c.At, c.Orientation),
-                    Length: targets.Sum(t => Manhattan(_projection.Geometry.PinPosition(design, t.PinNumber, c.At, c.Orientation), t.Position))))
+                    Length: targets.Sum(t => Manhattan(_projection.Geometry.PinPosition(design, t.PinNumber, c.At, c.Orientation, MirrorDirection.None), t.Position))))
                 .OrderBy(x => x.Grounded ? 0 : 1)
                 .ThenBy(x => x.Length)
                 .ThenBy(x => x.Index)

@@ -20,7 +20,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
         {
             List<Vector2L> ground = [.. groundPins.Select(p => _projection.Geometry.PinPosition(design, p, at, orientation, MirrorDirection.None))];
             // A pin at the same spot as a ground pin is not counted among the others.
-            List<Vector2L> others = [.. _projection.Geometry.AllPinPositions(design, at, orientation).Where(p => !ground.Contains(p))];
+            List<Vector2L> others = [.. _projection.Geometry.AllPinPositions(design, at, orientation, MirrorDirection.None).Where(p => !ground.Contains(p))];
             // False when the part has no ground pin or no other pin. Every other pin must share
             // the ground pin's X, so with pins at (0,0) and (0,100) and ground at (0,200) this
             // holds, but an extra pin at (50,0) breaks it.
@@ -142,7 +142,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             SchGlobalLabel? label = _sheet.GlobalLabels.FirstOrDefault(g => string.Equals(g.Name, net, StringComparison.Ordinal));
             if (label != null)
             {
-                _projection.Plan.BoundaryLabels.Add(new PlannedBoundaryLabel(net, pin, LabelOrientation(outward).Angle, label.Shape));
+                _projection.Plan.BoundaryLabels.Add(new PlannedBoundaryLabel(net, pin, LabelOrientation(outward).Orientation, label.Shape));
                 return true;
             }
             AddLabel(net, pin, reference);

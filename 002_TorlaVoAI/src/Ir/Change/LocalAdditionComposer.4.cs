@@ -48,7 +48,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
         private bool WireCluster(string crystal, IEnumerable<string> members)
         {
             var memberList = members.ToList();
-            var kinHalos = memberList.Where(_reserved.ContainsKey).Select(m => _reserved[m].Conductor).ToList();
+            var kinHalos = memberList.Where(_reserved.ContainsKey).Select(m => _reserved[m].Body).ToList();
             var plan = _projection.Plan;
             var wireMark = plan.Wires.Count;
             var junctionMark = plan.Junctions.Count;
@@ -116,7 +116,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             // 100000 and 150800 give a rail from 100000 down to 201600.
             var footY = topPin.Pin.Y + 50800L;
             var football = new Vector2L(topPin.Pin.X, footY);
-            var kin = members.Where(_reserved.ContainsKey).Select(m => _reserved[m].Conductor).ToList();
+            var kin = members.Where(_reserved.ContainsKey).Select(m => _reserved[m].Body).ToList();
             var rail = Segment(highest, football);
             // Only the rail's starting pin is excused from obstacle hits. The foot is open space
             // and must be clear.

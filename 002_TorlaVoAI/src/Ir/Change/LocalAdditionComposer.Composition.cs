@@ -61,7 +61,7 @@ public sealed partial class LocalAdditionComposer
         private DocumentPlanProjection? _projection;
         private SchematicGeometry _sheetGeometry = null!;
         private int _posesTried;
-        private List<(string TerminalA, string TerminalB)> _clusterGrounds = [];
+        private List<(string Member, string Pin)> _clusterGrounds = [];
         private List<(string TerminalA, string TerminalB)> _clusterLegs = [];
         private List<AdmittedEdge> _clusterCaps = [];
         private BatchNets? _nets;

@@ -143,11 +143,11 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
         var sheet = occurrence.Sheet;
         (ChangeSnapshot Snapshot, ChangePatch Moves, ChangePatch Additions)? best = null;
         var clusters = humanRules
-            && graph.Admitted.Any(static r => r.Class == ObligationClass.MultiPinConsumer);
+            && graph.Admitted.Any(static r => r.Edge.Class == ObligationClass.MultiPinConsumer);
         var targets = batch.Connections
-            .OfType<TerminalRef>()
-            .Where(r => r.Path == path)
-            .Select(r => sheet.Symbols.FirstOrDefault(s => s.Reference == r.Designator)?.Position)
+            .SelectMany(c => new[] { c.Terminal, c.Other }).OfType<TerminalRef>()
+            .Where(r => r.OccurrencePath == path)
+            .Select(r => sheet.Symbols.FirstOrDefault(s => s.Reference == r.Reference)?.Position)
             .OfType<Vector2L>()
             .ToList();
         // Without a terminal connection on this sheet path there is no direction to push, so no
@@ -371,7 +371,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             snapshot,
             new ChangePatch(moves.Operations.AddRange(patch.Operations)));
         return ConnectivityDelta.Check(snapshot, applied.Result, batch).IsEmpty
-            && ChangeAcceptance.Evaluate(snapshot, applied, batch).Reasons.IsEmpty;
+            && ChangeAcceptance.Evaluate(snapshot, applied, batch) is { Errors.IsEmpty: true, Warnings.IsEmpty: true };
     }
 
     /// <summary>True when a symbol in <paramref name="moved"/> overlaps

@@ -2,6 +2,7 @@ using System.Text;
 using TorlaVo.AI.Design.Transactions;
 using TorlaVo.AI.Ir.Placement;
 using TorlaVo.Core.Design.Changes;
+using TorlaVo.Core.IO;
 using TorlaVo.Core.Model.Schematic;
 
 namespace TorlaVo.AI.Ir.Change;

@@ -414,7 +414,7 @@ public static class LayoutIntentPipeline
         // layout on the same scale.
         return SchematicQualityEngine.CreateDefault().Run(schematic,
             new QualitySettings { Profile = IntentCandidateGuard.IntentPlaneScoringProfile },
-            ann, graph: null, schematicPath: "root").Overall;
+            ann, netGraph: null, sheetName: "root").Overall;
     }
 
     /// <summary>

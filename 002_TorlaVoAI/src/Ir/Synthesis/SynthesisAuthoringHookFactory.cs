@@ -138,7 +138,7 @@ public static class SynthesisAuthoringHookFactory
             {
                 // Signature comes from the role alone, so two requests with the same role text
                 // share one stored block, one pending work directory and one unique-id suffix.
-                string signature = PartSignature.For(role, packageHints: null, symbolHints: null);
+                string signature = PartSignature.For(role);
 
                 try
                 {

@@ -31,7 +31,7 @@ public static class BoardIntentSignature
         var sb = new StringBuilder(SchemaVersion);
         // Sorting blocks and parts by ordinal id makes the hash independent of enumeration order.
         // Ordinal sorting also keeps it independent of culture.
-        foreach (var (blockId, parts) in ConnectorAnchoredLayoutPlanner.SynthesizedIntentBlocks(design).OrderBy(b => b.BlockId, StringComparer.Ordinal))
+        foreach (var (blockId, parts) in ConnectorAnchoredLayoutPlanner.SynthesizedIntentBlocks(design).OrderBy(b => b.Instance, StringComparer.Ordinal))
         {
             sb.Append('|').Append(blockId);
             foreach (var p in parts.OrderBy(x => x.RefDes, StringComparer.Ordinal))
