@@ -14,6 +14,7 @@ using TorlaVo.Core.Erc;
 using TorlaVo.Core.IO;
 using TorlaVo.Core.Library;
 using TorlaVo.Core.Model;
+using TorlaVo.Core.Model.Schematic;
 
 namespace TorlaVo.AI.Benchmark;
 
@@ -122,7 +123,7 @@ public sealed class BenchmarkRunner
 
         // Score the generated design with the hierarchy-aware loader and ERC runner.
         (double schematicOverall, int ercErrors) = ScoreSchematicHierarchy(schematicPath, settings);
-        (double referenceSch, _) = ScoreSchematicHierarchy(entry.ReferenceSchematicPath, settings);
+        (double referenceSch, _) = ScoreSchematicHierarchy(entry.SchematicReferencePath, settings);
 
         Board generated = KicadPcbParser.ParseFile(boardPath);
         // Zones are filled before scoring and DRC so that copper pours count toward both. The
@@ -130,7 +131,7 @@ public sealed class BenchmarkRunner
         ZoneFiller.FillAllZones(generated);
         BoardQualityScore generatedBoard = BoardQualityEngine.CreateDefault().Run(generated, settings);
         BoardQualityScore referenceBoard = BoardQualityEngine.CreateDefault().Run(
-            KicadPcbParser.ParseFile(entry.ReferenceBoardPath), settings);
+            KicadPcbParser.ParseFile(entry.BoardReferencePath), settings);
 
         // DRC runs only on the generated board. The result carries no DRC count for the reference
         // design.

@@ -84,9 +84,9 @@ public static class RailBlockProjectInserter
         bool replaced = existing.Any(d => d.Kind == DesignDeltaKind.InsertRailBlock
                                           && string.Equals(d.Target, target, StringComparison.Ordinal));
         var delta = new DesignDelta(DesignDeltaKind.InsertRailBlock,
-            target: target, newText: "",
-            reason: "power specialist insert of rail block '" + blockId + "'",
-            vinV: vinV, voutV: voutV, ioutA: ioutA);
+            Target: target, Value: "",
+            Rationale: "power specialist insert of rail block '" + blockId + "'",
+            VinV: vinV, VoutV: voutV, IoutA: ioutA);
         // After this append, every failure path must go through RollBackAndFailAsync with
         // existing.
         await DesignDeltaStore.AppendAsync(projectDir, workflow.WorkflowId, delta, ct).ConfigureAwait(false);
@@ -139,7 +139,7 @@ public static class RailBlockProjectInserter
             }
             // The local edit counts only when it ran and did not ask for regeneration. When
             // CompileOverride is set, edit stays null, so the schematic is always recompiled.
-            if (edit is not null && !edit.NeedsRegeneration)
+            if (edit is not null && edit.Status == SchematicDesignEditStatus.Applied)
                 schematicPath = Path.Combine(projectDir, SchematicFileStem + ".kicad_sch");
             else
             {
@@ -170,7 +170,7 @@ public static class RailBlockProjectInserter
                 "compiling the schematic, parsing the compiled file, or running ERC over it failed: " + ex.Message).ConfigureAwait(false);
         }
         string ercText = ercErrors.ToString(CultureInfo.InvariantCulture);
-        string regen = edit is not null && !edit.NeedsRegeneration
+        string regen = edit is not null && edit.Status == SchematicDesignEditStatus.Applied
             ? $"Added it to {SchematicFileStem}.kicad_sch as a local edit (ERC errors: {ercText})."
             : $"Recompiled {SchematicFileStem}.kicad_sch{RegenerationReason(edit)} (ERC errors: {ercText}).";
         string what = replaced

@@ -141,7 +141,7 @@ public static class DesignDeltaApplier
     public static async Task<BoardDesign> AssembleWithDeltasAsync(
         DesignWorkflow workflow,
         BlockAuthoringHook? hook,
-        CancellationToken ct,
+        CancellationToken ct = default,
         SynthesisContext? synthesis = null,
         IList<DeltaOutcome>? notApplied = null,
         IReadOnlyList<DesignDelta>? deltas = null)

@@ -411,7 +411,7 @@ public class RepairActionExecutor
         foreach (var delta in appended)
             all.Remove(delta);
         var before = await DesignDeltaApplier.AssembleWithDeltasAsync(
-            _workflow, new BlockAuthoringHook { Catalog = catalog }, ct, retainedDeltas: all).ConfigureAwait(false);
+            _workflow, new BlockAuthoringHook { Catalog = catalog }, ct, deltas: all).ConfigureAwait(false);
         var after = await RebuildDesignAsync(ct).ConfigureAwait(false);
         var result = await SchematicDesignEdit.ApplyAsync(
             SchematicPath, before, after, parts => LoadDefinitionsAsync(_workflow.ProjectPath, parts), ct).ConfigureAwait(false);
@@ -419,7 +419,7 @@ public class RepairActionExecutor
         switch (result.Status)
         {
             case SchematicDesignEditStatus.Edited:
-                return $"added {string.Join(", ", result.Added)} to {Path.GetFileName(SchematicPath)} as a local edit{NotAppliedSuffix()}";
+                return $"added {string.Join(", ", result.Paths)} to {Path.GetFileName(SchematicPath)} as a local edit{NotAppliedSuffix()}";
             case SchematicDesignEditStatus.NoChange:
                 return $"no schematic change{NotAppliedSuffix()}";
             case SchematicDesignEditStatus.NotAnAddition:
@@ -476,10 +476,7 @@ public class RepairActionExecutor
             library,
             new EditHistory(),
             mechanical,
-            editSource: null,
-            editBaseTimestampUtc: null,
-            stateContext: null,
-            ct).ConfigureAwait(false);
+            cancellationToken: ct).ConfigureAwait(false);
         return $"regenerated {Path.GetFileName(boardPath)}: {routeOutcome.Summary}{NotAppliedSuffix()}";
     }
 

@@ -13,7 +13,6 @@ using TorlaVo.AI.Models.Workflow;
 using TorlaVo.AI.Specification;
 using TorlaVo.AI.Review;
 using TorlaVo.AI.Review.Tools;
-using TorlaVo.Core.Board;
 using TorlaVo.Core.Editing;
 using TorlaVo.Core.Geometry;
 using TorlaVo.Core.IO;
@@ -139,9 +138,9 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
     }
 
     private static MechanicalIntentException ExactMechanicalFallbackException(string reason) =>
-        new(new ErrorContext<string>(
+        new([
             "Exact mechanical requirements cannot be honoured because " + reason +
-            "; the legacy board generator is not permitted to discard exact geometry or placements."));
+            "; the legacy board generator is not permitted to discard exact geometry or placements."]);
 
     private static async Task<BoardPlacementResult> GenerateShieldBoardAsync(DesignWorkflow workflow)
     {
@@ -165,7 +164,7 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
         // Place-and-route runs inside the board work gate. This shield path passes no route
         // deadline and no cancellation token.
         var (path, outcome, boardBeforeReport) = await Acceptance.Board.BoardWorkGate
-            .RunAsync(() => BoardGenerator.GenerateAndRouteWithMechanicalContextAsync(design, workflow.ProjectPath, workflow.WorkflowId, library, history, mechanical: mechanical, electricalMetadata: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
+            .RunAsync(() => BoardGenerator.GenerateAndRouteWithMechanicalContextAsync(design, workflow.ProjectPath, workflow.WorkflowId, library, history, mechanical: mechanical, specificationMechanics: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
         s_log.Information("Shield board routed: {Summary}", outcome.Summary);
         return await FinishRoutedBoardAsync(workflow, path, outcome, boardBeforeReport, design).ConfigureAwait(false);
     }
@@ -199,8 +198,8 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
         var (path, outcome, boardBeforeReport) = await Acceptance.Board.BoardWorkGate
             .RunAsync(() => BoardGenerator.GenerateAndRouteWithMechanicalContextAsync(
                 design, workflow.ProjectPath, workflow.WorkflowId, library, history, mechanical: mechanical,
-                routeWorkDeadlineUtc: routeSessionDeadlineUtc,
-                electricalMetadata: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
+                routeSessionDeadlineUtc: routeSessionDeadlineUtc,
+                specificationMechanics: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
         s_log.Information("Standalone-module board routed: {Summary}", outcome.Summary);
         return await FinishRoutedBoardAsync(workflow, path, outcome, boardBeforeReport, design)
             .ConfigureAwait(false);
@@ -226,7 +225,7 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
         // 3. Place and route under the board work gate.
         var history = new EditHistory();
         var (path, outcome, boardBeforeReport) = await Acceptance.Board.BoardWorkGate
-            .RunAsync(() => BoardGenerator.GenerateAndRouteWithMechanicalContextAsync(design, workflow.ProjectPath, workflow.WorkflowId, library, history, mechanical: mechanical, electricalMetadata: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
+            .RunAsync(() => BoardGenerator.GenerateAndRouteWithMechanicalContextAsync(design, workflow.ProjectPath, workflow.WorkflowId, library, history, mechanical: mechanical, specificationMechanics: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
         s_log.Information("MCU-module board routed: {Summary}", outcome.Summary);
         return await FinishRoutedBoardAsync(workflow, path, outcome, boardBeforeReport, design).ConfigureAwait(false);
     }
@@ -252,8 +251,8 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
         var (path, outcome, beforeReport) = await Acceptance.Board.BoardWorkGate.RunAsync(() =>
             BoardGenerator.GenerateAndRouteWithMechanicalContextAsync(
                 input.Circuit, workflow.ProjectPath, workflow.WorkflowId, library, history,
-                mechanical, routeWorkDeadlineUtc: routeSessionDeadlineUtc,
-                electricalMetadata: SpecificationRunBinding.Mechanics(workflow),
+                mechanical, routeSessionDeadlineUtc: routeSessionDeadlineUtc,
+                specificationMechanics: SpecificationRunBinding.Mechanics(workflow),
                 cancellationToken: token), token).ConfigureAwait(false);
         // Cancellation is checked after routing and before the consistency checks, so a cancelled
         // run never stages its outputs.
@@ -309,7 +308,7 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
         var (path, outcome, boardBeforeReport) = await Acceptance.Board.BoardWorkGate
             .RunAsync(() => BoardGenerator.GenerateAndRouteWithMechanicalContextAsync(
                 design, workflow.ProjectPath, workflow.WorkflowId, library, history,
-                mechanical: mechanical, electricalMetadata: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
+                mechanical: mechanical, specificationMechanics: SpecificationRunBinding.Mechanics(workflow))).ConfigureAwait(false);
         s_log.Information("Synthesized board routed: {Summary}", outcome.Summary);
         return await FinishRoutedBoardAsync(workflow, path, outcome, boardBeforeReport, design)
             .ConfigureAwait(false);
@@ -507,7 +506,7 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
     private static void GenerateOutline(Board board, Models.Workflow.DesignSpec spec, BoardPlacementResult result)
     {
         // Honour the spec board family's outline shape instead of hardcoding a rectangle, so each form factor produces its outline at the spec's width/height.
-        var pts = TorlaVo.Core.Board.BoardTemplateService
+        var pts = BoardTemplateService
             .GetOutlineForDesign(spec.BoardFamily, spec.BoardWidthMm, spec.BoardHeightMm);
         // When the board family has no outline, no Edge.Cuts shapes are added and
         // EdgeCutsGenerated stays 0. The board is still saved.

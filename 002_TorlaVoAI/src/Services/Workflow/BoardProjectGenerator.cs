@@ -104,7 +104,7 @@ public static class BoardProjectGenerator
             footprintTargets.Add(new RequiredFootprint(fp));
         }
 
-        AssetPrepResult prep = await BoardAssetLibraryBuilder
+        BoardAssetLibraryResult prep = await BoardAssetLibraryBuilder
             .BuildProjectLibrariesAsync(projectDir, symbolTargets, footprintTargets)
             .ConfigureAwait(false);
 

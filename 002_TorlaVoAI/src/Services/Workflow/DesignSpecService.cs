@@ -20,7 +20,7 @@ public static class DesignSpecService
         var hasArchetypeDirective = ArchetypeSelector.HasSynthesisDirective(spec);
         // A stacking header choice is required only when the archetype is Unknown and the spec
         // carries no synthesis directive. Either one makes the choice unnecessary.
-        if (spec.Archetype == BoardArchetype.Unknown && !hasArchetypeDirective && string.IsNullOrWhiteSpace(spec.StackingHeaderChoice))
+        if (spec.Archetype == default && !hasArchetypeDirective && string.IsNullOrWhiteSpace(spec.StackingHeaderChoice))
             missingFields.Add(nameof(spec.StackingHeaderChoice));
         if (string.IsNullOrWhiteSpace(spec.PowerSource))
             missingFields.Add(nameof(spec.PowerSource));

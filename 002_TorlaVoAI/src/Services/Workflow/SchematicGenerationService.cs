@@ -183,7 +183,7 @@ public class SchematicGenerationService
         var design = await DesignDeltaApplier.AssembleWithDeltasAsync(
                 workflow,
                 blockAuthoringHook,
-                synthesisContext: synthesisContext)
+                synthesis: synthesisContext)
             .ConfigureAwait(false);
 
         // Manufacturing implications (#720) from the WHOLE package-decision

@@ -113,17 +113,17 @@ public sealed class PowerSynthesisTools : IMutatingTool
         }
 
         // The directory provider is read here, and a null directory is left for the inserter to
-        // report as NoProject. Each magnitude becomes null at 0, for example vinV=0 goes through
+        // report as NoProjectOpen. Each magnitude becomes null at 0, for example vinV=0 goes through
         // as null while vinV=5 goes through as 5.
         var outcome = await RailBlockProjectInserter.InsertAsync(
             this._projectDirectoryProvider(), blockId.Trim(), instanceLabel.Trim(), Optional(vinV), Optional(voutV), Optional(ioutA), cancellationToken).ConfigureAwait(false);
 
-        // NoProject and UnknownBlock become failure payloads. Every other status, a rejection
+        // NoProjectOpen and NoWorkflow become failure payloads. Every other status, a rejection
         // included, is serialized as a result whose Applied flag is true only for Applied, so a
         // rejected insert still carries its Detail text and counts.
         return outcome.Status switch
         {
-            RailBlockInsertStatus.NoProject or RailBlockInsertStatus.UnknownBlock
+            RailBlockInsertStatus.NoProjectOpen or RailBlockInsertStatus.NoWorkflow
                 => SpecialistToolJson.Fail(outcome.Detail, InsertToolName),
             _ => SpecialistToolJson.Serialize(new InsertResult(
                 outcome.Status == RailBlockInsertStatus.Applied,
@@ -133,7 +133,7 @@ public sealed class PowerSynthesisTools : IMutatingTool
                 outcome.Target,
                 outcome.Replaced,
                 outcome.SchematicPath,
-                outcome.ErcErrors,
+                outcome.ErcErrorCount,
                 outcome.PartCount)),
         };
     }
