@@ -3,7 +3,9 @@
 // The reply is computed from the request's context by plain rules of the research protocol: with no
 // page read yet it asks to read page 1 of the first captured document; once pages are read it takes,
 // for the latest user message, the passage sharing the most words with it, cites it for the first
-// inspected symbol as one research role with one function, and quotes it in its message.
+// inspected symbol as one research role with one function, and quotes it in its message. A source
+// review (torlavo_source_coverage_*) finds the research covered; the answer view (a context with
+// the research overview and its evidence) quotes the read page's evidence line sharing the most words with the question.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -14,20 +16,53 @@ public static partial class Models
     /// <summary>The reply text of a circuit-research request, or null for any other request.</summary>
     private static string? CircuitReply(JsonNode request, JsonArray messages)
     {
-        if (request["response_format"]?["json_schema"] is not JsonObject format ||
-            (string?)format["name"] is not { } name || !name.StartsWith("torlavo_circuit_exploration_", StringComparison.Ordinal))
+        if (request["response_format"]?["json_schema"] is not JsonObject format || (string?)format["name"] is not { } name ||
+            !name.StartsWith("torlavo_circuit_exploration_", StringComparison.Ordinal) && !name.StartsWith("torlavo_source_coverage_", StringComparison.Ordinal))
             return null;
         var user = messages.LastOrDefault(message => (string?)message?["role"] == "user");
         var text = user?["content"] is JsonArray parts ? Text(parts.FirstOrDefault(part => (string?)part?["type"] == "text")?["text"]) : Text(user?["content"]);
         JsonObject context;
         try { context = JsonNode.Parse(text) as JsonObject ?? new JsonObject(); }
         catch (JsonException) { context = new JsonObject(); }
-        var question = (string?)context["latestUserMessage"] ?? "";
+        var question = (string?)context["latestUserMessage"] ?? (string?)context["latestUserRequest"] ?? "";
+        var words = Words(question);
+
+        // A source review finds the research covered: it names what it reviewed and asks for nothing.
+        if (name.StartsWith("torlavo_source_coverage_", StringComparison.Ordinal))
+        {
+            var roles = (context["research"]?["roles"] as JsonArray)?.Count ?? 0;
+            var read = (context["readPageIndex"] as JsonArray)?.Count ?? 0;
+            return new JsonObject
+            {
+                ["outcome"] = "covered", ["message"] = $"Reviewed {roles} research role(s) against {read} read page(s) for: {question}",
+                ["questions"] = new JsonArray(), ["lookups"] = new JsonArray(), ["functionGaps"] = new JsonArray(), ["functionChecks"] = new JsonArray()
+            }.ToJsonString();
+        }
+        // The answer view quotes the evidence line sharing the most words with the question.
+        if (context["researchIsOverview"] is not null && context["evidence"] is JsonArray retained)
+        {
+            var catalogue = context["evidenceSources"] as JsonArray ?? [];
+            string? Title(JsonObject item) => (string?)(item["source"]?["sourceIndex"] is JsonNode index && (int)index < catalogue.Count
+                ? catalogue[(int)index]?["title"] : item["source"]?["title"]);
+            var line = retained.OfType<JsonObject>().Where(item => (string?)item["kind"] == "document-page")
+                .SelectMany(item => (item["fragments"] as JsonArray ?? []).OfType<JsonObject>().SelectMany(fragment => ((string?)fragment["text"] ?? "").Split('\n'))
+                    .Select(text => (Item: item, Text: text.Trim())))
+                .Select(candidate => (candidate.Item, candidate.Text, Shared: Words(candidate.Text).Intersect(words).Count()))
+                .Where(candidate => candidate.Shared > 0).OrderByDescending(candidate => candidate.Shared).FirstOrDefault();
+            var answer = new JsonObject
+            {
+                ["message"] = line.Item is null ? $"You asked: {question}\nNo retained evidence shares a word with the question."
+                    : $"You asked: {question}\nPage {(int?)line.Item["page"]} of {Title(line.Item)} says: \"{line.Text}\"",
+                ["questions"] = new JsonArray(), ["lookups"] = new JsonArray(), ["setup"] = null, ["research"] = null
+            };
+            if (format["schema"] is JsonObject answerSchema && answerSchema["required"] is JsonArray answerFields && answerFields.Any(field => (string?)field == "visualObservations"))
+                answer["visualObservations"] = new JsonArray();
+            return answer.ToJsonString();
+        }
         var requests = (context["sourceRequests"] as JsonArray ?? []).Select(item => (string?)item).ToList();
         var documents = context["capturedDocuments"] as JsonArray ?? [];
         var pages = (context["inspectedPages"] as JsonArray ?? []).OfType<JsonObject>().ToList();
         var symbols = (context["inspectedSymbols"] as JsonArray ?? []).OfType<JsonObject>().ToList();
-        var words = Words(question);
 
         var reply = new JsonObject
         {

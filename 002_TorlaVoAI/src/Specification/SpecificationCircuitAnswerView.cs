@@ -131,7 +131,7 @@ internal static class SpecificationCircuitAnswerView
             research = researchContext,
             researchIsOverview = true,
             researchArtifactHash = SpecificationCircuitAnswerContext.ResearchHash(research),
-            evidenceSources = SpecificationCircuitAnswerContext.Evidence(window, documents, library, visuals, [], contract).Select(SpecificationCircuitAnswerCitations.FragmentEvidence),
+            evidence = SpecificationCircuitAnswerContext.Evidence(window, documents, library, visuals, [], contract).Select(SpecificationCircuitAnswerCitations.FragmentEvidence),
             libraryInspectionIndex = window.LibraryInspections.Index(),
             sources = documents.Sources,
             captureProblems = documents.Problems,

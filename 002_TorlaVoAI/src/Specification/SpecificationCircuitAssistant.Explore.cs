@@ -149,7 +149,42 @@ public static partial class SpecificationCircuitAssistant
             if (pending.Count > 0) await BoundaryAsync().ConfigureAwait(false);
         }
 
-        if (reply?.Setup is { } setup && responses > 0)
+        // The research reply is followed, while two responses remain, by a source review of the
+        // retained research and then the answer view's complete answer, which replaces the reply's
+        // explanation and questions; the reply's setup stays the proposal.
+        var setup = reply?.Setup;
+        if (reply is not null && research is { Roles.Count: > 0 } && issues.Count == 0 &&
+            responses + 2 <= MaximumResponses && exchanges.Count + 2 <= 96)
+        {
+            try
+            {
+                var recent = SpecificationCircuitContextWindow.RecentReads(exchanges);
+                var selected = SpecificationCircuitVisualContext.Select(visuals, recent, exchanges);
+                progress?.Report("Reviewing the research against its sources");
+                var reviewRequest = SpecificationCircuitVisualContext.Attach(SpecificationCircuitSourceCoverage.CreateRequest(
+                    source, message, reply, research, facts, requests, recentReads: recent, selectedVisuals: selected), selected);
+                var reviewResponse = await model.CompleteAsync(reviewRequest, token).ConfigureAwait(false);
+                responses++;
+                exchanges.Add(new(reviewRequest, reviewResponse));
+                var review = SpecificationCircuitSourceCoverage.Read(reviewResponse.Content, request: reviewRequest);
+                var answerView = SpecificationCircuitAnswerView.CreateContext(source, message, requests, research, facts, recent, review,
+                    exchanges, selected, issues, MaximumResponses - responses);
+                if (!answerView.Fits) throw new SpecificationCircuitContextLimitException(answerView.Context.Length);
+                progress?.Report("Writing the answer");
+                var answerRequest = SpecificationCircuitVisualContext.Attach(SpecificationCircuitAnswerView.CreateRequest(source, answerView.Context,
+                    answerView.Window.CitationPages, new SpecificationDocumentExploration(facts, null, visuals, null).Sources, selected), selected);
+                var answerResponse = await model.CompleteAsync(answerRequest, token).ConfigureAwait(false);
+                responses++;
+                exchanges.Add(new(answerRequest, answerResponse));
+                reply = Parse(answerResponse.Content);
+            }
+            catch (Exception failure) when (failure is JsonException or InvalidDataException)
+            {
+                issues.Add("The complete answer could not be prepared; this is the research reply: " + failure.Message);
+            }
+        }
+
+        if (setup is not null && responses > 0)
         {
             try
             {

@@ -13,7 +13,8 @@ namespace TorlaVo.Tests.Cloud;
 /// <summary>
 /// A circuit question answered by the specification circuit assistant through the program's model
 /// client against the cloud stand-in's model route: the page of a captured datasheet is read on the
-/// model's request, and the reply's research is bound to the exact passage it cites.
+/// model's request, the reply's research is bound to the exact passage it cites, and the answer view
+/// answers from that retained evidence.
 /// </summary>
 public sealed class CircuitAssistantTests
 {
@@ -61,9 +62,11 @@ public sealed class CircuitAssistantTests
 
             var answer = await SpecificationCircuitAssistant.ExploreAsync(model, plan, library, question, []);
 
-            // The named symbol was inspected, the model asked for the datasheet page, then cited it.
+            // The named symbol was inspected, the model asked for the datasheet page and cited it; the
+            // research was reviewed against its sources and the answer view wrote the answer.
             Assert.Equal(["document-search", "symbol", "document-page"], answer.Facts.Select(fact => fact.Lookup.Kind));
-            Assert.Equal(2, answer.Exchanges.Count);
+            Assert.Equal(4, answer.Exchanges.Count);
+            Assert.StartsWith("torlavo_source_coverage_", answer.Exchanges[2].Request.ResponseFormat!.Name);
             Assert.Contains(question, answer.Message);
             Assert.Contains(passage, answer.Message);
             var evidence = Assert.Single(Assert.Single(Assert.Single(answer.Research!.Roles).Functions!).Evidence);
