@@ -1,4 +1,6 @@
 using TorlaVo.AI.Ir;
+using TorlaVo.AI.Ir.Synthesis.Mechanical;
+using TorlaVo.AI.Models.Workflow;
 using TorlaVo.AI.Services.Workflow;
 using TorlaVo.Core.IO;
 using TorlaVo.Core.Library;
@@ -49,5 +51,80 @@ public class BoardGeneratorTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task A_mechanical_contract_puts_its_outline_anchor_hole_and_keepout_on_the_placed_board_and_an_unsafe_hole_is_refused()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-mechanical-").FullName;
+        try
+        {
+            var design = new BoardDesign { Title = "Mechanical" };
+            void Add(string reference, string symbol, string footprint, params (string Pin, string Net)[] nets)
+            {
+                var part = new DesignPart { RefDes = reference, Value = reference, SymbolLibId = symbol, FootprintLibId = footprint, BlockInstance = "IO" };
+                foreach (var (pin, net) in nets) { part.PinNets[pin] = net; design.Nets.Add(net); }
+                design.Parts.Add(part);
+                design.RequiredSymbolLibIds.Add(symbol);
+                design.RequiredFootprintNicknames.Add(footprint.Split(':')[0]);
+            }
+            Add("J1", "Connector_Generic:Conn_01x02", "Connector_PinHeader_2.54mm:PinHeader_1x02_P2.54mm_Vertical", ("1", "VIN"), ("2", "GND"));
+            Add("R1", "Device:R", "Resistor_SMD:R_0805_2012Metric", ("1", "VIN"), ("2", "OUT"));
+            Add("C1", "Device:C", "Capacitor_SMD:C_0805_2012Metric", ("1", "OUT"), ("2", "GND"));
+            var spec = new DesignSpec { BoardFamily = "Module", MechanicalContract = Contract(holeX: 5) };
+
+            var mechanical = ResolvedBoardMechanicalContext.Resolve(spec);
+            var warnings = new List<string>();
+            var board = await BoardGenerator.BuildPlacedBoardWithMechanicalContextAsync(design, dir, new TorlaVo.Core.Library.LibraryService(), warnings, mechanical);
+
+            Assert.NotNull(board);
+            Assert.Empty(MechanicalContractBoardService.Check(board, mechanical.Contract));
+            var connector = board.Footprints.Single(footprint => footprint.Reference == "J1");
+            // The anchor is datum (100, 50) mm plus (5, 15) mm, turned 90 degrees and locked.
+            Assert.Equal(new TorlaVo.Core.Geometry.Vector2L(105_000_000, 65_000_000), connector.Position);
+            Assert.Equal(90, connector.Orientation.Degrees);
+            Assert.True(connector.IsLocked);
+            Assert.Contains(board.Footprints, footprint => footprint.Reference == "R1");
+            Assert.Contains(board.Footprints, footprint => footprint.Reference == "C1");
+            Assert.Empty(warnings);
+
+            // A fastener head that reaches over the board edge is refused before anything is built.
+            spec.MechanicalContract = Contract(holeX: 2);
+            var refused = Assert.Throws<MechanicalIntentException>(() => ResolvedBoardMechanicalContext.Resolve(spec));
+            Assert.Contains(refused.Errors, error => error.Contains("mount-a", StringComparison.Ordinal));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    private static MechanicalDesignContract Contract(double holeX)
+    {
+        var contract = new MechanicalDesignContract
+        {
+            Datum = new MechanicalDatum { Id = "ENCLOSURE_A", Origin = new MechanicalPoint { X = 100, Y = 50 }, EvidenceIds = ["drawing"] },
+            Evidence = [new MechanicalEvidence { Id = "drawing", Source = "enclosure drawing rev A", Sha256 = "00" }],
+        };
+        MechanicalOutlinePrimitive Line(double x1, double y1, double x2, double y2) => new()
+        {
+            Kind = MechanicalPrimitiveKind.Line, Start = new MechanicalPoint { X = x1, Y = y1 }, End = new MechanicalPoint { X = x2, Y = y2 },
+        };
+        contract.Outline.Add(new MechanicalOutlineContour
+        {
+            Id = "board", Role = MechanicalContourRole.Outer, EvidenceIds = ["drawing"],
+            Primitives = [Line(0, 0, 40, 0), Line(40, 0, 40, 30), Line(40, 30, 0, 30), Line(0, 30, 0, 0)],
+        });
+        contract.Anchors.Add(new MechanicalAnchor { Reference = "J1", Position = new MechanicalPoint { X = 5, Y = 15 }, RotationDegrees = 90, EvidenceIds = ["drawing"] });
+        contract.Holes.Add(new MechanicalHole
+        {
+            Id = "mount-a", Reference = "H1", Center = new MechanicalPoint { X = holeX, Y = 5 }, DiameterMm = 3.2, HeadDiameterMm = 6, EvidenceIds = ["drawing"],
+        });
+        contract.Keepouts.Add(new MechanicalKeepout
+        {
+            Id = "antenna", Layers = ["F.Cu", "B.Cu"], NoFootprints = true, NoTracks = true, NoVias = true, NoPads = true, NoCopperPour = true, EvidenceIds = ["drawing"],
+            Polygon = [new MechanicalPoint { X = 25, Y = 10 }, new MechanicalPoint { X = 38, Y = 10 }, new MechanicalPoint { X = 38, Y = 20 }, new MechanicalPoint { X = 25, Y = 20 }],
+        });
+        return contract;
     }
 }
