@@ -134,7 +134,7 @@ public static class FabricationExporter
     /// <summary>Pads present on <paramref name="layer"/>, sized from their copper on <paramref name="copper"/> plus the margin.</summary>
     private static void PlotPads(Board board, LayerId layer, LayerId copper, GerberLayerWriter writer, Func<Pad, long> margin)
     {
-        foreach (var pad in board.Footprints.SelectMany(footprint => footprint.Pads))
+        foreach (var (footprint, pad) in board.Footprints.SelectMany(footprint => footprint.Pads.Select(pad => (footprint, pad))))
         {
             var layers = pad.Padstack.Layers.IsEmpty ? LayerSet.Of(pad.Layer) : pad.Padstack.Layers;
             if (!layers.Contains(layer)) continue;
@@ -143,7 +143,8 @@ public static class FabricationExporter
             var props = pad.Padstack.GetCopperProps(copper) ?? pad.Padstack.GetPrimaryCopperProps();
             if (props is null) continue;
             long grow = 2 * margin(pad);
-            writer.Flash(pad.AbsolutePosition, props.Shape.Shape, new(props.Shape.Size.X + grow, props.Shape.Size.Y + grow), pad.Orientation);
+            // A pad's angle is kept relative to its footprint: the flash turns with both.
+            writer.Flash(pad.AbsolutePosition, props.Shape.Shape, new(props.Shape.Size.X + grow, props.Shape.Size.Y + grow), footprint.Orientation + pad.Orientation);
         }
     }
 

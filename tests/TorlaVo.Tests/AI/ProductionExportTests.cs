@@ -56,12 +56,12 @@ public sealed class ProductionExportTests
             (footprint "Capacitor_SMD:C_0805_2012Metric"
             	(layer "F.Cu")
             	(uuid "9c000000-0000-4000-8000-000000000001")
-            	(at 116 104)
-            	(property "Reference" "C1" (at 0 -1.65 0) (layer "F.SilkS") (uuid "9c000000-0000-4000-8000-000000000002"))
+            	(at 116 104 90)
+            	(property "Reference" "C1" (at 0 -1.65 90) (layer "F.SilkS") (uuid "9c000000-0000-4000-8000-000000000002"))
             	(property "Value" "100n" (at 0 1.65 0) (layer "F.Fab") (uuid "9c000000-0000-4000-8000-000000000003"))
             	(attr smd dnp)
-            	(pad "1" smd rect (at -0.95 0) (size 1 1.45) (layers "F.Cu" "F.Paste" "F.Mask") (net 2 "OUT") (uuid "9c000000-0000-4000-8000-000000000004"))
-            	(pad "2" smd rect (at 0.95 0) (size 1 1.45) (layers "F.Cu" "F.Paste" "F.Mask") (net 3 "GND") (uuid "9c000000-0000-4000-8000-000000000005"))
+            	(pad "1" smd rect (at -0.95 0 90) (size 1 1.45) (layers "F.Cu" "F.Paste" "F.Mask") (net 2 "OUT") (uuid "9c000000-0000-4000-8000-000000000004"))
+            	(pad "2" smd rect (at 0.95 0 90) (size 1 1.45) (layers "F.Cu" "F.Paste" "F.Mask") (net 3 "GND") (uuid "9c000000-0000-4000-8000-000000000005"))
             )
             (via (at 112 100) (size 0.8) (drill 0.4) (layers "F.Cu" "B.Cu") (net 3) (uuid "9d000000-0000-4000-8000-000000000001"))
             (gr_text "FR4 1.6 mm, HASL" (at 106 92 0) (layer "F.Fab") (uuid "9e000000-0000-4000-8000-000000000001")
@@ -112,6 +112,8 @@ public sealed class ProductionExportTests
             string folder = Path.Combine(parent, "fab");
             var observation = DetachedFabricationFileCensusReader.Observe(folder);
             Assert.Contains(observation.Files, file => file.RelativePath == "divider-PTH.drl");
+            // C1 is turned a quarter: its 1 x 1.45 mm pads are flashed 1.45 wide and 1 high.
+            Assert.Contains("R,1.45X1*%", File.ReadAllText(Path.Combine(folder, "divider-F_Cu.gbr")));
 
             var drill = DetachedFabricationDrillProgramEvaluator.Evaluate(source,
                 new DetachedFabricationDrillProgramProfile(DetachedFabricationDrillProgramV1.ProfileId, 1, "divider", true,
