@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using TorlaVo.AI.Ir.Layout;
 using TorlaVo.Core.Design.Artifacts;
+using TorlaVo.Core.DesignQuality.Readability;
 using TorlaVo.Core.IO;
 using TorlaVo.Core.Model.Schematic;
 
@@ -141,6 +142,21 @@ internal sealed class SchematicArtifactBundleReadModel(
     {
         var file = Bundle.Files.Single(candidate => candidate.RelativePath.Equals(relativePath, StringComparison.Ordinal));
         return KicadSchParser.Parse(SchematicArtifactBundleReader.DecodeExact(file.ExactBytes));
+    }
+
+    /// <summary>
+    /// One readability sheet input per occurrence, in the expectation's order (root first): the
+    /// occurrence path and a fresh parse of the screen materialized there.
+    /// </summary>
+    internal IReadOnlyList<SchematicReadabilitySheetInput> CreateOccurrenceInputs()
+    {
+        var screens = Screens.ToDictionary(screen => screen.ScreenIdentity, screen => screen.RelativePath, StringComparer.Ordinal);
+        var aliases = OccurrenceMaterialization.Aliases.ToDictionary(
+            alias => alias.OccurrencePath, alias => alias.MaterializedScreenIdentity, StringComparer.Ordinal);
+        return [.. OccurrenceExpectation.OccurrencePaths.Select(path =>
+            aliases.TryGetValue(path, out var screen) && screens.TryGetValue(screen, out var relativePath)
+                ? new SchematicReadabilitySheetInput(path, ParseFresh(relativePath))
+                : throw new InvalidDataException($"Occurrence '{path}' has no materialized screen in the bundle."))];
     }
 
     /// <summary>

@@ -308,6 +308,7 @@ internal sealed class SchematicQualifiedArtifactPackage
         Manifest = manifest ?? throw new ArgumentNullException(nameof(manifest));
         Snapshot = snapshot ?? throw new ArgumentNullException(nameof(snapshot));
         ArtifactBundle = artifactBundle ?? throw new ArgumentNullException(nameof(artifactBundle));
+        ManifestBytes = [.. manifestBytes];
         Files =
         [
             new SchematicQualifiedPackageFile(SchematicQualifiedArtifactPackageFactory.ManifestRelativePath, manifestBytes),
@@ -328,6 +329,9 @@ internal sealed class SchematicQualifiedArtifactPackage
     internal SchematicQualifiedSelectionSnapshotDocument Snapshot { get; }
 
     internal SchematicArtifactBundle ArtifactBundle { get; }
+
+    /// <summary>The exact canonical bytes of the manifest document.</summary>
+    internal ImmutableArray<byte> ManifestBytes { get; }
 
     internal ImmutableArray<SchematicQualifiedPackageFile> Files { get; }
 
