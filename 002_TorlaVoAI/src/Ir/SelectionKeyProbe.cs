@@ -184,7 +184,7 @@ internal static class SelectionKeyProbe
 
 		// A failed, indeterminate, or unavailable occurrence policy is a
 		// HARD GATE, never a penalty inside the ordering.
-		if (occurrence.Status != SchematicProductionOccurrenceReadabilityStatus.Evaluated)
+		if (occurrence.Status != SchematicProductionOccurrenceReadabilityStatus.Pass)
 		{
 			// Each issue renders as its code plus a readable subject, so a gate message names
 			// symbols instead of raw canonical keys.
@@ -200,8 +200,8 @@ internal static class SelectionKeyProbe
 			sheet,
 			context,
 			annotations,
-			graph: null,
-			sourceKey: "root");
+			netGraph: null,
+			sheetName: "root");
 		var overall = dqaReport.Overall;
 		// Gate failures keep the order the checks ran in: ERC, protected readability,
 		// connectivity, fidelity, occurrence.

@@ -139,7 +139,7 @@ public sealed class BlockAcceptanceGate
                 schematic);
             QualitySettings qualitySettings = new() { Profile = QualityProfile.Generated };
             SchematicQualityScore score = SchematicQualityEngine.CreateDefault()
-                .Run(schematic, qualitySettings, annotations, netGraph: null, designSheetPath: "root");
+                .Run(schematic, qualitySettings, annotations, netGraph: null, sheetName: "root");
             SchematicProtectedReadabilityEvaluation protectedReadability = SchematicProtectedReadabilityPolicy
                 .EvaluateAuthority(schematic, qualitySettings, annotations);
             AddProtectedReadabilityFailures(protectedReadability, failures);
