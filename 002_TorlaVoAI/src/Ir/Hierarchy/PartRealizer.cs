@@ -15,7 +15,7 @@ public static class PartRealizer
         Vector2L pos, double orientation, MirrorDirection mirror,
         string rootPath, string projectName) =>
         Realize(sch, part, libSym, pos, orientation, mirror, rootPath, projectName,
-                new SchematicUuidSession(source: "compatibility.part-realizer"));
+                new SchematicUuidSession(default(Guid?), "compatibility.part-realizer"));
 
     internal static SchSymbol Realize(
         Schematic sch, DesignPart part, LibSymbol libSym,

@@ -24,7 +24,7 @@ public static partial class RootSheetBuilder
     public static Schematic Build(
         IReadOnlyList<(string SheetName, Schematic Schematic)> children,
         IReadOnlyDictionary<string, NetScope> scopes, string projectName) =>
-        Build(children, scopes, projectName, new SchematicUuidSession(source: "compatibility.hierarchy.root-build"),
+        Build(children, scopes, projectName, new SchematicUuidSession(default(Guid?), "compatibility.hierarchy.root-build"),
               DateTimeOffset.Now, CancellationToken.None);
 
     internal static Schematic Build(

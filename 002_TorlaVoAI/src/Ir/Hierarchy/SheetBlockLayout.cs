@@ -68,7 +68,7 @@ internal static class SheetBlockLayout
         ICollection<PlannedFlagAnchor>? flagAnchors,
         out Box2L measuredExtent) =>
         Layout(sch, sheetName, blockParts, libs, scopes, frame, projectName, rootPath, warnings,
-            flagAnchors, new SchematicUuidSession(issuerId: "compatibility.hierarchy.block-layout"),
+            flagAnchors, new SchematicUuidSession(default(Guid?), "compatibility.hierarchy.block-layout"),
             CancellationToken.None, out measuredExtent);
 
     internal static BlockLayoutOutcome Layout(
@@ -681,7 +681,7 @@ internal static class SheetBlockLayout
             if (SchematicStrokeTextGeometry.TryBuild(new SchematicStrokeTextRequest(
                     obstacle.Name, obstacle.Position, obstacle.Orientation,
                     obstacle.JustifyH, obstacle.JustifyV, obstacle.TextHeight,
-                    obstacle.TextWidth, obstacle.Thickness, obstacle.IsBold,
+                    obstacle.TextWidth, obstacle.Thickness ?? 0, obstacle.IsBold,
                     obstacle.IsItalic, obstacle.IsMirrored),
                     out var obstacleInk, out _)
                 && obstacleInk is not null
