@@ -1,6 +1,7 @@
 using TorlaVo.AI.Ir;
 using TorlaVo.Core.DesignQuality.Readability;
 using TorlaVo.Core.Geometry;
+using TorlaVo.Core.IO;
 using TorlaVo.Core.Model.Schematic;
 using Xunit;
 
@@ -91,5 +92,82 @@ public class SchematicReadabilityTests
             [input], TorlaVo.Core.Rendering.SchematicRenderSettings.PinnedReadabilityV1, input.SheetPath));
         Assert.Equal(SchematicProductionOccurrenceReadabilityStatus.Indeterminate, undrawable.Status);
         Assert.Equal(SchematicProductionOccurrenceReadabilityIssueCode.SceneIncomplete, Assert.Single(undrawable.Issues).Code);
+    }
+
+    private static (Schematic Sheet, SchSymbol Resistor, SchField Reference, SchField Value) OverlappingResistor()
+    {
+        var library = KicadSymLibParser.ParseFile("/usr/share/kicad/symbols/Device.kicad_sym");
+        var sheet = new Schematic { HasExplicitUuid = true };
+        sheet.LibSymbols["Device:R"] = library.Symbols.First(symbol => symbol.Name == "R");
+        var resistor = new SchSymbol { LibId = "Device:R", Position = new Vector2L(1_000_000, 1_000_000) };
+        var reference = new SchField { Name = "Reference", Value = "R1", Position = new Vector2L(1_025_400, 993_650), JustifyH = TextJustifyH.Left };
+        var value = new SchField { Name = "Value", Value = "10k", Position = new Vector2L(1_025_400, 993_650), JustifyH = TextJustifyH.Left };
+        resistor.Fields.AddRange([reference, value]);
+        sheet.Symbols.Add(resistor);
+        return (sheet, resistor, reference, value);
+    }
+
+    /// <summary>
+    /// The deconfliction job: a resistor whose Reference and Value are drawn on one spot has the
+    /// pair moved together onto a candidate pose whose inks are apart, judged by the same scene.
+    /// </summary>
+    [Fact]
+    public void Field_pair_pass_moves_an_overlapping_reference_value_pair_apart()
+    {
+        var (sheet, resistor, reference, value) = OverlappingResistor();
+        var warnings = new List<string>();
+
+        var result = SchematicReadabilityFieldPairDeconflictionPass.Apply(sheet, warnings, CancellationToken.None);
+
+        var repair = Assert.Single(result.Repairs);
+        Assert.Equal(resistor.Id, repair.Owner.ObjectId);
+        Assert.True(repair.RepairedHardOverlap);
+        Assert.Equal(2, result.FullSceneProbeCount);
+        var texts = SchematicReadabilityCandidateProbe.BuildScene(sheet).Scene!.Texts
+            .Where(text => text.Key.ObjectId == resistor.Id).ToArray();
+        Assert.Equal(2, texts.Length);
+        Assert.True(SchematicReadabilityShadowMetric.MeasureTextToTextOccurrence(texts[0], texts[1]).SignedDistanceIu >= 0);
+        Assert.NotEqual(reference.Position, value.Position);
+        Assert.Contains(warnings, warning => warning.StartsWith("READABILITY-FIELD-PAIR: atomically moved R1", StringComparison.Ordinal));
+    }
+
+    /// <summary>With no candidate budget an overlapping pair abstains and the fields stay where they were.</summary>
+    [Fact]
+    public void Field_pair_pass_abstains_without_budget_and_leaves_the_fields()
+    {
+        var (sheet, _, reference, value) = OverlappingResistor();
+        var at = reference.Position;
+
+        var abstention = Assert.Throws<SchematicTextDeconflictionAbstentionException>(() =>
+            SchematicReadabilityFieldPairDeconflictionPass.Apply(sheet, [], CancellationToken.None, candidateBudgetPerPair: 0));
+
+        Assert.Equal(SchematicTextDeconflictionAbstentionKind.CandidateBudgetExhausted, abstention.Kind);
+        Assert.Equal(at, reference.Position);
+        Assert.Equal(at, value.Position);
+    }
+
+    /// <summary>
+    /// The bounded text repair turns one of two overlapping labels to a spin that clears the
+    /// other, keeps it on its connection point, and reports the sheet repaired and clean.
+    /// </summary>
+    [Fact]
+    public void Text_repair_turns_one_of_two_overlapping_labels_to_a_clear_spin()
+    {
+        var wire = new SchWire { Start = new Vector2L(0, 0), End = new Vector2L(400_000, 0) };
+        var sda = Label("SDA", 50_000);
+        var scl = Label("SCL", 60_000);
+        var sheet = Sheet(wire, sda, scl);
+        var warnings = new List<string>();
+
+        var result = TextDeconflictionPass.ApplyStrictTerminal(sheet, warnings, CancellationToken.None,
+            KicadSchSerializer.Serialize(sheet), null, false);
+
+        Assert.Equal(SchematicTextDeconflictionOutcome.Repaired, result.Outcome);
+        var repair = Assert.Single(result.Repairs);
+        Assert.Equal("label-spin", repair.CandidateKind);
+        Assert.Equal(new Vector2L(50_000, 0), sda.Position);
+        Assert.Equal(new Vector2L(60_000, 0), scl.Position);
+        Assert.DoesNotContain(SchematicReadabilityCandidateProbe.Evaluate(sheet).TextTextRule.Occurrences,
+            o => o.ComparatorOutcome == SchematicReadabilityOpenCalibrationComparatorOutcome.Fail);
     }
 }
