@@ -436,8 +436,8 @@ internal sealed class SchematicCompilerPreparation
             || compositionRequest.FunctionalBlockOrder.Count != 0
             || !compositionRequest.ExecutionPolicy.StableIdentity.Equals(
                 expectedExecutionPolicy.StableIdentity, StringComparison.Ordinal)
-            || compositionRequest.AuthorityClass != PlanDeclarationAuthorityClass.CallerCandidate
-            || compositionRequest.ExecutionPolicy.Evaluation.Coverage != SchematicEvaluationCoverage.Absent
+            || compositionRequest.AuthorityClass != SchematicPlanExecutionAuthorityClass.Foundation
+            || compositionRequest.ExecutionPolicy.Evaluation.Coverage != SchematicPlanEvaluationCoverage.PlanIntegrityOnly
             || !compositionRequest.GeneratorPolicyIdentity.Equals(
                 "flat-schematic-generator/v1", StringComparison.Ordinal)
             || !capturedContext.Design.StableIdentity.Equals(design.StableIdentity, StringComparison.Ordinal)

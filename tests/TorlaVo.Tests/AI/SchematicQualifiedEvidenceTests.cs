@@ -70,3 +70,90 @@ public class SchematicQualifiedEvidenceTests
         Assert.NotEqual(bundle.OutputByteSetHash, Bundle("board.kicad_sch", bytes).OutputByteSetHash);
     }
 }
+
+/// <summary>
+/// Capturing the sealed production input a qualified schematic is generated from: the design is
+/// prepared against the KiCad libraries, frozen into an explicitly bound context, and its
+/// embedded symbol payloads must be exactly the definitions the compiler used.
+/// </summary>
+public class SchematicProductionInputTests
+{
+    private const string DebianSymbols = "/usr/share/kicad/symbols";
+
+    [Fact]
+    public async Task A_prepared_design_becomes_a_sealed_input_and_a_stale_or_altered_one_is_refused()
+    {
+        Assert.True(Directory.Exists(DebianSymbols), "kicad-symbols is installed by .ci/run");
+        var project = Path.Combine(Path.GetTempPath(), "torlavo-input-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        try
+        {
+            File.WriteAllText(Path.Combine(project, "sym-lib-table"),
+                "(sym_lib_table (lib (name \"Device\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Device.kicad_sym\")(options \"\")(descr \"\")))");
+            var library = new TorlaVo.Core.Library.LibraryService();
+            library.Configure(project, project);
+            await library.ScanLibrariesAsync();
+            var design = new BoardDesign { Title = "Divider" };
+            foreach (var (reference, top, bottom) in new[] { ("R1", "VIN", "MID"), ("R2", "MID", "GND") })
+            {
+                var part = new DesignPart
+                {
+                    RefDes = reference, Value = "10k", SymbolLibId = "Device:R", FootprintLibId = "", BlockInstance = "B1",
+                };
+                part.PinNets["1"] = top;
+                part.PinNets["2"] = bottom;
+                design.Parts.Add(part);
+            }
+            var instant = new DateTimeOffset(2026, 12, 13, 0, 0, 0, TimeSpan.Zero);
+
+            var prepared = await SchematicCompiler.PrepareAsync(design, project, "root.kicad_sch", library,
+                SchematicCompilerBuildRuntime.CaptureProductionAssets(instant));
+            var state = prepared.CreateCompatibilityBuildState();
+            var snapshot = new BoardDesignPostprocessSnapshot(design);
+            var context = new SchematicPostprocessContextSnapshot(
+                TorlaVo.AI.Ir.Layout.SchematicPostprocessContextFactory.CreateDesignRevisionIdentity(snapshot),
+                new SchematicDocumentSnapshot("divider", snapshot.EffectiveTitle, "2026-12-13", 20241209, "TorlaVo.AI", "A3",
+                    "1", "TorlaVo", false, "1", 25400, 12700, "schematic-uuid-finalist-noise/v1"),
+                snapshot,
+                new SchematicTextPostprocessSnapshot(false, false, false, false, false, false),
+                new SchematicCompilerAssetSnapshot(
+                    TorlaVo.AI.Ir.Layout.SchematicEffectiveGeometryProfileDigest.Create(design, state.Geometry),
+                    prepared.PreparedAssets.Select(asset => asset.Evidence)),
+                new SchematicPostprocessPolicySnapshot("flat-schematic-postprocess/v1", "flat-schematic-power-flags/v1",
+                    "text-deconfliction/v1", "annotation-realization/v1", "flat-schematic-page-fit/v1", "kicad-sch-serializer/v1"),
+                null,
+                TorlaVo.AI.Ir.Layout.SchematicPostprocessContextBinding.ExplicitlyBound,
+                null);
+            var payloads = prepared.PreparedAssets
+                .Select(asset => new SchematicProductionAssetPayload(asset.FullLibId, asset.DefinitionPayload!))
+                .ToArray();
+            var seed = Guid.Parse("0f5c9a5e-7c1e-4b1a-9d55-2f8a0c6e4d11");
+
+            var input = SchematicProductionInputPreparation.Prepare(design, context, payloads, instant, seed).RequireInput();
+            Assert.Equal(["Device:R"], input.Assets.Assets.Select(asset => asset.FullLibId));
+            Assert.Equal("compatibility", Assert.Single(input.Planning.Seeds).CandidateId);
+            Assert.True(input.IsSourceCurrent);
+            Assert.Equal(input.StableIdentity,
+                SchematicProductionInputPreparation.Prepare(design, context, payloads, instant, seed).RequireInput().StableIdentity);
+
+            // A payload that is not the definition the compiler embedded, or none at all, is refused.
+            var altered = SchematicProductionInputPreparation.Prepare(design, context,
+                [new SchematicProductionAssetPayload("Device:R", payloads[0].DefinitionPayload.Replace("Device:R", "Device:R ", StringComparison.Ordinal))],
+                instant, seed);
+            Assert.False(altered.IsReady);
+            Assert.Contains(altered.Issues, issue => issue.Code == SchematicProductionInputIssueCode.AssetPayloadHashMismatch);
+            Assert.Contains(SchematicProductionInputPreparation.Prepare(design, context, [], instant, seed).Issues,
+                issue => issue.Code == SchematicProductionInputIssueCode.AssetPayloadRosterMismatch);
+            Assert.Contains(SchematicProductionInputPreparation.Prepare(design, context, payloads, instant.ToOffset(TimeSpan.FromHours(1)), seed).Issues,
+                issue => issue.Code == SchematicProductionInputIssueCode.DeterminismInvalid);
+
+            // Editing the live design after capture makes the sealed input stale.
+            design.Parts[0].PinNets["2"] = "OUT";
+            Assert.False(input.IsSourceCurrent);
+        }
+        finally
+        {
+            Directory.Delete(project, true);
+        }
+    }
+}
