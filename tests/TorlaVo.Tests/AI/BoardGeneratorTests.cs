@@ -99,6 +99,48 @@ public class BoardGeneratorTests
         }
     }
 
+    [Fact]
+    public async Task A_synthesized_module_is_spread_routed_to_no_open_connection_and_written_with_tracks_that_need_no_further_normalizing()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-synthesized-").FullName;
+        try
+        {
+            var design = new BoardDesign { Title = "Regulated I2C header" };
+            void Add(string reference, string block, string symbol, string footprint, params (string Pin, string Net)[] nets)
+            {
+                var part = new DesignPart { RefDes = reference, Value = reference, SymbolLibId = symbol, FootprintLibId = footprint, BlockInstance = block };
+                foreach (var (pin, net) in nets) { part.PinNets[pin] = net; design.Nets.Add(net); }
+                design.Parts.Add(part);
+                design.RequiredSymbolLibIds.Add(symbol);
+                design.RequiredFootprintNicknames.Add(footprint.Split(':')[0]);
+            }
+            Add("J1", "IO", "Connector_Generic:Conn_01x04", "Connector_PinHeader_2.54mm:PinHeader_1x04_P2.54mm_Vertical", ("1", "+5V"), ("2", "GND"), ("3", "SDA"), ("4", "SCL"));
+            Add("U1", "POWER_LDO", "Regulator_Linear:AMS1117-3.3", "Package_TO_SOT_SMD:SOT-223-3_TabPin2", ("1", "GND"), ("2", "+3V3"), ("3", "+5V"));
+            Add("C1", "POWER_LDO", "Device:C", "Capacitor_SMD:C_0805_2012Metric", ("1", "+3V3"), ("2", "GND"));
+            Add("C2", "POWER_LDO", "Device:C", "Capacitor_SMD:C_0805_2012Metric", ("1", "+5V"), ("2", "GND"));
+            Add("R1", "IO", "Device:R", "Resistor_SMD:R_0805_2012Metric", ("1", "+3V3"), ("2", "SDA"));
+            Add("R2", "IO", "Device:R", "Resistor_SMD:R_0805_2012Metric", ("1", "+3V3"), ("2", "SCL"));
+            Assert.True(BoardGenerator.IsSynthesizedDesign(design));
+
+            var (path, routing, _) = await BoardGenerator.GenerateAndRouteShieldBoardAsync(
+                design, dir, "module", new TorlaVo.Core.Library.LibraryService(), new TorlaVo.Core.Editing.EditHistory(), "Module", 30, 25);
+
+            Assert.Equal(0, routing.UnconnectedAfter);
+            Assert.Equal(0, routing.NewClearanceViolations);
+            var board = KicadPcbParser.Parse(await File.ReadAllTextAsync(path));
+            Assert.Equal(["C1", "C2", "J1", "R1", "R2", "U1"], board.Footprints.Select(footprint => footprint.Reference)
+                .Where(reference => !reference.StartsWith("FID", StringComparison.Ordinal)).Order(StringComparer.Ordinal));
+            Assert.NotEmpty(board.Tracks);
+            Assert.Equal(0, SynthesizedTrackNormalizer.Normalize(board));
+            // The synthesized project rules are written beside the board.
+            Assert.True(File.Exists(Path.Combine(dir, "module.kicad_pro")));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
     private static MechanicalDesignContract Contract(double holeX)
     {
         var contract = new MechanicalDesignContract
