@@ -31,7 +31,7 @@ internal static class SpecificationLayoutAnchors
     internal static IReadOnlyList<Anchor> Read(BoardDesign circuit, IPinGeometry geometry)
     {
         List<Anchor> anchors = new();
-        foreach ((string blockSignature, IReadOnlyList<DesignPart> blockParts) in SchematicEngineFacade.IntentBlocks(circuit).OrderBy(block => block.Signature, StringComparer.Ordinal))
+        foreach ((string blockSignature, IReadOnlyList<DesignPart> blockParts) in SchematicEngineFacade.IntentBlocks(circuit).OrderBy(block => block.Id, StringComparer.Ordinal))
         {
             DesignPart owner = BlockTemplateRealizer.OwnerPart(blockParts);
             // Measured at the origin, unrotated and unmirrored, so edges describe the symbol's own
