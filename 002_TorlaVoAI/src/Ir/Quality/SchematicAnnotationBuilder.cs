@@ -435,13 +435,13 @@ public static class SchematicAnnotationBuilder
             .Select(p => (PinElectricalType?)p.Type)
             .FirstOrDefault();
          // Any member pin driving the net makes it an output.
-         if (type == PinElectricalType.PowerOutput)
+         if (type == PinElectricalType.PowerOut)
          {
             // A single PowerOutput wins at once, whatever order the member pins come in. Member
             // pins are sorted by (reference, pin), so the result doesn't depend on part order.
             return QualityPortRole.Output;
          }
-         anyPowerInput |= type == PinElectricalType.PowerInput;
+         anyPowerInput |= type == PinElectricalType.PowerIn;
       }
       // No driver, but a member consuming the rail: an input.
       return anyPowerInput ? QualityPortRole.Input : port.Role;
