@@ -165,8 +165,8 @@ public sealed class BlockAcceptanceGate
                 Failures: failures,
                 ConnectivityConsistent: connectivity.IsConsistent,
                 ProtectedReadability: protectedReadability.IsClean
-                    ? BlockProtectedReadabilityState.IndependentlyValidated
-                    : BlockProtectedReadabilityState.IndependentlyInvalid,
+                    ? BlockProtectedReadabilityState.Clean
+                    : BlockProtectedReadabilityState.Failed,
                 ProtectedReadabilityRuleSet: SchematicProtectedReadabilityPolicy.RuleSetId,
                 ProtectedReadabilityOracleVersion: SchematicProtectedReadabilityPolicy.OracleVersion,
                 ProtectedReadabilityViolationCount: protectedReadability.Results.Count(
@@ -416,7 +416,7 @@ public sealed class BlockAcceptanceGate
     /// </summary>
     private static string SummarizeErc(ErcResult erc) =>
         string.Join(", ", erc.Violations
-            .Where(v => !v.IsExcluded && v.Severity == TorlaVo.Core.Drc.DrcSeverity.Error)
+            .Where(v => !v.IsExcluded && v.Severity == TorlaVo.Core.Erc.ErcSeverity.Error)
             .GroupBy(v => v.RuleId, StringComparer.Ordinal)
             .OrderBy(g => g.Key, StringComparer.Ordinal)
             .Select(g => $"{g.Key}×{g.Count()}"));
