@@ -248,7 +248,7 @@ public sealed class BenchmarkRunner
         var (_, scaffoldedPath, _, _) = await ProjectScaffoldingService.CreateProjectAsync(
             projectName, workRoot).ConfigureAwait(false);
         await DesignWorkflowService.CompleteStageAsync(
-            workflow, WorkflowStage.ProjectScaffolding, outputPath: scaffoldedPath).ConfigureAwait(false);
+            workflow, WorkflowStage.ProjectScaffolding, [scaffoldedPath]).ConfigureAwait(false);
 
         // Each spec interface name is used as both the component id and the required function. An
         // empty Interfaces list produces no requests.

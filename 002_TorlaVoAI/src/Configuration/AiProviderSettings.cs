@@ -45,6 +45,9 @@ public sealed class AiProviderSettings
 
     public bool RequireKicadOracle { get; set; }
 
+    /// <summary>The token budget of one quality-iteration run; 0 sets none.</summary>
+    public long IterationBudgetTokens { get; set; }
+
     /// <summary>The key to send, read at call time; empty when the account is not connected.</summary>
     public string ResolveApiKey() => ApiKey ?? string.Empty;
 }

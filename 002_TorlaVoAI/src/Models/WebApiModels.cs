@@ -76,6 +76,10 @@ public sealed class ComponentElectricalParameters
 {
     /// <summary>Maximum rated current in amperes.</summary>
     public double? CurrentMax { get; set; }
+
+    /// <summary>The other ratings the analysis stated (e.g. <c>vin_max</c>), by their JSON names.</summary>
+    [System.Text.Json.Serialization.JsonExtensionData]
+    public Dictionary<string, object?>? Additional { get; set; }
 }
 
 // --- Projects, releases, drafts ---

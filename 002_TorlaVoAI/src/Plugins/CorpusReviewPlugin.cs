@@ -95,8 +95,8 @@ public sealed class CorpusReviewPlugin
             schematic,
             new QualitySettings(),
             annotations: null,
-            graph: null,
-            boardLibrary: "root");
+            netGraph: null,
+            sheetName: "root");
 
         // Each violation gets IsScored as the inverse of IsExcluded and a matching
         // ExclusionReason; every entry is marked evidence-only.

@@ -66,6 +66,9 @@ public sealed record QualityViolation(
 
     /// <summary>A stable name of what the finding is about (e.g. a reference), kept when the coordinate-based id moves; null when the rule names none.</summary>
     public string? Subject { get; init; }
+
+    /// <summary>The sheet the engine found it on (its sheet name, "root" by default); null before a run.</summary>
+    public string? SheetPath { get; init; }
 }
 
 /// <summary>

@@ -157,6 +157,7 @@ public sealed class SchematicQualityEngine
                     WaiverReason = waiver ?? violation.WaiverReason,
                     IsLocallyWaived = violation.WaiverReason is not null,
                     IsScoreExempt = scoreExempt,
+                    SheetPath = sheet,
                     IsExcluded = scoreExempt || excluded.Contains(violation.ViolationId) || waiver is not null || violation.WaiverReason is not null
                 };
             }).ToArray();

@@ -79,12 +79,12 @@ public static class RegulatorMaterializer
     {
         List<RegulatorPinRole> wanted =
         [
-            RegulatorPinRole.InputSupply, RegulatorPinRole.OutputSense, RegulatorPinRole.Ground,
+            RegulatorPinRole.Vin, RegulatorPinRole.Vout, RegulatorPinRole.Gnd,
         ];
         // Feedback is requested only for adjustable parts and the switch node only for switchers,
         // matching the roles ApplyJob places.
         if (part.IsAdjustable) wanted.Add(RegulatorPinRole.Feedback);
-        if (IsSwitcher(part.Kind)) wanted.Add(RegulatorPinRole.SwitchNode);
+        if (IsSwitcher(part.Kind)) wanted.Add(RegulatorPinRole.Switch);
         return new SymbolRequest(part.Mpn, part.Kind, part.IsAdjustable, wanted);
     }
 
@@ -128,9 +128,9 @@ public static class RegulatorMaterializer
             design.Nets.Add(net);
         }
 
-        Place(RegulatorPinRole.InputSupply, site.InNet);
-        Place(RegulatorPinRole.OutputSense, site.OutNet);
-        Place(RegulatorPinRole.Ground, site.GndNet);
+        Place(RegulatorPinRole.Vin, site.InNet);
+        Place(RegulatorPinRole.Vout, site.OutNet);
+        Place(RegulatorPinRole.Gnd, site.GndNet);
         // An enable pin, when present, is tied to the input so the part is active.
         Place(RegulatorPinRole.Enable, site.InNet);
         if (part.IsAdjustable)
@@ -139,7 +139,7 @@ public static class RegulatorMaterializer
         }
         if (IsSwitcher(part.Kind))
         {
-            Place(RegulatorPinRole.SwitchNode, swNet);
+            Place(RegulatorPinRole.Switch, swNet);
         }
 
         design.Parts.Add(new DesignPart

@@ -48,7 +48,7 @@ public class BoardPlacementPlugin
         // A degraded result is recorded as a finding so the review weighs it,
         // instead of silently reporting a flawless completion.
         string notes = string.Empty;
-        if (result.Mode == GenerationMode.Degraded)
+        if (result.Mode == GenerationMode.LegacyFallback)
         {
             string stage = WorkflowStage.BoardPlacement.ToString();
             // The exact description string is the dedupe key, so regenerating a degraded board

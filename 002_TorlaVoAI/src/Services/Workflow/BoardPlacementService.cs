@@ -468,7 +468,7 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
         {
             BoardPath = boardPath,
             FootprintsPlaced = board.Footprints.Count,
-            EdgeCutsGenerated = board.Shapes.Count(s => s.Layer == Layers.EdgeCut),
+            EdgeCutsGenerated = board.Shapes.Count(s => s.Layer == LayerId.EdgeCuts),
             Mode = GenerationMode.ConnectorAnchored,
         };
     }
@@ -522,8 +522,8 @@ private async Task<BoardPlacementResult> GenerateBoardCoreAsync(
 
             var edge = new Shape
             {
-                ShapeType = ShapeType.Segment,
-                Layer = Layers.EdgeCut,
+                ShapeType = ShapeType.Line,
+                Layer = LayerId.EdgeCuts,
                 StrokeWidth = 100000,
                 AbsoluteStart = new Vector2L(x1, y1),
                 AbsoluteEnd = new Vector2L(x2, y2)

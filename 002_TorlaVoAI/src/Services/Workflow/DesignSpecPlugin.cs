@@ -400,7 +400,7 @@ public class DesignSpecPlugin
             ],
             Layers =
             [
-                StackupTemplateLayer(PhysicalStackupLayerKind.SilkScreen, LayerId.FTop, 0),
+                StackupTemplateLayer(PhysicalStackupLayerKind.SilkScreen, LayerId.FSilkS, 0),
                 StackupTemplateLayer(PhysicalStackupLayerKind.SolderPaste, LayerId.FPaste, 0),
                 StackupTemplateLayer(PhysicalStackupLayerKind.SolderMask, LayerId.FMask, 0),
                 StackupTemplateCopper(LayerId.FCu),
@@ -413,7 +413,7 @@ public class DesignSpecPlugin
                 StackupTemplateCopper(LayerId.BCu),
                 StackupTemplateLayer(PhysicalStackupLayerKind.SolderMask, LayerId.BMask, 0),
                 StackupTemplateLayer(PhysicalStackupLayerKind.SolderPaste, LayerId.BPaste, 0),
-                StackupTemplateLayer(PhysicalStackupLayerKind.SilkScreen, LayerId.BTop, 0)
+                StackupTemplateLayer(PhysicalStackupLayerKind.SilkScreen, LayerId.BSilkS, 0)
             ]
         };
         return contract;

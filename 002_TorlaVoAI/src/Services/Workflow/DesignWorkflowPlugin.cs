@@ -130,7 +130,7 @@ public class DesignWorkflowPlugin
     {
         // The rollout gate is checked before any input is parsed or read, so a disabled stage
         // fails regardless of the arguments.
-        _specificationRollout.Require(TorlaVo.Specification.SpecificationRolloutStage.RunActivation);
+        _specificationRollout.Require(TorlaVo.Specification.SpecificationRolloutStage.Generation);
 
         // Guid.Parse throws FormatException on a malformed plan or activation ID. That exception
         // is not caught here.
@@ -186,7 +186,7 @@ public class DesignWorkflowPlugin
             // Completing the stage is expected to run the connectivity and DRC gates. Their
             // failures arrive as InvalidOperationException.
             await DesignWorkflowService.CompleteStageAsync(
-                workflow, WorkflowStage.Routing, artifactPath: boardPath).ConfigureAwait(false);
+                workflow, WorkflowStage.Routing, [boardPath]).ConfigureAwait(false);
         }
         catch (InvalidOperationException error)
         {

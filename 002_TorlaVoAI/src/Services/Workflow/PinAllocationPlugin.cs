@@ -75,7 +75,7 @@ public class PinAllocationPlugin
         // behind.
         var reviewPath = await NamedConnectionReviewService.SaveAsync(
             workflow, review, cancellationToken).ConfigureAwait(false);
-        if (review.IsValid)
+        if (review.Problems.Count == 0)
             await DesignWorkflowService.CompleteStageAsync(
                 workflow, WorkflowStage.PinAllocation, [reviewPath]
             ).ConfigureAwait(false);

@@ -152,7 +152,7 @@ public class SchematicGenerationService
             await BlockCatalog.LoadAsync(workflow.ProjectPath).ConfigureAwait(false);
 
         // Bounded decision accountability: 3 authoring calls/synthesis run max.
-        var synthesisBudget = new SynthesisCostBudget(maxAuthoringCallsPerRun: SynthesizedMaxAuthoringCallsPerRun);
+        var synthesisBudget = new SynthesisCostBudget(SynthesizedMaxAuthoringCallsPerRun, dryRun: false);
 
         // Grounding (#710): the synthesized path gets the same ref-block tool +
         // capped mid-generation authoring as the spec-cover path.
@@ -165,7 +165,7 @@ public class SchematicGenerationService
             workflow.ProjectPath,
             synthesisCatalog,
             synthesisBudget,
-            refClient: refClient);
+            blocks: refClient);
 
         // Manufacturable realization: SPEC package constraint (#716 N3) and
         // the .kicad_mod geometry reader (#721) for the constraint transfer —
@@ -213,7 +213,7 @@ public class SchematicGenerationService
             var author = TorlaVo.AI.Ir.Intent.LayoutIntentAuthorFactory.From(_aiSettings);
             // Four calls cover one full-spec author call plus up to two refine rounds, as the
             // constant's own comment explains.
-            var budget = new CallCappedBudget(maxCalls: LayoutIntentMaxAuthorCallsPerRun);
+            var budget = new CallCappedBudget(LayoutIntentMaxAuthorCallsPerRun);
             var intentOutcome = await LayoutIntentOrchestrator.CompileAsync(
                     workflow.ProjectPath,
                     SchematicFileStem(workflow),

@@ -44,7 +44,7 @@ public sealed class WorkflowProductionExportPlugin
                 WorkflowStage.ProductionExport,
                 artifacts,
                 generationMode: null,
-                runQualityGate: true))
+                replaceArtifacts: true))
     {
     }
 

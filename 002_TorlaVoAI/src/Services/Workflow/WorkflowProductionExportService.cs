@@ -20,7 +20,7 @@ namespace TorlaVo.AI.Services.Workflow;
 /// deterministic production gate has passed and the workflow, board and
 /// fabrication contracts are still bound to one stable revision.
 /// </summary>
-public static class WorkflowProductionExportService
+public static partial class WorkflowProductionExportService
 {
     private static readonly UTF8Encoding s_strictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
