@@ -69,6 +69,9 @@ public sealed record QualityViolation(
 
     /// <summary>The finding's identity as one inspection sees it: the rule and the ids of its items, sorted, so it holds while the items move.</summary>
     public string DiagnosticKey => RuleId + "|" + string.Join(",", Items.Select(i => i.Id.ToString("N")).Order(StringComparer.Ordinal));
+
+    /// <summary>The sheet the engine found it on (its sheet name, "root" by default); null before a run.</summary>
+    public string? SheetPath { get; init; }
 }
 
 /// <summary>
