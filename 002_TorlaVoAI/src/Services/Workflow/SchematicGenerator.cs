@@ -288,12 +288,12 @@ public static class SchematicGenerator
                         null,
                         satelliteWarnings,
                         uuids: satelliteUuids,
-                        occurrence: scratch,
+                        treeRoot: scratch,
                         cancellationToken: token).ConfigureAwait(false);
                     // Only required obligations that are not satisfied fail the build. Optional
                     // misses and satisfied ones pass.
                     missedObligations.AddRange(satelliteOutcomes.Where(o => o.Obligation.Required
-                        && o.Status != ObligationStatus.Satisfied));
+                        && o.Status != ObligationStatus.Held));
                 }
 
                 if (missedObligations.Count > 0)
@@ -307,8 +307,7 @@ public static class SchematicGenerator
                             .Concat(satelliteWarnings.Where(w => w.StartsWith(
                                 "PLACEMENT-INTENT: repair refused", StringComparison.Ordinal)))));
                 }
-            }),
-            planFeedback: false)).ApplyAsync(
+            }))).ApplyAsync(
             empty, batch, ChangeScope.WholeDocument(empty), cancellationToken).ConfigureAwait(false);
         // The change is committed only when the engine accepted it. A refused outcome is passed on
         // unchanged, so its Reason and Evidence reach the exception below.
