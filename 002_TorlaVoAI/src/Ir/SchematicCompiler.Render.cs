@@ -1,4 +1,5 @@
 using System.Globalization;
+using TorlaVo.AI.Ir.Intent;
 using TorlaVo.AI.Ir.Layout;
 using TorlaVo.Core.Geometry;
 using TorlaVo.Core.Model.Schematic;
@@ -248,7 +249,7 @@ internal static partial class SchematicCompiler
     }
 
     /// <summary>
-    /// Fits the drawing into a page frame: the intent's paper when it names one, else the smallest
+    /// Fits the drawing into a page frame: the intent's paper (and orientation) when it names one, else the smallest
     /// page of the ladder (the synthesized ladder for a synthesized flat design) whose frame holds
     /// the drawing with its margin clear of the title block. The drawing is then moved, on the
     /// schematic grid, to the frame's top left. A drawing larger than the largest page is kept on
@@ -259,7 +260,7 @@ internal static partial class SchematicCompiler
         List<string> warnings,
         bool synthesizedFlatPath,
         SchematicPageSelectionProfile pageSelection,
-        string? intentPaper,
+        PaperHint? intentPaper,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(schematic);
@@ -269,9 +270,10 @@ internal static partial class SchematicCompiler
         if (DrawingBox(schematic) is not { } drawing)
             return;
         var ladder = synthesizedFlatPath ? pageSelection.SynthesizedCandidates : pageSelection.LegacyCandidates;
-        IEnumerable<SchematicPageCandidate> candidates = string.IsNullOrWhiteSpace(intentPaper)
-            ? ladder
-            : [new SchematicPageCandidate(intentPaper, false)];
+        SchematicPageCandidate? hinted = string.IsNullOrWhiteSpace(intentPaper?.Size)
+            ? null
+            : new SchematicPageCandidate(intentPaper.Size, intentPaper.PreferPortrait);
+        IEnumerable<SchematicPageCandidate> candidates = hinted is null ? ladder : [hinted];
         SchematicPageCandidate? chosen = null;
         foreach (var candidate in candidates)
         {
@@ -283,7 +285,7 @@ internal static partial class SchematicCompiler
         }
         if (chosen is null)
         {
-            chosen = string.IsNullOrWhiteSpace(intentPaper) ? ladder[^1] : new SchematicPageCandidate(intentPaper, false);
+            chosen = hinted ?? ladder[^1];
             var (w, h) = SchematicGeometry.PaperSizeMm(chosen.Paper, chosen.Portrait);
             warnings.Add(string.Create(CultureInfo.InvariantCulture,
                 $"The drawing ({drawing.Width / (double)SchematicGeometry.IuPerMm:0.#} x {drawing.Height / (double)SchematicGeometry.IuPerMm:0.#} mm) does not fit page {chosen.Paper} ({w} x {h} mm); it overflows the frame."));

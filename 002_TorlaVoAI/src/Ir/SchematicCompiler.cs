@@ -120,7 +120,7 @@ internal static partial class SchematicCompiler
 
     /// <summary>
     /// The nets that a power-output pin drives: such a rail needs no PWR_FLAG. Parts whose symbol
-    /// did not load add nothing.
+    /// did not load, and the PWR_FLAG parts themselves, add nothing.
     /// </summary>
     internal static HashSet<string> ComputePowerOutputNets(
         BoardDesign design, IReadOnlyDictionary<string, LibSymbol> loaded)
@@ -150,7 +150,8 @@ internal static partial class SchematicCompiler
     static IEnumerable<(DesignPart Part, LibSymbolPin Pin, string Net)> PowerOutputPins(
         BoardDesign design, IReadOnlyDictionary<string, LibSymbol> loaded)
     {
-        foreach (var part in design.Parts)
+        // A PWR_FLAG's own pin is a power output; it flags a rail, it does not drive one.
+        foreach (var part in design.Parts.Where(p => !IsPowerFlagPart(p)))
         {
             if (!loaded.TryGetValue(part.SymbolLibId, out var symbol))
                 continue;
