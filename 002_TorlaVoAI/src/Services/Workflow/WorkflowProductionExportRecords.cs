@@ -36,7 +36,7 @@ public sealed record WorkflowProductionExportResult(
     string? GateFingerprint,
     ArtifactHash ExportSettingsHash,
     ArtifactHash ManifestHash,
-    ArtifactHash CensusHash,
+    ArtifactHash CensusContentHash,
     ArtifactHash FileSetHash,
     DateTimeOffset GenerationInstantUtc,
     GerberProjectIdentity GerberIdentity,
