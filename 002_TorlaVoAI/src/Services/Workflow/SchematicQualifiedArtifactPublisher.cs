@@ -133,7 +133,6 @@ internal static class SchematicQualifiedArtifactPublisher
             layout,
             currentRootHistory);
 
-        // The proposed revision id and the approval evidence are left null at preparation time.
         var request = new DesignTransactionRequest(
             authorization.ChangeSet,
             currentRootProvider,
@@ -141,9 +140,7 @@ internal static class SchematicQualifiedArtifactPublisher
             plan.PreconditionEvaluator,
             new[] { plan.Participant },
             new[] { plan.Verifier },
-            ProposedRevisionId: null,
-            ApprovalEvidence: null,
-            CurrentRootHistory: currentRootHistory);
+            currentRootHistory: currentRootHistory);
 
         // Preview and verification run in this order on the prepared transaction. No commit
         // happens here; the caller owns the returned transaction and decides whether to commit it.
