@@ -37,6 +37,9 @@ public sealed class AiProviderSettings
 
     public bool EnableBlockGrounding { get; set; }
 
+    /// <summary>Whether schematic generation runs the layout-intent author and guard (off: the plain compile).</summary>
+    public bool EnableLayoutIntent { get; set; }
+
     public bool EnableBoardLayoutIntent { get; set; }
 
     public bool EnableDeterministicBoardFloorplan { get; set; }
@@ -44,6 +47,9 @@ public sealed class AiProviderSettings
     public bool EnableBoardRenderReview { get; set; }
 
     public bool RequireKicadOracle { get; set; }
+
+    /// <summary>The token budget of one quality-iteration run; 0 sets none.</summary>
+    public long IterationBudgetTokens { get; set; }
 
     /// <summary>The key to send, read at call time; empty when the account is not connected.</summary>
     public string ResolveApiKey() => ApiKey ?? string.Empty;

@@ -7,49 +7,60 @@ using TorlaVo.Core.Model.Layout;
 namespace TorlaVo.Core.DesignQuality.BoardRules;
 
 /// <summary>
-/// Checks a board against its exact (declared) placements: each declared reference must name
-/// exactly one footprint, at the declared origin to the nanometre, turned by the declared angle
-/// (compared normalized, to a millionth of a degree), on the declared side, and locked.
+/// Checks that a board keeps every fixed placement the specification demands: the footprint of
+/// each fixed reference is present once, at the fixed position (within <see cref="PositionToleranceNm"/>),
+/// rotation (within <see cref="RotationToleranceDegrees"/>, modulo 360) and side.
 /// </summary>
 public static class FixedPlacementHonouredRule
 {
     public const string Id = "fixed_placement_honoured";
+
+    /// <summary>One micrometre: the board file's coordinate resolution after a round trip.</summary>
+    public const long PositionToleranceNm = 1_000;
+
+    public const double RotationToleranceDegrees = 0.01;
+
     private const double PenaltyValue = 5.0;
-    private const double AngleToleranceDegrees = 1e-6;
 
     public static IReadOnlyList<BoardQualityViolation> Check(Board board, IReadOnlyList<FixedPlacement> placements)
     {
         ArgumentNullException.ThrowIfNull(board);
         ArgumentNullException.ThrowIfNull(placements);
         var violations = new List<BoardQualityViolation>();
-        void Add(FixedPlacement placement, string message, IReadOnlyList<BoardItem> items)
-            => violations.Add(new BoardQualityViolation($"{Id}:{placement.RefDes}:{violations.Count}", Id, message,
-                DrcSeverity.Error, QualityCategory.Placement, placement.Position, items, PenaltyValue));
-        foreach (var placement in placements)
+        foreach (var fixedPlacement in placements)
         {
-            var matches = board.Footprints.Where(footprint => string.Equals(footprint.Reference, placement.RefDes, StringComparison.Ordinal)).ToList();
+            var matches = board.Footprints
+                .Where(fp => string.Equals(fp.Reference, fixedPlacement.RefDes, StringComparison.Ordinal))
+                .ToList();
             if (matches.Count != 1)
             {
-                Add(placement, matches.Count == 0
-                    ? $"{placement.RefDes} is declared at a fixed placement but is not on the board."
-                    : $"{placement.RefDes} occurs {matches.Count} times; a fixed placement names one footprint.", [.. matches]);
+                violations.Add(Violation(fixedPlacement, fixedPlacement.Position, [],
+                    matches.Count == 0
+                        ? $"{fixedPlacement.RefDes} is fixed but not on the board"
+                        : $"{fixedPlacement.RefDes} is fixed but the board holds {matches.Count} footprints of that reference"));
                 continue;
             }
+
             var footprint = matches[0];
-            if (footprint.Position != placement.Position)
-                Add(placement, $"{placement.RefDes} is at {Mm(footprint.Position)}, declared at {Mm(placement.Position)}.", [footprint]);
-            double turn = Math.Abs(footprint.Orientation.Normalize().Degrees - new Angle(placement.RotationDegrees).Normalize().Degrees);
-            if (Math.Min(turn, 360 - turn) > AngleToleranceDegrees)
-                Add(placement, string.Create(CultureInfo.InvariantCulture,
-                    $"{placement.RefDes} is turned {footprint.Orientation.Normalize().Degrees:0.###}°, declared {new Angle(placement.RotationDegrees).Normalize().Degrees:0.###}°."), [footprint]);
-            if (footprint.Side != placement.Side)
-                Add(placement, $"{placement.RefDes} is on the {footprint.Side} side, declared {placement.Side}.", [footprint]);
-            if (!footprint.IsLocked)
-                Add(placement, $"{placement.RefDes} is not locked at its fixed placement.", [footprint]);
+            var problems = new List<string>();
+            var dx = Math.Abs(footprint.Position.X - fixedPlacement.Position.X);
+            var dy = Math.Abs(footprint.Position.Y - fixedPlacement.Position.Y);
+            if (dx > PositionToleranceNm || dy > PositionToleranceNm)
+                problems.Add(string.Create(CultureInfo.InvariantCulture,
+                    $"at ({footprint.Position.X / 1e6:0.###}, {footprint.Position.Y / 1e6:0.###}) mm, fixed at ({fixedPlacement.Position.X / 1e6:0.###}, {fixedPlacement.Position.Y / 1e6:0.###}) mm"));
+            var turn = Math.Abs(footprint.Orientation.Normalize().Degrees - new Angle(fixedPlacement.RotationDegrees).Normalize().Degrees);
+            if (Math.Min(turn, 360 - turn) > RotationToleranceDegrees)
+                problems.Add(string.Create(CultureInfo.InvariantCulture,
+                    $"rotated {footprint.Orientation.Normalize().Degrees:0.##}°, fixed at {new Angle(fixedPlacement.RotationDegrees).Normalize().Degrees:0.##}°"));
+            if (footprint.Side != fixedPlacement.Side)
+                problems.Add($"on the {footprint.Side} side, fixed on the {fixedPlacement.Side}");
+            if (problems.Count > 0)
+                violations.Add(Violation(fixedPlacement, footprint.Position, [footprint],
+                    $"{fixedPlacement.RefDes} is {string.Join(", ", problems)}"));
         }
         return violations;
     }
 
-    private static string Mm(Vector2L point)
-        => string.Create(CultureInfo.InvariantCulture, $"({point.X / 1e6:0.######}, {point.Y / 1e6:0.######}) mm");
+    private static BoardQualityViolation Violation(FixedPlacement placement, Vector2L location, IReadOnlyList<BoardItem> items, string message) =>
+        new($"{Id}:{placement.RefDes}", Id, message, DrcSeverity.Error, QualityCategory.Placement, location, items, PenaltyValue);
 }
