@@ -61,22 +61,11 @@ internal static partial class SchematicCompiler
                 continue;
             }
             schematic.LibSymbols.TryAdd(part.SymbolLibId, definition);
-            var symbol = NewSymbol(definition, part.SymbolLibId, placed.Position, placed.Orientation, placed.Mirror,
-                part.RefDes, rootOccurrencePath, projectName, uuids, "render.symbol");
-            // Plan-placed texts: reference and value at the planned offsets; the others hidden on the origin.
-            AddField(symbol, SchSymbol.ReferenceField, part.RefDes, placed.Position + placed.Text.ReferenceOffset, hidden: false);
-            AddField(symbol, SchSymbol.ValueField, part.Value, placed.Position + placed.Text.ValueOffset, placed.HideValue);
-            AddField(symbol, SchSymbol.FootprintField, part.FootprintLibId, placed.Position, hidden: true);
-            foreach (var property in definition.Properties.Where(p => !IsPlannedField(p.Name)))
-            {
-                var value = part.HiddenFields.TryGetValue(property.Name, out var own) ? own : property.Value;
-                AddField(symbol, property.Name, value, placed.Position, hidden: true);
-            }
-            foreach (var (name, value) in part.HiddenFields.Where(f => !symbol.Fields.Any(s => s.Name == f.Key)))
-                AddField(symbol, name, value, placed.Position, hidden: true);
-            if (part.Description is { Length: > 0 } description && !symbol.Fields.Any(f => f.Name == "Description"))
-                AddField(symbol, "Description", description, placed.Position, hidden: true);
-            schematic.Symbols.Add(symbol);
+            var symbol = Hierarchy.PartRealizer.Realize(schematic, part, definition, placed.Position, placed.Orientation,
+                placed.Mirror, rootOccurrencePath, projectName, uuids);
+            // The reference and value go where the plan put their texts.
+            MoveField(symbol, SchSymbol.ReferenceField, placed.Position + placed.Text.ReferenceOffset, hidden: false);
+            MoveField(symbol, SchSymbol.ValueField, placed.Position + placed.Text.ValueOffset, placed.HideValue);
             placedBoxes.Add((part.RefDes, SchematicGeometry.Build(schematic).SymbolGraphicalBodyBox(symbol)));
             symbolsPlaced++;
         }
@@ -130,7 +119,6 @@ internal static partial class SchematicCompiler
             });
             nets.Add(boundary.Net);
         }
-        int powerNumber = NextPowerNumber(schematic);
         foreach (var power in plan.PowerSymbols)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -147,9 +135,9 @@ internal static partial class SchematicCompiler
                 continue;
             }
             schematic.LibSymbols.TryAdd(libId, definition);
-            var reference = "#PWR" + (powerNumber++).ToString("D2", CultureInfo.InvariantCulture);
-            schematic.Symbols.Add(NewLibraryPlacedSymbol(definition, libId, power.At, power.Orientation,
-                reference, power.Net, rootOccurrencePath, projectName, uuids, "render.power-symbol"));
+            var reference = "#PWR" + NextPowerFlagNumber(schematic).ToString("000", CultureInfo.InvariantCulture);
+            PlaceLibraryDrawn(schematic, definition, libId, power.At, power.Orientation, reference, power.Net,
+                rootOccurrencePath, projectName, uuids);
             nets.Add(power.Net);
         }
         return (symbolsPlaced, nets.Count);
@@ -232,9 +220,8 @@ internal static partial class SchematicCompiler
         if (!schematic.LibSymbols.TryGetValue(flagLibId, out var definition))
             throw new SchematicCompilerContractException(
                 $"PWR_FLAG {flag.RefDes}: symbol '{flagLibId}' is not embedded in the sheet.");
-        var symbol = NewLibraryPlacedSymbol(definition, flagLibId, flagOrigin, orientation, flag.RefDes,
-            flag.Value, rootOccurrencePath, projectName, uuids, "render.power-flag");
-        schematic.Symbols.Add(symbol);
+        var symbol = PlaceLibraryDrawn(schematic, definition, flagLibId, flagOrigin, orientation, flag.RefDes,
+            flag.Value, rootOccurrencePath, projectName, uuids);
         var pin = SchematicGeometry.Build(schematic).Pins(symbol).Select(p => p.World).DefaultIfEmpty(flagOrigin).First();
         if (pin == railPoint)
             return;
@@ -383,78 +370,38 @@ internal static partial class SchematicCompiler
            || part.SymbolLibId.Equals(PowerFlagLibId, StringComparison.Ordinal)
            || (part.RefDes.StartsWith('#') && part.Value == "PWR_FLAG");
 
-    static bool IsPlannedField(string name)
-        => name is SchSymbol.ReferenceField or SchSymbol.ValueField or SchSymbol.FootprintField;
-
-    /// <summary>A symbol with its pins (one per pin number of the first unit) and its instance on the sheet.</summary>
-    static SchSymbol NewSymbol(
-        LibSymbol definition, string libId, Vector2L position, double orientation, MirrorDirection mirror,
-        string reference, string rootOccurrencePath, string projectName, SchematicUuidSession uuids, string leaf)
+    static void MoveField(SchSymbol symbol, string name, Vector2L at, bool hidden)
     {
-        var symbol = new SchSymbol
-        {
-            Id = uuids.Next(leaf),
-            HasExplicitUuid = true,
-            LibId = libId,
-            Position = position,
-            Orientation = orientation,
-            Mirror = mirror,
-            Unit = 1,
-            BodyStyle = 1,
-            InBom = definition.InBom && !reference.StartsWith('#'),
-            OnBoard = definition.OnBoard && !reference.StartsWith('#'),
-        };
-        foreach (var pin in EnumeratePins(definition).Where(p => p.Number.Length > 0))
-            symbol.Pins.Add(new SchPin { Id = uuids.Next(leaf + ".pin"), HasExplicitUuid = true, Number = pin.Number });
-        symbol.Instances.Add(new SchSymbolInstance
-        {
-            ProjectName = projectName,
-            Path = rootOccurrencePath,
-            Reference = reference,
-            Unit = 1,
-        });
-        return symbol;
+        if (symbol.Fields.Find(f => f.Name == name) is not { } field)
+            return;
+        field.Position = at;
+        field.IsHidden = hidden;
     }
 
     /// <summary>
-    /// A power or flag symbol whose fields sit where its library definition draws them (the
-    /// reference hidden, as KiCad keeps '#' references).
+    /// A power or flag symbol realized like any part, its fields then moved where its library
+    /// definition draws them (the '#' reference hidden), and kept out of the BOM and board.
     /// </summary>
-    static SchSymbol NewLibraryPlacedSymbol(
-        LibSymbol definition, string libId, Vector2L position, double orientation, string reference, string value,
-        string rootOccurrencePath, string projectName, SchematicUuidSession uuids, string leaf)
+    static SchSymbol PlaceLibraryDrawn(
+        Schematic schematic, LibSymbol definition, string libId, Vector2L position, double orientation,
+        string reference, string value, string rootOccurrencePath, string projectName, SchematicUuidSession uuids)
     {
-        var symbol = NewSymbol(definition, libId, position, orientation, MirrorDirection.None, reference,
-            rootOccurrencePath, projectName, uuids, leaf);
+        var part = new DesignPart
+        {
+            RefDes = reference, Value = value, SymbolLibId = libId, FootprintLibId = string.Empty, BlockInstance = string.Empty,
+        };
+        var symbol = Hierarchy.PartRealizer.Realize(schematic, part, definition, position, orientation,
+            MirrorDirection.None, rootOccurrencePath, projectName, uuids);
+        symbol.InBom = false;
+        symbol.OnBoard = false;
         foreach (var property in definition.Properties)
         {
-            var at = SchematicGeometry.ToWorld(property.Position, position, orientation, MirrorDirection.None);
-            var text = property.Name switch
-            {
-                SchSymbol.ReferenceField => reference,
-                SchSymbol.ValueField => value,
-                _ => property.Value,
-            };
-            AddField(symbol, property.Name, text, at, property.Name == SchSymbol.ReferenceField || property.IsHidden);
+            MoveField(symbol, property.Name,
+                SchematicGeometry.ToWorld(property.Position, position, orientation, MirrorDirection.None),
+                property.Name == SchSymbol.ReferenceField || property.IsHidden);
         }
-        if (!symbol.Fields.Any(f => f.Name == SchSymbol.ReferenceField))
-            AddField(symbol, SchSymbol.ReferenceField, reference, position, hidden: true);
-        if (!symbol.Fields.Any(f => f.Name == SchSymbol.ValueField))
-            AddField(symbol, SchSymbol.ValueField, value, position, hidden: false);
+        MoveField(symbol, SchSymbol.ReferenceField, symbol.Fields.First(f => f.Name == SchSymbol.ReferenceField).Position, hidden: true);
         return symbol;
-    }
-
-    /// <summary>One past the highest '#PWR' number already on the sheet.</summary>
-    static int NextPowerNumber(Schematic schematic)
-    {
-        int highest = 0;
-        foreach (var reference in schematic.Symbols.Select(s => s.Reference))
-        {
-            if (reference.StartsWith("#PWR", StringComparison.Ordinal)
-                && int.TryParse(reference.AsSpan(4), NumberStyles.None, CultureInfo.InvariantCulture, out var n))
-                highest = Math.Max(highest, n);
-        }
-        return highest + 1;
     }
 
     /// <summary>Where the sheet attaches a rail: the top-left power symbol pin of the net, else its top-left label.</summary>
