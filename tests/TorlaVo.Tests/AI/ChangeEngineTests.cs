@@ -1,6 +1,9 @@
 using System.Collections.Immutable;
+using TorlaVo.AI.Ir;
 using TorlaVo.AI.Ir.Change;
 using TorlaVo.Core.Geometry;
+using TorlaVo.Core.IO;
+using TorlaVo.Core.Library;
 using TorlaVo.Core.Model.Schematic;
 using Xunit;
 
@@ -52,5 +55,67 @@ public class ChangeEngineTests
             .ApplyAsync(fresh, ChangeBatch.Empty, ChangeScope.Local(path) with { Movable = [wire.Id] }, CancellationToken.None);
         Assert.Equal(UnableReason.OutOfScope, outside.Reason);
         Assert.Equal(new Vector2L(508_000, 1_016_000), other.Start);
+    }
+
+    private static DesignPart Part(string refDes, string symbol, params (string Pin, string Net)[] pins)
+    {
+        var part = new DesignPart { RefDes = refDes, Value = "10k", SymbolLibId = symbol, FootprintLibId = "", BlockInstance = "B1" };
+        foreach (var (pin, net) in pins)
+            part.PinNets[pin] = net;
+        return part;
+    }
+
+    [Fact]
+    public async Task A_new_part_is_added_to_the_schematic_file_and_a_rewiring_design_is_not_an_addition()
+    {
+        const string symbols = "/usr/share/kicad/symbols";
+        Assert.True(Directory.Exists(symbols), "kicad-symbols is installed by .ci/run");
+        var project = Path.Combine(Path.GetTempPath(), "torlavo-edit-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        try
+        {
+            File.WriteAllText(Path.Combine(project, "sym-lib-table"),
+                "(sym_lib_table (lib (name \"Device\")(type \"KiCad\")(uri \"" + symbols + "/Device.kicad_sym\")(options \"\")(descr \"\")))");
+            var library = new LibraryService();
+            library.Configure(project, project);
+            await library.ScanLibrariesAsync();
+            async Task<IReadOnlyDictionary<string, LibSymbol>> Load(IReadOnlyList<DesignPart> parts)
+            {
+                var loaded = new Dictionary<string, LibSymbol>(StringComparer.Ordinal);
+                foreach (var id in parts.Select(p => p.SymbolLibId).Distinct())
+                    if (await library.GetSymbolAsync(id.Split(':')[0], id.Split(':')[1]) is { } symbol)
+                        loaded[id] = symbol;
+                return loaded;
+            }
+
+            var path = Path.Combine(project, "board.kicad_sch");
+            var sheet = new Schematic { Uuid = Guid.NewGuid(), FormatVersion = 20241209, Generator = "eeschema", Paper = "A4" };
+            sheet.MarkUuidForSerialization();
+            KicadSchSerializer.SerializeToFile(sheet, path);
+            var before = new BoardDesign();
+            var after = new BoardDesign();
+            after.Parts.Add(Part("R1", "Device:R", ("1", "SIG"), ("2", "GND")));
+
+            var edit = await SchematicDesignEdit.ApplyAsync(path, before, after, Load, CancellationToken.None);
+
+            Assert.True(edit.Status == SchematicDesignEditStatus.Applied, $"{edit.Status} {edit.Reason}: {string.Join("; ", edit.Evidence)}");
+            Assert.Equal(["R1"], edit.Paths);
+            var written = KicadSchParser.ParseFile(path);
+            var r1 = Assert.Single(written.Symbols, s => s.Reference == "R1");
+            Assert.Equal("Device:R", r1.LibId);
+            Assert.Contains(written.AllItems(), item => item is SchLabel { Name: "SIG" } or SchGlobalLabel { Name: "SIG" } or SchHierarchicalLabel { Name: "SIG" });
+
+            // Moving R1's pin to another net rewires a drawn part: that is no addition, and the file stays as it is.
+            var text = File.ReadAllText(path);
+            var rewired = new BoardDesign();
+            rewired.Parts.Add(Part("R1", "Device:R", ("1", "OTHER"), ("2", "GND")));
+            var refused = await SchematicDesignEdit.ApplyAsync(path, after, rewired, Load, CancellationToken.None);
+            Assert.Equal(SchematicDesignEditStatus.NotAnAddition, refused.Status);
+            Assert.Equal(text, File.ReadAllText(path));
+        }
+        finally
+        {
+            Directory.Delete(project, recursive: true);
+        }
     }
 }
