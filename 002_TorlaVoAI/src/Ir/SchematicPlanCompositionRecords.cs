@@ -30,6 +30,7 @@ internal sealed class SchematicPlanCompositionAttempt(
     internal SchematicPlanCompositionAttemptDisposition Disposition { get; } = disposition;
     internal int? DuplicateOfAttemptIndex { get; } = duplicateOfAttemptIndex;
     internal SchematicPlanCandidateEvaluation? Evaluation { get; } = evaluation;
+    internal SchematicPostprocessContextSnapshot PostprocessContext => AttemptRequest.PostprocessContext;
 
     /// <summary>True while the built plan still has the signature recorded when it was built.</summary>
     internal bool IsPlanSignatureCurrent => BuildResult.Plan is null

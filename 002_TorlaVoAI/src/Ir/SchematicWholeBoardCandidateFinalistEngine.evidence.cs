@@ -30,6 +30,8 @@ internal enum SchematicRetainedBuildBindingFailure
     InputChanged,
     ContextMismatch,
     AssetMismatch,
+    AuthorityMissing,
+    AuthorityIdentityMismatch,
 }
 
 /// <summary>Outcome of a single retained-candidate build/read-back; independent of identity binding.</summary>
@@ -53,6 +55,7 @@ internal enum SchematicRetainedBuildIdentityBindingState
 {
     /// <summary>All three slots hold the reserved placeholder; nothing concrete is bound.</summary>
     UnboundPlaceholder,
+    Unbound,
 
     /// <summary>Every slot holds a concrete identity.</summary>
     Bound,

@@ -91,6 +91,8 @@ public enum SchematicCompilerAssetResolution
     Resolved,
     Missing,
     Malformed,
+    RejectedCycle,
+    BoundaryStopped,
 }
 
 internal enum SchematicConnectorFeedPresentation

@@ -203,6 +203,8 @@ public sealed class SchematicPlanCandidateEvaluation
     public IReadOnlyList<string> Blockers { get; }
     public SchematicPlanEvaluationPolicySnapshot Policy { get; }
     public bool IsHardRejected => Blockers.Count > 0;
+    /// <summary>A plan-integrity-clean candidate may be retained.</summary>
+    internal bool CanRetain => !IsHardRejected;
     internal SchematicPlanEvaluationPolicySnapshot EvaluationPolicy => Policy;
     internal IReadOnlyList<string> LayoutIntegrityFindings => Blockers;
 }
