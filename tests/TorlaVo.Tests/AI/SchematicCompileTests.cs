@@ -1,5 +1,5 @@
 using TorlaVo.AI.Ir;
-using TorlaVo.AI.Ir.Layout;
+using TorlaVo.AI.Services.Workflow;
 using TorlaVo.AI.Ir.Quality;
 using TorlaVo.Core.Erc;
 using TorlaVo.Core.IO;
@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TorlaVo.Tests.AI;
 
-public class SchematicRenderTests
+public class SchematicCompileTests
 {
     private static DesignPart Part(string refDes, string value, string symbol, params (string Pin, string Net)[] pins)
     {
@@ -23,7 +23,7 @@ public class SchematicRenderTests
     }
 
     [Fact]
-    public async Task A_planned_divider_renders_into_a_framed_sheet_whose_wires_join_the_designed_pins()
+    public async Task A_divider_compiles_into_a_framed_sheet_whose_wires_join_the_designed_pins()
     {
         var project = Path.Combine(Path.GetTempPath(), "torlavo-render-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(project);
@@ -44,35 +44,17 @@ public class SchematicRenderTests
             design.Nets.UnionWith(["+5V", "VOUT", "GND"]);
             design.PowerNets.AddRange(["+5V", "GND"]);
             design.RequiredSymbolLibIds.AddRange(["power:+5V", "power:GND"]);
-            var sheet = new Schematic { Title = "Divider" };
-            var warnings = new List<string>();
-            var loaded = await SchematicCompiler.LoadSymbolsAsync(design, library, sheet, warnings);
-            var uuids = new SchematicUuidSession(Guid.Parse("0f8e2b36-62a4-4f55-8a5c-5a31a1f0c0de"), "test");
-            var plan = new ConnectorAnchoredLayoutPlanner(new LibSymbolPinGeometry(loaded, uuids)).Plan(design);
-            var boxes = new List<(string, TorlaVo.Core.Geometry.Box2L)>();
-            var path = "/" + sheet.Uuid.ToString("D");
+            var result = await SchematicGenerator.CompileSchematicIntoProjectAsync(project, "divider", design, library);
 
-            var (symbols, nets) = SchematicCompiler.RenderPlan(sheet, plan, loaded, path, "divider", warnings, boxes, uuids,
-                CancellationToken.None);
-            SchematicCompiler.PlacePowerFlags(sheet, design, loaded, SchematicCompiler.ComputePowerOutputNets(design, loaded),
-                path, "divider", warnings, uuids, CancellationToken.None);
-            SchematicCompiler.NormalizeIntoFrame(sheet, warnings, false, SchematicCompilerBuildRuntime.DefaultPageSelection(),
-                null, CancellationToken.None);
-            SchematicCompiler.VerifyLayout(boxes, sheet, warnings);
-            SchematicCompiler.VerifyWireEndpointsAnchored(sheet);
-
-            Assert.Equal(2, symbols);
-            Assert.True(nets >= 1);
-            Assert.DoesNotContain(warnings, w => w.StartsWith("LAYOUT:", StringComparison.Ordinal));
-            var file = Path.Combine(project, "divider.kicad_sch");
-            KicadSchSerializer.SerializeToFile(sheet, file);
-            var read = KicadSchParser.ParseFile(file);
-            Assert.Equal("A4", read.Paper);
+            Assert.Equal(Path.Combine(project, "divider.kicad_sch"), result.SchematicPath);
+            Assert.Equal(2, result.SymbolsPlaced);
+            Assert.DoesNotContain(result.Warnings, w => w.StartsWith("LAYOUT:", StringComparison.Ordinal));
+            var read = KicadSchParser.ParseFile(result.SchematicPath);
+            Assert.Equal(result.ReparsedSymbolCount, read.Symbols.Count);
             Assert.Equal(["#FLG1", "R1", "R2"], read.Symbols.Select(s => s.Reference).Where(r => !r.StartsWith("#PWR"))
                 .Order(StringComparer.Ordinal));
             var geometry = SchematicGeometry.Build(read);
-            var frame = geometry.SheetFrame;
-            Assert.All(read.Symbols, s => Assert.True(frame.Contains(geometry.SymbolGraphicalBodyBox(s)), s.Reference));
+            Assert.All(read.Symbols, s => Assert.True(geometry.SheetFrame.Contains(geometry.SymbolGraphicalBodyBox(s)), s.Reference));
             // Every resistor pin sits on the net the design gave it, joined by the written wires.
             var report = SemanticConnectivityChecker.Check(SemanticConnectivityExpectation.FromDesign(design),
                 SchematicNetGraph.Build(read));
@@ -80,6 +62,12 @@ public class SchematicRenderTests
             // A dangling wire end is refused.
             read.Wires.Add(new SchWire { Start = new(0, 0), End = new(25_400, 0) });
             Assert.Throws<SchematicCompilerContractException>(() => SchematicCompiler.VerifyWireEndpointsAnchored(read));
+
+            // A part whose symbol no library holds: the load warns and the layout refuses it by name.
+            design.Parts.Add(Part("R3", "1k", "Device:NoSuchResistor", ("1", "VOUT"), ("2", "GND")));
+            var refused = await Assert.ThrowsAsync<SchematicCompilerContractException>(() =>
+                SchematicGenerator.CompileSchematicIntoProjectAsync(project, "divider", design, library));
+            Assert.Contains("Device:NoSuchResistor", refused.Message, StringComparison.Ordinal);
         }
         finally
         {
