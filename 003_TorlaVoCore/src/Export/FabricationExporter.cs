@@ -32,11 +32,12 @@ public static class FabricationExporter
         ArgumentNullException.ThrowIfNull(settings);
         var qualification = PhysicalStackupQualifier.Evaluate(board);
         if (!qualification.IsQualified)
-            throw new InvalidOperationException("The board's physical stackup is not qualified: "
-                + string.Join("; ", qualification.Issues.Select(issue => $"{issue.Code}: {issue.Message}")));
+            throw new FabricationExportPreflightException("The board's physical stackup is not qualified",
+                qualification.Issues.Select(issue => new FabricationExportPreflightIssue(issue.Code.ToString(), issue.Message)).ToArray());
         var stackup = qualification.QualifiedStackup!;
         if (settings.CopperLayers.Count > 0 && !settings.CopperLayers.SequenceEqual(stackup.CopperLayers))
-            throw new InvalidOperationException("The copper layers to export differ from the qualified physical stack.");
+            throw new FabricationExportPreflightException("The copper layers to export differ from the qualified physical stack",
+                [new("CopperLayers", "Asked for " + string.Join(", ", settings.CopperLayers) + "; the qualified stack has " + string.Join(", ", stackup.CopperLayers) + ".")]);
         return ExportAll(board, directory, prefix, settings, stackup);
     }
 
@@ -82,7 +83,8 @@ public static class FabricationExporter
 
         var drill = DrillProgramBuilder.EvaluateStrict(board, stackup, settings.UseDrillPlaceFileOrigin);
         if (!drill.IsQualified)
-            throw new InvalidOperationException("The drill program is not qualified: " + string.Join("; ", drill.Issues.Select(issue => issue.Message)));
+            throw new FabricationExportPreflightException("The drill program is not qualified",
+                drill.Issues.Select(issue => new FabricationExportPreflightIssue(issue.Code.ToString(), issue.Message)).ToArray());
         foreach (var file in drill.Program!.Files)
             Write(file.Suffix + ".drl", ExcellonExporter.GenerateFile(drill.Program, file.Suffix));
         if (settings.ExportDrillMapDrawing)
@@ -91,7 +93,8 @@ public static class FabricationExporter
         {
             var documentation = FabricationDocumentationObservation.Capture(board, null);
             if (!documentation.IsQualified)
-                throw new InvalidOperationException("The fabrication documentation is not qualified: " + string.Join("; ", documentation.Issues.Select(issue => $"{issue.Code}: {issue.Message}")));
+                throw new FabricationExportPreflightException("The fabrication documentation is not qualified",
+                    documentation.Issues.Select(issue => new FabricationExportPreflightIssue(issue.Code.ToString(), issue.Message)).ToArray());
             Write("fabrication.svg", FabricationDocumentationExporter.Export(documentation.Observation!));
         }
 

@@ -156,7 +156,7 @@ public sealed class ProductionExportTests
         {
             var board = KicadPcbParser.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "Divider", "Divider.kicad_pcb")));
 
-            var refusal = Assert.Throws<InvalidOperationException>(() =>
+            var refusal = Assert.Throws<FabricationExportPreflightException>(() =>
                 DetachedFabricationFileCensusPublisher.Publish(board, parent, "fab", "divider", Settings()));
 
             Assert.Contains("StackupMissing", refusal.Message);
