@@ -44,34 +44,37 @@ public static class LayoutIntentAuthorFactory
                 return new LayoutIntentAuthorResult(null, [$"author call failed: {ex.Message}"]);
             }
 
-            var plan = TryRead(reply, out var problem);
+            var plan = IntentPlanReply.TryRead<LayoutIntentPlan>(reply, out var problem);
             return new LayoutIntentAuthorResult(plan, [plan is null
                 ? $"reply was not a LayoutIntentPlan: {problem}"
                 : $"plan with {plan.Sheets.Count} sheet(s) and {plan.Regions.Count} region(s)"]);
         }
+    }
+}
 
-        /// <summary>The JSON object in the reply (a stray fence or line of prose around it is ignored).</summary>
-        private static LayoutIntentPlan? TryRead(string reply, out string problem)
+/// <summary>Reads the plan a model replied with: the JSON object in the reply (a stray fence or line of prose around it is ignored).</summary>
+internal static class IntentPlanReply
+{
+    public static T? TryRead<T>(string reply, out string problem) where T : class
+    {
+        var start = reply.IndexOf('{');
+        var end = reply.LastIndexOf('}');
+        if (start < 0 || end < start)
         {
-            var start = reply.IndexOf('{');
-            var end = reply.LastIndexOf('}');
-            if (start < 0 || end < start)
-            {
-                problem = "no JSON object";
-                return null;
-            }
+            problem = "no JSON object";
+            return null;
+        }
 
-            try
-            {
-                var plan = JsonSerializer.Deserialize<LayoutIntentPlan>(reply.AsSpan(start, end - start + 1));
-                problem = plan is null ? "null" : string.Empty;
-                return plan;
-            }
-            catch (JsonException ex)
-            {
-                problem = ex.Message;
-                return null;
-            }
+        try
+        {
+            var plan = JsonSerializer.Deserialize<T>(reply.AsSpan(start, end - start + 1));
+            problem = plan is null ? "null" : string.Empty;
+            return plan;
+        }
+        catch (JsonException ex)
+        {
+            problem = ex.Message;
+            return null;
         }
     }
 }
