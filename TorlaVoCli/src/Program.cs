@@ -1,3 +1,4 @@
+using TorlaVo.AI.Specialists;
 using TorlaVo.AI.Specification;
 
 namespace TorlaVo.Cli;
@@ -14,6 +15,12 @@ public static class Program
     {
         if (SpecificationSourceRenderWorker.TryRun(args) is { } workerExit)
             return workerExit;
+
+        // Each runner takes the arguments after its command and writes to the console itself.
+        if (args is ["sch", "specialist", .. var specialistArgs])
+            return await SpecialistCliRunner.RunAsync(specialistArgs, Console.Out, Console.Error);
+        if (args is ["sch", "specialist-eval", .. var evalArgs])
+            return await SpecialistEvalCliRunner.RunAsync(evalArgs, Console.Out, Console.Error);
 
         await Console.Error.WriteLineAsync(Usage);
         return 1;
