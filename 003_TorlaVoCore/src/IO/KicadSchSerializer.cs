@@ -145,7 +145,7 @@ public static class KicadSchSerializer
         "title_block" => sch.Title is null && sch.Date is null && sch.Revision is null && sch.Company is null ? ""
             : "(title_block" + Opt("title", sch.Title) + Opt("date", sch.Date) + Opt("rev", sch.Revision) + Opt("company", sch.Company) + ")",
         "lib_symbols" => "(lib_symbols" + string.Concat(sch.LibSymbols.Values.Select(d => "\n\t\t" + SerializeLibSymbolDefinition(d))) + (sch.LibSymbols.Count > 0 ? "\n\t)" : ")"),
-        "sheet_instances" => "(sheet_instances" + string.Concat((sch.SheetInstances.Count > 0 ? sch.SheetInstances : [new SchSheetInstance { Path = "/", Page = "1" }])
+        "sheet_instances" => sch.SheetInstances.Count == 0 ? "" : "(sheet_instances" + string.Concat(sch.SheetInstances
             .Select(i => $" (path {Q(i.Path)} (page {Q(i.Page)}))")) + ")",
         "symbol_instances" => sch.SymbolInstances.Count == 0 ? "" : "(symbol_instances" + string.Concat(sch.SymbolInstances
             .Select(i => $" (path {Q(i.Path)} (reference {Q(i.Reference)}) (unit {I(i.Unit)}))")) + ")",
@@ -193,7 +193,8 @@ public static class KicadSchSerializer
         if (s.BodyStyle != 1) sb.Append($" (body_style {I(s.BodyStyle)})");
         sb.Append($" (in_bom {YesNo(s.InBom)}) (on_board {YesNo(s.OnBoard)}) (dnp {YesNo(s.Dnp)}){Uuid(s)}");
         foreach (var field in s.Fields) sb.Append("\n\t\t").Append(FieldText(field));
-        foreach (var pin in s.Pins) sb.Append($"\n\t\t(pin {Q(pin.Number)}{Uuid(pin)})");
+        // A placed pin keeps its uuid (KiCad writes one on every pin); only a pin read without one stays bare.
+        foreach (var pin in s.Pins) sb.Append($"\n\t\t(pin {Q(pin.Number)}{(pin.Id != Guid.Empty ? $" (uuid {Q(pin.Id)})" : "")})");
         if (s.Instances.Count > 0)
         {
             sb.Append("\n\t\t(instances");
