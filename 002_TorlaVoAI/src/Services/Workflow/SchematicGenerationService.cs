@@ -221,7 +221,7 @@ public class SchematicGenerationService
                     workflow.Spec,
                     author,
                     budget,
-                    specAuthoritativeLibrary: specElectrical is null ? null : projectLibrary).ConfigureAwait(false);
+                    library: specElectrical is null ? null : projectLibrary).ConfigureAwait(false);
             // The compile result is taken whether or not the intent was accepted. A rejected
             // candidate still produces the intent-free schematic.
             compiled = intentOutcome.Outcome.Result;
