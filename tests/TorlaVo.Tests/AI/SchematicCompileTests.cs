@@ -51,6 +51,7 @@ public class SchematicCompileTests
             Assert.DoesNotContain(result.Warnings, w => w.StartsWith("LAYOUT:", StringComparison.Ordinal));
             var read = KicadSchParser.ParseFile(result.SchematicPath);
             Assert.Equal(result.ReparsedSymbolCount, read.Symbols.Count);
+            Assert.Equal("A4", read.Paper);
             Assert.Equal(["#FLG1", "R1", "R2"], read.Symbols.Select(s => s.Reference).Where(r => !r.StartsWith("#PWR"))
                 .Order(StringComparer.Ordinal));
             var geometry = SchematicGeometry.Build(read);
@@ -73,5 +74,26 @@ public class SchematicCompileTests
         {
             Directory.Delete(project, true);
         }
+    }
+
+    [Fact]
+    public void A_drawing_takes_the_smallest_ladder_page_it_fits_or_the_intent_paper_with_a_warning()
+    {
+        // 406.4 mm of wire does not fit A3's frame once the margins are kept: the ladder gives A2.
+        var sheet = new Schematic();
+        sheet.Wires.Add(new SchWire { Start = new(-1_016_000, 508_000), End = new(3_048_000, 508_000) });
+        var warnings = new List<string>();
+        SchematicCompiler.NormalizeIntoFrame(sheet, warnings, false, SchematicCompilerBuildRuntime.DefaultPageSelection(),
+            null, CancellationToken.None);
+        Assert.Equal("A2", sheet.Paper);
+        Assert.Empty(warnings);
+        // The drawing is moved, on the 2.54 mm grid, to the frame's top left, inside the 15 mm margin.
+        Assert.Equal(new TorlaVo.Core.Geometry.Vector2L(152_400, 152_400), sheet.Wires[0].Start);
+
+        // An intent that asks for A4 keeps A4 and says the drawing overflows it.
+        SchematicCompiler.NormalizeIntoFrame(sheet, warnings, false, SchematicCompilerBuildRuntime.DefaultPageSelection(),
+            new TorlaVo.AI.Ir.Intent.PaperHint("A4", false), CancellationToken.None);
+        Assert.Equal("A4", sheet.Paper);
+        Assert.Contains(warnings, w => w.Contains("does not fit page A4", StringComparison.Ordinal));
     }
 }
