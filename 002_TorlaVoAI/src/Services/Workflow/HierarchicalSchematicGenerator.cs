@@ -8,10 +8,10 @@ using TorlaVo.Core.Power.Decoupling;
 namespace TorlaVo.AI.Services.Workflow;
 
 /// <summary>A generated hierarchy: its root sheet (children hung under its sheet boxes) and the build's warnings.</summary>
-internal sealed record HierarchyGenerationResult(Schematic Root, IReadOnlyList<string> Warnings)
+public sealed record HierarchyGenerationResult(Schematic Root, IReadOnlyList<string> Warnings)
 {
     /// <summary>What the hierarchy text finalization did to the generated sheets.</summary>
-    public SchematicHierarchyTextFinalizationResult? TextFinalization { get; init; }
+    internal SchematicHierarchyTextFinalizationResult? TextFinalization { get; init; }
 }
 
 /// <summary>
