@@ -89,7 +89,7 @@ internal sealed class SpecificationSchematicInput
                 workflow,
                 hook,
                 token,
-                context: new SynthesisContext(hook, resolver))
+                synthesis: new SynthesisContext(hook, resolver))
             .ConfigureAwait(false);
         // The binding is checked again after assembly, because the awaited catalog load and delta
         // assembly give the workflow time to move on.
