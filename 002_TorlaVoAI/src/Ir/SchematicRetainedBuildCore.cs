@@ -413,7 +413,7 @@ internal sealed class SchematicRetainedBuildAuthorityBindings
         string slotIdentity,
         string placeholderIdentity)
         => slot.Kind == kind
-            && slot.BindingState == SchematicRetainedBuildIdentityBindingState.Unbound
+            && slot.BindingState == SchematicRetainedBuildIdentityBindingState.UnboundPlaceholder
             && slot.SlotIdentity.Equals(slotIdentity, StringComparison.Ordinal)
             && slot.BoundIdentity is null
             && slot.PlaceholderIdentity.Equals(placeholderIdentity, StringComparison.Ordinal);

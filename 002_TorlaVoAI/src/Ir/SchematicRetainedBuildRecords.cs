@@ -71,7 +71,7 @@ internal sealed record SchematicRetainedBuildIdentitySlot
 
     internal static SchematicRetainedBuildIdentitySlot CreatePlaceholder(
         SchematicRetainedBuildIdentitySlotKind kind, string slotIdentity, string placeholderIdentity)
-        => new(kind, SchematicRetainedBuildIdentityBindingState.Unbound, slotIdentity, null, placeholderIdentity);
+        => new(kind, SchematicRetainedBuildIdentityBindingState.UnboundPlaceholder, slotIdentity, null, placeholderIdentity);
 
     /// <summary>A bound slot has no placeholder; its placeholder identity is empty.</summary>
     internal static SchematicRetainedBuildIdentitySlot CreateBoundForTest(

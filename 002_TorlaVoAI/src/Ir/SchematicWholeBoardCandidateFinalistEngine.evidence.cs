@@ -55,7 +55,6 @@ internal enum SchematicRetainedBuildIdentityBindingState
 {
     /// <summary>All three slots hold the reserved placeholder; nothing concrete is bound.</summary>
     UnboundPlaceholder,
-    Unbound,
 
     /// <summary>Every slot holds a concrete identity.</summary>
     Bound,
