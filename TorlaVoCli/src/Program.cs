@@ -1,4 +1,8 @@
+using TorlaVo.AI.Benchmark;
+using TorlaVo.AI.Configuration;
+using TorlaVo.AI.Services;
 using TorlaVo.AI.Specialists;
+using TorlaVo.AI.Telemetry;
 using TorlaVo.AI.Specification;
 
 namespace TorlaVo.Cli;
@@ -21,8 +25,35 @@ public static class Program
             return await SpecialistCliRunner.RunAsync(specialistArgs, Console.Out, Console.Error);
         if (args is ["sch", "specialist-eval", .. var evalArgs])
             return await SpecialistEvalCliRunner.RunAsync(evalArgs, Console.Out, Console.Error);
+        if (args is ["sch", "loop-eval", .. var loopArgs])
+            return await LoopEvalAsync(loopArgs);
 
         await Console.Error.WriteLineAsync(Usage);
         return 1;
+    }
+
+    /// <summary>
+    /// The composition root of <c>sch loop-eval</c>: the configured provider (settings.json, or
+    /// TORLAVO_AI_KEY / TORLAVO_AI_ENDPOINT) answers every route through the gateway, all routes
+    /// spending one ledger of the sweep's budget.
+    /// </summary>
+    private static async Task<int> LoopEvalAsync(string[] args)
+    {
+        var (exitCode, options) = LoopEvalCliRunner.Parse(args, Console.Out, Console.Error);
+        if (options is null)
+            return exitCode ?? 1;
+        AiProviderSettings settings = new AiSettingsStore().Load();
+        string apiKey = settings.ResolveApiKey();
+        if (apiKey.Length == 0 || string.IsNullOrWhiteSpace(settings.Endpoint))
+        {
+            await Console.Error.WriteLineAsync("Error: sch loop-eval needs a configured AI provider (set TORLAVO_AI_KEY and TORLAVO_AI_ENDPOINT).");
+            return 1;
+        }
+        string runId = "loop-eval-" + Guid.NewGuid().ToString("N");
+        var ledger = new TokenLedger(options.Budget);
+        return await LoopEvalCliRunner.RunAsync(
+            options,
+            route => GatewayChatSender.Create(route, settings.Endpoint!, apiKey, ledger, "loop-eval", runId),
+            ledger, pricing: null, runId, Console.Out, Console.Error);
     }
 }

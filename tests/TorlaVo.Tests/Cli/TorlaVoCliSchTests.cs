@@ -69,4 +69,12 @@ public class TorlaVoCliSchTests
             Directory.Delete(project, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task Sch_loop_eval_without_a_route_is_a_usage_error_before_any_corpus_or_provider_is_touched()
+    {
+        var output = Path.Combine(Path.GetTempPath(), "torlavo-cli-loop-" + Guid.NewGuid().ToString("N"));
+        Assert.Equal(1, await TorlaVo.Cli.Program.Main(["sch", "loop-eval", "-o", output]));
+        Assert.False(Directory.Exists(output));
+    }
 }
