@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using TorlaVo.Core.DesignQuality;
+using TorlaVo.Core.Erc;
 using TorlaVo.Core.Model.Schematic;
 using TorlaVo.Core.Power.Requirements;
 
@@ -143,6 +144,10 @@ public sealed class ChainedCurrentLookup : ICurrentLookup
 /// </summary>
 public static partial class PowerTreeBuilder
 {
+    /// <summary>The power tree of a whole hierarchy, read from the nets of all its sheets.</summary>
+    public static PowerTree Build(Schematic root, ICurrentLookup lookup) =>
+        Build(SchematicNetGraph.BuildHierarchy(root).Nets.Values, lookup);
+
     public static PowerTree Build(IEnumerable<SchNet> nets, ICurrentLookup lookup)
     {
         ArgumentNullException.ThrowIfNull(nets);
