@@ -34,8 +34,9 @@ public static class Program
 
     /// <summary>
     /// The composition root of <c>sch loop-eval</c>: the configured provider (settings.json, or
-    /// TORLAVO_AI_KEY / TORLAVO_AI_ENDPOINT) answers every route through the gateway, all routes
-    /// spending one ledger of the sweep's budget.
+    /// TORLAVO_AI_KEY / TORLAVO_AI_ENDPOINT) answers through the gateway: the planner on the
+    /// settings' planner route (pcb-assist-planner when unset), the reviewer (specialist) on the
+    /// route under eval, both spending one ledger of the sweep's budget.
     /// </summary>
     private static async Task<int> LoopEvalAsync(string[] args)
     {
@@ -53,7 +54,7 @@ public static class Program
         var ledger = new TokenLedger(options.Budget);
         return await LoopEvalCliRunner.RunAsync(
             options,
-            route => GatewayChatSender.Create(route, settings.Endpoint!, apiKey, ledger, "loop-eval", runId),
+            role => GatewayChatSender.Create(role == "planner" ? settings.PlannerRoute ?? "pcb-assist-planner" : options.Route, settings.Endpoint!, apiKey, ledger, "loop-eval", runId),
             ledger, pricing: null, runId, Console.Out, Console.Error);
     }
 }

@@ -4,7 +4,8 @@
 // offered tool's name followed by a JSON object) gets that call; a required tool choice with no
 // spelled call gets the named or the first argument-free offered tool; otherwise it quotes the
 // last user message, says what came with it and names the tools offered. A circuit-research request (a
-// torlavo_circuit_exploration_* response schema) is answered by the rules in ModelsCircuit.cs. Streaming (SSE chunks and
+// torlavo_circuit_exploration_* response schema) is answered by the rules in ModelsCircuit.cs, the
+// quality-iteration loop's review and planning prompts by those in ModelsReview.cs. Streaming (SSE chunks and
 // [DONE]) and plain replies; token usage is counted from the text (a token per four characters).
 using System.Security.Cryptography;
 using System.Text;
@@ -53,7 +54,7 @@ public static partial class Models
             .Select(tool => tool?["function"]).OfType<JsonObject>()
             .Select(function => (Name: (string?)function["name"] ?? "", Parameters: function["parameters"] as JsonObject))
             .Where(tool => tool.Name.Length > 0).ToList();
-        var reply = CircuitReply(request, messages) is { } circuit ? new Reply(circuit, []) : Answer(messages, tools, request["tool_choice"]);
+        var reply = (CircuitReply(request, messages) ?? ReviewReply(messages)) is { } structured ? new Reply(structured, []) : Answer(messages, tools, request["tool_choice"]);
         var model = (string?)request["model"] ?? Route;
         var id = "chatcmpl-" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
         var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
