@@ -1,5 +1,7 @@
+using TorlaVo.AI.Ir;
 using TorlaVo.AI.Ir.Layout;
 using TorlaVo.Core.Geometry;
+using TorlaVo.Core.Library;
 using TorlaVo.Core.Model.Schematic;
 using Xunit;
 
@@ -72,5 +74,124 @@ public class SchematicLayoutTests
             new Vector2L(50_000, -80_000), new Vector2L(0, -1)));
         Assert.Null(FeedRouteExcessMeasure.MeasurePair(sheet, new Vector2L(0, 0), new Vector2L(-1, 0),
             new Vector2L(150_000, 120_000), new Vector2L(0, 1)));
+    }
+
+    private static DesignPart Part(string refDes, string value, string symbol, params (string Pin, string Net)[] pins)
+    {
+        var part = new DesignPart
+        {
+            RefDes = refDes, Value = value, SymbolLibId = symbol, FootprintLibId = "", BlockInstance = "I2C",
+        };
+        foreach (var (pin, net) in pins)
+            part.PinNets[pin] = net;
+        return part;
+    }
+
+    /// <summary>
+    /// Prepares a header with two pull-ups on separate nets against Debian's kicad-symbols and
+    /// plans it with the connector-anchored planner as <see cref="SchematicCompiler.CompileAsync"/> does.
+    /// </summary>
+    private static async Task<(SchematicLayoutPlan Plan, IPinGeometry Geometry)> PlanPullUpsAsync(string project)
+    {
+        File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
+            + string.Concat(new[] { "Device", "power", "Connector_Generic" }.Select(nick =>
+                $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
+            + ")");
+        var library = new LibraryService();
+        library.Configure(project, project);
+        await library.ScanLibrariesAsync();
+
+        var design = new BoardDesign { Title = "PullUps" };
+        design.Parts.Add(Part("J1", "I2C", "Connector_Generic:Conn_01x04", ("1", "+3V3"), ("2", "SDA"), ("3", "SCL"), ("4", "GND")));
+        design.Parts.Add(Part("R1", "4k7", "Device:R", ("1", "+3V3"), ("2", "SDA")));
+        design.Parts.Add(Part("R2", "4k7", "Device:R", ("1", "+3V3"), ("2", "SCL")));
+        design.Nets.UnionWith(["+3V3", "SDA", "SCL", "GND"]);
+        design.PowerNets.AddRange(["+3V3", "GND"]);
+        var runtime = SchematicCompilerBuildRuntime.CaptureControlled(
+            TimeProvider.System, SchematicCompiler.LoadSymbolsWithCancellationAsync);
+        var prepared = await SchematicCompiler.PrepareAsync(design, project, "pullups.kicad_sch", library, runtime);
+        var state = prepared.CreateCompatibilityBuildState();
+        return (new ConnectorAnchoredLayoutPlanner(state.Geometry, state.CapturedIntent).Plan(state.Design), state.Geometry);
+    }
+
+    private static bool OnSegment(PlannedWire w, Vector2L p) =>
+        p.X >= Math.Min(w.Start.X, w.End.X) && p.X <= Math.Max(w.Start.X, w.End.X)
+        && p.Y >= Math.Min(w.Start.Y, w.End.Y) && p.Y <= Math.Max(w.Start.Y, w.End.Y)
+        && (w.Start.X == w.End.X ? p.X == w.Start.X : p.Y == w.Start.Y);
+
+    /// <summary>
+    /// A planned block keeps its symbols and pins on the 1.27 mm grid (lanes sit on odd steps), no two
+    /// bodies overlap, and every wire run ends only on pins, labels or power symbols of one net; the
+    /// integrity check refuses the plan once a wire is laid across a foreign pin,
+    /// as the planner's own feed-stub guard does.
+    /// </summary>
+    [Fact]
+    public async Task A_planned_block_sits_on_grid_apart_with_each_wire_run_on_one_net_and_a_foreign_pin_crossing_is_refused()
+    {
+        var project = Path.Combine(Path.GetTempPath(), "torlavo-layout-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        try
+        {
+            var (plan, geom) = await PlanPullUpsAsync(project);
+
+            Assert.Equal(["J1", "R1", "R2"], plan.Symbols.Select(s => s.Part.RefDes).Order(StringComparer.Ordinal));
+            var pins = new List<(Vector2L At, string Net, string Owner)>();
+            foreach (var s in plan.Symbols)
+            {
+                Assert.True(s.Position.X % LayoutGrid.Step == 0 && s.Position.Y % LayoutGrid.Step == 0, s.Part.RefDes);
+                foreach (var (pin, net) in s.Part.PinNets)
+                {
+                    var at = geom.PinPosition(s.Part, pin, s.Position, s.Orientation, s.Mirror);
+                    Assert.True(at.X % LayoutGrid.Step == 0 && at.Y % LayoutGrid.Step == 0, $"{s.Part.RefDes}.{pin} at {at}");
+                    pins.Add((at, net, $"{s.Part.RefDes}.{pin}"));
+                }
+            }
+            var bodies = plan.Symbols.Select(s => (s.Part.RefDes,
+                Box: geom.SymbolGraphicalBodyBox(s.Part, s.Position, s.Orientation, s.Mirror))).ToList();
+            for (int i = 0; i < bodies.Count; i++)
+                for (int j = i + 1; j < bodies.Count; j++)
+                    Assert.False(bodies[i].Box.IntersectsWith(bodies[j].Box), $"{bodies[i].RefDes} overlaps {bodies[j].RefDes}");
+
+            // Wires joined end-to-end or by a T form runs; each run carries exactly one net and
+            // every wire end is a terminal of that net or meets another wire of the run.
+            var ends = pins.Select(p => (p.At, p.Net))
+                .Concat(plan.Labels.Select(l => (At: l.Position, l.Net)))
+                .Concat(plan.PowerSymbols.Select(p => (p.At, p.Net)))
+                .Concat(plan.BoundaryLabels.Select(b => (b.At, b.Net)))
+                .Concat(plan.FlagAnchors.Select(f => (At: f.RailPoint, f.Net))).ToList();
+            Assert.NotEmpty(plan.Wires);
+            var run = Enumerable.Range(0, plan.Wires.Count).ToArray();
+            int Find(int i) => run[i] == i ? i : run[i] = Find(run[i]);
+            for (int i = 0; i < plan.Wires.Count; i++)
+                for (int j = 0; j < plan.Wires.Count; j++)
+                    if (i != j && (OnSegment(plan.Wires[j], plan.Wires[i].Start) || OnSegment(plan.Wires[j], plan.Wires[i].End)))
+                        run[Find(i)] = Find(j);
+            for (int i = 0; i < plan.Wires.Count; i++)
+            {
+                var w = plan.Wires[i];
+                foreach (var end in new[] { w.Start, w.End })
+                    Assert.True(ends.Any(e => e.At == end) || Enumerable.Range(0, plan.Wires.Count)
+                        .Any(j => j != i && OnSegment(plan.Wires[j], end)), $"wire end {end} dangles");
+                var nets = Enumerable.Range(0, plan.Wires.Count).Where(j => Find(j) == Find(i))
+                    .SelectMany(j => ends.Where(e => OnSegment(plan.Wires[j], e.At)).Select(e => e.Net)).Distinct().ToList();
+                Assert.True(nets.Count == 1, $"wire {w.Start}->{w.End} run joins nets [{string.Join(", ", nets)}]");
+            }
+            // The integrity check finds no wire over a pin in the planned block (it does report the
+            // header pins' label stubs stacked over their feed wires: see the report of issue #16).
+            Assert.DoesNotContain(LayoutPlanIntegrity.Check(plan, geom), v => v.Contains("passes over pin", StringComparison.Ordinal));
+
+            // A wire laid across a pin of another net is a silent merge: both guards refuse it.
+            var (crossAt, crossNet, owner) = pins.First(p => p.Owner == "R1.1");
+            var across = new PlannedWire(crossAt - new Vector2L(2 * Grid, 0), crossAt + new Vector2L(2 * Grid, 0));
+            Assert.True(ConnectorAnchoredLayoutPlanner.StubCrossesAnyForeignPin(plan, across.Start, across.End, geom, "SDA"));
+            Assert.False(ConnectorAnchoredLayoutPlanner.StubCrossesAnyForeignPin(plan, across.Start, across.End, geom, crossNet));
+            plan.Wires.Add(across);
+            Assert.Contains(LayoutPlanIntegrity.Check(plan, geom),
+                v => v.Contains($"passes over pin {owner} ({crossNet})", StringComparison.Ordinal));
+        }
+        finally
+        {
+            Directory.Delete(project, true);
+        }
     }
 }
