@@ -77,6 +77,47 @@ public class SchematicCompileTests
     }
 
     [Fact]
+    public async Task The_demo_shield_compiles_into_a_sheet_that_reads_back_with_its_parts()
+    {
+        var design = BoardDesignAssembler.AssembleDemoShield();
+        // Debian's KiCad 6 symbols lack the relay driver's MMBT2222A; the MMBT3904 they hold has its SOT-23 pinout.
+        var parts = design.Parts.Select(p => p.SymbolLibId != "Transistor_BJT:MMBT2222A" ? p : new DesignPart
+        {
+            RefDes = p.RefDes, Value = "MMBT3904", SymbolLibId = "Transistor_BJT:MMBT3904", FootprintLibId = p.FootprintLibId,
+            BlockInstance = p.BlockInstance, PinNets = p.PinNets,
+        }).ToList();
+        design.Parts.Clear();
+        design.Parts.AddRange(parts);
+        var project = Path.Combine(Path.GetTempPath(), "torlavo-shield-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        try
+        {
+            File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
+                + string.Concat(design.Parts.Select(p => p.SymbolLibId).Concat(design.RequiredSymbolLibIds)
+                    .Select(id => id[..id.IndexOf(':')]).Distinct(StringComparer.Ordinal).Select(nick =>
+                    $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
+                + ")");
+            var library = new LibraryService();
+            library.Configure(project, project);
+            await library.ScanLibrariesAsync();
+
+            var result = await SchematicGenerator.CompileSchematicIntoProjectAsync(project, "shield", design, library);
+
+            var read = KicadSchParser.ParseFile(result.SchematicPath);
+            // Every designed part but the power flags (one the LDO's output makes needless) is drawn.
+            Assert.Equal(design.Parts.Select(p => p.RefDes).Where(r => !r.StartsWith('#')).Order(StringComparer.Ordinal),
+                read.Symbols.Select(s => s.Reference).Where(r => !r.StartsWith('#')).Order(StringComparer.Ordinal));
+            // The compile refuses any wire end left dangling; the I2C pull-ups' SDA/SCL are drawn by label.
+            Assert.Contains(read.Labels, l => l.Name == "SDA");
+            Assert.Contains(read.Labels, l => l.Name == "SCL");
+        }
+        finally
+        {
+            Directory.Delete(project, true);
+        }
+    }
+
+    [Fact]
     public void A_drawing_takes_the_smallest_ladder_page_it_fits_or_the_intent_paper_with_a_warning()
     {
         // 406.4 mm of wire does not fit A3's frame once the margins are kept: the ladder gives A2.

@@ -65,11 +65,18 @@ internal static class WiredFeedLabelConsolidator
                 .ThenBy(l => l.Position.X)
                 .ThenBy(l => l.Position.Y)
                 .First();
-            removed.AddRange(group.Where(l => !ReferenceEquals(l, keep)));
+            // A label that alone ends a wire stays: removing it would leave that wire end dangling.
+            removed.AddRange(group.Where(l => !ReferenceEquals(l, keep) && !EndsWireAlone(plan, pins.Select(p => p.At), l.Position)));
         }
         foreach (var label in removed) plan.Labels.Remove(label);
         return new Result(removed, abstentions);
     }
+
+    private static bool EndsWireAlone(SchematicLayoutPlan plan, IEnumerable<Vector2L> pins, Vector2L at) =>
+        plan.Wires.Count(w => w.Start == at || w.End == at) == 1
+        && !pins.Contains(at)
+        && !plan.Junctions.Any(j => j.Position == at)
+        && !plan.Wires.Any(w => w.Start != at && w.End != at && Inside(at, w.Start, w.End));
 
     /// <summary>Strictly inside an axis-aligned or diagonal segment (not at either end).</summary>
     private static bool Inside(Vector2L p, Vector2L a, Vector2L b) =>
