@@ -446,7 +446,7 @@ public sealed class BenchmarkRunner
         target.AdditionalRequirements = new List<Requirement>(spec.AdditionalRequirements);
     }
 
-    private static async Task<LibraryService> PrepareProjectLibrariesAsync(
+    internal static async Task<LibraryService> PrepareProjectLibrariesAsync(
         string id, string projectDir, ComponentSelectionResult selection)
     {
         // Symbol ids without a usable "lib:name" split are dropped. Duplicates collapse through

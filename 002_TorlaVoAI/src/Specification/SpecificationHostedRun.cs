@@ -106,7 +106,7 @@ public static class SpecificationHostedRun
             // The stored admission must match byte for byte; a length check first avoids reading a
             // file that cannot match.
             if (new FileInfo(admittedPath).Length != admission.Length ||
-                !admission.SequenceEqual(await File.ReadAllBytesAsync(admittedPath, token).ConfigureAwait(false)))
+                !(await File.ReadAllBytesAsync(admittedPath, token).ConfigureAwait(false)).AsSpan().SequenceEqual(admission))
             {
                 throw new InvalidOperationException(
                     "This job identity already belongs to different reviewed inputs. Its retained work was preserved.");

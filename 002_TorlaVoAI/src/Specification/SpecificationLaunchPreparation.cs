@@ -186,6 +186,8 @@ public sealed class SpecificationLaunchPreparation
 
     /// <summary>Engine-reviewed continuation facts; null launches a new run.</summary>
     public SpecificationExecutionResumeReview? Resume { get; private set; }
+    /// <summary>The committed execution a resumed preparation continues, if any.</summary>
+    internal SpecificationExecutionIdentity? ResumeFrom { get; private set; }
     /// <summary>Accept only an engine-computed continuation and capture its fresh setup from the exact reviewed phase commit.</summary>
     public static SpecificationLaunchPreparation CaptureResume(string project, string workflow,
         SpecificationRunPlanIdentity plan, SpecificationExecutionIdentity previous, Guid attempt)
@@ -214,6 +216,7 @@ public sealed class SpecificationLaunchPreparation
             preparationEvidence: null, projectCommit: previous.CommitId, activation: attempt);
         // Resume is set before the request is built, and Summary then appends its summary.
         preparation.Resume = review;
+        preparation.ResumeFrom = previous;
         preparation._hostedRequest = JsonSerializer.SerializeToUtf8Bytes(new
         {
             Schema = "torlavo.specification.hosted-request.v1",
