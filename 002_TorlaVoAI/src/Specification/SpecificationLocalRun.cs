@@ -78,7 +78,7 @@ public static class SpecificationLocalRun
         var state = "Stopped";
         try
         {
-            await RunStagesAsync(workflow, service, settings, through, progress, token).ConfigureAwait(false);
+            await RunStagesAsync(workflow, service, settings, through, progress, layoutModel, token).ConfigureAwait(false);
             if (workflow.CurrentStage == WorkflowStage.Complete) state = "Complete";
         }
         catch (Exception error) when (error is InvalidOperationException or InvalidDataException or IOException)
@@ -103,7 +103,8 @@ public static class SpecificationLocalRun
     /// <summary>Runs the workflow's stages in order from its current stage through <paramref name="through"/>.</summary>
     private static async Task RunStagesAsync(
         DesignWorkflow workflow, DesignWorkflowService service, AiProviderSettings settings,
-        WorkflowStage through, IProgress<SpecificationRunActivity>? progress, CancellationToken token)
+        WorkflowStage through, IProgress<SpecificationRunActivity>? progress,
+        Func<string, CancellationToken, Task<string>>? layoutModel, CancellationToken token)
     {
         PinAllocationResult? pins = null;
         ComponentSelectionResult? selection = null;
@@ -143,7 +144,7 @@ public static class SpecificationLocalRun
                     library = await BenchmarkRunner.PrepareProjectLibrariesAsync(workflow.WorkflowId, workflow.ProjectPath, selection).ConfigureAwait(false);
                     await SpecificationSchematicInput.CaptureAsync(workflow, library, token).ConfigureAwait(false);
                     var schematic = await new SchematicGenerationService(library, settings)
-                        .GenerateSchematicAsync(workflow, selection, null, progress, token).ConfigureAwait(false);
+                        .GenerateSchematicAsync(workflow, selection, null, progress, layoutModel, token).ConfigureAwait(false);
                     outputs.Add(schematic.SchematicPath);
                     await DesignWorkflowService.CompleteStageAsync(workflow, stage, [schematic.SchematicPath]).ConfigureAwait(false);
                     break;
