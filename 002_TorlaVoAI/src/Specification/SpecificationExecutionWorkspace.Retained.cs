@@ -38,14 +38,18 @@ internal static partial class SpecificationExecutionWorkspace
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(commitId);
             token.ThrowIfCancellationRequested();
+            var target = "refs/heads/" + BranchName;
             using (var source = new Repository(DirectoryPath))
             {
                 if (source.Branches[BranchName]?.Tip?.Sha != commitId)
                     throw new InvalidDataException("The retained branch does not hold the committed execution.");
+                // The working tree was fetched from the bare repository as its origin.
+                var origin = source.Network.Remotes["origin"];
+                if (origin is null || Path.TrimEndingDirectorySeparator(Path.GetFullPath(origin.Url)) != Path.TrimEndingDirectorySeparator(Path.GetFullPath(repository)))
+                    throw new InvalidDataException("The retained working tree was not fetched from this repository.");
+                source.Network.Push(origin, target + ":" + target);
             }
             using var bare = new Repository(repository);
-            var target = "refs/heads/" + BranchName;
-            Commands.Fetch(bare, Path.GetFullPath(DirectoryPath), [target + ":" + target], null, null);
             if (bare.Refs[target]?.TargetIdentifier != commitId)
                 throw new InvalidOperationException("The bare repository did not take the committed execution.");
         }

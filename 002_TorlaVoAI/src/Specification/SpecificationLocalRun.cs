@@ -44,7 +44,8 @@ public static class SpecificationLocalRun
         {
             // Every ref of the bare repository, its specification refs included, is fetched so
             // the run plan and any resumed execution are readable in the working tree.
-            Commands.Fetch(repository, capture.ProjectDirectory, ["+refs/*:refs/*"], null, null);
+            repository.Network.Remotes.Add("origin", capture.ProjectDirectory);
+            Commands.Fetch(repository, "origin", ["+refs/*:refs/*"], null, null);
             var commit = repository.Lookup<Commit>(capture.ProjectCommit)
                 ?? throw new InvalidDataException("The reviewed project commit is missing from the repository.");
             Commands.Checkout(repository, repository.CreateBranch("torlavo/base-" + activation, commit));
