@@ -107,9 +107,11 @@ public class SchematicCompileTests
             // Every designed part but the power flags (one the LDO's output makes needless) is drawn.
             Assert.Equal(design.Parts.Select(p => p.RefDes).Where(r => !r.StartsWith('#')).Order(StringComparer.Ordinal),
                 read.Symbols.Select(s => s.Reference).Where(r => !r.StartsWith('#')).Order(StringComparer.Ordinal));
-            // The compile refuses any wire end left dangling; the I2C pull-ups' SDA/SCL are drawn by label.
-            Assert.Contains(read.Labels, l => l.Name == "SDA");
-            Assert.Contains(read.Labels, l => l.Name == "SCL");
+            // The I2C block (J1 with pull-ups R8/R9 on SDA/SCL to +3V3) sits on its designed nets, merged with none.
+            var report = SemanticConnectivityChecker.Check(SemanticConnectivityExpectation.FromDesign(design),
+                SchematicNetGraph.Build(read));
+            Assert.DoesNotContain(report.Mismatches, m => new[] { "J1.", "R8.", "R9.", "SDA", "SCL", "+3V3" }
+                .Any(name => m.Message.Contains(name, StringComparison.Ordinal)));
         }
         finally
         {
