@@ -7,21 +7,12 @@ using TorlaVo.Core.Library;
 using TorlaVo.Core.Model.Schematic;
 using Xunit;
 
+using static TorlaVo.Tests.AI.DebianSymbols;
+
 namespace TorlaVo.Tests.AI;
 
 public class SchematicCompileTests
 {
-    private static DesignPart Part(string refDes, string value, string symbol, params (string Pin, string Net)[] pins)
-    {
-        var part = new DesignPart
-        {
-            RefDes = refDes, Value = value, SymbolLibId = symbol, FootprintLibId = "", BlockInstance = "DIV",
-        };
-        foreach (var (pin, net) in pins)
-            part.PinNets[pin] = net;
-        return part;
-    }
-
     [Fact]
     public async Task A_divider_compiles_into_a_framed_sheet_whose_wires_join_the_designed_pins()
     {
@@ -29,13 +20,7 @@ public class SchematicCompileTests
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
-                + string.Concat(new[] { "Device", "power" }.Select(nick =>
-                    $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
-                + ")");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, "Device", "power");
 
             var design = new BoardDesign { Title = "Divider" };
             design.Parts.Add(Part("R1", "10k", "Device:R", ("1", "+5V"), ("2", "VOUT")));

@@ -93,13 +93,7 @@ public class SchematicLayoutTests
     /// </summary>
     private static async Task<(SchematicLayoutPlan Plan, IPinGeometry Geometry)> PlanPullUpsAsync(string project)
     {
-        File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
-            + string.Concat(new[] { "Device", "power", "Connector_Generic" }.Select(nick =>
-                $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
-            + ")");
-        var library = new LibraryService();
-        library.Configure(project, project);
-        await library.ScanLibrariesAsync();
+        var library = await DebianSymbols.LibraryAsync(project, "Device", "power", "Connector_Generic");
 
         var design = new BoardDesign { Title = "PullUps" };
         design.Parts.Add(Part("J1", "I2C", "Connector_Generic:Conn_01x04", ("1", "+3V3"), ("2", "SDA"), ("3", "SCL"), ("4", "GND")));

@@ -4,21 +4,12 @@ using TorlaVo.Core.IO;
 using TorlaVo.Core.Library;
 using Xunit;
 
+using static TorlaVo.Tests.AI.DebianSymbols;
+
 namespace TorlaVo.Tests.AI;
 
 public class SchematicRetainedBuildTests
 {
-    private static DesignPart Part(string refDes, string value, string symbol, params (string Pin, string Net)[] pins)
-    {
-        var part = new DesignPart
-        {
-            RefDes = refDes, Value = value, SymbolLibId = symbol, FootprintLibId = "", BlockInstance = "DIV",
-        };
-        foreach (var (pin, net) in pins)
-            part.PinNets[pin] = net;
-        return part;
-    }
-
     [Fact]
     public async Task A_retained_divider_attempt_builds_into_exact_bytes_that_read_back_and_a_concrete_authority_is_refused()
     {
@@ -26,13 +17,7 @@ public class SchematicRetainedBuildTests
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
-                + string.Concat(new[] { "Device", "power" }.Select(nick =>
-                    $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
-                + ")");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, "Device", "power");
 
             var design = new BoardDesign { Title = "Divider" };
             design.Parts.Add(Part("R1", "10k", "Device:R", ("1", "+5V"), ("2", "VOUT")));
