@@ -1,5 +1,6 @@
 using TorlaVo.AI.Ir.Repairs;
 using TorlaVo.AI.Ir.Synthesis;
+using TorlaVo.AI.Ir.Synthesis.Packaging;
 using TorlaVo.AI.Models.Workflow;
 using TorlaVo.Core.Library;
 using TorlaVo.Specification;
@@ -49,10 +50,18 @@ public sealed class SpecificationElectricalGeneration
             Archetype = DesignArchetype.Synthesized,
             BoardFamily = contract.ProductName ?? "",
         };
+        // The board-wide setup is the reviewed shared setup, or the accepted circuit's own before one is reviewed.
+        if ((SpecificationSharedSetup.Read(_snapshot)?.Values ?? SpecificationSharedSetupSource.Read(_snapshot).FirstOrDefault()?.Values) is { } setup)
+        {
+            (configuration.PowerSource, configuration.AssemblyStyle, configuration.StackingHeaderChoice) = (setup.PowerSource, setup.AssemblyStyle, setup.StackingHeaderChoice);
+            (configuration.RailAssumptions, configuration.Interfaces, configuration.ReservedPins) = ([.. setup.RailAssumptions], [.. setup.Interfaces], [.. setup.ReservedPins]);
+            configuration.PackagePreference = Enum.Parse<PackagePreference>(setup.PackagePreference);
+        }
         foreach (var part in Parts)
         {
             configuration.AdditionalRequirements.Add(new Requirement
             {
+                Id = part.PartId.ToString(),
                 Type = "functional",
                 Description = $"PART {part.Reference} {part.Value} {part.Symbol} {part.Footprint}",
                 Source = "specification"
@@ -68,6 +77,7 @@ public sealed class SpecificationElectricalGeneration
             if (pins.Length == 0) continue;
             configuration.AdditionalRequirements.Add(new Requirement
             {
+                Id = net.Id.ToString(),
                 Type = "interface",
                 Description = $"NET {net.Name} {string.Join(" ", pins)}",
                 Source = "specification"

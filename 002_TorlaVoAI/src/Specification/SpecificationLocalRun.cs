@@ -75,7 +75,10 @@ public static class SpecificationLocalRun
         await File.WriteAllBytesAsync(request, capture.HostedRequest.ToArray(), token).ConfigureAwait(false);
         SpecificationExecutionWorkspace.StageOutputs(directory, workflow.WorkflowId, [request]);
 
-        var through = Enum.Parse<WorkflowStage>(capture.Plan.Plan.RequestedThrough);
+        var through = capture.Plan.Plan.RequestedThrough switch
+        {
+            "schematic" => WorkflowStage.SchematicGeneration, "board" => WorkflowStage.Routing, _ => WorkflowStage.ProductionExport,
+        };
         var state = "Stopped";
         try
         {
@@ -130,10 +133,17 @@ public static class SpecificationLocalRun
                     await DesignWorkflowService.CompleteStageAsync(workflow, stage, [projectFile]).ConfigureAwait(false);
                     break;
                 case WorkflowStage.PinAllocation:
-                    pins = await PinAllocationService.AllocatePinsAsync(workflow, workflow.Spec.Interfaces
-                        .Select(name => new PinAllocationRequest { ComponentId = name, RequiredFunction = name, Description = $"Derived from spec interface '{name}'" })
-                        .ToList()).ConfigureAwait(false);
-                    await DesignWorkflowService.CompleteStageAsync(workflow, stage).ConfigureAwait(false);
+                    // A specification-bound board checks its named PART and NET connections against
+                    // the project's libraries, as validate_named_connections does.
+                    library = new LibraryService();
+                    library.Configure(workflow.ProjectPath);
+                    await library.ScanLibrariesAsync().ConfigureAwait(false);
+                    var review = await NamedConnectionReviewService.InspectAsync(workflow, library, token).ConfigureAwait(false);
+                    var reviewPath = await NamedConnectionReviewService.SaveAsync(workflow, review, token).ConfigureAwait(false);
+                    outputs.Add(reviewPath);
+                    if (review.Problems.Count > 0)
+                        throw new InvalidOperationException("The named connections do not resolve: " + string.Join("; ", review.Problems));
+                    await DesignWorkflowService.CompleteStageAsync(workflow, stage, [reviewPath]).ConfigureAwait(false);
                     break;
                 case WorkflowStage.ComponentSelection:
                     selection = await ComponentSelectionService.SelectComponentsAsync(workflow, pins, token).ConfigureAwait(false);
