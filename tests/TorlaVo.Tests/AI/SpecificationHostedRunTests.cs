@@ -129,14 +129,19 @@ public class SpecificationHostedRunTests
             var activity = new Activity();
             var result = await SpecificationHostedRun.ExecuteAsync(bare, Workflow, request, new AiProviderSettings(), Path.Combine(root, "jobs"), activity);
 
+            // The stages through component selection are recorded and the schematic of the accepted
+            // circuit is generated; its stage gate then asks for a published qualified package.
+            Assert.Equal("Needs attention", result.State);
+            Assert.Contains(activity.Reports, report => report.Stage == "ComponentSelection" && report.Kind == SpecificationRunActivityKind.Recorded);
+            Assert.Contains("production schematic package gate", activity.Reports[^1].Message);
             using var published = new Repository(bare);
             var tip = published.Branches["ai/" + request.ActivationId.ToString("N")].Tip;
-            var schematic0 = KicadSchParser.Parse(((Blob)tip[result.Identity.WorkflowId + ".kicad_sch"].Target).GetContentText());
-            Assert.True(result.State == "Complete", result.State + ": " + string.Join(",", schematic0.Symbols.Select(s => s.Reference + "=" + s.LibId)) + string.Join(",", schematic0.Labels.Select(l => l.Text)));
             Assert.Equal(result.Identity.CommitId, tip.Sha);
-            var sheet = (Blob)tip[result.Identity.WorkflowId + ".kicad_sch"].Target;
-            var schematic = KicadSchParser.Parse(sheet.GetContentText());
-            Assert.Equal(["R1", "R2"], schematic.Symbols.Select(symbol => symbol.Reference).Order());
+            var schematic = KicadSchParser.Parse(((Blob)tip[result.Identity.WorkflowId + ".kicad_sch"].Target).GetContentText());
+            Assert.Equal(["R1", "R2"], schematic.Symbols.Select(symbol => symbol.Reference).Where(name => name[0] != '#').Order());
+            Assert.Equal(["IN", "MID"], schematic.Labels.Select(label => label.Name).Distinct().Order());
+            Assert.NotNull(tip[$".torlavo/design-workflows/{result.Identity.WorkflowId}/connection-review.json"]);
+            Assert.True(File.Exists(Path.Combine(root, "jobs", request.ActivationId.ToString("N"), "committed-result.json")));
         }
         finally
         {
@@ -145,8 +150,6 @@ public class SpecificationHostedRunTests
             Directory.Delete(root, recursive: true);
         }
     }
-
-    static IEnumerable<string> Files(Tree tree, string prefix) => tree.SelectMany(entry => entry.Target is Tree sub ? Files(sub, prefix + entry.Name + "/") : [prefix + entry.Name]);
 
     private sealed class Activity : IProgress<SpecificationRunActivity>
     {
