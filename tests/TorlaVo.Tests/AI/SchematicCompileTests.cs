@@ -88,6 +88,9 @@ public class SchematicCompileTests
 
             var result = await SchematicGenerator.CompileSchematicIntoProjectAsync(project, "shield", design, library);
 
+            // No planned wire runs over a pin it does not serve (the RS-485 B line once crossed its cap's GND symbol).
+            Assert.DoesNotContain(result.Warnings, w => w.StartsWith("PLAN: wire interior", StringComparison.Ordinal)
+                && w.Contains("passes over pin", StringComparison.Ordinal));
             var read = KicadSchParser.ParseFile(result.SchematicPath);
             // Every designed part but the power flags (one the LDO's output makes needless) is drawn.
             Assert.Equal(design.Parts.Select(p => p.RefDes).Where(r => !r.StartsWith('#')).Order(StringComparer.Ordinal),

@@ -182,8 +182,11 @@ public static class Rs485Layout
         Vector2L tB1Bus2Pin = Pin(geom, term, tB1Bus, tB1Pos, MirrorDirection.None);
         Vector2L tB1Bus2PinB = Pin(geom, term, tB1Bus2, tB1Pos, MirrorDirection.None);
         Vector2L tB1GndPin = Pin(geom, term, tB1Gnd, tB1Pos, MirrorDirection.None);
-        // The supply row runs above the pull-up's rail pad.
-        long railY = LayoutGrid.SnapCoord(railNub.Y - PowerStubLen - Grid);
+        // The supply row runs above the pull-up's rail pad, and high enough that the cap hung from
+        // it (three steps), its ground drop, ground symbol and that symbol's text (a step each)
+        // clear the higher bus row, which runs under the cap's column: a transceiver whose B pin
+        // sits above A (MAX485E) would otherwise get the cap's ground pin on the B wire.
+        long railY = LayoutGrid.SnapCoord(Math.Min(railNub.Y - PowerStubLen - Grid, Math.Min(busY, busBPin.Y) - 6 * Grid));
         long capX = LayoutGrid.SnapCoord(x.Right + Grid);
 
         string capPos = cap.PinNets.First(kv => LayoutNets.IsPositiveRail(kv.Value)).Key;
