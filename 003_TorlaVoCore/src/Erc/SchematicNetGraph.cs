@@ -111,7 +111,8 @@ public sealed class SchematicNetGraph
                 {
                     var pin = new SchNetPin(symbol, libPin, qp.PinNumber, qp.World, s);
                     var node = PointNode(qp.World, true);
-                    pins.Add((pin, node, power, power ? symbol.Value : null));
+                    // Only a power symbol's power-input pin names a global net (KiCad's rule): PWR_FLAG's output pin names none.
+                    pins.Add((pin, node, power, power && libPin.ElectricalType == PinElectricalType.PowerIn ? symbol.Value : null));
                     sheetPinsHere.Add((pin, node));
                 }
             }

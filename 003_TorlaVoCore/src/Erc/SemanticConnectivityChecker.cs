@@ -11,11 +11,15 @@ public static class SemanticConnectivityChecker
 {
     public static SemanticConnectivityReport Check(IReadOnlyList<ExpectedPinNet> expected, SchematicNetGraph graph)
     {
+        // An expected pin is keyed as the compiler places it: by pin name, else by pin number.
         var actual = new Dictionary<(string Reference, string Pin), string>();
         foreach (var net in graph.Nets.Values)
             foreach (var pin in net.Pins)
                 actual[(pin.Symbol.Reference, pin.PinNumber)] = net.Name;
-        var placed = graph.UnconnectedPins.Select(p => (p.Symbol.Reference, p.PinNumber)).ToHashSet();
+        foreach (var net in graph.Nets.Values)
+            foreach (var pin in net.Pins.Where(p => p.LibPin.Name.Length > 0))
+                actual[(pin.Symbol.Reference, pin.LibPin.Name)] = net.Name;
+        var placed = graph.UnconnectedPins.SelectMany(p => new[] { (p.Symbol.Reference, p.PinNumber), (p.Symbol.Reference, p.LibPin.Name) }).ToHashSet();
 
         var mismatches = new List<SemanticConnectivityMismatch>();
         foreach (var pin in expected)
