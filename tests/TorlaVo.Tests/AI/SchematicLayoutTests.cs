@@ -170,9 +170,16 @@ public class SchematicLayoutTests
                     .SelectMany(j => ends.Where(e => OnSegment(plan.Wires[j], e.At)).Select(e => e.Net)).Distinct().ToList();
                 Assert.True(nets.Count == 1, $"wire {w.Start}->{w.End} run joins nets [{string.Join(", ", nets)}]");
             }
-            // The integrity check finds no wire over a pin in the planned block (it does report the
-            // header pins' label stubs stacked over their feed wires: see the report of issue #16).
-            Assert.DoesNotContain(LayoutPlanIntegrity.Check(plan, geom), v => v.Contains("passes over pin", StringComparison.Ordinal));
+            // No two wires lie on one line over a stretch (a header pin's label stub drawn over its
+            // feed wire), and the integrity check finds nothing wrong in the planned block.
+            var spans = plan.Wires.Select(w => (w, Vertical: w.Start.X == w.End.X, Line: w.Start.X == w.End.X ? w.Start.X : w.Start.Y,
+                Lo: Math.Min(w.Start.X + w.Start.Y, w.End.X + w.End.Y), Hi: Math.Max(w.Start.X + w.Start.Y, w.End.X + w.End.Y))).ToList();
+            for (int i = 0; i < spans.Count; i++)
+                for (int j = i + 1; j < spans.Count; j++)
+                    Assert.False(spans[i].Vertical == spans[j].Vertical && spans[i].Line == spans[j].Line
+                        && Math.Max(spans[i].Lo, spans[j].Lo) < Math.Min(spans[i].Hi, spans[j].Hi),
+                        $"wires {spans[i].w.Start}->{spans[i].w.End} and {spans[j].w.Start}->{spans[j].w.End} overlap on one line");
+            Assert.Empty(LayoutPlanIntegrity.Check(plan, geom));
 
             // A wire laid across a pin of another net is a silent merge: both guards refuse it.
             var (crossAt, crossNet, owner) = pins.First(p => p.Owner == "R1.1");

@@ -405,10 +405,14 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
                 }
 
                 // The stub is added only if no existing wire already covers it, to avoid
-                // overlapping duplicate wires.
-                if (!WireCoversSegment(plan, pinPos, labelPos))
+                // overlapping duplicate wires; a shorter feed leaving the pin along it is extended
+                // from its far end instead of drawn over.
+                Vector2L stubStart = plan.Wires.Select(w => w.Start == pinPos ? w.End : w.End == pinPos ? w.Start : pinPos)
+                    .Where(end => IsStrictlyBetween(end, pinPos, labelPos)).DefaultIfEmpty(pinPos)
+                    .MaxBy(end => Math.Abs(end.X - pinPos.X) + Math.Abs(end.Y - pinPos.Y));
+                if (!WireCoversSegment(plan, stubStart, labelPos))
                 {
-                    plan.Wires.Add(new PlannedWire(pinPos, labelPos, null));
+                    plan.Wires.Add(new PlannedWire(stubStart, labelPos, null));
                 }
 
                 // A ground or positive-rail pin gets a power symbol instead of a net label, except on generic stacked header connectors.
