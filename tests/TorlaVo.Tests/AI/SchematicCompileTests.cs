@@ -95,11 +95,10 @@ public class SchematicCompileTests
             // Every designed part but the power flags (one the LDO's output makes needless) is drawn.
             Assert.Equal(design.Parts.Select(p => p.RefDes).Where(r => !r.StartsWith('#')).Order(StringComparer.Ordinal),
                 read.Symbols.Select(s => s.Reference).Where(r => !r.StartsWith('#')).Order(StringComparer.Ordinal));
-            // The I2C block (J1 with pull-ups R8/R9 on SDA/SCL to +3V3) sits on its designed nets, merged with none.
+            // Every designed pin sits on its designed net, split from none and merged with none.
             var report = SemanticConnectivityChecker.Check(SemanticConnectivityExpectation.FromDesign(design),
                 SchematicNetGraph.Build(read));
-            Assert.DoesNotContain(report.Mismatches, m => new[] { "J1.", "R8.", "R9.", "SDA", "SCL", "+3V3" }
-                .Any(name => m.Message.Contains(name, StringComparison.Ordinal)));
+            Assert.True(report.IsConsistent, string.Join("; ", report.Mismatches.Select(m => m.Message)));
         }
         finally
         {
