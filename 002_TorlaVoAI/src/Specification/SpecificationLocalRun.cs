@@ -1,5 +1,6 @@
 using LibGit2Sharp;
 using TorlaVo.AI.Configuration;
+using TorlaVo.AI.Design.Transactions;
 using TorlaVo.AI.Models.Workflow;
 using TorlaVo.AI.Benchmark;
 using TorlaVo.AI.Services.Project;
@@ -73,6 +74,11 @@ public static class SpecificationLocalRun
         var request = Path.Combine(directory, requestPath);
         Directory.CreateDirectory(Path.GetDirectoryName(request)!);
         await File.WriteAllBytesAsync(request, capture.HostedRequest.ToArray(), token).ConfigureAwait(false);
+        // The request is declared with the stage the run starts from, so the committed execution lists it.
+        if (!workflow.Artifacts.TryGetValue(workflow.CurrentStage, out var declared))
+            workflow.Artifacts[workflow.CurrentStage] = declared = [];
+        declared.Add(request);
+        await DesignWorkflowService.SaveWorkflowAsync(workflow).ConfigureAwait(false);
         SpecificationExecutionWorkspace.StageOutputs(directory, workflow.WorkflowId, [request]);
 
         var through = capture.Plan.Plan.RequestedThrough switch
@@ -82,7 +88,7 @@ public static class SpecificationLocalRun
         var state = "Stopped";
         try
         {
-            await RunStagesAsync(workflow, service, settings, through, progress, layoutModel, token).ConfigureAwait(false);
+            workflow = await RunStagesAsync(workflow, service, settings, through, progress, layoutModel, token).ConfigureAwait(false);
             if (workflow.CurrentStage == WorkflowStage.Complete) state = "Complete";
         }
         catch (Exception error) when (error is InvalidOperationException or InvalidDataException or IOException)
@@ -104,8 +110,8 @@ public static class SpecificationLocalRun
         return result;
     }
 
-    /// <summary>Runs the workflow's stages in order from its current stage through <paramref name="through"/>.</summary>
-    private static async Task RunStagesAsync(
+    /// <summary>Runs the workflow's stages in order from its current stage through <paramref name="through"/>; returns the workflow as last saved.</summary>
+    private static async Task<DesignWorkflow> RunStagesAsync(
         DesignWorkflow workflow, DesignWorkflowService service, AiProviderSettings settings,
         WorkflowStage through, IProgress<SpecificationRunActivity>? progress,
         Func<string, CancellationToken, Task<string>>? layoutModel, CancellationToken token)
@@ -153,11 +159,20 @@ public static class SpecificationLocalRun
                     selection ??= await ComponentSelectionService.SelectComponentsAsync(workflow, pins, token).ConfigureAwait(false);
                     // Symbols and footprints are harvested into the project as the benchmark does.
                     library = await BenchmarkRunner.PrepareProjectLibrariesAsync(workflow.WorkflowId, workflow.ProjectPath, selection).ConfigureAwait(false);
-                    await SpecificationSchematicInput.CaptureAsync(workflow, library, token).ConfigureAwait(false);
                     var schematic = await new SchematicGenerationService(library, settings)
                         .GenerateSchematicAsync(workflow, selection, null, progress, layoutModel, token).ConfigureAwait(false);
                     outputs.Add(schematic.SchematicPath);
-                    await DesignWorkflowService.CompleteStageAsync(workflow, stage, [schematic.SchematicPath]).ConfigureAwait(false);
+                    await DesignWorkflowService.SaveWorkflowAsync(workflow).ConfigureAwait(false);
+                    // The stage's gate takes the qualified package of the frozen circuit: it is
+                    // published into the working tree, which verifies the stage and advances it.
+                    var capture = await SpecificationSchematicInput.CaptureAsync(workflow, library, token).ConfigureAwait(false);
+                    var publication = await SchematicQualifiedArtifactPublisher.PrepareAsync(
+                        capture.Package(capture.Evaluate(token), token).RequirePackage(), workflow, () => capture.Source.Root,
+                        new([new ParticipantSnapshotIsolationProvider()]), capture.Source.GetPredecessorHistory(), token).ConfigureAwait(false);
+                    if (!publication.Verification.CanAccept)
+                        throw new InvalidOperationException("The qualified schematic package did not pass its verification.");
+                    await publication.Transaction.AcceptAsync(token).ConfigureAwait(false);
+                    service.CurrentWorkflow = workflow = await publication.Plan.ReadPublishedWorkflowAsync(token).ConfigureAwait(false);
                     break;
                 case WorkflowStage.BoardPlacement:
                     selection ??= await ComponentSelectionService.SelectComponentsAsync(workflow, pins, token).ConfigureAwait(false);
@@ -181,5 +196,6 @@ public static class SpecificationLocalRun
             SpecificationExecutionWorkspace.StageOutputs(workflow.ProjectPath, workflow.WorkflowId, outputs);
             progress?.Report(new(stage.ToString(), stage + " recorded", SpecificationRunActivityKind.Recorded));
         }
+        return workflow;
     }
 }

@@ -129,19 +129,21 @@ public class SpecificationHostedRunTests
             var activity = new Activity();
             var result = await SpecificationHostedRun.ExecuteAsync(bare, Workflow, request, new AiProviderSettings(), Path.Combine(root, "jobs"), activity);
 
-            // The stages through component selection are recorded and the schematic of the accepted
-            // circuit is generated; its stage gate then asks for a published qualified package.
-            Assert.Equal("Needs attention", result.State);
-            Assert.Contains(activity.Reports, report => report.Stage == "ComponentSelection" && report.Kind == SpecificationRunActivityKind.Recorded);
-            Assert.Contains("production schematic package gate", activity.Reports[^1].Message);
+            // Every stage through the plan's schematic ran; the qualified package of the accepted
+            // circuit passed the schematic gate and the run's one commit is published.
+            Assert.Equal("Complete", result.State);
+            Assert.Contains(activity.Reports, report => report.Stage == "SchematicGeneration" && report.Kind == SpecificationRunActivityKind.Recorded);
             using var published = new Repository(bare);
             var tip = published.Branches["ai/" + request.ActivationId.ToString("N")].Tip;
             Assert.Equal(result.Identity.CommitId, tip.Sha);
-            var schematic = KicadSchParser.Parse(((Blob)tip[result.Identity.WorkflowId + ".kicad_sch"].Target).GetContentText());
+            var package = $".torlavo/design-workflows/{result.Identity.WorkflowId}/schematic-package/";
+            Assert.NotNull(tip[package + "qualified-schematic-manifest.json"]);
+            var schematic = KicadSchParser.Parse(((Blob)tip[package + "artifacts/root.kicad_sch"].Target).GetContentText());
             Assert.Equal(["R1", "R2"], schematic.Symbols.Select(symbol => symbol.Reference).Where(name => name[0] != '#').Order());
             Assert.Equal(["IN", "MID"], schematic.Labels.Select(label => label.Name).Distinct().Order());
-            Assert.NotNull(tip[$".torlavo/design-workflows/{result.Identity.WorkflowId}/connection-review.json"]);
-            Assert.True(File.Exists(Path.Combine(root, "jobs", request.ActivationId.ToString("N"), "committed-result.json")));
+
+            // The same job run again reads its receipt back against the committed execution.
+            Assert.Equal(result, await SpecificationHostedRun.ExecuteAsync(bare, Workflow, request, new AiProviderSettings(), Path.Combine(root, "jobs")));
         }
         finally
         {
