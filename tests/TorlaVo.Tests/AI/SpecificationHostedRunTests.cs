@@ -124,10 +124,15 @@ public class SpecificationHostedRunTests
             var circuitPlan = Plan(spec, spec.Freeze(first.CommitId, "prepared", ["EU/EEA", "US"], Guid.NewGuid()));
             var accepted = spec.Checkpoint(AcceptDivider(draft, circuitPlan), first.CommitId, Guid.NewGuid(), "Accept the divider");
             var plan = Plan(spec, spec.Freeze(accepted.CommitId, "accepted", ["EU/EEA", "US"], Guid.NewGuid()));
-            var request = new SpecificationHostedRunRequest(Guid.NewGuid(), plan.Identity, projectCommit, null, null);
+            var request = new SpecificationHostedRunRequest(Guid.NewGuid(), plan.Identity, projectCommit, null, new SpecificationHostedLayoutProfile("test", "layout"));
 
+            // The reviewed layout model is asked for the sheet plan; a reply that is no plan leaves the intent-free layout.
+            var prompts = new List<string>();
             var activity = new Activity();
-            var result = await SpecificationHostedRun.ExecuteAsync(bare, Workflow, request, new AiProviderSettings(), Path.Combine(root, "jobs"), activity);
+            var result = await SpecificationHostedRun.ExecuteAsync(bare, Workflow, request, new AiProviderSettings { EnableLayoutIntent = true },
+                Path.Combine(root, "jobs"), activity, (prompt, _) => { prompts.Add(prompt); return Task.FromResult("No plan."); });
+
+            Assert.Contains(prompts, prompt => prompt.Contains("LayoutIntentPlan", StringComparison.Ordinal) && prompt.Contains("R1", StringComparison.Ordinal));
 
             // Every stage through the plan's schematic ran; the qualified package of the accepted
             // circuit passed the schematic gate and the run's one commit is published.
@@ -142,8 +147,10 @@ public class SpecificationHostedRunTests
             Assert.Equal(["R1", "R2"], schematic.Symbols.Select(symbol => symbol.Reference).Where(name => name[0] != '#').Order());
             Assert.Equal(["IN", "MID"], schematic.Labels.Select(label => label.Name).Distinct().Order());
 
-            // The same job run again reads its receipt back against the committed execution.
+            // The same job run again reads its receipt back against the committed execution, generating nothing.
+            var asked = prompts.Count;
             Assert.Equal(result, await SpecificationHostedRun.ExecuteAsync(bare, Workflow, request, new AiProviderSettings(), Path.Combine(root, "jobs")));
+            Assert.Equal(asked, prompts.Count);
         }
         finally
         {

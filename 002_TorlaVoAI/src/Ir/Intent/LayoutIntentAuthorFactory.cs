@@ -19,6 +19,9 @@ public static class LayoutIntentAuthorFactory
         return sender is null ? null : new GatewayLayoutIntentAuthor(sender);
     }
 
+    /// <summary>The layout-intent author that sends its prompts to a reviewed layout model.</summary>
+    public static ILayoutIntentAuthor From(Func<string, CancellationToken, Task<string>> send) => new GatewayLayoutIntentAuthor(send);
+
     /// <summary>
     /// One gateway call per round: the <see cref="LayoutIntentPromptBuilder"/> prompt with the
     /// previous round's guard findings, the reply read as a <see cref="LayoutIntentPlan"/>. A reply

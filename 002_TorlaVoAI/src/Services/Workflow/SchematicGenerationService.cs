@@ -61,12 +61,12 @@ public class SchematicGenerationService
         Func<string, CancellationToken, Task<string>>? specificationLayoutModel,
         CancellationToken cancellationToken = default)
     {
-        // These three arguments are accepted and discarded. Output here depends only on the
-        // workflow and the authoring hook, so passing a progress sink or a layout model changes
-        // nothing.
+        // These two arguments are accepted and discarded: output depends on the workflow, the
+        // authoring hook and a specification run's reviewed layout model.
         _ = componentSelection;
         _ = progress;
-        _ = specificationLayoutModel;
+        if (specificationLayoutModel is not null)
+            return await GenerateSynthesizedSchematicAsync(workflow, LayoutIntentAuthorFactory.From(specificationLayoutModel)).ConfigureAwait(false);
 
         return await GenerateConnectorAnchoredSchematicAsync(workflow, blockAuthoringHookOverride)
             .ConfigureAwait(false);
@@ -127,7 +127,7 @@ public class SchematicGenerationService
     /// <b>same</b> PAM18 canonical-deferral compile as imported references —
     /// whatever IC, <i>any number of channels/modes</i> (constraint C3).
     /// </summary>
-    private async Task<SchematicGenerationResult> GenerateSynthesizedSchematicAsync(DesignWorkflow workflow)
+    private async Task<SchematicGenerationResult> GenerateSynthesizedSchematicAsync(DesignWorkflow workflow, ILayoutIntentAuthor? layoutAuthor = null)
     {
         // #686 FINAL step: on the spec-driven run the synthesizer analyzes the
         // exact revision-bound snapshot being served (ordering hard rule) —
@@ -210,7 +210,7 @@ public class SchematicGenerationService
             // authoring failure changes layout, never ships a broken schematic
             // (mod 6). Independent of the schematic-author path flag — the two
             // authoring concerns are separate (#724 separation of concerns).
-            var author = TorlaVo.AI.Ir.Intent.LayoutIntentAuthorFactory.From(_aiSettings);
+            var author = layoutAuthor ?? TorlaVo.AI.Ir.Intent.LayoutIntentAuthorFactory.From(_aiSettings);
             // Four calls cover one full-spec author call plus up to two refine rounds, as the
             // constant's own comment explains.
             var budget = new CallCappedBudget(LayoutIntentMaxAuthorCallsPerRun);
