@@ -89,11 +89,12 @@ internal sealed class SpecificationBoardInput
     /// <summary>
     /// Requires the board to realize the captured circuit: one footprint per part with its value and
     /// footprint, its pads on exactly the nets its pins are on, and any other footprint auxiliary with no net.
+    /// A part without a footprint (a power flag) stays on the schematic.
     /// </summary>
     internal void RequireOutput(Board board)
     {
         ArgumentNullException.ThrowIfNull(board);
-        foreach (var part in Circuit.Parts)
+        foreach (var part in Circuit.Parts.Where(part => !string.IsNullOrEmpty(part.FootprintLibId)))
         {
             var footprints = board.Footprints.Where(footprint => footprint.Reference == part.RefDes).ToArray();
             if (footprints.Length != 1 || footprints[0].Value != part.Value || footprints[0].LibraryId != part.FootprintLibId)

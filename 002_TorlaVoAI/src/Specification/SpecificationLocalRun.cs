@@ -93,7 +93,9 @@ public static class SpecificationLocalRun
         }
         catch (Exception error) when (error is InvalidOperationException or InvalidDataException or IOException)
         {
-            // A stage that refuses leaves its outputs so far committed for review.
+            // A stage that refuses leaves its outputs so far committed for review; the stages keep the
+            // workflow they last saved (a published schematic reloads it) as the service's current one.
+            workflow = service.CurrentWorkflow ?? workflow;
             progress?.Report(new(workflow.CurrentStage.ToString(), error.Message, SpecificationRunActivityKind.Failed));
             state = "Needs attention";
         }

@@ -20,9 +20,9 @@ public class SpecificationComponentPositionBindingTests
         Assert.Contains("Record the board outline", refused.Message);
         Assert.Throws<InvalidOperationException>(() => SpecificationComponentPositionBinding.RequireForStage(snapshot, WorkflowStage.Routing));
 
-        // No saved positions: the configuration keeps no mechanical contract.
+        // No saved positions: the configuration gets no PLACE directive.
         var configuration = new DesignSpec();
         SpecificationComponentPositionBinding.Apply(snapshot, configuration);
-        Assert.Null(configuration.MechanicalContract);
+        Assert.Empty(configuration.AdditionalRequirements);
     }
 }

@@ -17,7 +17,8 @@ namespace TorlaVo.Tests.AI;
 /// <summary>
 /// A hosted specification run from a bare repository holding a project commit and a frozen
 /// specification whose accepted circuit is a two-resistor divider (Debian's Device:R and
-/// Resistor_SMD footprints): the run works in its own tree and publishes its task branch.
+/// Resistor_SMD footprints) on a recorded board with reviewed positions: the run works in its
+/// own tree through the board stage and publishes its task branch.
 /// </summary>
 public class SpecificationHostedRunTests
 {
@@ -60,9 +61,9 @@ public class SpecificationHostedRunTests
         return draft;
     }
 
-    private static SpecificationRunPlanView Plan(SpecificationGitRepository spec, SpecificationBaselineView baseline) =>
+    private static SpecificationRunPlanView Plan(SpecificationGitRepository spec, SpecificationBaselineView baseline, string through) =>
         spec.CreateRunPlan(new SpecificationRunPlan("torlavo.specification.run-plan.v1", Guid.NewGuid(), Workflow, "Divider",
-            "schematic", "", baseline.Identity, baseline.Snapshot.RevisionHash, CanonicalDesignJson.ComputeHash(baseline.Record)));
+            through, "", baseline.Identity, baseline.Snapshot.RevisionHash, CanonicalDesignJson.ComputeHash(baseline.Record)));
 
     /// <summary>Accepts R1 and R2 joined IN-R1-MID-R2-GND against the first plan, and reviews the circuit's setup as the board's.</summary>
     private static SpecificationSnapshot AcceptDivider(SpecificationSnapshot draft, SpecificationRunPlanView plan)
@@ -93,8 +94,21 @@ public class SpecificationHostedRunTests
             SpecificationSharedSetup.ComputeBasis(draft, [source]), source.Artifact, source.Values, "The divider's own setup."), "setup").After;
     }
 
+    /// <summary>Records a 20 x 10 mm two-layer board and fixes R1 and R2 on it, each reviewed in 009's editors.</summary>
+    private static SpecificationSnapshot PositionOnBoard(SpecificationSnapshot draft)
+    {
+        var board = new SpecificationBoardSetupEditor(draft) { Shape = "rectangle", Width = "20", Height = "10", CopperLayers = "2", Thickness = "1.6", Material = "FR-4" };
+        board.Reviewed = true;
+        draft = SpecificationEdit.SetBoardSetup(draft, draft.RevisionHash, board.Build(), "board").After;
+        var positions = new SpecificationComponentPositionEditor(draft) { Rationale = "The divider reads left to right." };
+        foreach (var (row, x) in positions.Rows.Zip(["6", "14"]))
+            (row.X, row.Y, row.IsFixed) = (x, "5", true);
+        positions.Reviewed = true;
+        return SpecificationEdit.SetComponentPositions(draft, draft.RevisionHash, positions.Build(), "positions").After;
+    }
+
     [Fact]
-    public async Task A_hosted_run_generates_the_schematic_of_the_accepted_circuit_and_publishes_its_task_branch()
+    public async Task A_hosted_run_generates_the_schematic_and_board_of_the_accepted_circuit_and_publishes_its_task_branch()
     {
         var root = Directory.CreateTempSubdirectory("torlavo-hosted-").FullName;
         try
@@ -121,9 +135,9 @@ public class SpecificationHostedRunTests
             var draft = Prepare(SpecificationStarters.Create(SpecificationStarters.Custom, new PackageId(Guid.NewGuid())));
             Assert.Equal("No blocking preparation gaps", SpecificationPreparation.Inspect(draft).BlockingSummary);
             var first = spec.Checkpoint(draft, null, Guid.NewGuid(), "Prepared");
-            var circuitPlan = Plan(spec, spec.Freeze(first.CommitId, "prepared", ["EU/EEA", "US"], Guid.NewGuid()));
-            var accepted = spec.Checkpoint(AcceptDivider(draft, circuitPlan), first.CommitId, Guid.NewGuid(), "Accept the divider");
-            var plan = Plan(spec, spec.Freeze(accepted.CommitId, "accepted", ["EU/EEA", "US"], Guid.NewGuid()));
+            var circuitPlan = Plan(spec, spec.Freeze(first.CommitId, "prepared", ["EU/EEA", "US"], Guid.NewGuid()), "schematic");
+            var accepted = spec.Checkpoint(PositionOnBoard(AcceptDivider(draft, circuitPlan)), first.CommitId, Guid.NewGuid(), "Accept the divider");
+            var plan = Plan(spec, spec.Freeze(accepted.CommitId, "accepted", ["EU/EEA", "US"], Guid.NewGuid()), "board");
             var request = new SpecificationHostedRunRequest(Guid.NewGuid(), plan.Identity, projectCommit, null, new SpecificationHostedLayoutProfile("test", "layout"));
 
             // The reviewed layout model is asked for the sheet plan; a reply that is no plan leaves the intent-free layout.
@@ -134,7 +148,7 @@ public class SpecificationHostedRunTests
 
             Assert.Contains(prompts, prompt => prompt.Contains("LayoutIntentPlan", StringComparison.Ordinal) && prompt.Contains("R1", StringComparison.Ordinal));
 
-            // Every stage through the plan's schematic ran; the qualified package of the accepted
+            // Every stage through the plan's board ran; the qualified package of the accepted
             // circuit passed the schematic gate and the run's one commit is published.
             Assert.Equal("Complete", result.State);
             Assert.Contains(activity.Reports, report => report.Stage == "SchematicGeneration" && report.Kind == SpecificationRunActivityKind.Recorded);
@@ -146,6 +160,15 @@ public class SpecificationHostedRunTests
             var schematic = KicadSchParser.Parse(((Blob)tip[package + "artifacts/root.kicad_sch"].Target).GetContentText());
             Assert.Equal(["R1", "R2"], schematic.Symbols.Select(symbol => symbol.Reference).Where(name => name[0] != '#').Order());
             Assert.Equal(["IN", "MID"], schematic.Labels.Select(label => label.Name).Distinct().Order());
+
+            // The board stage placed R1 and R2 where the reviewed positions fixed them, on their
+            // nets, routed every connection and wrote its gate report beside the board.
+            var board = KicadPcbParser.Parse(((Blob)tip[result.Identity.WorkflowId + ".kicad_pcb"].Target).GetContentText());
+            Assert.Equal(["R1 (6000000, 5000000) IN MID", "R2 (14000000, 5000000) MID GND"], board.Footprints.Where(footprint => footprint.Reference[0] == 'R')
+                .Select(footprint => $"{footprint.Reference} {footprint.Position} " + string.Join(" ", footprint.Pads.OrderBy(pad => pad.Number).Select(pad => board.Nets.GetByCode(pad.NetCode)?.Name))).Order());
+            Assert.NotEmpty(board.Tracks);
+            var gate = JsonDocument.Parse(((Blob)tip[result.Identity.WorkflowId + ".gate-report.json"].Target).GetContentText()).RootElement;
+            Assert.Equal(0, gate.GetProperty("Connectivity").GetProperty("UnconnectedCount").GetInt32());
 
             // The same job run again reads its receipt back against the committed execution, generating nothing.
             var asked = prompts.Count;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using TorlaVo.AI.Models.Workflow;
 using TorlaVo.Core.Design.Serialization;
@@ -18,7 +19,8 @@ namespace TorlaVo.AI.Ir.Synthesis.Mechanical;
 /// outside it), unsafe hole or slot geometry, a keepout without a polygon, layers or prohibition,
 /// duplicate ids or references, legacy board dimensions that contradict the outline, and height
 /// regions (no authoritative component heights exist to check them against). The anchors become
-/// the fixed placements. A spec without a contract resolves to no contract and no placements.
+/// the fixed placements. A spec without a contract resolves to no contract, its PLACE directives
+/// giving the fixed placements.
 /// </summary>
 public static class SpecMechanicalIntentResolver
 {
@@ -38,7 +40,24 @@ public static class SpecMechanicalIntentResolver
         var errors = new List<string>();
         var contract = spec.MechanicalContract;
         if (contract is null)
-            return new MechanicalIntentAnalysis([], new Dictionary<string, FixedPlacement>(StringComparer.Ordinal), errors, null!);
+        {
+            // Without a contract, the spec's PLACE directives ("PLACE R1 6 5 90 top": reference, x and y in
+            // millimetres, rotation in degrees, side) are the fixed placements, on the board's own frame.
+            var placed = new List<FixedPlacement>();
+            foreach (var description in spec.AdditionalRequirements.Select(requirement => requirement.Description ?? ""))
+            {
+                var t = description.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+                if (t.Length == 0 || t[0] != "PLACE") continue;
+                double[] values = [.. t.Skip(2).Take(3).Select(text => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : double.NaN)];
+                if (t.Length != 6 || values.Any(value => !double.IsFinite(value)) || t[5] is not ("top" or "bottom"))
+                    errors.Add($"malformed PLACE directive '{description}'");
+                else if (placed.Any(placement => placement.RefDes == t[1]))
+                    errors.Add($"PLACE reference '{t[1]}' is used twice");
+                else
+                    placed.Add(new FixedPlacement(t[1], new Vector2L(Nm(values[0]), Nm(values[1])), values[2], t[5] == "top" ? BoardSide.Front : BoardSide.Back));
+            }
+            return errors.Count > 0 ? Invalid(errors) : new MechanicalIntentAnalysis(placed, placed.ToDictionary(placement => placement.RefDes, StringComparer.Ordinal), errors, null!);
+        }
 
         if (contract.SchemaId != MechanicalDesignContract.V1SchemaId || contract.SchemaVersion != MechanicalDesignContract.V1SchemaVersion)
             errors.Add($"unsupported schema '{contract.SchemaId}' version {contract.SchemaVersion}; expected {MechanicalDesignContract.V1SchemaId} version {MechanicalDesignContract.V1SchemaVersion}");
