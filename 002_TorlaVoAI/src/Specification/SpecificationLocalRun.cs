@@ -191,8 +191,11 @@ public static class SpecificationLocalRun
                     await DesignWorkflowService.CompleteStageAsync(workflow, stage, [routed]).ConfigureAwait(false);
                     break;
                 case WorkflowStage.ProductionExport:
-                    await SpecificationProductionPublication.PublishAsync(
-                        service, Path.Combine(workflow.ProjectPath, "production")).ConfigureAwait(false);
+                    var production = await SpecificationProductionPublication.PublishAsync(
+                        service, Directory.CreateDirectory(Path.Combine(workflow.ProjectPath, "production")).FullName).ConfigureAwait(false);
+                    if (production.Status != WorkflowProductionExportStatus.Completed)
+                        throw new InvalidOperationException(production.Status + ": " + production.Message);
+                    workflow = service.CurrentWorkflow ?? workflow;
                     break;
             }
             SpecificationExecutionWorkspace.StageOutputs(workflow.ProjectPath, workflow.WorkflowId, outputs);
