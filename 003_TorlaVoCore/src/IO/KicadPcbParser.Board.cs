@@ -233,6 +233,8 @@ public sealed partial class KicadPcbParser
 
     static void ParseStackup(SExprNode node, BoardStackup stackup)
     {
+        // KiCad writes the edge connector and edge plating only when they are set.
+        (stackup.EdgeConnectorConstraint, stackup.EdgePlating) = (BoardEdgeConnectorConstraint.None, false);
         foreach (var child in node.Children.Where(c => c.IsList))
         {
             switch (child.Keyword)

@@ -129,10 +129,37 @@ public static class KicadPcbSerializer
         var setup = new StringBuilder("(setup");
         if (board.Setup.AuxAxisOrigin is { } aux) setup.Append($" (aux_axis_origin {Xy(aux)})");
         if (board.Setup.GridOrigin is { } grid) setup.Append($" (grid_origin {Xy(grid)})");
+        if (board.Stackup.Layers.Count > 0) setup.Append(' ').Append(StackupText(board.Stackup));
         emit(setup.Append(')').ToString());
         foreach (var (key, value) in board.Properties) emit($"(property {Q(key)} {Q(value)})");
         WriteNets(board, emit);
         netsWritten = true;
+    }
+
+    /// <summary>The physical stack as KiCad writes it: rows front to back (further dielectric sublayers after addsublayer), then the board-wide settings.</summary>
+    static string StackupText(BoardStackup stackup)
+    {
+        var sb = new StringBuilder("(stackup");
+        foreach (var row in stackup.Layers)
+        {
+            sb.Append($" (layer {Q(row.Name)} (type {Q(row.TypeName)})");
+            foreach (var part in row.Sublayers.Prepend(row))
+            {
+                if (!ReferenceEquals(part, row)) sb.Append(" addsublayer");
+                if (part.Thickness is { } thickness) sb.Append($" (thickness {Mm(thickness)}{(part.ThicknessLocked ? " locked" : "")})");
+                if (part.Material is { } material) sb.Append($" (material {Q(material)})");
+                if (part.EpsilonR is { } epsilon) sb.Append($" (epsilon_r {Num(epsilon)})");
+                if (part.LossTangent is { } loss) sb.Append($" (loss_tangent {Num(loss)})");
+                if (part.Color is { } color) sb.Append($" (color {Q(color)})");
+            }
+            sb.Append(')');
+        }
+        if (stackup.FinishType is { } finish) sb.Append($" (copper_finish {Q(finish)})");
+        if (stackup.HasDielectricConstraints is { } constraints) sb.Append($" (dielectric_constraints {(constraints ? "yes" : "no")})");
+        if (stackup.EdgeConnectorConstraint is BoardEdgeConnectorConstraint.InUse or BoardEdgeConnectorConstraint.Bevelled)
+            sb.Append($" (edge_connector {(stackup.EdgeConnectorConstraint == BoardEdgeConnectorConstraint.Bevelled ? "bevelled" : "yes")})");
+        if (stackup.EdgePlating == true) sb.Append(" (edge_plating yes)");
+        return sb.Append(')').ToString();
     }
 
     static void WriteNets(Board board, Action<string> emit)

@@ -17,8 +17,8 @@ namespace TorlaVo.Tests.AI;
 /// <summary>
 /// A hosted specification run from a bare repository holding a project commit and a frozen
 /// specification whose accepted circuit is a two-resistor divider (Debian's Device:R and
-/// Resistor_SMD footprints) on a recorded board with reviewed positions: the run works in its
-/// own tree through the board stage and publishes its task branch.
+/// Resistor_SMD footprints) on a recorded board with a cited physical stack and reviewed positions:
+/// the run works in its own tree through production and publishes its task branch.
 /// </summary>
 public class SpecificationHostedRunTests
 {
@@ -94,10 +94,20 @@ public class SpecificationHostedRunTests
             SpecificationSharedSetup.ComputeBasis(draft, [source]), source.Artifact, source.Values, "The divider's own setup."), "setup").After;
     }
 
-    /// <summary>Records a 20 x 10 mm two-layer board and fixes R1 and R2 on it, each reviewed in 009's editors.</summary>
+    /// <summary>Records a 20 x 10 mm two-layer board (its physical stack citing the bench notes) and fixes R1 and R2 on it, each reviewed in 009's editors.</summary>
     private static SpecificationSnapshot PositionOnBoard(SpecificationSnapshot draft)
     {
         var board = new SpecificationBoardSetupEditor(draft) { Shape = "rectangle", Width = "20", Height = "10", CopperLayers = "2", Thickness = "1.6", Material = "FR-4" };
+        var physical = board.Physical;
+        physical.Enabled = true;
+        foreach (var (kind, layer, role, thickness, material) in new[] { ("Copper", "F.Cu", "Signal", "0.035", ""), ("DielectricCore", "", "", "1.53", "FR-4"), ("Copper", "B.Cu", "Signal", "0.035", "") })
+        {
+            physical.AddLayer();
+            var row = physical.Layers[^1];
+            (row.Kind, row.BoardLayer, row.CopperRole, row.Thickness, row.Material, row.Sources[0].Selected) = (kind, layer, role, thickness, material, true);
+        }
+        (physical.CopperFinish, physical.DielectricConstraints, physical.EdgeConnectorConstraint, physical.EdgePlating) = ("ENIG", "No", "None", "No");
+        physical.Sources[0].Selected = true;
         board.Reviewed = true;
         draft = SpecificationEdit.SetBoardSetup(draft, draft.RevisionHash, board.Build(), "board").After;
         var positions = new SpecificationComponentPositionEditor(draft) { Rationale = "The divider reads left to right." };
@@ -108,7 +118,7 @@ public class SpecificationHostedRunTests
     }
 
     [Fact]
-    public async Task A_hosted_run_generates_the_schematic_and_board_of_the_accepted_circuit_and_publishes_its_task_branch()
+    public async Task A_hosted_run_generates_the_schematic_board_and_production_package_of_the_accepted_circuit_and_publishes_its_task_branch()
     {
         var root = Directory.CreateTempSubdirectory("torlavo-hosted-").FullName;
         try
@@ -137,7 +147,7 @@ public class SpecificationHostedRunTests
             var first = spec.Checkpoint(draft, null, Guid.NewGuid(), "Prepared");
             var circuitPlan = Plan(spec, spec.Freeze(first.CommitId, "prepared", ["EU/EEA", "US"], Guid.NewGuid()), "schematic");
             var accepted = spec.Checkpoint(PositionOnBoard(AcceptDivider(draft, circuitPlan)), first.CommitId, Guid.NewGuid(), "Accept the divider");
-            var plan = Plan(spec, spec.Freeze(accepted.CommitId, "accepted", ["EU/EEA", "US"], Guid.NewGuid()), "board");
+            var plan = Plan(spec, spec.Freeze(accepted.CommitId, "accepted", ["EU/EEA", "US"], Guid.NewGuid()), "production");
             var request = new SpecificationHostedRunRequest(Guid.NewGuid(), plan.Identity, projectCommit, null, new SpecificationHostedLayoutProfile("test", "layout"));
 
             // The reviewed layout model is asked for the sheet plan; a reply that is no plan leaves the intent-free layout.
@@ -148,7 +158,7 @@ public class SpecificationHostedRunTests
 
             Assert.Contains(prompts, prompt => prompt.Contains("LayoutIntentPlan", StringComparison.Ordinal) && prompt.Contains("R1", StringComparison.Ordinal));
 
-            // Every stage through the plan's board ran; the qualified package of the accepted
+            // Every stage through the plan's production ran; the qualified package of the accepted
             // circuit passed the schematic gate and the run's one commit is published.
             Assert.Equal("Complete", result.State);
             Assert.Contains(activity.Reports, report => report.Stage == "SchematicGeneration" && report.Kind == SpecificationRunActivityKind.Recorded);
@@ -169,6 +179,11 @@ public class SpecificationHostedRunTests
             Assert.NotEmpty(board.Tracks);
             var gate = JsonDocument.Parse(((Blob)tip[result.Identity.WorkflowId + ".gate-report.json"].Target).GetContentText()).RootElement;
             Assert.Equal(0, gate.GetProperty("Connectivity").GetProperty("UnconnectedCount").GetInt32());
+
+            // The production stage retained its package: the placement file puts R1 where it was fixed (KiCad's Y up).
+            Assert.NotNull(tip[$".torlavo/design-workflows/{result.Identity.WorkflowId}/production-package-index.json"]);
+            var production = (Tree)((Tree)tip["production"].Target).Single().Target;
+            Assert.Contains("R1,10k,Resistor_SMD:R_0603_1608Metric,6,-5,0,top", ((Blob)production["pcb-pos.csv"].Target).GetContentText());
 
             // The same job run again reads its receipt back against the committed execution, generating nothing.
             var asked = prompts.Count;

@@ -116,12 +116,13 @@ internal static class PhysicalStackupContractBoardService
         CheckValue($"{prefix} type name", expected.TypeName, actual.TypeName, errors);
         // Schema v1 keeps per-row physical values in a single sublayer; any other count makes
         // those checks meaningless, so they are skipped.
-        if (actual.Sublayers.Count != 1)
+        // A row holds its first sublayer's values itself; Sublayers lists the further ones.
+        if (actual.Sublayers.Count != 0)
         {
-            errors.Add($"{prefix} has {actual.Sublayers.Count} sublayers; schema v1 requires exactly one");
+            errors.Add($"{prefix} has {actual.Sublayers.Count + 1} sublayers; schema v1 requires exactly one");
             return;
         }
-        var sublayer = actual.Sublayers[0];
+        var sublayer = actual;
         CheckValue($"{prefix} thickness", expected.Thickness, sublayer.Thickness, errors);
         CheckValue($"{prefix} thickness lock", expected.ThicknessLocked, sublayer.ThicknessLocked, errors);
         CheckValue($"{prefix} material", expected.Material, sublayer.Material, errors);
