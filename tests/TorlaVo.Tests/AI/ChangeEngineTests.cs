@@ -68,17 +68,11 @@ public class ChangeEngineTests
     [Fact]
     public async Task A_new_part_is_added_to_the_schematic_file_and_a_rewiring_design_is_not_an_addition()
     {
-        const string symbols = "/usr/share/kicad/symbols";
-        Assert.True(Directory.Exists(symbols), "kicad-symbols is installed by .ci/run");
         var project = Path.Combine(Path.GetTempPath(), "torlavo-edit-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"),
-                "(sym_lib_table (lib (name \"Device\")(type \"KiCad\")(uri \"" + symbols + "/Device.kicad_sym\")(options \"\")(descr \"\")))");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, "Device");
             async Task<IReadOnlyDictionary<string, LibSymbol>> Load(IReadOnlyList<DesignPart> parts)
             {
                 var loaded = new Dictionary<string, LibSymbol>(StringComparer.Ordinal);

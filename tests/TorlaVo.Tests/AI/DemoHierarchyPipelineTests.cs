@@ -28,13 +28,7 @@ public class DemoHierarchyPipelineTests
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
-                + string.Concat(new[] { "Device", "power", "Regulator_Linear", "MCU_Microchip_ATtiny" }.Select(nick =>
-                    $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
-                + ")");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, "Device", "power", "Regulator_Linear", "MCU_Microchip_ATtiny");
             var design = new BoardDesign { Title = "Rails" };
             design.Parts.Add(Part("U1", "AMS1117-3.3", "Regulator_Linear:AMS1117-3.3", null, ("1", "GND"), ("2", "+3V3"), ("3", "+5V")));
             design.Parts.Add(Part("U2", "AMS1117-1.8", "Regulator_Linear:AMS1117-1.8", null, ("1", "GND"), ("2", "+1V8"), ("3", "+3V3")));

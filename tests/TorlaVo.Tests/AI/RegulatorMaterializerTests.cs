@@ -12,7 +12,6 @@ namespace TorlaVo.Tests.AI;
 
 public class RegulatorMaterializerTests
 {
-    private const string DebianSymbols = "/usr/share/kicad/symbols";
 
     /// <summary>Resolves every request to one library symbol of the project's libraries.</summary>
     private sealed class FixedLibrarySource(LibraryService library, string libId, string footprint) : IRegulatorSymbolSource
@@ -48,17 +47,11 @@ public class RegulatorMaterializerTests
     [Fact]
     public async Task A_selected_regulator_is_wired_by_its_library_pinout_and_a_symbol_without_the_rails_stays_generic()
     {
-        Assert.True(Directory.Exists(DebianSymbols), "kicad-symbols is installed by .ci/run");
         var project = Path.Combine(Path.GetTempPath(), "torlavo-regulator-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"),
-                "(sym_lib_table (lib (name \"Regulator_Linear\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Regulator_Linear.kicad_sym\")(options \"\")(descr \"\"))"
-                + " (lib (name \"Device\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Device.kicad_sym\")(options \"\")(descr \"\")))");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, "Regulator_Linear", "Device");
 
             // AMS1117-3.3 extends AP1117-15 in the library: its GND/VO/VI pins come from the parent.
             var design = GenericLdoDesign();

@@ -77,14 +77,8 @@ public class SchematicCompileTests
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
-                + string.Concat(design.Parts.Select(p => p.SymbolLibId).Concat(design.RequiredSymbolLibIds)
-                    .Select(id => id[..id.IndexOf(':')]).Distinct(StringComparer.Ordinal).Select(nick =>
-                    $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
-                + ")");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, [.. design.Parts.Select(p => p.SymbolLibId).Concat(design.RequiredSymbolLibIds)
+                .Select(id => id[..id.IndexOf(':')]).Distinct(StringComparer.Ordinal)]);
 
             var result = await SchematicGenerator.CompileSchematicIntoProjectAsync(project, "shield", design, library);
 

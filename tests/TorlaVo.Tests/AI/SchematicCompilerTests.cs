@@ -7,7 +7,6 @@ namespace TorlaVo.Tests.AI;
 
 public class SchematicCompilerTests
 {
-    private const string DebianSymbols = "/usr/share/kicad/symbols";
 
     private static DesignPart Part(string refDes, string symbol, params (string Pin, string Net)[] pins)
     {
@@ -23,17 +22,11 @@ public class SchematicCompilerTests
     [Fact]
     public async Task Design_symbols_load_flattened_from_the_kicad_libraries_and_a_regulator_output_drives_its_rail()
     {
-        Assert.True(Directory.Exists(DebianSymbols), "kicad-symbols is installed by .ci/run");
         var project = Path.Combine(Path.GetTempPath(), "torlavo-compiler-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"),
-                "(sym_lib_table (lib (name \"Regulator_Linear\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Regulator_Linear.kicad_sym\")(options \"\")(descr \"\"))"
-                + " (lib (name \"Device\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Device.kicad_sym\")(options \"\")(descr \"\")))");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, "Regulator_Linear", "Device");
 
             var design = new BoardDesign();
             // The 3.3 V part extends ADP7142ARDZ in the library: its pins come from the parent.
@@ -76,13 +69,7 @@ public class DemoShieldSymbolTests
         {
             var nicknames = design.Parts.Select(part => part.SymbolLibId).Concat(design.RequiredSymbolLibIds)
                 .Select(id => id[..id.IndexOf(':')]).Distinct(StringComparer.Ordinal);
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"), "(sym_lib_table"
-                + string.Concat(nicknames.Select(nick =>
-                    $" (lib (name \"{nick}\")(type \"KiCad\")(uri \"/usr/share/kicad/symbols/{nick}.kicad_sym\")(options \"\")(descr \"\"))"))
-                + ")");
-            var library = new LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, [.. nicknames]);
             var sheet = new Schematic();
             var warnings = new List<string>();
 

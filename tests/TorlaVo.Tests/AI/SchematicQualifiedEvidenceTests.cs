@@ -78,21 +78,15 @@ public class SchematicQualifiedEvidenceTests
 /// </summary>
 public class SchematicProductionInputTests
 {
-    private const string DebianSymbols = "/usr/share/kicad/symbols";
 
     [Fact]
     public async Task A_prepared_design_becomes_a_sealed_input_and_a_stale_or_altered_one_is_refused()
     {
-        Assert.True(Directory.Exists(DebianSymbols), "kicad-symbols is installed by .ci/run");
         var project = Path.Combine(Path.GetTempPath(), "torlavo-input-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(project);
         try
         {
-            File.WriteAllText(Path.Combine(project, "sym-lib-table"),
-                "(sym_lib_table (lib (name \"Device\")(type \"KiCad\")(uri \"" + DebianSymbols + "/Device.kicad_sym\")(options \"\")(descr \"\")))");
-            var library = new TorlaVo.Core.Library.LibraryService();
-            library.Configure(project, project);
-            await library.ScanLibrariesAsync();
+            var library = await DebianSymbols.LibraryAsync(project, "Device");
             var design = new BoardDesign { Title = "Divider" };
             foreach (var (reference, top, bottom) in new[] { ("R1", "VIN", "MID"), ("R2", "MID", "GND") })
             {
