@@ -7,6 +7,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace TorlaVo.CloudStub;
 
@@ -72,9 +73,10 @@ public static partial class Library
             scopedLabelWriteVersions = (int[]?)null
         })));
 
+        // The v2 detail carries the discovery metadata read from the revision's KiCad symbol and footprint.
         app.MapGet("/v2/library/components/{componentId:guid}/revisions/{revisionId:guid}/detail", (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Find(data, componentId, revisionId) is not ({ } component, { } revision) ? Missing()
-                : Results.Json(new { schemaVersion = 2, revision = RevisionDetail(data, component, revision, scope), metadata = (object?)null })));
+                : Results.Json(new { schemaVersion = 2, revision = RevisionDetail(data, component, revision, scope), metadata = Metadata(data, component, revision) })));
 
         // No CAD presentation is prepared by this stand-in: the revision answers notPrepared.
         app.MapGet("/v1/library/components/{componentId:guid}/revisions/{revisionId:guid}/presentation", (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
@@ -135,6 +137,36 @@ public static partial class Library
         licenseId = c.LicenseId, licenseUrl = c.LicenseUrl, attribution = c.Attribution, requiresAttribution = true, isShareAlike = true,
         organizationReview = (object?)null, lifecycleStatus = "active", assets = SourceAssets(data, c, r)
     };
+
+    /// <summary>
+    /// A revision's discovery metadata from its KiCad symbol and footprint: the part's identity, the
+    /// symbol's library and keywords as categories, the footprint as the package, and the symbol's
+    /// datasheet, where it is a web address, as the one document; none when either file is missing.
+    /// </summary>
+    private static object? Metadata(CloudData data, StoredComponent component, StoredRevision revision)
+    {
+        if (Source(data, component, revision) is not { } source
+            || SymbolLibrary(Path.Combine(data.KicadLibrary, "symbols", source.SymbolLibrary + ".kicad_sym"), source.Symbol) is not { } symbol) return null;
+        var footprint = Path.Combine(data.KicadLibrary, "footprints", source.FootprintLibrary + ".pretty", source.Footprint + ".kicad_mod");
+        if (!File.Exists(footprint)) return null;
+        string Property(string name) => Regex.Match(symbol, $"\\(property \"{name}\" \"([^\"]*)\"").Groups[1].Value;
+        var datasheet = Property("Datasheet");
+        return new
+        {
+            identity = new { partPublicId = PartId(component), manufacturerSlug = Slug(component), manufacturer = component.Manufacturer, orderingCode = component.ManufacturerPartNumber },
+            categories = Property("ki_keywords").Split(' ', StringSplitOptions.RemoveEmptyEntries).Prepend(source.SymbolLibrary).Distinct(StringComparer.OrdinalIgnoreCase),
+            packages = new[] { source.FootprintLibrary + ":" + Regex.Match(File.ReadAllText(footprint), "^\\((?:footprint|module) \"?([^\"\\s]+)").Groups[1].Value },
+            parameters = Array.Empty<object>(),
+            documents = Uri.TryCreate(datasheet, UriKind.Absolute, out var url) && url.Scheme is "http" or "https"
+                ? new[] { new { publicId = Guid.Parse(Sha256("document/" + datasheet)[..32]), title = "Datasheet", number = Path.GetFileNameWithoutExtension(url.AbsolutePath), revision = "", sourceUrl = datasheet } }
+                : []
+        };
+    }
+
+    /// <summary>The corpus part a catalogue component names (its maker and part number), and its maker's slug.</summary>
+    private static Guid PartId(StoredComponent c) => Guid.Parse(Sha256($"part/{c.Manufacturer}/{c.ManufacturerPartNumber}")[..32]);
+
+    private static string Slug(StoredComponent c) => Regex.Replace(c.Manufacturer.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
 
     private static (StoredComponent, StoredRevision)? Find(CloudData data, Guid componentId, Guid revisionId) =>
         Components(data).FirstOrDefault(c => c.ComponentId == componentId) is { } component

@@ -73,6 +73,19 @@ public sealed class LibraryJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Detail_metadata_comes_from_the_KiCad_symbol_and_footprint_and_its_part_is_a_lifecycle_binding_candidate()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var timer = (await new LibraryCatalogClient(_transport).SearchAsync(context, "NE555")).Results.Single();
+        var (component, revision) = (timer.ComponentId, timer.Revisions[0]);
+        var metadata = (await new LibraryComponentDetailClient(_transport).GetDetailAsync(context, component, revision.RevisionId, revision.ContentKey)).Metadata;
+        Assert.Equal(["Timer", "single", "555"], metadata.Categories);
+        Assert.Equal(("Package_DIP:DIP-8_W7.62mm", "http://www.ti.com/lit/ds/symlink/ne555.pdf"), (metadata.Packages.Single(), metadata.Documents.Single().SourceUrl));
+        var found = await new LibraryLifecycleBindingCandidateClient(_transport).GetCandidatesAsync(context, component, revision.RevisionId, "ne555p");
+        Assert.Equal((metadata.Identity.PartPublicId, "NE555P"), (found.Candidates.Single().CorpusPartPublicId, found.Candidates.Single().ExactOrderingCode));
+    }
+
+    [Fact]
     public async Task Organization_review_reads_in_review_and_a_sent_review_request_is_stored_once()
     {
         var context = await new LibraryContextClient(_transport).GetAsync(1);
