@@ -41,6 +41,7 @@ public static partial class Library
         MapLifecycle(app);
         MapNative(app);
         MapRevisionUpdates(app);
+        MapPresentation(app);
 
         app.MapGet("/v1/library/context", (HttpContext context, CloudData data) =>
             Scoped(context, data, scope => Results.Json(new
@@ -63,12 +64,12 @@ public static partial class Library
             Scoped(context, data, scope => Find(data, componentId, revisionId) is not ({ } component, { } revision) ? Missing()
                 : Results.Json(RevisionDetail(data, component, revision, scope))));
 
-        // Which detail features this stand-in serves: v2 detail and v1 presentation reads.
+        // Which detail features this stand-in serves: v2 detail, v1 presentation reads and their preparation.
         app.MapGet("/v1/library/catalog-capabilities", (HttpContext context, CloudData data) => Scoped(context, data, _ => Results.Json(new
         {
             schemaVersion = 1, supportedVersions = new[] { 1 }, maximumCandidates = 1000, maximumParameterCriteria = 8, scopedLabels = false,
             completeFacets = false, method = "POST", componentDetailVersions = new[] { 2 }, revisionHistoryVersions = (int[]?)null,
-            cadPresentationVersions = new[] { 1 }, prepareCadPresentationVersions = (int[]?)null, scopedLabelReadVersions = (int[]?)null,
+            cadPresentationVersions = new[] { 1 }, prepareCadPresentationVersions = new[] { 1 }, scopedLabelReadVersions = (int[]?)null,
             scopedLabelWriteVersions = (int[]?)null
         })));
 
@@ -76,13 +77,9 @@ public static partial class Library
             Scoped(context, data, scope => Find(data, componentId, revisionId) is not ({ } component, { } revision) ? Missing()
                 : Results.Json(new { schemaVersion = 2, revision = RevisionDetail(data, component, revision, scope), metadata = (object?)null })));
 
-        // No CAD presentation is prepared by this stand-in: the revision answers notPrepared.
-        app.MapGet("/v1/library/components/{componentId:guid}/revisions/{revisionId:guid}/presentation", (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
-            Scoped(context, data, _ => Find(data, componentId, revisionId) is not (_, { } revision) ? Missing() : Results.Json(new
-            {
-                schemaVersion = 1, componentId, revisionId, contentKey = revision.ContentKey, state = "notPrepared", materializationId = (Guid?)null,
-                presentationSha256 = (string?)null, presentation = (object?)null, jobId = (Guid?)null, failureCode = (string?)null
-            })));
+        // The revision's CAD presentation (LibraryPresentation.cs): notPrepared until the program prepares it.
+        app.MapGet(RevisionRoute + "/presentation", (Guid componentId, Guid revisionId, HttpContext context, CloudData data) =>
+            Scoped(context, data, _ => Presentation(data, componentId, revisionId, false)));
     }
 
     /// <summary>The scope a request selects by its organizationId and projectId.</summary>

@@ -225,21 +225,24 @@ public static partial class Library
         return package;
     }
 
-    /// <summary>The pins of each unit of a KiCad 6 symbol, as the clipboard metadata names them.</summary>
-    private static IEnumerable<object> Pins(string symbolText, string name)
+    /// <summary>The unit sections ("NAME_unit_bodyStyle") of a KiCad 6 symbol, each with its text.</summary>
+    private static IEnumerable<(int Unit, int BodyStyle, string Body)> UnitSections(string symbolText, string name)
     {
         var units = Regex.Matches(symbolText, $"\\(symbol \"{Regex.Escape(name)}_(\\d+)_(\\d+)\"");
         for (var i = 0; i < units.Count; i++)
-        {
-            var body = symbolText[units[i].Index..(i + 1 < units.Count ? units[i + 1].Index : symbolText.Length)];
-            foreach (Match pin in Regex.Matches(body, "\\(pin \\S+ \\S+ \\(at (\\S+) (\\S+) (\\S+)\\) \\(length (\\S+)\\)[\\s\\S]*?\\(name \"([^\"]*)\"[\\s\\S]*?\\(number \"([^\"]*)\""))
-                yield return new
-                {
-                    unit = int.Parse(units[i].Groups[1].Value), bodyStyle = Math.Max(1, int.Parse(units[i].Groups[2].Value)), number = pin.Groups[6].Value,
-                    name = pin.Groups[5].Value, at = new[] { pin.Groups[1].Value, pin.Groups[2].Value, pin.Groups[3].Value }, length = pin.Groups[4].Value
-                };
-        }
+            yield return (int.Parse(units[i].Groups[1].Value), int.Parse(units[i].Groups[2].Value), symbolText[units[i].Index..(i + 1 < units.Count ? units[i + 1].Index : symbolText.Length)]);
     }
+
+    /// <summary>A KiCad 6 pin: electrical type, shape, x, y, angle, length, hide, name, number.</summary>
+    private static readonly Regex PinPattern = new("\\(pin (\\S+) (\\S+) \\(at (\\S+) (\\S+) (\\S+)\\) \\(length (\\S+)\\)( hide)?[\\s\\S]*?\\(name \"([^\"]*)\"[\\s\\S]*?\\(number \"([^\"]*)\"");
+
+    /// <summary>The pins of each unit of a KiCad 6 symbol, as the clipboard metadata names them.</summary>
+    private static IEnumerable<object> Pins(string symbolText, string name) =>
+        UnitSections(symbolText, name).SelectMany(section => PinPattern.Matches(section.Body).Select(pin => (object)new
+        {
+            unit = section.Unit, bodyStyle = Math.Max(1, section.BodyStyle), number = pin.Groups[9].Value,
+            name = pin.Groups[8].Value, at = new[] { pin.Groups[3].Value, pin.Groups[4].Value, pin.Groups[5].Value }, length = pin.Groups[6].Value
+        }));
 
     /// <summary>The stand-in's own P-256 signing key, made at first use and kept in its data folder.</summary>
     private static ECDsa OfflineKey(CloudData data)

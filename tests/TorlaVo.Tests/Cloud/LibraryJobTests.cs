@@ -73,6 +73,23 @@ public sealed class LibraryJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Load_drawing_prepares_the_NE555_symbol_and_footprint_and_reads_them_back_ready()
+    {
+        var context = await new LibraryContextClient(_transport).GetAsync(1);
+        var timer = (await new LibraryCatalogClient(_transport).SearchAsync(context, "NE555")).Results.Single();
+        var revision = timer.Revisions[1];
+        var details = new LibraryComponentDetailClient(_transport);
+        Assert.Equal("notPrepared", (await details.GetPresentationAsync(context, timer.ComponentId, revision.RevisionId, revision.ContentKey)).State);
+        var prepared = await details.SubmitAsync(context, details.Prepare(context, timer.ComponentId, revision.RevisionId, revision.ContentKey));
+        var read = await details.GetPresentationAsync(context, timer.ComponentId, revision.RevisionId, revision.ContentKey);
+        Assert.Equal(("ready", prepared.PresentationSha256), (read.State, read.PresentationSha256));
+        Assert.Equal(1, Assert.Single(read.Presentation.SymbolViews).Unit);
+        Assert.Contains(read.Presentation.Pins, pin => (pin.Number, pin.Name) == ("6", "THR"));
+        Assert.Equal(8, read.Presentation.Pads.Count);
+        Assert.Contains(read.Presentation.FootprintView.Primitives, primitive => primitive.Kind == "arc" && primitive.Layer == "F.SilkS");
+    }
+
+    [Fact]
     public async Task Organization_review_reads_in_review_and_a_sent_review_request_is_stored_once()
     {
         var context = await new LibraryContextClient(_transport).GetAsync(1);
