@@ -21,7 +21,7 @@ public sealed class ImportWindow : Window {
         var note = new TextBlock { TextWrapping = TextWrapping.Wrap }; panel.Children.Add(note);
         // Each checkbox keeps its file so that the checked names can be collected when the dialog
         // is confirmed.
-        var checks = review.Files.Select(f => { var c = new CheckBox { Content = $"{f.Name}  ({f.Size:N0} bytes)", IsChecked = f.Selected }; return (f, c); }).ToList();
+        var checks = review.Files.Select(f => { var c = new CheckBox { Content = new TextBlock { Text = $"{f.Name}  ({f.Size:N0} bytes)" }, IsChecked = f.Selected }; return (f, c); }).ToList();
         var filesPanel = new StackPanel(); foreach (var (_, check) in checks) filesPanel.Children.Add(check); MainWindow.Field(panel, "Files to publish (100 MiB maximum)", new ScrollViewer { Content = filesPanel, Height = 180 });
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.DarkRed }; panel.Children.Add(error);
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right };

@@ -326,6 +326,8 @@ public sealed partial class MainWindow : Window
         {
             string root = await Task.Run(() => _store!.CheckoutAsync(project));
             await Task.Run(() => _store!.InitializeAsync(project, root));
+            // The files were listed while the repository was still empty: they are listed again.
+            await BrowseSelectedProjectAsync();
             await OpenAsync(project);
         }
         catch (PluginException failure)

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -17,7 +18,7 @@ using Xunit;
 namespace TorlaVo.Tests.Cloud;
 
 /// <summary>
-/// Sign out, switch environment and Open web page: their logic sits in the window itself, so they
+/// Sign out, switch environment, Open web page, Create project and the publish dialog: their logic sits in the window itself, so they
 /// run in a headless MainWindow against cloud stand-ins started in-process (one per environment).
 /// </summary>
 [Collection(nameof(CloudWindowJobTests))]
@@ -144,6 +145,37 @@ public sealed class CloudWindowJobTests : IAsyncLifetime
         Assert.Equal(url + "/manage-projects", page);
         using var browser = new HttpClient();
         Assert.Contains("<h1>Projects</h1>", await browser.GetStringAsync(page));
+    }
+
+    [Fact]
+    public async Task Create_project_lists_the_starter_files_and_the_publish_dialog_shows_file_names_as_written()
+    {
+        var url = await StartCloudAsync("prod");
+        _credentials[url] = await SignInAsync(url);
+        var review = await ProjectScanner.ScanAsync(Path.Combine(AppContext.BaseDirectory, "Data", "Divider", "Divider.kicad_pro"));
+        await Session.Dispatch(() =>
+        {
+            var window = Open(new Settings { WebUrl = url, ApiUrl = url, Workspace = Path.Combine(_root, "projects"), KicadExecutable = "/bin/true" }, true);
+            window.Show();
+            Until(() => Connection(window) == "Connected · TorlaVo");
+            window.NavigateTo(CompanionPage.Projects);
+            Click(window, "Create project…");
+            var form = window.OwnedWindows.Single();
+            form.GetLogicalDescendants().OfType<TextBox>().First().Text = "Lamp";
+            form.GetLogicalDescendants().OfType<Button>().Single(b => b.Content is "Create & publish").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var create = window.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Create project…");
+            Until(() => create.IsEnabled);
+            var files = window.GetLogicalDescendants().OfType<ListBox>().Single(l => l.Name == "ProjectFiles");
+            Assert.Contains("design.kicad_pcb", files.ItemsSource?.Cast<ProjectFileBrowserEntry>().Select(e => e.Name) ?? []);
+            Close(window);
+            // The publish dialog, as Add current project shows it for a scanned project.
+            var dialog = new ImportWindow(review, []);
+            dialog.Show();
+            var shown = dialog.GetVisualDescendants().OfType<CheckBox>().Where(c => c.IsVisible).Select(c => string.Concat(
+                c.GetVisualDescendants().OfType<TextBlock>().Single().TextLayout.TextLines.SelectMany(l => l.TextRuns).Select(r => r.Text.ToString())));
+            Assert.Equal(review.Files.Select(f => $"{f.Name}  ({f.Size:N0} bytes)"), shown);
+            Close(dialog);
+        }, CancellationToken.None);
     }
 
     private static string? Connection(MainWindow window) =>
