@@ -362,7 +362,7 @@ public sealed class WindowJobTests
     public async Task The_mcp_test_server_answers_a_stdio_client_and_is_added_as_an_external_server_and_removed()
     {
         // As Program runs it: this program with --mcp-test-server over stdio.
-        var program = Path.Combine(AppContext.BaseDirectory, "TorlaVo.KiCad.dll");
+        var program = Path.Combine(AppContext.BaseDirectory, "TorlaVoKiCADPlugin.dll");
         await using (var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
                      { Command = "dotnet", Arguments = [program, "--mcp-test-server"] })))
         {

@@ -133,7 +133,7 @@ public sealed class ModelRouteTests : IAsyncLifetime
     {
         var (tasks, task) = await TaskAsync();
         var server = new ExternalMcpServerConfig(Guid.NewGuid(), "selftest", true, true, ExternalMcpTransport.Stdio, "", "dotnet",
-            [Path.Combine(AppContext.BaseDirectory, "TorlaVo.KiCad.dll"), "--mcp-test-server"]);
+            [Path.Combine(AppContext.BaseDirectory, "TorlaVoKiCADPlugin.dll"), "--mcp-test-server"]);
         var approvals = new CompanionExternalApprovalBroker();
         approvals.Changed += id => { if (approvals.GetPending(id) is { } pending) _ = approvals.ResolveAsync(id, pending.RequestId, true, CancellationToken.None); };
         var session = new CompanionAiSession(task.Id, new CompanionToolRouter(tasks, new EngineeringReviewService()), new AiProviderSettings
