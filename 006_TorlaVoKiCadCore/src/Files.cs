@@ -31,7 +31,7 @@ public static class Files
     }
 
     public static bool SamePath(string? first, string? second) =>
-        first is not null && second is not null && string.Equals(
+        !string.IsNullOrEmpty(first) && !string.IsNullOrEmpty(second) && string.Equals(
             Path.TrimEndingDirectorySeparator(Path.GetFullPath(first)),
             Path.TrimEndingDirectorySeparator(Path.GetFullPath(second)), PathComparison);
 

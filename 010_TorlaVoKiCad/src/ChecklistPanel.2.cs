@@ -337,7 +337,7 @@ public sealed partial class ChecklistPanel : UserControl
     public ChecklistStore Store { get; set; }
 
     /// <summary>Gets or sets the folder that stores independent project checklist libraries.</summary>
-    public string? OrganizationDirectory { get; set; }
+    public string? OrganizationDirectory { get => _organizationFolder.Text; set => _organizationFolder.Text = value; }
 
     /// <summary>Gets the loaded task identifier.</summary>
     public Guid? TaskId { get; private set; }

@@ -360,14 +360,14 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
             {
                 document = "board",
                 reference = reference.Text,
-                x = double.Parse(x.Text ?? "", CultureInfo.InvariantCulture),
-                y = double.Parse(y.Text ?? "", CultureInfo.InvariantCulture),
+                xMm = double.Parse(x.Text ?? "", CultureInfo.InvariantCulture),
+                yMm = double.Parse(y.Text ?? "", CultureInfo.InvariantCulture),
             })
             : JsonSerializer.SerializeToElement(new
             {
                 document = "schematic",
                 reference = reference.Text,
-                field = field.SelectedItem?.ToString(),
+                fieldName = field.SelectedItem?.ToString(),
                 value = value.Text,
             });
         await _tools.PrepareForReviewAsync(

@@ -13,6 +13,7 @@ using Avalonia.Threading;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using TorlaVo.KiCad;
+using TorlaVo.KiCad.AI;
 using TorlaVo.KiCad.Core;
 using TorlaVo.KiCad.Core.Companion;
 using TorlaVo.KiCad.Engineering;
@@ -313,6 +314,46 @@ public sealed class WindowJobTests
             }
             Click(ButtonNamed(opened.Single(), "Dock review"));
             await Until(() => !opened.Single().IsVisible);
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task The_settings_organization_folder_takes_a_library_save_a_prepared_move_is_proposed_and_a_cleared_design_is_refused()
+    {
+        var home = Home();
+        var store = new CompanionTaskStore(Path.Combine(home, "companion"));
+        var task = await store.CreateAsync(new TaskCreateRequest("Divider review", Path.GetDirectoryName(Project(home))!,
+            CompanionWorkspaceMode.Worktree, "companion/library", "HEAD", null, Project(home), CompanionTaskKinds.DesignReview));
+        var organization = Directory.CreateDirectory(Path.Combine(home, "organization")).FullName;
+        await Run(async () =>
+        {
+            var window = Open(home, new Settings());
+            Navigate(window, "SidebarSettings");
+            Descendants(window).OfType<TextBox>().Single(box => box.PlaceholderText == "Organization checklist folder (optional)").Text = organization;
+            Click(ButtonNamed(window, "Save checklist library folder"));
+            await Until(() => Status(window).StartsWith("Checklist library folder saved."));
+            await Select(window, task.Id);
+            await Until(() => Find<ListBox>(window, "ChecklistChecks").ItemCount > 0);
+            Find<TabControl>(window, "ChecklistTabs").SelectedIndex = 2;
+            Find<TextBox>(window, "ChecklistTemplateId").Text = "divider.review";
+            Click(ButtonNamed(window, "Save to Organization"));
+            await Until(() => File.Exists(Path.Combine(organization, "divider.review", "1.0.0.json")));
+
+            Click(Find<Button>(window, "DesignReviewTaskMode"));
+            Click(ButtonNamed(window, "Prepare a change…"));
+            var change = await Dialog(window, "Prepare reviewed change");
+            (Boxes(change)[0].Text, Boxes(change)[1].Text, Boxes(change)[2].Text) = ("J1", "106", "100");
+            Click(ButtonNamed(change, "Prepare proposal"));
+            var proposals = Find<ComboBox>(window, "Proposals");
+            await Until(() => proposals.Items.OfType<CompanionProposal>().Any(proposal => proposal.Summary == "Move J1 to (106, 100) mm"));
+
+            var form = await NewTask(window, "TaskKind_chat");
+            Find<TextBox>(form, "TaskDesignSource").Text = "";
+            Click(ButtonNamed(form, "Create task"));
+            var error = Find<TextBlock>(form, "TaskCreationError");
+            await Until(() => error.IsVisible);
+            Assert.Equal("Choose a saved KiCad design for this project.", error.Text);
             window.Close();
         });
     }
