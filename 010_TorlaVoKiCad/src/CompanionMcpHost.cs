@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
 using TorlaVo.KiCad.AI;
@@ -40,6 +41,8 @@ public sealed class CompanionMcpHost : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
+        // The window starts and stops this host; the process's signals (SIGTERM, Ctrl+C) stay the program's.
+        builder.Services.AddSingleton<IHostLifetime, WindowLifetime>();
         builder.Services.AddMcpServer(options => options.ServerInfo = new() { Name = "torlavo-companion", Version = "1.0.0" })
             .WithHttpTransport()
             .WithTools(Tools(tools));
@@ -80,6 +83,14 @@ public sealed class CompanionMcpHost : IAsyncDisposable
         return [
             McpServerTool.Create(ListTasks, new McpServerToolCreateOptions { Name = "list_tasks" }),
             McpServerTool.Create(Engineering, new McpServerToolCreateOptions { Name = "engineering" })];
+    }
+
+    /// <summary>A lifetime that registers no console signal handlers, in place of the web host's console lifetime.</summary>
+    private sealed class WindowLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     public async ValueTask DisposeAsync()

@@ -200,6 +200,9 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         await BindChecklistAsync(task);
         if (_selected != task.Id || selectionVersion != _selectionVersion)
             return;
+        // Review views shown for another task are replaced by this task's saved snapshots.
+        if (IsDesignReviewTask && _checklistGraphics.Content is not null && _checklistGraphicsTask != task.Id)
+            await RefreshChecklistGraphicsAsync(task.Id);
         // An automatic load happens only when a board or schematic file sits next to the project
         // path with the same base name.
         if (loadDesign && task.ProjectPath is not null

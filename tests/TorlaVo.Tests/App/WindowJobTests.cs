@@ -318,6 +318,35 @@ public sealed class WindowJobTests
     }
 
     [Fact]
+    public async Task After_the_review_floats_and_docks_its_views_follow_the_next_selected_review_task()
+    {
+        var home = Home();
+        var store = new CompanionTaskStore(Path.Combine(home, "companion"));
+        var tasks = new List<CompanionTaskRecord>();
+        foreach (var branch in new[] { "companion/first", "companion/second" })
+            tasks.Add(await store.CreateAsync(new TaskCreateRequest("Divider review", Path.GetDirectoryName(Project(home))!,
+                CompanionWorkspaceMode.Worktree, branch, "HEAD", null, Project(home), CompanionTaskKinds.DesignReview)));
+        await Run(async () =>
+        {
+            var window = Open(home, new Settings());
+            await Select(window, tasks[0].Id);
+            var opened = new List<Window>();
+            using (Window.WindowOpenedEvent.AddClassHandler<Window>((floating, _) => opened.Add(floating)))
+            {
+                Click(Find<Button>(window, "ChecklistFloat"));
+                await Until(() => opened.Any(floating => floating.Title == "TorlaVo · Design review"));
+            }
+            Click(ButtonNamed(opened.Single(), "Dock review"));
+            await Until(() => !opened.Single().IsVisible);
+
+            await Select(window, tasks[1].Id);
+            await Until(() => Descendants(window).OfType<DesignReviewControl>().Any(viewer => viewer.Name == "ChecklistReviewPcbViewer"
+                && viewer.Snapshot?.Path.StartsWith(tasks[1].WorkspacePath) == true));
+            window.Close();
+        });
+    }
+
+    [Fact]
     public async Task The_mcp_switch_serves_the_tasks_on_loopback_with_a_token_and_switching_off_stops_it()
     {
         var home = Home();
