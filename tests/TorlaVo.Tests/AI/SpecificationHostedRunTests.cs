@@ -117,8 +117,10 @@ public class SpecificationHostedRunTests
         return SpecificationEdit.SetComponentPositions(draft, draft.RevisionHash, positions.Build(), "positions").After;
     }
 
-    [Fact]
-    public async Task A_hosted_run_generates_the_schematic_board_and_production_package_of_the_accepted_circuit_and_publishes_its_task_branch()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task A_hosted_run_generates_the_schematic_board_and_production_package_of_the_accepted_circuit_and_publishes_its_task_branch(bool layoutModel)
     {
         var root = Directory.CreateTempSubdirectory("torlavo-hosted-").FullName;
         try
@@ -148,15 +150,16 @@ public class SpecificationHostedRunTests
             var circuitPlan = Plan(spec, spec.Freeze(first.CommitId, "prepared", ["EU/EEA", "US"], Guid.NewGuid()), "schematic");
             var accepted = spec.Checkpoint(PositionOnBoard(AcceptDivider(draft, circuitPlan)), first.CommitId, Guid.NewGuid(), "Accept the divider");
             var plan = Plan(spec, spec.Freeze(accepted.CommitId, "accepted", ["EU/EEA", "US"], Guid.NewGuid()), "production");
-            var request = new SpecificationHostedRunRequest(Guid.NewGuid(), plan.Identity, projectCommit, null, new SpecificationHostedLayoutProfile("test", "layout"));
+            var request = new SpecificationHostedRunRequest(Guid.NewGuid(), plan.Identity, projectCommit, null, layoutModel ? new SpecificationHostedLayoutProfile("test", "layout") : null);
 
-            // The reviewed layout model is asked for the sheet plan; a reply that is no plan leaves the intent-free layout.
+            // A reviewed layout model is asked for the sheet plan; a reply that is no plan leaves the intent-free layout.
+            // Without one the run takes the connector-anchored path.
             var prompts = new List<string>();
             var activity = new Activity();
             var result = await SpecificationHostedRun.ExecuteAsync(bare, Workflow, request, new AiProviderSettings { EnableLayoutIntent = true },
-                Path.Combine(root, "jobs"), activity, (prompt, _) => { prompts.Add(prompt); return Task.FromResult("No plan."); });
+                Path.Combine(root, "jobs"), activity, layoutModel ? (prompt, _) => { prompts.Add(prompt); return Task.FromResult("No plan."); } : null);
 
-            Assert.Contains(prompts, prompt => prompt.Contains("LayoutIntentPlan", StringComparison.Ordinal) && prompt.Contains("R1", StringComparison.Ordinal));
+            Assert.Equal(layoutModel, prompts.Any(prompt => prompt.Contains("LayoutIntentPlan", StringComparison.Ordinal) && prompt.Contains("R1", StringComparison.Ordinal)));
 
             // Every stage through the plan's production ran; the qualified package of the accepted
             // circuit passed the schematic gate and the run's one commit is published.

@@ -108,6 +108,8 @@ public class SchematicGenerationService
         // This records the root sheet and every existing child sheet the root references, so later
         // stages can find all generated files.
         RecordCompiledSchematicArtifacts(workflow, compiled.SchematicPath);
+        // The board stage reads the assembled design back, as it does the synthesized path's.
+        await BoardDesignStore.SaveAsync(workflow, design).ConfigureAwait(false);
 
         return new SchematicGenerationResult
         {
