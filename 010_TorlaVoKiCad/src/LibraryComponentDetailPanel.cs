@@ -53,6 +53,7 @@ public sealed class LibraryComponentDetailPanel : LibraryPanel
         var detail = await client.GetDetailAsync(context, revision.Component.ComponentId, revision.Revision.RevisionId, revision.Revision.ContentKey, token);
         token.ThrowIfCancellationRequested();
         var metadata = detail.Metadata;
+        if (metadata is null) return _metadata.Text = "This revision has no discovery metadata.";
         _metadata.Text = $"Categories: {string.Join(", ", metadata.Categories)}\nPackages: {string.Join(", ", metadata.Packages)}\n" +
             string.Join("\n", metadata.Parameters.Select(parameter =>
                 $"{parameter.Symbol}: {string.Join(" / ", new[] { parameter.Min, parameter.Typical, parameter.Max }.Where(value => value is not null))} {parameter.Unit}".TrimEnd()));

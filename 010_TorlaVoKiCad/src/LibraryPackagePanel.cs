@@ -89,6 +89,7 @@ public sealed class LibraryPackagePanel : LibraryPanel
     private async Task<string> BindAsync(LibraryContext context, LibraryPreparationResponse response, CancellationToken token)
     {
         var decision = response.Decision;
+        _versions = decision.Versions;
         _decision.Text = $"{(decision.IsAllowed ? "Placement allowed" : "Placement not allowed")} · lifecycle {decision.LifecycleStatus}" +
             $" · review {decision.ReviewStatus?.ToString() ?? "none"}{(decision.ReviewAppliesToExactRevision ? "" : " (another revision)")}" +
             $"\nPolicy versions {decision.Versions.OrganizationVersion}/{decision.Versions.ProjectVersion} · package {response.State}";

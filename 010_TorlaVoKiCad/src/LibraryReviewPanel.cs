@@ -10,6 +10,7 @@ namespace TorlaVo.KiCad;
 public sealed class LibraryReviewPanel : LibraryPanel
 {
     private readonly Func<ILibraryReviewClient?> _client;
+    private readonly Func<Task<LibraryContext>> _ensure;
     private readonly Func<string> _webUrl;
     private readonly Action<string> _openBrowser;
     private readonly Func<ILibraryReviewRequestClient?> _requests;
@@ -19,15 +20,15 @@ public sealed class LibraryReviewPanel : LibraryPanel
     private LibraryReviewRequestResponse? _request;
     private CloudComponentRevisionResponse? _revision;
 
-    public LibraryReviewPanel(Func<ILibraryReviewClient?> client, LibraryContextSession context, Func<string> webUrl,
+    public LibraryReviewPanel(Func<ILibraryReviewClient?> client, LibraryContextSession context, Func<Task<LibraryContext>> ensure, Func<string> webUrl,
         Action<string> openBrowser, Action<string> status, Func<ILibraryReviewRequestClient?> requests)
         : base("LibraryReview", context, status)
     {
-        _client = client; _webUrl = webUrl; _openBrowser = openBrowser; _requests = requests;
+        _client = client; _ensure = ensure; _webUrl = webUrl; _openBrowser = openBrowser; _requests = requests;
         Body.Children.Add(_summary);
         Body.Children.Add(_reason);
         Body.Children.Add(Row(
-            ActionButton("Refresh review", "LibraryReviewRefresh", () => RunAsync("Reading the review…", ReadAsync)),
+            ActionButton("Refresh review", "LibraryReviewRefresh", () => RunAsync("Reading the review…", ReadAsync, _ensure)),
             ActionButton("Request review", "LibraryReviewRequest", RequestAsync),
             ActionButton("Open review on the web", "LibraryReviewOpenWeb", OpenWebAsync)));
         Body.Children.Add(Result);
@@ -37,7 +38,7 @@ public sealed class LibraryReviewPanel : LibraryPanel
     {
         ContextChanged();
         _revision = revision;
-        _ = RunAsync("Reading the review…", ReadAsync);
+        _ = RunAsync("Reading the review…", ReadAsync, _ensure);
     }
 
     protected override void Clear()
@@ -72,7 +73,7 @@ public sealed class LibraryReviewPanel : LibraryPanel
         _request = await client.SubmitAsync(context, command, token);
         await ReadAsync(context, token);
         return "Review requested.";
-    });
+    }, _ensure);
 
     private Task OpenWebAsync()
     {

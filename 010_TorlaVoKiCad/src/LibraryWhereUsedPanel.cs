@@ -10,6 +10,7 @@ namespace TorlaVo.KiCad;
 public sealed class LibraryWhereUsedPanel : LibraryPanel
 {
     private readonly Func<ILibraryWhereUsedClient?> _client;
+    private readonly Func<Task<LibraryContext>> _ensure;
     private readonly LibraryLocalWhereUsedPanel? _local;
     private readonly Func<string> _cloudEndpoint;
     private readonly Action<string> _openBrowser;
@@ -19,19 +20,19 @@ public sealed class LibraryWhereUsedPanel : LibraryPanel
     private CloudComponentRevisionResponse? _revision;
     private string? _cursor;
 
-    public LibraryWhereUsedPanel(Func<ILibraryWhereUsedClient?> client, LibraryContextSession context, Action<string> status,
+    public LibraryWhereUsedPanel(Func<ILibraryWhereUsedClient?> client, LibraryContextSession context, Func<Task<LibraryContext>> ensure, Action<string> status,
         LibraryLocalWhereUsedPanel? localSource = null, Func<string>? cloudEndpoint = null, Action<string>? openBrowser = null)
         : base("LibraryWhereUsed", context, status)
     {
-        _client = client; _local = localSource; _cloudEndpoint = cloudEndpoint ?? (() => ""); _openBrowser = openBrowser ?? (_ => { });
-        _allRevisions.IsCheckedChanged += (_, _) => { _cursor = null; _ = RunAsync("Searching cloud usage…", SearchAsync); };
+        _client = client; _ensure = ensure; _local = localSource; _cloudEndpoint = cloudEndpoint ?? (() => ""); _openBrowser = openBrowser ?? (_ => { });
+        _allRevisions.IsCheckedChanged += (_, _) => { _cursor = null; _ = RunAsync("Searching cloud usage…", SearchAsync, _ensure); };
         Body.Children.Add(Label("Cloud usage", 17));
         Body.Children.Add(_allRevisions);
         Body.Children.Add(_summary);
         Body.Children.Add(_rows);
         Body.Children.Add(Row(
-            ActionButton("Refresh cloud usage", "LibraryWhereUsedRefresh", () => { _cursor = null; return RunAsync("Searching cloud usage…", SearchAsync); }),
-            ActionButton("Next projects", "LibraryWhereUsedNext", () => _cursor is null ? Task.CompletedTask : RunAsync("Reading more projects…", SearchAsync)),
+            ActionButton("Refresh cloud usage", "LibraryWhereUsedRefresh", () => { _cursor = null; return RunAsync("Searching cloud usage…", SearchAsync, _ensure); }),
+            ActionButton("Next projects", "LibraryWhereUsedNext", () => _cursor is null ? Task.CompletedTask : RunAsync("Reading more projects…", SearchAsync, _ensure)),
             ActionButton("Open usage on the web", "LibraryWhereUsedOpenWeb", OpenWebAsync)));
         Body.Children.Add(Result);
         if (_local is not null) Body.Children.Add(_local);
@@ -43,7 +44,7 @@ public sealed class LibraryWhereUsedPanel : LibraryPanel
         _revision = revision;
         _local?.SelectComponent(context, revision.Component.ComponentId, revision.Revision.RevisionId,
             revision.Component.Name, revision.Revision.Label);
-        _ = RunAsync("Searching cloud usage…", SearchAsync);
+        _ = RunAsync("Searching cloud usage…", SearchAsync, _ensure);
     }
 
     public override void ContextAuthorityChanged()

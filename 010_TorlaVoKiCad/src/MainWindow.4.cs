@@ -331,7 +331,7 @@ public sealed partial class MainWindow : Window
                         : $"Connected account · {(context.OrganizationId is null ? "Personal library" : "Organization library")}{(context.ProjectId is null ? "" : " · " + (projectName ?? "Selected project") + " · " + context.ProjectRole)} · {context.Capabilities.Count} available library actions");
         var showTechnicalContext = connected && !busy && _libraryContextError is null &&
             context is not null;
-        _libraryContextTechnicalDetails.IsVisible = showTechnicalContext;
+        _libraryContextTechnicalDetails.IsVisible = _libraryContextTechnicalText.IsVisible = showTechnicalContext;
         _libraryContextTechnicalText.Text = showTechnicalContext
             ? $"Account ID: {context!.AccountId}\nOrganization ID: {context.OrganizationId?.ToString(CultureInfo.InvariantCulture) ?? "Personal"}\nProject ID: {context.ProjectId?.ToString("D") ?? "None"}"
             : "";

@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
         _libraryPolicyPanel.StateChanged += () => UpdateLibraryContextSummary();
 
         var libraryReviewPanel = new LibraryReviewPanel(
-            () => _libraryReview, _libraryContext, () => _settings.WebUrl, _libraryOpenBrowser, LibraryPolicyStatus,
+            () => _libraryReview, _libraryContext, EnsureLibraryContextAsync, () => _settings.WebUrl, _libraryOpenBrowser, LibraryPolicyStatus,
             () => _libraryReviewRequests);
         // One service set is shared by the package panel and the native setup panel, so both
         // install, recover and copy through the same companion calls and the same installation
@@ -172,6 +172,7 @@ public sealed partial class MainWindow : Window
         var libraryWhereUsedPanel = new LibraryWhereUsedPanel(
             () => _libraryUsage,
             _libraryContext,
+            EnsureLibraryContextAsync,
             LibraryPolicyStatus,
             localSource: _libraryLocalUsagePanel,
             cloudEndpoint: () => _settings.WebUrl,
