@@ -137,7 +137,29 @@ public sealed class LibraryJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Components_page_validates_the_personal_scope_searches_and_selects_a_revision()
+    public Task Components_page_validates_the_personal_scope_searches_and_selects_a_revision() => OnComponentsPage(null, async window =>
+    {
+        var catalogue = window.GetLogicalDescendants().OfType<CloudComponentCataloguePanel>().First();
+        for (var i = 0; i < 100 && catalogue.SelectedRevision is null; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        Assert.Equal("r2", catalogue.SelectedRevision?.Revision.Label);
+    });
+
+    [Fact]
+    public Task Components_page_in_an_organization_reads_each_panel_of_a_selected_revision_and_prepares_its_package() => OnComponentsPage("1", async window =>
+    {
+        async Task Until(Func<bool> done) { for (var i = 0; i < 200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); } }
+        var panels = window.GetLogicalDescendants().OfType<LibraryPanel>().ToArray();
+        await Until(() => window.GetLogicalDescendants().OfType<CloudComponentCataloguePanel>().First().SelectedRevision is not null && !panels.Any(panel => panel.IsBusy));
+        Assert.Contains("Organization ID: 1", window.GetLogicalDescendants().OfType<TextBlock>().Single(text => text.Text?.StartsWith("Account ID:") == true && text.IsVisible).Text);
+        Assert.NotEqual("Reading component details…", Find<TextBlock>(window, "LibraryComponentDetailResult").Text);
+        Assert.Equal(("Review loaded.", "Cloud usage loaded."), (Find<TextBlock>(window, "LibraryReviewResult").Text, Find<TextBlock>(window, "LibraryWhereUsedResult").Text));
+        Find<Button>(window, "LibraryPackagePrepare").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => !panels.Any(panel => panel.IsBusy));
+        Assert.Equal("Package NE555P is verified and ready.", Find<TextBlock>(window, "LibraryPackageResult").Text);
+    });
+
+    /// <summary>Signed in, opens the Components page (in the organization, if given), searches NE555 and selects its r2.</summary>
+    private async Task OnComponentsPage(string? organization, Func<MainWindow, Task> job)
     {
         var home = Directory.CreateDirectory(Path.Combine(_root, "config")).FullName;
         Environment.SetEnvironmentVariable("TORLAVO_KICAD_CONFIG_HOME", home);
@@ -150,6 +172,8 @@ public sealed class LibraryJobTests : IAsyncLifetime
             window.Show();
             Find<Button>(window, "SidebarComponents").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             for (var i = 0; i < 200 && !window.GetLogicalDescendants().OfType<ListBox>().Any(c => c.Name == "CloudComponentResults"); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+            if (organization is not null)
+                window.GetLogicalDescendants().OfType<TextBox>().First(box => box.Watermark == "Cloud organisation ID").Text = organization;
             var results = Find<ListBox>(window, "CloudComponentResults");
             Find<TextBox>(window, "CloudComponentSearch").Text = "NE555";
             for (var i = 0; i < 200 && results.ItemCount == 0; i++)
@@ -160,44 +184,8 @@ public sealed class LibraryJobTests : IAsyncLifetime
             }
             Assert.Equal(2, results.ItemCount);
             results.SelectedIndex = 1;
-            var catalogue = window.GetLogicalDescendants().OfType<CloudComponentCataloguePanel>().First();
             Find<Button>(window, "CloudComponentSelect").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            for (var i = 0; i < 100 && catalogue.SelectedRevision is null; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
-            Assert.Equal("r2", catalogue.SelectedRevision?.Revision.Label);
-            window.Close();
-            return true;
-        }, CancellationToken.None);
-    }
-
-    [Fact]
-    public async Task Components_page_in_an_organization_reads_each_panel_of_a_selected_revision_and_prepares_its_package()
-    {
-        var home = Directory.CreateDirectory(Path.Combine(_root, "config")).FullName;
-        Environment.SetEnvironmentVariable("TORLAVO_KICAD_CONFIG_HOME", home);
-        new CredentialStore().Set(_url, Account.Key(_cloud.Services.GetRequiredService<CloudData>()));
-        using var session = HeadlessUnitTestSession.StartNew(typeof(global::TorlaVo.KiCad.App));
-        await session.Dispatch(async () =>
-        {
-            var window = new MainWindow(EditorKind.Schematic, new Settings { ApiUrl = _url, WebUrl = _url }, true,
-                taskStore: new CompanionTaskStore(Path.Combine(home, "companion")), connectEditorOnAttach: false);
-            window.Show();
-            Find<Button>(window, "SidebarComponents").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            async Task Until(Func<bool> done) { for (var i = 0; i < 200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); } }
-            await Until(() => window.GetLogicalDescendants().OfType<ListBox>().Any(c => c.Name == "CloudComponentResults"));
-            window.GetLogicalDescendants().OfType<TextBox>().First(box => box.Watermark == "Cloud organisation ID").Text = "1";
-            var results = Find<ListBox>(window, "CloudComponentResults");
-            Find<TextBox>(window, "CloudComponentSearch").Text = "NE555";
-            for (var i = 0; i < 200 && results.ItemCount == 0; i++) { Find<Button>(window, "CloudComponentSearchRun").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
-            results.SelectedIndex = 1;
-            Find<Button>(window, "CloudComponentSelect").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            var panels = window.GetLogicalDescendants().OfType<LibraryPanel>().ToArray();
-            await Until(() => window.GetLogicalDescendants().OfType<CloudComponentCataloguePanel>().First().SelectedRevision is not null && !panels.Any(panel => panel.IsBusy));
-            Assert.Contains("Organization ID: 1", window.GetLogicalDescendants().OfType<TextBlock>().Single(text => text.Text?.StartsWith("Account ID:") == true && text.IsVisible).Text);
-            Assert.NotEqual("Reading component details…", Find<TextBlock>(window, "LibraryComponentDetailResult").Text);
-            Assert.Equal(("Review loaded.", "Cloud usage loaded."), (Find<TextBlock>(window, "LibraryReviewResult").Text, Find<TextBlock>(window, "LibraryWhereUsedResult").Text));
-            Find<Button>(window, "LibraryPackagePrepare").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => !panels.Any(panel => panel.IsBusy));
-            Assert.Equal("Package NE555P is verified and ready.", Find<TextBlock>(window, "LibraryPackageResult").Text);
+            await job(window);
             window.Close();
             return true;
         }, CancellationToken.None);
