@@ -88,12 +88,13 @@ public sealed partial class CompanionView
         RefreshRailNotifications();
     }
 
-    /// <summary>Runs a UI action; a PluginException becomes the status text instead of escaping the event handler.</summary>
+    /// <summary>Runs a UI action; a failure becomes the status text instead of escaping the event handler.</summary>
     private async Task SafeAsync(Func<Task> action)
     {
         try { await action(); }
         catch (OperationCanceledException) when (_closing.IsCancellationRequested) { }
         catch (PluginException error) { _status(error.Message); }
+        catch (Exception) { _status("The operation could not finish. Check local files and settings. Existing files were preserved."); }
     }
 
     private Button Button(string label, Func<Task> action)

@@ -341,11 +341,19 @@ public sealed class WindowJobTests
             await Until(() => File.Exists(Path.Combine(organization, "divider.review", "1.0.0.json")));
 
             Click(Find<Button>(window, "DesignReviewTaskMode"));
-            Click(ButtonNamed(window, "Prepare a change…"));
-            var change = await Dialog(window, "Prepare reviewed change");
-            (Boxes(change)[0].Text, Boxes(change)[1].Text, Boxes(change)[2].Text) = ("J1", "106", "100");
-            Click(ButtonNamed(change, "Prepare proposal"));
             var proposals = Find<ComboBox>(window, "Proposals");
+            async Task PrepareMove(string x, string y)
+            {
+                Click(ButtonNamed(window, "Prepare a change…"));
+                var change = await Dialog(window, "Prepare reviewed change");
+                (Boxes(change)[0].Text, Boxes(change)[1].Text, Boxes(change)[2].Text) = ("J1", x, y);
+                Click(ButtonNamed(change, "Prepare proposal"));
+            }
+            await PrepareMove("12,5mm", "98");
+            await Until(() => Status(window).StartsWith("The operation could not finish."));
+            Assert.True(window.IsVisible);
+            Assert.Empty(proposals.Items.OfType<CompanionProposal>());
+            await PrepareMove("106", "100");
             await Until(() => proposals.Items.OfType<CompanionProposal>().Any(proposal => proposal.Summary == "Move J1 to (106, 100) mm"));
 
             var form = await NewTask(window, "TaskKind_chat");
