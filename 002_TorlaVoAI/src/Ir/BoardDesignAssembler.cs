@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using TorlaVo.AI.Acceptance.Board;
 using TorlaVo.AI.Ir.Blocks;
 using TorlaVo.AI.Ir.Blocks.Declarative;
@@ -323,7 +324,7 @@ public static class BoardDesignAssembler
 
             // Branch order matters. An "I2C" phrase never reaches the LED, button, connector or
             // catalog paths even if it also names an LED. A bare UART/SPI mention is checked
-            // before the "led" substring test.
+            // before the "led" word test.
             if (ContainsIgnoreCase(iface, "i2c"))
             {
                 hasI2c = true;
@@ -336,7 +337,7 @@ public static class BoardDesignAssembler
                     + "design's labeled pins (header pins / MCU port pins carry their net labels "
                     + "by convention).");
             }
-            else if (ContainsIgnoreCase(iface, "led"))
+            else if (Regex.IsMatch(iface, @"(?<![a-z])leds?(?![a-z])", RegexOptions.IgnoreCase, TimeSpan.FromSeconds(2)))
             {
                 // One phrase can name several LEDs ("4 LEDs"); a dual-color LED becomes two
                 // independent indicators on "_RED"/"_GRN" signal nets.

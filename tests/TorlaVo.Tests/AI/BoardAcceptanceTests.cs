@@ -1,5 +1,7 @@
 using TorlaVo.AI.Acceptance;
 using TorlaVo.AI.Acceptance.Board;
+using TorlaVo.AI.Ir;
+using TorlaVo.AI.Models.Workflow;
 using TorlaVo.Core.DesignQuality;
 using TorlaVo.Core.Drc;
 using TorlaVo.Core.IO;
@@ -24,6 +26,23 @@ public class BoardAcceptanceTests
         GateResult failed = Assert.Single(open.Gates);
         Assert.Equal("board-deterministic", failed.GateId);
         Assert.Contains("connectivity: 1 unconnected", failed.Findings);
+    }
+
+    [Fact]
+    public void A_controlled_impedance_connector_requirement_is_counted_against_connectors_not_leds()
+    {
+        var spec = new DesignSpec { Interfaces = ["impedance-controlled USB connector"] };
+        var design = new BoardDesign();
+        design.Parts.Add(new DesignPart
+        {
+            RefDes = "J1", Value = "USB_C", BlockInstance = "USB",
+            SymbolLibId = "Connector:USB_C_Receptacle_USB2.0", FootprintLibId = "Connector_USB:USB_C_Receptacle_GCT_USB4105-xx-A_16P_TopMnt_Horizontal",
+        });
+
+        var row = Assert.Single(InterfaceCoverageCensus.Evaluate(spec, design)!.Rows);
+
+        Assert.Equal(InterfaceRequirementKind.Connector, row.Kind);
+        Assert.Equal(1, row.MatchedCount);
     }
 
     private static BoardAcceptanceSubject Subject(bool routed) =>

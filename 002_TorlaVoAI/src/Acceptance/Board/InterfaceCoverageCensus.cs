@@ -136,7 +136,7 @@ public static class InterfaceCoverageCensus
             };
         }
 
-        if (Contains(phrase, "led"))
+        if (Regex.IsMatch(phrase, @"(?<![a-z])leds?(?![a-z])", RegexOptions.IgnoreCase, TimeSpan.FromSeconds(2)))
         {
             return new ParsedRow
             {
