@@ -382,6 +382,9 @@ public sealed class AiService
         // entries trimmed here are below preExistingCount, so they are not restored by the abort
         // rewind.
         TrimHistoryIfNeeded();
+        // Re-anchor the turn start to the user message just added, since trimming may have
+        // shifted earlier entries.
+        preExistingCount = _chatHistory.Count - 1;
         _log.Debug("Streaming message to AI: {MessagePreview} ({ImageCount} images)",
             Truncate(message, 100), images?.Count ?? 0);
 
