@@ -152,11 +152,11 @@ public sealed class BlockAcceptanceGate
                     $"DQA {score.Overall.ToString("F1", CultureInfo.InvariantCulture)} < advisory floor {_dqaThreshold.ToString("F1", CultureInfo.InvariantCulture)} — {SummarizeDqa(score)}");
             }
 
-            // Passed is always true here, even when failures holds ERC, netlist, connectivity or
-            // protected-readability entries. A caller must read Failures as well as Passed.
+            // Passed is true only when failures holds no ERC, netlist, connectivity or
+            // protected-readability entries. Advisory DQA findings do not affect it.
             return new BlockGateReport(
                 spec.Id,
-                Passed: true,
+                Passed: failures.Count == 0,
                 ErcErrorCount: erc.ErrorCount,
                 ErcWarningCount: erc.WarningCount,
                 DqaOverallScore: score.Overall,
