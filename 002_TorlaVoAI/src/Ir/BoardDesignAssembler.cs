@@ -1260,10 +1260,11 @@ public static class BoardDesignAssembler
         if (jumperNamed)
         {
             // The three-pad jumper is bridged 1–2 by default. Its middle pad is VIN and its outer
-            // pads are "+5V_SEL" and "EXT_5V", so the bridge decides which source feeds +5V_SEL.
+            // pads are "+5V_SEL" (or +5V directly when no power switch follows) and "EXT_5V", so
+            // the bridge decides which source feeds that outer pad.
             IrPart jumper = new("SJ", "5V_SOURCE", "Jumper:SolderJumper_3_Bridged12",
                 "Jumper:SolderJumper-3_P1.3mm_Bridged12_RoundedPad1.0x1.5mm");
-            jumper.PinNets["1"] = "+5V_SEL";
+            jumper.PinNets["1"] = powerManagementNamed ? "+5V_SEL" : Net5V;
             jumper.PinNets["2"] = "VIN";
             jumper.PinNets["3"] = "EXT_5V";
             IrModule jumperModule = new("power_supply_select", "Jumper");
