@@ -85,9 +85,9 @@ public sealed class ChangeEngine
         if (patch is null) return ChangeOutcome.Unable(UnableReason.NoSpace, ["no candidate fits the scope"]);
 
         // The shared-sheet check runs before the scope check, so a patch that breaks both is
-        // reported as Stale.
+        // reported as SharedSheetFile.
         var shared = ChangeChecks.SharedSheets(patch, allowed, snapshot);
-        if (shared.Length > 0) return ChangeOutcome.Unable(UnableReason.Stale, shared.AsSpan().ToArray());
+        if (shared.Length > 0) return ChangeOutcome.Unable(UnableReason.SharedSheetFile, shared.AsSpan().ToArray());
 
         var scoped = ChangeChecks.Scope(patch, allowed, snapshot);
         if (scoped.Length > 0) return ChangeOutcome.Unable(UnableReason.OutOfScope, scoped.AsSpan().ToArray());
