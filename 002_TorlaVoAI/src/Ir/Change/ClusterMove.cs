@@ -48,11 +48,11 @@ internal static class ClusterMove
         moved.UnionWith(farEnds);
         var operations = new List<ChangeOperation>();
         var touched = new HashSet<Guid>();
-        // Labels, no-connects and power symbols are picked up only where they sit exactly on a
-        // moved pin, and junctions only at far ends.
+        // Labels and no-connects are picked up where they sit exactly on a moved pin or far end,
+        // power symbols only on a moved pin, and junctions only at far ends.
         var cluster = symbols.Cast<SchematicItem>()
-            .Concat(sheet.Labels.Where(l => pins.Contains(l.Position)))
-            .Concat(sheet.NoConnects.Where(n => pins.Contains(n.Position)))
+            .Concat(sheet.Labels.Where(l => moved.Contains(l.Position)))
+            .Concat(sheet.NoConnects.Where(n => moved.Contains(n.Position)))
             .Concat(sheet.Symbols.Where(s => s.LibId.StartsWith("power:", StringComparison.Ordinal) &&
                 DocumentPinGeometry.Pins(sheet, s).Any(p => pins.Contains(p.World))))
             .Concat(sheet.Junctions.Where(j => farEnds.Contains(j.Position))).Where(item => touched.Add(item.Id)).ToList();
@@ -109,6 +109,8 @@ internal static class ClusterMove
                 ids.Add(wire.Id);
                 var far = wire.Start == pin ? wire.End : wire.Start;
                 ids.UnionWith(sheet.Junctions.Where(j => j.Position == far).Select(j => j.Id));
+                ids.UnionWith(sheet.Labels.Where(l => l.Position == far).Select(l => l.Id));
+                ids.UnionWith(sheet.NoConnects.Where(n => n.Position == far).Select(n => n.Id));
                 ids.UnionWith(sheet.Wires.Where(w => w.Start == far || w.End == far).Select(w => w.Id));
             }
         }
