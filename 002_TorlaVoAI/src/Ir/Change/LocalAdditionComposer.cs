@@ -250,7 +250,8 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
                 .Run(cancellationToken);
         }
         catch (ChangeComposeRefusedException ex) when
-            (ex.Reason == UnableReason.PlacementIntentNotMet)
+            (ex.Reason is UnableReason.GeometryOutOfBounds or
+                UnableReason.PlacementIntentNotMet)
         {
             strict = null;
         }
