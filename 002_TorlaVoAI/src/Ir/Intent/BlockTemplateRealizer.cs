@@ -62,7 +62,7 @@ internal static class BlockTemplateRealizer
         var supports = template.SupportPlacements.All(p =>
             p.SupportRef is not null && p.OwnerPin is not null && p.Side is not null &&
             blockRefs.Contains(p.SupportRef) && placedRefs.Contains(p.SupportRef) &&
-            !p.SupportRef.Equals(owner.RefDes, StringComparison.Ordinal) &&
+            !p.SupportRef.Equals(owner.RefDes, StringComparison.Ordinal) && placedRefs.Contains(owner.RefDes) &&
             owner.PinNets.ContainsKey(p.OwnerPin));
         var wires = template.InternalWires.All(w => w.FromRef is not null && w.FromPin is not null
             && w.ToRef is not null && w.ToPin is not null
