@@ -228,7 +228,8 @@ public sealed class BlockNetRouter
     /// symbol at the end of the wire.
     /// </summary>
     public void RoutePowerStub(string net, ExitPin pin, bool positiveRail)
-        => RoutePowerStub(net, pin, positiveRail, positiveRail ? _railY : _underRailY);
+        => RoutePowerStub(net, pin, positiveRail,
+            positiveRail ? _railY - _positiveRailsRouted++ * RailRowGap : GroundRailY());
 
     private void RoutePowerStub(string net, ExitPin pin, bool positiveRail, long symbolY)
     {
