@@ -95,6 +95,7 @@ public sealed class ChainBuilder
 			var power = new PlannedPowerSymbol("GND", stubEnd, new Vector2L(0, 1), 0);
 			plan.PowerSymbols.Add(power);
 			LiftTerminalTextIfPowerSymbolOverlaps(plan, lastIndex, lastBox, power);
+			IncludeTerminalExtent(plan, lastIndex, stubEnd, power, ref minY, ref maxY);
 		}
 		else if (LayoutNets.IsPositiveRail(net))
 		{
@@ -104,6 +105,7 @@ public sealed class ChainBuilder
 			var power = new PlannedPowerSymbol(net, stubEnd, new Vector2L(0, -1), 0);
 			plan.PowerSymbols.Add(power);
 			LiftTerminalTextIfPowerSymbolOverlaps(plan, lastIndex, lastBox, power);
+			IncludeTerminalExtent(plan, lastIndex, stubEnd, power, ref minY, ref maxY);
 		}
 
 		return maxY - minY;
@@ -133,6 +135,34 @@ public sealed class ChainBuilder
 		}
 
 		plan.Symbols[lastIndex] = placed with { Text = SymbolTextPlacer.Place(lastBox, placed.Position, SymbolTextConvention.StackedAbove) };
+	}
+
+	/// <summary>Widens the vertical extent to cover the terminal stub, power symbol and the last part's text.</summary>
+	private void IncludeTerminalExtent(SchematicLayoutPlan plan, int lastIndex, Vector2L stubEnd, PlannedPowerSymbol power, ref long minY, ref long maxY)
+	{
+		minY = Math.Min(minY, stubEnd.Y);
+		maxY = Math.Max(maxY, stubEnd.Y);
+		if (LayoutBoxGeometry.TryGetPowerSymbolBox(_geom, power, out var powerBox))
+		{
+			minY = Math.Min(minY, powerBox.Position.Y);
+			maxY = Math.Max(maxY, powerBox.Position.Y + powerBox.Size.Y);
+		}
+
+		if (lastIndex < 0)
+		{
+			return;
+		}
+
+		var placed = plan.Symbols[lastIndex];
+		foreach (var textBox in new[]
+				 {
+					 CentredFieldBox(placed.Position + placed.Text.ValueOffset, placed.Part.Value),
+					 CentredFieldBox(placed.Position + placed.Text.ReferenceOffset, placed.Part.RefDes),
+				 })
+		{
+			minY = Math.Min(minY, textBox.Position.Y);
+			maxY = Math.Max(maxY, textBox.Position.Y + textBox.Size.Y);
+		}
 	}
 
 	private static Box2L CentredFieldBox(Vector2L anchor, string text)
