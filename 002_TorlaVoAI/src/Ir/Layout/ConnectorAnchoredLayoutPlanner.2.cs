@@ -204,7 +204,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
             long clusterRight = blockContentX;
             for (int i = 0; i < connectorured.Count; i++)
             {
-                if (ColumnOf(lanes[i], laneColumnHints[i]) != c) continue;
+                if (lastColumn == 1 && c == 1 ? ColumnOf(lanes[i], laneColumnHints[i]) < 1 : ColumnOf(lanes[i], laneColumnHints[i]) != c) continue;
                 FunctionalBlock b = connectorured[i];
                 Lane lane = lanes[i];
                 DesignPart header = headers.First(h => h.RefDes == lane.HeaderRefDes);
