@@ -186,6 +186,8 @@ public class SchematicLayoutTests
             var across = new PlannedWire(crossAt - new Vector2L(2 * Grid, 0), crossAt + new Vector2L(2 * Grid, 0));
             Assert.True(ConnectorAnchoredLayoutPlanner.StubCrossesAnyForeignPin(plan, across.Start, across.End, geom, "SDA"));
             Assert.False(ConnectorAnchoredLayoutPlanner.StubCrossesAnyForeignPin(plan, across.Start, across.End, geom, crossNet));
+            // A net named the same but for letter case is another net.
+            Assert.True(ConnectorAnchoredLayoutPlanner.StubCrossesAnyForeignPin(plan, across.Start, across.End, geom, crossNet.ToLowerInvariant()));
             plan.Wires.Add(across);
             Assert.Contains(LayoutPlanIntegrity.Check(plan, geom),
                 v => v.Contains($"passes over pin {owner} ({crossNet})", StringComparison.Ordinal));

@@ -252,7 +252,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
             foreach ((string pinKey, string pinNet) in placed.Part.PinNets)
             {
                 // A pin on the feed's own net is not a foreign pin.
-                if (pinNet.Equals(net, StringComparison.OrdinalIgnoreCase))
+                if (pinNet.Equals(net, StringComparison.Ordinal))
                     continue;
                 Vector2L pinPos = geom.PinPosition(placed.Part, pinKey, placed.Position, placed.Orientation, placed.Mirror);
                 if (IsOnSegmentInterior(pinPos, a, b, ForeignPinCrossTolerance))
