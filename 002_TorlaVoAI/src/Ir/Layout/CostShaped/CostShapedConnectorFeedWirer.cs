@@ -142,7 +142,7 @@ public static class CostShapedConnectorFeedWirer
                 }
 
                 // The tidy pass reads the same field the route was planned on. That is why the
-                // field is only replaced on the paths that break out of the loop.
+                // field is only replaced after the wire has been laid.
                 var tidy = WireTidyPass.Run(route.Segments, route.Junctions, field);
                 plan.Wires.AddRange(tidy.Wires);
                 // Only junctions not already in the plan are added, so a point shared with an
@@ -151,6 +151,8 @@ public static class CostShapedConnectorFeedWirer
 
                 ledger.Record(route);
                 ledger.RecordLabelDecision(region, net, route.Cost, labelPrice, wired: true);
+                field = WireCostField.Build(plan, geom, [], terms, null, null, true);
+                router = new CostShapedNetRouter(field, terms);
             }
         }
 
