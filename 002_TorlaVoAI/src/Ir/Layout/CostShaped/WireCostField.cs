@@ -270,12 +270,11 @@ public sealed class WireCostField
     public bool IsText(GridCell c) =>
         _glyphs.Any(g => g.Contains(c.World)) || _movingGlyphs.Any(g => g.Box.Contains(c.World))
         || _symbolText.Any(g => g.Contains(c.World));
-    public bool IsFree(string net, GridCell c)
+    public bool IsFree(string net, GridCell c, bool horizontal)
     {
         // Label text RUNS and symbol bodies are rigid: a cell is free for a net when
-        // a horizontal or vertical move into it may be made, ignoring the grid bounds.
-        return Price(net, c, dir: 0, s_noGoals, bounded: false) >= 0
-            || Price(net, c, dir: 2, s_noGoals, bounded: false) >= 0;
+        // a move into it along the wire's own axis may be made, ignoring the grid bounds.
+        return Price(net, c, dir: horizontal ? 0 : 1, s_noGoals, bounded: false) >= 0;
     }
 
     /// <summary>

@@ -139,7 +139,7 @@ public static class WireTidyPass
             PlannedWire newEnd = Normalize(end.Start == farEnd ? new PlannedWire(bend, end.End, end.Net) : new PlannedWire(end.Start, bend, end.Net));
             // A null net is checked as "<fixed>". A newEnd of zero length is dropped instead of
             // being checked.
-            if (!Cells(replacement).All(cell => field.IsFree(jog.Net ?? "<fixed>", cell)) || Length(newEnd) > 0 && !Cells(newEnd).All(cell => field.IsFree(jog.Net ?? "<fixed>", cell)))
+            if (!Cells(replacement).All(cell => field.IsFree(jog.Net ?? "<fixed>", cell, Horizontal(replacement))) || Length(newEnd) > 0 && !Cells(newEnd).All(cell => field.IsFree(jog.Net ?? "<fixed>", cell, Horizontal(newEnd))))
             {
                continue;
             }
@@ -208,7 +208,7 @@ public static class WireTidyPass
                // column is free.
                const long offset = 12700;
                PlannedWire element = new(new Vector2L(cross.X + offset, cross.Y), new Vector2L(cross.X + offset, vertical.End.Y), vertical.Net);
-               if (!Cells(element).All(c => field.IsFree(vertical.Net ?? "<fixed>", c)))
+               if (!Cells(element).All(c => field.IsFree(vertical.Net ?? "<fixed>", c, horizontal: false)))
                {
                   continue;
                }
