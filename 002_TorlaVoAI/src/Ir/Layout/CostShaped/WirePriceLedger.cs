@@ -47,7 +47,7 @@ public sealed class WirePriceLedger
             .ToList();
 
     /// <summary>
-    /// Prices one routed net from the route itself. The FIRST segment's cell decides its region,
+    /// Prices one routed net from the route itself. The FIRST non-zero-length segment's cell decides its region,
     /// and every crossing and bend the route carries counts there.
     /// </summary>
     public void Record(NetRoute route)
@@ -58,7 +58,9 @@ public sealed class WirePriceLedger
         if (route.Segments.Count == 0) return;
 
         var first = route.Segments[0];
-        // The first segment's OWN midpoint — not its start. A routed segment's start may COINCIDE
+        for (var i = 1; i < route.Segments.Count && first.Start.X == first.End.X && first.Start.Y == first.End.Y; i++)
+            first = route.Segments[i];
+        // The first non-zero-length segment's OWN midpoint — not its start. A routed segment's start may COINCIDE
         // with its end (a terminal stub segment is the pin's own cell to itself, zero-length), and
         // that terminal cell belongs to the pin's region, which on a labelled net is the FAR
         // region. Keying on the midpoint keeps the near-terminal trace filed under its own region,
