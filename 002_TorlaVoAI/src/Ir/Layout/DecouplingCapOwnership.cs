@@ -112,7 +112,7 @@ internal static class DecouplingCapOwnership
 
         // The lookup searches all parts, not just candidates, so the message can tell a missing or
         // duplicated designator apart from one that exists but does not share the rail.
-        var owner = allParts.Where(part => part.RefDes.Equals(ownerRefDes, StringComparison.Ordinal)).ToList();
+        var owner = allParts.Where(part => String.Equals(part.RefDes, ownerRefDes, StringComparison.Ordinal)).ToList();
         if (owner.Count != 1 || !candidates.Contains(owner[0]))
         {
             return new DecouplingCapOwnerResolution(
