@@ -307,7 +307,7 @@ public static class LdoDecouplingLayout
             var abs = geom.PinPosition(reg, pin, origin, 0, MirrorDirection.None);
             if (net.Equals(gndNet, StringComparison.Ordinal))
                 gndPin = abs;
-            else if (net.Equals(outRail, StringComparison.Ordinal))
+            else if (net.Equals(outRail, StringComparison.Ordinal) && !outRail.Equals(inRail, StringComparison.Ordinal))
                 outPin = abs;
             else if (net.Equals(inRail, StringComparison.Ordinal))
             {
