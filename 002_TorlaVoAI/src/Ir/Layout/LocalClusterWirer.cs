@@ -83,7 +83,8 @@ internal static class LocalClusterWirer
         Dictionary<string, List<string>> aligned = search == FeedRouteSearch.RegionBudgeted
             ? ChannelGroupFeedNets(plan, geom)
                 .SelectMany(static g => g.Select(net => (net, g)))
-                .ToDictionary(static p => p.net, static p => p.g, StringComparer.Ordinal)
+                .GroupBy(static p => p.net, StringComparer.Ordinal)
+                .ToDictionary(static p => p.Key, static p => p.First().g, StringComparer.Ordinal)
             : new Dictionary<string, List<string>>(StringComparer.Ordinal);
 
         HashSet<string> wired = new(StringComparer.Ordinal);
