@@ -95,10 +95,12 @@ public static class RelayDriverLayout
         if (!flyback.PinNets.TryGetValue("A", out var aNet) || !aNet.Equals(coilNet, StringComparison.Ordinal)) return false;
 
         // Condition 9: every terminal pin carries one of the relay's contact nets.
-        HashSet<string> nets = new(new[] { relay.PinNets["1"], relay.PinNets["3"], relay.PinNets["4"] }, StringComparer.Ordinal);
+        if (!relay.PinNets.TryGetValue("1", out var c1) || !relay.PinNets.TryGetValue("3", out var c3) || !relay.PinNets.TryGetValue("4", out var c4)) return false;
+        HashSet<string> nets = new(new[] { c1, c3, c4 }, StringComparer.Ordinal);
         // Each terminal pin must be on a contact net. Two pins sharing one contact net still pass
         // this check.
         if (!terminal.PinNets.Values.All(nets.Contains)) return false;
+        if (!nets.All(n => terminal.PinNets.Values.Contains(n, StringComparer.Ordinal))) return false;
 
         parts = new Parts(relay, bjt, baseRes, flyback, terminal, sigNet, baseNet, coilNet, rail, emitterNet, baseKey, collectorKey, emitterKey);
         return true;
