@@ -223,14 +223,28 @@ public static class Rs485Layout
         AddH(plan, bFootRight, tB1Bus2PinB.X, tB1Bus2PinB.Y);
         plan.Junctions.Add(new PlannedJunction(busBNodePos));
 
-        // The pull-down's ground joins the terminal's ground pad.
-        AddH(plan, gndNub.X, tB1GndPin.X, gndNub.Y);
-        AddV(plan, tB1GndPin.X, tB1GndPin.Y, gndNub.Y);
-        plan.Junctions.Add(new PlannedJunction(new Vector2L(tB1GndPin.X, gndNub.Y)));
+        // When both share a net, the pull-down's ground joins the terminal's ground pad.
+        string tB1GndNet = term.PinNets[tB1Gnd];
+        if (tB1GndNet == gnd)
+        {
+            AddH(plan, gndNub.X, tB1GndPin.X, gndNub.Y);
+            AddV(plan, tB1GndPin.X, tB1GndPin.Y, gndNub.Y);
+            plan.Junctions.Add(new PlannedJunction(new Vector2L(tB1GndPin.X, gndNub.Y)));
 
-        var gndStubEnd = LayoutGrid.Snap(new Vector2L(tB1GndPin.X, gndNub.Y + PowerStubLen));
-        AddV(plan, tB1GndPin.X, gndNub.Y, gndStubEnd.Y);
-        plan.PowerSymbols.Add(new PlannedPowerSymbol(gnd, gndStubEnd, new Vector2L(0, +1)));
+            var gndStubEnd = LayoutGrid.Snap(new Vector2L(tB1GndPin.X, gndNub.Y + PowerStubLen));
+            AddV(plan, tB1GndPin.X, gndNub.Y, gndStubEnd.Y);
+            plan.PowerSymbols.Add(new PlannedPowerSymbol(gnd, gndStubEnd, new Vector2L(0, +1)));
+        }
+        else
+        {
+            var pullDownGndEnd = LayoutGrid.Snap(new Vector2L(gndNub.X, gndNub.Y + PowerStubLen));
+            AddV(plan, gndNub.X, gndNub.Y, pullDownGndEnd.Y);
+            plan.PowerSymbols.Add(new PlannedPowerSymbol(gnd, pullDownGndEnd, new Vector2L(0, +1)));
+
+            var termGndEnd = LayoutGrid.Snap(new Vector2L(tB1GndPin.X, tB1GndPin.Y + PowerStubLen));
+            AddV(plan, tB1GndPin.X, tB1GndPin.Y, termGndEnd.Y);
+            plan.PowerSymbols.Add(new PlannedPowerSymbol(tB1GndNet, termGndEnd, new Vector2L(0, +1)));
+        }
 
         // Supply row: transceiver VCC, cap and pull-up share one rail symbol.
         AddV(plan, vccPin.X, railY, vccPin.Y);
