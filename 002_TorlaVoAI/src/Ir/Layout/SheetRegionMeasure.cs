@@ -71,7 +71,7 @@ internal static class SheetRegionMeasure {
 					v => v.Region is { } r && r.IntersectsWith(region.Bounds)),
 				System.Linq.Enumerable.Count(connectedWrap, v => System.Linq.Enumerable.Any(
 					System.Linq.Enumerable.OfType<SchSymbol>(v.Items),
-					sym => members.Contains(sym.Reference))),
+					sym => members.Contains(string.IsNullOrEmpty(sym.Reference) ? sym.LibId : sym.Reference))),
 				System.Linq.Enumerable.Sum(
 					System.Linq.Enumerable.Where(cornerBudget, v => region.Bounds.Contains(v.Location)),
 					v => (int)System.Math.Round(v.Penalty)),
