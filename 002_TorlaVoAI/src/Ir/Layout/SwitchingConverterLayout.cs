@@ -75,8 +75,10 @@ public static class SwitchingConverterLayout
             p == inductor ||
             TwoPinTouches(p, inRail) && TwoPinTouches(p, gnd) ||
             TwoPinTouches(p, outRail) && TwoPinTouches(p, gnd) ||
-            swNet.Length > 0 && TwoPinTouches(p, swNet) && TwoPinTouches(p, gnd) ||
-            fbNet.Length > 0 && TwoPinTouches(p, outRail) && TwoPinTouches(p, fbNet) ||
+            swNet.Length > 0 && TwoPinTouches(inductor, outRail) && p == block.FirstOrDefault(q =>
+                q != reg && q != inductor && IsDiode(q) && TwoPinTouches(q, swNet) && TwoPinTouches(q, gnd)) ||
+            fbNet.Length > 0 && p == block.FirstOrDefault(q =>
+                q != reg && q != inductor && TwoPinTouches(q, outRail) && TwoPinTouches(q, fbNet)) ||
             fbNet.Length > 0 && TwoPinTouches(p, fbNet) && TwoPinTouches(p, gnd));
     }
 
@@ -283,10 +285,17 @@ public static class SwitchingConverterLayout
 
         var outRailY = swY;
         outRailTaps.Add(indB);
-        if (voutPin is { } vo)
+        if (voutPin is { } vo && swRegPin is null)
         {
             AddOrtho(plan, vo, new Vector2L(vo.X, outRailY));
             outRailTaps.Add(new Vector2L(vo.X, outRailY));
+        }
+        else if (voutPin is { } vr)
+        {
+            // The switch wire owns the switch row left of the coil, so the output pin is joined
+            // at the coil's output end instead.
+            AddOrtho(plan, vr, indB);
+            plan.Junctions.Add(new PlannedJunction(indB));
         }
 
         foreach (var p in others.Where(p => TwoPinTouches(p, outRail) && TwoPinTouches(p, gnd)))
@@ -389,7 +398,7 @@ public static class SwitchingConverterLayout
 
         if (fbRegPin is { } fbp && fbTap is { } ft)
         {
-            var fbCol = LayoutGrid.SnapCoord(regBox.Right + PowerStubLen);
+            var fbCol = LayoutGrid.SnapCoord(regBox.Right + PowerStubLen + Grid);
             AddH(plan, fbp.X, fbCol, fbp.Y);
             AddV(plan, fbCol, fbp.Y, ft.Y);
             AddH(plan, fbCol, ft.X, ft.Y);
