@@ -168,6 +168,9 @@ public static class TransistorDriverLayout
         // the load.
         List<DesignPart> rest = [.. block.Where(p => p != theFet)];
         DesignPart? theRes = rest.FirstOrDefault(p =>
+            p.SemanticSymbolLibId.Equals("Device:R", StringComparison.Ordinal) && p.PinNets.Count == 2
+            && !p.PinNets.Values.Any(LayoutNets.IsPositiveRail))
+            ?? rest.FirstOrDefault(p =>
             p.SemanticSymbolLibId.Equals("Device:R", StringComparison.Ordinal) && p.PinNets.Count == 2);
         // A 2-pin resistor on a rail could match both roles. Excluding theRes makes the load a
         // different part.
