@@ -98,7 +98,7 @@ public sealed class PlacementRelationGraph
             var cotenant = view.Parts.Where(p => blockOf[p.Reference] == memberBlock);
             // A support part has two pins or is a crystal; a single multi-pin part in the member's
             // block keeps the edge Adjacent and the block separate.
-            var shares = cotenant.All(IsSupportPart);
+            var shares = memberBlock == blockOf[edge.Edge.Owner] || cotenant.All(IsSupportPart);
             if (shares)
             {
                 var drivers = blockOf[edge.Edge.Owner];
