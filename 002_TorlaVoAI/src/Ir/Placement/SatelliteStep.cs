@@ -96,23 +96,33 @@ public static class SatelliteStep
         // deduplicated by target to keep the patch from removing anything twice.
         var detached = ChangePatchApplier.ApplyInPlace(sheet, new ChangePatch(
             [.. removals.DistinctBy(r => r.Target).ToArray()]));
-        // The snapshot is taken from the tree root, not the sheet, and only after the detach, so
-        // the addition batch plans against the sheet without the removed parts.
-        var snapshot = ChangeSnapshot.Capture(root);
-        var batch = BatchFor(snapshot, occurrencePath, design, loaded, graph, members);
-        var movable = SchematicDesignEdit.ScopeFor(snapshot, batch).Movable;
-        var scope = ChangeScope.WholeDocument(snapshot) with { Movable = movable };
-        var add = await new ChangeEngine(new LocalAdditionComposer(null, uuids, true))
-            .ApplyAsync(snapshot, batch, scope, cancellationToken).ConfigureAwait(false);
-        // Commit runs only when the engine accepted the batch; a rejected result is kept as is, so
-        // its reason and evidence are what gets reported.
-        var outcome = add.Accepted ? ChangeEngine.Commit(root, add.Result) : add;
-        if (outcome.Accepted) return null;
+        string reason;
+        try
+        {
+            // The snapshot is taken from the tree root, not the sheet, and only after the detach, so
+            // the addition batch plans against the sheet without the removed parts.
+            var snapshot = ChangeSnapshot.Capture(root);
+            var batch = BatchFor(snapshot, occurrencePath, design, loaded, graph, members);
+            var movable = SchematicDesignEdit.ScopeFor(snapshot, batch).Movable;
+            var scope = ChangeScope.WholeDocument(snapshot) with { Movable = movable };
+            var add = await new ChangeEngine(new LocalAdditionComposer(null, uuids, true))
+                .ApplyAsync(snapshot, batch, scope, cancellationToken).ConfigureAwait(false);
+            // Commit runs only when the engine accepted the batch; a rejected result is kept as is, so
+            // its reason and evidence are what gets reported.
+            var outcome = add.Accepted ? ChangeEngine.Commit(root, add.Result) : add;
+            if (outcome.Accepted) return null;
+            reason = outcome.Reason + ": " + string.Join("; ", outcome.Evidence);
+        }
+        catch
+        {
+            ChangePatchApplier.ApplyInPlace(sheet, detached.Inverse);
+            throw;
+        }
         // On refusal the detach is undone through its inverse patch, so the sheet returns to its
         // state before the helper parts were removed. Only the removal patch is reverted; nothing
         // from the rejected addition was committed.
         ChangePatchApplier.ApplyInPlace(sheet, detached.Inverse);
-        return outcome.Reason + ": " + string.Join("; ", outcome.Evidence);
+        return reason;
     }
 
     static IEnumerable<ChangeOperation> RedundantOwnerStubs(
