@@ -246,7 +246,8 @@ internal static partial class SupportClusterPlacementArtifactReader
         }
         if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("body", out body) || body.ValueKind != JsonValueKind.Object ||
             !body.TryGetProperty("schemaId", out schemaId) || schemaId.ValueKind != JsonValueKind.String ||
-            !body.TryGetProperty("schemaVersion", out schemaVersion) || !schemaVersion.TryGetInt32(out var version))
+            !body.TryGetProperty("schemaVersion", out schemaVersion) || schemaVersion.ValueKind != JsonValueKind.Number ||
+            !schemaVersion.TryGetInt32(out var version))
         {
             issue = Issue(SupportClusterPlacementArtifactReadIssueCode.DocumentInvalidOrNonCanonical, null,
                 "The artifact does not contain a complete typed schema envelope.");
