@@ -621,6 +621,11 @@ internal static class AssemblyExportFixtureEvaluator
         // scaling is rejected rather than rounded. For example, "12.5" gives 12500000 nm, while
         // "0.0000005" gives 0.5 nm, which is not whole, so it fails. Values beyond the long range
         // also fail, which keeps decimal.ToInt64 from throwing.
+        if (value > long.MaxValue / 1_000_000m || value < long.MinValue / 1_000_000m)
+        {
+            return false;
+        }
+
         var scaled = value * 1_000_000m;
         if (scaled != decimal.Truncate(scaled) || scaled > long.MaxValue || scaled < long.MinValue)
         {
