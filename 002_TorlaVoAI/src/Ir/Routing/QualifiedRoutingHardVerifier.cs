@@ -599,10 +599,13 @@ internal static class QualifiedRoutingHardVerifier
             // Margin is measured to the physical outline (MinXNm..MaxXNm), not the legal
             // centerline rectangle, then reduced by the half width; for example a point 10,000 nm
             // from the nearest edge with a 250 nm track reports 9,875.
-            var margin = endpoints.Min(point => Math.Min(
-                Math.Min(point.X - envelope.MinXNm, envelope.MaxXNm - point.X),
-                Math.Min(point.Y - envelope.MinYNm, envelope.MaxYNm - point.Y))) - halfWidth;
-            measurements.Add(Integer(QualifiedRoutingHardMeasurementCode.ObservedBoardEdgeClearanceNm, margin));
+            if (endpoints.Length > 0)
+            {
+                var margin = endpoints.Min(point => Math.Min(
+                    Math.Min(point.X - envelope.MinXNm, envelope.MaxXNm - point.X),
+                    Math.Min(point.Y - envelope.MinYNm, envelope.MaxYNm - point.Y))) - halfWidth;
+                measurements.Add(Integer(QualifiedRoutingHardMeasurementCode.ObservedBoardEdgeClearanceNm, margin));
+            }
             checks.Pass("board-edge-envelope", measurements);
         }
         else
