@@ -184,8 +184,8 @@ internal static partial class SchematicProductionOccurrenceReadabilityPolicy
         {
             long distance = row.SignedDistanceIu!.Value;
             // Overlaps are flagged for every foreign-text pair. Margin shortfall accumulates only
-            // when either side has the Text kind.
-            bool componentFieldEvidence = row.Subject.Kind == SchematicReadabilityObjectKind.Text || row.Obstacle!.Value.Kind == SchematicReadabilityObjectKind.Text;
+            // when either side is not of the Text kind.
+            bool componentFieldEvidence = row.Subject.Kind != SchematicReadabilityObjectKind.Text || row.Obstacle!.Value.Kind != SchematicReadabilityObjectKind.Text;
             if (distance < 0)
             {
                 issues.Add(Issue(SchematicProductionOccurrenceReadabilityIssueCode.ForeignTextOverlap, SchematicProductionOccurrenceReadabilityStatus.Reject, row.Subject.Canonical, row.Obstacle?.Canonical, componentFieldEvidence ? $"A component field overlaps visible text owned by another object by {-distance} IU." : $"Visible text overlaps visible text owned by another object by {-distance} IU."));
