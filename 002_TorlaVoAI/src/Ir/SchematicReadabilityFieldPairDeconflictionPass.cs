@@ -727,6 +727,7 @@ internal static class SchematicReadabilityFieldPairDeconflictionPass
             var evaluated = new HashSet<(Vector2L, TextJustifyH)>();
             SchematicReadabilityText? chosenText = null;
             string? chosenKind = null;
+            var chosenJustifyH = field.JustifyH;
             var attempts = 0;
             foreach (var candidate in SymbolTextPlacer.EnumeratePairCandidates(
                          placement.Envelope, symbol.Position))
@@ -758,6 +759,7 @@ internal static class SchematicReadabilityFieldPairDeconflictionPass
                     continue;
                 chosenText = candidateText;
                 chosenKind = candidate.Kind;
+                chosenJustifyH = justifyH;
                 break;
             }
             repaired += attempts;
@@ -772,7 +774,7 @@ internal static class SchematicReadabilityFieldPairDeconflictionPass
             }
             // Only position and horizontal justification are written, as in the pair commit.
             field.Position = chosenText.Anchor;
-            field.JustifyH = chosenText.JustifyH;
+            field.JustifyH = chosenJustifyH;
             currentTexts[chosenText.Key] = chosenText;
             repairs.Add(new SchematicFieldPairRepair(
                 owner, "single-" + role + ":" + chosenKind, chosenKind, false, attempts));
