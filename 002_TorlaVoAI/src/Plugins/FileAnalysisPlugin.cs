@@ -65,9 +65,11 @@ public sealed class FileAnalysisPlugin
         // GetFullPath resolves ".." segments, so the prefix check below sees the real target.
         var full = Path.GetFullPath(Path.Combine(projectDir, filePath));
 
-        // Prefix check keeps reads inside the project; it compares text only, so a sibling
-        // directory whose name begins with the project directory's name also passes.
-        if (!full.StartsWith(projectDir, StringComparison.OrdinalIgnoreCase))
+        // Prefix check keeps reads inside the project; the prefix ends with a separator, so a
+        // sibling directory whose name begins with the project directory's name does not pass.
+        var root = Path.GetFullPath(projectDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+            + Path.DirectorySeparatorChar;
+        if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             return Error("Access denied: path is outside the project directory.");
         if (!File.Exists(full))
             return Error($"File not found: {filePath}");
