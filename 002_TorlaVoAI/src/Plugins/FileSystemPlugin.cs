@@ -63,7 +63,7 @@ public sealed class FileSystemPlugin
             // Resolved to an absolute path so ".." cannot step out before the prefix check; the
             // check is textual and case-insensitive.
             target = Path.GetFullPath(Path.Combine(projectDir, subPath));
-            if (!target.StartsWith(projectDir, StringComparison.OrdinalIgnoreCase))
+            if (!IsInsideProject(projectDir, target))
                 return Error("Access denied: path is outside the project directory.");
         }
 
@@ -115,7 +115,7 @@ public sealed class FileSystemPlugin
         // Same containment check as the listing: resolve first, then compare the prefix.
         var full = Path.GetFullPath(Path.Combine(projectDir, filePath));
 
-        if (!full.StartsWith(projectDir, StringComparison.OrdinalIgnoreCase))
+        if (!IsInsideProject(projectDir, full))
             return Error("Access denied: path is outside the project directory.");
         if (!File.Exists(full))
             return Error($"File not found: {filePath}");
@@ -138,7 +138,7 @@ public sealed class FileSystemPlugin
         var projectDir = GetProjectDir();
         var fullPath = Path.GetFullPath(Path.Combine(projectDir, filePath));
 
-        if (!fullPath.StartsWith(projectDir, StringComparison.OrdinalIgnoreCase))
+        if (!IsInsideProject(projectDir, fullPath))
             return Error("Access denied: path is outside the project directory.");
 
         if (!File.Exists(fullPath))
@@ -168,4 +168,12 @@ public sealed class FileSystemPlugin
 
     private static string Error(string message)
         => JsonSerializer.Serialize(new { status = "error", message }, s_jsonOptions);
+
+    private static bool IsInsideProject(string projectDir, string fullPath)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(projectDir));
+        var prefix = root.EndsWith(Path.DirectorySeparatorChar) ? root : root + Path.DirectorySeparatorChar;
+        return fullPath.Equals(root, StringComparison.OrdinalIgnoreCase)
+            || fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+    }
 }

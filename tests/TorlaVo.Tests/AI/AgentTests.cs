@@ -184,4 +184,23 @@ public class AgentTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public void Read_file_refuses_a_sibling_folder_whose_name_starts_with_the_project_folders_name()
+    {
+        var parent = Directory.CreateTempSubdirectory("torlavo-agent-").FullName;
+        try
+        {
+            var project = Directory.CreateDirectory(Path.Combine(parent, "board")).FullName;
+            Directory.CreateDirectory(Path.Combine(parent, "board-old"));
+            File.WriteAllText(Path.Combine(parent, "board-old", "notes.txt"), "outside");
+            var plugin = new FileSystemPlugin(() => project);
+
+            Assert.Contains("Access denied", plugin.ReadFile(Path.Combine("..", "board-old", "notes.txt")));
+        }
+        finally
+        {
+            Directory.Delete(parent, recursive: true);
+        }
+    }
 }
