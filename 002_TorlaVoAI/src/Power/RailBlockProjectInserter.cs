@@ -101,7 +101,11 @@ public static class RailBlockProjectInserter
             final = await DesignDeltaApplier.AssembleWithDeltasAsync(
                 workflow, hook, ct: ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException)
+        {
+            await DesignDeltaStore.SaveAllAsync(projectDir, workflow.WorkflowId, existing, CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
         catch (Exception ex)
         {
             return await RollBackAndFailAsync(projectDir, workflow.WorkflowId, existing, target,
@@ -160,7 +164,11 @@ public static class RailBlockProjectInserter
                 ? engine.RunHierarchy(loaded, new ErcSettings()).ErrorCount
                 : engine.Run(loaded, new ErcSettings()).ErrorCount;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException)
+        {
+            await DesignDeltaStore.SaveAllAsync(projectDir, workflow.WorkflowId, existing, CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
         catch (Exception ex)
         {
             // Any failure while editing, compiling, loading or checking the schematic rolls back
