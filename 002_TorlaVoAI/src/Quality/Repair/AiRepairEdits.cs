@@ -722,6 +722,14 @@ public static class AiRepairEdits
         // join the existing net.
         path.AddRange(w.Via.Select((v, i) => Snap(v, "via[" + i.ToString(CultureInfo.InvariantCulture) + "]", anchors)));
         path.Add(Resolve(sch, geometry, w.To, "to", anchors));
+        foreach (Vector2L p in path)
+        {
+            if (!grownCrop.Contains(p))
+            {
+                throw new AiAnswerException(
+                    $"add_wire point {FmtMm(p)} is outside the crop box: only points the crop document shows may be wired");
+            }
+        }
 
         var commands = new List<IEditCommand>();
         var added = new List<SchWire>();
