@@ -53,4 +53,16 @@ public class AiRepairEditTests
             finding, Box2L.FromCorners(new Vector2L(200 * IuPerMm, 200 * IuPerMm), new Vector2L(210 * IuPerMm, 210 * IuPerMm))));
         Assert.Contains("outside the crop box", Assert.Single(outside.Problems));
     }
+
+    [Fact]
+    public void A_note_intent_answer_with_a_null_abstain_is_read_as_the_answer()
+    {
+        var answer = NoteIntentLadder.Parse(
+            """{"owner":"U1","intent":"local_bank","quote":"U1 bank","reason":"the note names U1","abstain":null}""",
+            out List<string> problems);
+
+        Assert.Empty(problems);
+        Assert.Null(answer.Abstain);
+        Assert.Equal(("U1", "local_bank"), (answer.Owner, answer.Intent));
+    }
 }

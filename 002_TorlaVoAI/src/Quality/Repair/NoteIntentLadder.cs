@@ -145,7 +145,8 @@ public sealed class NoteIntentLadder : INoteIntentInterpreter
                 return new IntentAnswer(null, null, null, null, null);
             }
 
-            if (root.TryGetProperty("abstain", out var abstain))
+            if (root.TryGetProperty("abstain", out var abstain)
+                && abstain.ValueKind is not (JsonValueKind.Null or JsonValueKind.False))
             {
                 // **Why:** an abstention is a first-class answer whether or not the other fields
                 // arrive with it.
