@@ -95,6 +95,12 @@ public sealed class RoutingJobHubClient : IAsyncDisposable
         // Register handlers BEFORE Start() so the server can never broadcast
         // into a connection that isn't wired yet.
         _connection.On<RoutingJobProgressClientDto>("progress", onProgress);
+        var connection = _connection;
+        connection.Reconnected += async _ =>
+        {
+            try { await connection.InvokeAsync("JoinJob", jobId); }
+            catch (Exception ex) { s_log.Warning(ex, "Error rejoining routing-hub group for job {JobId}", jobId); }
+        };
 
         s_log.Information("Connecting to routing hub for job {JobId}", jobId);
         // Start must finish before the join call, because InvokeAsync fails on a connection that
@@ -102,8 +108,7 @@ public sealed class RoutingJobHubClient : IAsyncDisposable
         await _connection.StartAsync(ct);
 
         // The join runs once per call. After an automatic reconnect the server may see a new
-        // connection id, and nothing here rejoins the group, so progress can stop arriving until
-        // this method is called again.
+        // connection id, so the Reconnected handler above rejoins the group.
         await _connection.InvokeAsync("JoinJob", jobId, ct);
         s_log.Information("Joined routing-hub group for job {JobId}", jobId);
     }
