@@ -100,6 +100,39 @@ public class BoardGeneratorTests
     }
 
     [Fact]
+    public async Task A_four_layer_board_pours_ground_on_the_inner_ground_plane_and_not_on_the_power_plane()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-four-layer-").FullName;
+        try
+        {
+            var design = new BoardDesign { Title = "Four layers" };
+            var part = new DesignPart { RefDes = "C1", Value = "C1", SymbolLibId = "Device:C", FootprintLibId = "Capacitor_SMD:C_0805_2012Metric", BlockInstance = "POWER" };
+            part.PinNets["1"] = "+5V";
+            part.PinNets["2"] = "GND";
+            design.Parts.Add(part);
+            design.Nets.Add("+5V");
+            design.Nets.Add("GND");
+            design.PowerNets.Add("+5V");
+            design.RequiredSymbolLibIds.Add("Device:C");
+            design.RequiredFootprintNicknames.Add("Capacitor_SMD");
+
+            var mechanical = ResolvedBoardMechanicalContext.Legacy("Module", 0, 0, 4, null);
+            var board = await BoardGenerator.BuildPlacedBoardWithMechanicalContextAsync(design, dir, new LibraryService(), [], mechanical);
+
+            var ground = Assert.Single(board!.Zones, zone => board.Nets.GetByCode(zone.NetCode)?.Name == "GND");
+            Assert.True(ground.Layers.Contains(TorlaVo.Core.Model.Layers.LayerId.In1Cu));
+            Assert.False(ground.Layers.Contains(TorlaVo.Core.Model.Layers.LayerId.In2Cu));
+            Assert.True(ground.Layers.Contains(TorlaVo.Core.Model.Layers.LayerId.FCu));
+            var power = Assert.Single(board.Zones, zone => board.Nets.GetByCode(zone.NetCode)?.Name == "+5V");
+            Assert.False(power.Layers.Contains(TorlaVo.Core.Model.Layers.LayerId.In1Cu));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
     public async Task A_synthesized_module_is_spread_routed_to_no_open_connection_and_written_with_tracks_that_need_no_further_normalizing()
     {
         var dir = Directory.CreateTempSubdirectory("torlavo-synthesized-").FullName;

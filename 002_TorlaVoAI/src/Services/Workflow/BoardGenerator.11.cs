@@ -560,8 +560,8 @@ public static partial class BoardGenerator
         var split = LayerSet.Empty;
         foreach (var layer in copperLayers)
         {
-            // The ground zone covers every copper layer whose fallback role is not ground.
-            if (fallbackStackup.RoleOf(layer) != Core.Model.Layers.LayerRole.Ground)
+            // The ground zone covers every copper layer whose fallback role is not power.
+            if (fallbackStackup.RoleOf(layer) != Core.Model.Layers.LayerRole.Power)
             {
                 split = split.With(layer);
             }

@@ -127,8 +127,10 @@ static void AddPowerPlaneZones(
             s_log.Information("Power plane(s) left unpoured: the design declares no non-ground supply net.");
             return;
         }
+        // The ground plane layer keeps the ground zone; the supply net is poured on the power-role layers.
+        var planes = stackup.PowerPlanes.Where(layer => stackup.RoleOf(layer) == LayerRole.Power).ToList();
         var mask = LayerSet.Empty;
-        foreach (var layer in stackup.PowerPlanes)
+        foreach (var layer in planes)
         {
             mask = mask.With(layer);
         }
@@ -137,7 +139,7 @@ static void AddPowerPlaneZones(
         // connections. It is added to FileOrderedItems as well, so it is written out.
         board.Zones.Add(BuildGroundZone(netCodes[powerNet], mask, layout, ZoneConnection.ThermalRelief));
         board.FileOrderedItems.Add(board.Zones[^1]);
-        s_log.Information("Power plane poured with {Net} on {Count} layer(s).", powerNet, stackup.PowerPlanes.Count);
+        s_log.Information("Power plane poured with {Net} on {Count} layer(s).", powerNet, planes.Count);
     }
 
     static CopperStackup ResolveStackup(int copperLayerCount, List<string> warnings)
