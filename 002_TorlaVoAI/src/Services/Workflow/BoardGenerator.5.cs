@@ -389,10 +389,13 @@ public static partial class BoardGenerator
 
             List<Footprint> others = board.Footprints.Where(f => f != resistor).ToList();
 
+            BoardSide startSide = resistor.Side;
+            FootprintPlacement.FlipToSide(resistor, BoardSide.Front);
+            Vector2L frontSignalAbs = BoardQualityContext.AbsolutePadPosition(resistor, pull.Value.signal);
             Vector2L delta = pull.Value.signal.AbsolutePosition - resistor.Position;
             (long minX, long minY, long maxX, long maxY) extent = LocalExtent(resistor, resistor.Orientation.Degrees);
             // The same pad-on-target offset as for the caps. It is computed from the front-side
-            // geometry, before any flip.
+            // geometry.
             long idealX = targetAbs.X - (delta.X - extent.minX), idealY = targetAbs.Y - (delta.Y - extent.minY);
 
             // On the front side the resistor must clear every front-side part and every through-hole
@@ -401,7 +404,7 @@ public static partial class BoardGenerator
                 .Where(f => f.Side == BoardSide.Front || HasThroughHolePad(f)));
             AppendPlacementKeepouts(keepouts, board.Zones, FrontPlacementLayers);
 
-            if (HugWithinReach(idealX, idealY, extent, keepouts, layout, resistor.Position, signalAbs, targetAbs) is Vector2L same)
+            if (HugWithinReach(idealX, idealY, extent, keepouts, layout, resistor.Position, frontSignalAbs, targetAbs) is Vector2L same)
             {
                 // The flip applies even when the part is already on the front. Moving it back to
                 // the front is what lets a back-side resistor return there.
@@ -409,6 +412,8 @@ public static partial class BoardGenerator
                 MoveFootprint(resistor, same);
                 continue;
             }
+
+            FootprintPlacement.FlipToSide(resistor, startSide);
 
             // The back side is only tried when the straight line from the signal pad to the connector
             // pad runs through another part. There only back-side parts and the through-hole pads of
