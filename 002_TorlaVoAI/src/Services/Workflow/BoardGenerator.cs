@@ -576,7 +576,11 @@ public static partial class BoardGenerator
         var layout = ResolveLayout(boardFamily, boardWidth, boardHeight, mechanicalContract);
         // As on the routed path, specification mechanics override any resolved layout.
         if (specificationMechanics is not null)
+        {
+            specificationMechanics.Validate();
             layout = SpecificationLayout(specificationMechanics);
+            copperLayerCount = specificationMechanics.Stackup.CopperLayerCount ?? copperLayerCount;
+        }
 
         var stackup = ResolveStackup(copperLayerCount, warnings);
         return await BuildBoardInMemoryAsync(design, library, warnings, layout, stackup, fixedPlacements, mechanicalContract, physicalStackupContract).ConfigureAwait(false);
