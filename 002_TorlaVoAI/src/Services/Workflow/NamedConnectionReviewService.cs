@@ -174,7 +174,7 @@ public static class NamedConnectionReviewService
                     symbolHash,
                     ArtifactHash.Compute(footprintBytes), symbolPins, pads));
             }
-            catch (Exception exception) when (exception is IOException or ArgumentException or InvalidOperationException)
+            catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException or InvalidOperationException)
             {
                 problems.Add($"{part.RefDes}: {exception.Message}");
             }
