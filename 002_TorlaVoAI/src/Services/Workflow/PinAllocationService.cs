@@ -63,7 +63,7 @@ public static class PinAllocationService
         var availablePins = new List<PinDefinition>(ArduinoUnoPins);
 
         // Keep D0 and D1 free for USB serial unless a UART is requested
-        if (!requests.Any(r => r.RequiredFunction.Equals("UART", StringComparison.OrdinalIgnoreCase)))
+        if (!requests.Any(r => ParseFunction(r.RequiredFunction) == PinFunction.Uart))
         {
             // D0/D1 are only dropped, not recorded, so they appear in neither the allocations nor
             // the report.
@@ -120,8 +120,8 @@ public static class PinAllocationService
                 PinFunction.Spi => 9,
                 PinFunction.Uart => 8,
                 PinFunction.AnalogIn => 7,
-                PinFunction.Pwm => 6,
-                PinFunction.Interrupt => 5,
+                PinFunction.Interrupt => 6,
+                PinFunction.Pwm => 5,
                 _ => 1
             };
         }).ToList();
