@@ -206,9 +206,15 @@ public sealed class LocalSpecificationStore
         bool retainPending = false;
         try
         {
-            // The stage starts as a copy of the current draft. The participant writes the edited
-            // files over it, and a later publish swaps the whole tree.
-            WriteFiles(stage, current.ExportFiles(), cancellationToken);
+            // The stage starts as a copy of the current draft's files that the edit keeps. The
+            // participant writes the edited files over it, and a later publish swaps the whole tree.
+            IReadOnlyDictionary<string, byte[]> afterFiles = edit.After.ExportFiles();
+            WriteFiles(
+                stage,
+                current.ExportFiles()
+                    .Where(pair => afterFiles.ContainsKey(pair.Key))
+                    .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal),
+                cancellationToken);
             var participant = new DraftParticipant(
                 _workflowPath,
                 stage,
