@@ -703,9 +703,10 @@ public sealed class SpecificationRemoteClient : IDisposable, ISpecificationSourc
         foreach (var execution in executions)
         {
             SpecificationRemoteProtocol.ValidateWorkflow(execution.Identity.WorkflowId);
-            // Every execution must come from the queried commit, compared without regard to case,
-            // and from the queried plan.
-            if (!string.Equals(execution.Identity.CommitId, query.CommitId, StringComparison.OrdinalIgnoreCase) ||
+            // Every execution must come from the queried commit when one is pinned, compared without
+            // regard to case, and from the queried plan.
+            if (query.CommitId is not null &&
+                !string.Equals(execution.Identity.CommitId, query.CommitId, StringComparison.OrdinalIgnoreCase) ||
                 execution.Plan != query.Plan)
                 throw new InvalidDataException("The execution response changed its source or commit.");
         }
