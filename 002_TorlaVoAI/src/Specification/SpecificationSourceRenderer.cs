@@ -95,6 +95,17 @@ public static class SpecificationSourceRenderer
         }
         catch (OperationCanceledException)
         {
+            try
+            {
+                process.Kill(entireProcessTree: true);
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+            }
+
             // Caller cancellation surfaces as cancellation; any other cancel here came from the
             // timeout.
             token.ThrowIfCancellationRequested();
