@@ -130,8 +130,10 @@ public static class TokenBudget
         int currentTokens = EstimateTokens(history);
 
         // Never remove message[0] (setup/system) or the last message (latest user request).
-        // Remove from index 1 (oldest exchange) until within budget or only 3 messages remain.
-        while (currentTokens > maxTokens && history.Count > 3)
+        // Remove from index 1 (oldest exchange) until within budget, with no tool results left at the
+        // front without their call, or only 3 messages remain.
+        while (history.Count > 3 && (currentTokens > maxTokens
+            || (removed > 0 && history[1].Items.Any(i => i is Microsoft.SemanticKernel.FunctionResultContent))))
         {
             // Remove oldest message after the setup message
             var removedMsg = history[1];

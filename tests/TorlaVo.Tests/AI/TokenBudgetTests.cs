@@ -1,3 +1,4 @@
+using Microsoft.SemanticKernel;
 using Microsoft.SemanticKernel.ChatCompletion;
 using TorlaVo.AI;
 using Xunit;
@@ -20,5 +21,23 @@ public class TokenBudgetTests
         Assert.Equal("setup", history[0].Content);
         Assert.Equal("latest", history[^1].Content);
         Assert.True(TokenBudget.EstimateTokens(history) <= 2_500);
+    }
+
+    [Fact]
+    public void TrimHistory_leaves_no_tool_result_without_its_call()
+    {
+        var history = new ChatHistory();
+        history.AddSystemMessage("setup");
+        var call = new ChatMessageContent(AuthorRole.Assistant, new string('x', 4_000));
+        call.Items.Add(new FunctionCallContent("read", "kb", "call-1"));
+        history.Add(call);
+        history.Add(new FunctionResultContent("read", "kb", "call-1", "result").ToChatMessage());
+        history.AddUserMessage("next");
+        history.AddUserMessage("latest");
+
+        TokenBudget.TrimHistory(history, maxTokens: 100);
+
+        Assert.DoesNotContain(history, message => message.Items.Any(item => item is FunctionResultContent));
+        Assert.Equal("latest", history[^1].Content);
     }
 }
