@@ -163,7 +163,7 @@ public static class VisionPromptBuilder
             var fenceEnd = text.LastIndexOf("```", StringComparison.Ordinal);
             // A lone opening fence with no closing fence leaves the text untouched, and the brace
             // search runs on the whole response.
-            if (fenceEnd > fenceStart)
+            if (fenceEnd >= fenceStart + 3)
             {
                 text = text.Substring(fenceStart + 3, fenceEnd - fenceStart - 3);
                 var newline = text.IndexOf('\n');
