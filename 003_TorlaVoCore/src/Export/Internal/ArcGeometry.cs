@@ -249,16 +249,16 @@ internal static class ArcGeometry
             return true;
         }
 
-        // A vertical chord gets a tiny substitute run instead of a division by zero, so its slope
-        // may overflow to infinity.
+        // A vertical chord gets a tiny substitute run (machine epsilon) instead of a division by
+        // zero, so its slope is very steep but finite.
         if (xDelta1 == 0.0)
         {
-            xDelta1 = double.Epsilon;
+            xDelta1 = Math.BitIncrement(1.0) - 1.0;
         }
 
         if (xDelta2 == 0.0)
         {
-            xDelta2 = -double.Epsilon;
+            xDelta2 = -(Math.BitIncrement(1.0) - 1.0);
         }
 
         var slope1 = yDelta1 / xDelta1;
