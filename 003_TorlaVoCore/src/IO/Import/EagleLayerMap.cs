@@ -48,8 +48,8 @@ internal static class EagleLayerMap
         [28] = LayerId.BFab,
         [29] = LayerId.FMask,
         [30] = LayerId.BMask,
-        [31] = LayerId.FCu,
-        [32] = LayerId.BCu,
+        [31] = LayerId.FPaste,
+        [32] = LayerId.BPaste,
         [35] = LayerId.FAdhes,
         [36] = LayerId.BAdhes,
 
