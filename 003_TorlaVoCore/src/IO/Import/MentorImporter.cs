@@ -170,11 +170,13 @@ public sealed class MentorImporter
             {
                 // MIL is tested first, then INCH, then MM. A UNITS line with none of them keeps
                 // the current scale.
-                if (line.Contains("MIL", StringComparison.OrdinalIgnoreCase))
+                if (line.Contains("MIL", StringComparison.OrdinalIgnoreCase) &&
+                    !line.Contains("MILLIM", StringComparison.OrdinalIgnoreCase))
                     _unitScale = 25400.0; // 1 mil = 0.0254 mm = 25400 nm
                 else if (line.Contains("INCH", StringComparison.OrdinalIgnoreCase))
                     _unitScale = 25400000.0; // 1 inch = 25.4 mm
-                else if (line.Contains("MM", StringComparison.OrdinalIgnoreCase))
+                else if (line.Contains("MM", StringComparison.OrdinalIgnoreCase) ||
+                         line.Contains("MILLIM", StringComparison.OrdinalIgnoreCase))
                     _unitScale = 1_000_000.0;
             }
 
