@@ -84,6 +84,7 @@ public abstract class SceneNode
     /// </summary>
     public void AddChild(SceneNode child)
     {
+        child.Parent?.RemoveChild(child);
         child.Parent = this;
         Children.Add(child);
     }
