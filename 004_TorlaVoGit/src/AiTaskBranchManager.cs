@@ -167,7 +167,8 @@ public sealed class AiTaskBranchManager
     public void EndReviewExecution(AiTaskContext context)
     {
         var current = CurrentExecution;
-        if (current is null) return;
+        // A task already accepted or rejected has lost its branch and has nothing left to end.
+        if (current is null || _git.GetBranchTipSha(context.BranchName) is null) return;
         // Throws before anything is removed if the context is not in the current chain.
         ResolveReviewContext(context);
         EndExecution(current);
@@ -180,7 +181,14 @@ public sealed class AiTaskBranchManager
         if (ActiveExecutions.TryGetValue(key, out var execution) &&
             execution.Manager.TryGetTarget(out var manager) && manager == this &&
             execution.Context == context)
-            ActiveExecutions.TryRemove(new(key, execution));
+        {
+            // The parent becomes current again; CurrentExecution counts it only while its branch
+            // is checked out.
+            if (execution.Parent is { } parent)
+                ActiveExecutions.TryUpdate(key, parent, execution);
+            else
+                ActiveExecutions.TryRemove(new(key, execution));
+        }
     }
 
     /// <summary>

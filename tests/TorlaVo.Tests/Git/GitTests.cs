@@ -99,6 +99,35 @@ public class GitTests
         }
     }
 
+    [Fact]
+    public void Rejecting_a_nested_ai_task_makes_its_parent_task_current_again()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-git-").FullName;
+        try
+        {
+            Repository.Init(dir);
+            File.WriteAllText(Path.Combine(dir, "board.kicad_pcb"), "base\n");
+            using var git = new GitService(dir);
+            git.StageAll();
+            git.Commit("base");
+            var manager = new AiTaskBranchManager(git);
+
+            var parent = manager.BeginTask("outer");
+            var nested = manager.BeginTask("inner");
+            manager.RejectTask(nested);
+            Assert.Equal("ai/outer", manager.CurrentBranch);
+            Assert.Equal(parent, manager.CurrentExecution);
+            manager.EndReviewExecution(nested);
+            Assert.Equal(parent, manager.CurrentExecution);
+            manager.EndReviewExecution(parent);
+            Assert.Null(manager.CurrentExecution);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
     private static SpecificationSnapshot WatchSpecification() =>
         SpecificationStarters.Create(SpecificationStarters.Watch, new PackageId(Guid.Parse("4f1c2a9e-8d3b-4c5e-9a7f-1b2c3d4e5f60")));
 
