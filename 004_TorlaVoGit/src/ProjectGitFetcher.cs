@@ -124,7 +124,14 @@ public sealed class ProjectGitFetcher : IDisposable
             _repo = new Repository(targetDir);
             GitService.EnableLongPathSupport(_repo);
             EnsureRemote(_repo, _remoteUrl);
-            FetchAll(_repo, ct);
+            try
+            {
+                FetchAll(_repo, ct);
+            }
+            catch (LibGit2SharpException ex)
+            {
+                throw new InvalidOperationException(BuildAuthHint(ex.Message), ex);
+            }
             return targetDir;
         }
 
