@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using System.Text.Encodings.Web;
 using TorlaVo.AI.Configuration;
 using TorlaVo.AI.Gateway;
 using TorlaVo.KiCad.Core;
@@ -133,7 +134,10 @@ public sealed class ChecklistAiEvaluator : IChecklistAiEvaluator
         }
         try
         {
-            return ValidateResponse(response, request);
+            var result = ValidateResponse(response, request);
+            if (result.Outcome == "passed" && !packed.CoverageComplete)
+                throw new PluginException("The checklist evaluator claimed a pass without complete supporting inputs.");
+            return result;
         }
         catch (Exception exception) when (exception is PluginException)
         {
@@ -264,7 +268,8 @@ public sealed class ChecklistAiEvaluator : IChecklistAiEvaluator
             // does not match.
             if (evidence.Uri is { } supportingUri
                 && (!Uri.TryCreate(supportingUri, UriKind.Absolute, out var absoluteUri) || absoluteUri.Scheme != Uri.UriSchemeHttps
-                    || !request.Inputs.Values.Any(value => value.GetRawText().Contains(JsonSerializer.Serialize(supportingUri), StringComparison.Ordinal))))
+                    || !request.Inputs.Values.Any(value => value.GetRawText().Contains(JsonSerializer.Serialize(supportingUri), StringComparison.Ordinal)
+                        || value.GetRawText().Contains(JsonSerializer.Serialize(supportingUri, RelaxedUriOptions), StringComparison.Ordinal))))
                 throw new PluginException("AI checklist evaluation cited a link outside the supplied inputs.");
             foreach (var target in evidence.Targets)
             {
@@ -737,6 +742,11 @@ public sealed class ChecklistAiEvaluator : IChecklistAiEvaluator
     {
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
         MaxDepth = 16
+    };
+
+    private static readonly JsonSerializerOptions RelaxedUriOptions = new()
+    {
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
     internal sealed record PackedChecklistPrompt(

@@ -141,6 +141,13 @@ public class CompanionAiTests
         var failed = await evaluator.EvaluateAsync(request);
         reply = Answer("passed", "\"U1 supply current\"");
         var refused = await evaluator.EvaluateAsync(request);
+        // A review input too large for the evidence budget is left out, so a pass cannot stand.
+        using var notes = JsonDocument.Parse(JsonSerializer.Serialize(new string('n', 50_000)));
+        reply = Answer("passed", "");
+        var partial = await evaluator.EvaluateAsync(request with
+        {
+            Inputs = new Dictionary<string, JsonElement>(request.Inputs) { ["notes"] = notes.RootElement }
+        });
 
         Assert.Equal("pcb-assist-lite", sent[0].Route);
         Assert.Contains("decoupling", sent[0].Prompt);
@@ -153,6 +160,7 @@ public class CompanionAiTests
         Assert.Equal(footprint, Assert.Single(evidence.Targets).FootprintUuid);
         Assert.Equal("needs_information", refused.Outcome);
         Assert.StartsWith("AI returned an invalid pass result.", refused.Summary);
+        Assert.Equal("needs_information", partial.Outcome);
     }
 
     [Fact]
