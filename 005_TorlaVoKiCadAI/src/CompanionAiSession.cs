@@ -948,7 +948,7 @@ public sealed class CompanionAiSession
         {
             var routingSettings = new OpenAIPromptExecutionSettings
             {
-                FunctionChoiceBehavior = FunctionChoiceBehavior.Required(),
+                FunctionChoiceBehavior = FunctionChoiceBehavior.Required(autoInvoke: false),
                 MaxTokens = Math.Min(_limits.MaxOutputTokens, 4096)
             };
             var response = await chat.GetChatMessageContentAsync(
