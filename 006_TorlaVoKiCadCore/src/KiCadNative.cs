@@ -102,9 +102,10 @@ public static class KicadLauncher {
 			if (!string.IsNullOrWhiteSpace(directory)) yield return Path.Combine(directory, filename);
 		if (OperatingSystem.IsWindows()) {
 			var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "KiCad");
-			// Descending name order tries the highest-sorting install folder first, e.g. "9.0"
-			// before "8.0".
-			if (Directory.Exists(root)) foreach (var directory in Directory.GetDirectories(root).OrderDescending())
+			// Descending version order tries the newest install folder first, e.g. "10.0"
+			// before "9.0".
+			if (Directory.Exists(root)) foreach (var directory in Directory.GetDirectories(root)
+				.OrderByDescending(d => Version.TryParse(Path.GetFileName(d), out var version) ? version : new Version()))
 				yield return Path.Combine(directory, "bin", filename);
 		}
 		if (OperatingSystem.IsMacOS()) yield return program == "kicad"
@@ -192,7 +193,10 @@ internal static class LibraryCadGeometry {
 			// A stroke without a type counts as "default".
 			if (node.Keyword == "stroke")
 				Enum(node.Child("type")?.Atom(1) ?? "default", "default", "solid", "dash", "dot", "dash_dot", "dash_dot_dot");
-			if (node.Keyword == "fill") Enum(node.Child("type")?.Atom(1), "none", "background", "color");
+			if (node.Keyword == "fill") {
+				if (node.Child("type") is { } fillType) Enum(fillType.Atom(1), "none", "outline", "background", "color");
+				else Enum(node.Atom(1), "yes", "no", "solid", "none");
+			}
 			if (!symbol && node.Keyword == "layer" && !Layer(node.Atom(1))) throw LibraryCadSyntax.Invalid();
 			if (!symbol && node.Keyword == "layers") {
 				foreach (var layer in node.Children.Skip(1)) {
