@@ -235,7 +235,7 @@ public static class ConnectionWidthReviewService
    foreach(int other in duplicates[points[index]])
    {
     if(other==index) continue;
-    if(points[index].Y==points[(index+points.Length-1)%points.Length].Y)
+    if(points[(index+points.Length-1)%points.Length]==points[(other+1)%points.Length] && points[index].Y==points[(index+points.Length-1)%points.Length].Y)
      return (other+points.Length-1)%points.Length;
    }
    return (index+points.Length-1)%points.Length;
