@@ -145,13 +145,13 @@ public static class SimulationCheckService
         List<string> componentLines = ExtractComponentLines(SpiceNetlistExporter.Generate(schematic, settings));
         List<string> xCardLines = componentLines.Where(line => line.StartsWith('X') || line.StartsWith('x')).ToList();
         List<string> stubDecks = new();
+        Dictionary<string, SpiceStub> stubs = new(StringComparer.Ordinal);
 
         if (xCardLines.Count > 0)
         {
             // Attempt behavioral substitution for unmodeled X-card parts, one stub per reference.
             List<SpiceStubRequest> requests = ScanFromXCardLines(schematic, xCardLines, settings.HonorKicadSpiceFields);
             List<string> unmodeled = new();
-            Dictionary<string, SpiceStub> stubs = new(StringComparer.Ordinal);
             for (int i = 0; i < xCardLines.Count; i++)
             {
                 // The first token of an X-card is its reference; requests holds one entry per
@@ -244,10 +244,18 @@ public static class SimulationCheckService
                 SimulationFindingSeverity.Warning,
                 "Components with disconnected pins skipped",
                 "These components have pins the exporter could not resolve to a net and were excluded so unconnected pins are not electrically joined: " + string.Join(", ", disconnected)));
-            // Regenerating resets the stub rewrite done above, because it is applied to the
-            // earlier componentLines only. The deck then holds original X-cards together with any
-            // stub definitions already collected.
+            // Regenerating drops the stub rewrite done above, so it is applied again to the new
+            // componentLines; the stub definitions are already collected.
             componentLines = ExtractComponentLines(SpiceNetlistExporter.Generate(schematic, settings));
+            for (int i = 0; i < componentLines.Count; i++)
+            {
+                string[] tokens = componentLines[i].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (tokens.Length != 0 && stubs.TryGetValue(tokens[0], out SpiceStub? stub))
+                {
+                    string head = tokens.Length >= 2 ? string.Join(' ', tokens[..^1]) : tokens[0];
+                    componentLines[i] = head + " " + stub.Name;
+                }
+            }
         }
 
         // Normalization runs before the ground check, so a source rewritten to "dc 0" keeps its
