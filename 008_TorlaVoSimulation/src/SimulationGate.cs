@@ -220,8 +220,8 @@ public static class SimulationGate
     {
         var tolerance = ComputeTolerance(expectation);
 
-        // Settle kinds are routed before the switch, so they judge the last sample instead of the
-        // first.
+        // Settle kinds are routed before the switch, so they judge the sample at their settle time
+        // instead of the first.
         if (IsSettleKind(expectation))
             return EvaluateSettleKind(expectation, vectorsByNode, tolerance);
 
@@ -272,6 +272,14 @@ public static class SimulationGate
 
         if (!TryGetNodeVoltage(expectation.Node, vectorsByNode, useLastSample: true, out var actual))
             return NotEvaluable(expectation, tolerance, $"node '{expectation.Node}' was not solved.");
+
+        // The node is judged at its own settle time, not at the end of the run.
+        var settleIndex = 0;
+        while (timeValues[settleIndex] + 1e-12 < settleTime)
+            settleIndex++;
+        var spiceNode = SpiceNetlistExporter.ToSpiceNodeName(expectation.Node);
+        if (spiceNode != GroundNode && vectorsByNode.TryGetValue(spiceNode, out var nodeVector))
+            actual = nodeVector.Values[Math.Min(settleIndex, nodeVector.Values.Count - 1)];
 
         return Judge(expectation, actual, tolerance);
     }
