@@ -65,7 +65,12 @@ public sealed partial class SpecificationEdit
             // id, then created pins. Pins left out of both the retained and retired lists are
             // dropped from the graph without a retire operation.
             var pins = graph.Pins.Where(pin => pin.PartId != before.Id)
-                .Concat(Plan.RetainedPins.Select(mapping => original[mapping.PinId]))
+                .Concat(Plan.RetainedPins.Select(mapping =>
+                {
+                    LogicalPin pin = original[mapping.PinId];
+                    return new LogicalPin(pin.Id, pin.PartId, mapping.SymbolPinKey, mapping.FootprintPadKey,
+                        pin.Descriptor, pin.PortId, pin.Function, pin.ExtensionData);
+                }))
                 .Concat(created.Select(item => item.Pin)).ToArray();
             // Retired pins are removed from every net's endpoint list, and a net left with no
             // endpoints is still kept.
