@@ -267,7 +267,7 @@ public sealed partial class SpecificationEdit
             if (item.CadCheck is not null) Add(item.Key.Child("cad-check"), item.CadCheck.Source);
         }
         // Do not pin a basis to the artifact it is meant to audit.
-        if (measurements.Select(value => value.Source).Any(IsIndependentOfPrevious))
+        if (measurements.Select(value => value.Source).Any(source => !IsIndependentOfPrevious(source)))
         {
             // The review of the unchanged semantics must itself raise a measurement revision
             // opportunity. Otherwise the loop has nothing to resolve.
