@@ -37,7 +37,7 @@ public sealed partial class SpecificationEdit
         // An existing domain artifact keeps its id across versions; a new one derives it from the
         // identity key.
         var id = prior?.Id
-            ?? DomainArtifactRefId.Derive(snapshot.Root.PackageId, IdentityScope.ForPackage(snapshot.Root.PackageId), key);
+            ?? DomainArtifactRefId.Derive(snapshot.Root.PackageId, identityScope, key);
         var replacement = new DomainArtifactRef(
             id,
             domainId,
