@@ -133,6 +133,12 @@ public sealed partial class SpecificationEdit
 
             // Single throws if the mapped net is not in the graph.
             LogicalNet net = nets.Single(net => net.Id == netId.Value);
+            // An endpoint sits on one net only, so attaching it here takes it off any other net.
+            if (!net.EndpointIds.Contains(targetId))
+            {
+                nets = nets.Select(other => other with { Endpoints = other.EndpointIds.Where(id => id != targetId).ToArray() }).ToList();
+            }
+
             // Port ids and pin ids both go into the net's endpoint ids, which stay sorted (kind, then
             // id) so the output is stable.
             if (portIds.Any(portId => portId.Value == targetId))
