@@ -162,8 +162,12 @@ public sealed partial class SpecificationEdit
                         null), [new DesignPrecondition("endpoint-connection-equals",
                             pin.Id.Value,
                             null, null, null, null, current?.Id, null, null)]));
-                // Strips this pin from every signal in the working list.
-                nets = nets.Select(net => net.WithoutEndpoint(pin.Id)).ToList();
+                // Strips this pin from every signal in the working list and adds it to its desired
+                // signal.
+                nets = nets.Select(net => net.WithoutEndpoint(pin.Id)).Select(net =>
+                    desired is { } target && net.Id == target
+                        ? net with { Endpoints = net.EndpointIds.Append(pin.Id.Value).ToArray() }
+                        : net).ToList();
             }
         }
         // Reached with no operations only when nothing differs, including when an unchanged signal
