@@ -209,5 +209,7 @@ public sealed class SpecificationEvidenceEditor : SpecificationViewForm
         Changed(nameof(HasCaptureChanges));
         Changed(nameof(CanCompareBom));
         Changed(nameof(CanUseBom));
+        Changed(nameof(CanCompareBomCad));
+        Changed(nameof(CanUseBomCad));
     }
 }
