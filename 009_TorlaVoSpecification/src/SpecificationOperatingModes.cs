@@ -50,7 +50,7 @@ public static class SpecificationOperatingModes
                 {
                     // Only witnesses running at least one load of this group are listed, not every
                     // visit in the interval.
-                    SpecificationModeVisit[] witnessRows = witnesses.Where(visit => visit.LoadIds.Intersect(modeIds, StringComparer.Ordinal).Any())
+                    SpecificationModeVisit[] witnessRows = witnesses.Where(visit => (visit.LoadIds ?? []).Intersect(modeIds, StringComparer.Ordinal).Any())
                         .Select(visit => new SpecificationModeVisit(visit.TrackId, visit.VisitIndex,
                             $"Track {trackNumbers[visit.TrackId]} · {visit.TrackTitle} · visit {visit.VisitIndex + 1}: {visit.StepTitle}"))
                         .ToArray();
