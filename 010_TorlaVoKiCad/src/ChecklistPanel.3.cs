@@ -292,6 +292,8 @@ public sealed partial class ChecklistPanel : UserControl
                         throw new JsonException("Duplicate runner parameter: " + property.Name);
             }
             CheckDefinition? current=_definition.Checks.FirstOrDefault(item=>item.Id==_editingId);
+            CheckExecution blank=new();
+            CheckExecution existing=current?.Execution??blank;
             CheckDefinition check=new()
             {
                 Id=_editingId??(_checkId.Text??"").Trim(),
@@ -302,11 +304,15 @@ public sealed partial class ChecklistPanel : UserControl
                 Enabled=current?.Enabled??true,
                 RequiredInputs=(_checkInputs.Text??"").Split(',',
                     StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries),
-                Execution=ai?new CheckExecution{
+                Execution=ai?existing with{
                     Instructions=(_checkInstructions.Text??"").Trim(),
-                    EvidenceRequired=true}:new CheckExecution{
+                    EvidenceRequired=true,
+                    RunnerId=blank.RunnerId,
+                    Parameters=blank.Parameters}:existing with{
                     RunnerId=_checkRunner.SelectedItem as string,
-                    Parameters=parameters}
+                    Parameters=parameters,
+                    Instructions=blank.Instructions,
+                    EvidenceRequired=blank.EvidenceRequired}
             };
             ChecklistDefinition next=_definition with
             {

@@ -305,6 +305,22 @@ public sealed class WindowJobTests
             var workspace = (await store.GetAsync(task.Id)).WorkspacePath;
             await Until(() => Directory.EnumerateFiles(workspace, "*.json", SearchOption.AllDirectories)
                 .Any(file => File.ReadAllText(file).Contains("Divider output is near 2.5 V")));
+            // A check edited after a reload keeps the limitations the editor does not show.
+            var saved = Directory.EnumerateFiles(workspace, "*.json", SearchOption.AllDirectories)
+                .Single(file => File.ReadAllText(file).Contains("Divider output is near 2.5 V"));
+            File.WriteAllText(saved, File.ReadAllText(saved).Replace("\"limitations\": []", "\"limitations\": [\"Top sheet only\"]"));
+            var panel = Find<ChecklistPanel>(window, "ChecklistPanel");
+            await Until(() => panel.LastStatus == "Project checklist saved.");
+            Click(Find<Button>(window, "ChecklistReload"));
+            await Until(() => panel.CurrentDefinition!.Checks[0].Execution.Limitations.Count == 1);
+            var first = "ChecklistEdit_" + panel.CurrentDefinition!.Checks[0].Id;
+            checks.ScrollIntoView(0);
+            await Until(() => Descendants(window).OfType<Button>().Any(button => button.Name == first));
+            Click(Find<Button>(window, first));
+            Find<TextBox>(window, "ChecklistCheckTitle").Text = "Schematic passes ERC";
+            Click(ButtonNamed(window, "Save check to draft"));
+            Assert.Equal("Schematic passes ERC", panel.CurrentDefinition!.Checks[0].Title);
+            Assert.Equal(["Top sheet only"], panel.CurrentDefinition.Checks[0].Execution.Limitations);
 
             var opened = new List<Window>();
             using (Window.WindowOpenedEvent.AddClassHandler<Window>((floating, _) => opened.Add(floating)))
