@@ -59,7 +59,7 @@ public sealed partial class ChecklistPanel : UserControl
         }
         // Filters are cleared only when both the result changes and navigation was requested.
         // Re-rendering the same result, or a new one without navigation, keeps the user's search
-        // and selections.
+        // and selections; a group selection is cleared when the result has no groups.
         if (!ReferenceEquals(_issueResult, result) && navigate)
         {
             // Explicit navigation resets the filters; otherwise existing filters are kept as a preference.
@@ -89,6 +89,13 @@ public sealed partial class ChecklistPanel : UserControl
         // Result Sources disclose them; the issue log must not pretend they are items.
         IssueRow[] rows = _issueResult.Evidence.Select((evidence, index) => new IssueRow(evidence, index))
             .Where(row => !IsNativeCountEvidence(row.Evidence)).ToArray();
+        if (_issueCategory.SelectedIndex > 0 && !rows.Any(row => row.Evidence.Category is not null))
+        {
+            bool updating = _updatingIssueFilters;
+            _updatingIssueFilters = true;
+            _issueCategory.SelectedIndex = 0;
+            _updatingIssueFilters = updating;
+        }
         IssueRow[] matches = rows.Where(row => MatchesIssue(row.Evidence, query)).ToArray();
         // Ceiling division with a floor of one page, so an empty match set still shows page 1 of
         // 1. For example 51 matches with a page size of 25 gives (51 + 24) / 25 = 3 pages.
