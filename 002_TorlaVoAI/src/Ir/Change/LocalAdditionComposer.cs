@@ -47,7 +47,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
         _generation = generation;
     }
 
-#if false // A repeat of ComposeAsync: the one built is in LocalAdditionComposer.6.cs (README).
+#if false // A repeat of ComposeAsync: the one built is in LocalAdditionComposer.Compose.cs (README).
     public async Task<ChangePatch> ComposeAsync(
         ChangeSnapshot snapshot,
         ChangeBatch batch,
