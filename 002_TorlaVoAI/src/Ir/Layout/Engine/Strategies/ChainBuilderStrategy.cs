@@ -29,9 +29,9 @@ public sealed class ChainBuilderStrategy : IBlockLayoutStrategy
 
         var plan = new SchematicLayoutPlan();
         var start = LayoutGrid.Snap(new TorlaVo.Core.Geometry.Vector2L(ctx.OriginX, ctx.BuildLaneY));
-        // ChainBuilder returns the X reached by the chain, and that value feeds the fragment box
-        // below.
-        long endX = new ChainBuilder(ctx.Geom, PartSpacingIu)
+        // ChainBuilder returns the extra height the chain needs, and that value is the fragment
+        // box's height below.
+        long extraHeight = new ChainBuilder(ctx.Geom, PartSpacingIu)
             .Build(plan, start, ctx.BuildLaneY, ctx.ConnectorNet, ctx.Block);
 
         // The only feed enters at the snapped start on the connector net, matching the entry point
@@ -39,7 +39,7 @@ public sealed class ChainBuilderStrategy : IBlockLayoutStrategy
         var feeds = new List<FeedPoint> { new FeedPoint(ctx.ConnectorNet, start) };
         var box = new TorlaVo.Core.Geometry.Box2L(
             new TorlaVo.Core.Geometry.Vector2L(ctx.OriginX, ctx.BuildLaneY),
-            new TorlaVo.Core.Geometry.Vector2L(0, endX));
+            new TorlaVo.Core.Geometry.Vector2L(0, extraHeight));
         return BlockLayoutCandidate.Ok(new LayoutFragment(
             plan, Array.Empty<BlockBoundaryPort>(), feeds, box, Id, ctx.BuildLaneY));
     }
