@@ -15,7 +15,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
     private sealed partial class Composition
     {
         /// <summary>Above-anchored power symbols grow upward from their anchor: stacking them from the body upward could draw a net
-        /// symbol over the part. Stack them in the direction they grow, away from the body (014-§8.9.1).</summary>
+        /// symbol over the part. Stack them in the direction they grow, away from the body.</summary>
         private bool PowerUpright(int power)
             => _projection.Plan.PowerSymbols.Skip(power).All(p =>
                 p.Net.Contains("GND", StringComparison.OrdinalIgnoreCase) || p.Net.Contains("VSS", StringComparison.OrdinalIgnoreCase)
@@ -28,7 +28,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
                 => !Intersects(_humanRules ? Deflate(ownText, 3175L) : ownText, w) && !_texts.Any(t => Intersects(Deflate(t, 3175L), w)));
 
         /// <summary>Whether a junction touched by an added wire gathers four or more wire ends, a wire passing through the
-        /// junction counting twice (014-§8.6's junction-bend test).</summary>
+        /// junction counting twice.</summary>
         private bool FourWayJunction(int wires)
         {
             var plan = _projection.Plan;
@@ -41,7 +41,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
                 && plan.Wires.Sum(w => Degree(w, j.Position)) >= 4);
         }
 
-        /// <summary>Whether an added wire crosses (not terminates on) another wire, outside any junction (014-§8.6).</summary>
+        /// <summary>Whether an added wire crosses (not terminates on) another wire, outside any junction.</summary>
         private bool WiresCross(int wires)
         {
             var plan = _projection.Plan;
@@ -97,8 +97,8 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
                     .. plan.BoundaryLabels.Skip(boundary).Select(l => TextRun(l.At, l.Orientation, TextWidth(l.Net) + 25400L))];
         }
 
-        /// <summary>Whether every not-yet-placed dependent the ledger requires of the chosen owner (014-§8.7) still has at
-        /// least one pose, so its class's 012-§4.5 obligation can hold.</summary>
+        /// <summary>Whether every not-yet-placed dependent the ledger requires of the chosen owner still has at
+        /// least one pose, so its class's obligation can hold.</summary>
         private bool DependentsHaveRoom(string owner)
             => _batch.NewParts.Where(p => !_placed.ContainsKey(p.Reference)
                     && _graph.Ledger.Any(o => o.Required && o.Edge.Edge.Member == p.Reference && o.Edge.Edge.Owner == owner))
@@ -111,12 +111,12 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
                 .ToList()
                 .All(d => _placed.ContainsKey(d.Reference) || PlaceAndWire(d));
 
-        /// <summary>The candidate placements that fit clear of the kin bodies and off their reserved boxes (014-§8..8.1a);
+        /// <summary>The candidate placements that fit clear of the kin bodies and off their reserved boxes;
         /// a required member's poses also keep every pin target within the relation's threshold. The first ranked poses
         /// are ordered by whether the ground pins hang, then by the total distance to the pin targets.</summary>
         private IEnumerable<(Vector2L At, double Orientation, bool Above, Box2L Halo)> Poses(NewPart part, DesignPart design)
         {
-            // A member's admitted owner supplies the relation whose clearance margin the pose keeps (012-§4.9, 014-§8.16);
+            // A member's admitted owner supplies the relation whose clearance margin the pose keeps;
             // a strict-only run, or a part with no owner, takes the wider margin.
             var admitted = _graph.Admitted.FirstOrDefault(e => e.Edge.Member == part.Reference);
             // 25400 is twice 12700, so an owned part in a non-strict run packs twice as tight as
@@ -124,7 +124,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             var clearance = admitted is null || _strictTies ? 25400L : 12700L;
 
             // The owner's reserved box in a human run, and the reserved box of every other forced part: a pose whose
-            // clearance zone crosses a reserved output would stub a routed wire over it (014-§8.16).
+            // clearance zone crosses a reserved output would stub a routed wire over it.
             var kin = new List<(Box2L Body, Box2L Halo)>();
             if (_humanRules && admitted is not null && _reserved.TryGetValue(admitted.Edge.Owner, out var ownerBox))
                 kin.Add(ownerBox);
@@ -134,7 +134,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             // separately against a pose's body grown by 12700.
             var halos = kin.Select(k => k.Body).ToList();
             // Forced placements try both text sides; a human run follows the symbol's observed reference-text
-            // convention where one exists (014-§8.14.2).
+            // convention where one exists.
             var sides = _forced is not null ? new[] { true, false }
                 : _humanRules && ConventionAbove(design.SymbolLibId, part.Pose?.Orientation) is { } glyph ? new[] { glyph }
                 : TextSides;
@@ -148,7 +148,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             var groundPins = _batch.Connections
                 .Where(c => c.Terminal.IsNew && c.Terminal.Reference == part.Reference && c.Net is { } h && LayoutNets.IsGround(h))
                 .Select(c => c.Terminal.PinNumber).ToList();
-            // A free human placement keeps only the poses where the ground pins hang (014-§8.8.1a).
+            // A free human placement keeps only the poses where the ground pins hang.
             if (_humanRules && _forced is null && groundPins.Count > 0)
                 poses = poses.Where(c => GroundHangs(design, groundPins, c.At, c.Orientation));
 
@@ -157,7 +157,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
             if (targets is null || targets.Count == 0)
                 return poses;
 
-            // A required member draws only a pose the relation holds at (014-§8.16.2, 012-§4.5): drawing it off the
+            // A required member draws only a pose the relation holds at: drawing it off the
             // threshold would drop the very relation the admitted edge committed to.
             if (_graph.Ledger.Any(o => o.Required && o.Edge.Edge.Member == part.Reference))
             {
@@ -181,7 +181,7 @@ public sealed partial class LocalAdditionComposer : IChangeComposer
                 .Concat(poses.Skip(RankedPoses));
         }
 
-        /// <summary>Whether the symbol's visible reference text sits on the negative-Y side of its anchor (014-§8.14.2), read
+        /// <summary>Whether the symbol's visible reference text sits on the negative-Y side of its anchor, read
         /// from the unmirrored symbols of the same library id already on the sheet (at this orientation when given): fewer
         /// than three observations give null, all offsets mainly horizontal give false, all mainly vertical with negative Y
         /// give true, anything else gives null.</summary>

@@ -16,19 +16,19 @@ using TorlaVo.Core.Model.Schematic;
 namespace TorlaVo.AI.Ir.Intent;
 
 /// <summary>
-/// Enterprise Tasks 21+31 (Epics D'): the end-to-end intent-driven compile pipeline. Snapshot the public
+/// The end-to-end intent-driven compile pipeline. Snapshot the public
 /// entry intent (via <see cref="LayoutIntentContext.Current"/>) and the un-merged C0 layout (compile, parse),
 /// reconcile two planners, force a second compile through the supplied intent, then evaluate every
-/// change through the Task 21 deterministic <see cref="IntentCandidateGuard"/>. A candidate that passes is returned
+/// change through the deterministic <see cref="IntentCandidateGuard"/>. A candidate that passes is returned
 /// as the new design; a rejected one is reverted (both the file snapshot AND the ambient intent) and the
 /// original design ships unchanged.
 /// </summary>
 public static class LayoutIntentPipeline
 {
-    /// <summary>Reverted expert-LLM support-ownership hint (NOT part of the Phase 18 public legend).</summary>
+    /// <summary>Reverted expert-LLM support-ownership hint (NOT part of the public legend).</summary>
     internal const string SupportOwnershipRevertedPrefix = "SUPPORT-OWNERSHIP-REVERTED:";
 
-    /// <summary>Reverted expert-LLM template (NOT part of the Phase 18 public legend).</summary>
+    /// <summary>Reverted expert-LLM template (NOT part of the public legend).</summary>
     internal const string TemplateRevertedPrefix = "TEMPLATE-REVERTED:";
 
     /// <summary>Reason reported when the C0 compile produced a sheet hierarchy.</summary>
@@ -38,11 +38,11 @@ public static class LayoutIntentPipeline
     internal static readonly AsyncLocal<Func<IntentGuardVerdict, IntentGuardVerdict>?> GuardTransformForTests = new();
 
     /// <summary>
-    /// Test-transform slot for the per-hint ownership gate (test-transform #3).
+    /// Test-transform slot for the per-hint ownership gate.
     /// </summary>
     internal static readonly AsyncLocal<Func<SupportOwnershipHint, IReadOnlyList<string>, IReadOnlyList<string>>?> OwnershipCheckTransformForTests = new();
 
-    /// <summary>Test-transform slot for the per-template triple-check verdict (test-transform #4).</summary>
+    /// <summary>Test-transform slot for the per-template triple-check verdict.</summary>
     internal static readonly
         AsyncLocal<Func<BlockLayoutTemplate, IReadOnlyList<string>, IReadOnlyList<string>>?>
         TemplateCheckTransformForTests = new();
@@ -54,7 +54,7 @@ public static class LayoutIntentPipeline
         design.Parts.Any(p => p.IsAnchorConnector);
 
     /// <summary>
-    /// Find-Block-Template-Score (Task 31). STRICTLY ADDITIVE.
+    /// Find-Block-Template-Score. STRICTLY ADDITIVE.
     /// </summary>
     public static async Task<IntentCompileOutcome> CompileWithIntentAsync(
         string projectDir, string projectName, BoardDesign design,
@@ -112,7 +112,7 @@ public static class LayoutIntentPipeline
         // path writes them back, so they must be captured before the first intent compile.
         var original = await File.ReadAllBytesAsync(c0.SchematicPath).ConfigureAwait(false);
 
-        // Epic G: reconcile two layout planners.
+        // Reconcile two layout planners.
         var intentBlocks = ConnectorAnchoredLayoutPlanner.SynthesizedIntentBlocks(design);
         var sheetPartition = HierarchyPartitioner.Partition(design);
         var intent = LayoutIntentReconciler.Reconcile(design, intentBlocks, sheetPartition, plan);
@@ -450,7 +450,7 @@ public static class LayoutIntentPipeline
     }
 
     /// <summary>
-    /// Cross-block net partitions unchanged against the C0 baseline (test-transform #3). Compared over the
+    /// Cross-block net partitions unchanged against the C0 baseline. Compared over the
     /// named nets from <see cref="ConnectorAnchoredLayoutPlanner.CrossBlockSignalNets"/>.
     /// </summary>
     private static bool CrossBlockPartitionsMatch(

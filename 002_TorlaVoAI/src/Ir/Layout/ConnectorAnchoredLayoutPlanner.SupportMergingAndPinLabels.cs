@@ -7,7 +7,7 @@ using TorlaVo.Core.Model.Schematic;
 namespace TorlaVo.AI.Ir.Layout;
 
 /// <summary>
-/// schematic-readability layout planner (design-intent-to-geometry-realization-roadmap.md section 6.2): places blocks on a shared band grid and
+/// schematic-readability layout planner: places blocks on a shared band grid and
 /// wires each block's remaining (non-header-fed) pins to short stub + net-label wires within the block's band, with fan-in combs over shared strips
 /// between neighboring bands. Holds an <see cref="IPinGeometry"/> instance so the placement and routing primitives it calls resolve true pin
 /// positions.
@@ -277,7 +277,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
         return null;
     }
 
-    /// <summary>Reach window for a preparation-produced fragment (<c>connector-anchored-global-placement-plan.md</c> P2): strategies whose fragment
+    /// <summary>Reach window for a preparation-produced fragment: strategies whose fragment
     /// carries measured wiring geometry derive the window from <c>fragment.MeasuredExtent</c> relative to <c>fragment.BuildLaneY</c>, so the derived
     /// box and the placed block never diverge. Every other strategy falls back to <see cref="GenericBlockReach"/>, with extra reach below the block
     /// for a dense-IC block (<see cref="IsDenseIcBlock"/>).</summary>
@@ -433,7 +433,7 @@ public sealed partial class ConnectorAnchoredLayoutPlanner
         }
     }
 
-    /// <summary>Completeness pass (<c>connector-anchored-global-placement-plan.md</c> E4): every non-header component pin whose net is one of the
+    /// <summary>Completeness pass: every non-header component pin whose net is one of the
     /// design's connect-by-name label nets, and which has no wire reaching beyond its own part, gets a stub wire and a net label at the first clear
     /// stub end (see <see cref="TryFindClearStubEnd"/>). Positions already used by labels, no-connects, power symbols and junctions are avoided.</summary>
     private void LabelUnrealizedComponentSignalPins(SchematicLayoutPlan plan, BoardDesign design)

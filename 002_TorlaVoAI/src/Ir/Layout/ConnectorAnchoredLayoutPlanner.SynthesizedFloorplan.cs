@@ -5,20 +5,20 @@ using TorlaVo.Core.Geometry;
 namespace TorlaVo.AI.Ir.Layout;
 
 /// <summary>
-/// Deterministic floorplanning engine: single-row block layout or multi-region bin-packing synthesis (RUR-761).
+/// Deterministic floorplanning engine: single-row block layout or multi-region bin-packing synthesis.
 /// </summary>
 public sealed partial class ConnectorAnchoredLayoutPlanner {
-	#region RUR-760 architecture-aware synthesized floorplan
+	#region architecture-aware synthesized floorplan
 
 	/// <summary>
-	/// RUR-753 green-anchored floorplan (RUR-760: per-block layout,
-	/// RUR-761: actual content-width synthesis / multi-region bin-packing).
+	/// Green-anchored floorplan (per-block layout,
+	/// actual content-width synthesis / multi-region bin-packing).
 	///
 	/// Each block is measured independently. When the content-width of all blocks plus the
 	/// region gaps fits the row-width target and no row breaks are requested, the blocks are
 	/// placed left-to-right in a single row.
 	///
-	/// Otherwise RUR-761 multi-region bin-packing groups the blocks into rows via deterministic
+	/// Otherwise multi-region bin-packing groups the blocks into rows via deterministic
 	/// shelf packing; without a reconciled intent the block sequence is optimized first.
 	/// </summary>
 	private void PlaceSynthesizedFloorplan(
@@ -104,11 +104,11 @@ public sealed partial class ConnectorAnchoredLayoutPlanner {
 			y = LayoutGrid.SnapCoord(y + shelf.Height + 203200L);
 		}
 	}
-	#endregion RUR-760 architecture-aware synthesized floorplan
+	#endregion architecture-aware synthesized floorplan
 
 	#region private
 
-	#region RUR-761 co-optimized floorplan engine
+	#region co-optimized floorplan engine
 
 	/// <summary>
 	/// Centroid-spread of connected blocks: for each cross-block signal net, take the bounding

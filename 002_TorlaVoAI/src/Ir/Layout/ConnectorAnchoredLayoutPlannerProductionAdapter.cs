@@ -4,7 +4,7 @@ using TorlaVo.Specification;
 namespace TorlaVo.AI.Ir.Layout;
 
 /// <summary>
-/// Wave 8 production adapter. The production planner keeps
+/// Production adapter. The production planner keeps
 /// <see cref="ConnectorAnchoredLayoutPlanner"/> as its one internal base
 /// planner, and no occurrence domain is supplied. If the request names any
 /// forced choice, the adapter fails closed.

@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 namespace TorlaVo.AI.Ir.Layout;
 
 /// <summary>
-/// Exact compatibility-only production capability offered by the current Wave 8
+/// Exact compatibility-only production capability offered by the current
 /// adapter. It contains no forced-choice domains because the adapter does not
 /// discover or invent production choice occurrences.
 /// </summary>
