@@ -1,4 +1,4 @@
-// Namespaces imported by AI-7 files whose declared names their users take from nothing there:
+// Namespaces imported by files whose declared names their users take from nothing there:
 // Quality/Orchestration/IRenderRatchetStage.cs (Vision.Caliper), Power/RailSourceResolver.cs and
 // Power/RailBlockAssemblyService.cs (Experts, Providers, Bindings, Core.Services.Directive; empty
 // namespaces leave no metadata, so the Core one stands here beside its users).
