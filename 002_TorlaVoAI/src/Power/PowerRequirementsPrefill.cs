@@ -117,13 +117,13 @@ public static class PowerRequirementsPrefill
         var budget = source.VoltageV;
         // Both defaults are null for a battery source; for any other kind, both take the input
         // voltage, which may itself be null.
-        double? usbDefault = kind == PowerSourceKind.Battery ? null : budget;
-        double? batteryDefault = kind == PowerSourceKind.Battery ? null : budget;
+        double? vminV = kind == PowerSourceKind.Battery ? null : budget;
+        double? vmaxV = kind == PowerSourceKind.Battery ? null : budget;
         provenance.Add(new PrefillProvenanceEntry(
             "source",
             PrefillSource.NetName,
             source.VoltageV is { } v ? FormattableString.Invariant($"input net '{source.Net}' = {v}V ({kind})") : FormattableString.Invariant($"input net '{source.Net}' ({kind})")));
-        return new PowerSource(kind, usbDefault, source.VoltageV, batteryDefault);
+        return new PowerSource(kind, vminV, source.VoltageV, vmaxV);
     }
 
     private static void AddRails(
