@@ -7,7 +7,7 @@ namespace TorlaVo.AI.Benchmark;
 /// scoreboard's per-pair baselines (pinned to the planner route) cannot express it. Lives at
 /// the corpus root as <c>loop-eval-baselines.json</c>, exactly the
 /// <c>baselines/loop-eval-baselines.json</c> location spec §5.3/§5.5 already names; the file
-/// is first written by the live baseline run (W6 T15), after which
+/// is first written by the live baseline run, after which
 /// <c>sch loop-eval --gate</c> keeps a model, prompt or config change honest.
 /// </summary>
 public static class LoopEvalBaselines

@@ -10,7 +10,7 @@ namespace TorlaVo.AI.Benchmark;
 /// reviewer sender; <c>TorlaVo.CLI/LoopEvalCommand.cs</c> is only the composition root.
 /// Exit codes mirror <c>sch scoreboard</c>: <c>0</c> clean, <c>1</c> errors, <c>2</c> gate
 /// fail.
-/// The committed <c>loop-eval-baselines.json</c> is first written by the T15 live baseline
+/// The committed <c>loop-eval-baselines.json</c> is first written by the live baseline
 /// run, after which <c>--gate</c> compares every run against it.
 /// </summary>
 public static class LoopEvalCliRunner

@@ -13,7 +13,7 @@ using TorlaVo.Core.Model.Layers;
 namespace TorlaVo.AI.Quality
 {
     /// <summary>
-    /// An LLM-backed rubric check of board-level routing quality (Phase 33, FR-084). Where
+    /// An LLM-backed rubric check of board-level routing quality. Where
     /// <see cref="PlacementQualityReviewer"/> sees component geometry, this one summarises the
     /// routing — track counts, via usage, layer distribution — and asks the model whether the
     /// routing follows good practice. It cannot see actual copper geometry; its value is in

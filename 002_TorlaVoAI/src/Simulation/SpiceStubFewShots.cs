@@ -5,7 +5,7 @@ namespace TorlaVo.AI.Simulation
 {
     /// <summary>
     /// The seed library of worked (request, stub) pairs handed to the authoring LLM
-    /// verbatim each call (plan §7.4). Hand-authored and deliberately small per the
+    /// verbatim each call. Hand-authored and deliberately small per the
     /// plan's risk: budget a few pairs, don't boil the ocean.
     /// </summary>
     public static class SpiceStubFewShots

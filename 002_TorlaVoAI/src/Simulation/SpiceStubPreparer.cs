@@ -8,7 +8,7 @@ using Serilog;
 namespace TorlaVo.AI.Simulation
 {
     /// <summary>
-    /// The orchestrator for the CPU-only SPICE-stub pipeline (plan §7.3.4): given the
+    /// The orchestrator for the CPU-only SPICE-stub pipeline: given the
     /// <see cref="SpiceStubRequest"/>s the elaborator reported as having no
     /// <c>Sim_Model</c> fetched, it ensures each one has a usable stub — re-using a previously-promoted
     /// catalog entry keyed by <see cref="SpiceStubSignature"/>, authoring a fresh one
@@ -16,7 +16,7 @@ namespace TorlaVo.AI.Simulation
     /// </summary>
     /// <remarks>
     /// <para>
-    /// DC-only v1: there is no verifier/fix-it-loop step here (plan §7.5.1). This pipeline's
+    /// DC-only v1: there is no verifier/fix-it-loop step here. This pipeline's
     /// output is simulated after preparation, so a stub that does not solve shows up in that
     /// run's verdict rather than being retried here.
     /// </para>

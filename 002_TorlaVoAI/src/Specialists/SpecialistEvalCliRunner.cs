@@ -6,9 +6,9 @@ using TorlaVo.AI.Specialists.Tools;
 namespace TorlaVo.AI.Specialists;
 
 /// <summary>
-/// Non-interactive specialist eval sweep (T17 §2.7) — sweeps a <see cref="SpecialistDefinition"/>'s
+/// Non-interactive specialist eval sweep — sweeps a <see cref="SpecialistDefinition"/>'s
 /// recorded scenarios through the real assembled specialist, entirely offline, and prints the
-/// T23 platform metrics (gate/convergence rate, uncited-numeric rate, tokens/session, assumptions).
+/// platform metrics (gate/convergence rate, uncited-numeric rate, tokens/session, assumptions).
 ///
 /// <para><b>Why a runner and not bare tests.</b> The platform's product risk is "a specialist that
 /// <i>looks</i> like it works" — so the deterministic sweep ITSELF must be runnable and its numbers
@@ -21,11 +21,11 @@ namespace TorlaVo.AI.Specialists;
 ///
 /// <para><b>Exit codes.</b> <c>0</c> — the sweep completed; <c>2</c> — it completed but at least one
 /// scenario stated a numeric claim no tool produced (the ZERO-uncited-numerics mandate is violated —
-/// the milestone's hard stop condition); <c>1</c> — usage or setup error.</para>
+/// the hard stop condition); <c>1</c> — usage or setup error.</para>
 /// </summary>
 public static class SpecialistEvalCliRunner
 {
-    /// <summary>The specialist swept when <c>--specialist</c> is not given — the T17 keystone.</summary>
+    /// <summary>The specialist swept when <c>--specialist</c> is not given — the keystone.</summary>
     private const string DefaultSpecialistId = "power_management";
 
     /// <summary>File the rendered sweep is written to inside the output directory.</summary>
@@ -108,7 +108,7 @@ public static class SpecialistEvalCliRunner
             }
         }
 
-        // Resolve the specialist under test against an offline catalog — every T6 definition plus
+        // Resolve the specialist under test against an offline catalog — every definition plus
         // power_management, so any id an operator names is reachable.
         SpecialistCatalog catalog = new();
         // Both registration sets are loaded so that any id an operator names can be found. The

@@ -4,8 +4,8 @@ using TorlaVo.AI.Specialists.Testing;
 namespace TorlaVo.AI.Specialists;
 
 /// <summary>
-/// Loader for specialist-eval scenario scripts (T17 §2.7 scenario capture-and-replay; milestone §3
-/// "Eval substrate"). A scenario is a <see cref="RecordedSessionScript"/> plus a stable id, so a
+/// Loader for specialist-eval scenario scripts.
+/// A scenario is a <see cref="RecordedSessionScript"/> plus a stable id, so a
 /// recorded transcript can be dropped in as data without a code change.
 /// </summary>
 /// <remarks>

@@ -5,7 +5,7 @@ using TorlaVo.AI.Models.Workflow;
 namespace TorlaVo.AI.Acceptance.Board;
 
 /// <summary>
-/// Deterministic STEP 2 census (SSOT-IMPLEMENTATION-PLAN-2026-07-11-i, IMPL-7):
+/// Deterministic STEP 2 census:
 /// parse spec/acceptance Interfaces[] phrases into required counts per class and
 /// count matching IR parts. Each requirement gets its own match bucket so
 /// duplicates (two LED rows) cannot over-count. Hard gate: required &gt; matched.

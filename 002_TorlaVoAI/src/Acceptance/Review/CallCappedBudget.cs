@@ -1,7 +1,7 @@
 namespace TorlaVo.AI.Acceptance.Review;
 
 /// <summary>
-/// MS-3 (#350): an <see cref="ILlmBudget"/> capping the NUMBER of LLM gate evaluations.
+/// An <see cref="ILlmBudget"/> capping the NUMBER of LLM gate evaluations.
 /// Each successful <see cref="TryReserve"/> consumes one unit; once the cap is reached every
 /// further reservation is refused.
 /// </summary>

@@ -7,7 +7,7 @@ using TorlaVo.Core.Model.Schematic;
 namespace TorlaVo.AI.Acceptance.Schematic;
 
 /// <summary>
-/// Functional product-output acceptance (#346): the design is proven correct only if
+/// Functional product-output acceptance: the design is proven correct only if
 /// KiCad's OWN compiler sees it the way we intended. Exports the compiled schematic's
 /// netlist through <c>kicad-cli sch export netlist --format kicadsexpr</c> and compares
 /// the pin→net map against the IR.

@@ -9,11 +9,11 @@ namespace TorlaVo.AI.Acceptance.Schematic;
 /// <para>
 /// Wraps <see cref="SpecFidelityAnalyzer"/>: the synthesized <see cref="SchematicAcceptanceSubject.Design"/> is checked
 /// against <see cref="SchematicAcceptanceSubject.Spec"/> for missing parts and nets (coverage + net-realization
-/// fractions). This is the "does it do what was asked" reduce-to-rules gate (#346 criterion 1).
+/// fractions). This is the "does it do what was asked" reduce-to-rules gate.
 /// </para>
 /// <para>
 /// When the spec declares nothing assessable (<see cref="SpecFidelityReport.Coverage"/> or
-/// <see cref="SpecFidelityReport.NetRealization"/> is <c>null</c> — e.g. a pure prose spec per #315),
+/// <see cref="SpecFidelityReport.NetRealization"/> is <c>null</c> — e.g. a pure prose spec),
 /// the gate yields a passing <see cref="GateExecution.Ran"/> result with a no-op note.
 /// </para>
 /// </summary>
@@ -49,7 +49,7 @@ public sealed class SpecFidelityGate : IAcceptanceGate<SchematicAcceptanceSubjec
 
         var report = SpecFidelityAnalyzer.Analyze(subject.Spec, subject.Design);
 
-        // No spec-side assessables (prose-only spec per #315): explicit no-op that passes with a note.
+        // No spec-side assessables (prose-only spec): explicit no-op that passes with a note.
         if (report.Coverage is null || report.NetRealization is null)
         {
             return System.Threading.Tasks.Task.FromResult(new GateResult(

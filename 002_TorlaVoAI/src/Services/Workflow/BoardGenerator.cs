@@ -31,7 +31,7 @@ using TorlaVo.Specification;
 namespace TorlaVo.AI.Services.Workflow;
 
 /// <summary>
-/// Phase 5 Task 5.3 - builds a real, loadable <c>.kicad_pcb</c> from an un-refined <see cref="BoardDesign"/>.
+/// Builds a real, loadable <c>.kicad_pcb</c> from an un-refined <see cref="BoardDesign"/>.
 /// Footprints come from <see cref="LibraryService"/> (whose JIT harvest fills in every part <c>RefDes</c>
 /// resolves to); the tracks and zones are emitted directly against the final, now re-netted pad set.
 /// </summary>
@@ -171,7 +171,7 @@ public static partial class BoardGenerator
         return result.BoardPath;
     }
 
-    /// <summary>Builds, routes and writes the Phase 5 demo shield board, returning the routing statistics alongside the board path.</summary>
+    /// <summary>Builds, routes and writes the demo shield board, returning the routing statistics alongside the board path.</summary>
     public static async Task<(string BoardPath, BoardRouteOutcome Routing)> GenerateAndRouteDemoShieldBoardAsync(
         string projectDir,
         string projectName,
@@ -190,7 +190,7 @@ public static partial class BoardGenerator
 
     /// <summary>
     /// Builds a placed board for the assembled shield <paramref name="design"/>, routes it
-    /// through the Phase 7/8 batch engine and the zone-filler, serialises it to
+    /// through the batch engine and the zone-filler, serialises it to
     /// <paramref name="boardFileStem"/> inside <paramref name="projectDir"/>, and returns the
     /// routing statistics alongside the written path. Unlike <see cref="BuildBoardAsync"/> this
     /// also routes and zone-fills the board, so it is the entry point for a complete,

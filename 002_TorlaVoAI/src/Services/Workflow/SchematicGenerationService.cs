@@ -28,7 +28,7 @@ public class SchematicGenerationService
     private readonly TorlaVo.AI.Configuration.AiProviderSettings _aiSettings;
 
     /// <summary>
-    /// Schematic file stem for <paramref name="workflow"/> (#687).
+    /// Schematic file stem for <paramref name="workflow"/>.
     /// Spec-derived runs write <c>{Root}/{Root}.kicad_sch</c> so the sheet
     /// filename matches the project name in Eeschema.
     /// </summary>
@@ -76,9 +76,9 @@ public class SchematicGenerationService
         DesignWorkflow workflow,
         TorlaVo.AI.Ir.BlockAuthoringHook? blockAuthoringHookOverride)
     {
-        // Catalog-authored blocks (#719) are served to the assembler through
+        // Catalog-authored blocks are served to the assembler through
         // the synthesis context; the ref-block tool on standard authoring
-        // calls is the default behavior (#710 N2).
+        // calls is the default behavior.
         var catalogHook = blockAuthoringHookOverride
             ?? new TorlaVo.AI.Ir.BlockAuthoringHook
             {
@@ -121,7 +121,7 @@ public class SchematicGenerationService
     }
 
     /// <summary>
-    /// Synthesized path (#686 phase 1.5): the spec describes the IC but no
+    /// Synthesized path: the spec describes the IC but no
     /// importable reference schematic exists, so the IR is SYNTHESIZED from
     /// the deterministic part-code ontology (<c>SynthesisTemplateBank</c>:
     /// e.g. LTC3130 dual buck-boost low-side switch drivers) plus an
@@ -131,11 +131,11 @@ public class SchematicGenerationService
     /// </summary>
     private async Task<SchematicGenerationResult> GenerateSynthesizedSchematicAsync(DesignWorkflow workflow, ILayoutIntentAuthor? layoutAuthor = null)
     {
-        // #686 FINAL step: on the spec-driven run the synthesizer analyzes the
+        // On the spec-driven run the synthesizer analyzes the
         // exact revision-bound snapshot being served (ordering hard rule) —
-        // facts from Facts.Quantities (NOT inferred from absence, #241), MOSFET
+        // facts from Facts.Quantities (NOT inferred from absence), MOSFET
         // Vds for the low-side driver supply sizing (consumed, not inferred
-        // penalty), packaging aperture for the pump capacitor (#720).
+        // penalty), packaging aperture for the pump capacitor.
         var specBaseline = SpecificationRunBinding.Read(workflow);
         // When the workflow carries no specification binding this stays null. The compile below
         // then uses the plain overload without the project library.
@@ -148,7 +148,7 @@ public class SchematicGenerationService
         // This only acts on spec-driven runs. It runs after the library scan, so the check sees
         // the scanned project libraries.
         specElectrical?.RequireLibrary(projectLibrary, workflow.ProjectPath);
-        // Catalog-authored blocks join the fan-in (#719) — loaded once here so
+        // Catalog-authored blocks join the fan-in — loaded once here so
         // every hook invocation shares the same index.
         var synthesisCatalog =
             await BlockCatalog.LoadAsync(workflow.ProjectPath).ConfigureAwait(false);
@@ -156,7 +156,7 @@ public class SchematicGenerationService
         // Bounded decision accountability: 3 authoring calls/synthesis run max.
         var synthesisBudget = new SynthesisCostBudget(SynthesizedMaxAuthoringCallsPerRun, dryRun: false);
 
-        // Grounding (#710): the synthesized path gets the same ref-block tool +
+        // Grounding: the synthesized path gets the same ref-block tool +
         // capped mid-generation authoring as the spec-cover path.
         var refClient = _aiSettings.EnableBlockGrounding
             ? new RefBlockApiClient(() => _aiSettings)
@@ -169,8 +169,8 @@ public class SchematicGenerationService
             synthesisBudget,
             blocks: refClient);
 
-        // Manufacturable realization: SPEC package constraint (#716 N3) and
-        // the .kicad_mod geometry reader (#721) for the constraint transfer —
+        // Manufacturable realization: SPEC package constraint and
+        // the .kicad_mod geometry reader for the constraint transfer —
         // a family with no geometry reader must surface an aperture finding,
         // not silently rely on the catalog family.
         var partResolver = new StockCatalogPartResolver(
@@ -180,15 +180,15 @@ public class SchematicGenerationService
             new KicadModFootprintGeometryReader(projectLibrary));
         var synthesisContext = new SynthesisContext(blockAuthoringHook, partResolver);
 
-        // Catalog blocks are served by the block-authoring hook above (#719);
-        // standard authoring calls receive the ref-block tool (#710 N2).
+        // Catalog blocks are served by the block-authoring hook above;
+        // standard authoring calls receive the ref-block tool.
         var design = await DesignDeltaApplier.AssembleWithDeltasAsync(
                 workflow,
                 blockAuthoringHook,
                 synthesis: synthesisContext)
             .ConfigureAwait(false);
 
-        // Manufacturing implications (#720) from the WHOLE package-decision
+        // Manufacturing implications from the WHOLE package-decision
         // set (received + synthesized), so a non-default channel raises the
         // implication even without a synthesized channel.
         design.ManufacturingImplications =
@@ -204,14 +204,14 @@ public class SchematicGenerationService
         TorlaVo.AI.Ir.CompileResult compiled;
         if (_aiSettings.EnableLayoutIntent)
         {
-            // Layout-as-compilation (#728): the intent author — universal
+            // Layout-as-compilation: the intent author — universal
             // authoring of <c>LayoutIntent</c> alongside the IR (constraint C3)
             // — runs the full intent->provenance->final chain: the acceptance
             // guards (mod 2)/(mod 5) release the atomic decision or fall back to
             // intent-free, so the reviewed candidate is exactly what ships;
             // authoring failure changes layout, never ships a broken schematic
             // (mod 6). Independent of the schematic-author path flag — the two
-            // authoring concerns are separate (#724 separation of concerns).
+            // authoring concerns are separate.
             var author = layoutAuthor ?? TorlaVo.AI.Ir.Intent.LayoutIntentAuthorFactory.From(_aiSettings);
             // Four calls cover one full-spec author call plus up to two refine rounds, as the
             // constant's own comment explains.
@@ -228,7 +228,7 @@ public class SchematicGenerationService
             // candidate still produces the intent-free schematic.
             compiled = intentOutcome.Outcome.Result;
 
-            // Reconciler / degradation telemetry (#739): a shipped-but-degraded
+            // Reconciler / degradation telemetry: a shipped-but-degraded
             // plan (accepted with unprovoked intent drops) and reconciler
             // repairs keep the next strengthening pass grounded in what the
             // sloppy plan actually produced, not a blank "accepted".
@@ -295,7 +295,7 @@ public class SchematicGenerationService
 
         RecordCompiledSchematicArtifacts(workflow, compiled.SchematicPath);
 
-        // Synthesis gate (#686 Phase 6): snapshot the assembled IR + gate
+        // Synthesis gate: snapshot the assembled IR + gate
         // verdict + spec fidelity next to the workflow artifacts. The report
         // (errors/warnings/redundancy) is informational for the synthesis
         // harness; evaluation against the spec's acceptance criteria is a
@@ -469,13 +469,13 @@ public class SchematicGenerationService
     }
 
     /// <summary>
-    /// Caps the synthesized path's mid-generation authoring calls (#686 FINAL
-    /// step: bounded decision accountability).
+    /// Caps the synthesized path's mid-generation authoring calls (bounded decision
+    /// accountability).
     /// </summary>
     private const int SynthesizedMaxAuthoringCallsPerRun = 3;
 
     /// <summary>
-    /// Caps the spec-driven layout-intent author's calls per run (#735, the
+    /// Caps the spec-driven layout-intent author's calls per run (the
     /// analog of <see cref="SynthesizedMaxAuthoringCallsPerRun"/>). One
     /// full-spec author call plus up to two post-compile refine rounds: the
     /// mod-2 guard's ungated-role corrections (power symbols / isolation
@@ -539,7 +539,7 @@ public class SchematicGenerationService
     {
         // Persist the assembled IR next to the workflow: the evaluation side
         // of synthesis-mode validation reads it back instead of inferring the
-        // design from file existence (#686 Phase 6).
+        // design from file existence.
         await BoardDesignStore.SaveAsync(workflow, design, ct).ConfigureAwait(false);
 
         // Gate on the RESOLVED hierarchy (multi-sheet docs keep their sub-sheet
