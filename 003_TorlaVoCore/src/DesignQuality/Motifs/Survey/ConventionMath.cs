@@ -6,7 +6,7 @@ namespace TorlaVo.Core.DesignQuality.Motifs.Survey;
 public sealed record WeightedValue(double Value, string Id, double Weight);
 
 /// <summary>
-/// Spec 6.1 arithmetic shared by <see cref="ConventionBuilder"/> and the report page, which mirrors it
+/// The arithmetic shared by <see cref="ConventionBuilder"/> and the report page, which mirrors it
 /// line for line: thresholds compare with a 1e-9 tolerance.
 /// </summary>
 public static class ConventionMath

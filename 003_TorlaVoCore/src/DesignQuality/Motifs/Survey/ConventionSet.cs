@@ -12,7 +12,7 @@ public sealed record ConventionSet(
     IReadOnlyDictionary<string, FeatureConvention> Features);
 
 /// <summary>
-/// What the accepted examples show for one feature (spec 6.1): counts, weights and, by kind, the
+/// What the accepted examples show for one feature: counts, weights and, by kind, the
 /// dominant category and its share, the weighted share of true, or the weighted quantiles and range.
 /// Each design weighs 1 in total; a convention is weak below 8 examples, 4 designs or 2 vendors, and
 /// a numeric tail (p90) below 10 designs.

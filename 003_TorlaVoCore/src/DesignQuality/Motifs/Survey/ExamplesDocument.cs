@@ -38,18 +38,18 @@ public sealed record ExamplesDocument(
     IReadOnlyList<FeatureDefinition> Features,
     IReadOnlyList<ExampleRecord> Examples);
 
-/// <summary>A net name and how often the survey's mining saw it — the Phase-6 idiom registry seed.</summary>
+/// <summary>A net name and how often the survey's mining saw it — the idiom registry seed.</summary>
 public sealed record NameCount(string Name, int Count);
 
 /// <summary>
-/// A net name, how often it was seen, and its registry-v0 classification — the survey's power-net summary (§6
-/// #3): the curator's fast check that every name carrying a power-supply motif classifies as a power net.
+/// A net name, how often it was seen, and its registry-v0 classification — the survey's power-net summary:
+/// the curator's fast check that every name carrying a power-supply motif classifies as a power net.
 /// </summary>
 public sealed record NetNameCount(string Name, string Classification, int Count);
 
 /// <summary>
 /// What measurement parsing said about one design: how many parameter values resolved to a numeric and how many
-/// did not. Feeds the survey's evaluability aggregate (§6 #2 — "memories, where practical").
+/// did not. Feeds the survey's evaluability aggregate.
 /// </summary>
 public sealed record DesignNetStats(string Design, int ValuesParsed, int ValuesUnparsed,
     IReadOnlyList<string> ForeignSupplySymbols);

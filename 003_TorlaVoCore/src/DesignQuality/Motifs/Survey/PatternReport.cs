@@ -5,9 +5,9 @@ using System.Text;
 using System.Text.Json;
 
 /// <summary>
-/// <c>report.html</c> (spec 13, Task 12): the generated worksheet tool, one file with its data inlined and nothing
+/// <c>report.html</c>: the generated worksheet tool, one file with its data inlined and nothing
 /// fetched but local sheet drawings. <see cref="Render"/> returns the page's text for the caller to
-/// deliver through spec 8.3; this type writes nothing.
+/// deliver; this type writes nothing.
 /// </summary>
 public static class PatternReport
 {
@@ -107,7 +107,7 @@ public static class PatternReport
             writer.WriteEndObject();
         });
 
-        // DR-3: `<` inside data never closes the enclosing script element.
+        // `<` inside data never closes the enclosing script element.
         return json.TrimEnd('\n').Replace("<", "\\u003c", StringComparison.Ordinal);
     }
 
@@ -124,7 +124,7 @@ public static class PatternReport
         writer.WriteRawValue(documentJson.TrimEnd('\n'));
     }
 
-    /// <summary>Spec 11.4: below the owner-chosen 90 % value-parse coverage line, name the rest in nets.json.</summary>
+    /// <summary>Below the owner-chosen 90 % value-parse coverage line, name the rest in nets.json.</summary>
     private static string CoverageBanner(NetsDocument? nets)
     {
         // Without a nets document the coverage is unknown and no banner is shown.

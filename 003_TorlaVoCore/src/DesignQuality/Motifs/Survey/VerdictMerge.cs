@@ -7,8 +7,8 @@ namespace TorlaVo.Core.DesignQuality.Motifs.Survey;
 public sealed record VerdictMergeResult(VerdictsDocument Verdicts, IReadOnlyList<string> Notices);
 
 /// <summary>
-/// Merges the page's exported verdicts into verdicts.json by Task 12's recency rule (spec 5.3 rules 3
-/// and 4), the rule the report page applies before the merge.
+/// Merges the page's exported verdicts into verdicts.json by the recency rule,
+/// the rule the report page applies before the merge.
 /// </summary>
 public static partial class VerdictMerge
 {
