@@ -67,7 +67,7 @@ internal sealed record AssemblyComponent(
 
     /// <summary>Nanometres as millimetres with up to six decimals and no trailing zeros ("12.5", "-0.1").</summary>
     internal static string Millimetres(long nanometres) =>
-        ((decimal)nanometres / 1_000_000m).ToString("0.######", CultureInfo.InvariantCulture);
+        (nanometres / 1_000_000m).ToString("0.######", CultureInfo.InvariantCulture);
 }
 
 /// <summary>

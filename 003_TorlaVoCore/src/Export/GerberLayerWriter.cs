@@ -82,7 +82,7 @@ internal sealed class GerberLayerWriter
     private string Point(Vector2L point) =>
         Invariant($"X{checked(point.X - _origin.X)}Y{checked(-(point.Y - _origin.Y))}");
 
-    internal static string Mm(long nanometres) => ((decimal)nanometres / 1_000_000m).ToString("0.######", CultureInfo.InvariantCulture);
+    internal static string Mm(long nanometres) => (nanometres / 1_000_000m).ToString("0.######", CultureInfo.InvariantCulture);
 
     private static string Invariant(FormattableString text) => FormattableString.Invariant(text);
 }

@@ -126,8 +126,8 @@ internal static class ArcGeometry
         cy = 0;
         radius = 0;
 
-        var dx = (long)end.X - start.X;
-        var dy = (long)end.Y - start.Y;
+        var dx = end.X - start.X;
+        var dy = end.Y - start.Y;
 
         // Only chords with both deltas nonzero and |dx|, |dy| within 50 units of each other are
         // treated as quarter arcs. For example, dx 1000 and dy -1030 pass.

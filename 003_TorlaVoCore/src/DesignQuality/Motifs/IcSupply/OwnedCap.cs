@@ -10,5 +10,5 @@ internal sealed record OwnedCap(SupplyCap Cap, NetPinRef OwnPin, long DistanceIu
     public double DistanceMm => DistanceIu / 10000.0;
 
     /// <summary>順位付け用の key。mm 単位の距離を小数 2 桁に丸めたもの。</summary>
-    public decimal DistanceRankKey => Math.Round((decimal)DistanceIu / 10000m, 2, MidpointRounding.AwayFromZero);
+    public decimal DistanceRankKey => Math.Round(DistanceIu / 10000m, 2, MidpointRounding.AwayFromZero);
 }
