@@ -1,5 +1,5 @@
 // These namespaces are imported by Git files that use nothing from them
-// (SpecificationGitRepository.2.cs, SpecificationGitRepository.5.cs).
+// (SpecificationGitRepository.Baselines.cs, SpecificationGitRepository.VersionFork.cs).
 namespace TorlaVo.Core.Design.Catalog { }
 namespace TorlaVo.Core.Design.Identity { }
 namespace TorlaVo.Core.Design.Mutations { }
