@@ -14,7 +14,7 @@ namespace TorlaVo.Git;
 /// One instance per (super-project, project) pair. The companion
 /// <see cref="TorlaVo.Data.SuperProjectSync.ProjectSynchronizer"/> constructs this from each
 /// <see cref="TorlaVo.Data.Entities.SuperProjectLink"/> row to drive checkouts; branch fetch
-/// (R8.4) and branch checkout are implemented in this class because they're git-specific.
+/// and branch checkout are implemented in this class because they're git-specific.
 /// </summary>
 public sealed class ProjectGitFetcher : IDisposable
 {
@@ -32,7 +32,7 @@ public sealed class ProjectGitFetcher : IDisposable
     /// <param name="apiBaseUrl">TorlaVo API root, e.g. <c>https://server:5001</c>. Trailing slashes tolerated.</param>
     /// <param name="projectPublicId">The TorlaVo project's public ID (
     /// <see cref="TorlaVo.Data.Entities.SuperProjectLink.ProjectPublicId"/>).</param>
-    /// <param name="apiKey">Bearer for the read-access endpoints (R8.2). Same value as
+    /// <param name="apiKey">Bearer for the read-access endpoints. Same value as
     /// <see cref="TorlaVo.Core.ServerConfig.ApiKey"/>.</param>
     public ProjectGitFetcher(string apiBaseUrl, Guid projectPublicId, string apiKey)
     {
