@@ -23,14 +23,14 @@ public sealed partial class SpecificationGitRepository
         {
             // The pack is read from just past the bundle header. It is indexed with strict checks,
             // one thread, and a 64 MiB (67108864) input cap before any object is trusted.
-            SpecificationGitTransferCommand.Run(stage.Path, ["index-pack", "--stdin", "--strict", "--threads=1", $"--max-input-size={67108864}"], archive.Bundle.AsMemory(BundleHeader(archive.Manifest.References).Length), 4096, cancellationToken);
+            SpecificationGitTransferCommand.Run(stage.Path, ["index-pack", "--stdin", "--strict", "--threads=1", $"--max-input-size={SpecificationGitTransferLimits.BundleBytes}"], archive.Bundle.AsMemory(BundleHeader(archive.Manifest.References).Length), 4096, cancellationToken);
             // This lists every stored object as "sha size". Output is capped at 6400000 bytes, and
             // counts and sizes are checked on this raw listing rather than on the manifest's
             // claims.
             string[][] actual = Encoding.ASCII.GetString(SpecificationGitTransferCommand.Run(stage.Path, ["cat-file", "--batch-all-objects", "--batch-check=%(objectname) %(objectsize)"], ReadOnlyMemory<byte>.Empty, 6400000, cancellationToken)).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.TrimEnd('\r').Split(' ')).ToArray();
             // The declared object count must match exactly, and the summed expanded size must stay
             // within 256 MiB (268435456).
-            if (actual.Length != archive.Manifest.ObjectCount || actual.Sum(fields => long.Parse(fields[1], System.Globalization.CultureInfo.InvariantCulture)) > 268435456L) throw new InvalidDataException("Transfer object count or expanded size exceeds its supported bound.");
+            if (actual.Length != archive.Manifest.ObjectCount || actual.Sum(fields => long.Parse(fields[1], System.Globalization.CultureInfo.InvariantCulture)) > SpecificationGitTransferLimits.ExpandedObjectBytes) throw new InvalidDataException("Transfer object count or expanded size exceeds its supported bound.");
             using var stagedRepository = new Repository(stage.Path);
             // All refs are created in one update-ref transaction. With no-deref and create, a name
             // that already exists or a symbolic target fails the whole batch, leaving no partial
@@ -67,7 +67,7 @@ public sealed partial class SpecificationGitRepository
         ValidateOid(draft);
         // There must be 1 to 4096 non-null refs with unique names in ordinal order. Exactly one
         // ref must be the draft ref pointing at the given draft commit.
-        if (references.Count is < 1 or > 4096 || references.Any(reference => reference is null || reference.Name is null || reference.ObjectId is null) || references.Select(reference => reference.Name).Distinct(StringComparer.Ordinal).Count() != references.Count || !references.Select(reference => reference.Name).SequenceEqual(references.Select(reference => reference.Name).Order(StringComparer.Ordinal)) || references.Count(reference => reference.Name == DraftRef && reference.ObjectId == draft) != 1) throw new InvalidDataException("Transfer refs must be unique, sorted, scoped and include the exact draft.");
+        if (references.Count is < 1 or > SpecificationGitTransferLimits.References || references.Any(reference => reference is null || reference.Name is null || reference.ObjectId is null) || references.Select(reference => reference.Name).Distinct(StringComparer.Ordinal).Count() != references.Count || !references.Select(reference => reference.Name).SequenceEqual(references.Select(reference => reference.Name).Order(StringComparer.Ordinal)) || references.Count(reference => reference.Name == DraftRef && reference.ObjectId == draft) != 1) throw new InvalidDataException("Transfer refs must be unique, sorted, scoped and include the exact draft.");
         var destinations = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var reference in references)
         {
@@ -134,12 +134,12 @@ public sealed partial class SpecificationGitRepository
             var added = graph.Objects.Add(current.Object.Sha);
             // These limits bound the object count, the tree nesting depth and the path length
             // while the walk is in progress.
-            if (graph.Objects.Count > 100000 || current.Depth > 128 || current.Prefix.Length > 4096) throw new InvalidDataException("Git transfer exceeds the supported object or tree depth limit.");
+            if (graph.Objects.Count > SpecificationGitTransferLimits.Objects || current.Depth > 128 || current.Prefix.Length > 4096) throw new InvalidDataException("Git transfer exceeds the supported object or tree depth limit.");
             switch (current.Object)
             {
                 case Commit commit when added:
                     graph.Commits.Add(commit.Sha);
-                    if (graph.Commits.Count > 10000) throw new InvalidDataException("Git transfer exceeds the supported commit limit.");
+                    if (graph.Commits.Count > SpecificationGitTransferLimits.Commits) throw new InvalidDataException("Git transfer exceeds the supported commit limit.");
                     pending.Push((commit.Tree, "", 0));
                     foreach (var parent in commit.Parents) pending.Push((parent, "", 0));
                     break;
@@ -159,7 +159,7 @@ public sealed partial class SpecificationGitRepository
                             // length of 0.
                             long byteLength = entry.Target is Blob entryBlob ? entryBlob.Size : 0;
                             graph.Files.Add(new(path, entry.Target.Id.Sha, (int)entry.Mode, byteLength));
-                            if (graph.Files.Count > 100000) throw new InvalidDataException("Git transfer exceeds the supported file inventory limit.");
+                            if (graph.Files.Count > SpecificationGitTransferLimits.Files) throw new InvalidDataException("Git transfer exceeds the supported file inventory limit.");
                             // Mode 0xE000 is a gitlink. Its target commit is not expected in this
                             // repository, so it is not followed.
                             if ((int)entry.Mode != 0xE000) pending.Push((entry.Target, path, current.Depth + 1));
@@ -168,7 +168,7 @@ public sealed partial class SpecificationGitRepository
                     break;
                 case Blob blob when added:
                     graph.FileBytes += blob.Size;
-                    if (graph.FileBytes > 268435456L) throw new InvalidDataException("Git transfer exceeds the supported expanded file size.");
+                    if (graph.FileBytes > SpecificationGitTransferLimits.ExpandedObjectBytes) throw new InvalidDataException("Git transfer exceeds the supported expanded file size.");
                     break;
             }
         }
