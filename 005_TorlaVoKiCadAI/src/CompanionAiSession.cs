@@ -258,11 +258,11 @@ public sealed class CompanionAiSession
             {
                 descriptor += "\nComponents: " + components.GetArrayLength();
             }
-            if (root.TryGetProperty("document", out var document0) &&
-                document0.ValueKind == JsonValueKind.String &&
-                document0.GetString() is "schematic" or "board")
+            if (root.TryGetProperty("document", out var documentKind) &&
+                documentKind.ValueKind == JsonValueKind.String &&
+                documentKind.GetString() is "schematic" or "board")
             {
-                descriptor += "\nDocument: " + document0.GetString();
+                descriptor += "\nDocument: " + documentKind.GetString();
             }
             if (root.TryGetProperty("edits", out var edits) &&
                 edits.ValueKind == JsonValueKind.Array)

@@ -8,18 +8,18 @@ namespace TorlaVo.KiCad.Core;
 /// </summary>
 public sealed class Workspace
 {
-    private string bpd;
+    private string _key;
 
     public Workspace(string root, ProjectClient client, string key)
-    { bpd = key; Root = System.IO.Path.GetFullPath(root); Client = client; }
+    { _key = key; Root = System.IO.Path.GetFullPath(root); Client = client; }
 
     public string Root { get; }
 
     public ProjectClient Client { get; }
 
-    public Git GitFor(CloudProject project) => new(Client.GitUrl(project), bpd);
+    public Git GitFor(CloudProject project) => new(Client.GitUrl(project), _key);
 
-    public Git LocalGit => new(Client.Endpoint, bpd);
+    public Git LocalGit => new(Client.Endpoint, _key);
 
     /// <summary>
     /// First 12 characters of the endpoint hash keep checkouts from different servers apart without
@@ -32,7 +32,7 @@ public sealed class Workspace
     public async Task<string> CheckoutAsync(CloudProject project)
     {
         string target = PathFor(project);
-        Git gitter = GitFor(project);
+        Git git = GitFor(project);
         string remote = Client.GitUrl(project);
         if (System.IO.Path.Exists(target))
         {
@@ -41,7 +41,7 @@ public sealed class Workspace
             if (Files.IsLink(target) || !System.IO.Directory.Exists(System.IO.Path.Combine(target, ".git"))
                 || Files.IsLink(System.IO.Path.Combine(target, ".git"))) throw new PluginException("The project folder is occupied by another directory.");
             // A checkout cloned from another remote is refused, not reused or overwritten.
-            if (await gitter.TextAsync(target, "config", "--get", "remote.origin.url") != remote)
+            if (await git.TextAsync(target, "config", "--get", "remote.origin.url") != remote)
                 throw new PluginException("The checkout belongs to another remote. Choose another workspace.");
             return target;
         }
@@ -54,7 +54,7 @@ public sealed class Workspace
         try
         {
             string clone = System.IO.Path.Combine(temporary, "checkout");
-            await gitter.RunAsync(null, true, "clone", "--", remote, clone);
+            await git.RunAsync(null, true, "clone", "--", remote, clone);
             System.IO.Directory.Move(clone, target);
         }
         finally { System.IO.Directory.Delete(temporary, true); }
@@ -84,7 +84,7 @@ public sealed class Workspace
     public async Task InitializeAsync(CloudProject project, string target)
     {
         if (!Files.SamePath(target, PathFor(project))) throw new PluginException("Checkout does not match selected project.");
-        Git gitter = GitFor(project);
+        Git git = GitFor(project);
         string recovery = System.IO.Path.Combine(target, ".git", "torlavo-starter.json");
         StarterState state;
         if (System.IO.File.Exists(recovery))
@@ -97,7 +97,7 @@ public sealed class Workspace
         {
             // Starting fresh requires no commits and no entries other than .git, so existing user
             // work is never overwritten.
-            if (await gitter.HeadAsync(target) is not null || System.IO.Directory.EnumerateFileSystemEntries(target).Any(p => System.IO.Path.GetFileName(p) != ".git"))
+            if (await git.HeadAsync(target) is not null || System.IO.Directory.EnumerateFileSystemEntries(target).Any(p => System.IO.Path.GetFileName(p) != ".git"))
                 throw new PluginException("This repository already contains files or commits. They were preserved.");
             state = new(StarterFiles(), null);
             // The record is written before any file so a crash still leaves the exact starter
@@ -121,23 +121,23 @@ public sealed class Workspace
         {
             // A HEAD here with no recorded commit means someone committed outside this flow; it
             // stops rather than committing on top.
-            if (await gitter.HeadAsync(target) is not null) throw new PluginException("A commit already exists. Inspect and publish with Git.");
-            await gitter.RunAsync(target, true, ["add", "--", .. state.Files.Keys]);
+            if (await git.HeadAsync(target) is not null) throw new PluginException("A commit already exists. Inspect and publish with Git.");
+            await git.RunAsync(target, true, ["add", "--", .. state.Files.Keys]);
             // The staged set must equal exactly the starter files, so the commit cannot carry
             // anything else.
-            if ((await gitter.RunAsync(target, true, "diff", "--cached", "--name-only", "-z")).Output.Split('\0', StringSplitOptions.RemoveEmptyEntries).ToHashSet().SetEquals(state.Files.Keys)
+            if ((await git.RunAsync(target, true, "diff", "--cached", "--name-only", "-z")).Output.Split('\0', StringSplitOptions.RemoveEmptyEntries).ToHashSet().SetEquals(state.Files.Keys)
                 is false) throw new PluginException("Other files are staged. Publish with Git.");
-            await gitter.RunAsync(target, true, "commit", "-m", "Create KiCad project with TorlaVoKiCADPlugin");
+            await git.RunAsync(target, true, "commit", "-m", "Create KiCad project with TorlaVoKiCADPlugin");
             // Recording the commit before pushing lets a rerun after a failed push skip straight
             // to pushing.
-            state = state with { Commit = await gitter.HeadAsync(target) };
+            state = state with { Commit = await git.HeadAsync(target) };
             Files.WriteJson(recovery, state);
         }
         // The push goes ahead only if HEAD is still the starter commit and the tree is clean.
-        if (await gitter.HeadAsync(target) != state.Commit || (await gitter.TextAsync(target, "status", "--porcelain")).Length is not 0)
+        if (await git.HeadAsync(target) != state.Commit || (await git.TextAsync(target, "status", "--porcelain")).Length is not 0)
             throw new PluginException("The starter checkout changed. Publish your changes with Git.");
-        string branch = await gitter.BranchAsync(target);
-        await gitter.RunAsync(target, true, "push", Client.GitUrl(project), "HEAD:refs/heads/" + branch);
+        string branch = await git.BranchAsync(target);
+        await git.RunAsync(target, true, "push", Client.GitUrl(project), "HEAD:refs/heads/" + branch);
         // Deleting the record last marks the starter as fully published.
         System.IO.File.Delete(recovery);
     }

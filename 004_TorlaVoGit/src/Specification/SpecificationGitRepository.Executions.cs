@@ -232,8 +232,8 @@ public sealed partial class SpecificationGitRepository
         string prefix = ExecutionRoot + workflowId + "/";
         // The input is hashed from the raw blob bytes, not from a re-serialized object, so this
         // hash matches what the runner recorded byte for byte.
-        byte[] input0 = BlobBytes(RequireExecutionBlob(commit, prefix + "specification-run-input.json", 16777216));
-        ArtifactHash inputHash = ArtifactHash.Compute(input0);
+        byte[] inputBytes = BlobBytes(RequireExecutionBlob(commit, prefix + "specification-run-input.json", 16777216));
+        ArtifactHash inputHash = ArtifactHash.Compute(inputBytes);
         using JsonDocument document = JsonDocument.Parse(BlobBytes(RequireExecutionBlob(commit, prefix + "design-spec.json", 4194304)),
             new JsonDocumentOptions { AllowDuplicateProperties = false });
         JsonElement root = document.RootElement;

@@ -66,8 +66,8 @@ public sealed partial class SpecificationGitRepository
         // The reference is expected to sit under refs/tags/spec-baselines/<workflow>/; both slices
         // rely on that prefix, and the remainder after it is the baseline name.
         var tagName = reference.Name["refs/tags/".Length..];
-        var content = reference.Name[("refs/tags/spec-baselines/" + workflow + "/").Length..];
-        ValidateSegment(content);
+        var baselineName = reference.Name[("refs/tags/spec-baselines/" + workflow + "/").Length..];
+        ValidateSegment(baselineName);
         var annotation = repository.Lookup<TagAnnotation>(reference.Target)
             ?? throw new InvalidDataException("The frozen summary has no annotation.");
         // The annotation must carry the same name as the tag and point to a metadata commit with
@@ -77,7 +77,7 @@ public sealed partial class SpecificationGitRepository
         {
             throw new InvalidDataException("The frozen summary has invalid metadata ancestry.");
         }
-        var content0 = metadata.Parents.Single();
+        var contentCommit = metadata.Parents.Single();
         Blob? packageBlob = null;
         var tree = metadata.Tree[ExecutionRoot + workflow + "/baselines"]?.Target as Tree;
         if (tree is null)
@@ -104,7 +104,7 @@ public sealed partial class SpecificationGitRepository
             var value = CanonicalDesignJson.Deserialize<SpecificationBaselineRecord>(reader.ReadToEnd());
             // Records that belong to another baseline name or workflow are skipped rather than
             // rejected.
-            if (value.Name != content || value.WorkflowId != workflow)
+            if (value.Name != baselineName || value.WorkflowId != workflow)
             {
                 continue;
             }
@@ -118,8 +118,8 @@ public sealed partial class SpecificationGitRepository
         }
         // The record must name the metadata commit's parent, and that commit must hold a regular
         // design package file of at most 2 MiB.
-        if (record is null || record.ContentCommit != content0.Sha
-            || content0.Tree[ExecutionRoot + workflow + "/design-package.json"] is not
+        if (record is null || record.ContentCommit != contentCommit.Sha
+            || contentCommit.Tree[ExecutionRoot + workflow + "/design-package.json"] is not
                 { Target: Blob packageEntry, Mode: Mode.NonExecutableFile or Mode.ExecutableFile }
             || packageEntry.Size > 2 * 1024 * 1024)
         {
@@ -145,7 +145,7 @@ public sealed partial class SpecificationGitRepository
         // that the tag has not moved.
         return new SpecificationBaselineIdentity(
             tagName, repository.Lookup(reference.Target)!.Sha,
-            metadata.Sha, content0.Sha);
+            metadata.Sha, contentCommit.Sha);
     }
 
     /// <summary>

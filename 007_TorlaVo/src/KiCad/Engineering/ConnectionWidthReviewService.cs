@@ -258,18 +258,18 @@ public static class ConnectionWidthReviewService
    foreach(int direction in new[]{1,-1})
    {
     int current=direction>0 ? Next(first) : Previous(first);
-    bool luxated=false;
-    bool delta=false;
+    bool beyondX=false;
+    bool beyondY=false;
     int guard=0;
-    while(points[current]!=points[second] && points[current]!=points[first] && guard<points.Length && !(luxated && delta))
+    while(points[current]!=points[second] && points[current]!=points[first] && guard<points.Length && !(beyondX && beyondY))
     {
      if(++work>MaximumWork) return false;
-     luxated|=Math.Abs((double)points[current].X-points[first].X)>limit;
-     delta|=Math.Abs((double)points[current].Y-points[first].Y)>limit;
+     beyondX|=Math.Abs((double)points[current].X-points[first].X)>limit;
+     beyondY|=Math.Abs((double)points[current].Y-points[first].Y)>limit;
      current=direction>0 ? Next(current) : Previous(current);
      guard++;
     }
-    if(guard>=points.Length || (points[current]!=points[first] && !(luxated && delta))) return false;
+    if(guard>=points.Length || (points[current]!=points[first] && !(beyondX && beyondY))) return false;
    }
    return true;
   }
