@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Text.Json;
 using Microsoft.Extensions.AI;
 using TorlaVo.Core;
-using ToolEntry = Microsoft.Extensions.AI.AITool;
 using MEAITool = Microsoft.Extensions.AI.AITool;
 using Microsoft.SemanticKernel.ChatCompletion;
 using Microsoft.SemanticKernel;
