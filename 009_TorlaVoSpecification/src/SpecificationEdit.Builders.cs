@@ -36,7 +36,7 @@ public sealed partial class SpecificationEdit
         private string ipm => _editKey;
     }
 
-    // The state a pin edit keeps while SpecificationEdit.20's steps add its operations; nothing in
+    // The state a pin edit keeps while SpecificationEdit.PinEdit's steps add its operations; nothing in
     // the tree opens a pin edit on it yet.
     private sealed partial class sz(SpecificationSnapshot snapshot, LogicalPin pin, SpecificationPinChange change, string editKey)
     {

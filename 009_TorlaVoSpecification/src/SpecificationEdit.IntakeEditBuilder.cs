@@ -9,7 +9,7 @@ namespace TorlaVo.Specification;
 
 public sealed partial class SpecificationEdit
 {
-#if false // Repeat of PreparationArtifactUpdate: the copy in SpecificationEdit.12.cs is built.
+#if false // Repeat of PreparationArtifactUpdate: the copy in SpecificationEdit.ElectricalEditBuilder.cs is built.
     private sealed partial record PreparationArtifactUpdate(
         DesignContract Contract,
         SetDomainArtifactRefOperation Operation,
