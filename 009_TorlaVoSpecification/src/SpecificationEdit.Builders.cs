@@ -11,17 +11,17 @@ public sealed partial class SpecificationEdit
 {
     private sealed partial class ElectricalEditBuilder
     {
-        private SpecificationSnapshot iow { get => snapshot; init => snapshot = value; }
-        private SpecificationCircuitRecord iox { get => record; init => record = value; }
-        private SpecificationElectricalIntent ioy { get => intent; init => intent = value; }
-        private SpecificationCircuitAssets ioz { get => assets; init => assets = value; }
-        private string ipa { get => changeKey; init => changeKey = value; }
+        private SpecificationSnapshot Snapshot { get => snapshot; init => snapshot = value; }
+        private SpecificationCircuitRecord Record { get => record; init => record = value; }
+        private SpecificationElectricalIntent Intent { get => intent; init => intent = value; }
+        private SpecificationCircuitAssets Assets { get => assets; init => assets = value; }
+        private string ChangeKey { get => changeKey; init => changeKey = value; }
     }
 
     private sealed partial class IntakeEditBuilder
     {
-        private SpecificationSnapshot iph => _snapshot;
-        private SpecificationIntakeReview ipi => _review;
+        private SpecificationSnapshot Snapshot => _snapshot;
+        private SpecificationIntakeReview Review => _review;
         private IEnumerable<StableDesignId> _intakeInitialKeys => _snapshot.Root.IdentityRegistry.ActiveBindings.Select(binding => binding.Id);
         private IEnumerable<DesignAuthoritativeInputId> _inputKeys => _inputs.Select(input => input.Id);
     }
@@ -29,16 +29,14 @@ public sealed partial class SpecificationEdit
     private sealed partial class PartReplacementBuilder
     {
         private SpecificationSnapshot Snapshot => _snapshot;
-        private SpecificationSnapshot ipj => _snapshot;
         private SpecificationPartReplacement Plan => _request;
         private SpecificationCircuitAssets Assets => _assets;
-        private string Request => _editKey;
-        private string ipm => _editKey;
+        private string EditKey => _editKey;
     }
 
     // The state a pin edit keeps while SpecificationEdit.PinEdit's steps add its operations; nothing in
     // the tree opens a pin edit on it yet.
-    private sealed partial class sz(SpecificationSnapshot snapshot, LogicalPin pin, SpecificationPinChange change, string editKey)
+    private sealed partial class PinEditBuilder(SpecificationSnapshot snapshot, LogicalPin pin, SpecificationPinChange change, string editKey)
     {
         private readonly List<DesignOperation> operations = [];
         private readonly List<AuthoritativeDesignInput> addedInputs = [];

@@ -24,11 +24,11 @@ public sealed partial class SpecificationEdit
             SpecificationCircuitAssets assets,
             string editKey)
         {
-            iow = snapshot;
-            iox = circuit;
-            ioy = intent;
-            ioz = assets;
-            ipa = editKey;
+            Snapshot = snapshot;
+            Record = circuit;
+            Intent = intent;
+            Assets = assets;
+            ChangeKey = editKey;
             _bindings = [.. snapshot.Root.IdentityRegistry.ActiveBindings];
             _inputs = [.. snapshot.Root.AuthoritativeInputs];
             _files = new(StringComparer.Ordinal);
@@ -51,28 +51,28 @@ public sealed partial class SpecificationEdit
             // The intent is serialized canonically before hashing, so equal intents give the same
             // input path and are stored once.
             var decision = Input(
-                CanonicalDesignJson.SerializeToUtf8Bytes(ioy),
+                CanonicalDesignJson.SerializeToUtf8Bytes(Intent),
                 "pin-review",
                 ".json",
                 "user-asset");
-            foreach (var choice in ioy.Parts)
+            foreach (var choice in Intent.Parts)
             {
                 // Single throws unless the review holds exactly one part with this reference.
                 // Every chosen part must therefore be present, and only once, in the reviewed
                 // circuit.
-                var part = iox.Review.Parts.Single(candidate => candidate.Reference == choice.Reference);
+                var part = Record.Review.Parts.Single(candidate => candidate.Reference == choice.Reference);
                 var scope = IdentityCreationScope.ForParent(choice.ModuleId.Value);
                 // The key uses the source reference, not BoardReference. That keeps the id tied to
                 // the reviewed part even when the board renames it.
                 var key = Key("part/" + choice.Reference);
-                var partId = DesignPartId.Derive(iow.Root.PackageId, scope, key);
+                var partId = DesignPartId.Derive(Snapshot.Root.PackageId, scope, key);
                 var descriptor = new LogicalPartBinding(
                     partId,
                     choice.ModuleId,
                     choice.Role,
                     choice.BindingPolicy,
-                    Input(ioz.Read(part.SymbolFileHash), "symbol", ".kicad_sym", "library-asset"),
-                    Input(ioz.Read(part.FootprintFileHash), "footprint", ".kicad_mod", "library-asset"),
+                    Input(Assets.Read(part.SymbolFileHash), "symbol", ".kicad_sym", "library-asset"),
+                    Input(Assets.Read(part.FootprintFileHash), "footprint", ".kicad_mod", "library-asset"),
                     choice.ManufacturerPartNumber,
                     choice.GenericPolicy);
                 var creation = new List<CreationBinding> { Create(partId.Value, scope, key) };
@@ -83,7 +83,7 @@ public sealed partial class SpecificationEdit
                     // yields distinct pin ids.
                     var pinScope = IdentityCreationScope.ForParent(partId.Value);
                     var pinKey = Key(choice.Reference + "/pin/" + pinChoice.Number);
-                    var pinId = DesignPinId.Derive(iow.Root.PackageId, pinScope, pinKey);
+                    var pinId = DesignPinId.Derive(Snapshot.Root.PackageId, pinScope, pinKey);
                     creation.Add(Create(pinId.Value, pinScope, pinKey));
                     // Dictionary.Add throws on a repeated (reference, number) pair. Duplicate pin
                     // numbers within a part therefore fail the edit.
@@ -102,7 +102,7 @@ public sealed partial class SpecificationEdit
                     if (voltage is not null)
                     {
                         descriptorValue = SpecificationPinVoltage.Retain(
-                            iow,
+                            Snapshot,
                             descriptor,
                             new LogicalPin(
                                 pinId,
@@ -187,9 +187,9 @@ public sealed partial class SpecificationEdit
                         pinChoice.Function));
                 }
             }
-            foreach (var net in ioy.Nets)
+            foreach (var net in Intent.Nets)
                 AddSignal(net);
-            foreach (var part in ioy.Parts)
+            foreach (var part in Intent.Parts)
             {
                 // A pin gets a no-connect only when it has a reason. The lookup below relies on
                 // the part loop having registered that pin.
@@ -198,7 +198,7 @@ public sealed partial class SpecificationEdit
                     var pinId = _pinIds[(part.Reference, pin.Number)].Value;
                     var scope = IdentityCreationScope.ForParent(pinId);
                     var key = Key(part.Reference + "/no-connect/" + pin.Number);
-                    var noConnectId = DesignNoConnectId.Derive(iow.Root.PackageId, scope, key);
+                    var noConnectId = DesignNoConnectId.Derive(Snapshot.Root.PackageId, scope, key);
                     var definition = OperationCatalogV1.GetRequired("SetNoConnect");
                     _operations.Add(new SetNoConnectOperation(
                         Operation(),
@@ -220,7 +220,7 @@ public sealed partial class SpecificationEdit
             }
             var receipt = new SpecificationElectricalReceipt(
                 "torlavo.specification.electrical-receipt.v1",
-                iox.Plan,
+                Record.Plan,
                 _partIdentities,
                 [.. _netIds.Select(pair => new SpecificationElectricalNetIdentity(pair.Key, pair.Value))]);
             // The receipt is serialized after all nets have been added, so it lists every net
@@ -230,8 +230,8 @@ public sealed partial class SpecificationEdit
                 "receipt",
                 ".json",
                 "provenance");
-            Input(iox.Export(), "preparation", ".json", "provenance");
-            var baseGraph = iow.Root.LogicalDesignGraph;
+            Input(Record.Export(), "preparation", ".json", "provenance");
+            var baseGraph = Snapshot.Root.LogicalDesignGraph;
             var graph = new LogicalDesignGraph(
                 baseGraph.SchemaId,
                 baseGraph.SchemaVersion,
@@ -247,7 +247,7 @@ public sealed partial class SpecificationEdit
                 baseGraph.DomainCrossings,
                 baseGraph.RequirementTraits,
                 baseGraph.ExtensionData);
-            var baseRegistry = iow.Root.IdentityRegistry;
+            var baseRegistry = Snapshot.Root.IdentityRegistry;
             var registry = new IdentityRegistry(
                 baseRegistry.SchemaId,
                 baseRegistry.SchemaVersion,
@@ -259,12 +259,12 @@ public sealed partial class SpecificationEdit
             // The target ids are the distinct union over all operations, so a part referenced by
             // several operations appears once.
             return Materialize(
-                iow,
-                iow.Root.DesignContract,
+                Snapshot,
+                Snapshot.Root.DesignContract,
                 _operations,
                 _operations.SelectMany(operation => operation.TargetIds).Distinct().ToArray(),
-                ipa,
-                iow.GetPredecessorHistory(),
+                ChangeKey,
+                Snapshot.GetPredecessorHistory(),
                 registry,
                 null,
                 _files,
@@ -295,9 +295,9 @@ public sealed partial class SpecificationEdit
             {
                 return artifact;
             }
-            var scope = IdentityCreationScope.ForPackage(iow.Root.PackageId);
+            var scope = IdentityCreationScope.ForPackage(Snapshot.Root.PackageId);
             var key = Key("input/" + kind + "/" + hash);
-            var inputId = DesignAuthoritativeInputId.Derive(iow.Root.PackageId, scope, key);
+            var inputId = DesignAuthoritativeInputId.Derive(Snapshot.Root.PackageId, scope, key);
             _bindings.Add(IdentityBinding.CreateDerived(inputId.Value, scope, key));
             _inputs.Add(new AuthoritativeDesignInput(
                 inputId,
@@ -314,7 +314,7 @@ public sealed partial class SpecificationEdit
         /// Every creation key is namespaced by the edit key. The same reference in two edits
         /// therefore derives different ids, while a rerun of one edit derives the same ids.
         /// </summary>
-        private CreationKey Key(string value) => new("electrical/" + ipa + "/" + value);
+        private CreationKey Key(string value) => new("electrical/" + ChangeKey + "/" + value);
 
         /// <summary>
         /// Operation ids come from a counter, so they depend on the order in which operations are
@@ -323,7 +323,7 @@ public sealed partial class SpecificationEdit
         private DesignOperationId Operation()
         {
             return DesignOperationId.Derive(
-                iow.Root.PackageId,
+                Snapshot.Root.PackageId,
                 Key("operation/" + _operationIndex++.ToString()));
         }
 

@@ -41,7 +41,7 @@ public sealed partial class SpecificationEdit
                 // choice index, so replaying the same choice yields the same IDs.
                 var interfaceScope = IdentityCreationScope.ForParent(owner.Id.Value);
                 var interfaceKey = Key(choice.Index, "interface");
-                var interfaceId = DesignInterfaceId.Derive(iph.Root.PackageId, interfaceScope, interfaceKey);
+                var interfaceId = DesignInterfaceId.Derive(Snapshot.Root.PackageId, interfaceScope, interfaceKey);
                 var createdInterface = new LogicalInterface(
                     interfaceId,
                     owner.Id,
@@ -57,7 +57,7 @@ public sealed partial class SpecificationEdit
                 {
                     var scope = IdentityCreationScope.ForParent(interfaceId.Value);
                     var key = Key(choice.Index, "port-" + index);
-                    var id = DesignPortId.Derive(iph.Root.PackageId, scope, key);
+                    var id = DesignPortId.Derive(Snapshot.Root.PackageId, scope, key);
                     creations.Add(Create(id.Value, key, scope));
                     return new LogicalPort(
                         id,
@@ -93,7 +93,7 @@ public sealed partial class SpecificationEdit
             }
             var proposal = (choice.Interface is null ? choice.Connection : null) ?? throw new ArgumentException(
                 "Review the signal and its ports before accepting.");
-            SpecificationArchitectureProposal.Connection(iph, suggestion.TargetId, choice.Text, proposal);
+            SpecificationArchitectureProposal.Connection(Snapshot, suggestion.TargetId, choice.Text, proposal);
             var endpoints = proposal.PortIds.Select(StableDesignId.Parse).ToArray();
             // Batch-level check against nets accepted earlier in this batch. The name match is
             // exact and case-sensitive. Any shared endpoint ID counts as connecting a port twice.
@@ -102,9 +102,9 @@ public sealed partial class SpecificationEdit
             {
                 throw new ArgumentException("The accepted batch repeats a signal name or connects one port more than once.");
             }
-            var netScope = IdentityCreationScope.ForPackage(iph.Root.PackageId);
+            var netScope = IdentityCreationScope.ForPackage(Snapshot.Root.PackageId);
             var netKey = Key(choice.Index, "connection");
-            var netId = DesignNetId.Derive(iph.Root.PackageId, netScope, netKey);
+            var netId = DesignNetId.Derive(Snapshot.Root.PackageId, netScope, netKey);
             // The net is created with no endpoints. Each port is attached by its own
             // SetEndpointConnection operation below.
             var createdNet = new LogicalNet(
@@ -157,8 +157,8 @@ public sealed partial class SpecificationEdit
         {
             var change = choice.Component;
             var proposalKey = TorlaVo.Core.Design.Serialization.CanonicalDesignJson
-                                                 .ComputeHash(ipi).ToString()[7..];
-            var mutation = SpecificationEdit.ChangePart(iph, iph.RevisionHash, change,
+                                                 .ComputeHash(Review).ToString()[7..];
+            var mutation = SpecificationEdit.ChangePart(Snapshot, Snapshot.RevisionHash, change,
                                                         $"intake-component-{choice.Index}-{proposalKey}");
             _operations.AddRange(mutation.ChangeSet.Operations);
             var graph = mutation.After.Root.LogicalDesignGraph;
@@ -186,15 +186,15 @@ public sealed partial class SpecificationEdit
         private void ApplyRejections()
         {
             // A null or empty rejection list leaves the saved decisions untouched.
-            if (ipi.Rejected is not { Count: > 0 } rejected)
+            if (Review.Rejected is not { Count: > 0 } rejected)
             {
                 return;
             }
-            var document = SpecificationIntakeDecisions.Read(iph) ??
+            var document = SpecificationIntakeDecisions.Read(Snapshot) ??
                 SpecificationIntakeDecisions.Create();
             var decisions = document.Decisions.ToList();
             var response = JsonSerializer.Deserialize<SpecificationIntakeResponse>(
-                ipi.ModelResponse.Content, SpecificationIntake.JsonOptions)!;
+                Review.ModelResponse.Content, SpecificationIntake.JsonOptions)!;
             foreach (var index in rejected.Select(choice => choice.Index))
             {
                 var key = SpecificationIntakeDecisions.Key(response.Suggestions[index]);
@@ -202,7 +202,7 @@ public sealed partial class SpecificationEdit
                 // rejection winning.
                 decisions.RemoveAll(item => item.ProposalKey == key);
                 decisions.Add(new SpecificationIntakeDecision(
-                    key, ipi.RelativePath, index, null));
+                    key, Review.RelativePath, index, null));
             }
             // The limit is checked after merging, so rejecting an already saved proposal again
             // does not count twice.
@@ -218,7 +218,7 @@ public sealed partial class SpecificationEdit
                     .ToArray()
             };
             var artifact = SpecificationEdit.PrepareArtifact(
-                iph,
+                Snapshot,
                 "specification-intake-decisions",
                 "torlavo.specification.intake-decisions",
                 "v1",
@@ -226,7 +226,7 @@ public sealed partial class SpecificationEdit
                 "specification-intake-decisions",
                 "intake-decisions",
                 document.ExportBytes(),
-                ipi.ChangeKey);
+                Review.ChangeKey);
             _operations.Add(artifact.Operation);
             // Bindings already present by ID are skipped.
             _bindings.AddRange(artifact.Registry.ActiveBindings.Where(binding =>

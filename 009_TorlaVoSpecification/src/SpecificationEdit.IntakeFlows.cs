@@ -27,21 +27,21 @@ public sealed partial class SpecificationEdit
         // Energy and engineering changes need the energy-aware basis; plain walkthrough and
         // scenario edits use the flow-only basis.
         var basis = this._energyChange is null && _engineeringChanges.Count == 0
-            ? SpecificationFlowProposal.Basis(iph)
-            : SpecificationEnergyProposal.Basis(iph);
+            ? SpecificationFlowProposal.Basis(Snapshot)
+            : SpecificationEnergyProposal.Basis(Snapshot);
         if (this._energyChange is { } energyChoice)
             basis = basis with
             {
                 Energy = energyChoice.Energy.Materialize(
-                    iph, this.ipi.ChangeKey + "/" + energyChoice.Index)
+                    Snapshot, this.Review.ChangeKey + "/" + energyChoice.Index)
             };
         var flows = basis.Flows.ToList();
         foreach (var (suggestion, choice) in this._flowChanges)
         {
             var flow = choice.Flow;
-            var prior = flow.Validate(this.iph, suggestion.Kind, suggestion.TargetId, choice.Text);
+            var prior = flow.Validate(this.Snapshot, suggestion.Kind, suggestion.TargetId, choice.Text);
             var replacement = flow.Materialize(
-                prior, this.ipi.ChangeKey + "/" + choice.Index);
+                prior, this.Review.ChangeKey + "/" + choice.Index);
             // A null prior means the walkthrough is new; otherwise it takes the slot of the
             // walkthrough with the same id, keeping list order stable.
             if (prior is null)
@@ -61,8 +61,8 @@ public sealed partial class SpecificationEdit
             foreach (var (suggestion, choice) in this._scenarioChanges)
             {
                 var scenario = choice.Scenario.Materialize(
-                    this.iph, suggestion.Kind, suggestion.TargetId, choice.Text,
-                    this.ipi.ChangeKey + "/" + choice.Index);
+                    this.Snapshot, suggestion.Kind, suggestion.TargetId, choice.Text,
+                    this.Review.ChangeKey + "/" + choice.Index);
                 // Scenarios are checked against the basis after walkthrough changes, so a scenario
                 // must use inputs that already include them.
                 if (!scenario.InputsMatch(basis))
@@ -80,15 +80,15 @@ public sealed partial class SpecificationEdit
         // already applied, and later choices build on earlier ones.
         foreach (var (suggestion, choice) in this._engineeringChanges)
             basis = choice.Engineering.Apply(
-                this.iph, basis, suggestion.Kind, suggestion.TargetId,
-                choice.Text, this.ipi.ChangeKey + "/" + choice.Index);
+                this.Snapshot, basis, suggestion.Kind, suggestion.TargetId,
+                choice.Text, this.Review.ChangeKey + "/" + choice.Index);
         // The combined basis is validated once against the design root before any operation,
         // binding or file is recorded.
-        basis.Validate(iph.Root);
+        basis.Validate(Snapshot.Root);
         var prepared = PrepareArtifact(
-            this.iph, "specification-design-views", "torlavo.specification.design-views",
+            this.Snapshot, "specification-design-views", "torlavo.specification.design-views",
             "v1", "views/design-views", "specification-design-views",
-            "intake-flows", basis.ExportBytes(), this.ipi.ChangeKey);
+            "intake-flows", basis.ExportBytes(), this.Review.ChangeKey);
         this._operations.Add(prepared.Operation);
         // Only bindings whose id is not yet present are added, so rerunning the prepared artifact
         // does not duplicate identities.
@@ -120,8 +120,8 @@ public sealed partial class SpecificationEdit
             choice.Connection is not null)
             throw new ArgumentException("Review the revised interface and keep its existing identity.");
         var editKey = $"intake-interface-{choice.Index}-" +
-                      CanonicalDesignJson.ComputeHash(this.ipi).ToString()[7..];
-        var edit = ChangeInterface(iph, this.iph.RevisionHash, change, editKey);
+                      CanonicalDesignJson.ComputeHash(this.Review).ToString()[7..];
+        var edit = ChangeInterface(Snapshot, this.Snapshot.RevisionHash, change, editKey);
         var revised = edit.After.Root.LogicalDesignGraph.Interfaces.Single(item => item.Id == change.Id);
         if (this._interfaces.Any(item => item.Id != revised.Id &&
             item.ModuleId == revised.ModuleId &&
@@ -168,7 +168,7 @@ public sealed partial class SpecificationEdit
         // Only bindings absent from the starting registry are added, so existing identities are
         // not repeated.
         this._bindings.AddRange(edit.After.Root.IdentityRegistry.ActiveBindings
-            .Where(binding => iph.Root.IdentityRegistry.ActiveBindings.All(prior =>
+            .Where(binding => Snapshot.Root.IdentityRegistry.ActiveBindings.All(prior =>
                 prior.Id != binding.Id)));
     }
     }

@@ -14,7 +14,7 @@ public sealed partial class SpecificationEdit
         {
             // The destination may rewrite the suggestion, so the kind and target used below come
             // from the validated value.
-            suggestion = choice.RequirementDestination?.Validate(iph, suggestion) ?? suggestion;
+            suggestion = choice.RequirementDestination?.Validate(Snapshot, suggestion) ?? suggestion;
             var text = choice.Text;
             var index = choice.Index;
             // Only "revise-requirement" looks up an existing requirement. Single throws if no
@@ -22,9 +22,9 @@ public sealed partial class SpecificationEdit
             var old = suggestion.Kind == "revise-requirement"
                 ? _requirements.Single(value => value.Id.ToString() == suggestion.TargetId)
                 : null;
-            if (old != null) RequireDraft(iph, old);
+            if (old != null) RequireDraft(Snapshot, old);
             var creation = Key(index, "requirement");
-            var id = old?.Id ?? DesignRequirementId.Derive(iph.Root.PackageId, IdentityScope.ForPackage(iph.Root.PackageId), creation);
+            var id = old?.Id ?? DesignRequirementId.Derive(Snapshot.Root.PackageId, IdentityScope.ForPackage(Snapshot.Root.PackageId), creation);
             var acceptance = choice.Requirement?.AcceptanceMethod ?? old?.AcceptanceMethod;
             // A blank acceptance method is stored as null rather than as whitespace.
             if (string.IsNullOrWhiteSpace(acceptance)) acceptance = null;
@@ -34,7 +34,7 @@ public sealed partial class SpecificationEdit
                 old?.Kind ?? "functional",
                 text,
                 "user",
-                ipi.RelativePath,
+                Review.RelativePath,
                 old?.Priority,
                 acceptance,
                 "draft",
@@ -46,7 +46,7 @@ public sealed partial class SpecificationEdit
             // change check below therefore compares the final requirement.
             if (measurement != null)
                 requirement = ApplyMeasurement(
-                    iph.Root.PackageId, requirement, measurement.Input, text,
+                    Snapshot.Root.PackageId, requirement, measurement.Input, text,
                     requirement.AcceptanceMethod, null, _bindings, _inputs, _files, false);
             // A revision that leaves the statement, acceptance method, payload schema and
             // canonical payload all unchanged is rejected. The payloads are compared by their
@@ -92,7 +92,7 @@ public sealed partial class SpecificationEdit
             if (old?.Resolution == text && old.Status == status)
                 throw new ArgumentException("The reviewed answer has not changed.", nameof(text));
             var creation = Key(index, "question");
-            var id = old?.Id ?? DesignAssumptionId.Derive(iph.Root.PackageId, IdentityScope.ForPackage(iph.Root.PackageId), creation);
+            var id = old?.Id ?? DesignAssumptionId.Derive(Snapshot.Root.PackageId, IdentityScope.ForPackage(Snapshot.Root.PackageId), creation);
             // A new question starts as blocking and open with no resolution. The text becomes its
             // statement, not its answer.
             var assumption = old == null
@@ -115,7 +115,7 @@ public sealed partial class SpecificationEdit
         private void AddTrace(DesignRequirementId requirementId, StableDesignId moduleId, int index)
         {
             var creation = Key(index, "trace");
-            var edgeId = DesignTraceEdgeId.Derive(iph.Root.PackageId, IdentityCreationScope.ForPackage(iph.Root.PackageId), creation);
+            var edgeId = DesignTraceEdgeId.Derive(Snapshot.Root.PackageId, IdentityCreationScope.ForPackage(Snapshot.Root.PackageId), creation);
             var edge = new DesignTraceEdge(edgeId, "requirement-to-design", requirementId.Value, moduleId, null);
             var descriptor = OperationCatalogV1.GetRequired("UpsertTraceEdge");
             _operations.Add(new UpsertTraceEdgeOperation(
@@ -133,22 +133,22 @@ public sealed partial class SpecificationEdit
             // working lists.
             ApplyFlows();
             ApplyRejections();
-            var root = iph.Root.DesignContract;
+            var root = Snapshot.Root.DesignContract;
             var contract = new DesignContract(
                 root.SchemaId, root.SchemaVersion, root.ProductId, root.ProductName, root.ProductRevision,
                 root.IntentSummary, root.SupportProfile, root.RiskClassification, _requirements, _questions,
                 _decisions, _domainArtifacts, root.ExtensionData);
-            var registry = iph.Root.IdentityRegistry;
+            var registry = Snapshot.Root.IdentityRegistry;
             // Retired ports are removed from the registry before it is rebuilt with the
             // accumulated bindings.
             foreach (var id in _retiredPorts) registry = registry.Remove(id);
             registry = new IdentityRegistry(registry.SchemaId, registry.SchemaVersion,
                 registry.PackageId, _bindings, registry.Tombstones, registry.SupersessionEdges,
                 registry.ExtensionData);
-            var trace = new TraceGraph(iph.Root.TraceGraph.SchemaId, iph.Root.TraceGraph.SchemaVersion,
-                iph.Root.TraceGraph.VerifierObligations, iph.Root.TraceGraph.AcceptanceObligations,
-                _edges, iph.Root.TraceGraph.ExtensionData);
-            var logical = iph.Root.LogicalDesignGraph;
+            var trace = new TraceGraph(Snapshot.Root.TraceGraph.SchemaId, Snapshot.Root.TraceGraph.SchemaVersion,
+                Snapshot.Root.TraceGraph.VerifierObligations, Snapshot.Root.TraceGraph.AcceptanceObligations,
+                _edges, Snapshot.Root.TraceGraph.ExtensionData);
+            var logical = Snapshot.Root.LogicalDesignGraph;
             var logicalGraph = new LogicalDesignGraph(
                 logical.SchemaId, logical.SchemaVersion, _modules, _interfaces, _ports,
                 _parts, _pins, _nets,
@@ -156,16 +156,16 @@ public sealed partial class SpecificationEdit
                 logical.RequirementTraits, logical.ExtensionData);
             // The intake file is added last, so it carries any state recorded during the earlier
             // steps.
-            _files.Add(ipi.RelativePath, ipi.ExportBytes());
+            _files.Add(Review.RelativePath, Review.ExportBytes());
             return Materialize(
-                iph, contract, _operations,
-                _operations.SelectMany(value => value.TargetIds).Distinct().ToArray(), ipi.ChangeKey,
-                iph.GetPredecessorHistory(), registry, trace, _files, _inputs, logicalGraph);
+                Snapshot, contract, _operations,
+                _operations.SelectMany(value => value.TargetIds).Distinct().ToArray(), Review.ChangeKey,
+                Snapshot.GetPredecessorHistory(), registry, trace, _files, _inputs, logicalGraph);
         }
 
         private CreationBinding Create(StableDesignId id, CreationKey key, IdentityCreationScope? creationScope = null)
         {
-            var scope = creationScope ?? IdentityCreationScope.ForPackage(iph.Root.PackageId);
+            var scope = creationScope ?? IdentityCreationScope.ForPackage(Snapshot.Root.PackageId);
             // Every creation binding is also registered in the identity bindings that are written
             // into the rebuilt registry.
             _bindings.Add(IdentityBinding.CreateDerived(id, scope, key));
@@ -179,10 +179,10 @@ public sealed partial class SpecificationEdit
         /// collide, which is why operation keys add "-operation".
         /// </summary>
         private CreationKey Key(int index, string kind) => new(
-            $"{ipi.ChangeKey}/{index}/{kind}");
+            $"{Review.ChangeKey}/{index}/{kind}");
 
         private DesignOperationId Operation(int index, string kind) => DesignOperationId.Derive(
-            iph.Root.PackageId, Key(index, kind + "-operation"));
+            Snapshot.Root.PackageId, Key(index, kind + "-operation"));
 
         /// <summary>
         /// Each operation carries one precondition: the stored object must still hash to the value

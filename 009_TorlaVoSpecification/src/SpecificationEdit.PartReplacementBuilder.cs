@@ -232,7 +232,7 @@ public sealed partial class SpecificationEdit
             return Materialize(
                 Snapshot, Snapshot.Root.DesignContract, _operations,
                 _operations.SelectMany(operation => operation.AffectedIds).Distinct().ToArray(),
-                Request, Snapshot.GetPredecessorHistory(), _registry, null, _files,
+                EditKey, Snapshot.GetPredecessorHistory(), _registry, null, _files,
                 _inputs, graphAfter);
         }
     }

@@ -9,7 +9,7 @@ namespace TorlaVo.Specification;
 
 public sealed partial class SpecificationEdit
 {
-    private sealed partial class sz
+    private sealed partial class PinEditBuilder
     {
         internal bool ContainsPin(LogicalNet net) => net.EndpointIds.Contains(pin.Id.Value);
 
