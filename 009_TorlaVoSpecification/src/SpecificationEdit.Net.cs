@@ -81,20 +81,20 @@ public sealed partial class SpecificationEdit
                 CanonicalDesignJson.ComputeHash(replacement))
             {
                 var entry = OperationCatalogV1.GetRequired("UpsertNet");
-                var prior_hash = prior is null ? (StateHash?)null : new StateHash(
+                var priorHash = prior is null ? (StateHash?)null : new StateHash(
                     CanonicalDesignJson.ComputeHash(prior));
                 operations.Add(new UpsertNetOperation(NextOperationId(), entry.OperationKind,
                     entry.OperationVersion, new[] { id.Value },
                     entry.PayloadSchemaId, entry.ExecutorId, new UpsertNetPayload(replacement,
                         change.Domain, null, null, prior is null
                             ? new[] { new CreationBinding(id.Value.Kind, scope, key, id.Value) }
-                            : Array.Empty<CreationBinding>(), prior_hash),
+                            : Array.Empty<CreationBinding>(), priorHash),
                 [
-                    prior_hash is null
+                    priorHash is null
                         ? new DesignPrecondition("object-absent", id.Value,
                             null, null, null, null, null, null, null)
                         : new DesignPrecondition("object-hash-equals",
-                            id.Value, prior_hash, null, null, null, null,
+                            id.Value, priorHash, null, null, null, null,
                             null, null)
                 ]));
                 // An update replaces the prior entry; a creation instead records the derived

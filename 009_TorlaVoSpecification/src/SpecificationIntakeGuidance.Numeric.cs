@@ -58,13 +58,13 @@ requirements when appropriate. Never claim a written limit has been automaticall
         var suffix = previous[$"TorlaVo specification conversation guidance v26.".Length..];
         // The v27 header replaces the dropped prefix, and the numeric Rules are added after a
         // newline at the end.
-        var base0 = $"{PreviousHeader}{suffix}\n{Rules}";
+        var withRules = $"{PreviousHeader}{suffix}\n{Rules}";
 
         // Without selection guidance, the text stays at v27 with only Rules added. With it, the
-        // v27 header is cut from base0 and replaced by the v28 header, and SelectionRules goes
+        // v27 header is cut from withRules and replaced by the v28 header, and SelectionRules goes
         // last.
         return selectionGuidance
-            ? $"{Header}{base0[PreviousHeader.Length..]}\n{SelectionRules}"
-            : base0;
+            ? $"{Header}{withRules[PreviousHeader.Length..]}\n{SelectionRules}"
+            : withRules;
     }
 }
