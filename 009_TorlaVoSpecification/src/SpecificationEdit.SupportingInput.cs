@@ -111,8 +111,7 @@ public sealed partial class SpecificationEdit
         string? fieldValue = builder.group.FirstOrDefault(change => change.Field == field)?.After;
         // A field missing from the change group keeps its prior value, and a missing prior value
         // becomes empty text.
-        string value = fieldValue ?? prior ?? "";
-        return value;
+        return fieldValue ?? prior ?? "";
     }
 
     /// <summary>

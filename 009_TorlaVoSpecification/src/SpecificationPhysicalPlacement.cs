@@ -6,10 +6,10 @@ namespace TorlaVo.Specification;
 /// <summary>Structured arrangement contract shared by core and schematic.</summary>
 public static class SchematicArrangeContract
 {
-    /// <summary>Request schema A3 uses.</summary>
+    /// <summary>Request schema the arrangement uses.</summary>
     public const string RequestSchema = "torlavo.schematic-arrange.request.v2";
 
-    /// <summary>Response schema A3 accepts.</summary>
+    /// <summary>Response schema the arrangement accepts.</summary>
     public const string ResponseSchema = "torlavo.schematic-arrange.response.v1";
 }
 
