@@ -1,9 +1,9 @@
-// MainWindow.2.axaml.cs, CompanionView.7.cs and CompanionView.Inspector.cs import these namespaces
+// MainWindow.RailCollapse.cs, CompanionView.ProposalGraphics.cs and CompanionView.Inspector.cs import these namespaces
 // but use no type from them; declaring them lets those imports resolve.
 namespace TorlaVo.KiCad.Http { }
 namespace TorlaVo.KiCad.Diagnostics { }
 namespace TorlaVo.KiCad.Companion { }
-// MainWindow.2.axaml.cs, CompanionView.4.cs, CompanionView.7.cs and CompanionView.Inspector.cs
+// MainWindow.RailCollapse.cs, CompanionView.TaskSelection.cs, CompanionView.ProposalGraphics.cs and CompanionView.Inspector.cs
 // import these as well.
 namespace TorlaVo.Core.Services { }
 namespace TorlaVo.Core.Persistence { }
