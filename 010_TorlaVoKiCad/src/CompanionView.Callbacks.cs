@@ -140,9 +140,9 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         {
             using var stream = new MemoryStream();
             bitmap.Save(stream);
-            // 8388608 bytes is 8 × 1024 × 1024, the 8 MiB limit. It is applied to the encoded
+            // MaxFileBytes is 8 × 1024 × 1024, the 8 MiB limit. It is applied to the encoded
             // stream, not the bitmap's pixel size.
-            if (stream.Length > 8388608L)
+            if (stream.Length > CompanionAttachmentLimits.MaxFileBytes)
                 throw new PluginException("The pasted image exceeds the 8 MiB file limit.", default(int?), default(string?), default(string?));
             return stream.ToArray();
         }, _closing.Token).ConfigureAwait(true);

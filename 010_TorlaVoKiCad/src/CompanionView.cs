@@ -372,7 +372,7 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         EnsureAttachmentEditing(taskId);
         // The limit counts existing drafts plus the whole selection: 3 drafted and 2 picked gives
         // 5, so all are rejected and none is imported.
-        if (DraftAttachments(taskId).Count + files.Count > 4)
+        if (DraftAttachments(taskId).Count + files.Count > CompanionAttachmentLimits.MaxCount)
             throw new PluginException("Attach at most four files per message.");
         await ImportAttachmentsAsync(taskId, async () =>
         {
@@ -442,10 +442,10 @@ public sealed partial class CompanionView : UserControl, IAsyncDisposable
         // while they ran.
         EnsureAttachmentEditing(taskId);
         // The bound is inclusive: 4000 × 4000 pixels is exactly 16,000,000 and is allowed.
-        if (pixels > 16_000_000L)
+        if (pixels > CompanionAttachmentLimits.MaxImagePixels)
             throw new PluginException("The pasted image exceeds the 16 megapixel limit. Resize it before attaching.");
         // A paste adds one image, so the draft must hold fewer than four.
-        if (DraftAttachments(taskId).Count >= 4)
+        if (DraftAttachments(taskId).Count >= CompanionAttachmentLimits.MaxCount)
             throw new PluginException("Attach at most four files per message.");
         await ImportAttachmentsAsync(taskId, async () =>
         {
