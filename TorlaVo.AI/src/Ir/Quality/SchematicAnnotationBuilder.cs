@@ -10,7 +10,7 @@ namespace TorlaVo.AI.Ir.Quality;
 
 /// <summary>
 /// Curator-side annotation recorder and packager for the schematic clarity
-/// quality metric (<c>docs/design-quality-schematic-plan.md</c> §5). Three parts:
+/// quality metric. Three parts:
 ///
 /// 1. <b>Recorders</b> capture region membership and component roles at the
 ///    moment the block generator knows the intent — <see cref="RecordFlatMembership"/>
@@ -72,8 +72,7 @@ public static class SchematicAnnotationBuilder
 
    /// <summary>
    /// Records a block's <b>per-block isolation sheet</b>
-   /// (<c>docs/design-quality-schematic-plan.md</c> §7.2(b) — the block-level
-   /// regime): the same recording as the flat design, with the spec's declared
+   /// (the block-level regime): the same recording as the flat design, with the spec's declared
    /// rail ports merged ahead of the first region's generic rail ports.
    /// </summary>
    public static SchematicAnnotationRecord RecordBlockFixture(BlockSpec spec, BoardDesign design)
@@ -84,7 +83,7 @@ public static class SchematicAnnotationBuilder
       // The per-block sheet is the block instance alone, so its record is the same
       // recording the flat design yields, taken straight off `Parts`.
       var record = RecordFlatMembership(design);
-      // The spec's rail boundary (§5.4.4): one port per declared power port with a
+      // The spec's rail boundary: one port per declared power port with a
       // voltage, resolved against the non-fixture parts.
       var members = design.Parts.Where(p => !IsFixtureHelper(p)).ToList();
       var railPorts = RailBoundaryPorts(spec, members);
@@ -267,7 +266,7 @@ public static class SchematicAnnotationBuilder
          .ToList();
 
    /// <summary>
-   /// The spec's rail boundary (<c>docs/design-quality-schematic-plan.md</c> §5.4.4):
+   /// The spec's rail boundary:
    /// one port per declared power port with a voltage, on that voltage's rail net,
    /// with a role taken from the port's name, the rail's single ≥3-pin attach pin
    /// if any, and every member pin on the net.
@@ -346,8 +345,8 @@ public static class SchematicAnnotationBuilder
          || PinOnSymbol(geometry, symbol, pin);
 
    /// <summary>
-   /// Resolves a recorded boundary port against the re-parsed sheet
-   /// (<c>docs/design-quality-schematic-plan.md</c> §5.4.4). A recorded
+   /// Resolves a recorded boundary port against the re-parsed sheet.
+   /// A recorded
    /// reference/pin that no longer resolves to a geometry pin (by number or name)
    /// is dropped, leaving the port unattributed. The port is anchored at the
    /// nearest power symbol or label carrying its net; failing that, at the recorded
@@ -403,7 +402,7 @@ public static class SchematicAnnotationBuilder
 
    /// <summary>
    /// Refines a power port's direction from its member pins' electrical types on the
-   /// re-parsed sheet (<c>docs/design-quality-schematic-plan.md</c> §5.4.6): any
+   /// re-parsed sheet: any
    /// power-output pin makes it an <see cref="QualityPortRole.Output"/>; otherwise any
    /// power-input pin makes it an <see cref="QualityPortRole.Input"/>. Non-power ports,
    /// ports without member pins and ports with neither keep the recorded role.
@@ -455,8 +454,8 @@ public static class SchematicAnnotationBuilder
                    || string.Equals(p.PinName, pin, StringComparison.Ordinal));
 
    /// <summary>
-   /// Locates a boundary net's attachment on the sheet
-   /// (<c>docs/design-quality-schematic-plan.md</c> §5.4.4): a power symbol, then a
+   /// Locates a boundary net's attachment on the sheet:
+   /// a power symbol, then a
    /// global label, then an ordinary label bearing the net name, each the nearest to
    /// the region bounds (<see cref="NearestTo"/>). Located by <b>name</b>, not pin
    /// electrical type. The endpoint is the attachment's own kind. Returns
@@ -522,8 +521,7 @@ public static class SchematicAnnotationBuilder
 
    /// <summary>
    /// The sheet's boundary ports: one power port per distinct power-symbol net
-   /// (power flags excluded), in first-appearance order, anchored at that symbol
-   /// (<c>docs/design-quality-schematic-plan.md</c> §5.4.4).
+   /// (power flags excluded), in first-appearance order, anchored at that symbol.
    /// </summary>
    private static List<QualityPort> SheetPowerBoundaryPorts(Schematic sheet)
    {
