@@ -21,8 +21,7 @@ public class DecouplingNotesTests
         Fields = [new SchField { Name = SchSymbol.ReferenceField, Value = reference }, new SchField { Name = SchSymbol.ValueField, Value = value }],
     };
 
-    [Fact]
-    public void A_note_beside_a_decoupling_capacitor_is_a_candidate_for_its_ic_rail_and_a_far_note_is_not()
+    static (Schematic Sheet, SchSymbol C1) IcWithCap()
     {
         var sheet = new Schematic();
         sheet.LibSymbols["T:IC"] = Lib("T:IC", ("1", -50_800, 0), ("2", 50_800, 0), ("3", 0, 50_800));
@@ -39,6 +38,13 @@ public class DecouplingNotesTests
         sheet.Labels.AddRange(ties.Select(t => new SchLabel { Name = t.Net, Position = t.At }));
         sheet.Texts.Add(new SchText { Value = "C1 decouples U1 VDD", Position = new Vector2L(800_000, 1_200_000) });
         sheet.Texts.Add(new SchText { Value = "unrelated", Position = new Vector2L(3_000_000, 3_000_000) });
+        return (sheet, c1);
+    }
+
+    [Fact]
+    public void A_note_beside_a_decoupling_capacitor_is_a_candidate_for_its_ic_rail_and_a_far_note_is_not()
+    {
+        var (sheet, c1) = IcWithCap();
 
         var group = Assert.Single(DecouplingNotes.Candidates(sheet));
 
@@ -47,5 +53,16 @@ public class DecouplingNotesTests
         var note = Assert.Single(group.Notes);
         Assert.Equal("C1 decouples U1 VDD", note.Text);
         Assert.False(note.Enclosing);
+    }
+
+    [Fact]
+    public void An_open_zigzag_line_around_a_capacitor_is_not_a_frame()
+    {
+        var (sheet, _) = IcWithCap();
+        sheet.Shapes.Add(new SchShape { ShapeType = SchShapeType.Polyline, Points = [new(500_000, 500_000), new(3_500_000, 3_500_000), new(500_000, 3_500_000)] });
+
+        var note = Assert.Single(Assert.Single(DecouplingNotes.Candidates(sheet)).Notes);
+
+        Assert.Equal("C1 decouples U1 VDD", note.Text);
     }
 }

@@ -252,9 +252,9 @@ public static class DecouplingNotes
             {
                 frames.Add(Rect(shape.Start, shape.End));
             }
-            else if (shape.ShapeType == SchShapeType.Polyline && shape.Points.Count >= 3)
+            else if (shape.ShapeType == SchShapeType.Polyline && shape.Points.Count >= 3 && shape.Points[0] == shape.Points[^1])
             {
-                // Any polyline of three or more points adds its bounding box as a frame, whether
+                // A closed polyline of three or more points adds its bounding box as a frame, whether
                 // or not it is rectangular.
                 frames.Add(Union([.. shape.Points.Select(p => new Box2L(p, Vector2L.Zero))]));
             }
