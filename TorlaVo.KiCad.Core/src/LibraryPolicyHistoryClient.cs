@@ -92,7 +92,7 @@ public sealed class LibraryPolicyHistoryClient : ILibraryPolicyHistoryClient
         {
             // Ids must strictly decrease down the page, so entries arrive newest first.
             if (entry is null || entry.Id <= 0 || (previousId.HasValue && entry.Id >= previousId.Value) ||
-                !ValidText(entry.ActorUserId, 450) || entry.ActorUserId.Any(char.IsWhiteSpace) ||
+                entry.ActorUserId is not null && (!ValidText(entry.ActorUserId, 450) || entry.ActorUserId.Any(char.IsWhiteSpace)) ||
                 !ValidText(entry.ActorDisplayName, 200) ||
                 !ValidText(entry.Reason, 2000, multiline: true) ||
                 entry.PreviousVersion is < 0 or long.MaxValue ||

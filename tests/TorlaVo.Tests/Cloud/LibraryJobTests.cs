@@ -132,6 +132,8 @@ public sealed class LibraryJobTests : IAsyncLifetime
         Assert.Equal(policy.Policy.Version, (await governance.GetProjectAsync(scoped)).OrganizationPolicy.Version);
         var history = await governance.GetOrganizationHistoryAsync(organization);
         Assert.Equal(policy.Policy.Version, history.Entries.Single().AfterOrganization.Version);
+        var system = history with { Entries = [history.Entries[0] with { ActorUserId = null }] };
+        Assert.Null(LibraryPolicyHistoryClient.Validate(system, organization, project: false).Entries.Single().ActorUserId);
         Assert.Empty((await governance.GetProjectHistoryAsync(scoped)).Entries);
         Assert.Equal(2, (await governance.GetReconciliationAsync(scoped)).Scopes.Count);
     }
