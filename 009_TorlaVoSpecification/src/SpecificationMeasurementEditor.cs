@@ -197,10 +197,10 @@ public sealed class SpecificationMeasurementEditor : SpecificationViewForm
         new { Enabled, Reviewed, Quantity, Unit, Subject, Condition, Value, Minimum, Maximum, CadMetric, CadRationale });
 
     /// <summary>
-    /// G29 with the invariant culture writes the decimal in full with a dot, e.g. 3.3m becomes
-    /// "3.3", so Parse reads it back unchanged.
+    /// A custom pattern with the invariant culture writes the decimal in full with a dot and no
+    /// exponent, e.g. 3.3m becomes "3.3" and 0.0000001m "0.0000001", so Parse reads it back unchanged.
     /// </summary>
-    private static string Format(decimal? value) => value?.ToString("G29", CultureInfo.InvariantCulture) ?? "";
+    private static string Format(decimal? value) => value?.ToString("0.############################", CultureInfo.InvariantCulture) ?? "";
 
     private static decimal? Parse(string value)
     {

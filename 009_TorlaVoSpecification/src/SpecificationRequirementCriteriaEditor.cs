@@ -101,7 +101,7 @@ public sealed class SpecificationRequirementCriteriaEditor : SpecificationViewFo
         return new(AcceptanceMethod, numeric is null ? null : numeric with { CadCheck = null });
     }
 
-    static string Format(decimal? value) => value?.ToString("G29", CultureInfo.InvariantCulture) ?? "";
+    static string Format(decimal? value) => value?.ToString("0.############################", CultureInfo.InvariantCulture) ?? "";
 
     public Func<SpecificationCriteriaDraftInput, CancellationToken, Task<SpecificationCriteriaDraft>>? TargetDraftOperation { get; private set; }
     public bool HasTargetAssistance => TargetDraftOperation is not null;
@@ -186,8 +186,8 @@ public sealed class SpecificationRequirementCriteriaEditor : SpecificationViewFo
         Measurement.Unit = input.Unit;
         Measurement.Subject = input.Subject;
         Measurement.Condition = input.Condition;
-        // G29 with invariant culture writes decimals without a fixed scale or locale separator,
-        // for example 3.30 as "3.3".
+        // The custom pattern with invariant culture writes decimals without a fixed scale, locale
+        // separator or exponent, for example 3.30 as "3.3".
         Measurement.Value = FormatTarget(input.Value);
         Measurement.Minimum = FormatTarget(input.Minimum);
         Measurement.Maximum = FormatTarget(input.Maximum);
@@ -211,7 +211,7 @@ public sealed class SpecificationRequirementCriteriaEditor : SpecificationViewFo
         Statement = _targetStatement!(), AcceptanceMethod, Note = TargetNote,
         Measurement.Enabled, Measurement.Quantity, Measurement.Unit, Measurement.Subject, Measurement.Condition, Measurement.Value, Measurement.Minimum, Measurement.Maximum
     }).ToString();
-    static string FormatTarget(decimal? number) => number?.ToString("G29", CultureInfo.InvariantCulture) ?? "";
+    static string FormatTarget(decimal? number) => number?.ToString("0.############################", CultureInfo.InvariantCulture) ?? "";
     void NotifyTargets()
     {
         Changed(nameof(HasTargetAssistance)); Changed(nameof(IsDraftingTargets)); Changed(nameof(CanDraftTargets)); Changed(nameof(CanUseTarget));

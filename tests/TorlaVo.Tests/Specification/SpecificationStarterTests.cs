@@ -61,4 +61,21 @@ public class SpecificationStarterTests
         Assert.Throws<InvalidOperationException>(() => SpecificationEdit.ChangeNet(edit.After, before.RevisionHash,
             new SpecificationNetChange(null, "VBAT", "power", "battery", [], false), "net-1"));
     }
+
+    [Fact]
+    public void A_stored_capacitance_in_farads_reopens_in_the_measurement_editor_and_saves_unchanged()
+    {
+        var package = new PackageId(Guid.Parse("4f1c2a9e-8d3b-4c5e-9a7f-1b2c3d4e5f63"));
+        SpecificationSnapshot before = SpecificationStarters.Create(SpecificationStarters.Watch, package);
+        DesignRequirement requirement = before.Root.DesignContract.Requirements[0];
+        SpecificationEdit edit = SpecificationEdit.SetMeasurement(before, new SpecificationSelection(package, before.RevisionHash, requirement.Id.Value),
+            new SpecificationMeasurementInput("torlavo.requirement.capacitance-limit.v1", "C1", "at 25 degC", "F", 0.0000001m, null, null), "numeric-1");
+
+        var editor = new SpecificationMeasurementEditor(edit.After.Root.DesignContract.Requirements.Single(value => value.Id == requirement.Id));
+        editor.Subject = "C2";
+        editor.Reviewed = true;
+
+        Assert.Equal(0.0000001m, editor.BuildChange()!.Input!.Value);
+        Assert.Equal("0.0000001", editor.Value);
+    }
 }
