@@ -112,4 +112,35 @@ public class ChangeEngineTests
             Directory.Delete(project, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task Sheet_writes_require_the_file_as_it_was_read_and_an_outside_edit_since_then_is_stale()
+    {
+        var project = Directory.CreateTempSubdirectory("torlavo-sheet-set-").FullName;
+        try
+        {
+            var path = Path.Combine(project, "board.kicad_sch");
+            KicadSchSerializer.SerializeToFile(SmallSheet().Root, path);
+            var live = KicadSchParser.ParseFile(path);
+            var snapshot = ChangeSnapshot.Capture(live);
+            var wire = live.Wires[0];
+            var planned = await new ChangeEngine(new ExplicitPatchComposer(new ChangePatch([new MoveItemOp(wire.Id, new Vector2L(0, 254_000))])))
+                .ApplyAsync(snapshot, ChangeBatch.Empty, ChangeScope.Local(snapshot.Occurrences[0].Path) with { Movable = [wire.Id] }, CancellationToken.None);
+            Assert.True(planned.Accepted, string.Join("; ", planned.Evidence));
+
+            var write = Assert.Single(SchematicDocumentSetParticipant.Writes(project, live, planned.Result));
+            Assert.Equal(File.ReadAllBytes(path), write.CopyRequiredPriorBytes());
+
+            var edited = KicadSchParser.ParseFile(path);
+            edited.Wires.RemoveAt(1);
+            KicadSchSerializer.SerializeToFile(edited, path);
+            var stale = Assert.Throws<ChangeCommitException>(() => SchematicDocumentSetParticipant.Writes(project, live, planned.Result));
+            Assert.Equal(UnableReason.Stale, stale.Reason);
+        }
+        finally
+        {
+            Directory.Delete(project, recursive: true);
+        }
+    }
 }
+

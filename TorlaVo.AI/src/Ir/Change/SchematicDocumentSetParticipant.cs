@@ -59,9 +59,14 @@ public static class SchematicDocumentSetParticipant
 			// Relative paths use forward slashes on every platform so the write set is keyed the
 			// same way regardless of OS.
 			var relative = Path.GetRelativePath(projectRoot, before.SourceFilePath).Replace('\\', '/');
-			// The prior state is the bytes actually on disk, so a write fails if the file was
-			// edited outside since parsing; a missing file falls back to the serialized form.
+			// The prior state is the bytes actually on disk, which must still read as the parsed
+			// sheet, so a file edited outside since parsing is refused rather than overwritten; a
+			// missing file falls back to the serialized form.
 			var previous = File.Exists(before.SourceFilePath) ? File.ReadAllBytes(before.SourceFilePath) : beforeBytes;
+			if (!Encoding.UTF8.GetBytes(KicadSchSerializer.Serialize(KicadSchParser.Parse(new StreamReader(new MemoryStream(previous)).ReadToEnd()))).AsSpan().SequenceEqual(beforeBytes))
+			{
+				throw new ChangeCommitException(UnableReason.Stale, "a sheet file was edited outside after it was read");
+			}
 			writes.Add(new ExactFileWrite(relative, afterBytes, ExactFileRequiredPriorState.MustMatch, previous));
 		}
 		return writes;
