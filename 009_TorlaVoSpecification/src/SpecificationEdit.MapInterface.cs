@@ -96,8 +96,8 @@ public sealed partial class SpecificationEdit
             AddConnection(pair.Key, port.PortId, terminal.Function);
         }
 
-        // Detach and attach only rewrite the local graph; with no operations there is nothing to
-        // record, so an unchanged mapping is rejected.
+        // Detach and attach record an operation only for a real pin or net change; with no
+        // operations nothing changed, so an unchanged mapping is rejected.
         if (operations.Count == 0)
         {
             throw new ArgumentException("The interface mapping has not changed.");
@@ -121,6 +121,21 @@ public sealed partial class SpecificationEdit
         void AddConnection(DesignPinId pinId, DesignPortId? portId, string? function)
         {
             LogicalPin pin = pins[pinId];
+            // A pin already on this port with this function needs no operation.
+            if (pin.PortId == portId && pin.Function == function)
+            {
+                return;
+            }
+
+            OperationCatalogEntry entry = OperationCatalogV1.GetRequired("AssignPin");
+            operations.Add(new AssignPinOperation(OperationId(), entry.OperationKind, entry.OperationVersion,
+                new[] { pin.PartId.Value, pin.Id.Value }
+                    .Concat(pin.PortId is { } prior ? new[] { prior.Value } : Array.Empty<StableDesignId>())
+                    .Concat(portId is { } target ? new[] { target.Value } : Array.Empty<StableDesignId>()).Distinct().ToArray(),
+                entry.PayloadSchemaId, entry.ExecutorId,
+                new AssignPinPayload(pin.PartId, pin.Id, portId, function, pin.Descriptor.ElectricalDomain,
+                    new PinAssignmentExpectation(pin.PortId, pin.Function, pin.Descriptor.ElectricalDomain)),
+                [new DesignPrecondition("object-hash-equals", pin.Id.Value, new StateHash(CanonicalDesignJson.ComputeHash(pin)))]));
             pins[pinId] = new LogicalPin(pin.Id, pin.PartId, pin.SymbolPinKey, pin.FootprintPadKey, pin.Descriptor, portId, function, pin.ExtensionData);
         }
 
@@ -136,6 +151,13 @@ public sealed partial class SpecificationEdit
             // An endpoint sits on one net only, so attaching it here takes it off any other net.
             if (!net.EndpointIds.Contains(targetId))
             {
+                DesignNetId? prior = NetOf(targetId);
+                OperationCatalogEntry entry = OperationCatalogV1.GetRequired("SetEndpointConnection");
+                operations.Add(new SetEndpointConnectionOperation(OperationId(), entry.OperationKind, entry.OperationVersion,
+                    new[] { targetId }.Concat(prior is { } from ? new[] { from.Value } : Array.Empty<StableDesignId>())
+                        .Append(netId.Value.Value).Distinct().ToArray(),
+                    entry.PayloadSchemaId, entry.ExecutorId, new SetEndpointConnectionPayload(targetId, netId, prior),
+                    [new DesignPrecondition("endpoint-connection-equals", targetId, ExpectedConnection: prior)]));
                 nets = nets.Select(other => other with { Endpoints = other.EndpointIds.Where(id => id != targetId).ToArray() }).ToList();
             }
 

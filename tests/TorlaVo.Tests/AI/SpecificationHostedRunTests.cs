@@ -66,7 +66,7 @@ public class SpecificationHostedRunTests
             through, "", baseline.Identity, baseline.Snapshot.RevisionHash, CanonicalDesignJson.ComputeHash(baseline.Record)));
 
     /// <summary>Accepts R1 and R2 joined IN-R1-MID-R2-GND against the first plan, and reviews the circuit's setup as the board's.</summary>
-    private static SpecificationSnapshot AcceptDivider(SpecificationSnapshot draft, SpecificationRunPlanView plan)
+    private static SpecificationSnapshot AcceptDivider(SpecificationSnapshot draft, SpecificationRunPlanView plan, DesignModuleId? block = null)
     {
         var symbol = Encoding.UTF8.GetBytes(SymbolLibrary);
         var footprint = File.ReadAllBytes("/usr/share/kicad/footprints/Resistor_SMD.pretty/R_0603_1608Metric.kicad_mod");
@@ -79,7 +79,7 @@ public class SpecificationHostedRunTests
         var setup = JsonDocument.Parse("""{"boardFamily":"Divider","powerSource":"Bench supply","assemblyStyle":"Top-only","interfaces":["IN"]}""").RootElement;
         var circuit = new SpecificationCircuitRecord("torlavo.specification.circuit-exploration.v13", plan.Identity, "A divider.", [], setup,
             review, [], [], null, null);
-        var module = draft.Root.LogicalDesignGraph.Modules[0].Id;
+        var module = block ?? draft.Root.LogicalDesignGraph.Modules[0].Id;
         SpecificationElectricalPartChoice Choice(string reference) => new(reference, module, "Divider resistor", "generic", null, "allow-equivalent",
             [.. new[] { "1", "2" }.Select(number => new SpecificationElectricalPinChoice(number, "passive", "analog", "analog", "Divider end", null, null, null))]);
         var intent = new SpecificationElectricalIntent([Choice("R1"), Choice("R2")],
@@ -115,6 +115,30 @@ public class SpecificationHostedRunTests
             (row.X, row.Y, row.IsFixed) = (x, "5", true);
         positions.Reviewed = true;
         return SpecificationEdit.SetComponentPositions(draft, draft.RevisionHash, positions.Build(), "positions").After;
+    }
+
+    [Fact]
+    public void Mapping_an_interface_port_to_a_signal_and_terminal_records_the_pin_and_net_changes()
+    {
+        var draft = Prepare(SpecificationStarters.Create(SpecificationStarters.Watch, new PackageId(Guid.NewGuid())));
+        var battery = draft.Root.LogicalDesignGraph.Interfaces.Single(item => item.Name.StartsWith("Battery", StringComparison.Ordinal));
+        var plan = new SpecificationRunPlanView(new SpecificationRunPlanIdentity(Guid.NewGuid(), new string('a', 40)), null!, new SpecificationBaselineView(null!, null!, draft));
+        draft = AcceptDivider(draft, plan, battery.ModuleId);
+        draft = SpecificationEdit.ChangeInterface(draft, draft.RevisionHash, new SpecificationInterfaceChange(battery.Id, "Battery input", "power-input", "power", "power",
+            [new SpecificationInterfacePortChange(null, "VBAT", "input", "power", "power")]), "port").After;
+        var graph = draft.Root.LogicalDesignGraph;
+        var port = graph.Ports.Single(item => item.InterfaceId == battery.Id);
+        var r1 = SpecificationElectricalReader.Read(draft).SelectMany(receipt => receipt.Parts).Single(part => part.Reference == "R1").PartId;
+        var pin = graph.Pins.Single(item => item.PartId == r1 && item.SymbolPinKey == "1");
+        var mid = graph.Nets.Single(net => net.Name == "MID").Id;
+
+        var edit = SpecificationEdit.MapInterface(draft, draft.RevisionHash, new SpecificationInterfaceMapping(battery.Id,
+            [new SpecificationPortMapping(port.Id, mid, [new SpecificationMappedTerminal(pin.Id, "Battery plus")])]), "map");
+
+        var after = edit.After.Root.LogicalDesignGraph;
+        Assert.Equal(port.Id, after.Pins.Single(item => item.Id == pin.Id).PortId);
+        Assert.Contains(pin.Id.Value, after.Nets.Single(net => net.Id == mid).EndpointIds);
+        Assert.Equal(["AssignPin", "SetEndpointConnection", "SetEndpointConnection"], edit.ChangeSet.Operations.Select(operation => operation.OperationKind).Order());
     }
 
     [Theory]
