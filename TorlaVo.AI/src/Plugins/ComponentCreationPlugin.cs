@@ -101,6 +101,7 @@ public sealed class ComponentCreationPlugin
             "connector" => BuildConnectorSymbol(name, pinCount, names),
             _ => BuildIcSymbol(name, pinCount, names),
         };
+        symbol.Properties.First(p => p.Name == "Value").Value = value ?? name;
 
         // --- Build footprint ---
         Footprint footprint;

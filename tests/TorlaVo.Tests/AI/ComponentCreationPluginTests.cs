@@ -1,0 +1,20 @@
+using TorlaVo.AI.Plugins;
+using TorlaVo.Core.IO;
+using TorlaVo.Core.Model;
+using TorlaVo.Core.Model.Layers;
+using Xunit;
+
+namespace TorlaVo.Tests.AI;
+
+public class ComponentCreationPluginTests
+{
+    [Fact]
+    public void Create_component_writes_the_requested_value_into_the_symbol()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-create-").FullName;
+        new ComponentCreationPlugin(() => dir).CreateComponent("resistor", "R_10k", 2, value: "10k");
+
+        var symbol = KicadSymLibParser.ParseFile(Path.Combine(dir, "R_10k.kicad_sym")).Symbols.Single();
+        Assert.Equal("10k", symbol.Properties.Single(p => p.Name == "Value").Value);
+    }
+}
