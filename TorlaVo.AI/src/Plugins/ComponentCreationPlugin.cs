@@ -280,7 +280,7 @@ public sealed class ComponentCreationPlugin
             return Error("No active symbol to save.");
 
         var projectDir = _projectDirProvider() ?? Directory.GetCurrentDirectory();
-        var path = filePath ?? Path.Combine(projectDir, _activeSymbol.Name + ".kicad_sym");
+        var path = Path.Combine(projectDir, filePath ?? _activeSymbol.Name + ".kicad_sym");
         SaveSymbolToFile(_activeSymbol, path);
 
         var savedName = _activeSymbol.Name;

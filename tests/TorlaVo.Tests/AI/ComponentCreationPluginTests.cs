@@ -17,4 +17,15 @@ public class ComponentCreationPluginTests
         var symbol = KicadSymLibParser.ParseFile(Path.Combine(dir, "R_10k.kicad_sym")).Symbols.Single();
         Assert.Equal("10k", symbol.Properties.Single(p => p.Name == "Value").Value);
     }
+
+    [Fact]
+    public void Save_symbol_puts_a_relative_path_in_the_project_directory()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-create-").FullName;
+        var plugin = new ComponentCreationPlugin(() => dir);
+        plugin.CreateSymbol("MySym");
+        plugin.SaveSymbol("my-relative-sym.kicad_sym");
+
+        Assert.True(File.Exists(Path.Combine(dir, "my-relative-sym.kicad_sym")));
+    }
 }
