@@ -465,7 +465,7 @@ public sealed class ComponentCreationPlugin
             return Error("No active footprint to save.");
 
         var projectDir = _projectDirProvider() ?? Directory.GetCurrentDirectory();
-        var path = filePath ?? Path.Combine(projectDir, _activeFootprint.LibraryId + ".kicad_mod");
+        var path = Path.Combine(projectDir, filePath ?? _activeFootprint.LibraryId + ".kicad_mod");
         KicadModSerializer.SerializeToFile(_activeFootprint, path);
 
         _activeFootprint = null;

@@ -28,4 +28,15 @@ public class ComponentCreationPluginTests
 
         Assert.True(File.Exists(Path.Combine(dir, "my-relative-sym.kicad_sym")));
     }
+
+    [Fact]
+    public void Save_footprint_puts_a_relative_path_in_the_project_directory()
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-create-").FullName;
+        var plugin = new ComponentCreationPlugin(() => dir);
+        plugin.CreateFootprint("MyFp");
+        plugin.SaveFootprint("my-relative-fp.kicad_mod");
+
+        Assert.True(File.Exists(Path.Combine(dir, "my-relative-fp.kicad_mod")));
+    }
 }
