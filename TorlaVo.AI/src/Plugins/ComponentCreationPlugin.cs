@@ -646,9 +646,9 @@ public sealed class ComponentCreationPlugin
         fp.Pads.Add(BuildSmdPad("1", -halfPitch, 0.0, pw, ph));
         fp.Pads.Add(BuildSmdPad("2", halfPitch, 0.0, pw, ph));
 
-        // Silkscreen: package outline
-        double cW = outerH / 2.0 + 0.12; // vertical extent
-        double cL = outerW / 2.0;        // horizontal extent
+        // Silkscreen: outline around the package and the pads
+        double cW = outerH / 2.0 + 0.12;         // vertical extent
+        double cL = halfPitch + pw / 2.0 + 0.12; // horizontal extent, clear of the pads
         AddRectGraphic(fp, LayerId.FSilkS, -cL, -cW, cL, cW, 120_000);
 
         // Courtyard: around the pads

@@ -39,4 +39,24 @@ public class ComponentCreationPluginTests
 
         Assert.True(File.Exists(Path.Combine(dir, "my-relative-fp.kicad_mod")));
     }
+
+    [Theory]
+    [InlineData("0402")]
+    [InlineData("0805")]
+    [InlineData("1206")]
+    public void Smd_passive_silkscreen_runs_clear_of_the_pads(string package)
+    {
+        var dir = Directory.CreateTempSubdirectory("torlavo-create-").FullName;
+        new ComponentCreationPlugin(() => dir).CreateComponent("resistor", "R1", 2, footprintType: package);
+
+        var fp = KicadModParser.Parse(File.ReadAllText(Path.Combine(dir, "R1.kicad_mod")));
+        var silk = fp.Graphics.OfType<Shape>().Single(g => g.Layer == LayerId.FSilkS);
+        long silkX = Math.Min(Math.Abs(silk.AbsoluteStart.X), Math.Abs(silk.AbsoluteEnd.X));
+        foreach (var pad in fp.Pads)
+        {
+            var size = pad.Padstack.CopperLayers[LayerId.FCu].Shape.Size;
+            // The silk's vertical edges lie outside each pad's copper, not across it.
+            Assert.True(silkX - silk.StrokeWidth / 2 > Math.Abs(pad.AbsolutePosition.X) + size.X / 2);
+        }
+    }
 }
