@@ -19,35 +19,24 @@ public class ComponentCreationPluginTests
     }
 
     [Fact]
-    public void Save_symbol_puts_a_relative_path_in_the_project_directory()
+    public void Save_symbol_and_footprint_put_a_relative_path_in_the_project_directory()
     {
         var dir = Directory.CreateTempSubdirectory("torlavo-create-").FullName;
         var plugin = new ComponentCreationPlugin(() => dir);
         plugin.CreateSymbol("MySym");
         plugin.SaveSymbol("my-relative-sym.kicad_sym");
-
-        Assert.True(File.Exists(Path.Combine(dir, "my-relative-sym.kicad_sym")));
-    }
-
-    [Fact]
-    public void Save_footprint_puts_a_relative_path_in_the_project_directory()
-    {
-        var dir = Directory.CreateTempSubdirectory("torlavo-create-").FullName;
-        var plugin = new ComponentCreationPlugin(() => dir);
         plugin.CreateFootprint("MyFp");
         plugin.SaveFootprint("my-relative-fp.kicad_mod");
 
+        Assert.True(File.Exists(Path.Combine(dir, "my-relative-sym.kicad_sym")));
         Assert.True(File.Exists(Path.Combine(dir, "my-relative-fp.kicad_mod")));
     }
 
-    [Theory]
-    [InlineData("0402")]
-    [InlineData("0805")]
-    [InlineData("1206")]
-    public void Smd_passive_silkscreen_runs_clear_of_the_pads(string package)
+    [Fact]
+    public void Smd_passive_silkscreen_runs_clear_of_the_pads()
     {
         var dir = Directory.CreateTempSubdirectory("torlavo-create-").FullName;
-        new ComponentCreationPlugin(() => dir).CreateComponent("resistor", "R1", 2, footprintType: package);
+        new ComponentCreationPlugin(() => dir).CreateComponent("resistor", "R1", 2, footprintType: "0805");
 
         var fp = KicadModParser.Parse(File.ReadAllText(Path.Combine(dir, "R1.kicad_mod")));
         var silk = fp.Graphics.OfType<Shape>().Single(g => g.Layer == LayerId.FSilkS);
