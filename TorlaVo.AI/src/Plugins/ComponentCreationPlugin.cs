@@ -101,6 +101,7 @@ public sealed class ComponentCreationPlugin
             "connector" => BuildConnectorSymbol(name, pinCount, names),
             _ => BuildIcSymbol(name, pinCount, names),
         };
+        symbol.Properties.First(p => p.Name == "Value").Value = value ?? name;
 
         // --- Build footprint ---
         Footprint footprint;
@@ -279,7 +280,7 @@ public sealed class ComponentCreationPlugin
             return Error("No active symbol to save.");
 
         var projectDir = _projectDirProvider() ?? Directory.GetCurrentDirectory();
-        var path = filePath ?? Path.Combine(projectDir, _activeSymbol.Name + ".kicad_sym");
+        var path = Path.Combine(projectDir, filePath ?? _activeSymbol.Name + ".kicad_sym");
         SaveSymbolToFile(_activeSymbol, path);
 
         var savedName = _activeSymbol.Name;
@@ -464,7 +465,7 @@ public sealed class ComponentCreationPlugin
             return Error("No active footprint to save.");
 
         var projectDir = _projectDirProvider() ?? Directory.GetCurrentDirectory();
-        var path = filePath ?? Path.Combine(projectDir, _activeFootprint.LibraryId + ".kicad_mod");
+        var path = Path.Combine(projectDir, filePath ?? _activeFootprint.LibraryId + ".kicad_mod");
         KicadModSerializer.SerializeToFile(_activeFootprint, path);
 
         _activeFootprint = null;
@@ -645,9 +646,9 @@ public sealed class ComponentCreationPlugin
         fp.Pads.Add(BuildSmdPad("1", -halfPitch, 0.0, pw, ph));
         fp.Pads.Add(BuildSmdPad("2", halfPitch, 0.0, pw, ph));
 
-        // Silkscreen: package outline
-        double cW = outerH / 2.0 + 0.12; // vertical extent
-        double cL = outerW / 2.0;        // horizontal extent
+        // Silkscreen: outline around the package and the pads
+        double cW = outerH / 2.0 + 0.12;         // vertical extent
+        double cL = halfPitch + pw / 2.0 + 0.12; // horizontal extent, clear of the pads
         AddRectGraphic(fp, LayerId.FSilkS, -cL, -cW, cL, cW, 120_000);
 
         // Courtyard: around the pads
