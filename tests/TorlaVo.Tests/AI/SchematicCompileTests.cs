@@ -120,4 +120,15 @@ public class SchematicCompileTests
         Assert.Equal("A4", sheet.Paper);
         Assert.Contains(warnings, w => w.Contains("does not fit page A4", StringComparison.Ordinal));
     }
+
+    [Fact]
+    public void A_root_sheet_numbers_its_child_sheets_from_page_2()
+    {
+        var root = TorlaVo.AI.Ir.Hierarchy.RootSheetBuilder.Build(
+            [("power", new Schematic()), ("mcu", new Schematic())],
+            new Dictionary<string, TorlaVo.AI.Ir.Hierarchy.NetScope>(), "board");
+
+        Assert.Equal("1", Assert.Single(root.SheetInstances).Page);
+        Assert.Equal(["2", "3"], root.Sheets.Select(s => Assert.Single(s.Instances).Page));
+    }
 }

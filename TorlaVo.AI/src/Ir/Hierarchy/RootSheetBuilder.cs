@@ -37,7 +37,7 @@ public static partial class RootSheetBuilder
         ArgumentNullException.ThrowIfNull(scopes);
         ArgumentNullException.ThrowIfNull(uuids);
         // Builds one sheet box per child in list order; the root is page 1, so child pages start
-        // at 2 after the first increment.
+        // at 2.
         cancellationToken.ThrowIfCancellationRequested();
         var root = new Schematic
         {
@@ -68,7 +68,7 @@ public static partial class RootSheetBuilder
 
         var geometry = SchematicGeometry.Build(root);
         var frame = new FramePacker(geometry.SheetFrame, geometry.TitleBlockRegion, gutter);
-        var page = 1;
+        var page = 2;
 
         foreach (var (name, child) in children)
         {
