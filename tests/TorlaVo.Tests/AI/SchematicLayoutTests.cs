@@ -197,4 +197,64 @@ public class SchematicLayoutTests
             Directory.Delete(project, true);
         }
     }
+
+    /// <summary>
+    /// Lays an STM32F103 module block (crystal, load and NRST caps, BOOT0 pull-down, SWD header)
+    /// with <see cref="McuModuleLayout"/> against Debian's kicad-symbols; <paramref name="extra"/>
+    /// parts come first in the block.
+    /// </summary>
+    private static async Task<(SchematicLayoutPlan Plan, IPinGeometry Geometry)> LayMcuAsync(
+        string project, string vdd, string vdda, params DesignPart[] extra)
+    {
+        var library = await DebianSymbols.LibraryAsync(project, "Device", "power", "Connector_Generic", "MCU_ST_STM32F1");
+        var design = new BoardDesign { Title = "Mcu" };
+        design.Parts.AddRange(extra);
+        design.Parts.Add(Part("U1", "STM32F103C8T6", "MCU_ST_STM32F1:STM32F103C8Tx",
+            ("1", vdd), ("9", vdda), ("24", vdd), ("36", vdd), ("48", vdd), ("8", "GND"), ("23", "GND"), ("35", "GND"), ("47", "GND"),
+            ("7", "M_NRST"), ("44", "M_BOOT0"), ("5", "M_OSC_IN"), ("6", "M_OSC_OUT"), ("34", "M_SWDIO"), ("37", "M_SWCLK")));
+        design.Parts.Add(Part("Y1", "8MHz", "Device:Crystal", ("1", "M_OSC_IN"), ("2", "M_OSC_OUT")));
+        design.Parts.Add(Part("C1", "1uF", "Device:C", ("1", vdd), ("2", "GND")));
+        design.Parts.Add(Part("C2", "100nF", "Device:C", ("1", vdda), ("2", "GND")));
+        design.Parts.Add(Part("C3", "18pF", "Device:C", ("1", "M_OSC_IN"), ("2", "GND")));
+        design.Parts.Add(Part("C4", "18pF", "Device:C", ("1", "M_OSC_OUT"), ("2", "GND")));
+        design.Parts.Add(Part("C5", "100nF", "Device:C", ("1", "M_NRST"), ("2", "GND")));
+        design.Parts.Add(Part("R1", "10k", "Device:R", ("1", "M_BOOT0"), ("2", "GND")));
+        design.Parts.Add(Part("J1", "SWD", "Connector_Generic:Conn_01x04", ("Pin_1", vdd), ("Pin_2", "M_SWDIO"), ("Pin_3", "M_SWCLK"), ("Pin_4", "GND")));
+        design.Nets.UnionWith(design.Parts.SelectMany(p => p.PinNets.Values));
+        design.PowerNets.AddRange(new[] { vdd, vdda, "GND" }.Distinct());
+        var runtime = SchematicCompilerBuildRuntime.CaptureControlled(
+            TimeProvider.System, SchematicCompiler.LoadSymbolsWithCancellationAsync);
+        var prepared = await SchematicCompiler.PrepareAsync(design, project, "mcu.kicad_sch", library, runtime);
+        var geom = prepared.CreateCompatibilityBuildState().Geometry;
+        var plan = new SchematicLayoutPlan();
+        Assert.True(McuModuleLayout.Build(plan, geom, design.Parts, 50 * Grid, 50 * Grid));
+        return (plan, geom);
+    }
+
+    /// <summary>Lays the MCU module in a fresh project and hands back its plan's integrity findings.</summary>
+    private static async Task<(SchematicLayoutPlan Plan, IReadOnlyList<string> Violations)> McuViolationsAsync(
+        string vdd, string vdda, params DesignPart[] extra)
+    {
+        var project = Path.Combine(Path.GetTempPath(), "torlavo-layout-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        try
+        {
+            var (plan, geom) = await LayMcuAsync(project, vdd, vdda, extra);
+            return (plan, LayoutPlanIntegrity.Check(plan, geom));
+        }
+        finally
+        {
+            Directory.Delete(project, true);
+        }
+    }
+
+    /// <summary>Decoupling caps on a digital and an analog rail each get their own rail and symbol.</summary>
+    [Fact]
+    public async Task An_mcu_decoupling_bank_keeps_each_supply_net_on_its_own_rail()
+    {
+        var (plan, violations) = await McuViolationsAsync("+3V3", "VDDA");
+
+        Assert.DoesNotContain(violations, v => v.StartsWith("net conflict", StringComparison.Ordinal));
+        Assert.Equal(2, plan.PowerSymbols.Count(p => p.Net == "VDDA"));
+    }
 }

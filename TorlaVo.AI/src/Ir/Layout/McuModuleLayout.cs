@@ -315,7 +315,7 @@ public static class McuModuleLayout
     }
 
     /// <summary>
-    /// Horizontal mirrored bank: all caps in one row, rail pins joined on a common rail above and
+    /// Horizontal mirrored bank: all caps in one row, rail pins joined on a rail per net above and
     /// GND pins on a common rail below. Scans row offsets and column steps on both sides of the IC
     /// until a clear placement is found.
     /// </summary>
@@ -323,11 +323,12 @@ public static class McuModuleLayout
         SchematicLayoutPlan plan, IPinGeometry geom, DesignPart ic,
         Vector2L icOrigin, Box2L icBox, IReadOnlyList<DesignPart> block)
     {
-        // Largest capacitance first, with unparsable values last and RefDes as tie-break, so the
-        // order and the rail net picked from the first cap are deterministic.
+        // Grouped by rail net so each rail's caps sit side by side, then largest capacitance first,
+        // with unparsable values last and RefDes as tie-break, so the order is deterministic.
         List<DesignPart> caps = block
             .Where(IsRailGndCap)
-            .OrderByDescending(c => TorlaVo.Core.DesignQuality.CapacitorValue.TryParseFarads(c.Value, out double f) ? f : double.NegativeInfinity)
+            .OrderBy(c => CapRailGnd(c).Rail, StringComparer.Ordinal)
+            .ThenByDescending(c => TorlaVo.Core.DesignQuality.CapacitorValue.TryParseFarads(c.Value, out double f) ? f : double.NegativeInfinity)
             .ThenBy(c => c.RefDes, StringComparer.Ordinal)
             .ToList();
 
@@ -455,9 +456,12 @@ public static class McuModuleLayout
                 HideValue: false));
         }
 
-        // The rail symbol takes the first cap's rail net; caps are sorted by value, so the largest
-        // cap's rail names the common rail.
-        EmitBankRail(plan, railNets[0], railTaps, railYPos - PowerStubLen, symbolBelow: false);
+        // Each rail net gets its own rail and symbol over its own caps, which sit side by side as
+        // the caps are grouped by rail net.
+        foreach (string railNet in railNets.Distinct(StringComparer.Ordinal))
+        {
+            EmitBankRail(plan, railNet, railTaps.Where((_, i) => railNets[i] == railNet).ToList(), railYPos - PowerStubLen, symbolBelow: false);
+        }
         EmitBankRail(plan, "GND", gndTaps, railYGnd + PowerStubLen, symbolBelow: true);
 
         // The accepted bank is added to occupied so any later placement against the same list sees
