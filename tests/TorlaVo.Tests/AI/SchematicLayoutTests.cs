@@ -257,4 +257,14 @@ public class SchematicLayoutTests
         Assert.DoesNotContain(violations, v => v.StartsWith("net conflict", StringComparison.Ordinal));
         Assert.Equal(2, plan.PowerSymbols.Count(p => p.Net == "VDDA"));
     }
+
+    /// <summary>A reset pull-up listed before the BOOT0 pull-down is not drawn on the BOOT0 pin.</summary>
+    [Fact]
+    public async Task An_mcu_boot0_pull_down_is_the_resistor_on_the_boot0_net()
+    {
+        var (plan, violations) = await McuViolationsAsync("+3V3", "+3V3", Part("R2", "10k", "Device:R", ("1", "+3V3"), ("2", "M_NRST")));
+
+        Assert.DoesNotContain(violations, v => v.StartsWith("net conflict", StringComparison.Ordinal));
+        Assert.Contains(plan.Symbols, s => s.Part.RefDes == "R1");
+    }
 }

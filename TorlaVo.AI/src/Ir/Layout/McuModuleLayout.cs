@@ -709,9 +709,9 @@ public static class McuModuleLayout
         SchematicLayoutPlan plan, IPinGeometry geom, DesignPart ic,
         Vector2L icOrigin, Box2L icBox, IReadOnlyList<DesignPart> block)
     {
-        // The first "R" part is taken as the BOOT0 pull-down; the block is not checked for which
-        // net it carries.
-        DesignPart? pull = block.FirstOrDefault(p => Prefix(p) == "R");
+        // The first "R" part on the BOOT0 net is taken as the BOOT0 pull-down.
+        DesignPart? pull = block.FirstOrDefault(p => Prefix(p) == "R"
+            && p.PinNets.Values.Any(n => n.EndsWith("_BOOT0", StringComparison.Ordinal)));
         if (pull is null)
         {
             return;
