@@ -267,4 +267,14 @@ public class SchematicLayoutTests
         Assert.DoesNotContain(violations, v => v.StartsWith("net conflict", StringComparison.Ordinal));
         Assert.Contains(plan.Symbols, s => s.Part.RefDes == "R1");
     }
+
+    /// <summary>The SWD header's supply pin gets a symbol for the rail it is on.</summary>
+    [Fact]
+    public async Task An_mcu_swd_header_supply_symbol_names_its_rail()
+    {
+        var (plan, violations) = await McuViolationsAsync("+1.8V", "+1.8V");
+
+        Assert.DoesNotContain(violations, v => v.StartsWith("net conflict", StringComparison.Ordinal));
+        Assert.DoesNotContain(plan.PowerSymbols, p => p.Net == "+3V3");
+    }
 }

@@ -782,7 +782,7 @@ public static class McuModuleLayout
         // Power drops mount on pins 1/4 outward at the power stub length.
         Vector2L pin2Base = geom.PinPosition(header, "Pin_2", new Vector2L(0, 0));
         // The header is offset so pin 2 lands on the SWDIO row; pin 3 is then wired to SWCLK and
-        // pins 1 and 4 get +3V3 and GND.
+        // pins 1 and 4 get their supply rail (+3V3 when pin 1 has no net) and GND.
         Vector2L seed = LayoutGrid.Snap(new Vector2L(headerCol - pin2Base.X, swdio.Y - pin2Base.Y));
         plan.Symbols.Add(new PlacedSymbol(
             header, seed, 0, MirrorDirection.None,
@@ -801,7 +801,7 @@ public static class McuModuleLayout
         AddH(plan, pin1.X, vccSym.X, pin1.Y);
         Vector2L vccSymPos = new(vccSym.X, vccSym.Y - drop);
         AddV(plan, vccSym.X, vccSym.Y, vccSymPos.Y);
-        plan.PowerSymbols.Add(new PlannedPowerSymbol("+3V3", vccSymPos, new Vector2L(0, -1)));
+        plan.PowerSymbols.Add(new PlannedPowerSymbol(header.PinNets.GetValueOrDefault("Pin_1", "+3V3"), vccSymPos, new Vector2L(0, -1)));
 
         Vector2L gndSym = new(pin4.X + powerDir * drop, pin4.Y);
         AddH(plan, pin4.X, gndSym.X, pin4.Y);
