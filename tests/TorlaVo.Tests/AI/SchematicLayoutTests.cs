@@ -277,4 +277,13 @@ public class SchematicLayoutTests
         Assert.DoesNotContain(violations, v => v.StartsWith("net conflict", StringComparison.Ordinal));
         Assert.DoesNotContain(plan.PowerSymbols, p => p.Net == "+3V3");
     }
+
+    /// <summary>An in-line cap on a left-side pin (NRST) turns its pin 1 to the IC, so the pin's wire stops short of its GND pin.</summary>
+    [Fact]
+    public async Task An_mcu_module_on_plain_input_lays_out_with_no_integrity_violations()
+    {
+        var (_, violations) = await McuViolationsAsync("+3V3", "+3V3");
+
+        Assert.Empty(violations);
+    }
 }

@@ -651,11 +651,11 @@ public static class McuModuleLayout
         Vector2L seed = new(colX, rowY);
         long det1x = geom.PinPosition(cap, "1", seed, orientation: 90).X;
         long det2x = geom.PinPosition(cap, "2", seed, orientation: 90).X;
-        // The cap is mirrored in Y so pin 1 faces the IC: on the left side pin 1 must have the
-        // larger X, on the right the smaller.
+        // The cap is mirrored in X, which swaps its pins once rotated, so pin 1 faces the IC: on
+        // the left side pin 1 must have the larger X, on the right the smaller.
         MirrorDirection mir = (dir < 0 ? det1x >= det2x : det1x <= det2x)
             ? MirrorDirection.None
-            : MirrorDirection.Y;
+            : MirrorDirection.X;
         long pin1YInSeed = geom.PinPosition(cap, "1", new Vector2L(0, 0), orientation: 90, mirror: mir).Y;
         Vector2L pos = LayoutGrid.Snap(new Vector2L(colX, rowY - pin1YInSeed));
         plan.Symbols.Add(new PlacedSymbol(
