@@ -315,7 +315,7 @@ public static class McuModuleLayout
     }
 
     /// <summary>
-    /// Horizontal mirrored bank: all caps in one row, rail pins joined on a common rail above and
+    /// Horizontal mirrored bank: all caps in one row, rail pins joined on a rail per net above and
     /// GND pins on a common rail below. Scans row offsets and column steps on both sides of the IC
     /// until a clear placement is found.
     /// </summary>
@@ -323,11 +323,12 @@ public static class McuModuleLayout
         SchematicLayoutPlan plan, IPinGeometry geom, DesignPart ic,
         Vector2L icOrigin, Box2L icBox, IReadOnlyList<DesignPart> block)
     {
-        // Largest capacitance first, with unparsable values last and RefDes as tie-break, so the
-        // order and the rail net picked from the first cap are deterministic.
+        // Grouped by rail net so each rail's caps sit side by side, then largest capacitance first,
+        // with unparsable values last and RefDes as tie-break, so the order is deterministic.
         List<DesignPart> caps = block
             .Where(IsRailGndCap)
-            .OrderByDescending(c => TorlaVo.Core.DesignQuality.CapacitorValue.TryParseFarads(c.Value, out double f) ? f : double.NegativeInfinity)
+            .OrderBy(c => CapRailGnd(c).Rail, StringComparer.Ordinal)
+            .ThenByDescending(c => TorlaVo.Core.DesignQuality.CapacitorValue.TryParseFarads(c.Value, out double f) ? f : double.NegativeInfinity)
             .ThenBy(c => c.RefDes, StringComparer.Ordinal)
             .ToList();
 
@@ -455,9 +456,12 @@ public static class McuModuleLayout
                 HideValue: false));
         }
 
-        // The rail symbol takes the first cap's rail net; caps are sorted by value, so the largest
-        // cap's rail names the common rail.
-        EmitBankRail(plan, railNets[0], railTaps, railYPos - PowerStubLen, symbolBelow: false);
+        // Each rail net gets its own rail and symbol over its own caps, which sit side by side as
+        // the caps are grouped by rail net.
+        foreach (string railNet in railNets.Distinct(StringComparer.Ordinal))
+        {
+            EmitBankRail(plan, railNet, railTaps.Where((_, i) => railNets[i] == railNet).ToList(), railYPos - PowerStubLen, symbolBelow: false);
+        }
         EmitBankRail(plan, "GND", gndTaps, railYGnd + PowerStubLen, symbolBelow: true);
 
         // The accepted bank is added to occupied so any later placement against the same list sees
@@ -647,11 +651,11 @@ public static class McuModuleLayout
         Vector2L seed = new(colX, rowY);
         long det1x = geom.PinPosition(cap, "1", seed, orientation: 90).X;
         long det2x = geom.PinPosition(cap, "2", seed, orientation: 90).X;
-        // The cap is mirrored in Y so pin 1 faces the IC: on the left side pin 1 must have the
-        // larger X, on the right the smaller.
+        // The cap is mirrored in X, which swaps its pins once rotated, so pin 1 faces the IC: on
+        // the left side pin 1 must have the larger X, on the right the smaller.
         MirrorDirection mir = (dir < 0 ? det1x >= det2x : det1x <= det2x)
             ? MirrorDirection.None
-            : MirrorDirection.Y;
+            : MirrorDirection.X;
         long pin1YInSeed = geom.PinPosition(cap, "1", new Vector2L(0, 0), orientation: 90, mirror: mir).Y;
         Vector2L pos = LayoutGrid.Snap(new Vector2L(colX, rowY - pin1YInSeed));
         plan.Symbols.Add(new PlacedSymbol(
@@ -705,9 +709,9 @@ public static class McuModuleLayout
         SchematicLayoutPlan plan, IPinGeometry geom, DesignPart ic,
         Vector2L icOrigin, Box2L icBox, IReadOnlyList<DesignPart> block)
     {
-        // The first "R" part is taken as the BOOT0 pull-down; the block is not checked for which
-        // net it carries.
-        DesignPart? pull = block.FirstOrDefault(p => Prefix(p) == "R");
+        // The first "R" part on the BOOT0 net is taken as the BOOT0 pull-down.
+        DesignPart? pull = block.FirstOrDefault(p => Prefix(p) == "R"
+            && p.PinNets.Values.Any(n => n.EndsWith("_BOOT0", StringComparison.Ordinal)));
         if (pull is null)
         {
             return;
@@ -778,7 +782,7 @@ public static class McuModuleLayout
         // Power drops mount on pins 1/4 outward at the power stub length.
         Vector2L pin2Base = geom.PinPosition(header, "Pin_2", new Vector2L(0, 0));
         // The header is offset so pin 2 lands on the SWDIO row; pin 3 is then wired to SWCLK and
-        // pins 1 and 4 get +3V3 and GND.
+        // pins 1 and 4 get their supply rail (+3V3 when pin 1 has no net) and GND.
         Vector2L seed = LayoutGrid.Snap(new Vector2L(headerCol - pin2Base.X, swdio.Y - pin2Base.Y));
         plan.Symbols.Add(new PlacedSymbol(
             header, seed, 0, MirrorDirection.None,
@@ -797,7 +801,7 @@ public static class McuModuleLayout
         AddH(plan, pin1.X, vccSym.X, pin1.Y);
         Vector2L vccSymPos = new(vccSym.X, vccSym.Y - drop);
         AddV(plan, vccSym.X, vccSym.Y, vccSymPos.Y);
-        plan.PowerSymbols.Add(new PlannedPowerSymbol("+3V3", vccSymPos, new Vector2L(0, -1)));
+        plan.PowerSymbols.Add(new PlannedPowerSymbol(header.PinNets.GetValueOrDefault("Pin_1", "+3V3"), vccSymPos, new Vector2L(0, -1)));
 
         Vector2L gndSym = new(pin4.X + powerDir * drop, pin4.Y);
         AddH(plan, pin4.X, gndSym.X, pin4.Y);
